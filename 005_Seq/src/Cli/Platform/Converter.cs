@@ -1,0 +1,3 @@
+namespace Seq.Cli.Platform;
+
+delegate TU Converter<T, TU>(T t);

@@ -1,0 +1,8 @@
+namespace Seq.Cli.Platform;
+
+interface ICommandMetadata
+{
+    string Name { get; }
+
+    string HelpText { get; }
+}

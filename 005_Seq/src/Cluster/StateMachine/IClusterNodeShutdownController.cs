@@ -1,0 +1,7 @@
+namespace Seq.Cluster.StateMachine;
+
+interface IClusterNodeShutdownController
+{
+    void FlushCompleted();
+    void Exit();
+}

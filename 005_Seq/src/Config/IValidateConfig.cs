@@ -1,0 +1,6 @@
+namespace Seq.Config;
+
+public interface IValidateConfig
+{
+    void Validate();
+}

@@ -1,0 +1,20 @@
+using System;
+using Seq.Data.Shared;
+using Seq.Metastore;
+
+namespace Seq.Data.Apps.Deletions;
+
+internal class InstanceDeleteBookmarkPolicy(DocumentSession store) : IDeletionPolicy<AppInstance>
+{
+    readonly DocumentSession _store = store;
+
+    public bool CanDelete(AppInstance document, out string reason, out Action doIt)
+    {
+        reason = null;
+        // The bookmark is removed only when the caller runs doIt.
+        doIt = () => _store.Remove<Bookmark>(document.BookmarkId);
+
+        // Never blocks the deletion.
+        return true;
+    }
+}

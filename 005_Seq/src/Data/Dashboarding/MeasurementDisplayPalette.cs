@@ -1,0 +1,10 @@
+namespace Seq.Data.Dashboarding;
+
+public enum MeasurementDisplayPalette
+{
+    Default,
+    Reds,
+    Greens,
+    Blues,
+    OrangePurple
+}

@@ -1,0 +1,11 @@
+namespace Seq.Data.Dashboarding;
+
+public enum MeasurementDisplayType
+{
+    Line,
+    Bar,
+    Point,
+    Value,
+    Pie,
+    Heatmap
+}

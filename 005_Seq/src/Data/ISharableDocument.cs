@@ -1,0 +1,8 @@
+using Seq.Metastore.Documents;
+
+namespace Seq.Data;
+
+interface ISharableDocument
+{
+    string? OwnerId { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Seq.Data.Metrics;
+
+public enum DimensionFilterOperator
+{
+    Include,
+    Exclude,
+    Has
+}

@@ -1,0 +1,18 @@
+namespace Seq.Data.Metrics;
+
+public enum MetricAggregationPreference
+{
+    Total,
+
+    Sum,
+
+    BucketSum,
+
+    Min,
+
+    Mean,
+
+    Max,
+
+    Percentiles,
+}

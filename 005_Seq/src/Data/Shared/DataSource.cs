@@ -1,0 +1,7 @@
+namespace Seq.Data.Shared;
+
+public enum DataSource
+{
+    Stream,
+    Series
+}

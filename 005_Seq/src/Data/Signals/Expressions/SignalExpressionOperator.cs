@@ -1,0 +1,7 @@
+namespace Seq.Data.Signals.Expressions;
+
+public enum SignalExpressionOperator
+{
+    Intersect,
+    Union
+}

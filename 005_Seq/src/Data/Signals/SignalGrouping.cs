@@ -1,0 +1,10 @@
+namespace Seq.Data.Signals;
+
+public enum SignalGrouping
+{
+    Inferred,
+
+    Explicit,
+
+    None
+}

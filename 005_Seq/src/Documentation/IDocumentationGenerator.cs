@@ -1,0 +1,6 @@
+namespace Seq.Documentation;
+
+interface IDocumentationGenerator
+{
+    void Generate(string outputPath);
+}

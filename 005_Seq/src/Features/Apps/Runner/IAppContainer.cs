@@ -1,0 +1,11 @@
+using Seq.Engine.Cluster.ActiveComponents;
+using Seq.Engine.Events.Producer;
+using Seq.Engine.Structured;
+
+namespace Seq.Features.Apps.Runner;
+
+interface IAppContainer
+{
+    void Send(StructuredEvent evt);
+    bool IsRunning { get; }
+}

@@ -1,0 +1,6 @@
+namespace Seq.Features.Apps.Runner.OutOfProcess;
+
+public interface IHostExecutable
+{
+    (string ExecutablePath, string ExecutableArgs) GetPathAndArgs(string? appendArgs = null);
+}

@@ -1,0 +1,6 @@
+namespace Seq.Features.DiskStorage;
+
+/// <summary>
+/// FreeSpaceRemainingBytes is null until a measurement has been recorded.
+/// </summary>
+record FreeStorageSpace(bool IsCheckingEnabled, bool IsFreeSpaceExhausted, long? FreeSpaceRemainingBytes);

@@ -1,0 +1,19 @@
+using System.Diagnostics.CodeAnalysis;
+using Draritro.Migration;
+using Seq.Engine.Migration.RenderedMessageProperty;
+
+namespace Seq.Server.Data.Expressions.Migrations;
+
+[Migration(801, "rename the legacy @RenderedMessage built-in property")]
+class RenameLegacyRenderedMessageProperty : ExpressionRewriteMigration
+{
+    protected override bool FixExpression(string expression, [NotNullWhen(true)] out string? fixedExpression)
+    {
+        return LegacyRenderedMessageProperty.FixExpression(expression, out fixedExpression);
+    }
+
+    protected override bool FixQuery(string query, [NotNullWhen(true)] out string? fixedQuery)
+    {
+        return LegacyRenderedMessageProperty.FixQuery(query, out fixedQuery);
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using Seq.Engine.Events;
+using Seq.Server.Features.Diagnostics.Reporting;
+
+namespace Seq.Server.Features.Diagnostics;
+
+/// <summary>
+/// Summarises index count, total index size and indexing time over the last day.
+/// </summary>
+class IndexingReporter : IDiagnosticReporter
+{
+    readonly IEventStoreDiagnostics _eventStore;
+    readonly SharedPerformanceCounters _performanceCounters;
+    
+    public IndexingReporter(IEventStoreDiagnostics eventStore, SharedPerformanceCounters performanceCounters)
+    {
+        _eventStore = eventStore;
+        _performanceCounters = performanceCounters;
+    }
+
+    public void Report(DiagnosticReport report)
+    {
+        var indexes = 0;
+        // The size is an unsigned long to match the per-index SizeBytes it accumulates.
+        var indexesSizeBytes = 0ul;
+        foreach (var index in _eventStore.QueryAllIndexStatistics())
+        {
+            ++indexes;
+            indexesSizeBytes += index.SizeBytes;
+        }
+            
+        using var dataSection = report.BeginDataSection("Indexing");
+        dataSection.WriteData("Indexes", indexes);
+        dataSection.WriteData("Index Storage (bytes)", indexesSizeBytes);
+        dataSection.WriteData("Indexing Time (Last Day)", TimeSpan.FromMilliseconds(_performanceCounters.IndexingTimeMilliseconds.RatePerDay));
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using Draritro.Migration;
+
+namespace Seq.Migration.Documents;
+
+/// <summary>
+/// Source side of a one-way migration; both methods only read.
+/// </summary>
+public interface ILegacyDocumentStore:IDisposable
+{
+    IEnumerable<KeyValuePair<string, string>> ExportAll();
+
+    MigrationState ExportMigrationState();
+}

@@ -1,0 +1,6 @@
+namespace Seq.Engine.Diagnostics.Metrics;
+
+public interface IHistogramMetricValue
+{
+    HistogramSnapshot Snapshot();
+}

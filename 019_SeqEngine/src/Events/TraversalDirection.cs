@@ -1,0 +1,7 @@
+namespace Seq.Engine.Events;
+
+public enum TraversalDirection
+{
+    Forward,
+    Backward
+}

@@ -1,0 +1,9 @@
+namespace Seq.Engine.Expressions.Ast;
+
+public enum SeqTextMatching
+{
+    Exact,
+    Insensitive,
+    RegularExpression,
+    RegularExpressionInsensitive
+}

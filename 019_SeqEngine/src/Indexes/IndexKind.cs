@@ -1,0 +1,8 @@
+namespace Seq.Engine.Indexes;
+
+public enum IndexKind
+{
+    Bitmap,
+    Hashmap4,
+    BTree4
+}

@@ -1,0 +1,10 @@
+namespace Seq.Engine.Platform;
+
+public interface IPlatformDiskQuery
+{
+    /// <summary>
+    /// Figures are in bytes.
+    /// </summary>
+    long GetFreeSpaceBytes(string path);
+    long GetDirectorySizeOnDisk(string path);
+}

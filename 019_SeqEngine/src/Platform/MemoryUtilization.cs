@@ -1,0 +1,10 @@
+namespace Seq.Engine.Platform;
+
+/// <summary>
+/// Either figure is null when it could not be determined.
+/// </summary>
+public struct MemoryUtilization
+{
+    public long? TotalBytes;
+    public long? AvailableBytes;
+}

@@ -1,0 +1,25 @@
+using Flare;
+using Seq.Engine.Events;
+using Seq.Engine.MemoryEncoding;
+
+namespace Seq.Engine.Storage;
+
+public readonly struct StorageEventCreationData
+{
+    public StorageEventCreationData(DateTime utcTimestamp, byte[] doc)
+    {
+        UtcTimestamp = utcTimestamp;
+        Document = doc;
+    }
+
+    public DateTime UtcTimestamp { get; }
+
+    public byte[] Document { get; }
+    
+    /// <summary>
+    /// Arrival order zero gives a key that is only good for a transient event; it can collide with
+    /// any other event that has the same timestamp.
+    /// </summary>
+    public StructuredEvent ToEphemeralStructuredEvent() =>
+        new(StorageEvent.MakeKey(0L, UtcTimestamp), Serializer.Deserialize(Document));
+}

@@ -1,0 +1,60 @@
+using Flare.Native.Ffi;
+
+namespace Flare.Native;
+
+/// <summary>
+/// Supports indexing content in a collection for search.
+/// </summary>
+public sealed class Indexer : IDisposable
+{
+    private readonly IndexerHandle _handle;
+    private bool _isComplete;
+
+    internal Indexer(IndexerHandle handle)
+    {
+        _handle = handle;
+    }
+
+    /// <summary>
+    /// Commits the index operation.
+    /// </summary>
+    public void Commit()
+    {
+        EnsureOpen();
+        // The flag is set before the native call, so Dispose skips Abort even if IndexCommit
+        // throws.
+        _isComplete = true;
+        Bindings.IndexCommit(_handle, Result.NonSuccessResultHandling.Throw());
+        _handle.Close();
+    }
+
+    /// <summary>
+    /// Aborts the index operation.
+    /// </summary>
+    public void Abort()
+    {
+        EnsureOpen();
+        _isComplete = true;
+        Bindings.IndexAbort(_handle, Result.NonSuccessResultHandling.Throw());
+        _handle.Close();
+    }
+
+    public void Dispose()
+    {
+        // Disposing without Commit or Abort aborts the index operation.
+        if (!_isComplete)
+        {
+            Abort();
+        }
+
+        _handle.Close();
+    }
+
+    private void EnsureOpen()
+    {
+        if (_handle.IsClosed)
+        {
+            throw new ObjectDisposedException("Indexer", "The indexer has been disposed.");
+        }
+    }
+}
