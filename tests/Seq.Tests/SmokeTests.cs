@@ -1,0 +1,5 @@
+namespace Seq.Tests;
+
+public class SmokeTests
+{
+}
