@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Seq.Cli.Platform;
 namespace Seq.Server.Cli.Platform.Commands
 {
     [Command("version", "Print the current executable version")]

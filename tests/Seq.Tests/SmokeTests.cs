@@ -1,5 +1,0 @@
-namespace Seq.Tests;
-
-public class SmokeTests
-{
-}
