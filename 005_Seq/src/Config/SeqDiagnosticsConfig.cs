@@ -1,15 +1,15 @@
 using System.ComponentModel;
 using Serilog.Events;
 
-namespace Seq.Server.Config
+namespace Seq.Config
 {
     /// <summary>
     /// Diagnostic settings for the server's own logging, metrics sampling and error telemetry.
     /// </summary>
-    class SeqDiagnosticConfig
+    class SeqDiagnosticsConfig
     {
         [Description("The location for Seq's own internal log files.")]
-        public string InternalLogPath { get; set; }
+        public string? InternalLogPath { get; set; }
 
         [Description("Seq's own internal logging level. Modifying this value may cause significantly higher I/O load and is not recommended. The default is `Information`.")]
         public LogEventLevel InternalLoggingLevel { get; set; } = LogEventLevel.Information;
@@ -27,10 +27,20 @@ namespace Seq.Server.Config
         public int NativeStorageMetricsSamplingIntervalMinutes { get; set; } = 60;
 
         [Description("Send Seq's internal logs to another Seq server.")]
-        public string InternalLogServerUrl { get; set; }
+        public string? InternalLogServerUrl { get; set; }
 
         [Description("Send Seq's error telemetry (if enabled) to another Seq server.")]
-        public string TelemetryServerUrl { get; set; }
+        public string? TelemetryServerUrl { get; set; }
+
+        public SeqDiagnosticsOtlpConfig Otlp { get; set; } = new();
+
+        /// <summary>
+        /// Without a configured path, logs are written to the default internal log folder.
+        /// </summary>
+        public string GetEffectiveInternalLogPath()
+        {
+            return InternalLogPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Seq", "Logs");
+        }
 
         /// <summary>
         /// This field is static and mutable, so any change to it affects every instance.
