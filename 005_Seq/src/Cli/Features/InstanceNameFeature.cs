@@ -1,9 +1,9 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using Seq.Server.Cli.Processing;
+using Seq.Cli.Platform;
 
-namespace Seq.Server.Cli
+namespace Seq.Cli.Features
 {
     class InstanceNameFeature : CommandFeature
     {

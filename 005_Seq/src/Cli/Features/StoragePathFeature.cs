@@ -1,8 +1,8 @@
 using System;
 using System.IO;
-using Seq.Server.Cli.Processing;
+using Seq.Cli.Platform;
 
-namespace Seq.Server.Cli
+namespace Seq.Cli.Features
 {
     class StoragePathFeature : CommandFeature
     {
@@ -59,6 +59,21 @@ namespace Seq.Server.Cli
             get { return !string.IsNullOrWhiteSpace(_storageRoot) ? _storageRoot : GetDefaultStorageRoot(); }
         }
 
+        public StorageLayout Layout
+        {
+            get { return new StorageLayout(StorageRootPath); }
+        }
+
+        public string ConfigFilePath
+        {
+            get { return Layout.ConfigFilePath; }
+        }
+
+        public string NodeStateFilePath
+        {
+            get { return Layout.NodeStateFilePath; }
+        }
+
         public string AppDataPath
         {
             get { return Path.Combine(StorageRootPath, "AppData"); }
@@ -84,7 +99,7 @@ namespace Seq.Server.Cli
             options.Add(
                 "d=|data=",
                 "OBSOLETE. Set the path to the legacy Seq data file; if present the file will be migrated.",
-                v => _setDataPath = Path.GetFullPath(v), true);
+                v => _setDataPath = Path.GetFullPath(v), FeatureVisibility.Hidden);
         }
 
         string GetDefaultStorageRoot()

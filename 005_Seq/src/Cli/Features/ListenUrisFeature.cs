@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
-using Seq.Server.Cli.Processing;
+using Seq.Cli.Platform;
 
-namespace Seq.Server.Cli
+namespace Seq.Cli.Features
 {
     class ListenUrisFeature : CommandFeature
     {
