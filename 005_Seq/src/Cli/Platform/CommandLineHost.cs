@@ -17,6 +17,9 @@ class CommandLineHost
 
     public int Run(string[] args, TextWriter cout)
     {
+        // No banner is printed, so `--nologo`, which every caller may pass, asks for nothing.
+        args = args.Where(a => a != "--nologo").ToArray();
+
         if (args.Length == 0 || args[0] == "help" && args.Length == 1)
         {
             PrintCommands(cout);

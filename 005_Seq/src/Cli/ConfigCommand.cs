@@ -1,14 +1,14 @@
 using System;
 using System.IO;
-using Seq.Server.Cli.Features;
-using Seq.Server.Cli.Platform;
-using Seq.Server.Cli.Shared;
-using Seq.Server.Config;
-using Seq.Server.Config.Settings;
-using Seq.Server.Util.Logging;
+using Seq.Cli.Features;
+using Seq.Cli.Platform;
+using Seq.Cli.Shared;
+using Seq.Config;
+using Seq.Config.Settings;
+using Seq.Diagnostics.Logging;
 using Serilog;
 
-namespace Seq.Server.Cli
+namespace Seq.Cli
 {
     [Command("config", "View and set fields in the Seq.json file; run with no arguments to list all fields")]
     class ConfigCommand : Command
@@ -55,7 +55,7 @@ namespace Seq.Server.Cli
                 // The default config is built only when --create is given and no file exists; an
                 // existing file is always read, never replaced.
                 var config = _create && !File.Exists(_storagePath.ConfigFilePath)
-                    ? SeqConfigInstaller.CreateDefaultConfig(_storagePath, new ListenUrisFeature(false), new MemoryThresholdsFeature(false))
+                    ? SeqConfigInstaller.CreateDefaultConfig(_storagePath.Layout, new ListenUrisFeature())
                     : SeqConfig.Read(_storagePath.ConfigFilePath);
 
                 // Without a key, --value and --clear have no effect and all fields are listed.

@@ -1,13 +1,13 @@
 using System;
 using System.IO;
 using Serilog;
-using Seq.Server.Cli.Features;
-using Seq.Server.Cli.Platform;
-using Seq.Server.Config;
-using Seq.Server.Config.Settings;
-using Seq.Server.Util.Logging;
+using Seq.Cli.Features;
+using Seq.Cli.Platform;
+using Seq.Config;
+using Seq.Config.Settings;
+using Seq.Diagnostics.Logging;
 
-namespace Seq.Server.Cli.Config
+namespace Seq.Cli.Config
 {
     /// <summary>
     /// Reads, changes and writes back the whole config file. Any failure is logged to the console
