@@ -19,10 +19,8 @@ public class Instance : IDisposable
 {
     public Instance(string name)
     {
-        Name = name ?? throw new ArgumentNullException(nameof(name));
+        ArgumentNullException.ThrowIfNull(name);
     }
-
-    public string Name { get; }
 
     public InstanceParameters Parameters { get; } = new();
 

@@ -10,8 +10,8 @@ namespace SerilogTracing;
 
 public sealed class LoggerActivity : IDisposable
 {
-    public const string SpanStartTimestampPropertyName = "SpanStartTimestamp";
-    public const string ParentSpanIdPropertyName = "ParentSpanId";
+    internal const string SpanStartTimestampPropertyName = "SpanStartTimestamp";
+    internal const string ParentSpanIdPropertyName = "ParentSpanId";
 
     readonly ILogger? _logger;
     readonly Activity? _activity;
