@@ -1,0 +1,6 @@
+namespace Seq.Api.Model.Cluster {
+    public enum NodeRole {
+        Leader,
+        Follower
+    }
+}

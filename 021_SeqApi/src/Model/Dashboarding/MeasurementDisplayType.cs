@@ -1,0 +1,10 @@
+namespace Seq.Api.Model.Dashboarding {
+    public enum MeasurementDisplayType {
+        Line,
+        Bar,
+        Point,
+        Value,
+        Pie,
+        Heatmap
+    }
+}

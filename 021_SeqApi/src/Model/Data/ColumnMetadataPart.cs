@@ -1,0 +1,7 @@
+namespace Seq.Api.Model.Data {
+    public class ColumnMetadataPart {
+        public decimal IntervalTicks { get; set; }
+
+        public decimal? BucketErrorParameter { get; set; }
+    }
+}

@@ -1,0 +1,5 @@
+namespace Seq.Api.Model.Diagnostics {
+    public class ServerStatusPart {
+        public StatusMessagePart[] StatusMessages { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Seq.Api.Model.Diagnostics.Storage {
+    public enum ColumnType {
+        Timestamp,
+        DateTime,
+        Integer
+    }
+}

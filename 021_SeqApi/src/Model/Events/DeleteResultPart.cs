@@ -1,0 +1,5 @@
+namespace Seq.Api.Model.Events {
+    public class DeleteResultPart {
+        public long DeletedEventCount { get; set; }
+    }
+}

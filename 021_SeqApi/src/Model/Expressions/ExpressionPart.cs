@@ -1,0 +1,9 @@
+namespace Seq.Api.Model.Expressions {
+    public class ExpressionPart {
+        public string StrictExpression { get; set; }
+
+        public bool MatchedAsText { get; set; }
+
+        public string ReasonIfMatchedAsText { get; set; }
+    }
+}

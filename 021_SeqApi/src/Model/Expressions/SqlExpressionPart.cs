@@ -1,0 +1,5 @@
+namespace Seq.Api.Model.Expressions {
+    public class SqlExpressionPart {
+        public string Expression { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Seq.Api.Model.Indexes {
+    public enum IndexedEntityType {
+        Signal,
+        ExpressionProperty,
+        Alert
+    }
+}

@@ -1,0 +1,10 @@
+namespace Seq.Api.Model.LogEvents {
+    public enum LogEventLevel {
+        Verbose,
+        Debug,
+        Information,
+        Warning,
+        Error,
+        Fatal
+    }
+}

@@ -1,0 +1,7 @@
+namespace Seq.Api.Model.Metrics {
+    public enum DimensionFilterOperator {
+        Include,
+        Exclude,
+        Has
+    }
+}

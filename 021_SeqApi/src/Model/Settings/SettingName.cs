@@ -1,0 +1,9 @@
+namespace Seq.Api.Model.Settings {
+    public enum SettingName {
+        NewUserRoleIds,
+        NewUserWorkspaceDashboardIds,
+        NewUserWorkspaceMetricViewIds,
+        NewUserWorkspaceQueryIds,
+        NewUserWorkspaceSignalIds
+    }
+}

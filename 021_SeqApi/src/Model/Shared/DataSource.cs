@@ -1,0 +1,8 @@
+namespace Seq.Api.Model.Shared {
+    public enum DataSource {
+        Stream,
+        Series,
+        Sequence,
+        Data
+    }
+}

@@ -1,0 +1,6 @@
+namespace Seq.Api.Model.Shared {
+    public enum JoinKind {
+        Left,
+        CrossJoinLateral
+    }
+}

@@ -1,0 +1,5 @@
+namespace Seq.Api.Model.Shared {
+    public class QueryExecutionStatisticsPart {
+        public double ElapsedMilliseconds { get; set; }
+    }
+}

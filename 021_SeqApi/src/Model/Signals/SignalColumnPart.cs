@@ -1,0 +1,5 @@
+namespace Seq.Api.Model.Signals {
+    public class SignalColumnPart {
+        public string Expression { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Seq.Api.Model.Signals {
+    public enum SignalExpressionKind {
+        Signal,
+        Intersect,
+        Union,
+        Concrete
+    }
+}

@@ -1,0 +1,7 @@
+namespace Seq.Api.Model.Signals {
+    public enum SignalGrouping {
+        Inferred,
+        Explicit,
+        None
+    }
+}

@@ -1,0 +1,5 @@
+namespace Seq.Api.Model.Updates {
+    public class AvailableUpdateEntity : Entity {
+        public string Description { get; set; }
+    }
+}

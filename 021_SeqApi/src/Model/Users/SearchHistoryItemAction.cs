@@ -1,0 +1,7 @@
+namespace Seq.Api.Model.Users {
+    public enum SearchHistoryItemAction {
+        MarkUsed,
+        Pin,
+        Unpin
+    }
+}

@@ -1,0 +1,9 @@
+namespace Seq.Api.Model.Watches {
+    public enum TimeSliceDuration {
+        Hour,
+        Day,
+        Week,
+        Month,
+        Year
+    }
+}
