@@ -5,9 +5,10 @@ using Superpower.Model;
 namespace Superpower;
 
 /// <summary>
-/// Combinators over text and token-list parsers. A parser that fails without consuming input (the
-/// failure's remainder is its own input) lets alternatives, optional and repeated forms go on; one
-/// that fails after consuming input is an error, unless Try turns it back to its start.
+/// Combinators over text and token-list parsers. A parser that misses (fails with expectations
+/// only, without consuming input) lets alternatives, optional and repeated forms go on; one that
+/// fails after consuming input is an error, unless Try turns it back to its start, and so is a
+/// failure with a message.
 /// </summary>
 public static class Combinators
 {
@@ -20,11 +21,11 @@ public static class Combinators
     public static TextParser<T> Or<T>(this TextParser<T> lhs, TextParser<T> rhs) => input =>
     {
         var first = lhs(input);
-        if (first.HasValue || first.Remainder != input)
+        if (!first.IsMiss(input))
             return first;
 
         var second = rhs(input);
-        return second.HasValue || second.Remainder != input ? second : Result.Merge(first, second);
+        return second.IsMiss(input) ? Result.Merge(first, second) : second;
     };
 
     public static TextParser<U> Select<T, U>(this TextParser<T> parser, Func<T, U> selector) => input =>
@@ -52,7 +53,7 @@ public static class Combinators
     public static TextParser<U> IgnoreThen<T, U>(this TextParser<T> first, TextParser<U> second) => first.SelectMany(_ => second, (_, u) => u);
 
     /// <summary>
-    /// Zero or more; stops at the first failure that consumed nothing.
+    /// Zero or more; stops at the first miss.
     /// </summary>
     public static TextParser<T[]> Many<T>(this TextParser<T> parser) => input =>
     {
@@ -61,10 +62,10 @@ public static class Combinators
         while (true)
         {
             var result = parser(remainder);
-            if (!result.HasValue && result.Remainder != remainder)
-                return Result.CastEmpty<T, T[]>(result);
-            if (!result.HasValue || result.Remainder == remainder)
+            if (result.IsMiss(remainder) || result.HasValue && result.Remainder == remainder)
                 return Result.Value(items.ToArray(), input, remainder);
+            if (!result.HasValue)
+                return Result.CastEmpty<T, T[]>(result);
 
             items.Add(result.Value);
             remainder = result.Remainder;
@@ -93,16 +94,16 @@ public static class Combinators
     public static TextParser<T> OptionalOrDefault<T>(this TextParser<T> parser, T defaultValue = default!) => input =>
     {
         var result = parser(input);
-        return result.HasValue || result.Remainder != input ? result : Result.Value(defaultValue, input, input);
+        return result.IsMiss(input) ? Result.Value(defaultValue, input, input) : result;
     };
 
     /// <summary>
-    /// A failure that consumed nothing reports <paramref name="name"/> as what was expected.
+    /// A miss reports <paramref name="name"/> as what was expected.
     /// </summary>
     public static TextParser<T> Named<T>(this TextParser<T> parser, string name) => input =>
     {
         var result = parser(input);
-        return result.HasValue || result.Remainder != input ? result : Result.Empty<T>(input, [name]);
+        return result.IsMiss(input) ? Result.Empty<T>(input, [name]) : result;
     };
 
     public static TextParser<T> AtEnd<T>(this TextParser<T> parser) => input =>
@@ -139,11 +140,11 @@ public static class Combinators
     public static TokenListParser<TKind, T> Or<TKind, T>(TokenListParser<TKind, T> lhs, TokenListParser<TKind, T> rhs) => input =>
     {
         var first = lhs(input);
-        if (first.HasValue || first.Remainder != input)
+        if (!first.IsMiss(input))
             return first;
 
         var second = rhs(input);
-        return second.HasValue || second.Remainder != input ? second : TokenListParserResult.Merge(first, second);
+        return second.IsMiss(input) ? TokenListParserResult.Merge(first, second) : second;
     };
 
     public static TokenListParser<TKind, U> Value<TKind, T, U>(TokenListParser<TKind, T> parser, U value) => parser.Select(_ => value);
@@ -154,19 +155,16 @@ public static class Combinators
     public static TokenListParser<TKind, T> OptionalOrDefault<TKind, T>(TokenListParser<TKind, T> parser, T defaultValue = default!) => input =>
     {
         var result = parser(input);
-        return result.HasValue || result.Remainder != input ? result : TokenListParserResult.Value(defaultValue, input, input);
+        return result.IsMiss(input) ? TokenListParserResult.Value(defaultValue, input, input) : result;
     };
 
     /// <summary>
-    /// A failure that consumed nothing, and did not fail within a token's text, reports
-    /// <paramref name="name"/> as what was expected.
+    /// A miss reports <paramref name="name"/> as what was expected.
     /// </summary>
     public static TokenListParser<TKind, T> Named<TKind, T>(TokenListParser<TKind, T> parser, string name) => input =>
     {
         var result = parser(input);
-        return result.HasValue || result.Remainder != input || result.SubTokenErrorPosition.HasValue
-            ? result
-            : TokenListParserResult.Empty<TKind, T>(input, [name]);
+        return result.IsMiss(input) ? TokenListParserResult.Empty<TKind, T>(input, [name]) : result;
     };
 
     /// <summary>
@@ -226,10 +224,10 @@ public static class Combinators
         while (true)
         {
             var result = parser(remainder);
-            if (!result.HasValue && result.Remainder != remainder)
-                return TokenListParserResult.CastEmpty<TKind, T, T[]>(result);
-            if (!result.HasValue || result.Remainder == remainder)
+            if (result.IsMiss(remainder) || result.HasValue && result.Remainder == remainder)
                 return TokenListParserResult.Value(items.ToArray(), input, remainder);
+            if (!result.HasValue)
+                return TokenListParserResult.CastEmpty<TKind, T, T[]>(result);
 
             items.Add(result.Value);
             remainder = result.Remainder;

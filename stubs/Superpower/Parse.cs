@@ -20,7 +20,7 @@ public static class Parse
     public static TokenListParser<TKind, T> Return<TKind, T>(T value) => input => TokenListParserResult.Value(value, input, input);
 
     /// <summary>
-    /// The first alternative that succeeds or consumes input.
+    /// The first alternative that does not miss.
     /// </summary>
     public static TokenListParser<TKind, T> OneOf<TKind, T>(params TokenListParser<TKind, T>[] parsers) => parsers.Aggregate(Combinators.Or);
 
@@ -31,8 +31,8 @@ public static class Parse
         first.SelectMany(_ => second, (t, u) => (t, u)).SelectMany(_ => third, (tu, v) => (tu.t, tu.u, v));
 
     /// <summary>
-    /// Left-associative operator chain: "a op b op c" gives apply(op, apply(op, a, b), c). An
-    /// operator that fails after consuming input, or within a token's text, is an error.
+    /// Left-associative operator chain: "a op b op c" gives apply(op, apply(op, a, b), c); it ends
+    /// where the operator misses.
     /// </summary>
     public static TokenListParser<TKind, T> Chain<TKind, T, TOperator>(TokenListParser<TKind, TOperator> @operator,
         TokenListParser<TKind, T> operand, Func<TOperator, T, T, T> apply) => input =>
@@ -46,10 +46,10 @@ public static class Parse
         while (true)
         {
             var op = @operator(remainder);
+            if (op.IsMiss(remainder))
+                return TokenListParserResult.Value(value, input, remainder);
             if (!op.HasValue)
-                return op.Remainder != remainder || op.SubTokenErrorPosition.HasValue
-                    ? TokenListParserResult.CastEmpty<TKind, TOperator, T>(op)
-                    : TokenListParserResult.Value(value, input, remainder);
+                return TokenListParserResult.CastEmpty<TKind, TOperator, T>(op);
 
             result = operand(op.Remainder);
             if (!result.HasValue)

@@ -5,8 +5,7 @@ namespace Superpower.Model;
 
 /// <summary>
 /// The outcome of a text parser: a value and the input left over, or an error at
-/// <see cref="Remainder"/> with a message or the expectations that were not met. A failure whose
-/// remainder is the parser's own input consumed nothing, and lets alternatives be tried.
+/// <see cref="Remainder"/> with a message or the expectations that were not met.
 /// </summary>
 public readonly struct Result<T>
 {
@@ -47,6 +46,12 @@ public readonly struct Result<T>
 
     public Position ErrorPosition => HasValue ? Position.Empty : Remainder.Position;
 
+    /// <summary>
+    /// A failure with only expectations, that consumed nothing of <paramref name="input"/>: it lets
+    /// alternatives, optional and repeated forms go on. A failure with a message is definite.
+    /// </summary>
+    internal bool IsMiss(TextSpan input) => !HasValue && ErrorMessage == null && Remainder == input;
+
     public T Value => HasValue ? _value : throw new InvalidOperationException("The result has no value: " + this);
 
     public override string ToString() => HasValue
@@ -67,8 +72,8 @@ public static class Result
     public static Result<U> CastEmpty<T, U>(Result<T> result) => new(result.Remainder, result.ErrorMessage, result.Expectations);
 
     /// <summary>
-    /// Two failures at the same place: their expectations are joined.
+    /// Two misses at the same place: their expectations are joined.
     /// </summary>
     internal static Result<T> Merge<T>(Result<T> first, Result<T> second) =>
-        new(second.Remainder, second.ErrorMessage ?? first.ErrorMessage, Presentation.Join(first.Expectations, second.Expectations));
+        new(second.Remainder, null, Presentation.Join(first.Expectations, second.Expectations));
 }

@@ -48,6 +48,13 @@ public readonly struct TokenListParserResult<TKind, T>
 
     public Position ErrorPosition => HasValue ? Position.Empty : SubTokenErrorPosition ?? Remainder.ErrorPosition;
 
+    /// <summary>
+    /// A failure with only expectations, that consumed nothing of <paramref name="input"/>: it lets
+    /// alternatives, optional and repeated forms go on. A failure with a message, including one
+    /// within a token's text, is definite.
+    /// </summary>
+    internal bool IsMiss(TokenList<TKind> input) => !HasValue && ErrorMessage == null && Remainder == input;
+
     public T Value => HasValue ? _value : throw new InvalidOperationException("The result has no value: " + this);
 
     public override string ToString() => HasValue
@@ -79,6 +86,5 @@ public static class TokenListParserResult
         new(result.Remainder, result.SubTokenErrorPosition, result.ErrorMessage, result.Expectations);
 
     internal static TokenListParserResult<TKind, T> Merge<TKind, T>(TokenListParserResult<TKind, T> first, TokenListParserResult<TKind, T> second) =>
-        new(second.Remainder, second.SubTokenErrorPosition ?? first.SubTokenErrorPosition,
-            second.ErrorMessage ?? first.ErrorMessage, Presentation.Join(first.Expectations, second.Expectations));
+        new(second.Remainder, null, null, Presentation.Join(first.Expectations, second.Expectations));
 }
