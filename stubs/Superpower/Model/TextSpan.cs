@@ -28,9 +28,6 @@ public readonly record struct TextSpan(string? Source, Position Position, int Le
 
     public string ToStringValue() => Source?.Substring(Position.Absolute, Length) ?? "";
 
-    public bool EqualsValue(string value) => Source != null && Length == value.Length &&
-        string.CompareOrdinal(Source, Position.Absolute, value, 0, Length) == 0;
-
     public bool EqualsValueIgnoreCase(string value) => Source != null && Length == value.Length &&
         string.Compare(Source, Position.Absolute, value, 0, Length, StringComparison.OrdinalIgnoreCase) == 0;
 

@@ -11,6 +11,4 @@ public readonly record struct Token<TKind>(TKind Kind, TextSpan Span)
     public Position Position => Span.Position;
 
     public string ToStringValue() => Span.ToStringValue();
-
-    public override string ToString() => $"{Kind}@{Position}: {Span}";
 }

@@ -14,17 +14,17 @@ public static class Span
     /// Matches <paramref name="text"/>; a mismatch after its first character fails there, having
     /// consumed the characters before it.
     /// </summary>
-    public static TextParser<TextSpan> EqualTo(string text) => EqualTo(text, StringComparison.Ordinal);
+    public static TextParser<TextSpan> EqualTo(string text) => EqualTo(text, c => c);
 
-    public static TextParser<TextSpan> EqualToIgnoreCase(string text) => EqualTo(text, StringComparison.OrdinalIgnoreCase);
+    public static TextParser<TextSpan> EqualToIgnoreCase(string text) => EqualTo(text, char.ToUpperInvariant);
 
-    static TextParser<TextSpan> EqualTo(string text, StringComparison comparison) => input =>
+    static TextParser<TextSpan> EqualTo(string text, Func<char, char> fold) => input =>
     {
         var remainder = input;
         foreach (var expected in text)
         {
             var next = remainder.ConsumeChar();
-            if (!next.HasValue || !string.Equals(next.Value.ToString(), expected.ToString(), comparison))
+            if (!next.HasValue || fold(next.Value) != fold(expected))
                 return Result.Empty<TextSpan>(remainder, [Presentation.Literal(text)]);
             remainder = next.Remainder;
         }
