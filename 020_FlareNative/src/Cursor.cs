@@ -1,4 +1,5 @@
 using Flare.Native.Ffi;
+using Flare.Native.Util;
 
 namespace Flare.Native;
 
@@ -24,6 +25,27 @@ public sealed class Cursor : IDisposable
     internal Cursor(CursorHandle handle)
     {
         _handle = handle;
+    }
+
+    /// <summary>
+    /// Moves to the next row, read into <paramref name="buffer"/>.
+    /// </summary>
+    public unsafe CursorResult TryMoveNext(byte[] buffer)
+    {
+        EnsureOpen();
+        fixed (byte* bufferPtr = Fixable.Array(buffer))
+        {
+            var result = Bindings.QueryNext(_handle, out var key, (nint)bufferPtr, (nuint)buffer.Length, out var actualLength,
+                Result.NonSuccessResultHandling.ForEnumerator());
+            if (result.IsDone())
+                return CursorResult.Done();
+            if (result.IsOperationCanceled())
+                return CursorResult.OperationCanceled();
+            if (result.IsBufferTooSmall())
+                return CursorResult.BufferTooSmall((int)actualLength);
+            result.EnsureSuccess();
+            return CursorResult.Data(key, buffer.AsSpan(0, (int)actualLength));
+        }
     }
 
     /// <remarks>

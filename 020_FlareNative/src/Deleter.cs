@@ -1,4 +1,5 @@
 using Flare.Native.Ffi;
+using Flare.Native.Util;
 
 namespace Flare.Native;
 
@@ -13,6 +14,21 @@ public sealed class Deleter : IDisposable
     internal Deleter(DeleterHandle handle)
     {
         _handle = handle;
+    }
+
+    /// <summary>
+    /// Moves to the next key and value in the range, first deleting the current one when
+    /// <paramref name="deleteCurrent"/> is set.
+    /// </summary>
+    public unsafe ReadResult TryMoveNext(bool deleteCurrent, byte[] buffer)
+    {
+        EnsureOpen();
+        fixed (byte* bufferPtr = Fixable.Array(buffer))
+        {
+            var result = Bindings.DeleteNext(_handle, deleteCurrent, out var key, (nint)bufferPtr, (nuint)buffer.Length, out var actualLength,
+                Result.NonSuccessResultHandling.ForEnumerator());
+            return ReadResult.From(result, key, buffer, actualLength);
+        }
     }
 
     /// <summary>

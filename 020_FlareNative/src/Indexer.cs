@@ -1,4 +1,5 @@
 using Flare.Native.Ffi;
+using Flare.Native.Util;
 
 namespace Flare.Native;
 
@@ -13,6 +14,22 @@ public sealed class Indexer : IDisposable
     internal Indexer(IndexerHandle handle)
     {
         _handle = handle;
+    }
+
+    /// <summary>
+    /// Records <paramref name="currentHits"/>, one per index, for the current key and value, then
+    /// moves to the next one.
+    /// </summary>
+    public unsafe ReadResult TryIndexNext(Span<bool> currentHits, byte[] buffer)
+    {
+        EnsureOpen();
+        fixed (bool* hitsPtr = currentHits)
+        fixed (byte* bufferPtr = Fixable.Array(buffer))
+        {
+            var result = Bindings.IndexNext(_handle, (nint)hitsPtr, (nuint)currentHits.Length, out var key, (nint)bufferPtr, (nuint)buffer.Length, out var actualLength,
+                Result.NonSuccessResultHandling.ForEnumerator());
+            return ReadResult.From(result, key, buffer, actualLength);
+        }
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using Flare.Native.Ffi;
+using Flare.Native.Util;
 
 namespace Flare.Native;
 
@@ -12,6 +13,20 @@ public sealed class Reader : IDisposable
     internal Reader(ReaderHandle handle)
     {
         _handle = handle;
+    }
+
+    /// <summary>
+    /// Reads the next key and value into <paramref name="buffer"/>.
+    /// </summary>
+    public unsafe ReadResult TryReadNext(byte[] buffer)
+    {
+        EnsureOpen();
+        fixed (byte* bufferPtr = Fixable.Array(buffer))
+        {
+            var result = Bindings.ReadNext(_handle, out var key, (nint)bufferPtr, (nuint)buffer.Length, out var actualLength,
+                Result.NonSuccessResultHandling.ForEnumerator());
+            return ReadResult.From(result, key, buffer, actualLength);
+        }
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using Flare.Native.Ffi;
+using Flare.Native.Util;
 
 namespace Flare.Native;
 
@@ -14,6 +15,18 @@ public sealed class Writer : IDisposable
     {
         // A null handle is rejected here, so every later EnsureOpen can dereference it.
         _handle = handle ?? throw new ArgumentNullException(nameof(handle));
+    }
+
+    /// <summary>
+    /// Stores <paramref name="value"/> under <paramref name="key"/> when the write is committed.
+    /// </summary>
+    public unsafe void Put(Key key, byte[] value)
+    {
+        EnsureOpen();
+        fixed (byte* valuePtr = Fixable.Array(value))
+        {
+            Bindings.WritePut(_handle, key, (nint)valuePtr, (nuint)value.Length, Result.NonSuccessResultHandling.Throw());
+        }
     }
 
     /// <summary>

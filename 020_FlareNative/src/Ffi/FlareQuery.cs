@@ -1,4 +1,4 @@
-namespace Flare.Ffi;
+namespace Flare.Native.Ffi;
 
 /// <summary>
 /// Specification of a query or range.

@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace Flare.Ffi;
+namespace Flare.Native.Ffi;
 
 /// <summary>
 /// A zero handle counts as invalid, so ReleaseHandle never runs for a token that was never created.

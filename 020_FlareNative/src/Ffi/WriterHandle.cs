@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace Flare.Ffi;
+namespace Flare.Native.Ffi;
 
 internal class WriterHandle : SafeHandle
 {
