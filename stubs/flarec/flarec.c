@@ -10,7 +10,8 @@
  * events written without a collection belong to "stream". It serves writes (put, remove, commit,
  * abort), keyed reads over a range in both orders, document collections (set, delete), index
  * passes, range deletes and truncation, cancellation tokens and the last-result message. A
- * clustered store answers as a single node that always gets leadership.
+ * clustered store answers as a single node that always gets leadership. Reads in arrival order,
+ * or in no stated order, come in key order.
  *
  * What it does not do: the original engine's query language is not rebuilt. Of query text it
  * answers only the plainest forms the program itself sends:
@@ -111,6 +112,7 @@ typedef struct
     int log_fd;
     entry *entries; /* sorted by collection, then key */
     size_t count, capacity;
+    int references; /* the store handle and each reader, writer, cursor, deleter and indexer on it */
     int read_only;
     uint64_t fence;
     int indexed_any; /* index passes have seen the stream up to indexed_through */
@@ -118,6 +120,26 @@ typedef struct
 } store;
 
 typedef struct { volatile int canceled; } token;
+
+static void store_hold(store *s)
+{
+    __atomic_add_fetch(&s->references, 1, __ATOMIC_SEQ_CST);
+}
+
+/* The store is freed, and its log unlocked, once its handle and everything begun on it have ended. */
+static void store_release(store *s)
+{
+    if (__atomic_sub_fetch(&s->references, 1, __ATOMIC_SEQ_CST)) return;
+    close(s->log_fd);
+    for (size_t i = 0; i < s->count; i++)
+    {
+        free(s->entries[i].collection);
+        free(s->entries[i].value);
+    }
+    free(s->entries);
+    pthread_mutex_destroy(&s->lock);
+    free(s);
+}
 
 static int key_cmp(flare_key a, flare_key b)
 {
@@ -363,6 +385,7 @@ static flare_result open_store(const char *path, size_t path_len, uintptr_t cach
         /* Flare.Native passes a one-byte flag here, Flare.Ffi the address of its limits. */
         s->abi = (uint32_t)caching_or_limits <= 1 ? ABI_NATIVE : ABI_FFI;
         s->log_fd = fd;
+        s->references = 1;
         pthread_mutex_init(&s->lock, NULL);
         replay(s, f);
         *out = s;
@@ -391,11 +414,18 @@ typedef struct
 static void scan_init(scan *w, store *s, const char *collection, const flare_bound *lower, const flare_bound *upper, int backward)
 {
     memset(w, 0, sizeof *w);
+    store_hold(s);
     w->s = s;
     w->collection = strdup(collection);
     if (lower) w->lower = *lower;
     if (upper) w->upper = *upper;
     w->backward = backward;
+}
+
+static void scan_free(scan *w)
+{
+    free(w->collection);
+    store_release(w->s);
 }
 
 static int within(const scan *w, flare_key key)
@@ -558,15 +588,7 @@ EXPORT flare_result flare_store_try_accept_leadership(store *s, token *cancel, u
 EXPORT flare_result flare_store_close(store *s)
 {
     REQUIRE(s);
-    close(s->log_fd);
-    for (size_t i = 0; i < s->count; i++)
-    {
-        free(s->entries[i].collection);
-        free(s->entries[i].value);
-    }
-    free(s->entries);
-    pthread_mutex_destroy(&s->lock);
-    free(s);
+    store_release(s);
     return OK;
 }
 
@@ -584,6 +606,7 @@ static flare_result begin_writer(store *s, const char *collection, size_t collec
     *out = NULL;
     if (s->read_only) return fail(FR_INVALID_OPERATION, "the store is read-only");
     writer *w = calloc(1, sizeof(writer));
+    store_hold(s);
     w->s = s;
     w->collection = copy_text(collection, collection_len);
     *out = w;
@@ -644,6 +667,7 @@ EXPORT flare_result flare_write_end(writer *w)
     batch_clear(&w->b);
     free(w->b.ops);
     free(w->collection);
+    store_release(w->s);
     free(w);
     return OK;
 }
@@ -702,7 +726,7 @@ EXPORT flare_result flare_read_next(scan *w, flare_key *key, void *buf, size_t b
 EXPORT flare_result flare_read_end(scan *w)
 {
     REQUIRE(w);
-    free(w->collection);
+    scan_free(w);
     free(w);
     return OK;
 }
@@ -772,7 +796,7 @@ EXPORT flare_result flare_delete_end(deleter *d)
     REQUIRE(d);
     batch_clear(&d->b);
     free(d->b.ops);
-    free(d->w.collection);
+    scan_free(&d->w);
     free(d);
     return OK;
 }
@@ -791,7 +815,7 @@ EXPORT flare_result flare_truncate(store *s, const flare_range *range)
     pthread_mutex_unlock(&s->lock);
     flare_result result = commit(s, &b);
     free(b.ops);
-    free(w.collection);
+    scan_free(&w);
     return result;
 }
 
@@ -816,7 +840,7 @@ EXPORT flare_result flare_index_begin(store *s, const void *index_ids, size_t in
     pthread_mutex_unlock(&s->lock);
     if (!any)
     {
-        free(w.collection);
+        scan_free(&w);
         return DONE;
     }
     indexer *x = malloc(sizeof(indexer));
@@ -856,7 +880,7 @@ EXPORT flare_result flare_index_abort(indexer *x)
 EXPORT flare_result flare_index_end(indexer *x)
 {
     REQUIRE(x);
-    free(x->w.collection);
+    scan_free(&x->w);
     free(x);
     return OK;
 }
@@ -1101,7 +1125,7 @@ EXPORT flare_result flare_query_end(cursor *c, flare_query_statistics *statistic
         statistics->hit_count = c->returned;
         statistics->miss_count = 0;
     }
-    free(c->w.collection);
+    scan_free(&c->w);
     free(c->row);
     free(c);
     return OK;
