@@ -76,7 +76,7 @@ public sealed class NativeDocumentSession : DocumentSession, IEndTransactionList
         return result;
     }
 
-    public override bool TryLoad<TDocument>(string id, [NotNullWhen(true)] out TDocument? document)
+    public override bool TryLoad<TDocument>(string id, [NotNullWhen(true)] out TDocument? document) where TDocument : class
     {
         if (id is null)
         {
@@ -135,7 +135,7 @@ public sealed class NativeDocumentSession : DocumentSession, IEndTransactionList
             // Removing an unknown id writes nothing and returns false.
             if (cache.TryGetRecordId(id, out var recordId))
             {
-                writer.Remove(recordId);
+                writer.Remove(NativeDocumentStore.DocumentCollectionName, recordId);
                 cache.Unmap(id);
                 return true;
             }
@@ -205,7 +205,7 @@ public sealed class NativeDocumentSession : DocumentSession, IEndTransactionList
                 recordId = new Key(Guid.NewGuid());
             }
 
-            writer.Put(recordId, DocumentEncoding.Encode(json));
+            writer.Put(NativeDocumentStore.DocumentCollectionName, recordId, DocumentEncoding.Encode(json));
             cache.Map(id, recordId, json);
             return 0;
         });

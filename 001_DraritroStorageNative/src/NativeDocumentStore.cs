@@ -188,9 +188,9 @@ public sealed class NativeDocumentStore : DocumentStore, ISharedDocumentStoreCac
             while (!res.IsDone)
             {
                 res.GetRow(out var row);
-                row.TryGetColumn(out Span<byte> tsDigits);
-                row.TryGetColumn(out Span<byte> sequenceDigits);
-                row.TryGetColumn(out Span<byte> document);
+                row.TryGetColumn(out ReadOnlySpan<byte> tsDigits);
+                row.TryGetColumn(out ReadOnlySpan<byte> sequenceDigits);
+                row.TryGetColumn(out ReadOnlySpan<byte> document);
 
                 // Record keys come back as decimal ASCII digits for timestamp and sequence.
                 var recordId = new Key(UInt64FromDigits(tsDigits), UInt64FromDigits(sequenceDigits));
@@ -221,7 +221,7 @@ public sealed class NativeDocumentStore : DocumentStore, ISharedDocumentStoreCac
     /// Accumulates decimal digits, e.g. "407" gives 4×100 + 0×10 + 7 = 407; an empty span gives 0;
     /// overflow wraps silently.
     /// </summary>
-    private static ulong UInt64FromDigits(Span<byte> digits)
+    private static ulong UInt64FromDigits(ReadOnlySpan<byte> digits)
     {
         ulong result = 0;
 

@@ -54,7 +54,7 @@ internal sealed class NativeDocumentTransaction : IDisposable
         try
         {
             newCacheBuilder = sharedCache.Current.ToBuilder();
-            writer = store.BeginWrite(NativeDocumentStore.DocumentCollectionName);
+            writer = store.BeginWrite();
         }
         catch
         {

@@ -43,7 +43,7 @@ public sealed class NativeDocumentSession : DocumentSession, IEndTransactionList
         return _writeTransaction;
     }
 
-    public override bool TryLoad<TDocument>(string id, [NotNullWhen(true)] out TDocument? document)
+    public override bool TryLoad<TDocument>(string id, [NotNullWhen(true)] out TDocument? document) where TDocument : class
     {
         if (id == null)
             throw new ArgumentNullException(nameof(id));

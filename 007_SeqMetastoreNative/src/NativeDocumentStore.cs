@@ -196,11 +196,11 @@ public sealed class NativeDocumentStore : DocumentStore, ISharedDocumentStoreCac
             var result = cursor.TryMoveNext();
             while (!result.IsDone)
             {
-                result.GetRow(ref row);
+                result.GetRow(out row);
 
-                row.TryGetColumn(ref timestampColumn);
-                row.TryGetColumn(ref sequenceColumn);
-                row.TryGetColumn(ref documentColumn);
+                row.TryGetColumn(out timestampColumn);
+                row.TryGetColumn(out sequenceColumn);
+                row.TryGetColumn(out documentColumn);
 
                 // The record key is rebuilt from the decimal text of its timestamp and sequence
                 // parts.

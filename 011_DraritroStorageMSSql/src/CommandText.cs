@@ -28,6 +28,11 @@ namespace Draritro.Storage.MSSql
 
         public string ExportAll { get; }
 
+        /// <summary>
+        /// Enumerating reads the same id and JSON columns as exporting.
+        /// </summary>
+        public string Enumerate => ExportAll;
+
         public string Remove { get; }
 
         public string LoadAll { get; }

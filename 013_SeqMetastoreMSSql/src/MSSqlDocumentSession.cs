@@ -38,7 +38,7 @@ public sealed class MSSqlDocumentSession : DocumentSession
         return command;
     }
 
-    public override bool TryLoad<TDocument>(string id, [NotNullWhen(true)] out TDocument? document)
+    public override bool TryLoad<TDocument>(string id, [NotNullWhen(true)] out TDocument? document) where TDocument : class
     {
         if (id == null)
             throw new ArgumentNullException(nameof(id));

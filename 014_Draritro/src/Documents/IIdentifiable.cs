@@ -1,0 +1,7 @@
+namespace Draritro.Documents
+{
+    public interface IIdentifiable
+    {
+        string? Id { get; }
+    }
+}

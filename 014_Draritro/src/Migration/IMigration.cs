@@ -1,0 +1,7 @@
+namespace Draritro.Migration
+{
+    public interface IMigration
+    {
+        void Apply(DocumentSession session);
+    }
+}

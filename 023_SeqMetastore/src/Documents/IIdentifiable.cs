@@ -1,0 +1,6 @@
+namespace Seq.Metastore.Documents;
+
+public interface IIdentifiable
+{
+    string? Id { get; }
+}

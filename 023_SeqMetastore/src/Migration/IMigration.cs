@@ -1,0 +1,6 @@
+namespace Seq.Metastore.Migration;
+
+public interface IMigration
+{
+    void Apply(DocumentSession session);
+}
