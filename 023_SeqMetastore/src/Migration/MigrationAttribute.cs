@@ -4,8 +4,8 @@ namespace Seq.Metastore.Migration;
 /// Gives a migration its place in the order and the name under which it is recorded once applied.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-public sealed class MigrationAttribute(int order, string name) : Attribute
+public sealed class MigrationAttribute(int serial, string name) : Attribute
 {
-    public int Order { get; } = order;
+    public int Order { get; } = serial;
     public string Name { get; } = name;
 }
