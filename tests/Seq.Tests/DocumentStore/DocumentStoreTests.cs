@@ -118,6 +118,8 @@ public class DocumentStoreTests : IDisposable
 
     Draritro.DocumentStore OpenFiles() => new FilesDocumentStore(_path);
 
+    Draritro.DocumentStore OpenNative() => new Draritro.Storage.Native.NativeDocumentStore(Path.Combine(_path, "metastore.flare"));
+
     Draritro.DocumentStore OpenPostgres() => new PostgresDocumentStore(PostgresFactAttribute.ConnectionString!, _schema.Name);
 
     [Fact]

@@ -1,6 +1,8 @@
 using Seq.Metastore;
+using Seq.Metastore.Caching;
 using Seq.Metastore.Documents;
 using Seq.Metastore.Migration;
+using Seq.Metastore.Native;
 using Seq.Metastore.Postgres;
 using Seq.Tests.DocumentStore;
 using Xunit;
@@ -41,12 +43,17 @@ public class MetastoreTests : IDisposable
     }
 
     readonly TemporarySchema _schema = new();
+    readonly string _path = Path.Combine(Path.GetTempPath(), "seq-tests-" + Guid.NewGuid().ToString("n"));
 
     public void Dispose()
     {
+        if (Directory.Exists(_path))
+            Directory.Delete(_path, true);
         if (PostgresFactAttribute.ConnectionString != null)
             _schema.Dispose();
     }
+
+    Seq.Metastore.DocumentStore OpenNative() => new NativeDocumentStore(Path.Combine(_path, "metastore.flare"));
 
     Seq.Metastore.DocumentStore OpenPostgres() => new PostgresDocumentStore(PostgresFactAttribute.ConnectionString!, _schema.Name);
 
@@ -122,6 +129,39 @@ public class MetastoreTests : IDisposable
             Assert.Equal(["Create a note"], store.ExportMigrationState().AppliedMigrations.Keys);
             using var session = store.BeginSession();
             Assert.Equal("from migration", session.Load<Note>("note-m")!.Text);
+        }
+    }
+
+    [PostgresFact]
+    public void CachingSessionWritesThroughUntilWritesAreDisabled()
+    {
+        using var store = OpenPostgres();
+        var cache = new UnboundedDocumentCache();
+        using var disableWrites = new CancellationTokenSource();
+
+        using (var session = new CachingDocumentSession(store, cache, disableWrites.Token))
+        {
+            session.Store(new Note { Id = "note-1", Text = "cached" });
+            session.Store(new Account { Id = "account-1", Name = "a" });
+            var stale = session.Load<Account>("account-1")!;
+            session.Store(session.Load<Account>("account-1")!);
+            Assert.Throws<InvalidOperationException>(() => session.Store(stale));
+            Assert.True(session.Remove<Note>("note-1"));
+            session.Store(new Note { Id = "note-2", Text = "kept" });
+            Assert.Equal(["kept"], session.LoadAll<Note>().Select(n => n.Text!));
+        }
+
+        using (var inner = store.BeginSession())
+        {
+            Assert.Equal(["kept"], inner.LoadAll<Note>().Select(n => n.Text!));
+            Assert.Equal(2, inner.Load<Account>("account-1")!.Version);
+        }
+
+        disableWrites.Cancel();
+        using (var session = new CachingDocumentSession(store, cache, disableWrites.Token))
+        {
+            Assert.Throws<OperationCanceledException>(() => session.Store(new Note { Id = "note-3" }));
+            Assert.Null(session.Load<Note>("note-3"));
         }
     }
 
