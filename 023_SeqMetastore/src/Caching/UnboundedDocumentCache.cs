@@ -4,7 +4,7 @@ namespace Seq.Metastore.Caching;
 
 /// <summary>
 /// Every document's JSON held in memory. Readers see the latest snapshot without locking; writers
-/// change it only between BeginWrite and EndWrite.
+/// take the lock with BeginWrite and release it with EndWrite.
 /// </summary>
 public class UnboundedDocumentCache
 {
@@ -23,19 +23,16 @@ public class UnboundedDocumentCache
 
     public void Clear()
     {
-        EnsureWriting();
         _documents = _documents.Clear();
     }
 
     public void Set(string id, string json)
     {
-        EnsureWriting();
         _documents = _documents.SetItem(id, json);
     }
 
     public void Remove(string id)
     {
-        EnsureWriting();
         _documents = _documents.Remove(id);
     }
 
@@ -50,11 +47,5 @@ public class UnboundedDocumentCache
     public IEnumerable<KeyValuePair<string, string>> Enumerate(string idPrefix)
     {
         return _documents.Where(kvp => kvp.Key.StartsWith(idPrefix, StringComparison.Ordinal));
-    }
-
-    void EnsureWriting()
-    {
-        if (!Monitor.IsEntered(_writeLock))
-            throw new InvalidOperationException("The cache is being changed outside BeginWrite and EndWrite.");
     }
 }

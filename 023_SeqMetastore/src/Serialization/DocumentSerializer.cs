@@ -12,7 +12,6 @@ public static class DocumentSerializer
     static readonly JsonSerializerSettings Settings = new()
     {
         ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor,
-        ObjectCreationHandling = ObjectCreationHandling.Replace,
         DateParseHandling = DateParseHandling.None
     };
 
