@@ -131,6 +131,15 @@ public class DocumentStoreTests : IDisposable
     [Fact]
     public void FilesFailedMigrationIsNotRecorded() => FailedMigrationIsNotRecorded(OpenFiles);
 
+    [Fact]
+    public void NativeSessionStoresLoadsQueriesAndDeletes() => StoresLoadsQueriesAndDeletes(OpenNative);
+
+    [Fact]
+    public void NativeMigrationsRunOnceEach() => MigrationsRunOnceEach(OpenNative);
+
+    [Fact]
+    public void NativeFailedMigrationIsNotRecorded() => FailedMigrationIsNotRecorded(OpenNative);
+
     [PostgresFact]
     public void PostgresSessionStoresLoadsQueriesAndDeletes() => StoresLoadsQueriesAndDeletes(OpenPostgres);
 

@@ -165,6 +165,15 @@ public class MetastoreTests : IDisposable
         }
     }
 
+    [Fact]
+    public void NativeStoresLoadsListsAndDeletes() => StoresLoadsListsAndDeletes(OpenNative);
+
+    [Fact]
+    public void NativeStaleVersionIsRefused() => StaleVersionIsRefused(OpenNative);
+
+    [Fact]
+    public void NativeMigrationsRunOnceEach() => MigrationsRunOnceEach(OpenNative);
+
     [PostgresFact]
     public void PostgresStoresLoadsListsAndDeletes() => StoresLoadsListsAndDeletes(OpenPostgres);
 
