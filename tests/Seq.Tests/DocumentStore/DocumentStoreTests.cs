@@ -118,6 +118,8 @@ public class DocumentStoreTests : IDisposable
 
     Draritro.DocumentStore OpenFiles() => new FilesDocumentStore(_path);
 
+    Draritro.DocumentStore OpenNative() => new Draritro.Storage.Native.NativeDocumentStore(Path.Combine(_path, "metastore.flare"));
+
     Draritro.DocumentStore OpenPostgres() => new PostgresDocumentStore(PostgresFactAttribute.ConnectionString!, _schema.Name);
 
     [Fact]
@@ -128,6 +130,15 @@ public class DocumentStoreTests : IDisposable
 
     [Fact]
     public void FilesFailedMigrationIsNotRecorded() => FailedMigrationIsNotRecorded(OpenFiles);
+
+    [Fact]
+    public void NativeSessionStoresLoadsQueriesAndDeletes() => StoresLoadsQueriesAndDeletes(OpenNative);
+
+    [Fact]
+    public void NativeMigrationsRunOnceEach() => MigrationsRunOnceEach(OpenNative);
+
+    [Fact]
+    public void NativeFailedMigrationIsNotRecorded() => FailedMigrationIsNotRecorded(OpenNative);
 
     [PostgresFact]
     public void PostgresSessionStoresLoadsQueriesAndDeletes() => StoresLoadsQueriesAndDeletes(OpenPostgres);
