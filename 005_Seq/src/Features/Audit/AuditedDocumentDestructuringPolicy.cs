@@ -1,5 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
+using Serilog.Core;
+using Serilog.Events;
 using Seq.Data;
 
 namespace Seq.Features.Audit;

@@ -6,7 +6,7 @@ namespace Seq.Features.Backups;
 /// Runs every five minutes (5*60*1000 ms); ScheduledBackup decides whether a backup is actually
 /// due.
 /// </summary>
-[ServerTask("Backup Check", runIntervalMilliseconds: 5*60*1000, backgroundThread: false)]
+[ServerTask("Backup Check", 5*60*1000, isLongRunning: false)]
 class BackupTask : IServerTask
 {
     readonly ScheduledBackup _backup;

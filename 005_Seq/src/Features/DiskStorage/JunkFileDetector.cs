@@ -1,6 +1,8 @@
 using Seq.Diagnostics.Status;
 using Seq.Engine.Time;
+using Serilog;
 using SerilogTracing;
+using SerilogLog = Serilog.Log;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Seq.Features.DiskStorage;

@@ -1,6 +1,8 @@
 using Seq.Config;
 using Seq.Features.Settings;
 using Seq.Util.Platform;
+using Serilog;
+using SerilogLog = Serilog.Log;
 using System.Diagnostics;
 
 namespace Seq.Features.DiskStorage;

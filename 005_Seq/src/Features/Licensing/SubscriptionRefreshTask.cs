@@ -5,7 +5,7 @@ namespace Seq.Features.Licensing
     /// <summary>
     /// Regularly checks for an update to the license and updates it when one exists.
     /// </summary>
-    [ServerTask("Automatic license renewal check", 60000)]
+    [ServerTask("Automatic license renewal check", 60000, false)]
     class SubscriptionRefreshTask : IServerTask
     {
         readonly AutomaticSubscriptionRefresher _refresher;

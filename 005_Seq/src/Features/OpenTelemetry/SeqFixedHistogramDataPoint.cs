@@ -1,6 +1,6 @@
-namespace Seq.Features.OpenTelemetry;
-
 using OpenTelemetry.Proto.Metrics.V1;
+
+namespace Seq.Features.OpenTelemetry;
 
 /// <summary>
 /// Decimal form of an explicit-bounds histogram point.

@@ -10,8 +10,8 @@ namespace Seq.Features.Users;
 
 [ServerTask(
     name: "Authentication Session Cleanup",
-    intervalMilliseconds: 3 * 24 * 60 * 60 * 1000, // 3 days
-    enabledByDefault: true)]
+    millisecondsInterval: 3 * 24 * 60 * 60 * 1000, // 3 days
+    isLongRunning: false)]
 class AuthSessionCleanupTask : IServerTask
 {
     readonly DocumentStore _documentStore;

@@ -6,8 +6,8 @@ namespace Seq.Features.Users;
 
 [ServerTask(
     name: "Authentication Idle Session Cleanup",
-    intervalMilliseconds: 5 * 60 * 1000, // 5 minutes
-    enabledByDefault: false)]
+    millisecondsInterval: 5 * 60 * 1000, // 5 minutes
+    isLongRunning: false)]
 class RevokeExpiredSessionsTask : IServerTask
 {
     readonly Lazy<SessionList> _sessions;

@@ -172,9 +172,9 @@ sealed class SessionList
 
         using (_sync.EnterScope())
         {
-            // An undeclared CSRF state fails even for a valid token; this is checked first so no
+            // A missing CSRF token fails even for a valid session token; this is checked first so no
             // session lookup or lifetime extension happens.
-            if (state == CsrfTokenState.Undeclared)
+            if (state == CsrfTokenState.Missing)
             {
                 // The csrf check has to come here, where we know the state of the session for
                 // AcceptsCrossSiteRequests

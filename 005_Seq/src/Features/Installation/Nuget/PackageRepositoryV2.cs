@@ -22,7 +22,7 @@ public sealed class PackageRepositoryV2 : IPackageRepository
 
     public PackageRepositoryV2(Feed feed)
     {
-        _client = new HttpClient(HttpStack.CreateMessageHandler(feed.Credentials, null, null, false, false, false));
+        _client = new HttpClient(HttpStack.CreateMessageHandler(feed.Credentials));
         var location = feed.Location.ToString();
         // Without a trailing slash, resolving a relative command against BaseAddress would replace
         // the last path segment of the feed location instead of appending to it.

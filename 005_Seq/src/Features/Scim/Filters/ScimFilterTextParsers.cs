@@ -1,4 +1,5 @@
 using Superpower;
+using Superpower.Model;
 using Superpower.Parsers;
 
 namespace Seq.Features.Scim.Filters;

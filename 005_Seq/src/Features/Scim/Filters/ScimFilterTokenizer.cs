@@ -21,7 +21,7 @@ internal sealed class ScimFilterTokenizer : Tokenizer<ScimFilterToken>
 
     /// <summary>
     /// Keywords match case-insensitively and only on a whole word. "EQ" becomes Eq, but "eqx" or
-    /// "eq.x" stays an Identifier.
+    /// "eq.x" stays an Attribute.
     /// </summary>
     static readonly Dictionary<string, ScimFilterToken> Keywords = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -74,7 +74,7 @@ internal sealed class ScimFilterTokenizer : Tokenizer<ScimFilterToken>
             else if (char.IsAsciiLetter(next.Value))
             {
                 // After the leading letter, '-', '.', ':' and '_' are allowed, so a dotted or
-                // colon-qualified attribute path such as "name.familyName" is one Identifier
+                // colon-qualified attribute path such as "name.familyName" is one Attribute
                 // token.
                 var startMaybeUnknown = next.Location;
                 do
@@ -84,7 +84,7 @@ internal sealed class ScimFilterTokenizer : Tokenizer<ScimFilterToken>
 
                 var identText = startMaybeUnknown.Until(next.Location).ToStringValue();
                 yield return Result.Value(
-                    Keywords.TryGetValue(identText, out var token) ? token : ScimFilterToken.Identifier,
+                    Keywords.TryGetValue(identText, out var token) ? token : ScimFilterToken.Attribute,
                     startMaybeUnknown,
                     next.Location);
             }

@@ -26,7 +26,7 @@ sealed class EntraIdAuthenticationSettingsTester : AuthenticationSettingsTester
         _trustedAuthorities = trustedAuthorities;
     }
 
-    protected override async Task<(bool Success, string? Problem)> TestAsync(
+    protected override async Task<(bool quit, string? error)> TestAsync(
         ProposedAuthenticationSettings settings,
         CancellationToken cancellationToken)
     {
@@ -55,7 +55,7 @@ sealed class EntraIdAuthenticationSettingsTester : AuthenticationSettingsTester
         // HTTPS is not required for discovery; the token endpoint host check below is what decides
         // whether the credential is sent.
         var (metadata, discoveryProblem) = await OpenIdConnectProbe.DiscoverAsync(
-            http, discoveryUri, requireHttps: false, cancellationToken);
+            http, discoveryUri, allowInsecure: true, cancellationToken);
         if (metadata is null)
             return (false, discoveryProblem);
 

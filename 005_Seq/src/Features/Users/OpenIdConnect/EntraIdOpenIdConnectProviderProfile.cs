@@ -9,7 +9,7 @@ using Serilog.Events;
 
 namespace Seq.Features.Users.OpenIdConnect;
 
-class EntraIdOpenIdConnectProviderProfile : OpenIdConnectProviderProfile
+partial class EntraIdOpenIdConnectProviderProfile : OpenIdConnectProviderProfile
 {
     public const string ProviderName = "Microsoft Entra ID";
 
@@ -101,7 +101,7 @@ class EntraIdOpenIdConnectProviderProfile : OpenIdConnectProviderProfile
                 // https://learn.microsoft.com/en-us/entra/identity-platform/refresh-tokens
                 "offline_access"
             },
-            endSessionEndpoint: "https://" + clientSettings.AuthorityHost + "/common/oauth2/logout",
+            endSessionRedirectUri: "https://" + clientSettings.AuthorityHost + "/common/oauth2/logout",
             callbackPath: CallbackPath,
             metadataAddress: null,
             credentialHost: clientSettings.CredentialHost);

@@ -22,7 +22,7 @@ class OpenIdConnectAuthenticationSettingsTester : AuthenticationSettingsTester
         _allowInsecure = allowInsecure;
     }
 
-    protected override async Task<(bool passed, string failureReason)> TestAsync(
+    protected override async Task<(bool quit, string? error)> TestAsync(
         ProposedAuthenticationSettings settings,
         CancellationToken cancellationToken)
     {

@@ -30,10 +30,10 @@ static class PasswordPolicy
         // no class is required, and unknown characters never match a check.
         var required = (requiredCharacterClasses ?? "").Select(ch => (CharacterClass) ch).ToArray();
 
-        CheckRequiredClass(candidate, required, CharacterClass.Uppercase, "uppercase letter", char.IsUpper, errors);
-        CheckRequiredClass(candidate, required, CharacterClass.Lowercase, "lowercase letter", char.IsLower, errors);
+        CheckRequiredClass(candidate, required, CharacterClass.UppercaseLetter, "uppercase letter", char.IsUpper, errors);
+        CheckRequiredClass(candidate, required, CharacterClass.LowercaseLetter, "lowercase letter", char.IsLower, errors);
         CheckRequiredClass(candidate, required, CharacterClass.Digit, "digit", char.IsDigit, errors);
-        CheckRequiredClass(candidate, required, CharacterClass.Symbol, "symbol or punctuation character", c => char.IsPunctuation(c) || char.IsSymbol(c), errors);
+        CheckRequiredClass(candidate, required, CharacterClass.Punctuation, "symbol or punctuation character", c => char.IsPunctuation(c) || char.IsSymbol(c), errors);
 
         if (errors.Any())
         {
