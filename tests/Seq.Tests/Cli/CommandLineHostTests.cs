@@ -33,4 +33,12 @@ public class CommandLineHostTests
         Assert.NotEqual(0, exitCode);
         Assert.Contains("--no-such-option", output);
     }
+
+    [Fact]
+    public void ServiceCommandsSayThePlatformHasNoServiceManager()
+    {
+        var (exitCode, output) = SeqCli.Run("service", "install", "--nologo");
+        Assert.NotEqual(0, exitCode);
+        Assert.Contains("no service manager", output);
+    }
 }
