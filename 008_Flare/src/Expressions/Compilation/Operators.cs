@@ -1117,7 +1117,7 @@ namespace Flare.Expressions.Compilation
         public static object ToJson(object arg)
         {
             // A null argument serializes to the text null.
-            return JsonConvert.SerializeObject(arg, Formatting.None, JsonSerializerSettings);
+            return JsonConvert.SerializeObject(arg, Newtonsoft.Json.Formatting.None, JsonSerializerSettings);
         }
 
         /// <summary>
@@ -1127,7 +1127,7 @@ namespace Flare.Expressions.Compilation
         /// </summary>
         private static readonly JsonSerializerSettings JsonSerializerSettings = new JsonSerializerSettings()
         {
-            Formatting = Formatting.None,
+            Formatting = Newtonsoft.Json.Formatting.None,
             FloatFormatHandling = FloatFormatHandling.String,
             Converters = {new PreciseDecimalWriteConverter()},
             // Configure settings referenced by the value reader.

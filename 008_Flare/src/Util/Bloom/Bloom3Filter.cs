@@ -1,4 +1,5 @@
 using System;
+using Flare.Util;
 
 namespace Flare.Util.Bloom
 {

@@ -1,0 +1,8 @@
+namespace Flare.Events
+{
+    public enum TraversalDirection
+    {
+        Forward,
+        Backward
+    }
+}

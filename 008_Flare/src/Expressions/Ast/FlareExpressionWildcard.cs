@@ -1,0 +1,9 @@
+namespace Flare.Expressions.Ast
+{
+    public enum FlareExpressionWildcard
+    {
+        Undefined,
+        Some,
+        Every
+    }
+}

@@ -1,0 +1,12 @@
+namespace Flare.Expressions.Ast
+{
+    public enum FlareTextMatching
+    {
+        ExactTerm,
+        ExactPhrase,
+        InsensitiveTerm,
+        InsensitivePhrase,
+        RegularExpression,
+        RegularExpressionInsensitive
+    }
+}

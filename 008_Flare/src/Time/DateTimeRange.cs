@@ -1,0 +1,25 @@
+using System;
+
+namespace Flare.Time
+{
+    /// <summary>
+    /// A closed-open range of UTC times, [Start, End).
+    /// </summary>
+    public readonly struct DateTimeRange
+    {
+        public DateTimeRange(DateTime start, DateTime end)
+        {
+            Start = start;
+            End = end;
+        }
+
+        public DateTime Start { get; }
+        public DateTime End { get; }
+
+        public TimeSpan Duration => End - Start;
+
+        public DateTimeRangeBounds ToBounds() => new DateTimeRangeBounds(Start, End);
+
+        public override string ToString() => $"{Start:o}/{End:o}";
+    }
+}
