@@ -1,0 +1,7 @@
+namespace Flare.Platform
+{
+    public interface IPlatformProcessor
+    {
+        uint LogicalCount { get; }
+    }
+}
