@@ -15,7 +15,7 @@ namespace Flare.MemoryEncoding {
     /// The array is held, not copied; callers must not change it after construction, or the cached
     /// hash and equality go stale.
     /// </summary>
-    public PropertySchema(string[] keys) {
+    public PropertySchema(params string[] keys) {
       _keys = keys;
     }
 

@@ -1,0 +1,73 @@
+using System;
+using System.Linq;
+using Flare.Expressions.Analysis;
+using Flare.Expressions.Ast;
+
+namespace Flare.Expressions.RangeConstraints
+{
+    /// <summary>
+    /// Splits a filter into timestamp bounds and the rest, so a time range can be applied
+    /// separately from the remaining filter.
+    /// </summary>
+    internal static class FilterExpressionRangeConstraintExtractor
+    {
+        private static readonly FlareConstantExpression ConstantTrue = new(true);
+
+        public static bool TryExtractRangeConstraint(
+            FlareExpression expression,
+            out FlareExpression? withoutRangeConstraint,
+            out TimeSpan? rangeStartOffsetFromNow,
+            out TimeSpan? rangeEndOffsetFromNow,
+            out DateTime? rangeStartAbsolute,
+            out DateTime? rangeEndAbsolute)
+        {
+            rangeEndOffsetFromNow = rangeStartOffsetFromNow = null;
+            rangeEndAbsolute = rangeStartAbsolute = null;
+
+            var rangeClauses = TimestampClauseExtractor.Extract(expression);
+            if (rangeClauses.Length == 0)
+            {
+                withoutRangeConstraint = null;
+                return false;
+            }
+
+            // Of several lower bounds the earliest is kept, and of several upper bounds the
+            // latest, so the range is the widest any single clause allows.
+            var lowerRelative = rangeClauses.Where(c => c.IsLowerBound && c.Offset.HasValue).ToArray();
+            if (lowerRelative.Length != 0)
+                rangeStartOffsetFromNow = lowerRelative.Min(c => c.Offset!.Value);
+
+            var upperRelative = rangeClauses.Where(c => !c.IsLowerBound && c.Offset.HasValue).ToArray();
+            if (upperRelative.Length != 0)
+            {
+                var max = upperRelative.Max(c => c.Offset!.Value);
+                // Inclusive ends become exclusive ends one tick later.
+                var maxIsInclusive = upperRelative.Where(c => c.Offset!.Value == max).All(c => c.IsBoundInclusive);
+                rangeEndOffsetFromNow = maxIsInclusive ? max.Add(TimeSpan.FromTicks(1)) : max;
+            }
+
+            var lowerAbsolute = rangeClauses.Where(c => c.IsLowerBound && c.Absolute.HasValue).ToArray();
+            if (lowerAbsolute.Length != 0)
+                rangeStartAbsolute = lowerAbsolute.Min(c => c.Absolute!.Value);
+
+            var upperAbsolute = rangeClauses.Where(c => !c.IsLowerBound && c.Absolute.HasValue).ToArray();
+            if (upperAbsolute.Length != 0)
+            {
+                var max = upperAbsolute.Max(c => c.Absolute!.Value);
+                var maxIsInclusive = upperAbsolute.Where(c => c.Absolute!.Value == max).All(c => c.IsBoundInclusive);
+                rangeEndAbsolute = maxIsInclusive ? max.Add(TimeSpan.FromTicks(1)) : max;
+            }
+
+            // Only inclusive lower bounds and exclusive upper bounds match a half-open
+            // [start, end) range directly; the other clauses stay in the filter.
+            var toReplace = rangeClauses
+                .Where(c => c.IsLowerBound && c.IsBoundInclusive || !c.IsLowerBound && !c.IsBoundInclusive)
+                .Select(c => c.Expression)
+                .ToArray();
+
+            withoutRangeConstraint = FlareExpressionBooleanConstantTermEliminator.Simplify(
+                FlareExpressionNodeReplacer.Replace(expression, toReplace, ConstantTrue));
+            return true;
+        }
+    }
+}
