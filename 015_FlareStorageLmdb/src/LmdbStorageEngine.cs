@@ -12,10 +12,9 @@ using Flare.Events.MemoryEncoding;
 using Flare.Storage.Extents;
 using Flare.Storage.Lmdb.Formatting;
 using Flare.Util.Threading;
-using Flare.Utilities;
 using LightningDB;
 using Serilog;
-using Snappy;
+using IronSnappy;
 
 namespace Flare.Storage.Lmdb
 {
@@ -136,7 +135,7 @@ namespace Flare.Storage.Lmdb
                         // Throwing here disposes the transaction uncommitted, so no event from
                         // this call is stored.
                         if (raw == null) throw new ArgumentException("Events array may not contain null.");
-                        var compressed = SnappyCodec.Compress(DocumentFormat.EventToClefMinus(raw));
+                        var compressed = Snappy.Encode(DocumentFormat.EventToClefMinus(raw));
                         // Events with the same timestamp and arrival order share a key, and the
                         // later Put overwrites the earlier one.
                         var key = ToKey(raw.UtcTimestamp, raw.ArrivalOrder);
@@ -156,13 +155,13 @@ namespace Flare.Storage.Lmdb
 
             long lastReadArrivalOrder = 0;
             DateTime lastReadTimestamp = DateTime.MinValue;
-            long initialReadCount = 0;
+            ulong initialReadCount = 0;
             s.ScannedEventCount = 0;
 
             var exactId = default(Guid);
             // An exact-id filter is turned into a one-event scan starting at that id's key, unless
             // the caller already positioned the cursor or asked for zero events.
-            if (range.Filter != null && range.Filter.IsExactIdMatch(ref exactId))
+            if (range.Filter != null && range.Filter.IsExactIdMatch(out exactId))
             {
                 if (!range.StartFromKey.HasValue && (!range.MaximumToScan.HasValue || range.MaximumToScan > 0))
                 {
@@ -192,7 +191,7 @@ namespace Flare.Storage.Lmdb
                     {
                         pcc.ThrowIfCancellationRequested();
 
-                        var pair = cur.GetCurrent();
+                        var pair = cur.Current;
                         s.ScannedEventCount++;
                         FromKey(pair.Key, out lastReadTimestamp, out lastReadArrivalOrder);
 
@@ -253,14 +252,8 @@ namespace Flare.Storage.Lmdb
 
         private static StructuredEvent Rehydrate(byte[] compressed, SharedAssets shared, long lastReadArrivalOrder, DateTime lastReadTimestamp)
         {
-            var uncompressedSize = SnappyCodec.GetUncompressedLength(compressed);
-            var uncompressed = Buffers.Rent(uncompressedSize);
-            try
-            {
-                SnappyCodec.Uncompress(compressed, 0, compressed.Length, uncompressed, 0);
-                return DocumentFormat.EventFromClefMinus(uncompressed, lastReadArrivalOrder, lastReadTimestamp, shared);
-            }
-            finally { Buffers.Return(uncompressed); }
+            var uncompressed = Snappy.Decode(compressed);
+            return DocumentFormat.EventFromClefMinus(uncompressed, lastReadArrivalOrder, lastReadTimestamp, shared);
         }
 
         private static DateTime? GetLimitTimestamp(EventStoreRange range)
@@ -343,7 +336,7 @@ namespace Flare.Storage.Lmdb
                     while (havePos)
                     {
                         pcc.ThrowIfCancellationRequested();
-                        var pair = cur.GetCurrent();
+                        var pair = cur.Current;
                         FromKey(pair.Key, out var ts, out var ao);
 
                         // Stop if we've left the temporal range
@@ -552,7 +545,7 @@ namespace Flare.Storage.Lmdb
 
                         while (havePos)
                         {
-                            var pair = cur.GetCurrent();
+                            var pair = cur.Current;
                             targetTx.Put(targetDb, pair.Key, pair.Value);
                             havePos = cur.MoveNext();
                         }

@@ -8,8 +8,8 @@ namespace Flare.Events
     public class RetrievalStatistics
     {
         public EndCondition EndCondition { get; set; }
-        public long ScannedEventCount { get; set; }
-        public long MatchingEventCount { get; set; }
+        public ulong ScannedEventCount { get; set; }
+        public ulong MatchingEventCount { get; set; }
         public Guid? LastReadKey { get; set; }
         public bool UncachedSegmentsScanned { get; set; }
     }

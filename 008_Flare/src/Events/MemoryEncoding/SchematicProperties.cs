@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Flare.Queries.Compilation;
 
 namespace Flare.Events.MemoryEncoding
 {

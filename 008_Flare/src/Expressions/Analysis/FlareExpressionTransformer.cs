@@ -35,7 +35,7 @@ namespace Flare.Expressions.Analysis
                 FlareArrayExpression ax => Transform(ax),
                 FlareObjectExpression ox => Transform(ox),
                 FlareBlockExpression block => Transform(block),
-                _ => throw new Ffi.Result.FlareException(expression.GetType().Name + " is not a valid expression type")
+                _ => throw new FlareException(expression.GetType().Name + " is not a valid expression type")
             };
     }
 }
