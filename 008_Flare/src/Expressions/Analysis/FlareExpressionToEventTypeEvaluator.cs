@@ -19,7 +19,7 @@ namespace Flare.Expressions.Analysis
             var template = lx.Operands[0] switch
             {
                 FlareConstantExpression { ConstantValue: string s } => s,
-                FlareTextExpression { Matching: FlareTextMatching.ExactTerm or FlareTextMatching.ExactPhrase } tx => tx.Text,
+                FlareTextExpression { Matching: FlareTextMatching.ExactTerm or FlareTextMatching.ExactPhrase or FlareTextMatching.Insensitive } tx => tx.Text,
                 _ => null
             };
 

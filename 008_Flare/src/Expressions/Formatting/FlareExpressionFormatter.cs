@@ -8,28 +8,31 @@ using Flare.Expressions.Ast;
 namespace Flare.Expressions.Formatting;
 
 /// <summary>
-/// Writes an expression back out in the filter language, fully parenthesized.
+/// Writes an expression back out in the filter language, fully parenthesized. The dump format
+/// writes constants by value; otherwise they keep the literal text they were parsed from.
 /// </summary>
 public static class FlareExpressionFormatter
 {
     static readonly Dictionary<string, string> Infix = new(ExpressionLanguage.OperatorComparer)
     {
-        ["And"] = "and", ["Or"] = "or", ["Like"] = "like", ["NotLike"] = "not like",
-        ["In"] = "in", ["NotIn"] = "not in",
+        ["And"] = "and", ["Or"] = "or",
+        ["_Seq_Like"] = "like", ["_Seq_NotLike"] = "not like", ["_Seq_In"] = "in", ["_Seq_NotIn"] = "not in",
         ["Equal"] = "=", ["NotEqual"] = "<>", ["LessThan"] = "<", ["LessThanOrEqual"] = "<=",
         ["GreaterThan"] = ">", ["GreaterThanOrEqual"] = ">=",
         ["Add"] = "+", ["Subtract"] = "-", ["Multiply"] = "*", ["Divide"] = "/", ["Modulo"] = "%", ["Power"] = "^"
     };
 
-    public static string Format(FlareExpression expression)
+    public static string Format(FlareExpression expression, bool dumpFormat = true)
     {
         var sb = new StringBuilder();
-        Format(expression, sb);
+        Format(expression, sb, dumpFormat);
         return sb.ToString();
     }
 
-    static void Format(FlareExpression expression, StringBuilder sb)
+    static void Format(FlareExpression expression, StringBuilder sb, bool dumpFormat)
     {
+        void Format(FlareExpression x, StringBuilder b) => FlareExpressionFormatter.Format(x, b, dumpFormat);
+
         switch (expression)
         {
             case FlareCallExpression call when call.Operands.Length == 2 && Infix.TryGetValue(call.OperatorName, out var op):
@@ -40,18 +43,26 @@ public static class FlareExpressionFormatter
                 sb.Append(')');
                 if (call.IgnoreCase) sb.Append(" ci");
                 break;
+            case FlareCallExpression call when call.Operands.Length == 1 && ExpressionLanguage.IsSameOperator(call.OperatorName, "_Seq_IsNull"):
+                Format(call.Operands[0], sb);
+                sb.Append(" is null");
+                break;
+            case FlareCallExpression call when call.Operands.Length == 1 && ExpressionLanguage.IsSameOperator(call.OperatorName, "_Seq_IsNotNull"):
+                Format(call.Operands[0], sb);
+                sb.Append(" is not null");
+                break;
             case FlareCallExpression call when call.Operands.Length == 1 && ExpressionLanguage.IsSameOperator(call.OperatorName, "Not"):
                 sb.Append("not ");
                 Format(call.Operands[0], sb);
                 break;
             case FlareCallExpression call:
                 sb.Append(call.OperatorName).Append('(');
-                FormatList(call.Operands, sb);
+                FormatList(call.Operands, sb, dumpFormat);
                 sb.Append(')');
                 if (call.IgnoreCase) sb.Append(" ci");
                 break;
             case FlareConstantExpression constant:
-                sb.Append(constant.Literal ?? FormatValue(constant.ConstantValue));
+                sb.Append(!dumpFormat && constant.Literal != null ? constant.Literal : FormatValue(constant.ConstantValue));
                 break;
             case FlarePropertyExpression property:
                 if (property.IsBuiltIn) sb.Append('@');
@@ -62,9 +73,12 @@ public static class FlareExpressionFormatter
                 sb.Append('.').Append(subproperty.PropertyName);
                 break;
             case FlareTextExpression text:
-                sb.Append(text.Matching is FlareTextMatching.RegularExpression or FlareTextMatching.RegularExpressionInsensitive
-                    ? "/" + text.Text.Replace("/", "\\/") + "/"
-                    : "\"" + text.Text.Replace("\"", "\\\"") + "\"");
+                sb.Append(text.Matching switch
+                {
+                    FlareTextMatching.RegularExpression or FlareTextMatching.RegularExpressionInsensitive => "/" + text.Text.Replace("/", "\\/") + "/",
+                    FlareTextMatching.Insensitive => "\"" + text.Text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"",
+                    _ => "@\"" + text.Text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""
+                });
                 break;
             case FlareParameterExpression parameter:
                 sb.Append(parameter.ParameterName);
@@ -81,7 +95,7 @@ public static class FlareExpressionFormatter
                 break;
             case FlareArrayExpression array:
                 sb.Append('[');
-                FormatList(array.Elements, sb);
+                FormatList(array.Elements, sb, dumpFormat);
                 sb.Append(']');
                 break;
             case FlareObjectExpression obj:
@@ -99,7 +113,7 @@ public static class FlareExpressionFormatter
                 break;
             case FlareBlockExpression block:
                 sb.Append("let ");
-                sb.Append(string.Join(", ", block.Bindings.Select(b => b.Key + " = " + Format(b.Value))));
+                sb.Append(string.Join(", ", block.Bindings.Select(b => b.Key + " = " + FlareExpressionFormatter.Format(b.Value, dumpFormat))));
                 sb.Append(" in ");
                 Format(block.Body, sb);
                 break;
@@ -108,14 +122,14 @@ public static class FlareExpressionFormatter
         }
     }
 
-    static void FormatList(IEnumerable<FlareExpression> expressions, StringBuilder sb)
+    static void FormatList(IEnumerable<FlareExpression> expressions, StringBuilder sb, bool dumpFormat)
     {
         var first = true;
         foreach (var expression in expressions)
         {
             if (!first) sb.Append(", ");
             first = false;
-            Format(expression, sb);
+            Format(expression, sb, dumpFormat);
         }
     }
 

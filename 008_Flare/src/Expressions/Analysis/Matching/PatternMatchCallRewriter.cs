@@ -22,6 +22,9 @@ namespace Flare.Expressions.Analysis.Matching
 
         public override FlareExpression Rewrite(FlareCallExpression lx, FlareExpressionTextMatchingTransformer rewriteArm, bool modifyToCI)
         {
+            // Insensitive "text" operands make the comparison case-insensitive, as `ci` does.
+            modifyToCI |= lx.Operands.Any(o => o is FlareTextExpression { Matching: FlareTextMatching.Insensitive });
+
             if (lx.Operands.Length != 2 ||
                 lx.Operands[1] is not FlareTextExpression { Matching: FlareTextMatching.RegularExpression or FlareTextMatching.RegularExpressionInsensitive } tx)
                 return base.Rewrite(lx, rewriteArm, modifyToCI);
