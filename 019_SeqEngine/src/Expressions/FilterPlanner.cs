@@ -1,3 +1,4 @@
+using Flare;
 using System;
 using System.Linq;
 

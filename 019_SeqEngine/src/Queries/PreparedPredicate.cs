@@ -1,3 +1,4 @@
+using Seq.Engine.Structured;
 using System.Collections.Generic;
 using Seq.Engine.Events;
 using Seq.Engine.Expressions.Ast;

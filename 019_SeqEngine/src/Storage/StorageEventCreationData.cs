@@ -1,3 +1,4 @@
+using Seq.Engine.Structured;
 using Flare;
 using Seq.Engine.Events;
 using Seq.Engine.MemoryEncoding;

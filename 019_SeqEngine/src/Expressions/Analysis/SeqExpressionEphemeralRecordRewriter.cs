@@ -1,3 +1,4 @@
+using Seq.Engine.Structured;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Seq.Engine.Expressions;
+using Seq.Engine.Expressions.Analysis;
 using Seq.Engine.Expressions.Ast;
 using Seq.Engine.Expressions.Formatting;
 using Seq.Engine.Expressions.Parser;
@@ -85,7 +86,7 @@ class QueryLegacyOperatorNameMigrator : QueryTransformer
 
 /// <summary>
 /// Turns an internal operator with a case-insensitive name into its base name, flagged
-/// case-sensitive. For example, "_Seq_FooIgnoreCase" becomes "Foo".
+/// ignoring case. For example, "_Seq_FooIgnoreCase" becomes "Foo" with IgnoreCase set.
 /// </summary>
 class SeqExpressionLegacyCIOperatorMigrator : SeqExpressionIdentityTransformer
 {
@@ -97,7 +98,7 @@ class SeqExpressionLegacyCIOperatorMigrator : SeqExpressionIdentityTransformer
             // The operands are not transformed once a match is made, so nested calls inside a
             // matched call are left unchanged.
             return new SeqCallExpression(
-                caseSensitive: true,
+                ignoreCase: true,
                 ToBaseOperatorName(lx.OperatorName),
                 lx.Operands);
         }
@@ -127,7 +128,7 @@ class SeqExpressionLegacyIsOperatorMigrator : SeqExpressionIdentityTransformer
         {
             // "x Is null" becomes IsNull(x).
             if (lx.Operands[1] is SeqConstantExpression { ConstantValue: null })
-                return new SeqCallExpression(caseSensitive: false, "_Seq_IsNull", [lx.Operands[0]]);
+                return new SeqCallExpression(ignoreCase: false, "_Seq_IsNull", [lx.Operands[0]]);
 
             // "x Is Not(null)" becomes IsNotNull(x).
             if (lx.Operands[1] is SeqCallExpression { OperatorName: var notOp } nop &&
@@ -135,7 +136,7 @@ class SeqExpressionLegacyIsOperatorMigrator : SeqExpressionIdentityTransformer
                 nop.Operands.Length == 1 &&
                 nop.Operands[0] is SeqConstantExpression { ConstantValue: null })
             {
-                return new SeqCallExpression(caseSensitive: false, "_Seq_IsNotNull", [lx.Operands[0]]);
+                return new SeqCallExpression(ignoreCase: false, "_Seq_IsNotNull", [lx.Operands[0]]);
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Seq.Engine.Expressions;
+using Seq.Engine.Expressions.Analysis;
 using Seq.Engine.Expressions.Ast;
 using Seq.Engine.Expressions.Formatting;
 using Seq.Engine.Expressions.Parser;
@@ -84,7 +85,7 @@ class SeqExpressionLikeClauseCaseSensitivityModifier : SeqExpressionIdentityTran
             // The operator name and the transformed operands are kept; only the case-sensitivity
             // flag changes.
             return new SeqCallExpression(
-                caseSensitive: true,
+                ignoreCase: true,
                 reconstructed.OperatorName,
                 reconstructed.Operands);
         }

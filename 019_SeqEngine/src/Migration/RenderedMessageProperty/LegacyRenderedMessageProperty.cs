@@ -1,3 +1,4 @@
+using Seq.Engine.Expressions.Analysis;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Seq.Engine.Expressions;

@@ -1,3 +1,4 @@
+using Seq.Engine.Structured;
 using Seq.Engine.Events;
 using Seq.Engine.MemoryEncoding;
 using Serilog.Parsing;
