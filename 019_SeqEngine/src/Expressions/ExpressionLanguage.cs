@@ -222,7 +222,7 @@ namespace Seq.Engine.Expressions
 		/// Null throws here instead of being treated as a mismatch, so callers must pass both
 		/// names.
 		/// </summary>
-		public static bool IsSameOperator(string op1, string op2)
+		public static bool IsSameOperator(this string op1, string op2)
 		{
 			if (op1 == null)
 			{

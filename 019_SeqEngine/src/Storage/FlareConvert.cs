@@ -25,7 +25,7 @@ public static class FlareConvert {
     public static DateTime TimestampFromKey(Key key) => TimestampFromTicks((long)key.Big);
 
     public static (Bound, Bound) ToKeyBounds(DateTimeRangeBounds dateTimeRangeBounds, TraversalDirection direction,
-        Key? startFromKey, Key? startAfterKey) {
+        Key? startFromKey = null, Key? startAfterKey = null) {
         
         if (startAfterKey.HasValue && startFromKey.HasValue) {
             throw new ArgumentException("`StartAfterKey` cannot be specified alongside `StartFromKey`");

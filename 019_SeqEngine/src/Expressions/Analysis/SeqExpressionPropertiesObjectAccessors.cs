@@ -50,7 +50,7 @@ class SeqExpressionPropertiesObjectAccessors : SeqExpressionIdentityTransformer
 
         // Text literals count only with plain case-sensitive or case-insensitive matching; other
         // matching modes are not simple string keys.
-        if (expression is SeqTextExpression { Matching: SeqTextMatching.CaseInsensitive or SeqTextMatching.CaseSensitive } tx)
+        if (expression is SeqTextExpression { Matching: SeqTextMatching.Insensitive or SeqTextMatching.Exact } tx)
         {
             literal = tx.Text;
             return true;

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Threading;
 using Seq.Engine.Expressions.Analysis;
 using Seq.Engine.Expressions.Ast;
-using Seq.Engine.Expressions.Evaluation;
-using Seq.Engine.Expressions.Text;
 
 namespace Seq.Engine.Expressions.RangeConstraints;
 
@@ -158,7 +156,7 @@ internal class TimestampClauseExtractor : SeqExpressionTransformer<TimestampClau
             }
 
             // DateTime(@"...")
-            if (lx.Operands[0] is SeqTextExpression { Matching: SeqTextMatching.Normal or SeqTextMatching.Regex } tx)
+            if (lx.Operands[0] is SeqTextExpression { Matching: SeqTextMatching.Exact or SeqTextMatching.RegularExpression } tx)
             {
                 // Normal and regex text literals are parsed as written; other matching modes are
                 // not treated as dates.
@@ -230,7 +228,7 @@ internal class TimestampClauseExtractor : SeqExpressionTransformer<TimestampClau
                 return true;
             }
 
-            if (lx.Operands[0] is SeqTextExpression { Matching: SeqTextMatching.Normal or SeqTextMatching.Regex } tx &&
+            if (lx.Operands[0] is SeqTextExpression { Matching: SeqTextMatching.Exact or SeqTextMatching.RegularExpression } tx &&
                 TimeSpan.TryParse(tx.Text, CultureInfo.InvariantCulture, out duration))
             {
                 return true;

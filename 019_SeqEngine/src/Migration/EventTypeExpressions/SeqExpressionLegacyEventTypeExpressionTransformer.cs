@@ -20,7 +20,7 @@ internal class SeqExpressionLegacyEventTypeExpressionTransformer : SeqExpression
 
         // For example, $1a becomes EventType == 26, since hex 1a is 26 in decimal.
         return new SeqCallExpression(false, "Equal", [
-            new SeqPropertyExpression("EventType", builtIn: true),
+            new SeqPropertyExpression("EventType", isBuiltIn: true),
             new SeqConstantExpression((decimal)eventTypeValue)
         ]);
     }

@@ -79,6 +79,6 @@ class GroupLabelProjectionRewriter : SeqExpressionIdentityTransformer
         // original aliases, or to make it refer to the group key via an `any()`
         // call (which currently does some special-casing that we want to avoid
         // relying on here where possible).
-        return new SeqCallExpression(isMethod: false, operatorName: "first", arguments: [groupingInstruction.Key]);
+        return new SeqCallExpression(false, "first", groupingInstruction.Key);
     }
 }

@@ -51,20 +51,20 @@ internal class QueryExecutor
         }
         catch (Expressions.Native.SeqSyntaxErrorException ex)
         {
-            return new QueryResult(new[] { ex.Message }, warnings: null);
+            return new QueryResult(new[] { ex.Message });
         }
         catch (SeqQueryExecutionException ex)
         {
-            return new QueryResult(new[] { ex.Message }, warnings: null);
+            return new QueryResult(new[] { ex.Message });
         }
         catch (Flare.Ffi.Result.ValidationErrorException ex)
         {
-            return new QueryResult(new[] { ex.Message }, warnings: null);
+            return new QueryResult(new[] { ex.Message });
         }
         catch (Flare.Ffi.Result.CapacityErrorException ex)
         {
             // Raised when the result is too large for the engine to handle.
-            return new QueryResult(new[] { ex.Message }, warnings: null);
+            return new QueryResult(new[] { ex.Message });
         }
     }
 
@@ -80,7 +80,7 @@ internal class QueryExecutor
     {
         var aggregation = plan.Aggregation;
         var columns = GetColumns(aggregation);
-        var ordering = plan.TimeOrderDescending ? TraversalDirection.Descending : TraversalDirection.Ascending;
+        var ordering = plan.TimeOrderDescending ? TraversalDirection.Backward : TraversalDirection.Forward;
         var result = ExecuteTimeSlicingPlan(plan, store, ordering, bounds, state);
         var dict = CreateGroupDictionary<TimeseriesBuilder>(aggregation.Groupings);
         var times = new List<DateTime>();
@@ -126,7 +126,7 @@ internal class QueryExecutor
     QueryResult CreateTimeSlicingResult(IEventStore store, DateTimeRangeBounds bounds, QueryExecutionState state, TimeSlicingPlan plan)
     {
         string[] columns = GetColumns(plan.Aggregation);
-        var ordering = plan.TimeOrderDescending ? TraversalDirection.Descending : TraversalDirection.Ascending;
+        var ordering = plan.TimeOrderDescending ? TraversalDirection.Backward : TraversalDirection.Forward;
         var result = ExecuteTimeSlicingPlan(plan, store, ordering, bounds, state);
         var sliceList = new List<TimeSlice>();
         var limit = RowLimiter.Create(plan.RowLimit);
@@ -230,7 +230,7 @@ internal class QueryExecutor
         var someMoment = new DateTime(2010, 11, 12, 13, 14, 15, DateTimeKind.Utc);
         var bounds = new DateTimeRangeBounds(someMoment, someMoment);
         var columns = new AggregationPlan(agg.Schema, agg.Columns, agg.ColumnMetadata, Array.Empty<GroupingInstruction>(),
-            explainInstruction: null, filter: agg.Filter, indexExpression: agg.IndexExpression, rowLimit: agg.RowLimit,
+            explainAnalyze: null, filter: agg.Filter, indexExpression: agg.IndexExpression, rowLimit: agg.RowLimit,
             groupFilter: agg.GroupFilter, orderings: Array.Empty<OrderingInstruction>(), lateralOrderRequestInstruction: null,
             laterals: agg.Laterals);
         var nql = NativeQueryFormatter.ToNql(columns, bounds, someMoment);
@@ -262,7 +262,7 @@ internal class QueryExecutor
         // Descending traversal starts on the last interval boundary at or before the end, measured
         // from the start. For example, with start at 0 ticks, end at 250 and an interval of 100,
         // it starts at 200 (250 - 250 % 100), and never goes below the start.
-        decimal currentSliceStart = direction == TraversalDirection.Ascending ? initialSliceTicks : Math.Max(initialSliceTicks, terminationSliceTicks - (decimal)(terminationSliceTicks - initialSliceTicks) % plan.Interval.Ticks);
+        decimal currentSliceStart = direction == TraversalDirection.Forward ? initialSliceTicks : Math.Max(initialSliceTicks, terminationSliceTicks - (decimal)(terminationSliceTicks - initialSliceTicks) % plan.Interval.Ticks);
         // The fill rowset is built only for ungrouped aggregations. Grouped slices get an empty
         // array, because there is no group key to fill in.
         var fillRowset = plan.Aggregation.Groupings.Length != 0 ? Array.Empty<Row>() : new[] { new Row(new object?[plan.Aggregation.Groupings.Length], CreateFillRowset(store, plan.Aggregation, state).Select(row => new Row(row)).ToArray()) };
@@ -284,7 +284,7 @@ internal class QueryExecutor
             else completed = null;
             // The position advances even when no row is emitted, so skipped empty slices still
             // move the cursor one interval.
-            currentSliceStart = direction == TraversalDirection.Ascending ? currentSliceStart + plan.Interval.Ticks : currentSliceStart - plan.Interval.Ticks;
+            currentSliceStart = direction == TraversalDirection.Forward ? currentSliceStart + plan.Interval.Ticks : currentSliceStart - plan.Interval.Ticks;
             currentSliceChildren = null;
             return returning;
         }
@@ -315,7 +315,7 @@ internal class QueryExecutor
                 currentSliceChildren.Add(new Row(groupKey, new[] { grouped }));
             }
         }
-        if (direction == TraversalDirection.Ascending)
+        if (direction == TraversalDirection.Forward)
         {
             // After the last row, the remaining slices up to the end are completed so that
             // trailing empty slices are filled. Descending traversal instead runs down to the

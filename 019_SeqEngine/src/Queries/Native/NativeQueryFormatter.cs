@@ -222,7 +222,7 @@ internal static class NativeQueryFormatter
                 "_Seq_IntervalFloor",
                 new SeqConstantExpression(bounds.Start!.Value.Ticks),
                 new SeqConstantExpression(timeSlicingPlan.Interval.Ticks),
-                new SeqPropertyExpression(nameof(Event.Timestamp), isBinding: true));
+                new SeqPropertyExpression("Timestamp", isBuiltIn: true));
 
             var formattedIntervalFloorCall = FormatExpression(intervalFloorCall);
 
@@ -373,7 +373,7 @@ internal static class NativeQueryFormatter
 
         if (plan.Background)
         {
-            AddExecutorInstructions(queryBuilder, new(IsBackground: true, ForceRemote: false, NoCache: false));
+            AddExecutorInstructions(queryBuilder, new(isBackground: true, forceRemote: false, noCache: false));
         }
 
         return queryBuilder.ToString();
