@@ -36,7 +36,7 @@ public static class EventAsDocument
         return new Key(guid);
     }
 
-    public static string ToEventDocumentId(Key key)
+    public static string ToEventDocumentId(this Key key)
     {
         // The "N" format writes 32 hex digits with no dashes, so the result parses back through
         // ToEventKey.

@@ -1,4 +1,4 @@
-using Seq.Engine.Structured;
+using StructuredEvent = Seq.Engine.Structured.StructuredEvent;
 using Flare;
 using Seq.Engine.Events;
 using Seq.Engine.MemoryEncoding;

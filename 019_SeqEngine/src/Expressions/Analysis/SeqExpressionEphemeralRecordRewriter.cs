@@ -1,4 +1,4 @@
-using Seq.Engine.Structured;
+using StructuredEvent = Seq.Engine.Structured.StructuredEvent;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -49,7 +49,7 @@ class SeqExpressionEphemeralRecordRewriter : SeqExpressionIdentityTransformer
                 "Exception" => GetOrAddBinding(px.PropertyName, evt => (object?)evt.Exception ?? Undefined.Value),
                 "Id" => GetOrAddBinding(px.PropertyName, evt => evt.Key.ToEventDocumentId()),
                 "Arrived" => GetOrAddBinding(px.PropertyName, evt => (decimal)evt.ArrivalOrder),
-                "Timestamp" => GetOrAddBinding(px.PropertyName, evt => (decimal)evt.UtcTimestamp.Ticks),
+                "Timestamp" => GetOrAddBinding(px.PropertyName, evt => (decimal)evt.Timestamp.Ticks),
                 "MessageTemplate" => GetOrAddBinding(px.PropertyName, evt => (object?)evt.MessageTemplate ?? Undefined.Value),
                 "EventType" => GetOrAddBinding(px.PropertyName, evt => (decimal)evt.EventType),
                 "Properties" => GetOrAddAllPropertiesBinding(),

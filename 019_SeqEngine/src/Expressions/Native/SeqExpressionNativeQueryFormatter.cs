@@ -397,7 +397,7 @@ class SeqExpressionNativeQueryFormatter : SeqExpressionTransformer<bool>
             }
             else
             {
-                operands.Write(item);
+                operands.Write([item]);
             }
         }
 

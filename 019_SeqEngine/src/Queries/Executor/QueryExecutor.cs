@@ -231,7 +231,7 @@ internal class QueryExecutor
         var bounds = new DateTimeRangeBounds(someMoment, someMoment);
         var columns = new AggregationPlan(agg.Schema, agg.Columns, agg.ColumnMetadata, Array.Empty<GroupingInstruction>(),
             explainAnalyze: null, filter: agg.Filter, indexExpression: agg.IndexExpression, rowLimit: agg.RowLimit,
-            groupFilter: agg.GroupFilter, orderings: Array.Empty<OrderingInstruction>(), lateralOrderRequestInstruction: null,
+            groupFilter: agg.GroupFilter, orderings: Array.Empty<OrderingInstruction>(), executorInstructions: agg.ExecutorInstructions,
             laterals: agg.Laterals);
         var nql = NativeQueryFormatter.ToNql(columns, bounds, someMoment);
         return Materialize(store.Query(nql, cancel: state.Cancel).Select(row => row.ColumnValues));

@@ -20,9 +20,9 @@ class QueryFormatter
     /// Passing true lets operators with no recognized syntax appear under their internal names
     /// instead of being rejected by the expression formatter.
     /// </summary>
-    public static string Format(Query query, bool emitUnrecognizedInternalOperatorNames = false)
+    public static string Format(Query query, bool standalone = false)
     {
-        var pqf = new QueryFormatter(emitUnrecognizedInternalOperatorNames);
+        var pqf = new QueryFormatter(standalone);
         return pqf.FormatQuery(query);
     }
 

@@ -10,7 +10,6 @@ using Seq.Engine.Expressions;
 using Seq.Engine.Expressions.Analysis;
 using Seq.Engine.Expressions.Ast;
 using Seq.Engine.Expressions.Native;
-using Seq.Engine.Expressions.Optimization;
 using Seq.Engine.Indexes.Expressions;
 using Seq.Engine.Queries.Planner;
 using Seq.Engine.Storage;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Seq.Engine.Indexes.Expressions;
 using Seq.Engine.Expressions;
-using Seq.Engine.Queries.Evaluation.Steps;
 
 namespace Seq.Engine.Queries.Planner;
 

@@ -1,4 +1,4 @@
-using Seq.Engine.Structured;
+using StructuredEvent = Seq.Engine.Structured.StructuredEvent;
 using Seq.Engine.Events;
 using Seq.Engine.MemoryEncoding;
 using Serilog.Parsing;

@@ -144,7 +144,7 @@ public static class Combinators
     /// unchanged, and later parsers don't run.
     /// </summary>
     public static TokenListParser<TKind, (T0, T1, T2)> Sequence<TKind, T0, T1, T2>(
-        TokenListParser<TKind, T0> parser0,
+        this TokenListParser<TKind, T0> parser0,
         TokenListParser<TKind, T1> parser1,
         TokenListParser<TKind, T2> parser2) =>
         input =>
@@ -173,7 +173,7 @@ public static class Combinators
     /// Ten-parser form of Sequence, with the same rules.
     /// </summary>
     public static TokenListParser<TKind, (T0, T1, T2, T3, T4, T5, T6, T7, T8, T9)> Sequence<TKind, T0, T1, T2, T3, T4, T5, T6, T7, T8, T9>(
-        TokenListParser<TKind, T0> parser0,
+        this TokenListParser<TKind, T0> parser0,
         TokenListParser<TKind, T1> parser1,
         TokenListParser<TKind, T2> parser2,
         TokenListParser<TKind, T3> parser3,
