@@ -127,8 +127,12 @@ static class SeqExpressionParser
         TokenExt.EqualTo(SeqExpressionToken.Variable)
             .Select(t => (SeqExpression)new SeqVariableExpression(t.ToStringValue()));
 
+    /// <summary>
+    /// An argument may be <c>*</c>, as in <c>count(*)</c>.
+    /// </summary>
     static readonly TokenListParser<SeqExpressionToken, SeqExpression[]> Arguments =
-        Parse.Ref(() => Expr!)
+        TokenExt.EqualTo(SeqExpressionToken.Asterisk).Value((SeqExpression)new SeqWildcardExpression(SeqExpressionWildcard.Every))
+            .Or(Parse.Ref(() => Expr!))
             .ManyDelimitedBy(TokenExt.EqualTo(SeqExpressionToken.Comma))
             .Between(TokenExt.EqualTo(SeqExpressionToken.LParen), TokenExt.EqualTo(SeqExpressionToken.RParen));
 
