@@ -415,7 +415,7 @@ internal static class NativeQueryFormatter
     }
 
 
-    public static string ToNativeStorageObject(StorageSchema schema)
+    public static string ToNativeStorageObject(this StorageSchema schema)
     {
         var storage = schema switch
         {

@@ -30,6 +30,16 @@ public sealed class ScopeMeter
     public Int64Counter CreateInt64Counter([CallerMemberName] string? instrumentPropertyName = null)
         => new(ReadDeclaration(instrumentPropertyName, typeof(Int64Counter), MetricKind.Counter));
 
+    /// <summary>Creates a cumulative counter with one series for each distinct set of attribute values.</summary>
+    public Int64Counter<TAttributes> CreateInt64Counter<TAttributes>([CallerMemberName] string? instrumentPropertyName = null)
+        where TAttributes : IDeclaredMetricAttributes, IEquatable<TAttributes>
+        => new(ReadDeclaration(instrumentPropertyName, typeof(Int64Counter<TAttributes>), MetricKind.Counter, TAttributes.Keys));
+
+    /// <summary>Creates a histogram with one series for each distinct set of attribute values.</summary>
+    public Histogram<TAttributes> CreateHistogram<TAttributes>([CallerMemberName] string? instrumentPropertyName = null)
+        where TAttributes : IDeclaredMetricAttributes, IEquatable<TAttributes>
+        => new(ReadDeclaration(instrumentPropertyName, typeof(Histogram<TAttributes>), MetricKind.Histogram, TAttributes.Keys));
+
     /// <summary>Creates a cumulative counter that also feeds every recorded value into a rate aggregator.</summary>
     public Int64AggregatingCounter CreateInt64AggregatingCounter([CallerMemberName] string? instrumentPropertyName = null)
         => new(ReadDeclaration(instrumentPropertyName, typeof(Int64AggregatingCounter), MetricKind.Counter));
