@@ -26,4 +26,14 @@ public enum EndCondition
     /// or a short-circuit maximum scan threshold.
     /// </summary>
     MaximumScanned,
+
+    /// <summary>
+    /// The scan ran out of time after finding results, so they may be incomplete.
+    /// </summary>
+    TruncatedDueToTimeout,
+
+    /// <summary>
+    /// The scan ran out of time before finding any result.
+    /// </summary>
+    ScannedTooLongWithoutResults,
 }

@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using Newtonsoft.Json;
-using Seq.Engine.Colors;
-using Seq.Engine.Diagnostics.Events;
 using Seq.Engine.Diagnostics.Metrics;
 using Seq.Engine.Events;
 using Seq.Engine.Expressions;
@@ -14,7 +12,6 @@ using Seq.Engine.Expressions.Parser;
 using Seq.Engine.Flat;
 using Seq.Engine.Indexes;
 using Seq.Engine.Indexes.Expressions;
-using Seq.Engine.Maintenance;
 using Seq.Engine.Queries.Ast;
 using Seq.Engine.Queries.Executor;
 using Seq.Engine.Queries.Native;
@@ -24,7 +21,6 @@ using Seq.Engine.Storage;
 using Seq.Engine.Structured;
 using Seq.Engine.Time;
 using Seq.Engine.Variables;
-using Seq.Engine.Variables.Binding;
 using Flare;
 using Serilog;
 using Serilog.Events;
@@ -41,9 +37,9 @@ public class DataStore : IDataStore, IEventStoreDiagnostics
     readonly ValueCache _cache;
 
     // Disable type code validation as variables can take any type
-    static readonly SeqExpression ProjectTimestamp = new SeqPropertyExpression("Timestamp", skipTypeCodeValidation: true);
-    static readonly SeqExpression ProjectArrived = new SeqPropertyExpression("Arrived", skipTypeCodeValidation: true);
-    static readonly SeqExpression ProjectData = new SeqPropertyExpression("Data", skipTypeCodeValidation: true);
+    static readonly SeqExpression ProjectTimestamp = new SeqPropertyExpression("Timestamp", isBuiltIn: true);
+    static readonly SeqExpression ProjectArrived = new SeqPropertyExpression("Arrived", isBuiltIn: true);
+    static readonly SeqExpression ProjectData = new SeqPropertyExpression("Data", isBuiltIn: true);
     private static readonly ProjectionColumn[] DataProjectionColumns = [new ProjectionColumn(ProjectTimestamp), new ProjectionColumn(ProjectArrived), new ProjectionColumn(ProjectData)];
 
     public DataStore(IEventStore eventStore, IClock clock)
@@ -367,10 +363,10 @@ public class DataStore : IDataStore, IEventStoreDiagnostics
 
         if (parts.Length == 0)
         {
-            return SeqExpressionFormatter.Format(new SeqPropertyExpression(metricName));
+            return SeqExpressionFormatter.Format(new SeqPropertyExpression(metricName, isBuiltIn: false));
         }
 
-        SeqExpression accessor = new SeqPropertyExpression(parts[0]);
+        SeqExpression accessor = new SeqPropertyExpression(parts[0], isBuiltIn: false);
 
         for (var i = 1; i < parts.Length; ++i)
         {
@@ -492,16 +488,16 @@ public class DataStore : IDataStore, IEventStoreDiagnostics
         // Encodes to the flat form the native predicate runs on. The prepared predicate is
         // disposed after a single test.
         FlatEvent flat = EventEncoder.Encode(evt);
-        using PreparedPredicate pred = PreparePredicate(filter, schema);
+        using Flare.PreparedPredicate pred = PreparePredicate(filter, schema);
         return Test(pred, flat);
     }
 
-    public bool Test(PreparedPredicate filter, FlatEvent evt)
+    public bool Test(Flare.PreparedPredicate filter, FlatEvent evt)
     {
         return filter.Test(evt.Key, evt.Value);
     }
     
-    public PreparedPredicate PreparePredicate(SeqExpression filter, StorageSchema schema)
+    public Flare.PreparedPredicate PreparePredicate(SeqExpression filter, StorageSchema schema)
     {
         FilterPlan plan = FilterPlanner.Plan(filter, schema);
         string nativeQueryFilter = SeqExpressionNativeQueryFormatter.FormatAsNativeQueryExpression(plan.Expression);

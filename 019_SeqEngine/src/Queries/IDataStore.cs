@@ -35,7 +35,7 @@ namespace Seq.Engine.Queries
 		/// <summary>
 		/// Prepares a filter expression for evaluation against flat events.
 		/// </summary>
-		PreparedPredicate PreparePredicate(SeqExpression filter, StorageSchema schema = StorageSchema.Stream);
+		Flare.PreparedPredicate PreparePredicate(SeqExpression filter, StorageSchema schema = StorageSchema.Stream);
 
 		/// <summary>
 		/// Evaluate a structured event against a filter expression (for example a rule expression).
@@ -45,7 +45,7 @@ namespace Seq.Engine.Queries
 		/// <summary>
 		/// Evaluate a flat event against a prepared filter (for example a rule expression).
 		/// </summary>
-		bool Test(PreparedPredicate filter, FlatEvent evt);
+		bool Test(Flare.PreparedPredicate filter, FlatEvent evt);
 
 		/// <summary>
 		/// Supply at most one of startFrom or startAfter; shortCircuitAfter, when set, caps the

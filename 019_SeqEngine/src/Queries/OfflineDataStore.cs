@@ -68,7 +68,7 @@ public sealed class OfflineDataStore : IDisposable, IDataStore
 		_inner.Query(query, bounds, filter, indexExpression, queryVariables, allowExplain, cancel);
 
 	/// <inheritdoc/>
-	public PreparedPredicate PreparePredicate(SeqExpression filter, StorageSchema schema) =>
+	public Flare.PreparedPredicate PreparePredicate(SeqExpression filter, StorageSchema schema) =>
 		_inner.PreparePredicate(filter, schema);
 
 	/// <inheritdoc/>
@@ -76,7 +76,7 @@ public sealed class OfflineDataStore : IDisposable, IDataStore
 		_inner.Test(filter, evt, schema);
 
 	/// <inheritdoc/>
-	public bool Test(PreparedPredicate filter, FlatEvent evt) => _inner.Test(filter, evt);
+	public bool Test(Flare.PreparedPredicate filter, FlatEvent evt) => _inner.Test(filter, evt);
 
 	/// <inheritdoc/>
 	public SearchResult Search(

@@ -24,7 +24,7 @@ public static class FlareConvert {
     public static DateTime TimestampFromTicks(long ticks) => new(ticks, DateTimeKind.Utc);
     public static DateTime TimestampFromKey(Key key) => TimestampFromTicks((long)key.Big);
 
-    public static (Bound, Bound) ToKeyBounds(DateTimeRangeBounds dateTimeRangeBounds, TraversalDirection direction,
+    public static (Bound, Bound) ToKeyBounds(this DateTimeRangeBounds dateTimeRangeBounds, TraversalDirection direction = TraversalDirection.Forward,
         Key? startFromKey = null, Key? startAfterKey = null) {
         
         if (startAfterKey.HasValue && startFromKey.HasValue) {

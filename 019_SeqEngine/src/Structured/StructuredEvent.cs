@@ -33,6 +33,13 @@ public class StructuredEvent {
     readonly string? _spanId;
     readonly string? _spanKind;
 
+    /// <summary>
+    /// An event holding only its key, as a progress marker for a position reached in a scan.
+    /// </summary>
+    public StructuredEvent(DateTime utcTimestamp, ulong arrivalOrder)
+        : this(utcTimestamp, arrivalOrder, null, null, null, null, null, SchematicProperties.Empty, [], null, null, null, null, null, null, null, null, null) {
+    }
+
     public StructuredEvent(
         DateTime utcTimestamp, ulong arrivalOrder,
         uint? eventType, string? level, string? exception, string? message,

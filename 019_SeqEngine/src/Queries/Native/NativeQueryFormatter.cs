@@ -296,7 +296,7 @@ internal static class NativeQueryFormatter
     }
 
 
-    public static string ToNql(Projection plan, DateTime? fixedNow)
+    public static string ToNql(Projection plan, DateTime? fixedNow = null)
     {
         fixedNow ??= DateTime.UtcNow;
 

@@ -1,4 +1,3 @@
-using Seq.Engine.Diagnostics.EventSources.Shared;
 using Seq.Engine.Diagnostics.Metrics;
 
 namespace Seq.Engine.Diagnostics.Metrics.Interop;

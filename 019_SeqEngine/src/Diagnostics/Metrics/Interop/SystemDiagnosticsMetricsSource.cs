@@ -1,5 +1,4 @@
 using System.Diagnostics.Metrics;
-using Seq.Engine.Diagnostics.Internal;
 
 namespace Seq.Engine.Diagnostics.Metrics.Interop;
 
