@@ -66,7 +66,7 @@ public class NativeStorageMetricsSource : IMetricsSource
                     // updates.
                     if (!_metrics.TryGetValue(name, out var metric))
                     {
-                        metric = new Metric(ScopeName, name, ToMetricKind(kind), description, new StoredInt64MetricValue(value));
+                        metric = new Metric(ScopeName, name, ToMetricKind(kind), description, new StoredInt64MetricValue(value), unit: "");
                     }
                     else
                     {
