@@ -139,7 +139,7 @@ class AlertStateController : ResourceController
             OwnerId = alert.OwnerId,
             NotificationAppInstanceIds = alert.NotificationChannels.Select(n => n.NotificationAppInstanceId).ToList(),
             Activity = AlertsController.MapToAlertActivityPart(observation),
-            NotificationLevel = alert.NotificationLevel
+            NotificationLevel = (Seq.Api.Model.LogEvents.LogEventLevel)alert.NotificationLevel
         };
 
         entity.Links.Add("Self", Qualify("/{id}", new {id = entityId}));

@@ -299,7 +299,7 @@ class AlertsController : EntityResourceController<AlertEntity, Alert>
         entity.TimeGrouping = document.TimeGrouping;
         entity.Select = MapToColumnParts(document.Select).ToList();
         entity.Having = document.Having;
-        entity.NotificationLevel = document.NotificationLevel;
+        entity.NotificationLevel = (Seq.Api.Model.LogEvents.LogEventLevel)document.NotificationLevel;
         entity.NotificationProperties = document.NotificationProperties.Select(p => new EventPropertyPart(p.Name, p.Value)).ToList();
         entity.NotificationChannels = MapToNotificationChannelParts(document.NotificationChannels).ToList();
 
@@ -352,7 +352,7 @@ class AlertsController : EntityResourceController<AlertEntity, Alert>
                 {
                     DetectedAt = o.DetectedAt,
                     DetectedOverRange = new DateTimeRangePart(o.DetectedOverRange.Start, o.DetectedOverRange.End),
-                    NotificationLevel = o.NotificationLevel,
+                    NotificationLevel = (Seq.Api.Model.LogEvents.LogEventLevel)o.NotificationLevel,
                     Notifications = o.Notifications.Select(n => new AlertNotificationPart
                     {
                         HistoricalAppInstanceId = n.UnsafeAssociatedAppInstanceId,
@@ -484,7 +484,7 @@ class AlertsController : EntityResourceController<AlertEntity, Alert>
             document.Select.Add(col);
         document.Having = Normalize(entity.Having)!;
         document.SuppressionTime = entity.SuppressionTime;
-        document.NotificationLevel = entity.NotificationLevel;
+        document.NotificationLevel = (Serilog.Events.LogEventLevel)entity.NotificationLevel;
 
         document.NotificationProperties.Clear();
         foreach (var eventProperty in entity.NotificationProperties ?? Enumerable.Empty<EventPropertyPart>())

@@ -205,7 +205,7 @@ namespace Seq.Web.Api
                     var queryPart = new Seq.Api.Model.Dashboarding.ChartQueryPart
                     {
                         Id = query.Id,
-                        DataSource = query.DataSource,
+                        DataSource = (Seq.Api.Model.Shared.DataSource)query.DataSource,
                         Joins = query.Joins.Select(join => new Seq.Api.Model.Shared.JoinPart
                         {
                             Kind = Seq.Api.Model.Shared.JoinKind.Left,
@@ -228,13 +228,13 @@ namespace Seq.Web.Api
                     // display-style object comes from the part itself rather than from the
                     // initializer.
                     chartPart.Queries.Add(queryPart);
-                    queryPart.DisplayStyle.Type = query.DisplayStyle.Type;
+                    queryPart.DisplayStyle.Type = (Seq.Api.Model.Dashboarding.MeasurementDisplayType)query.DisplayStyle.Type;
                     queryPart.DisplayStyle.LineFillToZeroY = query.DisplayStyle.LineFillToZeroY;
                     queryPart.DisplayStyle.LineShowMarkers = query.DisplayStyle.LineShowMarkers;
                     queryPart.DisplayStyle.BarOverlaySum = query.DisplayStyle.BarOverlaySum;
                     queryPart.DisplayStyle.SuppressLegend = query.DisplayStyle.SuppressLegend;
                     queryPart.DisplayStyle.UseLogarithmicScale = query.DisplayStyle.UseLogarithmicScale;
-                    queryPart.DisplayStyle.Palette = query.DisplayStyle.Palette;
+                    queryPart.DisplayStyle.Palette = (Seq.Api.Model.Dashboarding.MeasurementDisplayPalette)query.DisplayStyle.Palette;
                 }
             }
 
@@ -368,7 +368,7 @@ namespace Seq.Web.Api
                     RequireId<Data.Dashboarding.ChartQuery>(queryDocument.Id);
                     chartDocument.Queries.Add(queryDocument);
 
-                    queryDocument.DataSource = query.DataSource;
+                    queryDocument.DataSource = (Seq.Data.Shared.DataSource)query.DataSource;
                     queryDocument.Joins = query.Joins
                         .Select(join =>
                         {
@@ -418,13 +418,13 @@ namespace Seq.Web.Api
                     // before its fields are copied.
                     query.DisplayStyle ??= new Seq.Api.Model.Dashboarding.MeasurementDisplayStylePart();
 
-                    queryDocument.DisplayStyle.Type = query.DisplayStyle.Type;
+                    queryDocument.DisplayStyle.Type = (Seq.Data.Dashboarding.MeasurementDisplayType)query.DisplayStyle.Type;
                     queryDocument.DisplayStyle.LineFillToZeroY = query.DisplayStyle.LineFillToZeroY;
                     queryDocument.DisplayStyle.LineShowMarkers = query.DisplayStyle.LineShowMarkers;
                     queryDocument.DisplayStyle.BarOverlaySum = query.DisplayStyle.BarOverlaySum;
                     queryDocument.DisplayStyle.SuppressLegend = query.DisplayStyle.SuppressLegend;
                     queryDocument.DisplayStyle.UseLogarithmicScale = query.DisplayStyle.UseLogarithmicScale;
-                    queryDocument.DisplayStyle.Palette = query.DisplayStyle.Palette;
+                    queryDocument.DisplayStyle.Palette = (Seq.Data.Dashboarding.MeasurementDisplayPalette)query.DisplayStyle.Palette;
 
                     if (queryDocument.SignalExpression != null)
                     {

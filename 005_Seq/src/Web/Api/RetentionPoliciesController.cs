@@ -91,7 +91,7 @@ namespace Seq.Web.Api
             var entity = base.ToEntity(document);
             entity.RetentionTime = document.RetentionTime;
             entity.RemovedSignalExpression = SignalsController.MapToSignalExpressionPartOrNull(document.RemovedSignalExpression);
-            entity.DataSource = document.DataSource;
+            entity.DataSource = (Seq.Api.Model.Shared.DataSource)document.DataSource;
             return entity;
         }
 
@@ -131,7 +131,7 @@ namespace Seq.Web.Api
             
             document.RemovedSignalExpression = removedSignalExpression;
             document.RetentionTime = entity.RetentionTime;
-            document.DataSource = entity.DataSource;
+            document.DataSource = (Seq.Data.Shared.DataSource)entity.DataSource;
         }
 
         protected override RetentionPolicy ToNewDocument(RetentionPolicyEntity entity)

@@ -190,7 +190,7 @@ class SignalsController : EntityResourceController<SignalEntity, Signal>
         if (string.IsNullOrWhiteSpace(entity.Title))
             throw new BadRequestException("A title must be supplied for the signal.", HttpStatusCode.BadRequest);
         
-        if (entity.Grouping == SignalGrouping.Explicit &&
+        if (entity.Grouping == Seq.Api.Model.Signals.SignalGrouping.Explicit &&
             string.IsNullOrWhiteSpace(entity.ExplicitGroupName))
             throw new BadRequestException("A non-empty group name must be supplied in order to use explicit signal grouping.", HttpStatusCode.BadRequest);
         
@@ -208,7 +208,7 @@ class SignalsController : EntityResourceController<SignalEntity, Signal>
         document.Title = Normalize(entity.Title)!;
         document.Description = Normalize(entity.Description);
         document.IsProtected = entity.IsProtected;
-        document.Grouping = entity.Grouping;
+        document.Grouping = (Seq.Data.Signals.SignalGrouping)entity.Grouping;
         document.ExplicitGroupName = Normalize(entity.ExplicitGroupName);
         document.UpdateFilters((entity.Filters ?? new List<DescriptiveFilterPart>()).Select(f => f.ToDocument()));
         // Suppressing indexing drops the index id; clearing the flag assigns a fresh Guid. An
@@ -254,7 +254,7 @@ class SignalsController : EntityResourceController<SignalEntity, Signal>
         entity.OwnerId = document.OwnerId;
         entity.IsIndexSuppressed = document.IndexId == null;
         entity.Description = document.Description;
-        entity.Grouping = document.Grouping;
+        entity.Grouping = (Seq.Api.Model.Signals.SignalGrouping)document.Grouping;
         entity.ExplicitGroupName = document.ExplicitGroupName;
         // With partial set, filters and columns are left out, keeping listings small.
         if (!DefaultedBoolQuery("partial"))

@@ -5,7 +5,6 @@ using Seq.Api.Model.Updates;
 using Seq.Web.Security;
 using Seq.Data.Security;
 using Seq.Data.Updates;
-using Seq.Web.Resources;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Seq.Web.Api

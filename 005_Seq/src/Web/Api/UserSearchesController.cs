@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Seq.Features.History;
 using Seq.Web.Security;
-using Demand=Seq.Web.Security.DemandAttribute;
 using Seq.Api.Model;
 using Seq.Api.Model.Users;
 using Seq.Data.Security;

@@ -17,7 +17,6 @@ using Seq.Features.Audit;
 using Seq.Web.Api.Security;
 using Seq.Web.Api.Shared;
 using Seq.Web.Security;
-using Demand=Seq.Web.Security.DemandAttribute;
 
 namespace Seq.Web.Api
 {

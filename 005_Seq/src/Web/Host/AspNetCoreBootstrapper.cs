@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Seq.Cli.Features;
 using Seq.Config;
 using Seq.Features.Telemetry;
-using Seq.Web.Health;
 using Serilog;
 
 namespace Seq.Web.Host;

@@ -137,7 +137,7 @@ static class MappingExtensions
         var part = new DimensionFilterPart
         {
             Accessor = document.Accessor,
-            Operator = document.Operator!,
+            Operator = (DimensionFilterOperator)document.Operator!,
             Value = document.Value!,
         };
         return part;
@@ -148,7 +148,7 @@ static class MappingExtensions
         var document = new Data.Metrics.DimensionFilter
         {
             Accessor = ValidateStrictExpression(apiType.Accessor, "accessor") ?? throw new BadRequestException("An accessor is required.", HttpStatusCode.BadRequest),
-            Operator = apiType.Operator,
+            Operator = (Data.Metrics.DimensionFilterOperator)apiType.Operator,
             Value = apiType.Value!,
         };
 
