@@ -75,7 +75,6 @@ using Seq.Web.Host;
 using Seq.Web.Scim;
 using Seq.Web.Security;
 using Seq.Web.UI;
-using Module = Autofac.Module;
 
 namespace Seq;
 

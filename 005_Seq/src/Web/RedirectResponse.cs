@@ -15,7 +15,7 @@ namespace Seq.Web
         /// The OK passed to the base is replaced when the result runs, with 301 for a permanent
         /// redirect and 302 otherwise.
         /// </summary>
-        public RedirectResponse(string redirectTo, bool permanent) : base(HttpStatusCode.OK)
+        public RedirectResponse(string redirectTo, bool permanent = false) : base(HttpStatusCode.OK)
         {
             _redirectTo = redirectTo;
             _permanent = permanent;

@@ -64,7 +64,7 @@ public static class VersionedDocument
 
         var storedVersion = ReadVersion(storedJson);
         if (storedVersion != versioned.Version)
-            throw new InvalidOperationException($"The document `{document.Id}` is at version {storedVersion}, but version {versioned.Version} was given; it has been changed since it was loaded.");
+            throw new DocumentConflictException($"The document `{document.Id}` is at version {storedVersion}, but version {versioned.Version} was given; it has been changed since it was loaded.");
     }
 
     /// <summary>

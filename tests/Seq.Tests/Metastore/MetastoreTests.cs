@@ -100,8 +100,8 @@ public class MetastoreTests : IDisposable
         Assert.Equal(2, current.Version);
 
         stale.Name = "c";
-        Assert.Throws<InvalidOperationException>(() => session.Store(stale));
-        Assert.Throws<InvalidOperationException>(() => session.Remove(stale));
+        Assert.Throws<DocumentConflictException>(() => session.Store(stale));
+        Assert.Throws<DocumentConflictException>(() => session.Remove(stale));
         Assert.Equal("b", session.Load<Account>("account-1")!.Name);
 
         Assert.True(session.Remove(current));
@@ -145,7 +145,7 @@ public class MetastoreTests : IDisposable
             session.Store(new Account { Id = "account-1", Name = "a" });
             var stale = session.Load<Account>("account-1")!;
             session.Store(session.Load<Account>("account-1")!);
-            Assert.Throws<InvalidOperationException>(() => session.Store(stale));
+            Assert.Throws<DocumentConflictException>(() => session.Store(stale));
             Assert.True(session.Remove<Note>("note-1"));
             session.Store(new Note { Id = "note-2", Text = "kept" });
             Assert.Equal(["kept"], session.LoadAll<Note>().Select(n => n.Text!));

@@ -4,7 +4,7 @@ namespace Seq.Util.Web;
 
 static class JavaScriptSyntax
 {
-    public static string EncodeUntrustedJavaScriptString(string s)
+    public static string EncodeUntrustedJavaScriptString(this string s)
     {
         var sb = new StringBuilder();
 

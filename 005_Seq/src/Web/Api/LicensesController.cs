@@ -1,5 +1,6 @@
 using System.Net;
 using Microsoft.AspNetCore.Mvc;
+using Seq.Api.Model;
 using Seq.Api.Model.License;
 using Seq.Data.License;
 using Seq.Data.Security;

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Seq.Api.Model;
 using Microsoft.AspNetCore.RateLimiting;
 using Seq.Api.Model.Metrics;
 using Seq.Data.Security;

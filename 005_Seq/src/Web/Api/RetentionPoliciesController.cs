@@ -8,6 +8,7 @@ using Seq.Api.Model.Shared;
 using Seq.Data;
 using Seq.Data.Retention;
 using Seq.Data.Security;
+using Seq.Web.Security;
 using Seq.Data.Signals;
 using Seq.Features.Audit;
 using HttpStatusCode = System.Net.HttpStatusCode;

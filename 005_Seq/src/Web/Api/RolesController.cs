@@ -5,6 +5,7 @@ using Seq.Api.Model;
 using Seq.Api.Model.Security;
 using Seq.Data.Security;
 using Permission = Seq.Data.Security.Permission;
+using Seq.Web.Security;
 using Seq.Web.Api.Shared;
 
 namespace Seq.Web.Api

@@ -8,6 +8,7 @@ using Seq.Api.Model.Root;
 using Seq.Data;
 using Seq.Data.Queries;
 using Seq.Data.Security;
+using Seq.Web.Security;
 using Seq.Features.Flags;
 using Seq.Web.Host;
 using HttpStatusCode = System.Net.HttpStatusCode;

@@ -1,4 +1,5 @@
 using System.Net;
+using Microsoft.AspNetCore.Http;
 using Serilog.Context;
 using Seq.Features.Audit;
 

@@ -1,5 +1,7 @@
 using System.Globalization;
 using System.Net;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Seq.Cluster.ApiProxy;
 using Serilog;
 using Yarp.ReverseProxy.Forwarder;

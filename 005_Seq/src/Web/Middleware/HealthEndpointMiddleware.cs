@@ -1,4 +1,5 @@
 using System.Net;
+using Microsoft.AspNetCore.Http;
 using System.Text;
 using Seq.Cluster.ApiProxy;
 using Seq.Cluster.Membership;

@@ -1,3 +1,5 @@
+using Seq.Engine.Diagnostics.Counters;
+
 namespace Seq.Web.RateLimiting;
 
 static class RateLimitedEndpoints
@@ -7,4 +9,13 @@ static class RateLimitedEndpoints
     /// </summary>
     public const string IngestPolicyName = "Ingest";
     public const string QueryPolicyName = "Query";
+
+    /// <summary>
+    /// The permits currently held under each policy.
+    /// </summary>
+    public static IReadOnlyDictionary<string, UpDownCounter> ActiveRequests { get; } = new Dictionary<string, UpDownCounter>
+    {
+        [IngestPolicyName] = new(),
+        [QueryPolicyName] = new()
+    };
 }

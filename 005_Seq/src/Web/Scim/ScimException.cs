@@ -19,6 +19,11 @@ class ScimException : Exception
         ScimType = scimType;
     }
 
+    public ScimException(HttpStatusCode statusCode, string detail)
+        : this(statusCode, null, detail)
+    {
+    }
+
     public HttpStatusCode StatusCode { get; }
 
     public string? ScimType { get; }

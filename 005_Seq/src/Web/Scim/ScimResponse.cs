@@ -19,6 +19,7 @@ static class ScimResponse
     {
         var errorResource = new ScimErrorResource
         {
+            Schemas = [ScimConstants.ErrorSchemaId],
             Status = ((int)statusCode).ToString(CultureInfo.InvariantCulture),
             ScimType = scimType,
             Detail = detail
