@@ -1,3 +1,4 @@
+using StructuredEvent = Seq.Engine.Structured.StructuredEvent;
 using Seq.Engine.Events;
 using Seq.Engine.MemoryEncoding;
 using Serilog.Parsing;
