@@ -1,7 +1,7 @@
 using Serilog.Events;
-using Seq.Server.Features.Diagnostics;
-using Seq.Server.Features.Diagnostics.IngestionLog;
-using Seq.Server.Web;
+using Seq.Diagnostics.Ingestion;
+using static Seq.Diagnostics.Ingestion.IngestionLog;
+using Seq.Web;
 using System;
 using System.Collections.Generic;
 using System.IO;
