@@ -2,11 +2,117 @@ using System;
 using System.Globalization;
 using Seq.Storage.Util.Parsing;
 using Superpower;
+using Superpower.Display;
 using Superpower.Model;
 using Superpower.Parsers;
 
 namespace Seq.Storage.Queries.Tokenization
 {
+    /// <summary>
+    /// Superpower shows the Token attributes in parse errors: Example as the literal text, Category
+    /// as the kind of token.
+    /// </summary>
+    enum SqlToken
+    {
+        None,
+        Unsupported,
+        Identifier,
+        [Token(Category = "built-in identifier")]
+        BuiltInIdentifier,
+        [Token(Category = "string")]
+        String,
+        [Token(Category = "regular expression")]
+        RegularExpression,
+        [Token(Category = "number")]
+        Number,
+        [Token(Category = "hexadecimal number")]
+        HexNumber,
+        [Token(Category = "duration")]
+        Duration,
+        [Token(Example = ",")]
+        Comma,
+        [Token(Example = ".")]
+        Period,
+        [Token(Example = "(")]
+        LParen,
+        [Token(Example = ")")]
+        RParen,
+        [Token(Example = "[")]
+        LBracket,
+        [Token(Example = "]")]
+        RBracket,
+        [Token(Example = "?")]
+        QuestionMark,
+        [Token(Category = "operator", Example = "+")]
+        Plus,
+        [Token(Category = "operator", Example = "-")]
+        Minus,
+        [Token(Category = "operator", Example = "*")]
+        Asterisk,
+        [Token(Category = "operator", Example = "/")]
+        ForwardSlash,
+        [Token(Category = "operator", Example = "%")]
+        Percent,
+        [Token(Category = "operator", Example = "^")]
+        Caret,
+        [Token(Category = "operator", Example = "<")]
+        LessThan,
+        [Token(Category = "operator", Example = "<=")]
+        LessThanOrEqual,
+        [Token(Category = "operator", Example = ">")]
+        GreaterThan,
+        [Token(Category = "operator", Example = ">=")]
+        GreaterThanOrEqual,
+        [Token(Category = "operator", Example = "=")]
+        Equal,
+        [Token(Category = "operator", Example = "<>")]
+        NotEqual,
+        [Token(Category = "keyword", Example = "and")]
+        And,
+        [Token(Category = "keyword", Example = "as")]
+        As,
+        [Token(Category = "keyword", Example = "asc")]
+        Asc,
+        [Token(Category = "keyword", Example = "by")]
+        By,
+        [Token(Category = "keyword", Example = "desc")]
+        Desc,
+        [Token(Category = "keyword", Example = "false")]
+        False,
+        [Token(Category = "keyword", Example = "for")]
+        For,
+        [Token(Category = "keyword", Example = "from")]
+        From,
+        [Token(Category = "keyword", Example = "group")]
+        Group,
+        [Token(Category = "keyword", Example = "having")]
+        Having,
+        [Token(Category = "keyword", Example = "in")]
+        In,
+        [Token(Category = "keyword", Example = "is")]
+        Is,
+        [Token(Category = "keyword", Example = "like")]
+        Like,
+        [Token(Category = "keyword", Example = "limit")]
+        Limit,
+        [Token(Category = "keyword", Example = "not")]
+        Not,
+        [Token(Category = "keyword", Example = "null")]
+        Null,
+        [Token(Category = "keyword", Example = "or")]
+        Or,
+        [Token(Category = "keyword", Example = "order")]
+        Order,
+        [Token(Category = "keyword", Example = "refresh")]
+        Refresh,
+        [Token(Category = "keyword", Example = "select")]
+        Select,
+        [Token(Category = "keyword", Example = "true")]
+        True,
+        [Token(Category = "keyword", Example = "where")]
+        Where
+    }
+
     struct SqlKeyword
     {
         public string Text { get; }

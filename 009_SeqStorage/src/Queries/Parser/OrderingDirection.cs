@@ -1,0 +1,8 @@
+namespace Seq.Storage.Queries.Parser
+{
+    enum OrderingDirection
+    {
+        Ascending,
+        Descending
+    }
+}

@@ -1,0 +1,14 @@
+namespace Seq.Storage.Queries.Parser
+{
+    enum TimeUnit
+    {
+        Unspecified,
+        Nanosecond,
+        Microsecond,
+        Millisecond,
+        Second,
+        Minute,
+        Hour,
+        Day
+    }
+}
