@@ -70,7 +70,7 @@ namespace Seq.Storage.Counters
 
                 if (distance <= -_buckets.Length)
                 {
-                    Serilog.Log.Error("A clock change of {Distance} sec. has invalidated a rate counter; metrics will be inflated until the counter stabilizes", distance);
+                    global::Serilog.Log.Error("A clock change of {Distance} sec. has invalidated a rate counter; metrics will be inflated until the counter stabilizes", distance);
                     // When the clock is 60 or more seconds behind, the count goes into the current
                     // bucket and nothing is cleared.
                     return _currentBucket; // no slide flag

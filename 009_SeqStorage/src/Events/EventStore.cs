@@ -27,7 +27,7 @@ namespace Seq.Storage.Events
         readonly ILogger _log;
         readonly SegmentCache _cache;
         readonly ExtentMap _extents;
-        SharedAssets _shared;
+        StorageEventSharedAssets _shared;
         /// <summary>
         /// Highest arrival order handed out so far. It is only advanced through Interlocked so
         /// concurrent adds get distinct values.
@@ -43,7 +43,7 @@ namespace Seq.Storage.Events
             _log = Log.ForContext<EventStore>();
             _extents = new ExtentMap(extentsPath);
             _cache = new SegmentCache(_extents, workerPool, memoryThresholds);
-            _shared = new SharedAssets();
+            _shared = new StorageEventSharedAssets();
 
             _log.Information("Opening event store at {ExtentsPath}", extentsPath);
 
@@ -80,7 +80,7 @@ namespace Seq.Storage.Events
             var shared = _shared;
             // Only the caller whose CompareExchange succeeds swaps in a fresh cache and logs.
             // Racing callers see a different value and carry on.
-            if (shared.IsAtCapacity && Interlocked.CompareExchange(ref _shared, new SharedAssets(), shared) == shared)
+            if (shared.IsAtCapacity && Interlocked.CompareExchange(ref _shared, new StorageEventSharedAssets(), shared) == shared)
             {
                 Log.Information("Shared asset cache reached capacity and was flushed");
             }

@@ -10,7 +10,7 @@ namespace Seq.Storage.Filters
     using Seq.Storage.Filters.Expressions;
     using Seq.Storage.Events;
     using Seq.Storage.Structured;
-    using Serilog;
+    using global::Serilog;
     /// <summary>
     /// Turns a parsed filter into an executable plan: the rewritten expression, its compiled form,
     /// an optional event-type prefilter, an optional exact Id and optional time-range bounds.

@@ -7,7 +7,7 @@ namespace Seq.Storage.Filters
     using Seq.Storage.Filters.RegularExpressions;
     using Seq.Storage.Queries.Parser;
     using Seq.Storage.Util.Parsing;
-    using Serilog;
+    using global::Serilog;
     using Sprache;
 
     /// <summary>

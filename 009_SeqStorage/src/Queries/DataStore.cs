@@ -30,7 +30,7 @@ namespace Seq.Storage.Queries
         readonly SharedCounters _sharedCounters;
         readonly IClock _clock;
         readonly FilterCache _filterCache = new FilterCache();
-        readonly ILogger _log = Serilog.Log.ForContext<DataStore>();
+        readonly ILogger _log = global::Serilog.Log.ForContext<DataStore>();
 
         public DataStore(IEventStore storage, IClock clock, SharedCounters sharedCounters)
         {

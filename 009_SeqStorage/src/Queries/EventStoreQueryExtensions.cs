@@ -13,7 +13,7 @@ namespace Seq.Storage.Queries
 {
     public static class EventStoreQueryExtensions
     {
-        static readonly ILogger Log = Serilog.Log.ForContext(typeof(EventStoreQueryExtensions));
+        static readonly ILogger Log = global::Serilog.Log.ForContext(typeof(EventStoreQueryExtensions));
 
         public static QueryResult Query(
             this IEventStore store,
@@ -44,7 +44,7 @@ namespace Seq.Storage.Queries
                 return new QueryResult(parseErrors, null);
 
             // Without a token the query cannot be cancelled.
-            var result = QueryExecutor.Execute(plan, store, rangeStartUtc, rangeEndUtc, cancel ?? CancellationToken.None);
+            var result = QueryExecutor.Execute(plan, store, rangeStartUtc, rangeEndUtc, cancel ?? CancellationToken.None, DateTime.UtcNow);
             if (result.HasErrors)
                 return result;
 

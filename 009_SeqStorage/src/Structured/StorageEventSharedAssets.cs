@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using Seq.Schemata;
+using Seq.MemoryEncoding;
 using Seq.Storage.Util.Bloom;
 
 namespace Seq.Storage.Structured

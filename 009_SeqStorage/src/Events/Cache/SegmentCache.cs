@@ -102,9 +102,9 @@ namespace Seq.Storage.Events.Cache
                     if (segment != null)
                     {
                         _log.Information("Memory is underutilized, so warming segment {Segment}", segment);
-                        // Each single warm-up gets a fresh SharedAssets, so deduplication is not
+                        // Each single warm-up gets a fresh StorageEventSharedAssets, so deduplication is not
                         // shared with earlier warm-ups.
-                        WarmUpSegment(segment, cancelRM, new SharedAssets());
+                        WarmUpSegment(segment, cancelRM, new StorageEventSharedAssets());
                     }
                 }
                 else if (_memory.IsOverutilized)
@@ -139,7 +139,7 @@ namespace Seq.Storage.Events.Cache
         }
 
         /// <summary>
-        /// Warms segments newest first until memory reaches capacity. SharedAssets deduplicates
+        /// Warms segments newest first until memory reaches capacity. StorageEventSharedAssets deduplicates
         /// across segments and is replaced once it fills up.
         /// </summary>
         void WarmUpCache(CancellationToken cancelRM)
@@ -148,7 +148,7 @@ namespace Seq.Storage.Events.Cache
             {
                 _log.Information("Cache warm-up is required");
 
-                var shared = new SharedAssets();
+                var shared = new StorageEventSharedAssets();
                 var countWarmedUp = 0;
                 foreach (var segment in Enumerate(TraversalDirection.Backward))
                 {
@@ -164,7 +164,7 @@ namespace Seq.Storage.Events.Cache
                     if (shared.IsAtCapacity)
                     {
                         _log.Information("Deduplication buffer renewed on reaching {@Shared}", shared);
-                        shared = new SharedAssets();
+                        shared = new StorageEventSharedAssets();
                     }
 
                     WarmUpSegment(segment, cancelRM, shared);
@@ -177,7 +177,7 @@ namespace Seq.Storage.Events.Cache
             }
         }
 
-        void WarmUpSegment(Segment seg, CancellationToken cancelRM, SharedAssets shared)
+        void WarmUpSegment(Segment seg, CancellationToken cancelRM, StorageEventSharedAssets shared)
         {
             _log.Debug("Warming up segment {Segment}", seg);
 

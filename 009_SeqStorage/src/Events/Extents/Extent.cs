@@ -4,7 +4,7 @@ namespace Seq.Storage.Events.Extents
     using System.IO;
     using System.Linq;
     using System.Threading;
-    using Serilog;
+    using global::Serilog;
     using Seq.Storage.Isam;
     using Seq.Storage.Isam.Migration;
     using Seq.Util;

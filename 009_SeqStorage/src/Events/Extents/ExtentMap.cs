@@ -4,7 +4,7 @@ namespace Seq.Storage.Events.Extents
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
-    using Serilog;
+    using global::Serilog;
     using Seq.Storage.Structured;
     using Seq.Util;
 

@@ -5,7 +5,7 @@ namespace Seq.Storage.Events.Extents
     using System.Globalization;
     using System.IO;
     using System.Linq;
-    using Serilog;
+    using global::Serilog;
 
     /// <summary>
     /// Each extent lives in a folder named start_end in yyyy-MM-dd format, and that folder holds

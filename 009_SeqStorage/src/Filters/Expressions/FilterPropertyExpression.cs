@@ -9,7 +9,7 @@ namespace Seq.Storage.Filters.Expressions
         readonly bool _isBuiltIn;
         readonly bool _requiresEscape;
 
-        public FilterPropertyExpression(string propertyName, bool isBuiltIn)
+        public FilterPropertyExpression(string propertyName, bool isBuiltIn = false)
         {
             if (propertyName == null)
                 throw new ArgumentNullException(nameof(propertyName));

@@ -1,4 +1,3 @@
-using Seq.Storage.Filters.Analysis.Transformation;
 using Seq.Storage.Filters.Expressions;
 using System;
 using System.Text.RegularExpressions;

@@ -1,0 +1,9 @@
+using Seq.Storage.Structured;
+
+namespace Seq.Storage.Events
+{
+    public interface IStructuredEventFilter
+    {
+        bool Includes(StructuredEvent evt);
+    }
+}

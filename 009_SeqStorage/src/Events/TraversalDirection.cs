@@ -1,0 +1,8 @@
+namespace Seq.Storage.Events
+{
+    public enum TraversalDirection
+    {
+        Forward,
+        Backward
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Seq.Storage.Util.Time
+{
+    public interface IClock
+    {
+        DateTime UtcNow { get; }
+    }
+}
