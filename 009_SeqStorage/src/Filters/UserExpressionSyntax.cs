@@ -119,7 +119,7 @@ namespace Seq.Storage.Filters
                 throw new ArgumentException("Expression is required");
 
             var parsed = FilterExpressionParser.ParseExact(expression);
-            return parsed.FormatAsSqlExpression();
+            return FilterExpressionSqlFormatter.FormatAsSqlExpression(parsed);
         }
 
         public static bool IsValidSqlExpression(string expression)

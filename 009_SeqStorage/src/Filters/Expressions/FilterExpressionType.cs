@@ -15,15 +15,15 @@ namespace Seq.Storage.Filters.Expressions
     }
 
     /// <summary>
-    /// Simple is "text" as typed, Sensitive is @"text"; analysis turns them into Insensitive and
-    /// Exact.
+    /// "text" is matched without regard to case and @"text" exactly; the second names of each are
+    /// those the analysis uses.
     /// </summary>
     enum FilterTextMatching
     {
-        Simple,
-        Sensitive,
-        Exact,
         Insensitive,
+        Simple = Insensitive,
+        Exact,
+        Sensitive = Exact,
         RegularExpression,
         RegularExpressionInsensitive
     }
