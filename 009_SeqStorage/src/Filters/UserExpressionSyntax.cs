@@ -7,7 +7,7 @@ namespace Seq.Storage.Filters
     using Seq.Storage.Filters.RegularExpressions;
     using Seq.Storage.Queries.Parser;
     using Seq.Storage.Util.Parsing;
-    using Serilog;
+    using global::Serilog;
     using Sprache;
 
     /// <summary>
@@ -119,7 +119,7 @@ namespace Seq.Storage.Filters
                 throw new ArgumentException("Expression is required");
 
             var parsed = FilterExpressionParser.ParseExact(expression);
-            return parsed.FormatAsSqlExpression();
+            return FilterExpressionSqlFormatter.FormatAsSqlExpression(parsed);
         }
 
         public static bool IsValidSqlExpression(string expression)
