@@ -16,6 +16,7 @@ public struct Key: IEquatable<Key>, IComparable<Key> {
     /// AsGuid reverses this exactly.
     /// </summary>
     public unsafe Key(System.Guid key) { UInt64* attr = (UInt64*)&key; _big = *attr; _little = *(attr + 1); }
+    public static implicit operator Key(System.Guid key) { return new Key(key); }
     
     public UInt64 Big { get { return _big; } }
     public UInt64 Little { get { return _little; } }

@@ -33,6 +33,11 @@ public static class DocumentSerializer
         return JsonConvert.DeserializeObject<TDocument>(json, Settings)!;
     }
 
+    public static TDocument Deserialize<TDocument>(JsonReader reader)
+    {
+        return JsonSerializer.Create(Settings).Deserialize<TDocument>(reader)!;
+    }
+
     public static TDocument Clone<TDocument>(TDocument document) where TDocument : class
     {
         return Deserialize<TDocument>(UnsafeSerialize(document));

@@ -141,7 +141,7 @@ public class Alert : Document, ISharableDocument, IVersionedDocument
     public Guid IndexId { get; set; }
 
     [JsonIgnore]
-    public bool RequiresIndex => !string.IsNullOrWhiteSpace(Where) && DataSource == DataSource.Private && IndexId != Guid.Empty;
+    public bool RequiresIndex => !string.IsNullOrWhiteSpace(Where) && DataSource == DataSource.Stream && IndexId != Guid.Empty;
 
     public void UpdateWhereClause(string where)
     {

@@ -42,6 +42,8 @@ public class AppInstance : Document
     /// </summary>
     public SignalExpression StreamedSignalExpression { get; set; }
 
+    public string? BookmarkId { get; set; }
+
     public Dictionary<string, string> Settings { get; set; }
 
     /// <remarks>

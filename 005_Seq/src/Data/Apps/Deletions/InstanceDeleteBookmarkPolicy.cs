@@ -8,11 +8,11 @@ internal class InstanceDeleteBookmarkPolicy(DocumentSession store) : IDeletionPo
 {
     readonly DocumentSession _store = store;
 
-    public bool CanDelete(AppInstance document, out string reason, out Action doIt)
+    public bool CanDelete(AppInstance document, DeletionPlan plan, out string? reason)
     {
         reason = null;
-        // The bookmark is removed only when the caller runs doIt.
-        doIt = () => _store.Remove<Bookmark>(document.BookmarkId);
+        // The bookmark is removed only when the plan is applied.
+        plan.ScheduleUpdateUnchecked(() => _store.Remove<Bookmark>(document.BookmarkId!));
 
         // Never blocks the deletion.
         return true;

@@ -1,3 +1,4 @@
+using Seq.Metastore;
 using Seq.Data.Users.Deletions;
 
 namespace Seq.Data.Queries.Deletions;

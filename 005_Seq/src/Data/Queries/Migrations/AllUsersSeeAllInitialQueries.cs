@@ -1,3 +1,4 @@
+using Seq.Metastore;
 using Seq.Data.Signals.Legacy;
 using Seq.Data.Users;
 using Seq.Metastore.Migration;

@@ -1,3 +1,4 @@
+using Seq.Metastore;
 using System.Diagnostics.CodeAnalysis;
 using Seq.Data.Signals;
 

@@ -1,3 +1,4 @@
+using Seq.Metastore;
 using Seq.Metastore.Migration;
 
 namespace Seq.Data.Security.Migrations;

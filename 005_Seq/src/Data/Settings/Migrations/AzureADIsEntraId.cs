@@ -1,3 +1,4 @@
+using Seq.Metastore;
 using Seq.Data.Shared;
 using Seq.Metastore.Migration;
 

@@ -1,3 +1,4 @@
+using Seq.Metastore;
 using Seq.Data.Security;
 using Seq.Metastore.Migration;
 

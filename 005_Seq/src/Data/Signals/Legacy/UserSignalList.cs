@@ -29,7 +29,7 @@ public class UserSignalList : Document
     /// <summary>
     /// Adding the same id again changes nothing, so the first creator flag is kept.
     /// </summary>
-    public void Add(string signalId, bool isCreator)
+    public void Add(string signalId, bool isCreator = false)
     {
         if (signalId == null) throw new ArgumentNullException(nameof(signalId));
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using Seq.Data.Signals.Legacy;
-using Seq.Engine.Config;
 using Seq.Metastore;
 using Seq.Metastore.Migration;
 using Serilog;

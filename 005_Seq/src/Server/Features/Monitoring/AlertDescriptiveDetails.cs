@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Seq.Server.Data.Signals.Expressions;
+using Seq.Data.Signals.Expressions;
 
 namespace Seq.Server.Features.Monitoring
 {

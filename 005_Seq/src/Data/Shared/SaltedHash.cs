@@ -1,4 +1,4 @@
-namespace Seq.Server.Data.Shared;
+namespace Seq.Data.Shared;
 
 /// <summary>
 /// Both arrays are null until assigned, despite their non-nullable types.

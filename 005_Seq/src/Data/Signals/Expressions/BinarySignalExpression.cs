@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace Seq.Server.Data.Signals.Expressions;
+namespace Seq.Data.Signals.Expressions;
 
 public sealed class BinarySignalExpression : SignalExpression
 {

@@ -1,4 +1,4 @@
-namespace Seq.Server.Data.Shared;
+namespace Seq.Data.Shared;
 
 public class DescriptiveFilter
 {

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace Seq.Server.Data.Signals.Expressions;
+namespace Seq.Data.Signals.Expressions;
 
 /// <summary>
 /// Only reading goes through the converter. CanWrite is false there, so writing uses default

@@ -1,29 +1,29 @@
-namespace Seq.Server.Data.Shared;
+namespace Seq.Data.Shared;
 
-public class GroupingColumn
+public class Column
 {
     string? _value;
 
     [Obsolete("Persistence constructor")]
-    public GroupingColumn()
+    public Column()
     {
     }
 
     /// <summary>
-    /// Only the value is validated. The label and the case flag are stored as given.
+    /// Only the value is checked. The label may be null or empty.
     /// </summary>
-    public GroupingColumn(string value, string label, bool isCaseInsensitive)
+    public Column(string value, string? label)
     {
         if (string.IsNullOrWhiteSpace(value))
             throw new ArgumentException("A value is required.");
 
         _value = value;
         Label = label;
-        IsCaseInsensitive = isCaseInsensitive;
     }
 
     /// <summary>
-    /// The setter rejects blank values too. Only the persistence constructor can leave this null.
+    /// Blank values are rejected, but the persistence constructor leaves this null until it is
+    /// assigned.
     /// </summary>
     public string? Value
     {
@@ -38,5 +38,4 @@ public class GroupingColumn
     }
 
     public string? Label { get; set; }
-    public bool    IsCaseInsensitive { get; set; }
 }

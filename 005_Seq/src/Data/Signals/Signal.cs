@@ -1,9 +1,10 @@
+using Seq.Metastore.Documents;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Seq.Server.Data.Shared;
+using Seq.Data.Shared;
 
-namespace Seq.Server.Data.Signals;
+namespace Seq.Data.Signals;
 
 /// <summary>
 /// A signal whose IndexId changes only when its filter expressions change.
@@ -83,7 +84,12 @@ public class Signal : Document, ISharableDocument, IVersionedDocument, IProtecta
     
     public string? ExplicitGroupName { get; set; }
     
-    public Guid IndexId { get; set; }
+    /// <summary>
+    /// Null when indexing of the signal is suppressed.
+    /// </summary>
+    public Guid? IndexId { get; set; }
+
+    public bool RequiresIndex => Filters is { Count: > 0 } && IndexId is { } indexId && indexId != Guid.Empty;
 
     public string? OwnerId { get; set; }
     

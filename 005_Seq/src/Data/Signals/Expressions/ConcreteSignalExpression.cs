@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 
 using Newtonsoft.Json;
 
-namespace Seq.Server.Data.Signals.Expressions;
+namespace Seq.Data.Signals.Expressions;
 
 public sealed class ConcreteSignalExpression : SignalExpression
 {

@@ -1,29 +1,29 @@
-namespace Seq.Server.Data.Shared;
+namespace Seq.Data.Shared;
 
-public class Column
+public class GroupingColumn
 {
     string? _value;
 
     [Obsolete("Persistence constructor")]
-    public Column()
+    public GroupingColumn()
     {
     }
 
     /// <summary>
-    /// Only the value is checked. The label may be null or empty.
+    /// Only the value is validated. The label and the case flag are stored as given.
     /// </summary>
-    public Column(string value, string label)
+    public GroupingColumn(string value, string? label = null, bool caseInsensitive = false)
     {
         if (string.IsNullOrWhiteSpace(value))
             throw new ArgumentException("A value is required.");
 
         _value = value;
         Label = label;
+        IsCaseInsensitive = caseInsensitive;
     }
 
     /// <summary>
-    /// Blank values are rejected, but the persistence constructor leaves this null until it is
-    /// assigned.
+    /// The setter rejects blank values too. Only the persistence constructor can leave this null.
     /// </summary>
     public string? Value
     {
@@ -38,4 +38,5 @@ public class Column
     }
 
     public string? Label { get; set; }
+    public bool    IsCaseInsensitive { get; set; }
 }

@@ -1,0 +1,131 @@
+using Autofac;
+using Seq.Cli.Features;
+using Seq.Config;
+using Seq.Data.Dashboarding;
+using Seq.Data.Inputs;
+using Seq.Data.Queries;
+using Seq.Data.Security;
+using Seq.Data.Settings;
+using Seq.Data.Signals;
+using Seq.Data.Users;
+using Seq.Engine.Events;
+using Seq.Features.Encryption;
+using Seq.Metastore;
+using Seq.Metastore.Migration;
+using Seq.Metastore.Native;
+
+namespace Seq.Tests.Data;
+
+public class MigrationTests : IDisposable
+{
+    readonly StorageLayout _layout = new(Path.Combine(Path.GetTempPath(), "seq-tests-" + Guid.NewGuid().ToString("n")));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_layout.StorageRootPath))
+            Directory.Delete(_layout.StorageRootPath, true);
+    }
+
+    /// <summary>
+    /// A fresh store holds no events.
+    /// </summary>
+    sealed class EmptyEventStore : IEventStore
+    {
+        public void Add((Seq.Engine.Flat.FlatEvent, Seq.Engine.StorageSchema)[] batch) => throw new NotSupportedException();
+        public Task AddAsync((Seq.Engine.Flat.FlatEvent, Seq.Engine.StorageSchema)[] batch) => throw new NotSupportedException();
+        public IEnumerable<Seq.Engine.Events.QueryRow> Query(Span<byte> query, object?[]? sharedColumnBuffer = null, CancellationToken cancel = default) => [];
+        public void Execute(string query, CancellationToken cancel = default) => throw new NotSupportedException();
+        public Flare.PreparedPredicate PreparePredicate(string predicate) => throw new NotSupportedException();
+    }
+
+    /// <summary>
+    /// Opens the metastore where the program keeps it and applies the migrations that the server
+    /// module registers, resolved with the node's event store.
+    /// </summary>
+    void Start(SeqConfig config)
+    {
+        var builder = new ContainerBuilder();
+        builder.RegisterAssemblyTypes(typeof(Seq.Data.Document).Assembly)
+            .As<IMigration>()
+            .WithMetadata("Type", t => t)
+            .WithMetadataFrom<MigrationAttribute>();
+        builder.RegisterInstance(new SecretKeyEncryption(SecretKeyEncryption.GenerateKey())).As<IPortableEncryption>();
+        builder.Register(_ => config.Api);
+        builder.Register(_ => config.FirstRun);
+        builder.Register(_ => config.Metastore);
+
+        using var container = builder.Build();
+        var migrations = new MigrationList(container.Resolve<IEnumerable<Lazy<IMigration, MigrationMetadata>>>(
+            new TypedParameter(typeof(IEventStore), new EmptyEventStore())));
+
+        using var store = new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare"));
+        store.Migrate(migrations);
+    }
+
+    static SeqConfig WithAdminPassword() => new() { FirstRun = { AdminPassword = "correct horse battery staple" } };
+
+    Dictionary<string, string> Snapshot()
+    {
+        using var store = new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare"));
+        using var session = store.BeginSession();
+        return session.UnsafeEnumerate<object>().ToDictionary(kv => kv.Key, kv => kv.Value);
+    }
+
+    [Fact]
+    public void FirstStartCreatesTheDefaultsAndASecondStartLeavesThemAsTheyAre()
+    {
+        Start(WithAdminPassword());
+        var afterFirst = Snapshot();
+
+        using (var store = new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare")))
+        using (var session = store.BeginSession())
+        {
+            var signals = session.LoadAll<Signal>().ToDictionary(s => s.Id!);
+            Assert.Equal(["signal-m20231011", "signal-m20231211", "signal-m33301", "signal-m33302", "signal-m33303"], signals.Keys.Order());
+            Assert.Equal("@Level", signals["signal-m33301"].ExplicitGroupName);
+            Assert.All(signals.Values, s => Assert.True(s.RequiresIndex));
+
+            Assert.Equal("Overview", Assert.Single(session.LoadAll<Dashboard>()).Title);
+            Assert.Equal(4, session.LoadAll<Query>().Count());
+            Assert.True(session.TryLoad<ApiKey>(ApiKey.DefaultApiKeyId, out _));
+            Assert.NotEmpty(session.LoadAll<Role>());
+
+            var configuration = session.Load<Configuration>("configuration-current")!;
+            Assert.True(configuration.IsAuthenticationEnabled);
+            Assert.Equal(["signal-m33301", "signal-m33302", "signal-m33303"], configuration.NewUserShowSignalIds!.Split(',').Order());
+
+            var admin = session.Load<User>(User.InitialAdminUserId)!;
+            Assert.Equal("admin", admin.Username);
+            Assert.True(admin.MustChangePassword);
+            Assert.NotNull(admin.Password);
+
+            var applied = store.ExportMigrationState().AppliedMigrations;
+            Assert.Contains("Configure default signals", applied.Keys);
+            Assert.Contains("Create the shared overview dashboard", applied.Keys);
+        }
+
+        Start(WithAdminPassword());
+
+        Assert.Equal(afterFirst, Snapshot());
+    }
+
+    [Fact]
+    public void AFirstStartWithoutAnAdminPasswordFailsAndIsAppliedOnceOneIsGiven()
+    {
+        var failure = Assert.Throws<InvalidOperationException>(() => Start(new SeqConfig()));
+        Assert.Contains("firstRun.adminPassword", failure.Message);
+
+        using (var store = new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare")))
+        {
+            Assert.DoesNotContain("Create the Administrator account", store.ExportMigrationState().AppliedMigrations.Keys);
+            using var session = store.BeginSession();
+            Assert.Null(session.Load<User>(User.InitialAdminUserId));
+        }
+
+        Start(WithAdminPassword());
+
+        var afterSecond = Snapshot();
+        Assert.Contains(User.InitialAdminUserId, afterSecond.Keys);
+        Assert.Contains("signal-m33301", afterSecond.Keys);
+    }
+}
