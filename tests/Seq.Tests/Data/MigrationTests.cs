@@ -35,7 +35,7 @@ public class MigrationTests : IDisposable
         public Task AddAsync((Seq.Engine.Flat.FlatEvent, Seq.Engine.StorageSchema)[] batch) => throw new NotSupportedException();
         public IEnumerable<Seq.Engine.Events.QueryRow> Query(Span<byte> query, object?[]? sharedColumnBuffer = null, CancellationToken cancel = default) => [];
         public void Execute(string query, CancellationToken cancel = default) => throw new NotSupportedException();
-        public Flare.PreparedPredicate PreparePredicate(string predicate) => throw new NotSupportedException();
+        public global::Flare.PreparedPredicate PreparePredicate(string predicate) => throw new NotSupportedException();
     }
 
     /// <summary>
