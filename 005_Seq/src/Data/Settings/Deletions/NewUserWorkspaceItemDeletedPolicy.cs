@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Seq.Api.Model.Settings;
 using Seq.Data.Dashboarding;
 using Seq.Data.Metrics;
 using Seq.Data.Queries;
@@ -31,34 +30,34 @@ class NewUserWorkspaceItemDeletedPolicy :
 
     public bool CanDelete(Signal document, DeletionPlan plan, [NotNullWhen(false)] out string? reason)
     {
-        return CanDelete(SettingName.NewUserWorkspaceSignalIds, document.Id, plan, out reason);
+        return CanDelete(nameof(Configuration.NewUserShowSignalIds), document.Id, plan, out reason);
     }
 
     public bool CanDelete(Query document, DeletionPlan plan, [NotNullWhen(false)] out string? reason)
     {
-        return CanDelete(SettingName.NewUserWorkspaceQueryIds, document.Id, plan, out reason);
+        return CanDelete(nameof(Configuration.NewUserShowQueryIds), document.Id, plan, out reason);
     }
 
     public bool CanDelete(Dashboard document, DeletionPlan plan, [NotNullWhen(false)] out string? reason)
     {
-        return CanDelete(SettingName.NewUserWorkspaceDashboardIds, document.Id, plan, out reason);
+        return CanDelete(nameof(Configuration.NewUserShowDashboardIds), document.Id, plan, out reason);
     }
 
     public bool CanDelete(View document, DeletionPlan plan, [NotNullWhen(false)] out string? reason)
     {
-        return CanDelete(SettingName.NewUserWorkspaceMetricViewIds, document.Id, plan, out reason);
+        return CanDelete(nameof(Configuration.NewUserShowViewIds), document.Id, plan, out reason);
     }
 
     public bool CanDelete(Role document, DeletionPlan plan, [NotNullWhen(false)] out string? reason)
     {
-        return CanDelete(SettingName.NewUserRoleIds, document.Id, plan, out reason);
+        return CanDelete(nameof(Configuration.NewUserRoleIds), document.Id, plan, out reason);
     }
 
     /// <summary>
     /// Always returns true with a null reason; the cleanup runs later, as part of the deletion
     /// plan.
     /// </summary>
-    bool CanDelete(SettingName settingName, string item, DeletionPlan plan, [NotNullWhen(false)] out string? reason)
+    bool CanDelete(string settingName, string item, DeletionPlan plan, [NotNullWhen(false)] out string? reason)
     {
         plan.ScheduleUpdateUnchecked(() =>
         {
@@ -67,11 +66,11 @@ class NewUserWorkspaceItemDeletedPolicy :
             _settings.Value.Update(configuration =>
             {
                 // Settings that are absent or not stored as a string are left unchanged.
-                if (configuration.Items.TryGetValue(settingName.ToString(), out var ids) && ids is string id)
+                if (configuration.Items.TryGetValue(settingName, out var ids) && ids is string id)
                 {
                     // Drops every exact match, so duplicates go too; for example "a,b,a" without
                     // "a" becomes "b". Removing the only id leaves an empty string.
-                    configuration.Items[settingName.ToString()] = string.Join(',', id.Split(',').Where(s => s != item));
+                    configuration.Items[settingName] = string.Join(',', id.Split(',').Where(s => s != item));
                 }
             });
         });
