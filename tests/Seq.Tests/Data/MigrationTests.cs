@@ -1,6 +1,7 @@
 using Autofac;
 using Seq.Cli.Features;
 using Seq.Config;
+using Seq.Data;
 using Seq.Data.Dashboarding;
 using Seq.Data.Inputs;
 using Seq.Data.Queries;
@@ -9,6 +10,7 @@ using Seq.Data.Settings;
 using Seq.Data.Signals;
 using Seq.Data.Users;
 using Seq.Engine.Events;
+using Seq.Features.Settings;
 using Seq.Features.Encryption;
 using Seq.Metastore;
 using Seq.Metastore.Migration;
@@ -127,5 +129,29 @@ public class MigrationTests : IDisposable
         var afterSecond = Snapshot();
         Assert.Contains(User.InitialAdminUserId, afterSecond.Keys);
         Assert.Contains("signal-m33301", afterSecond.Keys);
+    }
+
+    [Fact]
+    public void DeletingADefaultSignalClearsItFromTheNewUserDefaults()
+    {
+        Start(WithAdminPassword());
+
+        using var store = new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare"));
+        using var session = store.BeginSession();
+        var builder = new ContainerBuilder();
+        builder.RegisterAssemblyTypes(typeof(Document).Assembly)
+            .AsClosedTypesOf(typeof(IDeletionPolicy<>));
+        builder.RegisterInstance(session).As<DocumentSession>();
+        builder.Register(_ => new SystemSettings(store, SettingOverrides.Read(new Dictionary<string, object>(), new SecretKeyEncryption(SecretKeyEncryption.GenerateKey()))))
+            .SingleInstance();
+        using var container = builder.Build();
+
+        var plan = new DeletionPlan(session, container);
+        Assert.True(plan.TryScheduleRemove(session.Load<Signal>("signal-m33302")!, out _));
+        plan.Apply();
+
+        Assert.Null(session.Load<Signal>("signal-m33302"));
+        var configuration = session.Load<Configuration>("configuration-current")!;
+        Assert.Equal(["signal-m33301", "signal-m33303"], configuration.NewUserShowSignalIds!.Split(',').Order());
     }
 }
