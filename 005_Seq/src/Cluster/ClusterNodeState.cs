@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
-using Seq.Server.Features.Encryption;
+using Seq.Features.Encryption;
 using Seq.Util.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;

@@ -1,5 +1,4 @@
 using System;
-using Seq.Infrastructure;
 using Autofac;
 using Serilog;
 

@@ -4,7 +4,7 @@ using Seq.Cli.Features;
 using Seq.Cli.Platform;
 using Seq.Cluster;
 using Seq.Config.Overrides;
-using Seq.Server.Features.Encryption;
+using Seq.Features.Encryption;
 
 #pragma warning disable 8509
 

@@ -5,7 +5,7 @@ using Seq.Cli.Platform;
 using Seq.Cli.Shared;
 using Seq.Cluster;
 using Seq.Config.Overrides;
-using Seq.Server.Features.Encryption;
+using Seq.Features.Encryption;
 
 #pragma warning disable 8509
 

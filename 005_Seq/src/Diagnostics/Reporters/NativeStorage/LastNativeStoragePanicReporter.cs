@@ -1,4 +1,4 @@
-using Flare.Ffi;
+using Result = Flare.Ffi.Result;
 using Seq.Diagnostics.Reports;
 
 namespace Seq.Diagnostics.Reporters.NativeStorage;

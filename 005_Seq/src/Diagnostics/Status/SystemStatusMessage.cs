@@ -1,12 +1,12 @@
 using System;
 using Serilog.Events;
 
-namespace Seq.Server.Features.Diagnostics.ServerStatus;
+namespace Seq.Diagnostics.Status;
 
 /// <summary>
 /// A status update intended to be posted for the end-user.
 /// </summary>
-class ServerStatusMessage
+class SystemStatusMessage
 {
     /// <summary>
     /// The event level: informational, warning, error, etc.
@@ -19,11 +19,11 @@ class ServerStatusMessage
     public string Message { get; }
 
     /// <summary>
-    /// Create a new server status message.
+    /// Create a new system status message.
     /// </summary>
     /// <param name="level">The event level: informational, warning, error, etc.</param>
     /// <param name="message">The message content.</param>
-    public ServerStatusMessage(LogEventLevel level, string message)
+    public SystemStatusMessage(LogEventLevel level, string message)
     {
         Level = level;
         // Message is required so reporters can print it without a null check; the level is a value

@@ -1,13 +1,13 @@
 using System.Collections.Generic;
-using Seq.Server.Features.Diagnostics.Reporting;
+using Seq.Diagnostics.Reports;
 
-namespace Seq.Server.Features.Diagnostics.ServerStatus;
+namespace Seq.Diagnostics.Status;
 
-class ServerStatusMessageReporter : IDiagnosticReporter
+class SystemStatusMessageReporter : IDiagnosticReporter
 {
-    readonly IEnumerable<IServerStatusMessageProvider> _providers;
+    readonly IEnumerable<ISystemStatusMessageProvider> _providers;
 
-    public ServerStatusMessageReporter(IEnumerable<IServerStatusMessageProvider> providers)
+    public SystemStatusMessageReporter(IEnumerable<ISystemStatusMessageProvider> providers)
     {
         _providers = providers;
     }
@@ -19,7 +19,7 @@ class ServerStatusMessageReporter : IDiagnosticReporter
         {
             // Providers with no current message are skipped, so the section may hold only its
             // header; a true result means the message is non-null.
-            if (provider.TryGetServerStatusMessage(out var message))
+            if (provider.TryGetSystemStatusMessage(out var message))
                 section.WriteLine($"{message!.Message} ({message.Level})");
         }
     }

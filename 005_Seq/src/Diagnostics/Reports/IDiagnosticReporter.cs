@@ -1,6 +1,6 @@
 #nullable enable
 
-namespace Seq.Server.Features.Diagnostics.Reporting;
+namespace Seq.Diagnostics.Reports;
 
 public interface IDiagnosticReporter
 {

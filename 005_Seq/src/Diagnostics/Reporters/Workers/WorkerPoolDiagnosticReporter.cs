@@ -1,8 +1,8 @@
 using Seq.Engine.Workers;
-using Seq.Server.Features.Diagnostics.Reporting;
+using Seq.Diagnostics.Reports;
 using System;
 
-namespace Seq.Server.Features.Diagnostics.Workers;
+namespace Seq.Diagnostics.Reporters.Workers;
 
 public class WorkerPoolDiagnosticReporter : IDiagnosticReporter
 {

@@ -1,6 +1,6 @@
 using Serilog;
 
-namespace Seq.Server.Features.Diagnostics.Reporting;
+namespace Seq.Diagnostics.Reports;
 
 public class DiagnosticReportCollector
 {

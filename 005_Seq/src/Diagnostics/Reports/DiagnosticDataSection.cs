@@ -2,7 +2,7 @@ using System;
 using System.Text;
 #nullable enable
 
-namespace Seq.Server.Features.Diagnostics.Reporting;
+namespace Seq.Diagnostics.Reports;
 
 /// <summary>
 /// A diagnostic report segment that displays labelled values.

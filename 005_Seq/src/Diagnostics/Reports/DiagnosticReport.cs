@@ -7,7 +7,7 @@ using System.Text;
 using Seq.Engine.Internal.OS;
 #nullable enable
 
-namespace Seq.Server.Features.Diagnostics.Reporting;
+namespace Seq.Diagnostics.Reports;
 
 /// <summary>
 /// An assembled diagnostic report.

@@ -1,8 +1,8 @@
 using System;
 using System.Runtime;
-using Seq.Server.Features.Diagnostics.Reporting;
+using Seq.Diagnostics.Reports;
 
-namespace Seq.Server.Features.Diagnostics
+namespace Seq.Diagnostics.Reporters
 {
     /// <summary>
     /// Records the runtime GC mode, latency and LOH compaction settings, plus the configured heap

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 #nullable enable
 
-namespace Seq.Server.Features.Diagnostics.Reporting;
+namespace Seq.Diagnostics.Reports;
 
 /// <summary>
 /// A diagnostic report segment that displays tabular values.
