@@ -7,6 +7,8 @@ namespace Seq.Diagnostics.Host;
 
 partial class HostMetricsSource : IMetricsSource
 {
+    const string ScopeName = "Seq.Host";
+
     readonly UptimeTracker _uptimeTracker;
     readonly IPlatformMemory _memory;
     readonly FreeStorageSpaceTracker? _storageTracker;

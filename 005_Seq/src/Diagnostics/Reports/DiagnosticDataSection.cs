@@ -32,6 +32,17 @@ public sealed class DiagnosticDataSection : IDisposable
         _bodyBuilder.AppendLine($"{key,-30}: {formattedValue}");
     }
 
+    /// <summary>
+    /// Write a labelled value, followed by its unit when one is given.
+    /// </summary>
+    public void WriteData(string key, object? value, string? unit)
+    {
+        if (key == null) throw new ArgumentNullException(nameof(key));
+
+        var formattedValue = DiagnosticReport.FormatValue(value);
+        _bodyBuilder.AppendLine(string.IsNullOrEmpty(unit) ? $"{key,-30}: {formattedValue}" : $"{key,-30}: {formattedValue} {unit}");
+    }
+
     public void Dispose()
     {
         // No-op, required to get the `using` pattern.
