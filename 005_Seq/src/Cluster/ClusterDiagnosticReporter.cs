@@ -24,7 +24,7 @@ internal class ClusterDiagnosticReporter : IDiagnosticReporter
             // below. The Role column is filled from the node's State.
             table.WriteRow(["Id", "Name", "Role", "Generation", "IsUpToDate", "MillisecondsSinceLastSync", "MillisecondsSinceActiveSync", "TotalActiveOps", "RemainingActiveOps", "StatusDescription"]);
                 
-            foreach (ClusterNodeInfo nodeInfo in _clusterNode.GetClusterNodes())
+            foreach (SeqNodeInfo nodeInfo in _clusterNode.GetClusterNodes())
             {
                 // Sync times stay null, not zero, when a node has no value for them.
                 table.WriteRow([

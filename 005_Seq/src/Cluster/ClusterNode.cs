@@ -329,14 +329,14 @@ sealed class ClusterNode : IClusterNode, IDisposable, IDiagnosticReporter
         }
     }
 
-    public IEnumerable<ClusterNodeInfo> GetClusterNodes() => _storageNodeCoordinator
+    public IEnumerable<SeqNodeInfo> GetClusterNodes() => _storageNodeCoordinator
         .GetStorageNodes()
         .Select(s =>
         {
             // This node describes its own protocol state; peers use the status text reported by
             // storage, if any.
             var stateDescription = s.IsCurrentNode ? GetStateDescription() : GetPeerStateDescription(s);
-            return new ClusterNodeInfo(s, stateDescription);
+            return new SeqNodeInfo(s, stateDescription);
         });
 
     public ILogEventSinkReader LogReader()

@@ -36,6 +36,6 @@ interface IClusterNode
     void AddNodeStateListener(INodeStateListener listener);
     void Promote();
     void Demote();
-    IEnumerable<ClusterNodeInfo> GetClusterNodes();
+    IEnumerable<SeqNodeInfo> GetClusterNodes();
     ILogEventSinkReader LogReader();
 }

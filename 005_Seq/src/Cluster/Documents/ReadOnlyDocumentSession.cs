@@ -18,7 +18,7 @@ sealed class ReadOnlyDocumentSession(DocumentSession inner) : DocumentSession
         throw new InvalidOperationException(ReadOnlyErrorMessage);
     }
 
-    public override bool TryLoad<TDocument>(string id, [NotNullWhen(true)] out TDocument? document)
+    public override bool TryLoad<TDocument>(string id, [NotNullWhen(true)] out TDocument? document) where TDocument : class
     {
         return inner.TryLoad(id, out document);
     }

@@ -6,12 +6,12 @@ namespace Seq.Cluster;
 /// Pairs storage node details with a readable state description, which may be null when a peer
 /// reports no status.
 /// </summary>
-class ClusterNodeInfo
+class SeqNodeInfo
 {
     public StorageNodeInfo StorageNodeInfo { get; }
     public string? StateDescription { get; }
 
-    public ClusterNodeInfo(StorageNodeInfo storageNodeInfo, string? stateDescription)
+    public SeqNodeInfo(StorageNodeInfo storageNodeInfo, string? stateDescription)
     {
         StorageNodeInfo = storageNodeInfo;
         StateDescription = stateDescription;
