@@ -39,7 +39,7 @@ public sealed class NativeStorage : ISynchronizeClusterMembers, IDisposable
 
 		switch (_storageNodeType)
 		{
-			case StorageNodeType.SingleNode:
+			case StorageNodeType.Standalone:
 				_storageEngine = new StorageEngine(streamPath, diagnosticsConfiguration, limitsConfiguration);
 				break;
 			default:

@@ -56,7 +56,7 @@ internal sealed class StorageEngine : IDisposable
 
         // Telemetry is set up before the store opens, so store start-up is covered by the
         // configured export.
-        Diagnostics.Initialize(
+        Flare.Diagnostics.Initialize(
             diagnosticsConfiguration.OtlpEndpoint,
             diagnosticsConfiguration.OtlpProtocol,
             diagnosticsConfiguration.OtlpHeaders,
@@ -184,7 +184,7 @@ internal sealed class StorageEngine : IDisposable
         try
         {
             if (tracing)
-                Diagnostics.SetTraceParent(System.Diagnostics.Activity.Current?.Id);
+                Flare.Diagnostics.SetTraceParent(System.Diagnostics.Activity.Current?.Id);
 
             nativeCancel = NativeCancellationToken.CreateLinked(cancel);
 
@@ -199,7 +199,7 @@ internal sealed class StorageEngine : IDisposable
         finally
         {
             if (tracing)
-                Diagnostics.SetTraceParent(null);
+                Flare.Diagnostics.SetTraceParent(null);
         }
 
         return QueryInternal(cursor, nativeCancel, sharedColumnBuffer, cancel);
@@ -222,7 +222,7 @@ internal sealed class StorageEngine : IDisposable
                 cancel.ThrowIfCancellationRequested();
 
                 Row row = default;
-                current.GetRow(ref row);
+                current.GetRow(out row);
 
                 // A shared buffer's length sets how many columns are read, and the same array is
                 // filled for every row. A row with fewer columns throws.
@@ -231,7 +231,7 @@ internal sealed class StorageEngine : IDisposable
                 for (var i = 0; i < values.Length; i++)
                 {
                     ReadOnlySpan<byte> value = default;
-                    if (!row.TryGetColumn(ref value))
+                    if (!row.TryGetColumn(out value))
                         ThrowMissingColumn();
 
                     values[i] = Structured.Serializer.DeserializeValue(value);

@@ -335,7 +335,7 @@ public static class Serializer {
     /// A decimal key with a fraction is truncated by the cast; negative or too-large values throw
     /// OverflowException.
     /// </summary>
-    public static Key AsKey(object? columnValue) => new(columnValue switch {
+    public static Key AsKey(this object? columnValue) => new(columnValue switch {
         decimal decimal_ => (UInt128)decimal_,
 
         // while it's highly unlikely that a Key that is stored as a string is actually
