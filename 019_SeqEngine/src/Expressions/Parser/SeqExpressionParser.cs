@@ -77,7 +77,16 @@ static class SeqExpressionParser
     }
 
     static TokenListParser<SeqExpressionToken, string> Operator(SeqExpressionToken token, string operatorName) =>
-        TokenExt.EqualTo(token).Value(operatorName);
+        Keyword(token).Value(operatorName);
+
+    /// <summary>
+    /// In 2022 syntax <c>in</c>, <c>is</c> and <c>like</c> are tokenized as identifiers, so where an
+    /// operator is expected, an identifier with the keyword's text stands for it.
+    /// </summary>
+    static TokenListParser<SeqExpressionToken, Token<SeqExpressionToken>> Keyword(SeqExpressionToken token) =>
+        token is SeqExpressionToken.In or SeqExpressionToken.Is or SeqExpressionToken.Like
+            ? TokenExt.EqualTo(token).Or(TokenExt.EqualTo(SeqExpressionToken.Identifier).Where(t => t.Span.EqualsValueIgnoreCase(token.ToString())))
+            : TokenExt.EqualTo(token);
 
     static readonly TokenListParser<SeqExpressionToken, Token<SeqExpressionToken>> CI =
         TokenExt.EqualTo(SeqExpressionToken.CI).OptionalOrNull();
@@ -244,7 +253,7 @@ static class SeqExpressionParser
             MakeBinary);
 
     static readonly TokenListParser<SeqExpressionToken, string> IsNullSuffix =
-        from @is in TokenExt.EqualTo(SeqExpressionToken.Is)
+        from @is in Keyword(SeqExpressionToken.Is)
         from not in TokenExt.EqualTo(SeqExpressionToken.Not).OptionalOrNull()
         from @null in TokenExt.EqualTo(SeqExpressionToken.Null)
         select not.HasValue ? ExpressionLanguage.RuntimeOpIsNotNull : ExpressionLanguage.RuntimeOpIsNull;

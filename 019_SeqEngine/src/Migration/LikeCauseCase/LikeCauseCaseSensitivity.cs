@@ -17,8 +17,8 @@ namespace Seq.Engine.Migration.LikeCauseCase;
 public static class LikeCauseCaseSensitivity
 {
     /// <summary>
-    /// Marks like and not like calls as case-sensitive. A cheap case-insensitive substring test
-    /// skips parsing when "like" cannot occur.
+    /// Marks like and not like calls `ci`, keeping the case-insensitive matching they had in 2022
+    /// syntax. A cheap case-insensitive substring test skips parsing when "like" cannot occur.
     /// </summary>
     public static bool FixExpression(string expression, [NotNullWhen(true)] out string? fixedExpression)
     {
