@@ -16,6 +16,11 @@ namespace Seq.Cli.Features
             get { return _listenUris.DefaultIfEmpty(Default).ToArray(); }
         }
 
+        public bool IsSpecified
+        {
+            get { return _listenUris.Count != 0; }
+        }
+
         public override void Enable(OptionSet options)
         {
             options.Add("l=|listen=",

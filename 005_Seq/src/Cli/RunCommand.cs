@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Seq.Cli.Features;
+using Seq.Cli.Platform;
+using Seq.Cli.Shared;
+using Seq.Config.Overrides;
+using Seq.Diagnostics.Logging;
+using Seq.Engine.Time;
+using Seq.Features.Certificates;
+using Seq.Features.Flags;
+using Seq.Features.Telemetry;
+using Seq.Web.Host;
+using Serilog;
+
+namespace Seq.Cli;
+
+/// <summary>
+/// Runs the server in the foreground until it is interrupted; a storage folder without a
+/// `Seq.json` file gets a default one first.
+/// </summary>
+[Command("run", "Run the server interactively")]
+class RunCommand : Command
+{
+    readonly InstanceNameFeature _instanceName;
+    readonly StoragePathFeature _storagePath;
+    readonly ListenUrisFeature _listenUris;
+
+    public RunCommand()
+    {
+        _instanceName = Enable<InstanceNameFeature>();
+        _storagePath = Enable(new StoragePathFeature(_instanceName));
+        _listenUris = Enable<ListenUrisFeature>();
+    }
+
+    protected override int Run(TextWriter cout)
+    {
+        Log.Logger = new LoggerConfiguration().WriteTo.SeqConsole().CreateLogger();
+        try
+        {
+            var layout = _storagePath.Layout;
+            if (!File.Exists(layout.ConfigFilePath))
+                SeqConfigInstaller.CreateDefaultConfig(layout, _listenUris);
+
+            var config = RuntimeConfigurationLoader.Load(layout);
+            if (_listenUris.IsSpecified)
+                config.Api.ListenUris = _listenUris.ListenUris;
+
+            using var stopped = new ManualResetEventSlim();
+            using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, s => { s.Cancel = true; stopped.Set(); });
+            using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, s => { s.Cancel = true; stopped.Set(); });
+
+            using var server = AspNetCoreBootstrapper.BuildServer(
+                _instanceName.InstanceName,
+                layout,
+                config,
+                new TelemetryClient(config.Diagnostics.GetTelemetryServerUrl(), SystemClock.Instance),
+                new FilesystemCertificateStore(config.Certificates, layout.DefaultCertificatesPath),
+                new FeatureFlags(config.Features));
+
+            server.Start();
+            stopped.Wait();
+            server.Stop();
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            Log.Fatal(ex, "The server could not be run");
+            return 1;
+        }
+        finally
+        {
+            Log.CloseAndFlush();
+        }
+    }
+}
