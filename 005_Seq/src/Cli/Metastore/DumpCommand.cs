@@ -2,14 +2,14 @@ using System;
 using System.IO;
 using System.Text;
 using Draritro;
-using Seq.Server.Cli.Features;
-using Seq.Server.Cli.Platform;
-using Seq.Server.Cli.Shared;
-using Seq.Server.Config.Overrides;
-using Seq.Server.Util.IO;
-using Seq.Server.Util.Logging;
+using Seq.Cli.Features;
+using Seq.Cli.Platform;
+using Seq.Cli.Shared;
+using Seq.Config.Overrides;
+using Seq.Util.IO;
+using Seq.Diagnostics.Logging;
 
-namespace Seq.Server.Cli.Metastore
+namespace Seq.Cli.Metastore
 {
     /// <summary>
     /// Hidden from help; writes one file per document into a new folder under the working

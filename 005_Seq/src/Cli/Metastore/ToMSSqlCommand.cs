@@ -2,16 +2,16 @@ using System;
 using System.IO;
 using Draritro;
 using Draritro.Storage.MSSql;
-using Seq.Server.Cli.Features;
-using Seq.Server.Cli.Platform;
-using Seq.Server.Cli.Shared;
-using Seq.Server.Config;
-using Seq.Server.Config.Overrides;
-using Seq.Server.Config.Secrets;
-using Seq.Server.Features.Encryption;
-using Seq.Server.Util.Logging;
+using Seq.Cli.Features;
+using Seq.Cli.Platform;
+using Seq.Cli.Shared;
+using Seq.Config;
+using Seq.Config.Overrides;
+using Seq.Config.Secrets;
+using Seq.Features.Encryption;
+using Seq.Diagnostics.Logging;
 
-namespace Seq.Server.Cli.Metastore
+namespace Seq.Cli.Metastore
 {
     /// <summary>
     /// Copies every document and the migration state, then stores the new connection unless told to

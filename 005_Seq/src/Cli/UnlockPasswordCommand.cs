@@ -1,17 +1,17 @@
 using System;
 using System.IO;
 using System.Linq;
-using Seq.Server.Cli.Features;
-using Seq.Server.Cli.Platform;
-using Seq.Server.Cli.Shared;
-using Seq.Server.Config.Overrides;
-using Seq.Server.Data.Settings;
-using Seq.Server.Data.Users;
-using Seq.Server.Features.Settings;
-using Seq.Server.Features.Users.Local;
-using Seq.Server.Features.Users.Local.Passwords;
+using Seq.Cli.Features;
+using Seq.Cli.Platform;
+using Seq.Cli.Shared;
+using Seq.Config.Overrides;
+using Seq.Data.Settings;
+using Seq.Data.Users;
+using Seq.Features.Settings;
+using Seq.Features.Users.Local;
+using Seq.Features.Users.Local.Passwords;
 
-namespace Seq.Server.Cli;
+namespace Seq.Cli;
 
 [Command("unlock", "Reset a user's password",
     Visibility = FeatureVisibility.Hidden)]
