@@ -4,15 +4,14 @@ using System.Security.Cryptography;
 using System.Text;
 using Seq.Api.Internal.Model.Telemetry;
 using Seq.Engine.Time;
-using Seq.Server.Features.Storage;
-using Seq.Server.Features.Telemetry.Enrichers;
-using Seq.Server.Features.Telemetry.Filters;
+using Seq.Features.Telemetry.Enrichers;
+using Seq.Features.Telemetry.Filters;
 using Seq.Util.Cryptography;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
 
-namespace Seq.Server.Features.Telemetry;
+namespace Seq.Features.Telemetry;
 
 /// <summary>
 /// Serilog sink that sends Error and Fatal events to the error pipeline, and explicit usage events

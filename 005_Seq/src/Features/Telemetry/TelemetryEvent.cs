@@ -1,7 +1,7 @@
 using System.Linq;
 using Serilog.Events;
 
-namespace Seq.Server.Features.Telemetry;
+namespace Seq.Features.Telemetry;
 
 static class TelemetryEvent
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 
-namespace Seq.Server.Features.Telemetry;
+namespace Seq.Features.Telemetry;
 
 /// <summary>
 /// Carries preformatted text in place of the original exception. ToString returns that text, and it

@@ -2,7 +2,7 @@ using System;
 using Serilog.Core;
 using Serilog.Events;
 
-namespace Seq.Server.Features.Telemetry.Filters;
+namespace Seq.Features.Telemetry.Filters;
 
 /// <summary>
 /// Caps events per UTC calendar day, using each event's own timestamp. With a limit of 100, the

@@ -2,7 +2,7 @@ using System;
 using Serilog.Core;
 using Serilog.Events;
 
-namespace Seq.Server.Features.Telemetry.Enrichers;
+namespace Seq.Features.Telemetry.Enrichers;
 
 class ForcedPropertyEnricher : ILogEventEnricher
 {
