@@ -85,7 +85,7 @@ class SignalExpressionFilterBuilder
         // A union can use an index only when both sides have one. Otherwise the unindexed side may
         // match events outside any index.
         if (left.IndexExpression is not null && right.IndexExpression is not null)
-            indexExpression = new BinaryIndexExpression(signalExpression.Operator == SignalExpressionOperator.Intersect ? IndexExpressionOperator.And : IndexExpressionOperator.Or, left.IndexExpression, right.IndexExpression);
+            indexExpression = new BinaryIndexExpression(signalExpression.Operator == SignalExpressionOperator.Intersect ? IndexExpressionOperator.Intersect : IndexExpressionOperator.Union, left.IndexExpression, right.IndexExpression);
         else if (left.IndexExpression is { } l and not null && signalExpression.Operator == SignalExpressionOperator.Intersect)
             indexExpression = l;
         else if (right.IndexExpression is { } r and not null && signalExpression.Operator == SignalExpressionOperator.Intersect)

@@ -4,7 +4,7 @@ using Seq.Data.Signals.Expressions;
 namespace Seq.Features.Signals;
 
 /// <summary>
-/// Renders a signal expression as link text: "And" joins with commas, any other operator joins with
+/// Renders a signal expression as link text: "Intersect" joins with commas, any other operator joins with
 /// "~" inside parentheses.
 /// </summary>
 internal static class SignalExpressionUriParameterExtensions
@@ -21,7 +21,7 @@ internal static class SignalExpressionUriParameterExtensions
                 var leftValue = binaryExpression.Left.ToUriParameterValue();
                 var rightValue = binaryExpression.Right.ToUriParameterValue();
 
-                if (binaryExpression.Operator == BinarySignalOperator.And)
+                if (binaryExpression.Operator == SignalExpressionOperator.Intersect)
                 {
                     return $"{leftValue},{rightValue}";
                 }
