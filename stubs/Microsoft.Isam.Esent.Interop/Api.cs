@@ -11,6 +11,8 @@ public static class Api
     {
     }
 
+    public static void JetCreateDatabase(JET_SESID sesid, string database, string? connect, out JET_DBID dbid, CreateDatabaseGrbit grbit) => throw Esent.Unsupported();
+
     public static void JetAttachDatabase(JET_SESID sesid, string database, AttachDatabaseGrbit grbit) => throw Esent.Unsupported();
 
     public static void JetOpenDatabase(JET_SESID sesid, string database, string? connect, out JET_DBID dbid, OpenDatabaseGrbit grbit) => throw Esent.Unsupported();

@@ -89,6 +89,12 @@ public enum CreateIndexGrbit
 }
 
 [Flags]
+public enum CreateDatabaseGrbit
+{
+    None = 0
+}
+
+[Flags]
 public enum AttachDatabaseGrbit
 {
     None = 0

@@ -1,3 +1,4 @@
+using System;
 using Seq.Storage.Structured;
 
 namespace Seq.Storage.Events
@@ -5,5 +6,10 @@ namespace Seq.Storage.Events
     public interface IStructuredEventFilter
     {
         bool Includes(StructuredEvent evt);
+
+        /// <summary>
+        /// True when the filter matches only the event with this key.
+        /// </summary>
+        bool IsExactIdMatch(out Guid equivalentExactId);
     }
 }

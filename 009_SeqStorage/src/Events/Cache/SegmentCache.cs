@@ -7,6 +7,7 @@ using Seq.Storage.Events.Extents;
 using Seq.Workers;
 using Serilog;
 using Seq.MemoryEncoding;
+using Seq.Storage.Structured;
 using Seq.Performance;
 using Seq.Storage.Isam;
 using SerilogTimings;

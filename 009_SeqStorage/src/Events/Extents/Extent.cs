@@ -230,7 +230,7 @@ namespace Seq.Storage.Events.Extents
                 var commandLineArgs = useSparseFile ? $"-z \"{_dataFile}\" -t" : $"/d /o \"{_dataFile}\"";
                 var dataFileFolder = Path.GetDirectoryName(_dataFile);
                 Log.Debug("Invoking {EsentUtlCmdline}", commandLineArgs);
-                var exitCode = CaptiveProcess.Run(fileName, commandLineArgs, msgs.WriteLine,msgs.WriteLine, workingDir: dataFileFolder);
+                var exitCode = CaptiveProcess.Run(fileName, commandLineArgs, msgs.WriteLine,msgs.WriteLine, workingDirectory: dataFileFolder);
                 Log.Debug("ESENTUTL exited with code {EsentUtlExitCode}: {EsentUtlOutput}", exitCode, msgs);
             
                 // A nonzero exit surfaces as an exception from TryCompact, whose finally still

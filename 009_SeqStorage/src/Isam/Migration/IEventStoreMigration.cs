@@ -1,0 +1,7 @@
+namespace Seq.Storage.Isam.Migration
+{
+    public interface IEventStoreMigration
+    {
+        void Apply(SeqDBSession session);
+    }
+}
