@@ -7,6 +7,7 @@ namespace Seq.Storage.Events
     {
         Indeterminate,
         Unknown = Indeterminate,
+        None = Indeterminate,
         EndRange,
         MaximumScanned,
         ShortCircuit

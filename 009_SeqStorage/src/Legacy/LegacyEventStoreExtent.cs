@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using Microsoft.Isam.Esent.Interop;
 using Seq.Diagnostics.Logging;
+using Seq.MemoryEncoding;
 using Seq.Storage.Events;
 using Seq.Storage.Filters;
 using Seq.Storage.Isam;
@@ -124,8 +125,8 @@ namespace Seq.Storage.Legacy
             if (SetRangeIndexLimit(storageRange) == false)
                 return false;
 
-            if (storageRange.IsRelevantEventTypeHash != null)
-                _isCurrentRelevantHash = storageRange.IsRelevantEventTypeHash;
+            if (storageRange.IsRelevantEventType != null)
+                _isCurrentRelevantHash = storageRange.IsRelevantEventType;
 
             _currentDirection = JetDirectionFromStreamDirection(storageRange.Direction);
 
@@ -173,9 +174,9 @@ namespace Seq.Storage.Legacy
             if (_isCurrentRelevantHash == null || _isCurrentRelevantHash(hash))
             {
                 var json = Api.RetrieveColumnAsString(_session.SessionId, _events, _documentCol, Encoding.Unicode);
-                var evt = new StorageEvent(readArrivalOrder, readTicks, hash, json);
+                var evt = new StorageEvent(readArrivalOrder, readTicks, hash, Serializer.Encode(json));
 
-                if (_currentRange.Value.Filter == null || _currentRange.Value.Filter.IsMatch(new StructuredEvent(evt, null)))
+                if (_currentRange.Value.Filter == null || _currentRange.Value.Filter.Includes(new StructuredEvent(evt, null)))
                 {
                     matchingEvent = evt;
                     return true;
@@ -206,7 +207,7 @@ namespace Seq.Storage.Legacy
             // A filter that matches one exact id becomes a direct seek that scans at most one
             // record. This applies only when the caller gave no start key and allows scanning at
             // all.
-            if (UserExpressionSyntax.IsExactIdMatch(range.Filter, out id) &&
+            if (range.Filter != null && range.Filter.IsExactIdMatch(out id) &&
                 range.StartFromKey == null &&
                 range.MaximumToScan > 0)
             {

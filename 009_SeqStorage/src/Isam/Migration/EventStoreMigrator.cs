@@ -5,9 +5,7 @@ using System.Text;
 using Microsoft.Isam.Esent.Interop;
 using Serilog;
 
-using Seq.Migration.Engines.Esent.Data;
-
-namespace Seq.Migration.Engines.Esent.Migration
+namespace Seq.Storage.Isam.Migration
 {
     /// <summary>
     /// Applies each named migration once and records its name in SchemaVersions. The name is the
@@ -27,7 +25,7 @@ namespace Seq.Migration.Engines.Esent.Migration
             };
         }
 
-        public void Migrate(EsentDB db)
+        public void Migrate(SeqDB db)
         {
             _log.Debug("Checking database schema version");
 
@@ -66,7 +64,7 @@ namespace Seq.Migration.Engines.Esent.Migration
         }
 
         void Apply(
-            EsentDBSession session,
+            SeqDBSession session,
             string migrationName,
             IEventStoreMigration migration,
             Table schemaVersions,
@@ -92,7 +90,7 @@ namespace Seq.Migration.Engines.Esent.Migration
             }
         }
 
-        HashSet<string> GetAppliedMigrations(EsentDB db)
+        HashSet<string> GetAppliedMigrations(SeqDB db)
         {
             var applied = new HashSet<string>();
 
@@ -130,7 +128,7 @@ namespace Seq.Migration.Engines.Esent.Migration
             return applied;
         }
 
-        void CreateSchemaVersionsTable(EsentDBSession session)
+        void CreateSchemaVersionsTable(SeqDBSession session)
         {
             _log.Information("Creating {SchemaVersions} table", SchemaVersionsTableName);
 
