@@ -8,6 +8,7 @@ using Seq.Api.Model.Shared;
 using Seq.Data;
 using Seq.Data.Retention;
 using Seq.Data.Security;
+using Seq.Web.Security;
 using Seq.Data.Signals;
 using Seq.Features.Audit;
 using HttpStatusCode = System.Net.HttpStatusCode;
@@ -91,7 +92,7 @@ namespace Seq.Web.Api
             var entity = base.ToEntity(document);
             entity.RetentionTime = document.RetentionTime;
             entity.RemovedSignalExpression = SignalsController.MapToSignalExpressionPartOrNull(document.RemovedSignalExpression);
-            entity.DataSource = document.DataSource;
+            entity.DataSource = (Seq.Api.Model.Shared.DataSource)document.DataSource;
             return entity;
         }
 
@@ -131,7 +132,7 @@ namespace Seq.Web.Api
             
             document.RemovedSignalExpression = removedSignalExpression;
             document.RetentionTime = entity.RetentionTime;
-            document.DataSource = entity.DataSource;
+            document.DataSource = (Seq.Data.Shared.DataSource)entity.DataSource;
         }
 
         protected override RetentionPolicy ToNewDocument(RetentionPolicyEntity entity)
