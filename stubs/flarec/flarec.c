@@ -360,6 +360,19 @@ static int make_dirs(const char *path)
     return result;
 }
 
+/* A process started at that moment shares the lock until it runs its own program, so a held
+   lock is tried again for a short while before the store counts as open elsewhere. */
+static int lock_store(int fd)
+{
+    for (int attempt = 0; attempt < 100; ++attempt)
+    {
+        if (!flock(fd, LOCK_EX | LOCK_NB))
+            return 0;
+        usleep(20000);
+    }
+    return -1;
+}
+
 static flare_result open_store(const char *path, size_t path_len, uintptr_t caching_or_limits, store **out)
 {
     REQUIRE(path);
@@ -375,7 +388,7 @@ static flare_result open_store(const char *path, size_t path_len, uintptr_t cach
         result = fail(FR_IO_ERROR, "cannot create the store folder %s: %s", dir, strerror(errno));
     else if ((fd = open(log_path, O_RDWR | O_CREAT | O_CLOEXEC, 0644)) < 0)
         result = fail(FR_IO_ERROR, "cannot open %s: %s", log_path, strerror(errno));
-    else if (flock(fd, LOCK_EX | LOCK_NB))
+    else if (lock_store(fd))
         result = fail(FR_IO_ERROR, "the store at %s is open elsewhere", dir);
     else if (!(f = fopen(log_path, "rb")))
         result = fail(FR_IO_ERROR, "cannot read %s: %s", log_path, strerror(errno));
