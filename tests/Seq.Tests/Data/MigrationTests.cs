@@ -18,6 +18,14 @@ using Seq.Metastore.Native;
 
 namespace Seq.Tests.Data;
 
+/// <summary>
+/// Runs apart from the tests that start the program in child processes: a child briefly holds
+/// the native store's lock between its fork and exec, and a store reopened then is refused.
+/// </summary>
+[CollectionDefinition(nameof(MigrationTests), DisableParallelization = true)]
+public class MigrationTestsCollection;
+
+[Collection(nameof(MigrationTests))]
 public class MigrationTests : IDisposable
 {
     readonly StorageLayout _layout = new(Path.Combine(Path.GetTempPath(), "seq-tests-" + Guid.NewGuid().ToString("n")));
