@@ -11,8 +11,9 @@ internal class InstanceDeleteBookmarkPolicy(DocumentSession store) : IDeletionPo
     public bool CanDelete(AppInstance document, DeletionPlan plan, out string? reason)
     {
         reason = null;
-        // The bookmark is removed only when the plan is applied.
-        plan.ScheduleUpdateUnchecked(() => _store.Remove<Bookmark>(document.BookmarkId!));
+        // The bookmark, where the instance has one, is removed only when the plan is applied.
+        if (document.BookmarkId != null)
+            plan.ScheduleUpdateUnchecked(() => _store.Remove<Bookmark>(document.BookmarkId));
 
         // Never blocks the deletion.
         return true;
