@@ -2,7 +2,7 @@ using System;
 using System.Text;
 #nullable enable
 
-namespace Seq.Server.Features.Diagnostics.Reporting;
+namespace Seq.Diagnostics.Reports;
 
 /// <summary>
 /// A diagnostic report segment that displays labelled values.
@@ -30,6 +30,17 @@ public sealed class DiagnosticDataSection : IDisposable
         // Left-aligns the label in 30 characters, e.g. "Timestamp" plus 21 spaces then ": ";
         // longer labels are not cut and push the value right.
         _bodyBuilder.AppendLine($"{key,-30}: {formattedValue}");
+    }
+
+    /// <summary>
+    /// Write a labelled value, followed by its unit when one is given.
+    /// </summary>
+    public void WriteData(string key, object? value, string? unit)
+    {
+        if (key == null) throw new ArgumentNullException(nameof(key));
+
+        var formattedValue = DiagnosticReport.FormatValue(value);
+        _bodyBuilder.AppendLine(string.IsNullOrEmpty(unit) ? $"{key,-30}: {formattedValue}" : $"{key,-30}: {formattedValue} {unit}");
     }
 
     public void Dispose()
