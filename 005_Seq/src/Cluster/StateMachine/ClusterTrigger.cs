@@ -1,0 +1,11 @@
+namespace Seq.Cluster.StateMachine;
+
+enum ClusterTrigger
+{
+    LeaseObtained,
+    LeaderIdentified,
+    VacancyObserved,
+    LeaseExpired,
+    TakeOfflineRequested,
+    FlushCompleted
+}

@@ -1,0 +1,3 @@
+namespace Seq.Cluster.StateMachine.Commands;
+
+sealed record PromoteCommand : ClusterCommand;

@@ -1,0 +1,3 @@
+namespace Seq.Cluster.StateMachine.States;
+
+sealed record VacantState : ClusterState;
