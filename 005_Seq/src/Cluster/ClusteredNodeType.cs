@@ -5,6 +5,7 @@ using Seq.Cluster.Heartbeat;
 using Seq.Cluster.Integration;
 using Seq.Cluster.Membership;
 using Seq.Cluster.StateMachine;
+using Seq.Config;
 using Seq.Engine.Cluster;
 using Seq.Engine.Time;
 using Seq.Features.Settings;
