@@ -1,0 +1,78 @@
+using Autofac;
+using Seq.Diagnostics.Host;
+using Seq.Diagnostics.Reporters;
+using Seq.Diagnostics.Reporters.NativeStorage;
+using Seq.Diagnostics.Reports;
+using Seq.Diagnostics.Status;
+
+namespace Seq.Tests.Diagnostics;
+
+public class DiagnosticReportTests
+{
+    class FailingReporter : IDiagnosticReporter
+    {
+        public void Report(DiagnosticReport report) => throw new InvalidOperationException("Reporter broke");
+
+        public int Order => 1;
+    }
+
+    static IContainer BuildContainer(bool withFailingReporter)
+    {
+        // Registered as the server module registers them.
+        var builder = new ContainerBuilder();
+        builder.RegisterType<UnsupportedEnvironmentDetector>().AsSelf().As<ISystemStatusMessageProvider>().SingleInstance();
+        builder.RegisterType<LastNativeStoragePanicReporter>().As<IDiagnosticReporter>();
+        builder.RegisterType<SystemStatusMessageReporter>().As<IDiagnosticReporter>();
+        builder.RegisterType<GCSettingsReporter>().As<IDiagnosticReporter>();
+        builder.RegisterType<DiagnosticReportCollector>();
+        if (withFailingReporter)
+            builder.RegisterType<FailingReporter>().As<IDiagnosticReporter>();
+        return builder.Build();
+    }
+
+    static string Collect(IContainer container)
+    {
+        var output = new StringWriter();
+        container.Resolve<DiagnosticReportCollector>().CollectDiagnosticReport(output);
+        return output.ToString();
+    }
+
+    [Fact]
+    public void TheReportHoldsEachReporterSectionInOrderWithTheStatusMessages()
+    {
+        using var container = BuildContainer(withFailingReporter: false);
+
+        Environment.SetEnvironmentVariable("CONTAINER_APP_NAME", "seq");
+        Environment.SetEnvironmentVariable("CONTAINER_APP_ENV_DNS_SUFFIX", "example");
+        try
+        {
+            container.Resolve<UnsupportedEnvironmentDetector>().CheckNow();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("CONTAINER_APP_NAME", null);
+            Environment.SetEnvironmentVariable("CONTAINER_APP_ENV_DNS_SUFFIX", null);
+        }
+
+        var report = Collect(container);
+
+        Assert.Contains(" 1. Last Native Storage Panic", report);
+        Assert.Contains("Azure Container Apps does not support features required for Seq to operate correctly", report);
+        Assert.Contains(" 2. Server Status Messages", report);
+        Assert.Contains(" 3. Garbage Collector", report);
+        Assert.EndsWith("====================" + Environment.NewLine, report);
+    }
+
+    [Fact]
+    public void AFailingReporterIsRecordedAndTheOthersStillRun()
+    {
+        using var container = BuildContainer(withFailingReporter: true);
+
+        var report = Collect(container);
+
+        Assert.Contains(" 1. Error", report);
+        Assert.Contains("Reporter broke", report);
+        Assert.Contains(" 2. Last Native Storage Panic", report);
+        Assert.Contains("Server Status Messages", report);
+    }
+}
