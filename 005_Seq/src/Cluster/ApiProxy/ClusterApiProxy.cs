@@ -4,26 +4,26 @@ using Seq.Cluster.Membership;
 namespace Seq.Cluster.ApiProxy;
 
 /// <summary>
-/// Decides whether API requests are passed on to the leader. A node starts out proxying, with no
-/// leader known, until it is either told whom to follow or promoted.
+/// Whether API requests arriving at this node are forwarded to the leader, and where. Enabled with
+/// no leader, requests are refused instead of being handled locally.
 /// </summary>
 sealed class ClusterApiProxy
 {
-    readonly IMembershipLookup _membership;
+    readonly IMembershipLookup _membershipLookup;
     readonly object _sync = new();
-    bool _isEnabled = true;
+    bool _enabled;
     Guid? _leaderNodeId;
 
-    public ClusterApiProxy(IMembershipLookup membership)
+    public ClusterApiProxy(IMembershipLookup membershipLookup)
     {
-        _membership = membership ?? throw new ArgumentNullException(nameof(membership));
+        _membershipLookup = membershipLookup;
     }
 
     public void Enable(Guid? leaderNodeId)
     {
         lock (_sync)
         {
-            _isEnabled = true;
+            _enabled = true;
             _leaderNodeId = leaderNodeId;
         }
     }
@@ -32,30 +32,25 @@ sealed class ClusterApiProxy
     {
         lock (_sync)
         {
-            _isEnabled = false;
+            _enabled = false;
             _leaderNodeId = null;
         }
     }
 
-    /// <summary>
-    /// The destination is null while proxying with no leader, or with a leader whose internal API
-    /// address is not yet known from membership.
-    /// </summary>
     public bool IsEnabled(out Uri? destinationUri)
     {
+        bool enabled;
         Guid? leaderNodeId;
         lock (_sync)
         {
-            destinationUri = null;
-            if (!_isEnabled)
-                return false;
-
+            enabled = _enabled;
             leaderNodeId = _leaderNodeId;
         }
 
-        if (leaderNodeId != null && _membership.TryLookupNode(leaderNodeId.Value, out var leader))
+        destinationUri = null;
+        if (enabled && leaderNodeId.HasValue && _membershipLookup.TryLookupNode(leaderNodeId.Value, out var leader))
             destinationUri = new Uri(leader.Value.InternalListenUri);
 
-        return true;
+        return enabled;
     }
 }
