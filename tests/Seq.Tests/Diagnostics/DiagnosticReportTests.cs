@@ -21,6 +21,7 @@ public class DiagnosticReportTests
         // Registered as the server module registers them.
         var builder = new ContainerBuilder();
         builder.RegisterType<UnsupportedEnvironmentDetector>().AsSelf().As<ISystemStatusMessageProvider>().SingleInstance();
+        builder.RegisterType<EnvironmentInformationReporter>().As<IDiagnosticReporter>();
         builder.RegisterType<LastNativeStoragePanicReporter>().As<IDiagnosticReporter>();
         builder.RegisterType<SystemStatusMessageReporter>().As<IDiagnosticReporter>();
         builder.RegisterType<GCSettingsReporter>().As<IDiagnosticReporter>();
@@ -56,10 +57,11 @@ public class DiagnosticReportTests
 
         var report = Collect(container);
 
-        Assert.Contains(" 1. Last Native Storage Panic", report);
+        Assert.Contains(" 1. System", report);
+        Assert.Contains(" 2. Last Native Storage Panic", report);
         Assert.Contains("Azure Container Apps does not support features required for Seq to operate correctly", report);
-        Assert.Contains(" 2. Server Status Messages", report);
-        Assert.Contains(" 3. Garbage Collector", report);
+        Assert.Contains(" 3. Server Status Messages", report);
+        Assert.Contains(" 4. Garbage Collector", report);
         Assert.EndsWith("====================" + Environment.NewLine, report);
     }
 
@@ -70,9 +72,9 @@ public class DiagnosticReportTests
 
         var report = Collect(container);
 
-        Assert.Contains(" 1. Error", report);
+        Assert.Contains(" 2. Error", report);
         Assert.Contains("Reporter broke", report);
-        Assert.Contains(" 2. Last Native Storage Panic", report);
+        Assert.Contains(" 3. Last Native Storage Panic", report);
         Assert.Contains("Server Status Messages", report);
     }
 }

@@ -12,9 +12,9 @@ using Seq.Data.SqlQueries;
 using Seq.Data.Storage;
 using Seq.Data.Users;
 using Seq.Data.Workspaces;
-using Seq.Server.Features.Diagnostics.Reporting;
+using Seq.Diagnostics.Reports;
 
-namespace Seq.Server.Features.Diagnostics;
+namespace Seq.Diagnostics.Reporters;
 
 /// <summary>
 /// Writes the "Usage Statistics" section, with one count per stored document type.

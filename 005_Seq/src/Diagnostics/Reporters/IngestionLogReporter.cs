@@ -1,6 +1,7 @@
-using Seq.Server.Features.Diagnostics.Reporting;
+using Seq.Diagnostics.Reports;
+using Seq.Diagnostics.Ingestion;
 
-namespace Seq.Server.Features.Diagnostics;
+namespace Seq.Diagnostics.Reporters;
 
 /// <summary>
 /// Writes the buffered ingestion events as compact JSON, one per line, into the report.

@@ -4,10 +4,10 @@ using System.IO;
 using System.Linq;
 using Seq.Cli.Diagnostics;
 using Seq.Config;
-using Seq.Server.Features.Diagnostics.Reporting;
-using Seq.Server.Web.Host;
+using Seq.Diagnostics.Reports;
+using Seq.Web.Host;
 
-namespace Seq.Server.Features.Diagnostics;
+namespace Seq.Diagnostics.Reporters;
 
 class ServerLogReporter : IDiagnosticReporter
 {

@@ -1,10 +1,10 @@
 using System;
 using Seq.Config;
-using Seq.Server.Features.Diagnostics.Reporting;
-using Seq.Server.Features.Settings;
-using Seq.Server.Web.Host;
+using Seq.Diagnostics.Reports;
+using Seq.Features.Settings;
+using Seq.Web.Host;
 
-namespace Seq.Server.Features.Diagnostics
+namespace Seq.Diagnostics.Reporters
 {
     /// <summary>
     /// Writes the listening, rate-limit, metastore, storage and feature settings, plus the current

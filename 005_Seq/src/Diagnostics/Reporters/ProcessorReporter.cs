@@ -1,8 +1,8 @@
 using System.Runtime.Intrinsics.X86;
-using Seq.Server.Features.Diagnostics.Reporting;
+using Seq.Diagnostics.Reports;
 using Seq.Server.Features.Diagnostics.Wmi;
 
-namespace Seq.Server.Features.Diagnostics;
+namespace Seq.Diagnostics.Reporters;
 
 class ProcessorReporter : IDiagnosticReporter
 {

@@ -1,8 +1,8 @@
 using System;
 using Seq.Engine.Events;
-using Seq.Server.Features.Diagnostics.Reporting;
+using Seq.Diagnostics.Reports;
 
-namespace Seq.Server.Features.Diagnostics;
+namespace Seq.Diagnostics.Reporters;
 
 /// <summary>
 /// Summarises index count, total index size and indexing time over the last day.
