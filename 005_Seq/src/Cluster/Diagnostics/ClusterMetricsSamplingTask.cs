@@ -1,6 +1,5 @@
 using Seq.Config;
 using Seq.Engine.Events;
-using Seq.Engine.Hosting;
 using Seq.Tasks;
 
 namespace Seq.Cluster.Diagnostics;
