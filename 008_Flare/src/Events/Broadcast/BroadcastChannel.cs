@@ -4,9 +4,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Flare.Diagnostics.Reporting;
+using Flare.Events;
 using Serilog;
 
-namespace Flare.Events.Broadcast
+namespace Flare.Broadcast
 {
     /// <summary>
     /// Fans each queued batch out to every subscription on one background worker. Send only

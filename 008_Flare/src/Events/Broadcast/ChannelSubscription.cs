@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
+using Flare.Events;
 using Serilog;
 
-namespace Flare.Events.Broadcast
+namespace Flare.Broadcast
 {
     public class ChannelSubscription : IDisposable
     {

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 
+using Flare.Cache;
 using Flare.Time;
 namespace Flare.Events.Cache
 {

@@ -10,6 +10,8 @@ using System.Threading;
 
 namespace Flare.Queries.Caching
 {
+    using Row = Flare.Queries.Executor.Row;
+
     /// <summary>
     /// Caches finished results of one query keyed by slice start, with every slice one interval
     /// long, and splits requested ranges into cached and uncached partitions.

@@ -4,6 +4,8 @@ using System.Threading;
 
 namespace Flare.Queries.Caching
 {
+    using Row = Flare.Queries.Executor.Row;
+
     /// <summary>
     /// One cached slice; its row is never empty, so a partition holding it always reports as
     /// cached.

@@ -3,6 +3,8 @@ using System;
 
 namespace Flare.Queries.Caching
 {
+    using Row = Flare.Queries.Executor.Row;
+
     /// <summary>
     /// A time range that is either served from a cached row or still to be queried, told apart by
     /// whether the row has values.

@@ -8,6 +8,8 @@ using Flare.Queries.Ast;
 
 namespace Flare.Queries.Formatting;
 
+using Ordering = Flare.Queries.Ast.Ordering;
+
 /// <summary>
 /// Rebuilds query text from a parsed Query, one clause per line. The flag decides whether
 /// expressions keep unrecognized internal operator names, and it is fixed for each instance.

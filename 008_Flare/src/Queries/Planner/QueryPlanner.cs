@@ -17,6 +17,8 @@ using JetBrains.Annotations;
 
 namespace Flare.Queries.Planner
 {
+    using Ordering = Flare.Queries.Ast.Ordering;
+
     /// <summary>
     /// Creates <see cref="QueryPlan"/> objects.
     /// </summary>

@@ -52,6 +52,10 @@ namespace Flare.Storage.Extents
         public override int GetHashCode() => HashCode.Combine(_startTicks, _endTicks);
         public static bool operator ==(ExtentRange lhs, ExtentRange rhs) => lhs.Equals(rhs);
         public static bool operator !=(ExtentRange lhs, ExtentRange rhs) => !lhs.Equals(rhs);
+        public static bool operator <(ExtentRange lhs, ExtentRange rhs) => lhs.CompareTo(rhs) < 0;
+        public static bool operator >(ExtentRange lhs, ExtentRange rhs) => lhs.CompareTo(rhs) > 0;
+        public static bool operator <=(ExtentRange lhs, ExtentRange rhs) => lhs.CompareTo(rhs) <= 0;
+        public static bool operator >=(ExtentRange lhs, ExtentRange rhs) => lhs.CompareTo(rhs) >= 0;
 
         public override string ToString() => this == Empty ? "(empty)" : $"{StartUtc:yyyy-MM-dd}_{EndUtc:yyyy-MM-dd}";
     }

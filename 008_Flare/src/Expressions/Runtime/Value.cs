@@ -3,8 +3,46 @@ using System.Runtime.CompilerServices;
 
 namespace Flare.Expressions.Runtime;
 
-internal static class RuntimeValue
+/// <summary>
+/// Functions for working with objects used as run-time representations of expression values.
+/// </summary>
+internal static class Value
 {
+    /// <summary>
+    /// A hash code agreeing with <see cref="RuntimeEquals"/>: arrays and objects hash by their
+    /// contents, in order.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public static int GetRuntimeHashCode(object? value)
+    {
+        switch (value)
+        {
+            case null:
+                return 3711;
+            case object?[] arr0:
+            {
+                var hash = new System.HashCode();
+                hash.Add(90001);
+                for (var i = 0; i < arr0.Length; ++i)
+                    hash.Add(GetRuntimeHashCode(arr0[i]));
+                return hash.ToHashCode();
+            }
+            case IReadOnlyDictionary<string, object?> obj0:
+            {
+                var hash = new System.HashCode();
+                hash.Add(1177216);
+                foreach (var (k, v) in obj0)
+                {
+                    hash.Add(GetRuntimeHashCode(k));
+                    hash.Add(GetRuntimeHashCode(v));
+                }
+                return hash.ToHashCode();
+            }
+            default:
+                return value.GetHashCode();
+        }
+    }
+
     /// <summary>
     /// Value equality of runtime values, over arrays and objects as well as scalars. Only the left
     /// operand's type chooses the comparison.
