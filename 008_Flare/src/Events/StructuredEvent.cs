@@ -48,7 +48,7 @@ namespace Flare.Events
         StructuredEvent(Guid key, uint eventType, string? timestamp, string? level, string? exception, string? message,
             string? messageTemplate, IReadOnlyDictionary<string, object?>? properties, IReadOnlyDictionary<string, object>? renderings)
         {
-            Key = key;
+            Key = key == Guid.Empty ? null : key;
             EventType = eventType;
             Level = level;
             Exception = exception;
@@ -75,7 +75,10 @@ namespace Flare.Events
         public static StructuredEvent EquivalentOf(Guid key) =>
             new(key, 0, null, null, null, null, null, null, null);
 
-        public Guid Key { get; }
+        /// <summary>
+        /// Null for an event made only to carry properties.
+        /// </summary>
+        public Guid? Key { get; }
         public DateTime UtcTimestamp { get; }
         public long ArrivalOrder { get; }
         public uint EventType { get; }

@@ -135,7 +135,7 @@ namespace Flare.Expressions.Compilation
         {
             "Timestamp" => (evt, _) => (decimal)evt.UtcTimestamp.Ticks,
             "Arrived" => (evt, _) => (decimal)evt.ArrivalOrder,
-            "Id" => (evt, _) => EventAsDocument.ToEventDocumentId(evt.Key),
+            "Id" => (evt, _) => evt.Key is { } key ? EventAsDocument.ToEventDocumentId(key) : Undefined.Value,
             "EventType" => (evt, _) => (decimal)evt.EventType,
             "Level" => (evt, _) => evt.Level ?? (object)Undefined.Value,
             "Message" => (evt, _) => evt.Message ?? (object)Undefined.Value,

@@ -29,6 +29,11 @@ public static class FlareExpressionFormatter
         return sb.ToString();
     }
 
+    /// <summary>
+    /// The expression as a user would write it.
+    /// </summary>
+    public static string FormatExpression(FlareExpression expression) => Format(expression, dumpFormat: false);
+
     static void Format(FlareExpression expression, StringBuilder sb, bool dumpFormat)
     {
         void Format(FlareExpression x, StringBuilder b) => FlareExpressionFormatter.Format(x, b, dumpFormat);

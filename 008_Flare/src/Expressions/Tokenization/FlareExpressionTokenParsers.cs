@@ -3,6 +3,8 @@ using Superpower;
 using Superpower.Model;
 using Superpower.Parsers;
 using Superpower.Tokenizers;
+using Flare.Queries.Ast;
+using Flare.Util.Superpower;
 
 namespace Flare.Expressions.Tokenization;
 
@@ -91,6 +93,24 @@ static class FlareExpressionTokenParsers
         .IgnoreThen(TimeUnit)
         .AtLeastOnce()
         .Value(Unit.Value);
+
+    static readonly TextParser<TimeUnit> TimeUnitValue = Character.EqualTo('d').Value(Queries.Ast.TimeUnit.Day)
+        .Or(Character.EqualTo('h').Value(Queries.Ast.TimeUnit.Hour))
+        .Or(Character.EqualTo('s').Value(Queries.Ast.TimeUnit.Second))
+        .Or(Span.EqualTo("us").Value(Queries.Ast.TimeUnit.Microsecond).Or(Span.EqualTo("μs").Value(Queries.Ast.TimeUnit.Microsecond)).Or(Span.EqualTo("ns").Value(Queries.Ast.TimeUnit.Nanosecond)))
+        .Or(Span.EqualTo("ms").Value(Queries.Ast.TimeUnit.Millisecond).Try().Or(Character.EqualTo('m').Value(Queries.Ast.TimeUnit.Minute)))
+        .Named("time unit");
+
+    /// <summary>
+    /// Digit runs that do not fit in a long give a parse error rather than an overflow.
+    /// </summary>
+    public static readonly TextParser<TimeComponent> DurationTimeComponent = Numerics.Natural
+        .SelectCatch(i => long.Parse(i.ToStringValue(), CultureInfo.InvariantCulture), "the numeric literal is too large")
+        .SelectMany<long, TimeUnit, TimeComponent>(count => TimeUnitValue, (count, unit) => new TimeComponent(unit, count));
+
+    public static readonly TextParser<TimeValue> DurationTimeValue = DurationTimeComponent
+        .AtLeastOnce()
+        .Select((TimeComponent[] components) => new TimeValue(components));
 
     /// <summary>
     /// Only \\, \", \n, \r and \t are allowed as escapes; any other character after a backslash

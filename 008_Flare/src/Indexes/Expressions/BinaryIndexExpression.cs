@@ -1,4 +1,5 @@
 using System.Text;
+using Flare.Events.Indexes.Expressions;
 
 namespace Flare.Indexes.Expressions {
   /// <summary>

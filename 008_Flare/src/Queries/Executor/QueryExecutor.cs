@@ -9,7 +9,6 @@ using Flare.Events;
 using Flare.Expressions;
 using Flare.Expressions.Compilation;
 using Flare.Expressions.Runtime;
-using Flare.Framing;
 using Flare.Indexes.Expressions;
 using Flare.Platform;
 using Flare.Queries.Caching;

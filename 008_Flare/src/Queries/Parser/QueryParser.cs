@@ -12,6 +12,8 @@ using static Superpower.Parsers.Token;
 
 namespace Flare.Queries.Parser;
 
+using Ordering = Flare.Queries.Ast.Ordering;
+
 [PublicAPI]
 public static class QueryParser
 {
