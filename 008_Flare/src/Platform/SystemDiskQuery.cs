@@ -1,14 +1,14 @@
-using Flare.Platform.Windows;
+using Flare.Util.IO;
 
 namespace Flare.Platform
 {
     /// <summary>
-    /// Forwards both queries unchanged to the DiskQuery helpers.
+    /// Forwards both queries unchanged to the DiskUtil helpers.
     /// </summary>
     public class SystemDiskQuery: IPlatformDiskQuery
     {
-        public long GetFreeSpaceBytes(string path) => DiskQuery.GetFreeSpaceBytes(path);
+        public long GetFreeSpaceBytes(string path) => DiskUtil.GetFreeSpaceBytes(path);
 
-        public long GetDirectorySizeOnDisk(string path) => DiskQuery.GetDirectorySizeOnDisk(path);
+        public long GetDirectorySizeOnDisk(string path) => DiskUtil.GetDirectorySizeOnDisk(path);
     }
 }
