@@ -1,3 +1,4 @@
+using StructuredEvent = Seq.Engine.Structured.StructuredEvent;
 using Flare;
 using Seq.Engine.Events;
 using Seq.Engine.MemoryEncoding;

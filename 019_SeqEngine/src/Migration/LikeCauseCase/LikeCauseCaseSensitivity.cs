@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Seq.Engine.Expressions;
+using Seq.Engine.Expressions.Analysis;
 using Seq.Engine.Expressions.Ast;
 using Seq.Engine.Expressions.Formatting;
 using Seq.Engine.Expressions.Parser;
@@ -16,8 +17,8 @@ namespace Seq.Engine.Migration.LikeCauseCase;
 public static class LikeCauseCaseSensitivity
 {
     /// <summary>
-    /// Marks like and not like calls as case-sensitive. A cheap case-insensitive substring test
-    /// skips parsing when "like" cannot occur.
+    /// Marks like and not like calls `ci`, keeping the case-insensitive matching they had in 2022
+    /// syntax. A cheap case-insensitive substring test skips parsing when "like" cannot occur.
     /// </summary>
     public static bool FixExpression(string expression, [NotNullWhen(true)] out string? fixedExpression)
     {
@@ -84,7 +85,7 @@ class SeqExpressionLikeClauseCaseSensitivityModifier : SeqExpressionIdentityTran
             // The operator name and the transformed operands are kept; only the case-sensitivity
             // flag changes.
             return new SeqCallExpression(
-                caseSensitive: true,
+                ignoreCase: true,
                 reconstructed.OperatorName,
                 reconstructed.Operands);
         }
