@@ -111,10 +111,7 @@ internal sealed class SegmentCache
 
         _workerPool.Run(
             "Manage event cache resources",
-            ManageResources,
-            detachedThread: false,
-            runAtShutdown: false,
-            runImmediately: true);
+            ManageResources);
     }
 
     private void ManageResources(CancellationToken cancelRM)

@@ -21,6 +21,12 @@ using Serilog;
 
 namespace Flare.Events;
 
+using Bound = Flare.Native.Bound;
+using Key = Flare.Native.Key;
+using Ordering = Flare.Native.Ordering;
+using Range = Flare.Native.Range;
+using Result = Flare.Ffi.Result;
+
 public sealed class EventStore : IEventStore, IDiagnosticReporter, IRawStorage {
 	private readonly BroadcastChannel _broadcast;
 	private readonly uint _diskReaderLimit;
@@ -880,7 +886,7 @@ public sealed class EventStore : IEventStore, IDiagnosticReporter, IRawStorage {
 
 	IReadOnlyDictionary<string, ulong> IRawStorage.GetNativeStorageMetrics() {
 		Query query = new(FlareConvert.ToKey(OperatorExecutionContext.Now, 0),
-			"select name, value from sys_metrics", Bound.Unbounded(), Bound.Unbounded(), Ordering.OrderedAscending, null);
+			"select name, value from sys_metrics", Bound.Unbounded(), Bound.Unbounded(), Ordering.Forward, null);
 
 		object[] columns = new object[2];
 
@@ -918,7 +924,7 @@ public sealed class EventStore : IEventStore, IDiagnosticReporter, IRawStorage {
 		}
 
 		Query query = new(FlareConvert.ToKey(OperatorExecutionContext.Now, 0),
-			queryText.ToString(), lower, upper, Ordering.OrderedAscending, null);
+			queryText.ToString(), lower, upper, Ordering.Forward, null);
 
 		object[] columns = new object[4];
 
@@ -934,7 +940,7 @@ public sealed class EventStore : IEventStore, IDiagnosticReporter, IRawStorage {
 
 	public DateTimeRangeBounds QueryStorageRange() {
 		Query query = new(FlareConvert.ToKey(OperatorExecutionContext.Now, 0),
-			"select seq_toisostring(seq_keyticks(start)), seq_toisostring(seq_keyticks(end)) from sys_stream_bounds", Bound.Unbounded(), Bound.Unbounded(), Ordering.OrderedAscending, null);
+			"select seq_toisostring(seq_keyticks(start)), seq_toisostring(seq_keyticks(end)) from sys_stream_bounds", Bound.Unbounded(), Bound.Unbounded(), Ordering.Forward, null);
 
 		object[] columns = new object[2];
 

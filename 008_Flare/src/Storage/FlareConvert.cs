@@ -8,20 +8,26 @@ using Range = Flare.Native.Range;
 
 namespace Flare.Storage
 {
+    using Bound = Flare.Native.Bound;
+    using BoundType = Flare.Native.BoundType;
+    using Key = Flare.Native.Key;
+    using Ordering = Flare.Native.Ordering;
+    using Range = Flare.Native.Range;
+
     /// <summary>
     /// Flare managed-to-native interface data type conversion utilities.
     /// </summary>
     internal static class FlareConvert
     {
         /// <summary>
-        /// Every value other than Forward, not only Backward, maps to Descending.
+        /// Every value other than Forward maps to Backward.
         /// </summary>
         public static Ordering ToOrdering(TraversalDirection direction)
         {
             return direction switch
             {
-                TraversalDirection.Forward => Ordering.Ascending,
-                _ => Ordering.Descending
+                TraversalDirection.Forward => Ordering.Forward,
+                _ => Ordering.Backward
             };
         }
 

@@ -22,6 +22,15 @@ using Flare.Util.Threading;
 
 namespace Flare.Storage
 {
+    using Bound = Flare.Native.Bound;
+    using BoundType = Flare.Native.BoundType;
+    using Cursor = Flare.Native.Cursor;
+    using CursorResult = Flare.Native.CursorResult;
+    using NativeCancellationToken = Flare.Native.NativeCancellationToken;
+    using QueryStatistics = Flare.Native.QueryStatistics;
+    using Range = Flare.Native.Range;
+    using Store = Flare.Native.Store;
+
     /// <summary>
     /// A write queue storage engine.
     /// </summary>
@@ -218,7 +227,7 @@ namespace Flare.Storage
         /// <param name="statistics">Optional statistics object that will be mutated as results are yielded.</param>
         /// <param name="cancel">Provides cancellation.</param>
         /// <returns>Lazy, read-only result set.</returns>
-        public IEnumerable<StructuredEvent> Get(EventStoreRange range, RetrievalStatistics? statistics, CancellationToken cancel, SharedAssets? shared)
+        public IEnumerable<StructuredEvent> Get(EventStoreRange range, RetrievalStatistics? statistics, CancellationToken cancel, SharedAssets? shared = null)
         {
             // This is an iterator, so this check, the read lock and the buffer rental run on the
             // first MoveNext, not on the call. The read lock is then held across every yield until
@@ -698,7 +707,7 @@ namespace Flare.Storage
         private readonly WriteQueue _writeQueue;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
-        public IEnumerable<QueryRow> Query(Native.Query query, TimeSpan? pageTimeLimit, TimeSpan? pageTimeLimitAfterHit, object?[]? sharedColumnBuffer, RetrievalStatistics? statistics, CancellationToken cancel, SharedAssets? shared)
+        public IEnumerable<QueryRow> Query(Native.Query query, TimeSpan? pageTimeLimit, TimeSpan? pageTimeLimitAfterHit, object?[]? sharedColumnBuffer, RetrievalStatistics? statistics, CancellationToken cancel, SharedAssets? shared = null)
         {
             RequireNotDisposed();
 

@@ -11,6 +11,8 @@ using Serilog;
 
 namespace Flare.Storage;
 
+using Store = Flare.Native.Store;
+
 /// <summary>
 /// Holds pending writes so one Execute call can merge other queued writes into its batch. Only one
 /// Execute may run at a time; a concurrent call throws while _coalescedIn is non-empty.
