@@ -18,6 +18,9 @@ using Flare.Expressions.Compilation;
 
 namespace Flare.Cluster
 {
+    using Bound = Flare.Native.Bound;
+    using Ordering = Flare.Native.Ordering;
+
     /// <summary>
     /// Manages the event storage engine depending on node state.
     ///
@@ -64,7 +67,7 @@ namespace Flare.Cluster
             {
                 _storageEngine = new StorageEngine(
                     streamPath,
-                    flushOnEachWrite: !memoryThresholds.IsEnabled,
+                    enableCaching: !memoryThresholds.IsEnabled,
                     sharedCounters: sharedCounters);
             }
             else
@@ -99,13 +102,13 @@ namespace Flare.Cluster
 
                 _storageEngine = new StorageEngine(
                     streamPath,
-                    flushOnEachWrite: !memoryThresholds.IsEnabled,
+                    enableCaching: !memoryThresholds.IsEnabled,
                     sharedCounters: sharedCounters,
                     nodeName: _storageNodeConfiguration.NodeName,
                     initialRole: initialRole,
-                    clusterListenUri: _storageNodeConfiguration.ClusterListenUri,
-                    clusterCertificate: cert,
-                    peerClusterUri: _storageNodeConfiguration.PeerClusterUri,
+                    listenUri: _storageNodeConfiguration.ClusterListenUri,
+                    listenTlsCertificate: cert,
+                    nextPeerUri: _storageNodeConfiguration.PeerClusterUri,
                     authenticationKey: _storageNodeConfiguration.AuthenticationKey);
             }
 
@@ -182,7 +185,7 @@ namespace Flare.Cluster
             // Only the newest 50 stored events are inspected, backward from the end, taking the
             // highest arrival order among them.
             foreach (var staleStored in _storageEngine.Get(
-                new EventStoreRange { Direction = TraversalDirection.Backward }, expressionRuntime: default, default, default).Take(50))
+                new EventStoreRange { Direction = TraversalDirection.Backward }, statistics: default, default, default).Take(50))
             {
                 staleLastArrived = Math.Max(staleLastArrived, staleStored.ArrivalOrder);
             }
@@ -235,7 +238,7 @@ namespace Flare.Cluster
             var queryParameters = new object[] { null };
             while (true)
             {
-                var query = new Query((FlareConvert.ToKey(OperatorExecutionContext.Now, location: 0)), "select env() from sys_leader_state where role = 'follower' and is_up_to_date", Bound.Unbounded(), Bound.Unbounded(), Ordering.None);
+                var query = new Query((FlareConvert.ToKey(OperatorExecutionContext.Now, arrivalOrder: 0)), "select env() from sys_leader_state where role = 'follower' and is_up_to_date", Bound.Unbounded(), Bound.Unbounded(), Ordering.None);
                 var result = _storageEngine.Query(query, default, default, queryParameters, default, default);
 
                 // Returns once any follower reports up to date; no count of followers is required.
@@ -295,7 +298,7 @@ namespace Flare.Cluster
                         isCurrentNode: true) };
                 }
 
-                var query = new Query(FlareConvert.ToKey(OperatorExecutionContext.Now, location: 0), "select id, role, name, generation, is_up_to_date, time_since_last_sync_millis, status_description from sys_leader_state", Bound.Unbounded(), Bound.Unbounded(), Ordering.None);
+                var query = new Query(FlareConvert.ToKey(OperatorExecutionContext.Now, arrivalOrder: 0), "select id, role, name, generation, is_up_to_date, time_since_last_sync_millis, status_description from sys_leader_state", Bound.Unbounded(), Bound.Unbounded(), Ordering.None);
                 // Seven parameter slots, one per selected column.
                 var result = _storageEngine.Query(query, default, default, new object[7], default, default);
 
