@@ -5,16 +5,22 @@ using Flare.Events.Filters;
 
 namespace Flare.Storage.Native
 {
+    using Bound = Flare.Native.Bound;
+    using BoundType = Flare.Native.BoundType;
+    using Key = Flare.Native.Key;
+    using Ordering = Flare.Native.Ordering;
+    using Range = Flare.Native.Range;
+
     static class FlareConvert
     {
-        public static Ordering ToOrdering(TraversalDirection direction)
+        public static Ordering ToOrdering(this TraversalDirection direction)
             => direction == TraversalDirection.Forward
                 ? Ordering.Forward
                 : Ordering.Backward;
 
         // Utilities
         //----------
-        public static Range ToReadRange(EventStoreRange range)
+        public static Range ToReadRange(this EventStoreRange range)
         {
             // A resume key can be exclusive (after) or inclusive (from), never both, since one
             // start bound can take only one of these types.
@@ -49,12 +55,7 @@ namespace Flare.Storage.Native
                         ToKey(ts, arrivalOrder));
             }
             var indexExpression = range.IndexExpression?.ToString();
-            // A null filter or one with no required patterns yields no fragment set rather than an
-            // empty one.
-            var filter          = range.Filter?.RequiredPatterns.Length > 0
-                ? new FragmentSet(range.Filter.RequiredPatterns.Select(p => new Fragment(p.ToCompleteExpression())).ToArray())
-                : default;
-            return new Range(startBound, endBound, indexExpression, filter);
+            return new Range(startBound, endBound, indexExpression);
         }
         /// <summary>
         /// The ticks go in the high word and the arrival order in the low word, so keys sort by
@@ -72,7 +73,7 @@ namespace Flare.Storage.Native
             arrivalOrder = (long) vut.Little;
         }
 
-        public static DateTime FromBookmark(Key bookmark)
+        public static DateTime FromBookmark(this Key bookmark)
         {
             FromUniqueTimestamp(bookmark, out var time, out var order);
             // A bookmark holds only a time, so a nonzero low word means a key from a specific

@@ -4,6 +4,8 @@ using Flare.Storage.Extents;
 
 namespace Flare.Storage.Native
 {
+    using Engine = Flare.Native.Engine;
+
     /// <summary>
     /// A native storage engine, which is based on FlareDB library. Offers a functionally rich,
     /// log-structured storage based on immutable fragments.

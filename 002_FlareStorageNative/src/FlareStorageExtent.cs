@@ -16,6 +16,16 @@ using Serilog;
 
 namespace Flare.Storage.Native
 {
+    using Bound = Flare.Native.Bound;
+    using BoundType = Flare.Native.BoundType;
+    using Deleter = Flare.Native.Deleter;
+    using Indexer = Flare.Native.Indexer;
+    using Ordering = Flare.Native.Ordering;
+    using Range = Flare.Native.Range;
+    using ReadResult = Flare.Native.ReadResult;
+    using Reader = Flare.Native.Reader;
+    using Store = Flare.Native.Store;
+
     /// <summary>
     /// One on-disk extent covering a fixed time range; the data file and its store are opened
     /// lazily on first write unless the file already exists.
@@ -57,7 +67,7 @@ namespace Flare.Storage.Native
             // The store lives in its own folder, which TryCompact deletes, so the folder is
             // recreated before opening.
             Directory.CreateDirectory(Path.GetDirectoryName(_dataFile));
-            _store = Store.Open(_dataFile);
+            _store = Store.OpenStandalone(_dataFile, enableCaching: false);
         }
 
         public override void Dispose()
@@ -165,7 +175,7 @@ namespace Flare.Storage.Native
 
                         // The limit counts scanned events, matching or not, and includes events
                         // counted by earlier calls that shared the same statistics object.
-                        if (range.MaximumToScan is long max && stats.ScannedEventCount >= max)
+                        if (range.MaximumToScan is ulong max && stats.ScannedEventCount >= max)
                         {
                             stats.EndCondition = EndCondition.ScanLimitReached;
                             break;
@@ -173,7 +183,7 @@ namespace Flare.Storage.Native
 
                         // A short circuit needs at least one match and at least ShortCircuitAfter
                         // scanned events; with zero matches the scan goes on.
-                        if (stats.MatchingEventCount == 0 || !(range.ShortCircuitAfter is long min) || stats.ScannedEventCount < min) continue;
+                        if (stats.MatchingEventCount == 0 || !(range.ShortCircuitAfter is ulong min) || stats.ScannedEventCount < min) continue;
 
                         stats.EndCondition = EndCondition.ShortCircuit;
                         break;
@@ -219,7 +229,7 @@ namespace Flare.Storage.Native
                     ? new Bound(BoundType.Exclusive, FlareConvert.ToKey(bounds.End.Value, 0))
                     : default;
 
-                _store.Truncate(new Range(start, end, null, default));
+                _store.Truncate(new Range(start, end, null));
             }
             finally
             {
@@ -271,7 +281,7 @@ namespace Flare.Storage.Native
                             break;
 
                         default:
-                            enumerator = _store.BeginDrain(readRange, out var lastDrained);
+                            enumerator = _store.BeginDeleteIncremental(readRange, out var lastDrained);
 
                             if (drainResult != null)
                                 if (lastDrained == null) drainResult.Value = new DrainResult(null, true);

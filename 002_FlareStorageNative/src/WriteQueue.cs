@@ -6,6 +6,8 @@ using System.Threading;
 
 namespace Flare.Storage.Native
 {
+    using Store = Flare.Native.Store;
+
     // Preconditions:
     //   1. There will be only a small number of queued events.
     class WriteQueue

@@ -9,6 +9,8 @@ using Flare.Events.MemoryEncoding;
 
 namespace Flare.Storage.Native.Formatting
 {
+    using Key = Flare.Native.Key;
+
     // Notes:
     //  1. We're not concerned here with the performance of this code, since for sure it allocates slabs
     //     of memory that should be cached. This will be used directly in the native store only.
