@@ -122,8 +122,13 @@ public static class FlareExpressionParser
     static readonly TokenListParser<FlareExpressionToken, FlareExpression> Variable =
         Tok(FlareExpressionToken.Variable).Select(t => (FlareExpression)new FlareVariableExpression(t.ToStringValue()));
 
+    /// <summary>
+    /// An argument may be <c>*</c>, as in <c>count(*)</c>.
+    /// </summary>
     static readonly TokenListParser<FlareExpressionToken, FlareExpression[]> Arguments =
-        Parse.Ref(() => Expr!).ManyDelimitedBy(Tok(FlareExpressionToken.Comma))
+        Tok(FlareExpressionToken.Asterisk).Value((FlareExpression)new FlareWildcardExpression(FlareExpressionWildcard.Every))
+            .Or(Parse.Ref(() => Expr!))
+            .ManyDelimitedBy(Tok(FlareExpressionToken.Comma))
             .Between(Tok(FlareExpressionToken.LParen), Tok(FlareExpressionToken.RParen));
 
     /// <summary>
