@@ -423,7 +423,7 @@ sealed class AppInstancesController :
     [Demand(Permission.Write, Verify = "The app instance `id` must be an output, and either accept direct invocation, or the principal must have `System` permissions.")]
     public async Task<IActionResult> Invoke(string id, [FromQuery] string? eventId)
     {
-        var eventKey = EventAsDocument.ToEventKey(eventId);
+        var eventKey = EventAsDocument.ToEventKey(eventId, false);
         if (eventKey == null)
             return BadRequest("A valid event id is required.");
 

@@ -49,7 +49,7 @@ class UserSearchesController(System.Lazy<UserSearchHistory> history) : SeqAspNet
         entity.Links["Self"] = new Link("api/users/{id}/searches").MakeLiteral(new { id });
         entity.Links["Update"] = new Link("api/users/{id}/searches/update").MakeLiteral(new { id });
 
-        return Json(entity, enveloped: false);
+        return Json(entity, false);
     }
 
     [HttpPost]
@@ -80,7 +80,7 @@ class UserSearchesController(System.Lazy<UserSearchHistory> history) : SeqAspNet
                 throw new System.InvalidOperationException("Invalid search history item status");
         }
 
-        return Json(new { }, enveloped: false);
+        return Json(new { }, false);
     }
 
     // Removes the principal's recently-used and pinned searches
@@ -94,6 +94,6 @@ class UserSearchesController(System.Lazy<UserSearchHistory> history) : SeqAspNet
 
         _history.Value.Clear(LazyDocumentSession.Value, id);
 
-        return Json(new { }, enveloped: false);
+        return Json(new { }, false);
     }
 }

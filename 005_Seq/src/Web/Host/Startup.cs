@@ -242,11 +242,13 @@ class Startup : IStartup, IApplicationContainerAccessor
         app.UseMiddleware<IndexHtmlMiddleware>();
 
         // static files should be last so that requests can be routed to wwwroot
+        var webRoot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wwwroot");
         app.UseStaticFiles(new StaticFileOptions
         {
             RequestPath = "",
             ServeUnknownFileTypes = true,
-            FileProvider = new PhysicalFileProvider(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wwwroot")),
+            // Without the user interface's files there is no folder, and every file is missing.
+            FileProvider = Directory.Exists(webRoot) ? new PhysicalFileProvider(webRoot) : new NullFileProvider(),
             OnPrepareResponse = ctx =>
             {
                 if (ctx.File.Name.EndsWith(".js", StringComparison.Ordinal))
