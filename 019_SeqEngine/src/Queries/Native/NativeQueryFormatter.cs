@@ -10,7 +10,6 @@ using Seq.Engine.Expressions;
 using Seq.Engine.Expressions.Analysis;
 using Seq.Engine.Expressions.Ast;
 using Seq.Engine.Expressions.Native;
-using Seq.Engine.Expressions.Optimization;
 using Seq.Engine.Indexes.Expressions;
 using Seq.Engine.Queries.Planner;
 using Seq.Engine.Storage;
@@ -222,7 +221,7 @@ internal static class NativeQueryFormatter
                 "_Seq_IntervalFloor",
                 new SeqConstantExpression(bounds.Start!.Value.Ticks),
                 new SeqConstantExpression(timeSlicingPlan.Interval.Ticks),
-                new SeqPropertyExpression(nameof(Event.Timestamp), isBinding: true));
+                new SeqPropertyExpression("Timestamp", isBuiltIn: true));
 
             var formattedIntervalFloorCall = FormatExpression(intervalFloorCall);
 
@@ -297,7 +296,7 @@ internal static class NativeQueryFormatter
     }
 
 
-    public static string ToNql(Projection plan, DateTime? fixedNow)
+    public static string ToNql(Projection plan, DateTime? fixedNow = null)
     {
         fixedNow ??= DateTime.UtcNow;
 
@@ -373,7 +372,7 @@ internal static class NativeQueryFormatter
 
         if (plan.Background)
         {
-            AddExecutorInstructions(queryBuilder, new(IsBackground: true, ForceRemote: false, NoCache: false));
+            AddExecutorInstructions(queryBuilder, new(isBackground: true, forceRemote: false, noCache: false));
         }
 
         return queryBuilder.ToString();
@@ -416,7 +415,7 @@ internal static class NativeQueryFormatter
     }
 
 
-    public static string ToNativeStorageObject(StorageSchema schema)
+    public static string ToNativeStorageObject(this StorageSchema schema)
     {
         var storage = schema switch
         {
