@@ -14,7 +14,6 @@ using Seq.Data.Security;
 using Seq.Data.Shared;
 using Seq.Data.Users;
 using Seq.Features.Audit;
-using Seq.Features.Health;
 using Seq.Features.Licensing;
 using Seq.Features.Settings;
 using Seq.Features.Users;

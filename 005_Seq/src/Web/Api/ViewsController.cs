@@ -14,7 +14,6 @@ using Seq.Data.Shared;
 using Seq.Data.Users;
 using Seq.Engine.Expressions;
 using Seq.Features.Audit;
-using Seq.Web.Api.Security;
 using Seq.Web.Api.Shared;
 using Seq.Web.Security;
 

@@ -15,7 +15,6 @@ using Seq.Data.Users;
 using Seq.Data.Workspaces;
 using Seq.Data.Signals;
 using Seq.Web.Security;
-using Seq.Web.Shared;
 
 namespace Seq.Web.Api;
 

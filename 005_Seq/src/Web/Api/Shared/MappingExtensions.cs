@@ -9,7 +9,6 @@ using Seq.Engine.Expressions;
 using Seq.Engine.Expressions.Ast;
 using Seq.Engine.Expressions.Formatting;
 using Seq.Features.Filtering;
-using Seq.Web.Api.Controllers;
 using ApiPermission = Seq.Api.Model.Security.Permission;
 using DescriptiveFilter = Seq.Data.Shared.DescriptiveFilter;
 using Permission = Seq.Data.Security.Permission;
