@@ -480,8 +480,8 @@ namespace Seq.Web.Api
                 {
                     Name = column.Name,
                     Encoding = column.Encoding,
-                    Count = column.Count,
-                    SizeBytes = column.SizeBytes
+                    Count = (ulong)column.Count,
+                    SizeBytes = (ulong)column.SizeBytes
                 });
             }
             

@@ -102,7 +102,7 @@ sealed class MetricsController(
             // The filter must parse strictly and then convert to a free filter; either failure
             // reports its error message to the user.
             if (!UserExpressionSyntax.TryParseStrictFilter(filterString, out var filterExpr, out var filterErrorMessage) ||
-                !DefinitionSearchSyntax.ToFreeFilter(filterExpr, ref freeFilter, ref filterErrorMessage))
+                !DefinitionSearchSyntax.ToFreeFilter(filterExpr, out freeFilter, out filterErrorMessage))
             {
                 throw new SeqUserException(filterErrorMessage);
             }
@@ -277,8 +277,6 @@ sealed class MetricsController(
 
         return workerPool.Value.Advertise("Search metric dimensions", cancel =>
         {
-            // The name is declared once outside the loop and passed by ref, so a dimension whose
-            // accessor yields no informational name may keep the previous dimension's name.
             string? name = null;
             using var timedCancel = CancellationTokenSource.CreateLinkedTokenSource(cancel, HttpContext.RequestAborted);
             timedCancel.CancelAfter(timeout);
@@ -293,7 +291,7 @@ sealed class MetricsController(
             var apiDimensions = new List<MetricDimensionPart>();
             foreach (var dbDimension in dbDimensions)
             {
-                UserExpressionSyntax.TryGetAccessorInformationalName(dbDimension.Accessor, ref name);
+                UserExpressionSyntax.TryGetAccessorInformationalName(dbDimension.Accessor, out name);
                 apiDimensions.Add(new()
                 {
                     Accessor = dbDimension.Accessor,

@@ -1,0 +1,4 @@
+namespace Seq.Api.Model.Shared {
+    public class DeferredRequestEntity : Entity {
+    }
+}
