@@ -4,10 +4,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Seq.Api.Model.Shared;
+using Seq.Engine;
 using Serilog;
 
 namespace Seq.Web.Middleware
@@ -35,6 +37,44 @@ namespace Seq.Web.Middleware
         public UnhandledExceptionLoggingMiddleware(RequestDelegate next)
         {
             _next = next ?? throw new ArgumentNullException(nameof(next));
+        }
+
+        public async Task Invoke(HttpContext httpContext)
+        {
+            if (httpContext == null) throw new ArgumentNullException(nameof(httpContext));
+
+            var start = Stopwatch.GetTimestamp();
+            var errorToken = Guid.NewGuid();
+            try
+            {
+                await _next(httpContext);
+            }
+            catch (BadRequestException ex)
+            {
+                await ClientErrorResponse(httpContext, ex.Message, ex.StatusCode);
+            }
+            catch (SeqUserException ex)
+            {
+                await ClientErrorResponse(httpContext, ex.Message, HttpStatusCode.BadRequest);
+            }
+            catch (NotFoundException ex)
+            {
+                await ClientErrorResponse(httpContext, ex.Message, HttpStatusCode.NotFound);
+            }
+            catch (RegexMatchTimeoutException)
+            {
+                await ClientErrorResponse(httpContext, "The pattern provided for a `LIKE` clause or regular expression cannot be executed without consuming excessive server resources.", HttpStatusCode.BadRequest);
+            }
+            catch (Exception ex) when (LogUnhandledException(httpContext, GetElapsedMilliseconds(start, Stopwatch.GetTimestamp()), ex, errorToken))
+            {
+                await ErrorResponse(httpContext, $"An unhandled error occurred while serving the request (token: {errorToken:n}).", HttpStatusCode.InternalServerError);
+            }
+        }
+
+        static Task ClientErrorResponse(HttpContext httpContext, string message, HttpStatusCode statusCode)
+        {
+            Log.Debug("Bad request for {RequestPath}: {Message}", httpContext.Request.Path.ToString(), message);
+            return ErrorResponse(httpContext, message, statusCode);
         }
 
         static bool LogUnhandledException(HttpContext httpContext, double elapsedMs, Exception ex, Guid errorToken)
