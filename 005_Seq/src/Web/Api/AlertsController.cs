@@ -17,7 +17,6 @@ using Seq.Data.Users;
 using Seq.Features.Alerting;
 using Seq.Features.Apps;
 using Seq.Features.Audit;
-using Seq.Features.Configuration;
 using Seq.Features.Encryption;
 using Seq.Features.Installation;
 using Seq.Features.Installation.Definitions;
@@ -603,9 +602,8 @@ class AlertsController : EntityResourceController<AlertEntity, Alert>
                         : part.IncludedContributingEventLimit
                 };
                 // Overrides are mapped for storage with the encryption service and the earlier
-                // values, so stored settings can be carried forward; the required format is
-                // enforced.
-                var overrides = AppSettings.MapForStorage(_encryption.Value, app, specifiedOverrides, previousOverrides, enforceRequiredFormat: true);
+                // values, so stored settings can be carried forward.
+                var overrides = AppSettings.MapForStorage(_encryption.Value, app, specifiedOverrides, previousOverrides);
                 foreach (var kv in overrides)
                     result.NotificationAppSettingOverrides.Add(kv.Key, kv.Value);
                 
@@ -665,12 +663,12 @@ class AlertsController : EntityResourceController<AlertEntity, Alert>
     {
         // A new alert is scheduled right away, while updates wait for the next regular run;
         // neither call refreshes the occurrence model.
-        _alertProcessor.Value.UpdateActiveAlert(document, refreshOccurrenceModel: false, scheduleImmediately: true);
+        _alertProcessor.Value.UpdateActiveAlert(document, scheduleImmediately: true);
     }
 
     protected override void OnUpdated(Alert document)
     {
-        _alertProcessor.Value.UpdateActiveAlert(document, refreshOccurrenceModel: false, scheduleImmediately: false);
+        _alertProcessor.Value.UpdateActiveAlert(document, scheduleImmediately: false);
     }
 
     protected override bool CanAuditEntity { get { return true; } }

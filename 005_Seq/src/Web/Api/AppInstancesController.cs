@@ -464,7 +464,7 @@ sealed class AppInstancesController :
 
         // Overrides are encrypted with the per-identity storage key and are not merged with any
         // stored settings (previous settings are null).
-        var appSettings = AppSettings.MapForStorage(_portableEncryption.Value, app, userProvidedSettings, null, encryptWithStoragePerIdentityKey: true);
+        var appSettings = AppSettings.MapForStorage(_portableEncryption.Value, app, userProvidedSettings);
 
         // The audit record is written before dispatch, so an invocation is recorded even if the
         // runner then fails.

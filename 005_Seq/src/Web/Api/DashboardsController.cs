@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
+using Seq.Data;
 
 namespace Seq.Web.Api
 {
@@ -83,7 +84,7 @@ namespace Seq.Web.Api
 
             var part = new Seq.Api.Model.Dashboarding.ChartQueryPart
             {
-                DataSource = storageSchema == Seq.Engine.StorageSchema.Workspace ? Seq.Api.Model.Shared.DataSource.Sequence : Seq.Api.Model.Shared.DataSource.Stream,
+                DataSource = storageSchema == Seq.Engine.StorageSchema.Series ? Seq.Api.Model.Shared.DataSource.Series : Seq.Api.Model.Shared.DataSource.Stream,
                 Joins = joins.Select(join => new Seq.Api.Model.Shared.JoinPart
                 {
                     Kind = Seq.Api.Model.Shared.JoinKind.Left,

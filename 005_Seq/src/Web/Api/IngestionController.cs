@@ -288,7 +288,7 @@ namespace Seq.Web.Api
                     // Only metric samples are subject to the ingestion window. For example, with a
                     // one-hour window and the clock at 12:00, a sample stamped 10:30 is dropped as
                     // late, while a log event with the same timestamp is kept.
-                    if (schema == StorageSchema.Metric &&
+                    if (schema == StorageSchema.Series &&
                         flat.Key.AsTimestamp() < ingestionWindowStart)
                     {
                         late++;

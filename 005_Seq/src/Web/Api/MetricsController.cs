@@ -88,12 +88,13 @@ sealed class MetricsController(
             CurrentPrincipal,
             "Data",
             "DefinitionSearch",
-            addToContext: add =>
+            exception: null,
+            addProperties: add =>
             {
                 add("CombinedFilter", indexedFilter.Filter, false);
                 add("Groups", groups, true);
             },
-            messageTemplate: "Metric definition search initiated");
+            eventMessageTemplate: "Metric definition search initiated");
 
         var filterString = (string?) Request.Query["filter"];
         string? freeFilter = null;
@@ -268,12 +269,13 @@ sealed class MetricsController(
             CurrentPrincipal,
             "Data",
             "DimensionSearch",
-            addToContext: add =>
+            exception: null,
+            addProperties: add =>
             {
                 add("MetricName", metric, false);
                 add("CombinedFilter", indexedFilter.Filter, false);
             },
-            messageTemplate: "Metric dimension search initiated");
+            eventMessageTemplate: "Metric dimension search initiated");
 
         return workerPool.Value.Advertise("Search metric dimensions", cancel =>
         {
@@ -348,12 +350,13 @@ sealed class MetricsController(
             CurrentPrincipal,
             "Data",
             "DimensionValueSearch",
-            addToContext: add =>
+            exception: null,
+            addProperties: add =>
             {
                 add("DimensionAccessor", accessor, false);
                 add("CombinedFilter", indexedFilter.Filter, false);
             },
-            messageTemplate: "Metric dimension value search initiated");
+            eventMessageTemplate: "Metric dimension value search initiated");
         
         return workerPool.Value.Advertise("Search metric dimension values", cancel =>
         {

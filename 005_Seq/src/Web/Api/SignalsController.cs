@@ -338,7 +338,7 @@ class SignalsController : EntityResourceController<SignalEntity, Signal>
             case BinarySignalExpression binaryExpression:
                 return new SignalExpressionPart
                 {
-                    Kind = binaryExpression.Operator == SignalExpressionOperator.Intersection ? SignalExpressionKind.Intersect : SignalExpressionKind.Union,
+                    Kind = binaryExpression.Operator == SignalExpressionOperator.Intersect ? SignalExpressionKind.Intersect : SignalExpressionKind.Union,
                     Left = MapToSignalExpressionPartOrNull(binaryExpression.Left),
                     Right = MapToSignalExpressionPartOrNull(binaryExpression.Right)
                 };

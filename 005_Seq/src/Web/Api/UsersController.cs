@@ -223,7 +223,7 @@ namespace Seq.Web.Api
                         "Beginning password change for {UserId} required by login policy", user.Id);
                     try
                     {
-                        _authenticator.Value.SetPassword(user, credentials.NewPassword);
+                        _authenticator.Value.SetPassword(user, credentials.NewPassword, false);
                         user.MustChangePassword = false;
                         DocumentSession.Store(user);
                     }
@@ -251,7 +251,7 @@ namespace Seq.Web.Api
                 // two blocks decides which password survives.
                 if (_authenticator.Value.ManagesPasswordChanges && _authenticator.Value.MustUpgradeHash(user))
                 {
-                    _authenticator.Value.SetPassword(user, credentials.Password, upgradeHash: true);
+                    _authenticator.Value.SetPassword(user, credentials.Password, true, isPasswordUnchanged: true);
                     Log.Information("Password hash strength upgraded for {UserId}", user.Id);
                     DocumentSession.Store(user);
                     _changeListener.Value.OnUpdated(user);
@@ -554,7 +554,7 @@ namespace Seq.Web.Api
             InvokeWithPrivilegeEscalationCheck(EscalationPoint.Create, result, () => MapEntityToDocument(entity, result));
 
             // Called with whatever NewPassword was supplied, including null or empty.
-            _authenticator.Value.SetPassword(result, entity.NewPassword);
+            _authenticator.Value.SetPassword(result, entity.NewPassword, false);
             
             return result;
         }
@@ -608,7 +608,7 @@ namespace Seq.Web.Api
             // Change local password
             if (!string.IsNullOrEmpty(entity.NewPassword))
             {
-                _authenticator.Value.SetPassword(document, entity.NewPassword);
+                _authenticator.Value.SetPassword(document, entity.NewPassword, false);
                 passwordAudit.Complete("Password changed successfully");
             }
         }

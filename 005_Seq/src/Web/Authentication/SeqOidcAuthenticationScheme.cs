@@ -130,7 +130,7 @@ class SeqOidcAuthenticationScheme
         {
             var auditLog = context.HttpContext.RequestServices.GetRequiredService<IAuditLog>();
 
-            auditLog.Advise(new AuditSystemPrincipal(), "User", "OidcTokenValidated", "Token validated for claims principal with identifier {NameIdentifierClaim}",
+            AuditOperation.Advise(auditLog, new AuditSystemPrincipal(), "User", "OidcTokenValidated", "Token validated for claims principal with identifier {NameIdentifierClaim}",
                 new object[] { context.Principal?.FindFirstValue(ClaimTypes.NameIdentifier) });
             return Task.CompletedTask;
         };
@@ -139,7 +139,7 @@ class SeqOidcAuthenticationScheme
         {
             var auditLog = context.HttpContext.RequestServices.GetRequiredService<IAuditLog>();
 
-            auditLog.Advise(new AuditSystemPrincipal(), "User", "OidcUserInformationReceived", "User information received for claims principal with identifier {NameIdentifierClaim}",
+            AuditOperation.Advise(auditLog, new AuditSystemPrincipal(), "User", "OidcUserInformationReceived", "User information received for claims principal with identifier {NameIdentifierClaim}",
                 new object[] { context.Principal?.FindFirstValue(ClaimTypes.NameIdentifier) });
             return Task.CompletedTask;
         };

@@ -136,7 +136,7 @@ class OpenTelemetryGrpcHandler<TRequest>(
             if (inputApiKey.CanIngest(dataStore, evt))
             {
                 // Anything that's destined for metrics but too old to be eligible isn't ingested
-                if (storageSchema == StorageSchema.Metric && evt.Key.AsTimestamp() < metricCutoff)
+                if (storageSchema == StorageSchema.Series && evt.Key.AsTimestamp() < metricCutoff)
                 {
                     lateSamples++;
                     continue;

@@ -116,4 +116,30 @@ public class QueryResult
         Suggestion = suggestion;
         Variables = null;
     }
+
+    /// <summary>
+    /// The result as a table: the column names first, then one row per result row. Time-sliced
+    /// rows begin with their slice's start, and series rows then carry their group key.
+    /// </summary>
+    public void Flatten(Action<object?[]> row)
+    {
+        if (Rowset != null)
+        {
+            row(Columns);
+            foreach (var r in Rowset)
+                row(r);
+            return;
+        }
+
+        row(["time", .. Columns]);
+
+        foreach (var slice in Slices ?? [])
+        foreach (var r in slice.Rowset)
+            row([slice.SliceStartUtc, .. r]);
+
+        foreach (var series in Series ?? [])
+        foreach (var slice in series.Slices)
+        foreach (var r in slice.Rowset)
+            row([slice.SliceStartUtc, .. series.Key, .. r]);
+    }
 }

@@ -192,10 +192,11 @@ static class MappingExtensions
 
     public static Data.Metrics.PinnedMetric ToDocument(this StandaloneMetricPart apiType)
     {
-        var document = new Data.Metrics.PinnedMetric();
-
-        document.Accessor = ValidateStrictExpression(apiType.Metric.Accessor, "accessor");
-        document.Kind = apiType.Metric.Kind;
+        var document = new Data.Metrics.PinnedMetric
+        {
+            Accessor = ValidateStrictExpression(apiType.Metric.Accessor, "accessor"),
+            Kind = apiType.Metric.Kind
+        };
         document.GroupKeyValues = apiType.Metric.GroupKey.ToList();
         document.Description = apiType.Metric.Description;
         document.Name = apiType.Metric.Name;
@@ -250,11 +251,11 @@ static class MappingExtensions
         var match = new SeqPropertyExpression("Definitions", true).OpElementAt(name);
         var combined = new CombinedFilterBuilder();
 
-        combined.Intersect(match.OpElementAt("kind").OpEqual(new SeqConstantExpression(kind), strict: false));
+        combined.Intersect(match.OpElementAt("kind").OpEqual(new SeqConstantExpression(kind)));
 
         var unitElement = match.OpElementAt("unit");
         // A null unit must match a missing or null unit element, not the literal text.
-        combined.Intersect(unit == null ? unitElement.OpIsNull() : unitElement.OpEqual(new SeqConstantExpression(unit), strict: false));
+        combined.Intersect(unit == null ? unitElement.OpIsNull() : unitElement.OpEqual(new SeqConstantExpression(unit)));
 
         if (nonGroupingCondition != null)
         {
@@ -272,7 +273,7 @@ static class MappingExtensions
 
             // A null group value matches with an is-null test, because equality against null would
             // not match.
-            combined.Intersect(groupValue == null ? expr.OpIsNull() : expr.OpEqual(new SeqConstantExpression(groupValue), strict: false));
+            combined.Intersect(groupValue == null ? expr.OpIsNull() : expr.OpEqual(new SeqConstantExpression(groupValue)));
         }
 
         return SeqExpressionFormatter.Format(combined.Build());
