@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Flare.Storage.Lmdb;
 using LightningDB;
 using Draritro.Migration;
 using Draritro.Serialization;

@@ -51,7 +51,7 @@ namespace Seq.Migration.Engines.Flare
                 if (evt == null) throw new ArgumentException("Events array may not contain null.");
                 // Unlike the LMDB extent, documents are stored uncompressed.
                 var formattedBytes = DocumentFormat.EventToClefMinus(evt);
-                var key = FlareConvert.ToKey(evt.UtcTimestamp, evt.ArrivalOrder);
+                var key = new Key((ulong) evt.UtcTimestamp.Ticks, (ulong) evt.ArrivalOrder);
                 writer.Put(key, formattedBytes);
             }
 
@@ -110,8 +110,9 @@ namespace Seq.Migration.Engines.Flare
         static StructuredEvent ReadEvent(ReadResult current)
         {
             current.GetData(out var encodedInstant, out var encoded);
-            FlareConvert.FromUniqueTimestamp(encodedInstant, out var timestamp, out var arrivalOrder);
-            return DocumentFormat.EventFromClefMinus(encoded, arrivalOrder, timestamp);
+            var timestamp = new DateTime((long) encodedInstant.Big, DateTimeKind.Utc);
+            var arrivalOrder = (long) encodedInstant.Little;
+            return DocumentFormat.EventFromClefMinus(encoded, arrivalOrder, timestamp, null);
         }
 
         static bool TryGetNext(global::Flare.Native.Reader reader, ref byte[] buffer, out ReadResult current)

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using Flare.Events;
 using Flare.Util.Threading;
+using Flare.Storage.Lmdb;
 using LightningDB;
 using Serilog;
 using Snappy;
@@ -83,7 +84,7 @@ namespace Seq.Migration.Engines.Lmdb
             while (read)
             {
                 pCancel.ThrowIfCancellationRequested();
-                var (key, value) = cursor.GetCurrent();
+                var (key, value) = cursor.Current;
                 FromKey(key, out var timestamp, out var arrivalOrder);
                 var evt = Rehydrate(value, arrivalOrder, timestamp);
                 yield return evt;

@@ -7,6 +7,7 @@ using Flare.Events;
 using Flare.MemoryEncoding;
 using Flare.Util.Threading;
 using Microsoft.Isam.Esent.Interop;
+using Seq.Storage.Isam;
 using Seq.Migration.Engines.Esent.Formatting;
 using Serilog;
 using Snappy;
@@ -28,7 +29,7 @@ namespace Seq.Migration.Engines.Esent.Data {
 
         private static readonly ArrayPool<byte> Buffers = ArrayPool<byte>.Shared;
 
-        private readonly EsentDBSession _session;
+        private readonly SeqDBSession _session;
         private readonly Table _events;
         private readonly JET_COLUMNID _arrivalOrderColumn;
         private readonly JET_COLUMNID _timestampUtcTicksCol;
@@ -40,7 +41,7 @@ namespace Seq.Migration.Engines.Esent.Data {
         private readonly bool _compressed;
         private readonly bool _binary;
 
-        public EventsTable(EsentDBSession session) {
+        public EventsTable(SeqDBSession session) {
             if (session == null) {
                 throw new ArgumentNullException(nameof(session));
             }
