@@ -1,4 +1,4 @@
-using Draritro.Storage.Native;
+using Seq.Metastore.Native;
 using Seq.Engine.Internal.OS;
 using Serilog;
 using Seq.Migration.Documents.Esent;

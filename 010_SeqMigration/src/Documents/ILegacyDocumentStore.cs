@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Draritro.Migration;
+using Seq.Metastore.Migration;
 
 namespace Seq.Migration.Documents;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
 using Microsoft.Isam.Esent.Interop;
-using Draritro.Migration;
+using Seq.Metastore.Migration;
 using Serilog;
 
 namespace Seq.Migration.Documents.Esent;

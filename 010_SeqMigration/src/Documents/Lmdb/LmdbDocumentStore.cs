@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using Flare.Storage.Lmdb;
 using LightningDB;
-using Draritro.Migration;
-using Draritro.Serialization;
+using Seq.Metastore.Migration;
+using Seq.Metastore.Serialization;
 
 namespace Seq.Migration.Documents.Lmdb;
 
@@ -87,6 +87,6 @@ public sealed class LmdbDocumentStore:ILegacyDocumentStore
 
         var kv = cur.Current;
         
-        return DraritroSerializer.Deserialize<MigrationState>(DocumentEncoding.Decode(kv.Value));
+        return DocumentSerializer.Deserialize<MigrationState>(DocumentEncoding.Decode(kv.Value));
     }
 }
