@@ -23,6 +23,8 @@ using Seq.Metastore.Migration;
 using Seq.Metastore.MSSql;
 using Seq.Metastore.Native;
 using Seq.Metastore.Postgres;
+using Seq.Migration;
+using Seq.Migration.Documents.Esent;
 using Seq.Util;
 using Seq.Web.Authentication;
 using Seq.Web.Security;
@@ -216,7 +218,16 @@ sealed class SeqNode : ISeqNode, IDisposable
                 schema: config.Metastore.Postgres.Schema ?? "seq");
         }
 
-        return new NativeDocumentStore(Path.Combine(layout.DocumentsPath, "metastore.flare"));
+        // A native metastore that is still empty takes the documents of an older store left in
+        // the same folder.
+        var metastore = new NativeDocumentStore(Path.Combine(layout.DocumentsPath, "metastore.flare"));
+        if (LegacyDocumentStoreMigrator.CanMigrateLegacy(layout.DocumentsPath, metastore))
+        {
+            EsentStorageEngine.InitEsent();
+            LegacyDocumentStoreMigrator.Migrate(layout.DocumentsPath, metastore);
+        }
+
+        return metastore;
     }
 
     static ClusterStateStore ConstructClusterStateStore(SeqConfig config)
