@@ -33,8 +33,24 @@ public static class SeqLoggerConfigurationExtensions
         });
     }
 
+    /// <summary>
+    /// Each event is posted as it is written, and a failed post throws back to the caller.
+    /// </summary>
+    public static LoggerConfiguration Seq(
+        this LoggerAuditSinkConfiguration loggerAuditSinkConfiguration,
+        string serverUrl,
+        string? apiKey = null,
+        HttpMessageHandler? messageHandler = null)
+    {
+        ArgumentNullException.ThrowIfNull(loggerAuditSinkConfiguration);
+        ArgumentNullException.ThrowIfNull(serverUrl);
+
+        var sink = new ClefPostingSink(new Uri(new Uri(serverUrl.TrimEnd('/') + "/"), "ingest/clef"), apiKey, null, messageHandler);
+        return loggerAuditSinkConfiguration.Sink(sink);
+    }
+
     sealed class ClefPostingSink(Uri endpoint, string? apiKey, long? eventBodyLimitBytes, HttpMessageHandler? messageHandler)
-        : IBatchedLogEventSink, IDisposable
+        : IBatchedLogEventSink, ILogEventSink, IDisposable
     {
         readonly HttpClient _client = messageHandler != null ? new HttpClient(messageHandler) : new HttpClient();
         readonly CompactJsonFormatter _formatter = new();
@@ -64,6 +80,8 @@ public static class SeqLoggerConfigurationExtensions
             using var response = await _client.SendAsync(request);
             response.EnsureSuccessStatusCode();
         }
+
+        public void Emit(LogEvent logEvent) => EmitBatchAsync([logEvent]).GetAwaiter().GetResult();
 
         public void Dispose() => _client.Dispose();
     }

@@ -180,7 +180,7 @@ sealed class AuditLog : IAuditLog, IDisposable
                 // Every header value is kept as a sequence item. A missing header is recorded as a
                 // null scalar.
                 var forwarded = httpContext.Request.Headers.TryGetValue("X-Forwarded-For", out var values)
-                    ? new SequenceValue(values.ToArray().Select(h => new ScalarValue(h)))
+                    ? (LogEventPropertyValue)new SequenceValue(values.ToArray().Select(h => new ScalarValue(h)))
                     : new ScalarValue(null);
                 boundProperties.Add("XForwardedFor", forwarded);
             }

@@ -1,4 +1,5 @@
 using Seq.Diagnostics.Status;
+using Serilog.Events;
 using Seq.Engine.Time;
 using Serilog;
 using SerilogTracing;

@@ -1,4 +1,5 @@
 using Seq.Diagnostics.Status;
+using Serilog.Events;
 using Seq.Features.Settings;
 using System.Diagnostics.CodeAnalysis;
 
