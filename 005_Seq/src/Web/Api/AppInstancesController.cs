@@ -423,7 +423,7 @@ sealed class AppInstancesController :
     [Demand(Permission.Write, Verify = "The app instance `id` must be an output, and either accept direct invocation, or the principal must have `System` permissions.")]
     public async Task<IActionResult> Invoke(string id, [FromQuery] string? eventId)
     {
-        var eventKey = EventAsDocument.ToEventKey(eventId);
+        var eventKey = EventAsDocument.ToEventKey(eventId, false);
         if (eventKey == null)
             return BadRequest("A valid event id is required.");
 
@@ -464,7 +464,7 @@ sealed class AppInstancesController :
 
         // Overrides are encrypted with the per-identity storage key and are not merged with any
         // stored settings (previous settings are null).
-        var appSettings = AppSettings.MapForStorage(_portableEncryption.Value, app, userProvidedSettings, null, encryptWithStoragePerIdentityKey: true);
+        var appSettings = AppSettings.MapForStorage(_portableEncryption.Value, app, userProvidedSettings);
 
         // The audit record is written before dispatch, so an invocation is recorded even if the
         // runner then fails.
