@@ -39,7 +39,7 @@ namespace Seq.Config
         /// </summary>
         public string GetEffectiveInternalLogPath()
         {
-            return InternalLogPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Seq", "Logs");
+            return InternalLogPath ?? Cli.Diagnostics.DefaultLoggerConfiguration.DefaultInternalLogPath;
         }
 
         /// <summary>
