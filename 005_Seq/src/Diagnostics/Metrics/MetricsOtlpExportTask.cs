@@ -20,7 +20,7 @@ class MetricsOtlpExportTask : IServerTask
         // throttle can be suppressed instead of reaching the task runner.
         _filter = new(
             clock: clock,
-            minimumThrottle: TimeSpan.FromMinutes(7),
+            debounceWindow: TimeSpan.FromMinutes(7),
             _ => ServerMetrics.FailedOtlpMetricExports.Increment());
         _resourceMetricsSnapshotBuilder = resourceMetricsSnapshotBuilder;
         _config = config;
