@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using Autofac.Features.Metadata;
 using Seq.Engine.Cluster.ActiveComponents;
+using Seq.Engine.Diagnostics.Metrics.Internal;
 using Seq.Engine.Workers;
 using Seq.Util.Autofac;
 using Serilog;
