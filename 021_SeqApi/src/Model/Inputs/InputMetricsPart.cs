@@ -4,8 +4,8 @@ namespace Seq.Api.Model.Inputs {
 
         public int IngestedEventsPerMinute { get; set; }
 
-        public int IngestedBytesPerMinute { get; set; }
+        public long IngestedBytesPerMinute { get; set; }
 
-        public int InvalidPayloadsPerMinute { get; set; }
+        public long InvalidPayloadsPerMinute { get; set; }
     }
 }
