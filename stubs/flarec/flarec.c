@@ -862,6 +862,10 @@ EXPORT flare_result flare_index_commit(indexer *x)
     REQUIRE(x);
     store *s = x->w.s;
     pthread_mutex_lock(&s->lock);
+    /* A pass committed without being walked (one that computes no index) covers the stream. */
+    if (!x->w.started)
+        for (entry *e; (e = scan_peek(&x->w)); x->w.started = 1)
+            x->w.last = e->key;
     if (x->w.started && (!s->indexed_any || key_cmp(x->w.last, s->indexed_through) > 0))
     {
         s->indexed_through = x->w.last;
