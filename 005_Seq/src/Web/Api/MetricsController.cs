@@ -88,12 +88,13 @@ sealed class MetricsController(
             CurrentPrincipal,
             "Data",
             "DefinitionSearch",
-            addToContext: add =>
+            exception: null,
+            addProperties: add =>
             {
                 add("CombinedFilter", indexedFilter.Filter, false);
                 add("Groups", groups, true);
             },
-            messageTemplate: "Metric definition search initiated");
+            eventMessageTemplate: "Metric definition search initiated");
 
         var filterString = (string?) Request.Query["filter"];
         string? freeFilter = null;
@@ -102,7 +103,7 @@ sealed class MetricsController(
             // The filter must parse strictly and then convert to a free filter; either failure
             // reports its error message to the user.
             if (!UserExpressionSyntax.TryParseStrictFilter(filterString, out var filterExpr, out var filterErrorMessage) ||
-                !DefinitionSearchSyntax.ToFreeFilter(filterExpr, ref freeFilter, ref filterErrorMessage))
+                !DefinitionSearchSyntax.ToFreeFilter(filterExpr, out freeFilter, out filterErrorMessage))
             {
                 throw new SeqUserException(filterErrorMessage);
             }
@@ -268,17 +269,16 @@ sealed class MetricsController(
             CurrentPrincipal,
             "Data",
             "DimensionSearch",
-            addToContext: add =>
+            exception: null,
+            addProperties: add =>
             {
                 add("MetricName", metric, false);
                 add("CombinedFilter", indexedFilter.Filter, false);
             },
-            messageTemplate: "Metric dimension search initiated");
+            eventMessageTemplate: "Metric dimension search initiated");
 
         return workerPool.Value.Advertise("Search metric dimensions", cancel =>
         {
-            // The name is declared once outside the loop and passed by ref, so a dimension whose
-            // accessor yields no informational name may keep the previous dimension's name.
             string? name = null;
             using var timedCancel = CancellationTokenSource.CreateLinkedTokenSource(cancel, HttpContext.RequestAborted);
             timedCancel.CancelAfter(timeout);
@@ -293,7 +293,7 @@ sealed class MetricsController(
             var apiDimensions = new List<MetricDimensionPart>();
             foreach (var dbDimension in dbDimensions)
             {
-                UserExpressionSyntax.TryGetAccessorInformationalName(dbDimension.Accessor, ref name);
+                UserExpressionSyntax.TryGetAccessorInformationalName(dbDimension.Accessor, out name);
                 apiDimensions.Add(new()
                 {
                     Accessor = dbDimension.Accessor,
@@ -350,12 +350,13 @@ sealed class MetricsController(
             CurrentPrincipal,
             "Data",
             "DimensionValueSearch",
-            addToContext: add =>
+            exception: null,
+            addProperties: add =>
             {
                 add("DimensionAccessor", accessor, false);
                 add("CombinedFilter", indexedFilter.Filter, false);
             },
-            messageTemplate: "Metric dimension value search initiated");
+            eventMessageTemplate: "Metric dimension value search initiated");
         
         return workerPool.Value.Advertise("Search metric dimension values", cancel =>
         {
