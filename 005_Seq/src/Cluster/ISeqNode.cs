@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace Seq.Cluster;
 
@@ -8,6 +9,7 @@ interface ISeqNode
     Guid NodeId { get; }
     string InstanceName { get; }
 
+    Task RunAsync();
     void RequestTakeOffline();
     IEnumerable<SeqNodeInfo> GetNodeInfo();
 }

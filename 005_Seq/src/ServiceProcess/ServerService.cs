@@ -1,6 +1,7 @@
 using System;
 using Autofac;
 using Microsoft.AspNetCore.Hosting;
+using Seq.Cluster;
 using Seq.Config;
 using Seq.Engine.Workers;
 using Serilog;
@@ -35,6 +36,10 @@ sealed class ServerService : IDisposable
 
         foreach (var listenUri in _apiConfig.ListenUris)
             Log.Information("Seq listening on {ListenUri}", listenUri);
+
+        // Requests are answered as unavailable until the node is in service: a standalone node is
+        // once this returns, while a clustered node keeps running until it is taken offline.
+        _ = _container.Resolve<ISeqNode>().RunAsync();
     }
 
     public void Stop()
