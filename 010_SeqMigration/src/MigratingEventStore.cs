@@ -1,5 +1,8 @@
+extern alias flare;
 using Flare;
-using Flare.Diagnostics.Reporting;
+// The engine holds the class Flare.Diagnostics, so the namespace of that name is reached through
+// the event store's own assembly.
+using flare::Flare.Diagnostics.Reporting;
 using Flare.Events;
 using Flare.Indexes;
 using Flare.Storage;

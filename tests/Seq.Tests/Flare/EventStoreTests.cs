@@ -1,6 +1,7 @@
+extern alias flare;
 using Flare.Broadcast;
 using Flare.Cache;
-using Flare.Diagnostics.Memory;
+using flare::Flare.Diagnostics.Memory;
 using Flare.Events;
 using Flare.Expressions;
 using Flare.Expressions.Parser;

@@ -1,5 +1,6 @@
+extern alias flare;
 using System.ComponentModel;
-using Flare.Diagnostics.Memory;
+using flare::Flare.Diagnostics.Memory;
 using Flare.Platform;
 
 namespace Seq.Server.Config
