@@ -1,5 +1,6 @@
 using Seq.Engine.Diagnostics.Reporting;
-using Seq.Engine.Platform.Windows;
+using Flare.Platform.Windows;
+using Seq.Diagnostics.Reports;
 
 namespace Seq.Engine.Diagnostics.Memory;
 

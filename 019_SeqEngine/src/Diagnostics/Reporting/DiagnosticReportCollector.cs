@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Serilog;
+using Seq.Diagnostics.Reports;
 
 namespace Seq.Engine.Diagnostics.Reporting;
 

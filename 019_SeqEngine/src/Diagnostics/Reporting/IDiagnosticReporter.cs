@@ -1,3 +1,5 @@
+using Seq.Diagnostics.Reports;
+
 namespace Seq.Engine.Diagnostics.Reporting;
 
 /// <summary>
