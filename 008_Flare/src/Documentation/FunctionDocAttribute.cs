@@ -6,7 +6,7 @@ namespace Flare.Documentation;
 /// Supplies documentation text for a query function method.
 /// </summary>
 [AttributeUsage(AttributeTargets.Method)]
-internal class FunctionDocAttribute : Attribute
+class FunctionDocAttribute : Attribute
 {
     public FunctionDocAttribute(string synopsis)
     {

@@ -5,7 +5,8 @@ using System.Reflection;
 using Seq.Engine.Expressions;
 using Seq.Engine.Expressions.Analysis;
 using Seq.Engine.Expressions.Ast;
-using Seq.Engine.Expressions.Declarations;
+using Flare.Documentation;
+using Flare.Expressions.Compilation;
 
 namespace Seq.Engine.Documentation;
 

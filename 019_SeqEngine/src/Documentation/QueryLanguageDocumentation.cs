@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Reflection;
-using Seq.Engine.Expressions.Declarations;
+using Flare.Documentation;
+using Flare.Expressions.Compilation;
 
 namespace Seq.Engine.Documentation;
 
