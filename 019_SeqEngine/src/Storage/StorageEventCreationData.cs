@@ -1,7 +1,6 @@
 using StructuredEvent = Seq.Engine.Structured.StructuredEvent;
 using Flare;
-using Seq.Engine.Events;
-using Seq.Engine.MemoryEncoding;
+using Seq.Engine.Flat;
 
 namespace Seq.Engine.Storage;
 
@@ -22,5 +21,5 @@ public readonly struct StorageEventCreationData
     /// any other event that has the same timestamp.
     /// </summary>
     public StructuredEvent ToEphemeralStructuredEvent() =>
-        new(StorageEvent.MakeKey(0L, UtcTimestamp), Serializer.Deserialize(Document));
+        EventEncoder.Decode(new Key(StorageEvent.MakeKey(0L, UtcTimestamp)), Document);
 }

@@ -8,7 +8,7 @@ using Seq.Engine.Expressions.Ast;
 using Seq.Engine.Expressions.Runtime;
 using Seq.Engine.MemoryEncoding;
 using Seq.Engine.Semantics;
-using Seq.Engine.Storage.Formatting;
+using Seq.Engine.Flat;
 
 namespace Seq.Engine.Expressions.Analysis;
 
@@ -53,8 +53,8 @@ class SeqExpressionEphemeralRecordRewriter : SeqExpressionIdentityTransformer
                 "MessageTemplate" => GetOrAddBinding(px.PropertyName, evt => (object?)evt.MessageTemplate ?? Undefined.Value),
                 "EventType" => GetOrAddBinding(px.PropertyName, evt => (decimal)evt.EventType),
                 "Properties" => GetOrAddAllPropertiesBinding(),
-                "Data" => GetOrAddBinding(px.PropertyName, evt => Serializer.Deserialize(DocumentFormat.EventToClefMinus(evt))),
-                "Document" => GetOrAddBinding(px.PropertyName, evt => Encoding.UTF8.GetString(DocumentFormat.EventToClefMinus(evt))),
+                "Data" => GetOrAddBinding(px.PropertyName, evt => Serializer.Deserialize(EventEncoder.Encode(evt).Value)),
+                "Document" => GetOrAddBinding(px.PropertyName, evt => Encoding.UTF8.GetString(EventEncoder.Encode(evt).Value)),
                 _ => GetOrAddBinding(px.PropertyName, _ => Undefined.Value),
             };
         }
