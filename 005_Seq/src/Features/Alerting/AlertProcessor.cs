@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
 using Seq.Data.Alerting;
+using Seq.Data.Shared;
 using Seq.Data.Users;
 using Seq.Diagnostics.Metrics;
 using Seq.Engine.Cluster.ActiveComponents;
@@ -151,7 +152,7 @@ class AlertProcessor : IActiveComponent
                 string? description = null;
                 if (alert.SignalExpression != null)
                 {
-                    SignalExpressionFilterBuilder signalFilterBuilder = new(new IndexedEntityLoader(session), applyTimeGroupMarking: true);
+                    SignalExpressionFilterBuilder signalFilterBuilder = new(new IndexedEntityLoader(session), includeDescription: true);
                     IndexedFilter filter = signalFilterBuilder.BuildFilter(alert.SignalExpression);
                     if (filter.Filter != null)
                         filterBuilder.Intersect(filter.Filter);
@@ -405,9 +406,9 @@ class AlertProcessor : IActiveComponent
                     // cancels.
                     timeoutCts.CancelAfter(AlertCheckQueryTimeout);
                     return _dataStore.Query(entry.QueryWithCondition, new DateTimeRangeBounds(rangeStart!.Value, rangeEnd!.Value),
-                        entry.CombinedFilters, entry.IndexExpression, cancellationToken: timeoutCts.Token);
+                        entry.CombinedFilters, entry.IndexExpression, cancel: timeoutCts.Token);
                 },
-                entry.RawConfiguration.OwnerId, active: true);
+                entry.RawConfiguration.OwnerId);
                 detectionStopwatch.Stop();
 
                 if (detectionStopwatch.Elapsed > TimeSpan.FromSeconds(60))
@@ -453,12 +454,12 @@ class AlertProcessor : IActiveComponent
                     {
                         // Contributing events are only queried for event data sources on channels
                         // that request them; otherwise null is passed.
-                        QueryResult? result2 = c.IncludeContributingEvents && entry.RawConfiguration.DataSource == AlertDataSource.Events
-                            ? _dataStore.Query(entry.ContributingEventQueryTemplate.GetContributingEventsQuery(result.Slices!, c.IncludedContributingEventLimit),
+                        QueryResult? result2 = c.IncludeContributingEvents && entry.RawConfiguration.DataSource == DataSource.Stream
+                            ? _dataStore.Query(entry.ContributingEventQueryTemplate.GetContributingEventsQuery(result.Slices!, (uint?)c.IncludedContributingEventLimit),
                                 new DateTimeRangeBounds(rangeStart.Value, rangeEnd.Value),
                                 entry.CombinedFilters,
                                 entry.IndexExpression,
-                                cancellationToken: cancel)
+                                cancel: cancel)
                             : null;
                         _alertNotifier.DispatchAlertNotification(c, now, entry, rangeStart.Value, rangeEnd.Value, result, result2, rawSuppressedUntil,
                             contributingEventsFilter: entry.ContributingEventQueryTemplate.GetContributingEventsFilter(result.Slices!));
