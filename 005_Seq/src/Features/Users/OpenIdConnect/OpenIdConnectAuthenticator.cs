@@ -182,7 +182,7 @@ class OpenIdConnectAuthenticator
                 // Legacy user account matching; link them
                 LinkUser(providerName, existingUnlinked, uniqueIdentifier);
 
-                using var linkOperation = auditLog.Begin(requestingPrincipal, nameof(User), "AutomaticLinkUser", "Linking identity {UniqueIdentifier} from provider {ProviderName} to existing user {UserId}", uniqueIdentifier, providerName, existingUnlinked.Id);
+                using var linkOperation = AuditOperation.Begin(auditLog, requestingPrincipal, nameof(User), "AutomaticLinkUser", "Linking identity {UniqueIdentifier} from provider {ProviderName} to existing user {UserId}", uniqueIdentifier, providerName, existingUnlinked.Id);
                 try
                 {
                     documentSession.Store(existingUnlinked);
@@ -238,7 +238,7 @@ class OpenIdConnectAuthenticator
             newUser.EmailAddress = email;
             NewUserDefaults.Apply(newUser, _settings.Current);
 
-            using var createOperation = auditLog.Begin(requestingPrincipal, nameof(User), "Create",
+            using var createOperation = AuditOperation.Begin(auditLog, requestingPrincipal, nameof(User), "Create",
                 o => o("Entity", newUser, true), "Automatically provisioning user {Username} with id {UserId} with roles {RoleIds} linked to identity {UniqueIdentifier} from provider {ProviderName}", newUser.Username, newUser.Id, newUser.RoleIds, uniqueIdentifier, providerName);
             try
             {
