@@ -67,10 +67,9 @@ namespace Seq.Features.Alerting
             if (!string.IsNullOrWhiteSpace(entry.RawConfiguration.OwnerUsername))
                 titleWithOwner = entry.RawConfiguration.OwnerUsername + "/" + titleWithOwner;
 
-            // The contributing-events link is built only for alerts whose data source is
-            // ContributingEvents. A null filter is escaped as an empty filter rather than
-            // throwing.
-            var linkToContributingEvents = entry.RawConfiguration.DataSource == AlertQueryDataSource.ContributingEvents
+            // The contributing-events link is built only for alerts over the event stream. A null
+            // filter is escaped as an empty filter rather than throwing.
+            var linkToContributingEvents = entry.RawConfiguration.DataSource == DataSource.Stream
                 ? $"{baseUri}/#/events?filter={Uri.EscapeDataString(contributingEventsFilter ?? "")}&from={rangeStart:o}&to={rangeEnd:o}"
                 : null;
             if (linkToContributingEvents != null && entry.RawConfiguration.SignalExpression != null)
@@ -126,7 +125,7 @@ namespace Seq.Features.Alerting
             // A channel's NotificationMessage replaces both the rendered title and the message
             // template, so it is then used exactly as given, and {NamespacedAlertTitle} in it
             // resolves from props.
-            var evt = new StructuredEvent(detectedAt, 0, TopLevelAlertEventType, entry.RawConfiguration.NotificationLevel.ToString(), null, notificationChannel.NotificationMessage ?? eventTitle, notificationChannel.NotificationMessage ?? "Alert condition triggered by {NamespacedAlertTitle}", props);
+            var evt = new StructuredEvent(detectedAt, 0, TopLevelAlertEventType, entry.RawConfiguration.NotificationLevel.ToString(), null, notificationChannel.NotificationMessage ?? eventTitle, notificationChannel.NotificationMessage ?? "Alert condition triggered by {NamespacedAlertTitle}", props, [], null, null, null, null, null, null, null, null, null);
             _appRunner.Invoke(notificationChannel.NotificationAppInstanceId, evt, notificationChannel.NotificationAppSettingOverrides);
         }
 

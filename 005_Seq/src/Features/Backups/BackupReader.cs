@@ -1,3 +1,4 @@
+using Serilog;
 using System.IO.Compression;
 using Newtonsoft.Json;
 using Seq.Config;

@@ -1,3 +1,5 @@
+using Serilog;
+using Serilog.Events;
 using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;
 using Newtonsoft.Json;

@@ -1,3 +1,4 @@
+using Serilog;
 using Seq.Features.Settings;
 
 namespace Seq.Features.Backups;

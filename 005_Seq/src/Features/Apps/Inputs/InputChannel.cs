@@ -110,7 +110,7 @@ internal sealed class InputChannel : IActiveComponent, IDisposable, IDiagnosticR
             // already being counted as arrived.
             if (!input.CanIngest(_dataStore, flatEvent)) return;
 
-            if (schema == StorageSchema.Metrics)
+            if (schema == StorageSchema.Series)
             {
                 // Samples older than the metrics ingestion window are dropped.
 

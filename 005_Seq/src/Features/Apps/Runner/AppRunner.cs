@@ -184,7 +184,7 @@ class AppRunner(
             }
 
             subscription ??= new ChannelSubscription(
-                StorageSchema.FunctionalIndexesCaseSensitive,
+                StorageSchema.Stream,
                 ManualChannelTag,
                 () => { },
                 SubscriptionChannelCapacity);
@@ -199,7 +199,7 @@ class AppRunner(
                 subscription = null;
             }
 
-            subscription ??= _broadcast.Subscribe(StorageSchema.FunctionalIndexesCaseSensitive, instance.Id, SubscriptionChannelCapacity);
+            subscription ??= _broadcast.Subscribe(StorageSchema.Stream, instance.Id, SubscriptionChannelCapacity);
         }
 
         var input = new Input(_dataStore, instance.InputSettings, existingInput);

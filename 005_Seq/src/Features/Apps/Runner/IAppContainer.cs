@@ -1,5 +1,4 @@
 using Seq.Engine.Cluster.ActiveComponents;
-using Seq.Engine.Events.Producer;
 using Seq.Engine.Structured;
 
 namespace Seq.Features.Apps.Runner;

@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 
-namespace Seq.Server.Features.Runner.OutOfProcess
+namespace Seq.Features.Apps.Runner.OutOfProcess
 {
-    class ShadowExecutable : IDisposable
+    class ShadowExecutable : IHostExecutable, IDisposable
     {
         readonly string _tempFolder;
         public ShadowExecutable(string descriptivePathSegment, string path)
@@ -25,6 +25,8 @@ namespace Seq.Server.Features.Runner.OutOfProcess
         }
 
         public string ExecutablePath { get; }
+
+        public (string ExecutablePath, string ExecutableArgs) GetPathAndArgs(string? appendArgs = null) => (ExecutablePath, appendArgs ?? "");
 
         static void CopyDirectory(string sourcePath, string destinationPath)
         {

@@ -1,55 +1,47 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
-using Flare.Events;
-using Newtonsoft.Json;
-using Seq.Server.Data.Documents.Apps;
-using Seq.Server.Features.Runner;
-using Seq.Server.Storage;
+using Seq.Data.Apps;
+using Seq.Engine.Structured;
+using Seq.InputOutput.Emission;
 using Serilog;
-using Serilog.Events;
 using Serilog.Formatting.Compact.Reader;
 
-namespace Seq.Server.Features.Runner.OutOfProcess
+namespace Seq.Features.Apps.Runner.OutOfProcess
 {
     class OutOfProcessAppContainer : IAppContainer, IDisposable
     {
-        public const string AppIdPropertyName = "AppId";
-        public const string AppInstanceIdPropertyName = "AppInstanceId";
-        readonly ILogger _publishLog;
+        readonly Action<string> _emitOutput;
+        readonly Action<string> _emitDiagnostic;
         readonly Process _process;
+        readonly ManualResetEvent _outputComplete = new ManualResetEvent(false);
         readonly ManualResetEvent _errorComplete = new ManualResetEvent(false);
         readonly TextWriter _stdin;
-        /// <summary>
-        /// Created for every container, even self-hosting apps that never run the shadow-copied
-        /// host, so Dispose always has a folder to remove.
-        /// </summary>
-        readonly ShadowExecutable _shadowHostExecutable = AppGenericHost.GetExecutablePath();
 
         volatile bool _exiting;
 
         public OutOfProcessAppContainer(
-            IInternalEventPublisher publisher,
+            IHostExecutable hostExecutable,
             HostedApp hostedApp,
             AppInstance appInstance,
-            AppHostSettings settings)
+            IReadOnlyDictionary<string, string> effectiveSettings,
+            AppHostingEnvironment settings,
+            Action<string> emitOutput,
+            Action<string> emitDiagnostic)
         {
-            // Every event republished from the app carries the app and instance ids, and Verbose
-            // lets the app's own levels pass through unfiltered.
-            _publishLog = new LoggerConfiguration()
-                .MinimumLevel.Is(LogEventLevel.Verbose)
-                .Enrich.WithProperty(AppIdPropertyName, hostedApp.Id)
-                .Enrich.WithProperty(AppInstanceIdPropertyName, appInstance.Id)
-                .WriteTo.InternalPublisher(publisher)
-                .CreateLogger();
+            // Events the app writes to STDOUT are its input; what it writes to STDERR is its own
+            // diagnostic log.
+            _emitOutput = emitOutput;
+            _emitDiagnostic = emitDiagnostic;
 
             String executable;
             String arguments;
             // Self-hosting apps run their own executable from the package folder; all others run
-            // the shared host with the reactor type name as its only argument.
+            // the shared host with the reactor type name as its argument.
             if (hostedApp.IsSelfHosting)
             {
                 executable = Path.Combine(settings.PackageBinaryPath, hostedApp.Executable);
@@ -57,15 +49,16 @@ namespace Seq.Server.Features.Runner.OutOfProcess
             }
             else
             {
-                executable = _shadowHostExecutable.ExecutablePath;
-                arguments = hostedApp.MainReactorTypeName;
+                (executable, arguments) = hostExecutable.GetPathAndArgs("app run " + hostedApp.MainReactorTypeName);
             }
 
             var startInfo = new ProcessStartInfo
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
+                RedirectStandardOutput = true,
                 RedirectStandardError = true,
+                StandardOutputEncoding = new UTF8Encoding(false),
                 StandardErrorEncoding = new UTF8Encoding(false),
                 WindowStyle = ProcessWindowStyle.Hidden,
                 CreateNoWindow = true,
@@ -77,7 +70,7 @@ namespace Seq.Server.Features.Runner.OutOfProcess
 
             // Duplicate keys make StringDictionary.Add throw, so two settings whose names differ
             // only by case stop the process from starting.
-            SetEnvironment(startInfo.EnvironmentVariables, appInstance, settings);
+            SetEnvironment(startInfo.EnvironmentVariables, appInstance, effectiveSettings, settings);
 
             _process = Process.Start(startInfo) ?? throw new InvalidOperationException("App process could not be started.");
             Log.Information("Started {Executable} process {Pid} for {AppInstanceId}", Path.GetFileName(executable), _process.Id, appInstance.Id);
@@ -91,6 +84,17 @@ namespace Seq.Server.Features.Runner.OutOfProcess
                     Log.Error("Process {Pid} for app {AppInstanceId} terminated unexpectedly with code {ExitCode}",
                         _process.Id, appInstance.Id, _process.ExitCode);
             };
+            _process.OutputDataReceived += (o, e) =>
+            {
+                if (e.Data == null)
+                {
+                    _outputComplete.Set();
+                    return;
+                }
+
+                if (!string.IsNullOrWhiteSpace(e.Data))
+                    _emitOutput(e.Data);
+            };
             _process.ErrorDataReceived += (o, e) =>
             {
                 // A null line marks the end of the error stream, which ShutDown waits for so that
@@ -103,28 +107,30 @@ namespace Seq.Server.Features.Runner.OutOfProcess
 
                 EmitFromStderr(e.Data);
             };
+            _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
 
             _stdin = new StreamWriter(_process.StandardInput.BaseStream, new UTF8Encoding(false));
         }
 
-        static void SetEnvironment(StringDictionary environment, AppInstance appInstance, AppHostSettings settings)
+        public bool IsRunning => !_process.HasExited;
+
+        static void SetEnvironment(StringDictionary environment, AppInstance appInstance, IReadOnlyDictionary<string, string> effectiveSettings, AppHostingEnvironment settings)
         {
             environment.Add("SEQ_APP_ID", appInstance.Id);
             environment.Add("SEQ_APP_TITLE", appInstance.Title);
             environment.Add("SEQ_APP_STORAGEPATH", settings.StoragePath);
-            environment.Add("SEQ_INSTANCE_LISTENURIS", string.Join(",", settings.ListenUris));
+            environment.Add("SEQ_INSTANCE_BASEURI", settings.BaseUri);
             environment.Add("SEQ_INSTANCE_NAME", settings.SeqInstanceName);
-            foreach (var setting in appInstance.Settings)
+            foreach (var setting in effectiveSettings)
                 environment.Add($"SEQ_APP_SETTING_{setting.Key.ToUpperInvariant()}", setting.Value);
         }
 
         public void Send(StructuredEvent evt)
         {
-            // The event is written through StandardInput, while the newline and flush go through
-            // _stdin over the same base stream; each event must end in exactly one newline, since
-            // the app reads one JSON document per line.
-            SeqClefFormatter.FormatEvent(evt, _process.StandardInput, false, true);
+            // Each event must end in exactly one newline, since the app reads one JSON document per
+            // line.
+            EmissionFormatter.FormatEvent(evt, _stdin, false, true);
             _stdin.WriteLine();
             _stdin.Flush();
         }
@@ -138,13 +144,15 @@ namespace Seq.Server.Features.Runner.OutOfProcess
             // text, so plain console output from the app is not lost.
             try
             {
-                var evt = LogEventReader.ReadFromString(line);
-                _publishLog.Write(evt);
+                LogEventReader.ReadFromString(line);
             }
             catch (Exception ex)
             {
-                _publishLog.Warning(ex, "Non-CLEF line received from STDERR: {Line}", line);
+                _emitDiagnostic(AppDiagnosticEvents.MakeWarning(ex, "Non-CLEF line received from STDERR: {Line}", line));
+                return;
             }
+
+            _emitDiagnostic(line);
         }
 
         public void ShutDown()
@@ -155,10 +163,11 @@ namespace Seq.Server.Features.Runner.OutOfProcess
             // error stream ensures the exit code and all output are ready.
             _process.StandardInput.Close();
             _process.WaitForExit();
+            _outputComplete.WaitOne();
             _errorComplete.WaitOne();
 
             if (_process.ExitCode != 0)
-                _publishLog.Warning("Nonzero exit code {ExitCode} returned from app process", _process.ExitCode);
+                _emitDiagnostic(AppDiagnosticEvents.MakeWarning(null!, "Nonzero exit code {ExitCode} returned from app process", _process.ExitCode));
         }
 
         public void Terminate()
@@ -168,9 +177,11 @@ namespace Seq.Server.Features.Runner.OutOfProcess
             _process.Kill();
         }
 
+        public long WorkingSetBytes => _process.HasExited ? 0 : _process.WorkingSet64;
+
         public void Dispose()
         {
-            _shadowHostExecutable.Dispose();
+            _process.Dispose();
         }
     }
 }

@@ -1,6 +1,6 @@
 using System.IO;
 
-namespace Seq.Server.Features.Runner.OutOfProcess
+namespace Seq.Features.Apps.Runner.OutOfProcess
 {
     static class AppGenericHost
     {
@@ -24,7 +24,7 @@ namespace Seq.Server.Features.Runner.OutOfProcess
         /// Each call makes a fresh shadow copy in a new temporary folder, so the caller owns it and
         /// must dispose it to delete the copy.
         /// </summary>
-        public static ShadowExecutable GetExecutablePath()
+        public static ShadowExecutable CreateHostExecutable()
         {
             return new ShadowExecutable("AppHost", InstalledExecutablePath);
         }
