@@ -10,39 +10,39 @@ public class BuiltInExpressionIndexes
 {
     public static ExpressionIndex EventType() =>
         new ExpressionIndex("@EventType",
-            IndexKind.Stream, IndexEncoding.Murmur3);
+            IndexKind.Hashmap4, IndexEncoding.Murmur3);
 
     public static bool IsEventType(ExpressionIndex index) =>
         index is
         {
             // Must stay identical to the expression used in EventType().
             Expression: "@EventType",
-            Kind: IndexKind.Stream,
+            Kind: IndexKind.Hashmap4,
             Encoding: IndexEncoding.Murmur3
         };
 
     public static ExpressionIndex TraceId() => new ExpressionIndex(
         "@TraceId",
-        IndexKind.Stream, IndexEncoding.NzHex32Murmur3);
+        IndexKind.Hashmap4, IndexEncoding.NZHex32Murmur3);
 
     public static bool IsTraceId(ExpressionIndex index) =>
         index is
         {
             Expression: "@TraceId",
-            Kind: IndexKind.Stream,
-            Encoding: IndexEncoding.NzHex32Murmur3
+            Kind: IndexKind.Hashmap4,
+            Encoding: IndexEncoding.NZHex32Murmur3
         };
 
     public static ExpressionIndex SpanLinks() => new ExpressionIndex(
-        "FilterMap(@SpanLinks, |l| l.traceid)", IndexKind.Stream,
-        IndexEncoding.NzHex32Murmur3Array);
+        "FilterMap(@SpanLinks, |l| l.traceid)", IndexKind.Hashmap4,
+        IndexEncoding.NZHex32Murmur3Members);
 
     public static bool IsSpanLinks(ExpressionIndex index) =>
         index is
         {
             Expression: "FilterMap(@SpanLinks, |l| l.traceid)",
-            Kind: IndexKind.Stream,
-            Encoding: IndexEncoding.NzHex32Murmur3Array
+            Kind: IndexKind.Hashmap4,
+            Encoding: IndexEncoding.NZHex32Murmur3Members
         };
 
     /// <summary>

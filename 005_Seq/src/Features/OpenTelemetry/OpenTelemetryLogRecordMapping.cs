@@ -23,7 +23,7 @@ class OpenTelemetryLogRecordMapping(IClock clock) : IOpenTelemetryServiceRequest
 {
     readonly IClock _clock = clock;
 
-    public StorageSchema Schema => StorageSchema.ArbitraryStructured;
+    public StorageSchema Schema => StorageSchema.Stream;
 
     public bool ReadFromServiceRequest(
         ExportLogsServiceRequest request,
@@ -153,19 +153,20 @@ class OpenTelemetryLogRecordMapping(IClock clock) : IOpenTelemetryServiceRequest
 
                     // Event id is always 0 here.
                     var structuredEvent = new StructuredEvent(
-                        timestamp: timestamp,
-                        eventId: 0,
+                        utcTimestamp: timestamp,
+                        arrivalOrder: 0,
                         eventType: eventType,
                         level: level,
                         exception: exceptionString, 
                         message: message,
                         messageTemplate: template,
-                        data: properties,
+                        properties: properties,
                         renderings: renderings,
                         traceId: traceId,
                         spanId: spanId,
                         resource: resourceAttributes,
-                        scope: scopeAttributes);
+                        scope: scopeAttributes,
+                        spanStart: null, parentSpanId: null, spanKind: null, spanLinks: null, definitions: null);
                     
                     var encoded = EventEncoder.Encode(structuredEvent);
 

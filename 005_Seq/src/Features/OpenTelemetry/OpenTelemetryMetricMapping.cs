@@ -1,12 +1,10 @@
 using System.Diagnostics.CodeAnalysis;
 using OpenTelemetry.Proto.Collector.Metrics.V1;
 using OpenTelemetry.Proto.Metrics.V1;
-using Seq.Api.Model.Data.Event.Types;
 using Seq.Data.Shared;
 using Seq.Engine;
 using Seq.Engine.Flat;
 using Seq.Engine.Structured;
-using Seq.Engine.Structured.Values;
 using Seq.Engine.Time;
 using Seq.InputOutput.Ingestion;
 using Serilog.Events;
@@ -24,7 +22,7 @@ class OpenTelemetryMetricMapping : IOpenTelemetryServiceRequestMapping<ExportMet
         _clock = clock;
     }
 
-    public StorageSchema Schema => StorageSchema.EventMetrics;
+    public StorageSchema Schema => StorageSchema.Series;
     
     public bool ReadFromServiceRequest(
         ExportMetricsServiceRequest request,
@@ -135,24 +133,24 @@ class OpenTelemetryMetricMapping : IOpenTelemetryServiceRequestMapping<ExportMet
                     }
 
                     var evt = new StructuredEvent(
-                        timestamp: eventKey.Timestamp,
-                        level: (ulong)LogEventLevel.Verbose,
+                        utcTimestamp: eventKey.Timestamp,
+                        arrivalOrder: 0,
+                        eventType: null,
+                        level: nameof(LogEventLevel.Verbose),
                         exception: null,
+                        message: null,
                         messageTemplate: null,
-                        messageTemplateTokens: null,
-                        messageTemplateDigest: null,
-                        eventId: null,
                         properties: properties,
                         renderings: null,
                         traceId: null,
                         spanId: null,
-                        resourceAttributes: resourceAttributes,
-                        scopeAttributes: scopeAttributes,
-                        expires: null,
-                        groupCorrelationKey: null,
-                        groupKey: null,
-                        enumeratedValues: null,
-                        content: metricContentProperties);
+                        resource: resourceAttributes,
+                        scope: scopeAttributes,
+                        spanStart: null,
+                        parentSpanId: null,
+                        spanKind: null,
+                        spanLinks: null,
+                        definitions: metricContentProperties);
                     
                     // The first oversized event fails the whole request. Events already encoded
                     // are discarded, and `events` stays null.

@@ -30,7 +30,7 @@ class OpenTelemetryTraceMapping : IOpenTelemetryServiceRequestMapping<ExportTrac
         _clock = clock;
     }
 
-    public Engine.StorageSchema Schema => Engine.StorageSchema.Spans;
+    public Engine.StorageSchema Schema => Engine.StorageSchema.Stream;
 
     /// <summary>
     /// rawEventMaximumContentLength caps both message template expansion and the encoded size of
@@ -190,14 +190,15 @@ class OpenTelemetryTraceMapping : IOpenTelemetryServiceRequestMapping<ExportTrac
                         messageTemplate,
                         properties,
                         messageTemplateTokens,
-                        TraceId: traceId,
-                        SpanId: spanId,
-                        ResourceAttributes: resourceAttributes,
-                        ScopeAttributes: scopeAttributes,
-                        StartTime: startTime,
-                        ParentSpanId: parentSpanId,
-                        SpanKind: kind,
-                        Links: links);
+                        traceId: traceId,
+                        spanId: spanId,
+                        resource: resourceAttributes,
+                        scope: scopeAttributes,
+                        spanStart: startTime,
+                        parentSpanId: parentSpanId,
+                        spanKind: kind,
+                        spanLinks: links,
+                        definitions: null);
         
                     // The size check runs on the encoded form, so an event whose template fit can
                     // still fail here.
@@ -273,10 +274,11 @@ class OpenTelemetryTraceMapping : IOpenTelemetryServiceRequestMapping<ExportTrac
                                 embeddedMessageTemplate,
                                 embeddedProperties,
                                 embeddedMessageTemplateTokens,
-                                TraceId: traceId,
-                                SpanId: spanId,
-                                ResourceAttributes: resourceAttributes,
-                                ScopeAttributes: scopeAttributes);
+                                traceId: traceId,
+                                spanId: spanId,
+                                resource: resourceAttributes,
+                                scope: scopeAttributes,
+                                spanStart: null, parentSpanId: null, spanKind: null, spanLinks: null, definitions: null);
 
                             if (!TryEncode(embeddedStructuredEvent, rawEventMaximumContentLength, out var embeddedFlatEvent, out errorMessage))
                             {

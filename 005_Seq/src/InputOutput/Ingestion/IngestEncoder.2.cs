@@ -135,7 +135,7 @@ partial class IngestEncoder
         var structuredEvent = new StructuredEvent(realTimestamp, eventNumber, eventType, level, exception, message, msgTemplate, props, renderingsList, traceId, spanId, resourceProperties, scopeProperties, null, null, null, null, null);
         var flatEvent = EventEncoder.Encode(structuredEvent);
 
-        creationData = (flatEvent, StorageSchema.Events_V1);
+        creationData = (flatEvent, StorageSchema.Stream);
         error = null;
         return true;
     }

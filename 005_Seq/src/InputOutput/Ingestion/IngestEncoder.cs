@@ -260,7 +260,7 @@ partial class IngestEncoder
         var structuredEvent = new StructuredEvent(timestamp, eventNumber, eventTypeCode, level, exception, messageText, messageTemplate, props, renderings, traceId, spanId, resource, scope, eventStart != null ? eventStart.Value.UtcDateTime : default(DateTime?), parentSpanId, spanKind, links, definitions);
         var flatEvent = EventEncoder.Encode(structuredEvent);
 
-        var storageSchema = (hasDefinitions ? StorageSchema.Events_V2 : StorageSchema.Events_V1);
+        var storageSchema = (hasDefinitions ? StorageSchema.Series : StorageSchema.Stream);
         creationData = (flatEvent, storageSchema);
         error = null;
         return true;

@@ -78,7 +78,7 @@ class ExpressionIndexesController : EntityResourceController<ExpressionIndexEnti
         if (string.IsNullOrWhiteSpace(entity.Expression) || !UserExpressionSyntax.IsValidQueryExpression(entity.Expression, out _))
             throw new BadRequestException("A valid index expression is required.", HttpStatusCode.BadRequest);
 
-        return new ExpressionIndex(entity.Expression, IndexKind.Stream, IndexEncoding.Murmur3)
+        return new ExpressionIndex(entity.Expression, IndexKind.Hashmap4, IndexEncoding.Murmur3)
         {
             Description = Normalize(entity.Description)
         };

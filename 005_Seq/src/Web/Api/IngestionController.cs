@@ -347,7 +347,7 @@ namespace Seq.Web.Api
             // The response carries the input's minimum level, if one is set, so clients can drop
             // lower-level events before sending.
             if (inputApiKey.InputSettings.MinimumLevel != null)
-                result.MinimumLevelAccepted = inputApiKey.InputSettings.MinimumLevel.Value;
+                result.MinimumLevelAccepted = (LogEventLevel)inputApiKey.InputSettings.MinimumLevel.Value;
 
             return formatResponse(result, null, HttpStatusCode.Created);
         }
