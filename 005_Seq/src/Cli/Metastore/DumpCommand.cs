@@ -46,7 +46,7 @@ namespace Seq.Cli.Metastore
                 var n = 0;
                 // Each document key becomes a file name, so a repeated key overwrites its earlier
                 // file.
-                foreach (var (key, value) in read.ExportAll<dynamic>())
+                foreach (var (key, value) in read.UnsafeEnumerate<dynamic>())
                 {
                     var destPath = Path.Combine(outputPath, key + ".json");
                     // Uses UTF-8 without a byte-order mark.

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Draritro;
-using Draritro.Storage.MSSql;
+using Seq.Metastore.MSSql;
 using Seq.Cli.Features;
 using Seq.Cli.Platform;
 using Seq.Cli.Shared;
@@ -74,7 +74,7 @@ namespace Seq.Cli.Metastore
                     Serilog.Log.Information("Copying documents");
                     // Documents are imported one at a time; a failure partway leaves the target
                     // with part of the data.
-                    foreach (var (key, value) in from.ExportAll<dynamic>())
+                    foreach (var (key, value) in from.UnsafeEnumerate<dynamic>())
                     {
                         to.Import(key, value);
                     }

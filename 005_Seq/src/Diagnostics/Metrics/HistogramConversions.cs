@@ -37,6 +37,6 @@ static class HistogramConversions
     /// <summary>
     /// Reuses the OTLP conversion so both export forms share one mapping.
     /// </summary>
-    public static SeqExponentialHistogramDataPoint ToSeqDataPoint(HistogramSnapshot snapshot)
+    public static SeqExponentialHistogramDataPoint ToSeqDataPoint(this HistogramSnapshot snapshot)
         => SeqExponentialHistogramDataPoint.FromOtlp(ToOtlpDataPoint(snapshot));
 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using OpenTelemetry.Proto.Common.V1;
@@ -174,10 +175,10 @@ class ResourceMetricsSnapshotBuilder
 
                 return metric.ExponentialHistogram.DataPoints.Count > 0 ? metric : null;
 
-            // Computed counters are reported as gauges holding the current value, not as deltas.
-            case MetricKind.CounterInt64Computed:
-            case MetricKind.GaugeDouble:
-            case MetricKind.GaugeInt64:
+            // Gauges, points and maxima are reported as gauges holding the current value, not as deltas.
+            case MetricKind.Gauge:
+            case MetricKind.Point:
+            case MetricKind.Max:
                 metric.Gauge = new Gauge();
 
                 foreach (var annotatedMetric in series)

@@ -23,7 +23,7 @@ class IndexingReporter : IDiagnosticReporter
         var indexes = 0;
         // The size is an unsigned long to match the per-index SizeBytes it accumulates.
         var indexesSizeBytes = 0ul;
-        foreach (var index in _eventStore.QueryAllIndexStatistics())
+        foreach (var index in _eventStore.QueryAllIndexStatistics(CancellationToken.None))
         {
             ++indexes;
             indexesSizeBytes += index.SizeBytes;

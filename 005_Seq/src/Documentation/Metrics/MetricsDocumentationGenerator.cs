@@ -255,7 +255,7 @@ class MetricsDocumentationGenerator : IDocumentationGenerator
                             Value = $"max({metric.Name})",
                         });
                 }
-                else if (metric.Kind == MetricKind.Gauge)
+                else if (metric.Kind is MetricKind.Gauge or MetricKind.Point)
                 {
                     display.Measurements.Add(
                         new ColumnPart

@@ -3,4 +3,4 @@ namespace Seq.Features.DiskStorage;
 /// <summary>
 /// FreeSpaceRemainingBytes is null until a measurement has been recorded.
 /// </summary>
-record FreeStorageSpace(bool IsCheckingEnabled, bool IsFreeSpaceExhausted, long? FreeSpaceRemainingBytes);
+record FreeStorageSpace(bool IsCheckingEnabled = false, bool IsFreeSpaceExhausted = false, long? FreeSpaceRemainingBytes = null);

@@ -101,7 +101,7 @@ static class OpenTelemetryConvert
     /// </summary>
     /// <param name="dateTime">The <see cref="DateTime"/> value to convert.</param>
     /// <returns>An instance of the STruct representing the converted value.</returns>
-    public static ulong DateTimeToUnixNano(DateTime dateTime)
+    public static ulong DateTimeToUnixNano(this DateTime dateTime)
     {
         // The result is unsigned, so times before the epoch cannot be represented and are rejected
         // rather than wrapping.

@@ -34,6 +34,18 @@ static class UnflattenDottedPropertyNames
         return result;
     }
 
+    /// <summary>
+    /// As above, for values of one type: each nested dictionary is turned back into a value by
+    /// <paramref name="nest"/>.
+    /// </summary>
+    public static Dictionary<string, T> ProcessDottedPropertyNames<T>(this Dictionary<string, T> maybeDotted, Func<Dictionary<string, T>, T> nest)
+    {
+        Dictionary<string, T> Convert(Dictionary<string, object?> properties) =>
+            properties.ToDictionary(p => p.Key, p => p.Value is Dictionary<string, object?> nested ? nest(Convert(nested)) : (T)p.Value!);
+
+        return Convert(ProcessDottedPropertyNames(maybeDotted.ToDictionary(p => p.Key, p => (object?)p.Value)));
+    }
+
     static bool TryNest(Dictionary<string, object?> target, string[] path, object? value)
     {
         for (var i = 0; i < path.Length - 1; ++i)

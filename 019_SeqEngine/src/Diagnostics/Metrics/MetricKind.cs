@@ -9,5 +9,12 @@ public enum MetricKind
     /// </summary>
     Point,
     Max,
-    Histogram
+    Histogram,
+
+    // Names the host's metric readers and sources use for the kinds above.
+    Sum = Counter,
+    CounterInt64 = Counter,
+    Number = Point,
+    Exponential = Histogram,
+    Distribution = Histogram
 }

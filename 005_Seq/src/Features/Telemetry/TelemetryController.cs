@@ -2,10 +2,10 @@ using System;
 using System.Threading;
 using Seq.Data.Settings;
 using Seq.Engine.Cluster.ActiveComponents;
-using Seq.Server.Features.Settings;
+using Seq.Features.Settings;
 using Seq.Util.Cryptography;
 
-namespace Seq.Server.Features.Telemetry;
+namespace Seq.Features.Telemetry;
 
 /// <summary>
 /// Applies the persisted telemetry settings to TelemetryClient on activation, and turns it off on
