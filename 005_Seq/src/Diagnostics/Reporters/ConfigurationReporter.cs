@@ -40,8 +40,8 @@ namespace Seq.Diagnostics.Reporters
                 s.WriteData("Query Queue Limit", _config.Api.QueryQueueLimit);
                 s.WriteData("Using SQL Metastore", _config.Metastore.UseMSSql);
                 s.WriteData("Using PostgreSQL Metastore", _config.Metastore.UsePostgres);
-                s.WriteData("Indexer Priority", _config.Storage.Flare.IndexerPriority);
-                s.WriteData("Disk Reader Limit", _config.Storage.Flare.ConcurrentReaderLimit);
+                s.WriteData("Concurrent Query Limit", _config.Storage.Flare.ConcurrentQueryLimit);
+                s.WriteData("Query Thread Pool Size", _config.Storage.Flare.QueryThreadPoolSize);
                 s.WriteData("Enabled Features", _config.Features.Enabled);
             }
 

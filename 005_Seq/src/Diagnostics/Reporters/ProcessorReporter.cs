@@ -1,6 +1,6 @@
 using System.Runtime.Intrinsics.X86;
 using Seq.Diagnostics.Reports;
-using Seq.Server.Features.Diagnostics.Wmi;
+using Seq.Diagnostics.Reporters.Wmi;
 
 namespace Seq.Diagnostics.Reporters;
 

@@ -1,5 +1,5 @@
 using System.Linq;
-using Draritro;
+using Seq.Metastore;
 using Seq.Data.Alerting;
 using Seq.Data.Inputs;
 using Seq.Data.Apps;
@@ -8,7 +8,7 @@ using Seq.Data.Feeds;
 using Seq.Data.Permalinks;
 using Seq.Data.Retention;
 using Seq.Data.Signals;
-using Seq.Data.SqlQueries;
+using Seq.Server.Data.SqlQueries;
 using Seq.Data.Storage;
 using Seq.Data.Users;
 using Seq.Data.Workspaces;

@@ -1,6 +1,6 @@
 using System;
 using Seq.Diagnostics.Reports;
-using Seq.Util.Platform.Windows;
+using Flare.Platform.Windows;
 
 namespace Seq.Diagnostics.Reporters.Memory;
 
