@@ -1,5 +1,10 @@
 using System.Text;
 using Flare.Native;
+using Seq.Engine;
+using Seq.Engine.Expressions;
+using Seq.Engine.Expressions.Native;
+using Seq.Engine.Flat;
+using Seq.Engine.Structured;
 using Range = Flare.Native.Range;
 
 namespace Seq.Tests.FlareNative;
@@ -43,20 +48,52 @@ public class StoreTests : IDisposable
     }
 
     [Fact]
-    public void QueryTextThatIsNotEvaluatedFailsInsteadOfReturningRows()
+    public void QueryReturnsExactlyTheEventsAFormattedFilterMatches()
     {
+        var at = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        StructuredEvent Event(ulong arrival, string? level, string application) => new(at, arrival, null, level, null, "Request from " + application,
+            null, new Dictionary<string, object?> { ["Application"] = application }, [], null, null, null, null, null, null, null, null, null);
+
         using var store = Store.OpenStandalone(_path, false);
         using (var writer = store.BeginWrite())
         {
-            writer.Put(new Key(10, 0), Encoding.UTF8.GetBytes("{}"));
+            foreach (var evt in new[] { Event(1, "Error", "web"), Event(2, null, "web"), Event(3, "Error", "api"), Event(4, "Warning", "Web") })
+            {
+                var flat = EventEncoder.Encode(evt);
+                writer.Put(new Key(flat.Key.Big, flat.Key.Little), flat.Value);
+            }
             writer.Commit();
         }
 
-        using var cancel = NativeCancellationToken.Create();
-        var query = new Query(Key.Empty, "select this() from stream where @Level = 'Error'", Bound.Unbounded(), Bound.Unbounded(), Ordering.Forward);
+        var filter = FilterPlanner.Plan(UserExpressionSyntax.ParseStrictFilter("@Level in ['Error', 'Warning'] and Application = 'web' ci"), StorageSchema.Stream);
+        var where = SeqExpressionNativeQueryFormatter.FormatAsNativeQueryExpression(filter.Expression);
 
-        var ex = Assert.Throws<InvalidOperationException>(() => store.BeginQuery(query, cancel));
+        Assert.Equal(["4", "1"], Select(store, "select sequence(id()) from stream where " + where + " order by id() desc"));
+    }
+
+    [Fact]
+    public void QueryTextThatIsNotEvaluatedFailsInsteadOfReturningRows()
+    {
+        using var store = Store.OpenStandalone(_path, false);
+
+        var ex = Assert.Throws<InvalidOperationException>(() => Select(store, "select count(*) from stream group by Application"));
         Assert.Contains("does not evaluate this query", ex.Message);
+    }
+
+    static List<string> Select(Store store, string text)
+    {
+        var values = new List<string>();
+        var buffer = new byte[256];
+        using var cancel = NativeCancellationToken.Create();
+        using var cursor = store.BeginQuery(new Query(Key.Empty, text, Bound.Unbounded(), Bound.Unbounded(), Ordering.Forward), cancel);
+        for (var result = cursor.TryMoveNext(buffer); !result.IsDone; result = cursor.TryMoveNext(buffer))
+        {
+            result.GetRow(out _, out var row);
+            row.TryGetColumn(out var column);
+            values.Add(Encoding.UTF8.GetString(column));
+        }
+
+        return values;
     }
 
     static readonly Range Unbounded = new(Bound.Unbounded(), Bound.Unbounded());
