@@ -95,7 +95,7 @@ public sealed class StorageNodeCoordinator : IDisposable
             // A certificate bundle is looked up only for wss listen URIs. For any other scheme,
             // certBundle stays null.
             if (listenUri.Scheme.Equals("wss", StringComparison.OrdinalIgnoreCase))
-                certificateStore.TryGetCertificateBundle(listenUri, out certBundle);
+                certificateStore.TryGetCertificateBundleByEndpoint(listenUri, out certBundle);
 
             _storageEngine = new StorageEngine(streamPath, sharedCounters,
                 _storageNodeConfiguration.NodeName, role,

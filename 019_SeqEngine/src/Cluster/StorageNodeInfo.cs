@@ -15,6 +15,8 @@ public class StorageNodeInfo
 	/// </summary>
 	public int? TotalActiveOps { get; }
 	public int? RemainingActiveOps { get; }
+	public string? StatusDescription { get; }
+	public bool IsCurrentNode { get; }
 
 	public StorageNodeInfo(
 		Guid id,
@@ -32,5 +34,25 @@ public class StorageNodeInfo
 		TimeSinceActiveSyncStarted = timeSinceActiveSyncStarted;
 		TotalActiveOps = totalActiveOps;
 		RemainingActiveOps = remainingActiveOps;
+	}
+
+	public StorageNodeInfo(
+		StorageNodeId id,
+		StorageNodeState state,
+		string name,
+		string? statusDescription,
+		StorageGeneration? generation,
+		bool? isUpToDate,
+		TimeSpan? dataAge,
+		TimeSpan? timeSinceActiveSyncStarted,
+		int? totalActiveOps,
+		int? remainingActiveOps,
+		bool isCurrentNode)
+		: this(Guid.TryParse(id.ToString(), out var guid) ? guid : Guid.Empty,
+			state == StorageNodeState.Standalone ? StorageNodeType.Standalone : StorageNodeType.Clustered,
+			isUpToDate ?? false, dataAge, timeSinceActiveSyncStarted, totalActiveOps, remainingActiveOps)
+	{
+		StatusDescription = statusDescription;
+		IsCurrentNode = isCurrentNode;
 	}
 }

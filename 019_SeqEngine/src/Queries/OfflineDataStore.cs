@@ -47,7 +47,7 @@ public sealed class OfflineDataStore : IDisposable, IDataStore
 	{
 		// Only the path is supplied, and the other two constructor arguments are passed as default
 		// values, so whatever the engine does with them must cope with defaults in offline use.
-		var engine = new StorageEngine(streamPath, default!, default!);
+		var engine = new StorageEngine(streamPath, diagnosticsConfiguration: default, limitsConfiguration: default);
 		// The constructor is private, so this factory is the only way to create an instance, and
 		// the returned object owns the engine it opens.
 		return new OfflineDataStore(engine);

@@ -37,6 +37,35 @@ internal sealed class StorageEngine : IDisposable
     {
     }
 
+    public StorageEngine(string dataFile, Queries.PerformanceCounters sharedCounters, StorageEngineLimits limits)
+        : this(true, dataFile, limitsConfiguration: ToLimitsConfiguration(limits))
+    {
+    }
+
+    /// <summary>
+    /// A clustered engine as a single node: the peer is not dialled, and a leader starts leading.
+    /// </summary>
+    public StorageEngine(
+        string dataFile,
+        Queries.PerformanceCounters sharedCounters,
+        string nodeName,
+        NodeRole role,
+        string listenUri,
+        CertificateBundle? listenTlsCertificate,
+        string? peerUri,
+        string authenticationKey,
+        StorageEngineLimits limits)
+        : this(dataFile, listenUri, listenTlsCertificate,
+            Encoding.UTF8.GetBytes(authenticationKey ?? throw new ArgumentNullException(nameof(authenticationKey))),
+            limitsConfiguration: ToLimitsConfiguration(limits))
+    {
+        if (role == NodeRole.Leader)
+            Promote();
+    }
+
+    static StorageEngineLimitsConfiguration ToLimitsConfiguration(StorageEngineLimits limits) =>
+        new(limits.WorkingSetLimit, limits.ReduceQueryWorkerPriority, null, null, null, null, null);
+
     StorageEngine(
         bool standalone,
         string dataFile,
@@ -114,6 +143,15 @@ internal sealed class StorageEngine : IDisposable
                 break;
         }
     }
+
+    public void MakeReadOnly() => DisableWrites(CancellationToken.None);
+
+    public void RelinquishLeadership() => ExecuteNonQuery("exec sp_follow(null)");
+
+    /// <summary>
+    /// A single node has no other to yield to, so leadership is granted unless the wait is cancelled.
+    /// </summary>
+    public bool TryAcceptLeadership(CancellationToken cancel) => !cancel.IsCancellationRequested;
 
     public void Dispose()
     {
