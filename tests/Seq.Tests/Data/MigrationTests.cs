@@ -150,6 +150,7 @@ public class MigrationTests : IDisposable
         builder.RegisterAssemblyTypes(typeof(Document).Assembly)
             .AsClosedTypesOf(typeof(IDeletionPolicy<>));
         builder.RegisterInstance(session).As<DocumentSession>();
+        builder.RegisterType<Seq.Features.Alerting.AlertProcessor>().SingleInstance();
         builder.Register(_ => new SystemSettings(store, SettingOverrides.Read(new Dictionary<string, object>(), new SecretKeyEncryption(SecretKeyEncryption.GenerateKey()))))
             .SingleInstance();
         using var container = builder.Build();
