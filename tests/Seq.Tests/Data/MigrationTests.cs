@@ -8,6 +8,7 @@ using Seq.Data.Queries;
 using Seq.Data.Security;
 using Seq.Data.Settings;
 using Seq.Data.Signals;
+using Seq.Data.Storage;
 using Seq.Data.Users;
 using Seq.Engine.Events;
 using Seq.Features.Settings;
@@ -99,6 +100,7 @@ public class MigrationTests : IDisposable
             Assert.Equal(4, session.LoadAll<Query>().Count());
             Assert.True(session.TryLoad<ApiKey>(ApiKey.DefaultApiKeyId, out _));
             Assert.NotEmpty(session.LoadAll<Role>());
+            Assert.Equal(3, session.LoadAll<ExpressionIndex>().Count(i => BuiltInExpressionIndexes.IsEventType(i) || BuiltInExpressionIndexes.IsPerformanceCritical(i)));
 
             var configuration = session.Load<Configuration>("configuration-current")!;
             Assert.True(configuration.IsAuthenticationEnabled);
