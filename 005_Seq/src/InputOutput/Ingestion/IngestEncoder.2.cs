@@ -22,7 +22,7 @@ partial class IngestEncoder
     /// <summary>
     /// Reads the older raw layout, with PascalCase names and a `Properties` object. Unlike the
     /// compact form, the message is always re-rendered from the template, and the result is always
-    /// stored as V1 with no span or definitions data.
+    /// stored in the stream with no span or definitions data.
     /// </summary>
     public static bool FromRawFormat(JToken evt, IReadOnlyList<EventProperty> appliedProperties, ITimestampPolicy timestampPolicy, long safeExpansionLimit, [NotNullWhen(true)] out (FlatEvent, StorageSchema)? creationData, [NotNullWhen(false)] out string? error)
     {

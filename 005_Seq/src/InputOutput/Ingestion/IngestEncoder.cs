@@ -140,7 +140,7 @@ partial class IngestEncoder
             return false;
         }
 
-        // Keeps any `@d` definitions; their presence selects the V2 storage schema and allows an
+        // Keeps any `@d` definitions; their presence selects the series storage schema and allows an
         // event with no event type.
         var definitions = definitionsToken is not null ? (IReadOnlyDictionary<string, object?>) Serializer.TranscodeObject((JObject)definitionsToken) : null;
         var hasDefinitions = definitions != null;
