@@ -1,5 +1,6 @@
 using System;
 using Seq.Engine.Events;
+using Seq.Engine.Queries;
 using Seq.Diagnostics.Reports;
 
 namespace Seq.Diagnostics.Reporters;
@@ -10,12 +11,10 @@ namespace Seq.Diagnostics.Reporters;
 class IndexingReporter : IDiagnosticReporter
 {
     readonly IEventStoreDiagnostics _eventStore;
-    readonly SharedPerformanceCounters _performanceCounters;
     
-    public IndexingReporter(IEventStoreDiagnostics eventStore, SharedPerformanceCounters performanceCounters)
+    public IndexingReporter(IEventStoreDiagnostics eventStore)
     {
         _eventStore = eventStore;
-        _performanceCounters = performanceCounters;
     }
 
     public void Report(DiagnosticReport report)
@@ -32,6 +31,6 @@ class IndexingReporter : IDiagnosticReporter
         using var dataSection = report.BeginDataSection("Indexing");
         dataSection.WriteData("Indexes", indexes);
         dataSection.WriteData("Index Storage (bytes)", indexesSizeBytes);
-        dataSection.WriteData("Indexing Time (Last Day)", TimeSpan.FromMilliseconds(_performanceCounters.IndexingTimeMilliseconds.RatePerDay));
+        dataSection.WriteData("Indexing Time (Last Day)", TimeSpan.FromMilliseconds(EngineMetrics.IndexingTimeMilliseconds.RatePerDay));
     }
 }

@@ -1,8 +1,8 @@
 using Seq.Engine.Diagnostics.Counters;
 using Seq.Engine.Queries;
-using Seq.Diagnostics.Reports;
+using Seq.Server.Features.Diagnostics.Reporting;
 
-namespace Seq.Diagnostics;
+namespace Seq.Server.Features.Diagnostics;
 
 /// <summary>
 /// WriteTimeMilliseconds and DataStoreQueries are inherited from PerformanceCounters.
@@ -25,7 +25,7 @@ public class SharedPerformanceCounters : PerformanceCounters, IDiagnosticReporte
 
         // Read once and reused so that the derived averages below use the same sample.
         var ingestedEventsPerMinute = IngestedEvents.RatePerMinute;
-        var ingestedBytesPerMinute = IngestedBytes.RatePerMinute;
+        var ingestedBytesPerMinute = IngestedBytes.LongRatePerMinute;
         var timeWritingMillsPerMinute = WriteTimeMilliseconds.RatePerMinute;
 
         section.WriteData("Invalid Payloads", InvalidPayloads.RatePerMinute);
