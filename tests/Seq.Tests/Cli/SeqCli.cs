@@ -7,9 +7,11 @@ namespace Seq.Tests.Cli;
 /// </summary>
 static class SeqCli
 {
-    public static (int ExitCode, string Output) Run(params string[] args)
+    public static (int ExitCode, string Output) Run(params string[] args) => RunIn("", args);
+
+    public static (int ExitCode, string Output) RunIn(string workingDirectory, params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = workingDirectory };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Seq.dll"));
         foreach (var arg in args)
             start.ArgumentList.Add(arg);
