@@ -2,14 +2,15 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Draritro.Storage.Esent;
-using Seq.Server.Cli.Features;
-using Seq.Server.Cli.Platform;
-using Seq.Server.Config;
-using Seq.Server.Util.Logging;
+using Seq.Cli.Features;
+using Seq.Cli.Platform;
+using Seq.Cli.Shared;
+using Seq.Config;
+using Seq.Config.Overrides;
+using Seq.Diagnostics.Logging;
 using Serilog;
 
-namespace Seq.Server.Cli
+namespace Seq.Cli
 {
     [Command("dump", "Dump entries from Seq's internal document store into JSON files", IsHidden = true)]
     class DumpCommand: Command
@@ -41,13 +42,13 @@ namespace Seq.Server.Cli
                 var config = SeqConfig.Read(_storagePath.ConfigFilePath);
                 // Environment overrides are applied after reading the file, so they take
                 // precedence over file settings.
-                Settings.EnvironmentOverrides.Apply(config);
+                EnvironmentOverrides.Apply(config);
 
-                using (var docStore = DocumentStore.CreateDefault(_storagePath.DocumentsPath, config))
-                using (var session = docStore.BeginSession("dump"))
+                using (var docStore = OfflineDocumentStore.CreateDefault(_storagePath.Layout, config))
+                using (var session = docStore.BeginSession())
                 {
                     var dumped = 0;
-                    foreach (var doc in session.ExportAll<object>())
+                    foreach (var doc in session.UnsafeEnumerate<object>())
                     {
                         // Document keys become file names unchanged, so a key containing path
                         // separators or invalid file-name characters will affect or fail the
