@@ -1,5 +1,5 @@
 using System.Threading;
-using Seq.Server.Tasks;
+using Seq.Tasks;
 
 namespace Seq.Server.Features.Storage;
 
