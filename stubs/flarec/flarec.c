@@ -19,6 +19,8 @@
  *         with columns among this(), timestamp(id()), sequence(id()): the stored entries in key
  *         order within the query's bounds, with their document
  *     exec sp_create_document_collection('<name>')
+ *     select instance_id from sys_self
+ *         one row: the store's own id, made on its first open and kept in the file instance_id
  * Any other text (a where clause, other functions, grouping, ...), any index expression and every
  * predicate is answered with a failing result and a plain message in flare_last_result, never
  * with rows that an unevaluated predicate would have excluded. Index passes keep no index. The
@@ -40,6 +42,7 @@
 #include <strings.h>
 #include <sys/file.h>
 #include <sys/stat.h>
+#include <time.h>
 #include <unistd.h>
 
 #define EXPORT __attribute__((visibility("default")))
@@ -117,6 +120,7 @@ typedef struct
     uint64_t fence;
     int indexed_any; /* index passes have seen the stream up to indexed_through */
     flare_key indexed_through;
+    uint64_t instance_id;
 } store;
 
 typedef struct { volatile int canceled; } token;
@@ -373,6 +377,27 @@ static int lock_store(int fd)
     return -1;
 }
 
+/* The id is made once, at random, and kept beside the log so that the store keeps it. */
+static uint64_t read_instance_id(const char *dir)
+{
+    char *id_path = malloc(strlen(dir) + 16);
+    sprintf(id_path, "%s/instance_id", dir);
+    uint64_t id = 0;
+    FILE *f = fopen(id_path, "r");
+    if (!f || fscanf(f, "%llu", (unsigned long long *)&id) != 1 || !id)
+    {
+        if (f) fclose(f);
+        FILE *r = fopen("/dev/urandom", "rb");
+        if (!r || fread(&id, sizeof id, 1, r) != 1) id = (uint64_t)time(NULL) ^ (uint64_t)getpid();
+        if (r) fclose(r);
+        id |= 1;
+        if ((f = fopen(id_path, "w"))) fprintf(f, "%llu\n", (unsigned long long)id);
+    }
+    if (f) fclose(f);
+    free(id_path);
+    return id;
+}
+
 static flare_result open_store(const char *path, size_t path_len, uintptr_t caching_or_limits, store **out)
 {
     REQUIRE(path);
@@ -401,6 +426,7 @@ static flare_result open_store(const char *path, size_t path_len, uintptr_t cach
         s->references = 1;
         pthread_mutex_init(&s->lock, NULL);
         replay(s, f);
+        s->instance_id = read_instance_id(dir);
         *out = s;
     }
     else if (fd >= 0)
@@ -924,7 +950,7 @@ EXPORT flare_result flare_cancellationtoken_release(token *t)
 }
 
 /* Queries. */
-enum { COLUMN_THIS, COLUMN_TIMESTAMP, COLUMN_SEQUENCE };
+enum { COLUMN_THIS, COLUMN_TIMESTAMP, COLUMN_SEQUENCE, COLUMN_INSTANCE_ID };
 
 typedef struct
 {
@@ -985,6 +1011,15 @@ static flare_result parse_query(store *s, const char *text, size_t text_len, cur
     {
         (void)s;
         *no_rows = 1;
+        return OK;
+    }
+    p = text;
+    if (take(&p, end, "select") && take(&p, end, "instance_id") && take(&p, end, "from") && take(&p, end, "sys_self")
+        && at_end(p, end))
+    {
+        c->columns[c->column_count++] = COLUMN_INSTANCE_ID;
+        strcpy(collection, "sys_self");
+        c->limit = 1;
         return OK;
     }
     p = text;
@@ -1066,6 +1101,19 @@ static flare_result next_row(cursor *c, flare_key *key, size_t *row_len)
     if (c->cancel && __atomic_load_n(&c->cancel->canceled, __ATOMIC_SEQ_CST))
         return fail(FR_OPERATION_CANCELED, "the query was canceled");
     if (c->limit && c->returned >= c->limit) return DONE;
+    if (c->columns[0] == COLUMN_INSTANCE_ID)
+    {
+        char digits[24];
+        uint32_t n = (uint32_t)sprintf(digits, "%llu", (unsigned long long)c->w.s->instance_id);
+        if (c->row_capacity < 5 + n) c->row = realloc(c->row, c->row_capacity = 5 + n);
+        size_t len = 0;
+        if (c->abi == ABI_FFI) c->row[len++] = 3;
+        memcpy(c->row + len, &n, 4);
+        memcpy(c->row + len + 4, digits, n);
+        memset(key, 0, sizeof *key);
+        *row_len = len + 4 + n;
+        return OK;
+    }
     pthread_mutex_lock(&c->w.s->lock);
     entry *e = scan_peek(&c->w);
     if (!e)

@@ -187,11 +187,12 @@ namespace Seq.Config
         }
 
         /// <summary>
-        /// Defaults to HTTP.sys when no web server is configured.
+        /// Defaults to HTTP.sys on Windows when no web server is configured; HTTP.sys is Windows-only,
+        /// so elsewhere the default is Kestrel.
         /// </summary>
         public WebServerName GetWebServer()
         {
-            return WebServer ?? WebServerName.HttpSys;
+            return WebServer ?? (OperatingSystem.IsWindows() ? WebServerName.HttpSys : WebServerName.Kestrel);
         }
     }
 }
