@@ -5,7 +5,7 @@ using System.Linq;
 using Seq.Diagnostics.Status;
 using Serilog.Events;
 
-namespace Seq.Server.Features.Storage;
+namespace Seq.Features.Storage;
 
 class QuarantinedFileTracker : ISystemStatusMessageProvider
 {

@@ -1,7 +1,7 @@
 using System.Threading;
-using Seq.Server.Tasks;
+using Seq.Tasks;
 
-namespace Seq.Server.Features.Storage;
+namespace Seq.Features.Storage;
 
 /// <summary>
 /// 3600000 milliseconds is one hour, so quarantined files are rescanned hourly.
