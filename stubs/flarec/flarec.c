@@ -19,8 +19,10 @@
  *         with columns among this(), timestamp(id()), sequence(id()): the stored entries in key
  *         order within the query's bounds, with their document
  *     exec sp_create_document_collection('<name>')
- *     select instance_id from sys_self
- *         one row: the store's own id, made on its first open and kept in the file instance_id
+ *     select <columns> from sys_self | sys_leader_state | sys_stream_size
+ *         one row, for the store as a single node that leads: instance_id (the store's own id, made
+ *         on its first open and kept in the file instance_id), role ('leader'), is_up_to_date
+ *         (true), the sync columns (null), total_bytes (the size of the log)
  * Any other text (a where clause, other functions, grouping, ...), any index expression and every
  * predicate is answered with a failing result and a plain message in flare_last_result, never
  * with rows that an unevaluated predicate would have excluded. Index passes keep no index. The
@@ -950,7 +952,21 @@ EXPORT flare_result flare_cancellationtoken_release(token *t)
 }
 
 /* Queries. */
-enum { COLUMN_THIS, COLUMN_TIMESTAMP, COLUMN_SEQUENCE, COLUMN_INSTANCE_ID };
+enum { COLUMN_THIS, COLUMN_TIMESTAMP, COLUMN_SEQUENCE, COLUMN_INSTANCE_ID, COLUMN_ROLE, COLUMN_IS_UP_TO_DATE, COLUMN_NULL,
+       COLUMN_TOTAL_BYTES };
+
+/* The system tables' columns, each with the table that holds it. */
+static const struct { const char *name, *table; int column; } system_columns[] = {
+    { "instance_id", "sys_self", COLUMN_INSTANCE_ID },
+    { "instance_id", "sys_leader_state", COLUMN_INSTANCE_ID },
+    { "role", "sys_leader_state", COLUMN_ROLE },
+    { "is_up_to_date", "sys_leader_state", COLUMN_IS_UP_TO_DATE },
+    { "time_since_completed_sync_started_millis", "sys_leader_state", COLUMN_NULL },
+    { "time_since_active_sync_started_millis", "sys_leader_state", COLUMN_NULL },
+    { "total_active_sync_ops", "sys_leader_state", COLUMN_NULL },
+    { "remaining_active_sync_ops", "sys_leader_state", COLUMN_NULL },
+    { "total_bytes", "sys_stream_size", COLUMN_TOTAL_BYTES },
+};
 
 typedef struct
 {
@@ -959,6 +975,7 @@ typedef struct
     int columns[16];
     int column_count;
     uint64_t limit, returned;
+    int system_row;
     token *cancel;
     uint8_t *row; /* the row handed out by pointer to Flare.Ffi */
     size_t row_capacity;
@@ -1001,7 +1018,7 @@ static int at_end(const char *p, const char *end)
 
 /* Parses the forms described at the top; any other text is refused. */
 static flare_result parse_query(store *s, const char *text, size_t text_len, cursor *c, char *collection, size_t collection_size,
-                                int *no_rows)
+                                int *no_rows, int *system_row)
 {
     const char *p = text, *end = text + text_len;
     *no_rows = 0;
@@ -1014,13 +1031,27 @@ static flare_result parse_query(store *s, const char *text, size_t text_len, cur
         return OK;
     }
     p = text;
-    if (take(&p, end, "select") && take(&p, end, "instance_id") && take(&p, end, "from") && take(&p, end, "sys_self")
-        && at_end(p, end))
+    if (take(&p, end, "select"))
     {
-        c->columns[c->column_count++] = COLUMN_INSTANCE_ID;
-        strcpy(collection, "sys_self");
-        c->limit = 1;
-        return OK;
+        char names[16][48], table[32];
+        int count = 0;
+        while (count < 16 && take_name(&p, end, names[count], sizeof names[count]) && (++count, take(&p, end, ",")))
+            ;
+        if (count && take(&p, end, "from") && take_name(&p, end, table, sizeof table) && at_end(p, end))
+        {
+            for (int i = 0; i < count; i++)
+            {
+                size_t k = 0;
+                while (k < sizeof system_columns / sizeof system_columns[0]
+                       && (strcmp(system_columns[k].name, names[i]) || strcmp(system_columns[k].table, table)))
+                    k++;
+                if (k == sizeof system_columns / sizeof system_columns[0]) goto refused;
+                c->columns[c->column_count++] = system_columns[k].column;
+            }
+            strcpy(collection, table);
+            *system_row = 1;
+            return OK;
+        }
     }
     p = text;
     if (take(&p, end, "select"))
@@ -1066,8 +1097,8 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
                     (int)q->index_expression_len, q->index_expression);
     cursor *c = calloc(1, sizeof(cursor));
     char collection[256];
-    int no_rows;
-    flare_result result = parse_query(s, text, text_len, c, collection, sizeof collection, &no_rows);
+    int no_rows, system_row = 0;
+    flare_result result = parse_query(s, text, text_len, c, collection, sizeof collection, &no_rows, &system_row);
     if (result.code != FR_OK)
     {
         free(c);
@@ -1077,6 +1108,7 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
     c->cancel = cancel;
     scan_init(&c->w, s, collection, q ? &q->lower : NULL, q ? &q->upper : NULL, q && q->ordering == ORDER_BACKWARD);
     if (no_rows) c->limit = c->returned = 1;
+    if (system_row) c->limit = c->system_row = 1;
     *out = c;
     return OK;
 }
@@ -1101,17 +1133,30 @@ static flare_result next_row(cursor *c, flare_key *key, size_t *row_len)
     if (c->cancel && __atomic_load_n(&c->cancel->canceled, __ATOMIC_SEQ_CST))
         return fail(FR_OPERATION_CANCELED, "the query was canceled");
     if (c->limit && c->returned >= c->limit) return DONE;
-    if (c->columns[0] == COLUMN_INSTANCE_ID)
+    if (c->system_row)
     {
-        char digits[24];
-        uint32_t n = (uint32_t)sprintf(digits, "%llu", (unsigned long long)c->w.s->instance_id);
-        if (c->row_capacity < 5 + n) c->row = realloc(c->row, c->row_capacity = 5 + n);
         size_t len = 0;
-        if (c->abi == ABI_FFI) c->row[len++] = 3;
-        memcpy(c->row + len, &n, 4);
-        memcpy(c->row + len + 4, digits, n);
+        for (int i = 0; i < c->column_count; i++)
+        {
+            char text[32] = "";
+            struct stat st;
+            if (c->columns[i] == COLUMN_INSTANCE_ID)
+                sprintf(text, "%llu", (unsigned long long)c->w.s->instance_id);
+            else if (c->columns[i] == COLUMN_ROLE)
+                strcpy(text, "\"leader\"");
+            else if (c->columns[i] == COLUMN_IS_UP_TO_DATE)
+                strcpy(text, "true");
+            else if (c->columns[i] == COLUMN_TOTAL_BYTES)
+                sprintf(text, "%lld", fstat(c->w.s->log_fd, &st) ? 0LL : (long long)st.st_size);
+            uint32_t n = (uint32_t)strlen(text);
+            if (c->row_capacity < len + 5 + n) c->row = realloc(c->row, c->row_capacity = (len + 5 + n) * 2);
+            if (c->abi == ABI_FFI) c->row[len++] = 3;
+            memcpy(c->row + len, &n, 4);
+            memcpy(c->row + len + 4, text, n);
+            len += 4 + n;
+        }
         memset(key, 0, sizeof *key);
-        *row_len = len + 4 + n;
+        *row_len = len;
         return OK;
     }
     pthread_mutex_lock(&c->w.s->lock);
