@@ -19,6 +19,10 @@
  *         with columns among this(), timestamp(id()), sequence(id()): the stored entries in key
  *         order within the query's bounds, with their document
  *     exec sp_create_document_collection('<name>')
+ *     select <columns> from sys_self | sys_leader_state | sys_stream_size
+ *         one row, for the store as a single node that leads: instance_id (the store's own id, made
+ *         on its first open and kept in the file instance_id), role ('leader'), is_up_to_date
+ *         (true), the sync columns (null), total_bytes (the size of the log)
  * Any other text (a where clause, other functions, grouping, ...), any index expression and every
  * predicate is answered with a failing result and a plain message in flare_last_result, never
  * with rows that an unevaluated predicate would have excluded. Index passes keep no index. The
@@ -40,6 +44,7 @@
 #include <strings.h>
 #include <sys/file.h>
 #include <sys/stat.h>
+#include <time.h>
 #include <unistd.h>
 
 #define EXPORT __attribute__((visibility("default")))
@@ -117,6 +122,7 @@ typedef struct
     uint64_t fence;
     int indexed_any; /* index passes have seen the stream up to indexed_through */
     flare_key indexed_through;
+    uint64_t instance_id;
 } store;
 
 typedef struct { volatile int canceled; } token;
@@ -373,6 +379,27 @@ static int lock_store(int fd)
     return -1;
 }
 
+/* The id is made once, at random, and kept beside the log so that the store keeps it. */
+static uint64_t read_instance_id(const char *dir)
+{
+    char *id_path = malloc(strlen(dir) + 16);
+    sprintf(id_path, "%s/instance_id", dir);
+    uint64_t id = 0;
+    FILE *f = fopen(id_path, "r");
+    if (!f || fscanf(f, "%llu", (unsigned long long *)&id) != 1 || !id)
+    {
+        if (f) fclose(f);
+        FILE *r = fopen("/dev/urandom", "rb");
+        if (!r || fread(&id, sizeof id, 1, r) != 1) id = (uint64_t)time(NULL) ^ (uint64_t)getpid();
+        if (r) fclose(r);
+        id |= 1;
+        if ((f = fopen(id_path, "w"))) fprintf(f, "%llu\n", (unsigned long long)id);
+    }
+    if (f) fclose(f);
+    free(id_path);
+    return id;
+}
+
 static flare_result open_store(const char *path, size_t path_len, uintptr_t caching_or_limits, store **out)
 {
     REQUIRE(path);
@@ -401,6 +428,7 @@ static flare_result open_store(const char *path, size_t path_len, uintptr_t cach
         s->references = 1;
         pthread_mutex_init(&s->lock, NULL);
         replay(s, f);
+        s->instance_id = read_instance_id(dir);
         *out = s;
     }
     else if (fd >= 0)
@@ -924,7 +952,21 @@ EXPORT flare_result flare_cancellationtoken_release(token *t)
 }
 
 /* Queries. */
-enum { COLUMN_THIS, COLUMN_TIMESTAMP, COLUMN_SEQUENCE };
+enum { COLUMN_THIS, COLUMN_TIMESTAMP, COLUMN_SEQUENCE, COLUMN_INSTANCE_ID, COLUMN_ROLE, COLUMN_IS_UP_TO_DATE, COLUMN_NULL,
+       COLUMN_TOTAL_BYTES };
+
+/* The system tables' columns, each with the table that holds it. */
+static const struct { const char *name, *table; int column; } system_columns[] = {
+    { "instance_id", "sys_self", COLUMN_INSTANCE_ID },
+    { "instance_id", "sys_leader_state", COLUMN_INSTANCE_ID },
+    { "role", "sys_leader_state", COLUMN_ROLE },
+    { "is_up_to_date", "sys_leader_state", COLUMN_IS_UP_TO_DATE },
+    { "time_since_completed_sync_started_millis", "sys_leader_state", COLUMN_NULL },
+    { "time_since_active_sync_started_millis", "sys_leader_state", COLUMN_NULL },
+    { "total_active_sync_ops", "sys_leader_state", COLUMN_NULL },
+    { "remaining_active_sync_ops", "sys_leader_state", COLUMN_NULL },
+    { "total_bytes", "sys_stream_size", COLUMN_TOTAL_BYTES },
+};
 
 typedef struct
 {
@@ -933,6 +975,7 @@ typedef struct
     int columns[16];
     int column_count;
     uint64_t limit, returned;
+    int system_row;
     token *cancel;
     uint8_t *row; /* the row handed out by pointer to Flare.Ffi */
     size_t row_capacity;
@@ -975,7 +1018,7 @@ static int at_end(const char *p, const char *end)
 
 /* Parses the forms described at the top; any other text is refused. */
 static flare_result parse_query(store *s, const char *text, size_t text_len, cursor *c, char *collection, size_t collection_size,
-                                int *no_rows)
+                                int *no_rows, int *system_row)
 {
     const char *p = text, *end = text + text_len;
     *no_rows = 0;
@@ -986,6 +1029,29 @@ static flare_result parse_query(store *s, const char *text, size_t text_len, cur
         (void)s;
         *no_rows = 1;
         return OK;
+    }
+    p = text;
+    if (take(&p, end, "select"))
+    {
+        char names[16][48], table[32];
+        int count = 0;
+        while (count < 16 && take_name(&p, end, names[count], sizeof names[count]) && (++count, take(&p, end, ",")))
+            ;
+        if (count && take(&p, end, "from") && take_name(&p, end, table, sizeof table) && at_end(p, end))
+        {
+            for (int i = 0; i < count; i++)
+            {
+                size_t k = 0;
+                while (k < sizeof system_columns / sizeof system_columns[0]
+                       && (strcmp(system_columns[k].name, names[i]) || strcmp(system_columns[k].table, table)))
+                    k++;
+                if (k == sizeof system_columns / sizeof system_columns[0]) goto refused;
+                c->columns[c->column_count++] = system_columns[k].column;
+            }
+            strcpy(collection, table);
+            *system_row = 1;
+            return OK;
+        }
     }
     p = text;
     if (take(&p, end, "select"))
@@ -1031,8 +1097,8 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
                     (int)q->index_expression_len, q->index_expression);
     cursor *c = calloc(1, sizeof(cursor));
     char collection[256];
-    int no_rows;
-    flare_result result = parse_query(s, text, text_len, c, collection, sizeof collection, &no_rows);
+    int no_rows, system_row = 0;
+    flare_result result = parse_query(s, text, text_len, c, collection, sizeof collection, &no_rows, &system_row);
     if (result.code != FR_OK)
     {
         free(c);
@@ -1042,6 +1108,7 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
     c->cancel = cancel;
     scan_init(&c->w, s, collection, q ? &q->lower : NULL, q ? &q->upper : NULL, q && q->ordering == ORDER_BACKWARD);
     if (no_rows) c->limit = c->returned = 1;
+    if (system_row) c->limit = c->system_row = 1;
     *out = c;
     return OK;
 }
@@ -1066,6 +1133,32 @@ static flare_result next_row(cursor *c, flare_key *key, size_t *row_len)
     if (c->cancel && __atomic_load_n(&c->cancel->canceled, __ATOMIC_SEQ_CST))
         return fail(FR_OPERATION_CANCELED, "the query was canceled");
     if (c->limit && c->returned >= c->limit) return DONE;
+    if (c->system_row)
+    {
+        size_t len = 0;
+        for (int i = 0; i < c->column_count; i++)
+        {
+            char text[32] = "";
+            struct stat st;
+            if (c->columns[i] == COLUMN_INSTANCE_ID)
+                sprintf(text, "%llu", (unsigned long long)c->w.s->instance_id);
+            else if (c->columns[i] == COLUMN_ROLE)
+                strcpy(text, "\"leader\"");
+            else if (c->columns[i] == COLUMN_IS_UP_TO_DATE)
+                strcpy(text, "true");
+            else if (c->columns[i] == COLUMN_TOTAL_BYTES)
+                sprintf(text, "%lld", fstat(c->w.s->log_fd, &st) ? 0LL : (long long)st.st_size);
+            uint32_t n = (uint32_t)strlen(text);
+            if (c->row_capacity < len + 5 + n) c->row = realloc(c->row, c->row_capacity = (len + 5 + n) * 2);
+            if (c->abi == ABI_FFI) c->row[len++] = 3;
+            memcpy(c->row + len, &n, 4);
+            memcpy(c->row + len + 4, text, n);
+            len += 4 + n;
+        }
+        memset(key, 0, sizeof *key);
+        *row_len = len;
+        return OK;
+    }
     pthread_mutex_lock(&c->w.s->lock);
     entry *e = scan_peek(&c->w);
     if (!e)
