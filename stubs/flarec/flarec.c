@@ -15,6 +15,9 @@
  *
  * Each store holds one row in the collection sys_self, written to the log when the store is first
  * opened: a random 128-bit instance_id, and is_poisoned false (a healthy node, never poisoned).
+ * sys_leader_state and sys_stream_size each answer one row for the store as a single node that
+ * leads: instance_id, role ('leader'), is_up_to_date (true), the sync columns (null); total_bytes
+ * (the size of the log). A query naming another column of them is refused.
  *
  * Query text: the original engine's query language is not rebuilt. Of it the stand-in answers the
  * forms the program sends to store and search events:
@@ -1965,6 +1968,8 @@ typedef struct
     node *where;
     int count_only, counted, bookmark_row;
     uint64_t limit, returned, bookmark_every, skipped;
+    entry system; /* the one row of sys_leader_state or sys_stream_size */
+    int system_done;
     token *cancel;
     uint8_t *row; /* the row handed out by pointer to Flare.Ffi */
     size_t row_capacity;
@@ -2060,8 +2065,60 @@ refused:
 static void cursor_free(cursor *c)
 {
     program_free(&c->g);
+    free(c->system.value);
     free(c->row);
     free(c);
+}
+
+/* sys_leader_state and sys_stream_size answer one row for the store as a single node that leads:
+   its instance id, role, being up to date, no sync under way, and the size of its log. A column
+   that names anything else is refused. */
+static int system_row(store *s, cursor *c, const char *collection)
+{
+    text t = { 0 };
+    arena scratch = { 0 };
+    if (!strcmp(collection, "sys_leader_state"))
+    {
+        size_t i = lower_bound(s, SELF, (flare_key){ 0, 0 });
+        value self = i < s->count && !strcmp(s->entries[i].collection, SELF)
+            ? json_read((const char *)s->entries[i].value, (const char *)s->entries[i].value + s->entries[i].value_len, &scratch)
+            : UNDEFINED;
+        text_str(&t, "{\"instance_id\":");
+        if (!serialize(&t, member(self, "instance_id", 11, 0, &scratch))) text_str(&t, "null");
+        text_str(&t, ",\"role\":\"leader\",\"is_up_to_date\":true,\"time_since_completed_sync_started_millis\":null,"
+                     "\"time_since_active_sync_started_millis\":null,\"total_active_sync_ops\":null,\"remaining_active_sync_ops\":null}");
+    }
+    else if (!strcmp(collection, "sys_stream_size"))
+    {
+        struct stat st;
+        char size[64];
+        sprintf(size, "{\"total_bytes\":%lld}", fstat(s->log_fd, &st) ? 0LL : (long long)st.st_size);
+        text_str(&t, size);
+    }
+    else
+        return 1;
+    c->system = (entry){ NULL, { 0, 0 }, (uint8_t *)t.data, (uint32_t)t.len };
+    value row = json_read(t.data, t.data + t.len, &scratch);
+    int known = 1;
+    for (int i = 0; i < c->column_count; i++)
+        if (c->columns[i]->type == N_NAME && member(row, c->columns[i]->name, c->columns[i]->name_len, 0, &scratch).kind == V_UNDEFINED)
+            known = 0;
+    arena_free(&scratch);
+    return known;
+}
+
+/* The next entry a cursor reads, and moving past it. */
+static entry *cursor_peek(cursor *c)
+{
+    if (c->system.value) return c->system_done ? NULL : &c->system;
+    return scan_peek(&c->w);
+}
+
+static void cursor_pass(cursor *c, flare_key key)
+{
+    c->system_done = 1;
+    c->w.started = 1;
+    c->w.last = key;
 }
 
 static flare_result begin_query(store *s, const char *text, size_t text_len, const flare_query *q, token *cancel, cursor **out)
@@ -2087,6 +2144,11 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
     flare_bound lower = q ? q->lower : (flare_bound){ BOUND_UNBOUNDED }, upper = q ? q->upper : (flare_bound){ BOUND_UNBOUNDED };
     if (c->where) narrow(c->where, &lower, &upper);
     if (order < 0) order = q ? q->ordering : ORDER_FORWARD;
+    if (!system_row(s, c, collection))
+    {
+        cursor_free(c);
+        return fail(FR_INVALID_OPERATION, "the stand-in storage library does not evaluate this query: %.*s", (int)text_len, text);
+    }
     scan_init(&c->w, s, collection, &lower, &upper, order == ORDER_BACKWARD);
     if (no_rows) c->limit = c->returned = 1;
     *out = c;
@@ -2126,7 +2188,7 @@ static flare_result next_row(cursor *c, flare_key *key, size_t *row_len)
     int bookmark = 0;
     pthread_mutex_lock(&c->w.s->lock);
     entry *e;
-    while ((e = scan_peek(&c->w)))
+    while ((e = cursor_peek(c)))
     {
         if (canceled(c))
         {
@@ -2146,8 +2208,7 @@ static flare_result next_row(cursor *c, flare_key *key, size_t *row_len)
             bookmark = 1;
             break;
         }
-        c->w.started = 1;
-        c->w.last = e->key;
+        cursor_pass(c, e->key);
     }
     if (!e && !c->count_only)
     {
@@ -2217,11 +2278,7 @@ EXPORT flare_result flare_query_next(cursor *c, uintptr_t a1, uintptr_t a2, uint
         *(size_t *)a2 = len;
         if (result.code != FR_OK) return result;
     }
-    if (!c->count_only)
-    {
-        c->w.started = 1;
-        c->w.last = key;
-    }
+    if (!c->count_only) cursor_pass(c, key);
     c->skipped = 0;
     if (!c->bookmark_row) c->returned++;
     return OK;
