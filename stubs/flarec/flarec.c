@@ -7,7 +7,9 @@
  * What it does: a store is a folder holding one append-only log (store.log) of committed writes;
  * opening a store replays the log, so what was written is kept across restarts, and a lock on the
  * log keeps a second opener out. Entries are (collection, 128-bit key, value), kept in key order;
- * events written without a collection belong to "stream". It serves writes (put, remove, commit,
+ * events written without a collection belong to "stream". An event put into stream or series with
+ * the small half of its key cleared gets the store's next arrival sequence there, and the full key
+ * goes back to the writer. It serves writes (put, remove, commit,
  * abort), keyed reads over a range in both orders, document collections (set, delete), index
  * passes, range deletes and truncation, cancellation tokens and the last-result message. A
  * clustered store answers as a single node that always gets leadership. Reads in arrival order,
@@ -149,6 +151,7 @@ typedef struct
     uint64_t fence;
     int indexed_any; /* index passes have seen the stream up to indexed_through */
     flare_key indexed_through;
+    uint64_t arrived; /* the last arrival sequence in an event's key */
 } store;
 
 typedef struct { volatile int canceled; } token;
@@ -218,8 +221,23 @@ static char *copy_text(const char *text, size_t len)
     return result;
 }
 
+/* Events are written with the small half of their key cleared, and the store gives it the next
+   arrival sequence. */
+static int is_event_collection(const char *collection, size_t len)
+{
+    return (len == strlen(STREAM) && !memcmp(collection, STREAM, len)) || (len == 6 && !memcmp(collection, "series", 6));
+}
+
+static void arrived_at_least(store *s, uint64_t sequence)
+{
+    uint64_t seen = __atomic_load_n(&s->arrived, __ATOMIC_SEQ_CST);
+    while (seen < sequence && !__atomic_compare_exchange_n(&s->arrived, &seen, sequence, 0, __ATOMIC_SEQ_CST, __ATOMIC_SEQ_CST))
+        ;
+}
+
 static void apply(store *s, const operation *o)
 {
+    if (o->op == OP_PUT && is_event_collection(o->e.collection, strlen(o->e.collection))) arrived_at_least(s, o->e.key.little);
     size_t i = lower_bound(s, o->e.collection, o->e.key);
     int found = i < s->count && entry_cmp(o->e.collection, o->e.key, &s->entries[i]) == 0;
     if (o->op == OP_REMOVE)
@@ -706,6 +724,8 @@ EXPORT flare_result flare_write_put(writer *w, uintptr_t a1, uintptr_t a2, uintp
         return OK;
     }
     flare_key key = { a3, a4 };
+    if (!key.little && a1 && is_event_collection((const char *)a1, a2))
+        key.little = __atomic_add_fetch(&w->s->arrived, 1, __ATOMIC_SEQ_CST);
     if (!a1 && a2) return fail(FR_ARGUMENT_NULL, "the collection name is null");
     batch_add(&w->b, OP_PUT, (const char *)a1, a2, key, (const void *)a5, a6);
     if (a7) *(flare_key *)a7 = key;
