@@ -9,11 +9,10 @@
  * log keeps a second opener out. Entries are (collection, 128-bit key, value), kept in key order;
  * events written without a collection belong to "stream". An event put into stream or series with
  * the small half of its key cleared gets the store's next arrival sequence there, and the full key
- * goes back to the writer. It serves writes (put, remove, commit,
- * abort), keyed reads over a range in both orders, document collections (set, delete), index
- * passes, range deletes and truncation, cancellation tokens and the last-result message. A
- * clustered store answers as a single node that always gets leadership. Reads in arrival order,
- * or in no stated order, come in key order.
+ * goes back to the writer. It serves writes (put, remove, commit, abort), keyed reads over a range
+ * in both orders, document collections (set, delete), index passes, range deletes and truncation,
+ * cancellation tokens and the last-result message. A clustered store answers as a single node that
+ * always gets leadership. Reads in arrival order, or in no stated order, come in key order.
  *
  * Each store holds one row in the collection sys_self, written to the log when the store is first
  * opened: a random 128-bit instance_id, and is_poisoned false (a healthy node, never poisoned).
@@ -31,7 +30,9 @@
  *         requires. Directives: bookmark(n) gives a row without a document (this() is null) after
  *         every n entries passed over; fixed_now, index, background, remote and no_cache leave the
  *         rows as they are (the where clause of a signal search holds the signal's filter).
- *     exec sp_create_document_collection('<name>')
+ *     exec sp_create_document_collection('<name>'), sp_make_writable(), sp_lead(), sp_follow(null),
+ *         sp_drain(): writes are kept at once, so a drain answers one row, true, and leaves the store
+ *         read-only until it is made writable again; leading counts as a change of leader
  * Predicates (create, test with or without a key) take one expression.
  * Expressions, over the entry's JSON document: literals ('text' with '' for a quote, numbers,
  * true, false, null, arrays of literals); property names (`@` names included) looked up in the
@@ -2014,22 +2015,37 @@ static int take_name(const char **p, const char *end, char *out, size_t out_size
     return 1;
 }
 
+enum { PROCEDURE_NONE, PROCEDURE_CREATE_COLLECTION, PROCEDURE_MAKE_WRITABLE, PROCEDURE_LEAD, PROCEDURE_DRAIN, PROCEDURE_STOP_FOLLOWING };
+
 /* Parses the forms described at the top; any other text is refused. */
 static flare_result parse_query(const char *text, size_t text_len, cursor *c, char *collection, size_t collection_size,
-                                int *no_rows, int *order)
+                                int *procedure, int *order)
 {
     parser ps = { text, text + text_len, &c->g };
     const char **p = &ps.p, *end = ps.end;
-    *no_rows = 0;
+    *procedure = PROCEDURE_NONE;
     *order = -1;
-    if (take(p, end, "exec") && take(p, end, "sp_create_document_collection") && take(p, end, "(")
-        && take(p, end, "'") && take_name(p, end, collection, collection_size) && take(p, end, "'")
-        && take(p, end, ")") && at_end(*p, end))
+    collection[0] = 0;
+    if (take(p, end, "exec"))
     {
-        *no_rows = 1;
-        return OK;
+        if (take(p, end, "sp_create_document_collection") && take(p, end, "(") && take(p, end, "'")
+            && take_name(p, end, collection, collection_size) && take(p, end, "'") && take(p, end, ")"))
+            *procedure = PROCEDURE_CREATE_COLLECTION;
+        else if (take(p, end, "sp_make_writable") && take(p, end, "(") && take(p, end, ")"))
+            *procedure = PROCEDURE_MAKE_WRITABLE;
+        else if (take(p, end, "sp_lead") && take(p, end, "(") && take(p, end, ")"))
+            *procedure = PROCEDURE_LEAD;
+        else if (take(p, end, "sp_drain") && take(p, end, "(") && take(p, end, ")"))
+        {
+            *procedure = PROCEDURE_DRAIN;
+            c->columns[c->column_count++] = make(&ps, N_LITERAL);
+            c->columns[0]->literal = boolean(1);
+        }
+        else if (take(p, end, "sp_follow") && take(p, end, "(") && take(p, end, "null") && take(p, end, ")"))
+            *procedure = PROCEDURE_STOP_FOLLOWING;
+        if (*procedure && at_end(*p, end)) return OK;
+        goto refused;
     }
-    ps.p = text;
     if (!take(p, end, "select")) goto refused;
     do
     {
@@ -2152,8 +2168,8 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
                     (int)q->index_expression_len, q->index_expression);
     cursor *c = calloc(1, sizeof(cursor));
     char collection[256];
-    int no_rows, order;
-    flare_result result = parse_query(text, text_len, c, collection, sizeof collection, &no_rows, &order);
+    int procedure, order;
+    flare_result result = parse_query(text, text_len, c, collection, sizeof collection, &procedure, &order);
     if (result.code != FR_OK)
     {
         cursor_free(c);
@@ -2170,7 +2186,17 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
         return fail(FR_INVALID_OPERATION, "the stand-in storage library does not evaluate this query: %.*s", (int)text_len, text);
     }
     scan_init(&c->w, s, collection, &lower, &upper, order == ORDER_BACKWARD);
-    if (no_rows) c->limit = c->returned = 1;
+    /* The procedures act on the store as one node: writes are made (and kept) at once, so a
+       drain has nothing to wait for and answers true; it leaves the store read-only until it is
+       made writable again. */
+    if (procedure == PROCEDURE_MAKE_WRITABLE) s->read_only = 0;
+    if (procedure == PROCEDURE_LEAD) __atomic_add_fetch(&s->fence, 1, __ATOMIC_SEQ_CST);
+    if (procedure == PROCEDURE_DRAIN)
+    {
+        s->read_only = 1;
+        c->system = (entry){ NULL, { 0, 0 }, (uint8_t *)strdup("{}"), 2 };
+    }
+    else if (procedure) c->limit = c->returned = 1;
     *out = c;
     return OK;
 }
