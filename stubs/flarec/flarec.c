@@ -1224,7 +1224,7 @@ static int json_next(json_walk *w, const char **key, const char **item)
     return 1;
 }
 
-enum { V_UNDEFINED, V_NULL, V_BOOL, V_NUMBER, V_STRING, V_ARRAY, V_OBJECT };
+enum { V_UNDEFINED, V_NULL, V_BOOL, V_NUMBER, V_STRING, V_ARRAY, V_OBJECT, V_OPAQUE /* a document that is not JSON */ };
 
 typedef __uint128_t u128;
 
@@ -1363,20 +1363,23 @@ static int equal(value x, value y, arena *a)
 static int serialize(text *t, value v)
 {
     char buf[64];
+    if (v.kind == V_UNDEFINED) return 0;
+    if (v.raw)
+    {
+        text_add(t, v.raw, v.raw_len);
+        return 1;
+    }
     switch (v.kind)
     {
-        case V_UNDEFINED: return 0;
         case V_NULL: text_str(t, "null"); return 1;
         case V_BOOL: text_str(t, v.b ? "true" : "false"); return 1;
         case V_NUMBER:
-            if (v.raw) text_add(t, v.raw, v.raw_len);
-            else if (v.exact) { u128_digits(v.big, buf); text_str(t, buf); }
+            if (v.exact) { u128_digits(v.big, buf); text_str(t, buf); }
             else if (v.n != v.n || v.n - v.n != 0) text_str(t, "null");
             else if (v.n > -1e18L && v.n < 1e18L && v.n == (long double)(long long)v.n) { sprintf(buf, "%lld", (long long)v.n); text_str(t, buf); }
             else { sprintf(buf, "%.18Lg", v.n); text_str(t, buf); }
             return 1;
         case V_STRING:
-            if (v.raw) { text_add(t, v.raw, v.raw_len); return 1; }
             text_str(t, "\"");
             for (size_t i = 0; i < v.len; i++)
             {
@@ -1894,7 +1897,13 @@ static value eval(const node *n, const context *x)
             if (!x->doc) return UNDEFINED;
             return member(json_read(x->doc, x->doc + x->doc_len, a), n->name, n->name_len, 0, a);
         case N_THIS:
-            return x->doc ? json_read(x->doc, x->doc + x->doc_len, a) : (value){ .kind = V_NULL };
+            /* The document is written back exactly as it is stored. */
+            if (!x->doc) return (value){ .kind = V_NULL };
+            l = json_read(x->doc, x->doc + x->doc_len, a);
+            if (l.kind == V_UNDEFINED) l.kind = V_OPAQUE;
+            l.raw = x->doc;
+            l.raw_len = x->doc_len;
+            return l;
         case N_ID:
             return x->has_key ? exact_number(((u128)x->key.big << 64) | x->key.little) : UNDEFINED;
         case N_MEMBER:
