@@ -49,6 +49,7 @@ if (args[1] == "define")
         ["name"] = app.Name,
         ["description"] = app.Description,
         ["allowReprocessing"] = app.AllowReprocessing,
+        ["platform"] = new JsonObject { ["hosted-dotnet"] = new JsonObject { ["seqAppTypeName"] = reactorType.FullName } },
         ["capabilities"] = new JsonArray(),
         ["settings"] = settings
     };
