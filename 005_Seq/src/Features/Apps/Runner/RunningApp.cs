@@ -131,10 +131,11 @@ class RunningApp
 
             _appContainer = CreateContainer(null);
 
-            var waitOnIdle = true;
-            // With a flush requested, the loop drains until one poll comes back empty.
-            while (!(_stopping && (!_flush || !waitOnIdle)))
-                waitOnIdle = SendNextEvent(_appContainer, filter, waitOnIdle);
+            var delivered = true;
+            // After an empty poll the next one waits for an event. With a flush requested, the
+            // loop drains until one poll comes back empty.
+            while (!(_stopping && (!_flush || !delivered)))
+                delivered = SendNextEvent(_appContainer, filter, wait: !delivered);
 
             try
             {
