@@ -137,9 +137,12 @@ class RunningApp
             while (!(_stopping && (!_flush || !delivered)))
                 delivered = SendNextEvent(_appContainer, filter, wait: !delivered);
 
+            var container = _appContainer;
+            _appContainer = null;
             try
             {
-                _appContainer.ShutDown();
+                container.ShutDown();
+                container.Dispose();
             }
             catch (Exception ex)
             {
