@@ -17,6 +17,7 @@ using Seq.Web.Host;
 
 namespace Seq.Tests.Alerting;
 
+[Collection(nameof(Seq.Tests.Data.MigrationTests))]
 public sealed class AlertProcessorTests : IDisposable
 {
     readonly string _root = Directory.CreateTempSubdirectory("seq-alerts-").FullName;

@@ -24,6 +24,7 @@ using Seq.Web.Host;
 
 namespace Seq.Tests.Apps;
 
+[Collection(nameof(Seq.Tests.Data.MigrationTests))]
 public sealed class AppRunnerTests : IDisposable
 {
     readonly string _root = Directory.CreateTempSubdirectory("seq-apps-").FullName;
