@@ -7,6 +7,7 @@ using Seq.Cli.Shared;
 using Seq.Config.Overrides;
 using Seq.Data.Settings;
 using Seq.Data.Users;
+using Seq.Features.Encryption;
 using Seq.Features.Settings;
 using Seq.Features.Users.Local;
 using Seq.Features.Users.Local.Passwords;
@@ -65,14 +66,13 @@ class UnlockPasswordCommand : Command
             
             // Case-insensitive match; duplicate names differing only by case make SingleOrDefault
             // throw.
-            var user = session.Enumerate<User>()
-                .Select(kv => kv.Value)
+            var user = session.LoadAll<User>()
                 .SingleOrDefault(u => u.Username.Equals(_usernamePassword.Username, StringComparison.OrdinalIgnoreCase));
             
             if (user == null)
                 throw new ArgumentException("A user with username " + _usernamePassword.Username + " was not found.");
 
-            var auth = new UsernamePasswordLocalUserAuthenticator(new PasswordValidator(new SystemSettings(store)));
+            var auth = new UsernamePasswordLocalUserAuthenticator(new PasswordValidator(new SystemSettings(store, SettingOverrides.Read(config.Override, new SecretKeyEncryption(config.Storage.SecretKeyBytes)))));
             auth.SetPassword(user, _usernamePassword.Password, false);
 
             // Always overwritten: leaving out --require-change clears any earlier requirement to
