@@ -1,4 +1,5 @@
 using System;
+using Seq.Web;
 
 namespace Seq.Features.Licensing;
 
@@ -12,6 +13,6 @@ static class LicenseParser
     public static SeqLicense ParseAndValidate(string licenseText)
     {
         if (licenseText == null) throw new ArgumentNullException(nameof(licenseText));
-        throw new FormatException("The license signature could not be verified.");
+        throw new BadRequestException("The license signature could not be verified.");
     }
 }
