@@ -10,6 +10,8 @@ using Seq.Data.Settings;
 using Seq.Data.Signals;
 using Seq.Data.Storage;
 using Seq.Data.Users;
+using Seq.Engine.Broadcast;
+using Seq.Engine.Cluster;
 using Seq.Engine.Events;
 using Seq.Features.Settings;
 using Seq.Features.Encryption;
@@ -38,20 +40,8 @@ public class MigrationTests : IDisposable
     }
 
     /// <summary>
-    /// A fresh store holds no events.
-    /// </summary>
-    sealed class EmptyEventStore : IEventStore
-    {
-        public void Add((Seq.Engine.Flat.FlatEvent, Seq.Engine.StorageSchema)[] batch) => throw new NotSupportedException();
-        public Task AddAsync((Seq.Engine.Flat.FlatEvent, Seq.Engine.StorageSchema)[] batch) => throw new NotSupportedException();
-        public IEnumerable<Seq.Engine.Events.QueryRow> Query(Span<byte> query, object?[]? sharedColumnBuffer = null, CancellationToken cancel = default) => [];
-        public void Execute(string query, CancellationToken cancel = default) => throw new NotSupportedException();
-        public global::Flare.PreparedPredicate PreparePredicate(string predicate) => throw new NotSupportedException();
-    }
-
-    /// <summary>
-    /// Opens the metastore where the program keeps it and applies the migrations that the server
-    /// module registers, resolved with the node's event store.
+    /// Opens the event store and the metastore where the program keeps them and applies the
+    /// migrations that the server module registers, resolved with the node's event store.
     /// </summary>
     void Start(SeqConfig config)
     {
@@ -66,8 +56,9 @@ public class MigrationTests : IDisposable
         builder.Register(_ => config.Metastore);
 
         using var container = builder.Build();
+        using var storage = new NativeStorage(_layout.StreamPath, new StorageNodeConfiguration(StorageNodeType.Standalone, "test"), new byte[32], new BroadcastChannel(), null!);
         var migrations = new MigrationList(container.Resolve<IEnumerable<Lazy<IMigration, MigrationMetadata>>>(
-            new TypedParameter(typeof(IEventStore), new EmptyEventStore())));
+            new TypedParameter(typeof(IEventStore), storage.EventStore)));
 
         using var store = new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare"));
         store.Migrate(migrations);
