@@ -4,11 +4,11 @@ using Serilog;
 namespace Seq.Diagnostics.Metrics;
 
 /// <summary>
-/// Writes a sample of the server's metrics to its log. The server module schedules it at the
-/// diagnostics metrics sampling interval.
+/// Writes each metrics snapshot to the server's log: one event for each set of metric attributes.
 /// </summary>
 class AggregatedMetricsLoggerTask : IServerTask
 {
+    readonly ILogger _log = Log.ForContext<AggregatedMetricsLoggerTask>();
     readonly MetricsLoggerSnapshotBuilder _snapshotBuilder;
 
     public AggregatedMetricsLoggerTask(MetricsLoggerSnapshotBuilder snapshotBuilder)
@@ -18,7 +18,7 @@ class AggregatedMetricsLoggerTask : IServerTask
 
     public void Execute(CancellationToken cancel)
     {
-        foreach (var evt in _snapshotBuilder.BuildSnapshot())
-            Log.Logger.Write(evt);
+        foreach (var logEvent in _snapshotBuilder.BuildSnapshot())
+            _log.Write(logEvent);
     }
 }

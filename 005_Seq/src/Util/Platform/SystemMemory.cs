@@ -1,55 +1,48 @@
-using System.Diagnostics;
+using Flare.Platform.Windows;
 using Seq.Util.Platform.Linux;
-using Seq.Util.Platform.MacOS;
 
 namespace Seq.Util.Platform;
 
 /// <summary>
-/// The memory of the machine, or on Linux of the container when its cgroup sets a limit.
+/// The system's memory: on Windows from the process status API; on Linux the cgroup's limit when
+/// one is set, else /proc/meminfo. Elsewhere no figures are available.
 /// </summary>
-class SystemMemory : IPlatformMemory
+public class SystemMemory : IPlatformMemory
 {
     readonly decimal _activeFilePageDiscount;
 
-    /// <summary>
-    /// The discount is the share of active file cache that counts as available in a cgroup; none
-    /// when it is not given.
-    /// </summary>
+    /// <param name="activeFilePageDiscount">The share of a cgroup's active file pages counted as
+    /// available; none when null.</param>
     public SystemMemory(decimal? activeFilePageDiscount)
     {
-        _activeFilePageDiscount = activeFilePageDiscount ?? 0;
+        _activeFilePageDiscount = activeFilePageDiscount ?? 0m;
     }
 
     public bool TryGetUtilization(out MemoryUtilization information)
     {
-        if (OperatingSystem.IsLinux())
+        if (OperatingSystem.IsWindows())
+        {
+            if (ProcessStatus.TryGetPerformanceInfo(out var performanceInfo))
+            {
+                information = new MemoryUtilization
+                {
+                    TotalBytes = performanceInfo.PhysicalTotal.ToInt64() * performanceInfo.PageSize.ToInt64(),
+                    AvailableBytes = performanceInfo.PhysicalAvailable.ToInt64() * performanceInfo.PageSize.ToInt64()
+                };
+                return true;
+            }
+        }
+        else if (OperatingSystem.IsLinux())
         {
             if (Cgroups.TryGetUtilization(_activeFilePageDiscount, out information))
                 return true;
 
-            Proc.TryGetMemInfo(out var values);
-            var memInfo = MemInfo.FromDictionary(values);
-            information = new MemoryUtilization { TotalBytes = memInfo.MemTotalBytes, AvailableBytes = memInfo.MemAvailableBytes };
-            return true;
-        }
-
-        if (OperatingSystem.IsMacOS())
-        {
-            // vm_stat gives page counts but no total.
-            using var vmStat = Process.Start(new ProcessStartInfo("vm_stat") { RedirectStandardOutput = true })!;
-            var values = VmStatParser.Parse(vmStat.StandardOutput);
-            vmStat.WaitForExit();
-            information = new MemoryUtilization
+            if (Proc.TryGetMemInfo(out var values))
             {
-                AvailableBytes = (values.GetValueOrDefault("Pages free") + values.GetValueOrDefault("Pages inactive")) * values.GetValueOrDefault("Page size")
-            };
-            return true;
-        }
-
-        if (new Flare.Platform.SystemMemory().TryGetUtilization(out var system))
-        {
-            information = new MemoryUtilization { TotalBytes = system.TotalBytes, AvailableBytes = system.AvailableBytes };
-            return true;
+                var memInfo = MemInfo.FromDictionary(values);
+                information = new MemoryUtilization { TotalBytes = memInfo.MemTotalBytes, AvailableBytes = memInfo.MemAvailableBytes };
+                return true;
+            }
         }
 
         information = default;
