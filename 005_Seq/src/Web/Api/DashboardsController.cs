@@ -206,7 +206,7 @@ namespace Seq.Web.Api
                     var queryPart = new Seq.Api.Model.Dashboarding.ChartQueryPart
                     {
                         Id = query.Id,
-                        DataSource = (Seq.Api.Model.Shared.DataSource)query.DataSource,
+                        DataSource = (Seq.Api.Model.Shared.DataSource?)query.DataSource,
                         Joins = query.Joins.Select(join => new Seq.Api.Model.Shared.JoinPart
                         {
                             Kind = Seq.Api.Model.Shared.JoinKind.Left,
@@ -369,7 +369,7 @@ namespace Seq.Web.Api
                     RequireId<Data.Dashboarding.ChartQuery>(queryDocument.Id);
                     chartDocument.Queries.Add(queryDocument);
 
-                    queryDocument.DataSource = (Seq.Data.Shared.DataSource)query.DataSource;
+                    queryDocument.DataSource = (Seq.Data.Shared.DataSource?)query.DataSource;
                     queryDocument.Joins = query.Joins
                         .Select(join =>
                         {

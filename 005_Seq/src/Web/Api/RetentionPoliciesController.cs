@@ -92,7 +92,7 @@ namespace Seq.Web.Api
             var entity = base.ToEntity(document);
             entity.RetentionTime = document.RetentionTime;
             entity.RemovedSignalExpression = SignalsController.MapToSignalExpressionPartOrNull(document.RemovedSignalExpression);
-            entity.DataSource = (Seq.Api.Model.Shared.DataSource)document.DataSource;
+            entity.DataSource = (Seq.Api.Model.Shared.DataSource?)document.DataSource;
             return entity;
         }
 
@@ -132,7 +132,7 @@ namespace Seq.Web.Api
             
             document.RemovedSignalExpression = removedSignalExpression;
             document.RetentionTime = entity.RetentionTime;
-            document.DataSource = (Seq.Data.Shared.DataSource)entity.DataSource;
+            document.DataSource = (Seq.Data.Shared.DataSource?)entity.DataSource;
         }
 
         protected override RetentionPolicy ToNewDocument(RetentionPolicyEntity entity)
