@@ -23,5 +23,16 @@ public readonly struct DateTimeRangeBounds
 
     public DateTimeRangeBounds WithEnd(DateTime end) => new(Start, end);
 
+    /// <summary>
+    /// The part of <paramref name="range"/> that falls within these bounds, or null when they
+    /// share no time.
+    /// </summary>
+    public DateTimeRange? Overlap(DateTimeRange range)
+    {
+        var start = Start > range.Start ? Start.Value : range.Start;
+        var end = End < range.End ? End.Value : range.End;
+        return start < end ? new DateTimeRange(start, end) : null;
+    }
+
     public override string ToString() => $"[{Start:o}, {End:o})";
 }
