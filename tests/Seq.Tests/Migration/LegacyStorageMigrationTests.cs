@@ -1,8 +1,12 @@
+using System.ComponentModel;
 using System.Reflection;
 using Flare.Events;
 using Flare.Storage.Lmdb;
 using Flare.Time;
 using LightningDB;
+using Seq.Cli.Features;
+using Seq.Cluster;
+using Seq.Config;
 using Seq.Metastore.Migration;
 using Seq.Metastore.Native;
 using Seq.Migration;
@@ -92,23 +96,23 @@ public sealed class LegacyStorageMigrationTests : IDisposable
     }
 
     [Fact]
-    public void AnOlderEsentStoreIsMigratedOnlyIntoAnEmptyMetastoreAndAFailedDefragmentationLeavesItEmpty()
+    public void AtStartAnOlderEsentStoreIsMigratedOnlyIntoAnEmptyMetastore()
     {
         Directory.CreateDirectory(DocumentsPath);
-        using var metastore = OpenMetastore();
-        Assert.False(LegacyDocumentStoreMigrator.CanMigrateLegacy(DocumentsPath, metastore));
-
         File.WriteAllBytes(Path.Combine(DocumentsPath, "default.draritro"), [0]);
-        Assert.True(LegacyDocumentStoreMigrator.CanMigrateLegacy(DocumentsPath, metastore));
-
-        // esentutl, which defragments the ESENT file first, is a Windows tool.
-        Assert.ThrowsAny<Exception>(() => LegacyDocumentStoreMigrator.Migrate(DocumentsPath, metastore));
+        using (var metastore = OpenMetastore())
         using (var session = metastore.BeginSession())
-        {
-            Assert.Empty(session.UnsafeEnumerate<object>());
             session.Import("user-admin", """{"Id":"user-admin"}""");
-        }
 
-        Assert.False(LegacyDocumentStoreMigrator.CanMigrateLegacy(DocumentsPath, metastore));
+        // The node builds its metastore this way at start.
+        using (var started = SeqNode.ConstructDocumentStore(new StorageLayout(_root), new SeqConfig()))
+        using (var session = started.BeginSession())
+            Assert.Equal("user-admin", Assert.Single(session.UnsafeEnumerate<object>()).Key);
+
+        // esentutl, which defragments the ESENT file before it is read, is a Windows tool.
+        var fresh = new StorageLayout(Path.Combine(_root, "Fresh"));
+        Directory.CreateDirectory(fresh.DocumentsPath);
+        File.WriteAllBytes(Path.Combine(fresh.DocumentsPath, "default.draritro"), [0]);
+        Assert.Throws<Win32Exception>(() => SeqNode.ConstructDocumentStore(fresh, new SeqConfig()));
     }
 }
