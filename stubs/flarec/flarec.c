@@ -16,20 +16,41 @@
  *
  * Each store holds one row in the collection sys_self, written to the log when the store is first
  * opened: a random 128-bit instance_id, and is_poisoned false (a healthy node, never poisoned).
- * sys_leader_state and sys_stream_size each answer one row for the store as a single node that
- * leads: instance_id, role ('leader'), is_up_to_date (true), the sync columns (null); total_bytes
- * (the size of the log). A query naming another column of them is refused.
+ * The other system tables are answered from the store's state when they are queried:
+ *     sys_leader_state: one row for the store as a single node that leads: instance_id, role
+ *         ('leader'), is_up_to_date (true), the sync columns (null).
+ *     sys_stream_size: one row, total_bytes (the size of the log).
+ *     sys_stream_bounds: start and end, the first and last keys in the stream (no row if empty).
+ *     sys_columns: name, encoding, count, size_bytes: one row for each leaf of the stored event
+ *         documents by its accessor (`Name`, `@d.x.kind`, `this()['a b']`) and JSON type (the
+ *         encoding), with the number of events holding it and the bytes of its JSON; and
+ *         timestamp(id()) and sequence(id()), the halves of every event's key.
+ *     sys_index_chunks: index_id, size_bytes: no rows, as the stand-in keeps no index.
+ *     sys_metrics: name, kind, value, description: the network counters (zero: no peer is
+ *         contacted), and the gauges STREAM_EVENTS and STORE_LOG_BYTES.
+ * A query naming another column of them, and any other system table, is refused.
  *
  * Query text: the original engine's query language is not rebuilt. Of it the stand-in answers the
- * forms the program sends to store and search events:
- *     select <columns> from <collection> [where <expression>] [order by id() [desc]] [limit <n>]
- *         [for <directives>]
- *         Columns are expressions (below), written back as JSON, or all count(*) (one row, the
- *         number of entries matched; no grouping). Entries are read in key order, backward with
- *         desc, within the query's bounds narrowed by the `id() <op> <n>` terms the where clause
- *         requires. Directives: bookmark(n) gives a row without a document (this() is null) after
- *         every n entries passed over; fixed_now, index, background, remote and no_cache leave the
- *         rows as they are (the where clause of a signal search holds the signal's filter).
+ * forms the program sends to store, search and aggregate events:
+ *     select <columns> from <collection> [where <expression>] [group by <expressions>]
+ *         [having <expression>] [order by <expression> [asc|desc], ...] [limit <n>] [for <directives>]
+ *         Columns are expressions (below), written back as JSON. Entries are read in key order,
+ *         backward when ordered by id() desc alone, within the query's bounds narrowed by the
+ *         `id() <op> <n>` terms the where clause requires. With grouping or aggregates, the
+ *         matched entries are gathered into groups (one group in all without grouping, even of
+ *         no entries) and each group the having clause accepts gives one row; a column, having
+ *         or ordering written as a grouping is its value, and other properties are read from
+ *         the group's first entry. The aggregates: count(*), count(x) (of the defined values),
+ *         sum, min, max and mean (of the numbers; null without any), first and last (the first
+ *         and last defined value in key order), and count_distinct and seq_count_distinct (of
+ *         the values other than null). Ordering by other than id() sorts the groups, or the
+ *         rows, by the values (undefined, null, booleans, numbers, texts, then the rest),
+ *         keeping their order among equals. Directives: bookmark(n) gives a row without a
+ *         document (this() is null) after every n entries passed over in an ungrouped,
+ *         unordered query; fill(start, end, anchor, interval) adds the empty groups of the time
+ *         buckets from start to end to a query grouped by its bucket alone; fixed_now, index,
+ *         background, remote and no_cache leave the rows as they are (the where clause of a
+ *         signal search holds the signal's filter).
  *     exec sp_create_document_collection('<name>'), sp_make_writable(), sp_lead(), sp_follow(null),
  *         sp_drain(): writes are kept at once, so a drain answers one row, true, and leaves the store
  *         read-only until it is made writable again; leading counts as a change of leader
@@ -38,15 +59,17 @@
  * true, false, null, arrays of literals); property names (`@` names included) looked up in the
  * document, `.name`, `[index]` and `['name']`; this(), id() (the key as one 128-bit number,
  * compared exactly), timestamp() and sequence() of it; `=`, `<>`, `<`, `<=`, `>`, `>=`, unary `-`,
- * and, or, not, parentheses; coalesce, isdefined, contains, startswith and endswith and their _ci
- * forms, eq_ci, ne_ci, member_ci, tolower, toupper, length, seq_id, undefined(), some and every with a
- * one-parameter lambda (how `in` and `[?]` come), and match with a pattern (how like with `_`
- * comes) of (?i), (?:...), |, ., classes, quantifiers and escaped characters. A missing property
- * is undefined: any comparison with it is undefined, `not` of it is true, coalesce passes over it
- * (and null), and a row matches only where the clause is true. Texts compare by their bytes, and
- * the _ci forms and (?i) ignore case by the characters' upper case.
+ * and, or, not, parentheses, `let {name: x, ...} in y` and `if c then x else y`; coalesce,
+ * isdefined, contains, startswith and endswith and their _ci forms, eq_ci, ne_ci, member_ci,
+ * tolower, toupper, length, typeof, seq_id, undefined(), interval(anchor, length, time) (the
+ * start of the bucket that holds the time), seq_toisostring(ticks, 0) (UTC only), some and every
+ * with a one-parameter lambda (how `in` and `[?]` come), and match with a pattern (how like with
+ * `_` comes) of (?i), (?:...), |, ., classes, quantifiers and escaped characters. A missing
+ * property is undefined: any comparison with it is undefined, `not` of it is true, coalesce passes
+ * over it (and null), and a row matches only where the clause is true. Texts compare by their
+ * bytes, and the _ci forms and (?i) ignore case by the characters' upper case.
  *
- * Any other text (grouping, having, distinct, other orderings, let, if, arithmetic, now() and the
+ * Any other text (distinct, lateral, percentile and other aggregates, arithmetic, now() and the
  * other functions, other patterns), any index expression passed beside the query, and other
  * system tables and procedures are answered with a failing result and a plain message in
  * flare_last_result, never with rows that an unevaluated clause would have excluded. Index passes
@@ -1395,12 +1418,17 @@ static int serialize(text *t, value v)
 }
 
 /* Expressions. */
-enum { N_LITERAL, N_NAME, N_THIS, N_ID, N_MEMBER, N_INDEX, N_CALL, N_AND, N_OR, N_NOT, N_COMPARE, N_NEGATE, N_LAMBDA, N_COUNT };
+enum
+{
+    N_LITERAL, N_NAME, N_THIS, N_ID, N_MEMBER, N_INDEX, N_CALL, N_AND, N_OR, N_NOT, N_COMPARE, N_NEGATE, N_LAMBDA, N_LET, N_IF,
+    N_AGGREGATE, N_GROUP_KEY
+};
+enum { A_COUNT_ALL, A_COUNT, A_SUM, A_MIN, A_MAX, A_MEAN, A_FIRST, A_LAST, A_COUNT_DISTINCT };
 enum { OP_EQ, OP_NE, OP_LT, OP_LE, OP_GT, OP_GE };
 enum
 {
     F_COALESCE, F_ISDEFINED, F_CONTAINS, F_STARTSWITH, F_ENDSWITH, F_EQ_CI, F_NE_CI, F_MEMBER_CI, F_MATCH, F_SOME, F_EVERY,
-    F_TOLOWER, F_TOUPPER, F_LENGTH, F_TIMESTAMP, F_SEQUENCE, F_SEQ_ID, F_UNDEFINED
+    F_TOLOWER, F_TOUPPER, F_LENGTH, F_TIMESTAMP, F_SEQUENCE, F_SEQ_ID, F_UNDEFINED, F_TYPEOF, F_INTERVAL, F_TOISOSTRING
 };
 
 static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] = {
@@ -1410,7 +1438,13 @@ static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] =
     { "member_ci", F_MEMBER_CI, 2, 1 }, { "match", F_MATCH, 2, 0 }, { "some", F_SOME, 2, 0 }, { "every", F_EVERY, 2, 0 },
     { "tolower", F_TOLOWER, 1, 0 }, { "toupper", F_TOUPPER, 1, 0 }, { "length", F_LENGTH, 1, 0 },
     { "timestamp", F_TIMESTAMP, 1, 0 }, { "sequence", F_SEQUENCE, 1, 0 }, { "seq_id", F_SEQ_ID, 1, 0 },
-    { "undefined", F_UNDEFINED, 0, 0 },
+    { "undefined", F_UNDEFINED, 0, 0 }, { "typeof", F_TYPEOF, 1, 0 }, { "interval", F_INTERVAL, 3, 0 },
+    { "seq_toisostring", F_TOISOSTRING, 2, 0 },
+};
+
+static const struct { const char *name; int aggregate; } AGGREGATES[] = {
+    { "count", A_COUNT }, { "sum", A_SUM }, { "min", A_MIN }, { "max", A_MAX }, { "mean", A_MEAN }, { "first", A_FIRST },
+    { "last", A_LAST }, { "count_distinct", A_COUNT_DISTINCT }, { "seq_count_distinct", A_COUNT_DISTINCT },
 };
 
 typedef struct node
@@ -1419,7 +1453,7 @@ typedef struct node
     value literal;
     const char *name; /* a property, member or lambda parameter */
     size_t name_len;
-    struct node *args[2];
+    struct node *args[3];
     regex_t *regex;
     struct node *next_regex;
 } node;
@@ -1428,6 +1462,10 @@ typedef struct
 {
     arena nodes;
     node *regexes;
+    /* The aggregates of a query's columns, having and order by, in the order they are read; each
+       node's op is its place here. Elsewhere (where, group by, predicates) none is allowed. */
+    node *aggregates[32];
+    int aggregate_count, allow_aggregates;
 } program;
 
 static void program_free(program *g)
@@ -1547,6 +1585,27 @@ static node *parse_call(parser *ps, const char *fname, size_t len)
 {
     if (len == 4 && !memcmp(fname, "this", 4)) return take(&ps->p, ps->end, ")") ? make(ps, N_THIS) : NULL;
     if (len == 2 && !memcmp(fname, "id", 2)) return take(&ps->p, ps->end, ")") ? make(ps, N_ID) : NULL;
+    for (size_t a = 0; a < sizeof AGGREGATES / sizeof *AGGREGATES; a++)
+    {
+        if (strlen(AGGREGATES[a].name) != len || memcmp(AGGREGATES[a].name, fname, len)) continue;
+        /* An aggregate takes one argument, or * for count; none nests in another. */
+        program *g = ps->g;
+        if (!g->allow_aggregates || g->aggregate_count == (int)(sizeof g->aggregates / sizeof *g->aggregates)) return NULL;
+        node *n = make(ps, N_AGGREGATE);
+        n->ci = AGGREGATES[a].aggregate;
+        if (n->ci == A_COUNT && take(&ps->p, ps->end, "*")) n->ci = A_COUNT_ALL;
+        else
+        {
+            g->allow_aggregates = 0;
+            n->args[0] = parse_or(ps);
+            g->allow_aggregates = 1;
+            if (!n->args[0]) return NULL;
+        }
+        if (!take(&ps->p, ps->end, ")")) return NULL;
+        n->op = g->aggregate_count;
+        g->aggregates[g->aggregate_count++] = n;
+        return n;
+    }
     size_t f = 0;
     while (f < sizeof FUNCTIONS / sizeof *FUNCTIONS && (strlen(FUNCTIONS[f].name) != len || memcmp(FUNCTIONS[f].name, fname, len))) f++;
     if (f == sizeof FUNCTIONS / sizeof *FUNCTIONS) return NULL;
@@ -1558,7 +1617,7 @@ static node *parse_call(parser *ps, const char *fname, size_t len)
     {
         do
         {
-            if (count == 2) return NULL;
+            if (count == 3) return NULL;
             const char *parameter;
             size_t parameter_len;
             if (take(&ps->p, ps->end, "|"))
@@ -1658,6 +1717,29 @@ static node *parse_primary(parser *ps)
         return n;
     }
     node *n;
+    if (keyword(ps, "let"))
+    {
+        /* let {a: x, b: y} in body: each name is bound in what follows it. */
+        if (!take(&ps->p, ps->end, "{")) return NULL;
+        node *first = NULL, **link = &first;
+        do
+        {
+            n = make(ps, N_LET);
+            if (!name(ps, &n->name, &n->name_len) || !take(&ps->p, ps->end, ":") || !(n->args[0] = parse_or(ps))) return NULL;
+            *link = n;
+            link = &n->args[1];
+        } while (take(&ps->p, ps->end, ","));
+        if (!take(&ps->p, ps->end, "}") || !keyword(ps, "in") || !(*link = parse_or(ps))) return NULL;
+        return first;
+    }
+    if (keyword(ps, "if"))
+    {
+        n = make(ps, N_IF);
+        if (!(n->args[0] = parse_or(ps)) || !keyword(ps, "then") || !(n->args[1] = parse_or(ps)) || !keyword(ps, "else")
+            || !(n->args[2] = parse_or(ps)))
+            return NULL;
+        return n;
+    }
     int truth = keyword(ps, "true");
     if (truth || keyword(ps, "false"))
     {
@@ -1760,9 +1842,11 @@ typedef struct
     flare_key key;
     const binding *bindings;
     arena *scratch;
+    const struct group *group; /* the group whose row is written, in a grouped or ordered query */
 } context;
 
 static value eval(const node *n, const context *x);
+static value group_value(const struct group *g, const node *n, arena *a);
 
 static int is_string(value v) { return v.kind == V_STRING; }
 
@@ -1868,6 +1952,38 @@ static value call(const node *n, const context *x)
         case F_TIMESTAMP: case F_SEQUENCE:
             if (v.kind != V_NUMBER || !v.exact) return UNDEFINED;
             return exact_number(n->op == F_TIMESTAMP ? v.big >> 64 : (u128)(uint64_t)v.big);
+        case F_TYPEOF:
+        {
+            static const char *const KINDS[] = { NULL, "null", "boolean", "number", "string", "array", "object", NULL };
+            if (!KINDS[v.kind]) return UNDEFINED;
+            return (value){ .kind = V_STRING, .s = KINDS[v.kind], .len = strlen(KINDS[v.kind]) };
+        }
+        case F_INTERVAL:
+        {
+            /* The start of the interval-long bucket, counted from the anchor, that holds the time. */
+            value t = eval(n->args[2], x);
+            if (v.kind != V_NUMBER || !v.exact || w.kind != V_NUMBER || !w.exact || !w.big || t.kind != V_NUMBER || !t.exact)
+                return UNDEFINED;
+            if (t.big >= v.big) return exact_number(v.big + (t.big - v.big) / w.big * w.big);
+            u128 back = (v.big - t.big + w.big - 1) / w.big * w.big;
+            return back > v.big ? UNDEFINED : exact_number(v.big - back);
+        }
+        case F_TOISOSTRING:
+        {
+            /* Ticks (100 ns since 0001-01-01) as an ISO 8601 UTC time; only the offset 0 is answered. */
+            if (v.kind != V_NUMBER || !v.exact || w.kind != V_NUMBER || !w.exact || w.big) return UNDEFINED;
+            uint64_t ticks = (uint64_t)v.big, seconds = ticks / 10000000;
+            long long z = (long long)(seconds / 86400) - 719162 + 719468; /* days since 0000-03-01 */
+            long long era = z / 146097, doe = z - era * 146097;
+            long long yoe = (doe - doe / 1460 + doe / 36524 - doe / 146096) / 365, doy = doe - (365 * yoe + yoe / 4 - yoe / 100);
+            long long mp = (5 * doy + 2) / 153, day = doy - (153 * mp + 2) / 5 + 1, month = mp < 10 ? mp + 3 : mp - 9;
+            long long year = yoe + era * 400 + (month <= 2);
+            uint64_t in_day = seconds % 86400;
+            char *out = arena_alloc(a, 48);
+            int o = sprintf(out, "%04lld-%02lld-%02lldT%02u:%02u:%02u.%07uZ", year, month, day, (unsigned)(in_day / 3600),
+                            (unsigned)(in_day / 60 % 60), (unsigned)(in_day % 60), (unsigned)(ticks % 10000000));
+            return (value){ .kind = V_STRING, .s = out, .len = (size_t)o };
+        }
         case F_SEQ_ID:
         {
             /* "event-" and the key as a Guid in its 32-digit form: the big half makes its first
@@ -1915,6 +2031,18 @@ static value eval(const node *n, const context *x)
             if (l.kind == V_ARRAY && r.kind == V_NUMBER && r.exact) return element(l, r.big, a);
             return UNDEFINED;
         case N_CALL: return call(n, x);
+        case N_LET:
+        {
+            binding b = { n->name, n->name_len, eval(n->args[0], x), x->bindings };
+            context inner = *x;
+            inner.bindings = &b;
+            return eval(n->args[1], &inner);
+        }
+        case N_IF:
+            l = eval(n->args[0], x);
+            return eval(n->args[l.kind == V_BOOL && l.b ? 1 : 2], x);
+        case N_AGGREGATE: case N_GROUP_KEY:
+            return x->group ? group_value(x->group, n, a) : UNDEFINED;
         case N_AND:
             l = eval(n->args[0], x);
             if (l.kind != V_BOOL) return UNDEFINED;
@@ -1988,6 +2116,87 @@ static void narrow(const node *n, flare_bound *lower, flare_bound *upper)
     }
 }
 
+/* A small hash table of byte strings, each given its place in the order it was first added. */
+typedef struct slot { struct slot *next; size_t index, len; char key[]; } slot;
+typedef struct { slot **buckets; size_t bucket_count, count; } table;
+
+static size_t hash_bytes(const char *p, size_t len)
+{
+    uint64_t h = 14695981039346656037ULL;
+    while (len--) h = (h ^ (uint8_t)*p++) * 1099511628211ULL;
+    return (size_t)h;
+}
+
+static size_t table_place(table *t, const char *key, size_t len, int *added)
+{
+    if (t->count >= t->bucket_count)
+    {
+        size_t count = t->bucket_count ? t->bucket_count * 2 : 64;
+        slot **buckets = calloc(count, sizeof(slot *));
+        for (size_t i = 0; i < t->bucket_count; i++)
+            for (slot *s = t->buckets[i], *next; s; s = next)
+            {
+                next = s->next;
+                slot **b = &buckets[hash_bytes(s->key, s->len) % count];
+                s->next = *b;
+                *b = s;
+            }
+        free(t->buckets);
+        t->buckets = buckets;
+        t->bucket_count = count;
+    }
+    slot **b = &t->buckets[hash_bytes(key, len) % t->bucket_count];
+    for (slot *s = *b; s; s = s->next)
+        if (s->len == len && !memcmp(s->key, key, len))
+        {
+            *added = 0;
+            return s->index;
+        }
+    slot *s = malloc(sizeof(slot) + len + 1);
+    memcpy(s->key, key, len);
+    s->len = len;
+    s->index = t->count++;
+    s->next = *b;
+    *b = s;
+    *added = 1;
+    return s->index;
+}
+
+static void table_free(table *t)
+{
+    for (size_t i = 0; i < t->bucket_count; i++)
+        for (slot *s = t->buckets[i], *next; s; s = next)
+        {
+            next = s->next;
+            free(s);
+        }
+    free(t->buckets);
+    memset(t, 0, sizeof *t);
+}
+
+/* What an aggregate has seen of its group's entries. */
+typedef struct
+{
+    uint64_t count;
+    long double sum, best;
+    int has;
+    text json; /* first and last: the value's JSON */
+    table distinct;
+} accumulator;
+
+/* A group of a grouped query, or one entry of a query ordered by other than id(): its key (each
+   grouping's value as a mark, d and the JSON's length and bytes or u for undefined), a copy of
+   its first entry, and its aggregates. */
+typedef struct group
+{
+    text key;
+    uint8_t *doc;
+    size_t doc_len;
+    flare_key id;
+    accumulator *acc;
+    value *sort;
+} group;
+
 typedef struct
 {
     int abi;
@@ -1995,11 +2204,23 @@ typedef struct
     program g;
     node *columns[16];
     int column_count;
-    node *where;
-    int count_only, counted, bookmark_row;
+    node *where, *having;
+    node *groupings[8];
+    int grouping_count;
+    node *orderings[8];
+    uint8_t descending[8];
+    int ordering_count;
+    int bookmark_row;
     uint64_t limit, returned, bookmark_every, skipped;
-    entry system; /* the one row of sys_leader_state or sys_stream_size */
-    int system_done;
+    int has_fill;
+    value fill[4]; /* start, end, anchor and interval of the time buckets to fill */
+    entry *system; /* the rows of a system table or procedure */
+    size_t system_count, system_next;
+    int is_system;
+    int materialize, materialized;
+    group *groups;
+    size_t group_count, group_capacity, next_group, *order, order_count;
+    table group_places;
     token *cancel;
     uint8_t *row; /* the row handed out by pointer to Flare.Ffi */
     size_t row_capacity;
@@ -2026,12 +2247,37 @@ static int take_name(const char **p, const char *end, char *out, size_t out_size
 
 enum { PROCEDURE_NONE, PROCEDURE_CREATE_COLLECTION, PROCEDURE_MAKE_WRITABLE, PROCEDURE_LEAD, PROCEDURE_DRAIN, PROCEDURE_STOP_FOLLOWING };
 
+/* An expression of the query and where its text lies, so that a column, having or ordering
+   written as one of the groupings is read from the group's key. */
+typedef struct { const char *start, *end; } span;
+
+static node *parse_spanned(parser *ps, span *at)
+{
+    at->start = json_space(ps->p, ps->end);
+    node *n = parse_or(ps);
+    at->end = ps->p;
+    return n;
+}
+
+static node *as_group_key(parser *ps, node *n, span at, const span *groupings, int grouping_count)
+{
+    for (int i = 0; n && i < grouping_count; i++)
+        if (at.end - at.start == groupings[i].end - groupings[i].start && !memcmp(at.start, groupings[i].start, (size_t)(at.end - at.start)))
+        {
+            node *key = make(ps, N_GROUP_KEY);
+            key->op = i;
+            return key;
+        }
+    return n;
+}
+
 /* Parses the forms described at the top; any other text is refused. */
 static flare_result parse_query(const char *text, size_t text_len, cursor *c, char *collection, size_t collection_size,
                                 int *procedure, int *order)
 {
     parser ps = { text, text + text_len, &c->g };
     const char **p = &ps.p, *end = ps.end;
+    span column_spans[16], grouping_spans[8], ordering_spans[8], having_span;
     *procedure = PROCEDURE_NONE;
     *order = -1;
     collection[0] = 0;
@@ -2056,28 +2302,47 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
         goto refused;
     }
     if (!take(p, end, "select")) goto refused;
+    c->g.allow_aggregates = 1;
     do
     {
         if (c->column_count == 16) goto refused;
-        const char *before = ps.p;
-        if (take(p, end, "count") && take(p, end, "(") && take(p, end, "*") && take(p, end, ")"))
-        {
-            c->columns[c->column_count++] = make(&ps, N_COUNT);
-            c->count_only = 1;
-            continue;
-        }
-        ps.p = before;
-        if (!(c->columns[c->column_count++] = parse_or(&ps))) goto refused;
+        if (!(c->columns[c->column_count] = parse_spanned(&ps, &column_spans[c->column_count]))) goto refused;
+        c->column_count++;
     } while (take(p, end, ","));
-    for (int i = 0; i < c->column_count; i++)
-        if ((c->columns[i]->type == N_COUNT) != c->count_only) goto refused;
+    c->g.allow_aggregates = 0;
     if (!take(p, end, "from") || !take_name(p, end, collection, collection_size)) goto refused;
     if (take(p, end, "where") && !(c->where = parse_or(&ps))) goto refused;
+    if (take(p, end, "group"))
+    {
+        if (!take(p, end, "by")) goto refused;
+        do
+        {
+            if (c->grouping_count == 8) goto refused;
+            if (!(c->groupings[c->grouping_count] = parse_spanned(&ps, &grouping_spans[c->grouping_count]))) goto refused;
+            c->grouping_count++;
+        } while (take(p, end, ","));
+    }
+    c->g.allow_aggregates = 1;
+    if (take(p, end, "having") && !(c->having = parse_spanned(&ps, &having_span))) goto refused;
     if (take(p, end, "order"))
     {
-        if (!take(p, end, "by") || !take(p, end, "id") || !take(p, end, "(") || !take(p, end, ")")) goto refused;
-        *order = take(p, end, "desc") ? ORDER_BACKWARD : ORDER_FORWARD;
+        if (!take(p, end, "by")) goto refused;
+        do
+        {
+            if (c->ordering_count == 8) goto refused;
+            int i = c->ordering_count++;
+            if (!(c->orderings[i] = parse_spanned(&ps, &ordering_spans[i]))) goto refused;
+            c->descending[i] = (uint8_t)take(p, end, "desc");
+            if (!c->descending[i]) take(p, end, "asc");
+        } while (take(p, end, ","));
+        /* Ordering by id() alone is the order the entries are read in. */
+        if (c->ordering_count == 1 && c->orderings[0]->type == N_ID)
+        {
+            *order = c->descending[0] ? ORDER_BACKWARD : ORDER_FORWARD;
+            c->ordering_count = 0;
+        }
     }
+    c->g.allow_aggregates = 0;
     char digits[24];
     if (take(p, end, "limit"))
     {
@@ -2088,21 +2353,46 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
     {
         /* Directives that leave the rows as they are: the time for now() (which is not
            answered), a signal index (the where clause holds the signal's own filter), and how
-           the query is run; and bookmarks, rows without a document every n entries passed over. */
+           the query is run; bookmarks, rows without a document every n entries passed over; and
+           fill(start, end, anchor, interval), the empty time buckets of a query grouped by time. */
         do
         {
             char directive[24];
+            node *arguments[4];
+            int count = 0;
             if (!take_name(p, end, directive, sizeof directive) || !take(p, end, "(")) goto refused;
-            node *argument = take(p, end, ")") ? NULL : parse_or(&ps);
-            if (argument && !take(p, end, ")")) goto refused;
-            if (!strcmp(directive, "bookmark") && argument && argument->type == N_LITERAL && argument->literal.exact)
-                c->bookmark_every = (uint64_t)argument->literal.big;
+            if (!take(p, end, ")"))
+            {
+                do
+                    if (count == 4 || !(arguments[count++] = parse_or(&ps))) goto refused;
+                while (take(p, end, ","));
+                if (!take(p, end, ")")) goto refused;
+            }
+            if (!strcmp(directive, "bookmark") && count == 1 && arguments[0]->type == N_LITERAL && arguments[0]->literal.exact)
+                c->bookmark_every = (uint64_t)arguments[0]->literal.big;
+            else if (!strcmp(directive, "fill") && count == 4)
+            {
+                for (int i = 0; i < 4; i++)
+                {
+                    if (arguments[i]->type != N_LITERAL) goto refused;
+                    c->fill[i] = arguments[i]->literal;
+                }
+                c->has_fill = 1;
+            }
             else if (strcmp(directive, "fixed_now") && strcmp(directive, "index") && strcmp(directive, "background")
                      && strcmp(directive, "remote") && strcmp(directive, "no_cache"))
                 goto refused;
         } while (take(p, end, ","));
     }
-    if (at_end(*p, end)) return OK;
+    if (!at_end(*p, end)) goto refused;
+    for (int i = 0; i < c->column_count; i++)
+        c->columns[i] = as_group_key(&ps, c->columns[i], column_spans[i], grouping_spans, c->grouping_count);
+    if (c->having) c->having = as_group_key(&ps, c->having, having_span, grouping_spans, c->grouping_count);
+    for (int i = 0; i < c->ordering_count; i++)
+        c->orderings[i] = as_group_key(&ps, c->orderings[i], ordering_spans[i], grouping_spans, c->grouping_count);
+    if (c->having && !c->grouping_count && !c->g.aggregate_count) goto refused;
+    c->materialize = c->grouping_count || c->g.aggregate_count || c->ordering_count;
+    return OK;
 refused:
     return fail(FR_INVALID_OPERATION, "the stand-in storage library does not evaluate this query: %.*s", (int)text_len, text);
 }
@@ -2110,58 +2400,248 @@ refused:
 static void cursor_free(cursor *c)
 {
     program_free(&c->g);
-    free(c->system.value);
+    for (size_t i = 0; i < c->system_count; i++) free(c->system[i].value);
+    free(c->system);
+    for (size_t i = 0; i < c->group_count; i++)
+    {
+        group *g = &c->groups[i];
+        for (int a = 0; a < c->g.aggregate_count; a++)
+        {
+            free(g->acc[a].json.data);
+            table_free(&g->acc[a].distinct);
+        }
+        free(g->acc);
+        free(g->key.data);
+        free(g->doc);
+        free(g->sort);
+    }
+    free(c->groups);
+    free(c->order);
+    table_free(&c->group_places);
     free(c->row);
     free(c);
 }
 
-/* sys_leader_state and sys_stream_size answer one row for the store as a single node that leads:
-   its instance id, role, being up to date, no sync under way, and the size of its log. A column
-   that names anything else is refused. */
-static int system_row(store *s, cursor *c, const char *collection)
+static void system_add(cursor *c, text *row)
 {
-    text t = { 0 };
+    c->system = realloc(c->system, (c->system_count + 1) * sizeof(entry));
+    c->system[c->system_count++] = (entry){ NULL, { 0, 0 }, (uint8_t *)row->data, (uint32_t)row->len };
+    memset(row, 0, sizeof *row);
+}
+
+static void json_member(text *t, const char *name, value v)
+{
+    text_str(t, t->len ? ",\"" : "{\"");
+    text_str(t, name);
+    text_str(t, "\":");
+    if (!serialize(t, v)) text_str(t, "null");
+}
+
+static value string_value(const char *s, size_t len) { return (value){ .kind = V_STRING, .s = s, .len = len }; }
+
+/* The leaf columns of a stored document, named as accessors: `.name` or `['name']` below the
+   top, where a name that is no identifier is written this()['name']. */
+static void add_columns(value v, text *path, table *places, uint64_t **counts, size_t *capacity, arena *a)
+{
+    if (v.kind == V_OBJECT && v.len > 2)
+    {
+        json_walk w = { v.s + 1, v.s + v.len };
+        const char *key, *item;
+        while (json_next(&w, &key, &item))
+        {
+            size_t key_len, at = path->len, i = 0;
+            const char *k = json_string(key, w.end, a, &key_len);
+            if (!k) break;
+            int identifier = key_len > 0 && is_name_char(k[0], 1);
+            while (identifier && ++i < key_len) identifier = is_name_char(k[i], 0);
+            if (identifier)
+            {
+                if (at) text_str(path, ".");
+                text_add(path, k, key_len);
+            }
+            else
+            {
+                if (!at) text_str(path, "this()");
+                text_str(path, "['");
+                for (i = 0; i < key_len; i++) text_add(path, k[i] == '\'' ? "''" : &k[i], k[i] == '\'' ? 2 : 1);
+                text_str(path, "']");
+            }
+            add_columns(json_read(item, w.end, a), path, places, counts, capacity, a);
+            path->len = at;
+        }
+        return;
+    }
+    static const char *const KINDS[] = { NULL, "null", "boolean", "number", "string", "array", "object", NULL };
+    if (!KINDS[v.kind] || !path->len) return;
+    size_t at = path->len;
+    text_add(path, "", 1);
+    text_str(path, KINDS[v.kind]);
+    int added;
+    size_t place = table_place(places, path->data, path->len, &added);
+    path->len = at;
+    if (place >= *capacity)
+    {
+        *capacity = *capacity ? *capacity * 2 : 64;
+        *counts = realloc(*counts, *capacity * 2 * sizeof(uint64_t));
+    }
+    if (added) (*counts)[2 * place] = (*counts)[2 * place + 1] = 0;
+    (*counts)[2 * place]++;
+    (*counts)[2 * place + 1] += v.raw_len;
+}
+
+static const struct { const char *name, *description; } NETWORK_METRICS[] = {
+    { "NET_BYTES_RECEIVED", "bytes received from peers" }, { "NET_BYTES_SENT", "bytes sent to peers" },
+    { "NET_INCOMING_ESTABLISHED", "incoming connections established" },
+    { "NET_INCOMING_NOT_ESTABLISHED_ERR", "incoming connections that failed" },
+    { "NET_INCOMING_NOT_ESTABLISHED_INVALID_KEY", "incoming connections refused for their key" },
+    { "NET_INCOMING_SOCKET_ACCEPTED", "incoming sockets accepted" },
+    { "NODE_MESSAGE_BYTES_RECEIVED", "bytes of node messages received" }, { "NODE_MESSAGE_BYTES_SENT", "bytes of node messages sent" },
+};
+
+/* The system tables, answered from the store's own state (see the top); a query naming a column
+   they do not have is refused. */
+static const struct { const char *name, *columns; } SYSTEM_TABLES[] = {
+    { "sys_leader_state", ",instance_id,role,is_up_to_date,time_since_completed_sync_started_millis,time_since_active_sync_started_millis,"
+                          "total_active_sync_ops,remaining_active_sync_ops," },
+    { "sys_stream_size", ",total_bytes," }, { "sys_columns", ",name,encoding,count,size_bytes," },
+    { "sys_index_chunks", ",index_id,size_bytes," }, { "sys_metrics", ",name,kind,value,description," },
+    { "sys_stream_bounds", ",start,end," },
+};
+
+static int names_known(const node *n, const char *columns)
+{
+    if (!n || n->type == N_LET || n->type == N_LAMBDA) return 1;
+    if (n->type == N_NAME)
+    {
+        char name[80];
+        if (n->name_len + 3 > sizeof name) return 0;
+        sprintf(name, ",%.*s,", (int)n->name_len, n->name);
+        return strstr(columns, name) != NULL;
+    }
+    return names_known(n->args[0], columns) && names_known(n->args[1], columns) && names_known(n->args[2], columns);
+}
+
+/* Fills a cursor over a system table with its rows; answers 0 for a table or column the
+   stand-in does not keep. Call with the store locked. */
+static int system_rows(store *s, cursor *c, const char *collection)
+{
+    size_t t = 0;
+    while (t < sizeof SYSTEM_TABLES / sizeof *SYSTEM_TABLES && strcmp(collection, SYSTEM_TABLES[t].name)) t++;
+    if (t == sizeof SYSTEM_TABLES / sizeof *SYSTEM_TABLES) return strncmp(collection, "sys_", 4) || !strcmp(collection, SELF);
+    const char *columns = SYSTEM_TABLES[t].columns;
+    for (int i = 0; i < c->column_count; i++)
+        if (!names_known(c->columns[i], columns)) return 0;
+    for (int i = 0; i < c->grouping_count; i++)
+        if (!names_known(c->groupings[i], columns)) return 0;
+    for (int i = 0; i < c->ordering_count; i++)
+        if (!names_known(c->orderings[i], columns)) return 0;
+    if (!names_known(c->where, columns) || !names_known(c->having, columns)) return 0;
+    c->is_system = 1;
+    text row = { 0 };
     arena scratch = { 0 };
+    size_t first = lower_bound(s, STREAM, (flare_key){ 0, 0 }), last = upper_bound(s, STREAM, (flare_key){ UINT64_MAX, UINT64_MAX });
+    char number[128];
     if (!strcmp(collection, "sys_leader_state"))
     {
         size_t i = lower_bound(s, SELF, (flare_key){ 0, 0 });
         value self = i < s->count && !strcmp(s->entries[i].collection, SELF)
             ? json_read((const char *)s->entries[i].value, (const char *)s->entries[i].value + s->entries[i].value_len, &scratch)
             : UNDEFINED;
-        text_str(&t, "{\"instance_id\":");
-        if (!serialize(&t, member(self, "instance_id", 11, 0, &scratch))) text_str(&t, "null");
-        text_str(&t, ",\"role\":\"leader\",\"is_up_to_date\":true,\"time_since_completed_sync_started_millis\":null,"
-                     "\"time_since_active_sync_started_millis\":null,\"total_active_sync_ops\":null,\"remaining_active_sync_ops\":null}");
+        text_str(&row, "{\"instance_id\":");
+        if (!serialize(&row, member(self, "instance_id", 11, 0, &scratch))) text_str(&row, "null");
+        text_str(&row, ",\"role\":\"leader\",\"is_up_to_date\":true,\"time_since_completed_sync_started_millis\":null,"
+                       "\"time_since_active_sync_started_millis\":null,\"total_active_sync_ops\":null,\"remaining_active_sync_ops\":null}");
+        system_add(c, &row);
     }
     else if (!strcmp(collection, "sys_stream_size"))
     {
         struct stat st;
-        char size[64];
-        sprintf(size, "{\"total_bytes\":%lld}", fstat(s->log_fd, &st) ? 0LL : (long long)st.st_size);
-        text_str(&t, size);
+        sprintf(number, "{\"total_bytes\":%lld}", fstat(s->log_fd, &st) ? 0LL : (long long)st.st_size);
+        text_str(&row, number);
+        system_add(c, &row);
     }
-    else
-        return 1;
-    c->system = (entry){ NULL, { 0, 0 }, (uint8_t *)t.data, (uint32_t)t.len };
-    value row = json_read(t.data, t.data + t.len, &scratch);
-    int known = 1;
-    for (int i = 0; i < c->column_count; i++)
-        if (c->columns[i]->type == N_NAME && member(row, c->columns[i]->name, c->columns[i]->name_len, 0, &scratch).kind == V_UNDEFINED)
-            known = 0;
+    else if (!strcmp(collection, "sys_stream_bounds") && first < last)
+    {
+        json_member(&row, "start", exact_number(((u128)s->entries[first].key.big << 64) | s->entries[first].key.little));
+        json_member(&row, "end", exact_number(((u128)s->entries[last - 1].key.big << 64) | s->entries[last - 1].key.little));
+        text_str(&row, "}");
+        system_add(c, &row);
+    }
+    else if (!strcmp(collection, "sys_metrics"))
+    {
+        struct stat st;
+        for (size_t i = 0; i < sizeof NETWORK_METRICS / sizeof *NETWORK_METRICS; i++)
+        {
+            json_member(&row, "name", string_value(NETWORK_METRICS[i].name, strlen(NETWORK_METRICS[i].name)));
+            text_str(&row, ",\"kind\":\"counter\",\"value\":0");
+            json_member(&row, "description", string_value(NETWORK_METRICS[i].description, strlen(NETWORK_METRICS[i].description)));
+            text_str(&row, "}");
+            system_add(c, &row);
+        }
+        sprintf(number, ",\"kind\":\"gauge\",\"value\":%zu,", last - first);
+        text_str(&row, "{\"name\":\"STREAM_EVENTS\"");
+        text_str(&row, number);
+        text_str(&row, "\"description\":\"events in the stream\"}");
+        system_add(c, &row);
+        sprintf(number, ",\"kind\":\"gauge\",\"value\":%lld,", fstat(s->log_fd, &st) ? 0LL : (long long)st.st_size);
+        text_str(&row, "{\"name\":\"STORE_LOG_BYTES\"");
+        text_str(&row, number);
+        text_str(&row, "\"description\":\"bytes in the store log\"}");
+        system_add(c, &row);
+    }
+    else if (!strcmp(collection, "sys_columns"))
+    {
+        table places = { 0 };
+        uint64_t *counts = NULL;
+        size_t capacity = 0;
+        text path = { 0 };
+        for (size_t i = first; i < last; i++)
+        {
+            const entry *e = &s->entries[i];
+            add_columns(json_read((const char *)e->value, (const char *)e->value + e->value_len, &scratch), &path, &places, &counts, &capacity, &scratch);
+            arena_free(&scratch);
+        }
+        /* The key's two halves, as the columns timestamp(id()) and sequence(id()). */
+        for (int k = 0; k < 2 && first < last; k++)
+        {
+            json_member(&row, "name", string_value(k ? "sequence(id())" : "timestamp(id())", k ? 14 : 15));
+            sprintf(number, ",\"encoding\":\"number\",\"count\":%zu,\"size_bytes\":%zu}", last - first, (last - first) * 8);
+            text_str(&row, number);
+            system_add(c, &row);
+        }
+        for (size_t b = 0; b < places.bucket_count; b++)
+            for (slot *p = places.buckets[b]; p; p = p->next)
+            {
+                size_t name_len = strlen(p->key);
+                json_member(&row, "name", string_value(p->key, name_len));
+                json_member(&row, "encoding", string_value(p->key + name_len + 1, p->len - name_len - 1));
+                sprintf(number, ",\"count\":%llu,\"size_bytes\":%llu}", (unsigned long long)counts[2 * p->index],
+                        (unsigned long long)counts[2 * p->index + 1]);
+                text_str(&row, number);
+                system_add(c, &row);
+            }
+        table_free(&places);
+        free(counts);
+        free(path.data);
+    }
     arena_free(&scratch);
-    return known;
+    return 1;
 }
 
 /* The next entry a cursor reads, and moving past it. */
 static entry *cursor_peek(cursor *c)
 {
-    if (c->system.value) return c->system_done ? NULL : &c->system;
+    if (c->is_system) return c->system_next < c->system_count ? &c->system[c->system_next] : NULL;
     return scan_peek(&c->w);
 }
 
 static void cursor_pass(cursor *c, flare_key key)
 {
-    c->system_done = 1;
+    if (c->is_system)
+    {
+        c->system_next++;
+        return;
+    }
     c->w.started = 1;
     c->w.last = key;
 }
@@ -2189,7 +2669,10 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
     flare_bound lower = q ? q->lower : (flare_bound){ BOUND_UNBOUNDED }, upper = q ? q->upper : (flare_bound){ BOUND_UNBOUNDED };
     if (c->where) narrow(c->where, &lower, &upper);
     if (order < 0) order = q ? q->ordering : ORDER_FORWARD;
-    if (!system_row(s, c, collection))
+    pthread_mutex_lock(&s->lock);
+    int known = system_rows(s, c, collection);
+    pthread_mutex_unlock(&s->lock);
+    if (!known)
     {
         cursor_free(c);
         return fail(FR_INVALID_OPERATION, "the stand-in storage library does not evaluate this query: %.*s", (int)text_len, text);
@@ -2203,7 +2686,10 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
     if (procedure == PROCEDURE_DRAIN)
     {
         s->read_only = 1;
-        c->system = (entry){ NULL, { 0, 0 }, (uint8_t *)strdup("{}"), 2 };
+        c->system = malloc(sizeof(entry));
+        c->system[0] = (entry){ NULL, { 0, 0 }, (uint8_t *)strdup("{}"), 2 };
+        c->system_count = 1;
+        c->is_system = 1;
     }
     else if (procedure) c->limit = c->returned = 1;
     *out = c;
@@ -2228,65 +2714,285 @@ static int canceled(const cursor *c)
     return c->cancel && __atomic_load_n(&c->cancel->canceled, __ATOMIC_SEQ_CST);
 }
 
+static value number_value(long double n)
+{
+    if (n >= 0 && n < 18446744073709551616.0L && n == (long double)(uint64_t)n) return exact_number((u128)(uint64_t)n);
+    return (value){ .kind = V_NUMBER, .n = n };
+}
+
+/* A grouping's value, or an aggregate's, for the group. */
+static value group_value(const group *g, const node *n, arena *a)
+{
+    if (n->type == N_GROUP_KEY)
+    {
+        const char *p = g->key.data, *end = p + g->key.len;
+        for (int i = 0; p < end; i++)
+        {
+            uint32_t len = 0;
+            if (*p == 'd') memcpy(&len, p + 1, 4);
+            if (i == n->op) return *p == 'd' ? json_read(p + 5, p + 5 + len, a) : UNDEFINED;
+            p += *p == 'd' ? 5 + len : 1;
+        }
+        return UNDEFINED;
+    }
+    const accumulator *x = &g->acc[n->op];
+    static const value NONE = { V_NULL };
+    switch (n->ci)
+    {
+        case A_COUNT_ALL: case A_COUNT: return exact_number(x->count);
+        case A_SUM: return x->has ? number_value(x->sum) : NONE;
+        case A_MEAN: return x->has ? number_value(x->sum / (long double)x->count) : NONE;
+        case A_MIN: case A_MAX: return x->has ? number_value(x->best) : NONE;
+        case A_FIRST: case A_LAST: return x->has ? json_read(x->json.data, x->json.data + x->json.len, a) : NONE;
+        case A_COUNT_DISTINCT: return exact_number(x->distinct.count);
+    }
+    return UNDEFINED;
+}
+
+static void accumulate(cursor *c, group *g, const context *x)
+{
+    text json = { 0 };
+    for (int i = 0; i < c->g.aggregate_count; i++)
+    {
+        const node *n = c->g.aggregates[i];
+        accumulator *a = &g->acc[i];
+        if (n->ci == A_COUNT_ALL)
+        {
+            a->count++;
+            continue;
+        }
+        value v = eval(n->args[0], x);
+        int added;
+        switch (n->ci)
+        {
+            case A_COUNT: if (v.kind != V_UNDEFINED) a->count++; break;
+            case A_SUM: case A_MEAN:
+                if (v.kind != V_NUMBER) break;
+                a->sum += v.n;
+                a->count++;
+                a->has = 1;
+                break;
+            case A_MIN: case A_MAX:
+                if (v.kind != V_NUMBER) break;
+                if (!a->has || (n->ci == A_MIN ? v.n < a->best : v.n > a->best)) a->best = v.n;
+                a->has = 1;
+                break;
+            case A_FIRST: case A_LAST:
+                if (v.kind == V_UNDEFINED || (n->ci == A_FIRST && a->has)) break;
+                a->json.len = 0;
+                serialize(&a->json, v);
+                a->has = 1;
+                break;
+            case A_COUNT_DISTINCT:
+                if (v.kind == V_UNDEFINED || v.kind == V_NULL) break;
+                json.len = 0;
+                serialize(&json, v);
+                table_place(&a->distinct, json.data, json.len, &added);
+                break;
+        }
+    }
+    free(json.data);
+}
+
+/* The group with the key, added with the entry (which may be none) if it is new. */
+static group *group_for(cursor *c, const text *key, const entry *e)
+{
+    int added = 1;
+    size_t place = key ? table_place(&c->group_places, key->data ? key->data : "", key->len, &added) : c->group_count;
+    if (!added) return &c->groups[place];
+    if (c->group_count == c->group_capacity)
+    {
+        c->group_capacity = c->group_capacity ? c->group_capacity * 2 : 16;
+        c->groups = realloc(c->groups, c->group_capacity * sizeof(group));
+    }
+    group *g = &c->groups[c->group_count++];
+    memset(g, 0, sizeof *g);
+    if (key) text_add(&g->key, key->data, key->len);
+    if (e)
+    {
+        g->doc = malloc(e->value_len ? e->value_len : 1);
+        memcpy(g->doc, e->value, e->value_len);
+        g->doc_len = e->value_len;
+        g->id = e->key;
+    }
+    g->acc = calloc((size_t)c->g.aggregate_count + 1, sizeof(accumulator));
+    return g;
+}
+
+static void key_add(text *key, value v)
+{
+    size_t at = key->len;
+    text_add(key, "d\0\0\0\0", 5);
+    if (!serialize(key, v))
+    {
+        key->len = at;
+        text_add(key, "u", 1);
+        return;
+    }
+    uint32_t len = (uint32_t)(key->len - at - 5);
+    memcpy(key->data + at + 1, &len, 4);
+}
+
+static int kind_rank(int kind) { return kind == V_OPAQUE ? V_OBJECT : kind; }
+
+static int compare_values(value x, value y)
+{
+    if (kind_rank(x.kind) != kind_rank(y.kind)) return kind_rank(x.kind) < kind_rank(y.kind) ? -1 : 1;
+    switch (x.kind)
+    {
+        case V_BOOL: return (x.b > y.b) - (x.b < y.b);
+        case V_NUMBER: return x.exact && y.exact ? (x.big > y.big) - (x.big < y.big) : (x.n > y.n) - (x.n < y.n);
+        case V_STRING:
+        {
+            int c = memcmp(x.s, y.s, x.len < y.len ? x.len : y.len);
+            return c ? c : (x.len > y.len) - (x.len < y.len);
+        }
+    }
+    return 0;
+}
+
+static int compare_groups(const void *a, const void *b, void *argument)
+{
+    const cursor *c = argument;
+    size_t i = *(const size_t *)a, j = *(const size_t *)b;
+    for (int k = 0; k < c->ordering_count; k++)
+    {
+        int r = compare_values(c->groups[i].sort[k], c->groups[j].sort[k]);
+        if (r) return c->descending[k] ? -r : r;
+    }
+    return (i > j) - (i < j);
+}
+
+/* Reads every entry the query matches into groups (one per entry when the query is ordered but
+   not grouped), fills empty time buckets, keeps the groups the having clause accepts, and orders
+   them. */
+static flare_result materialize(cursor *c, arena *kept)
+{
+    arena scratch = { 0 };
+    context x = { 0 };
+    x.scratch = &scratch;
+    x.has_key = 1;
+    text key = { 0 };
+    int aggregated = c->grouping_count || c->g.aggregate_count;
+    if (aggregated && !c->grouping_count) group_for(c, &key, NULL);
+    store *s = c->w.s;
+    pthread_mutex_lock(&s->lock);
+    for (entry *e; (e = cursor_peek(c)); cursor_pass(c, e->key))
+    {
+        if (canceled(c))
+        {
+            pthread_mutex_unlock(&s->lock);
+            arena_free(&scratch);
+            free(key.data);
+            return fail(FR_OPERATION_CANCELED, "the query was canceled");
+        }
+        x.doc = (const char *)e->value;
+        x.doc_len = e->value_len;
+        x.key = e->key;
+        if (matches(c->where, &x))
+        {
+            key.len = 0;
+            for (int i = 0; i < c->grouping_count; i++) key_add(&key, eval(c->groupings[i], &x));
+            accumulate(c, group_for(c, aggregated ? &key : NULL, e), &x);
+        }
+        arena_free(&scratch);
+    }
+    pthread_mutex_unlock(&s->lock);
+    /* fill(start, end, anchor, interval): each bucket from the start up to the end, for a query
+       grouped by its time bucket alone. */
+    value *f = c->fill;
+    if (c->has_fill && c->grouping_count == 1 && f[0].exact && f[1].exact && f[3].exact && f[3].big)
+        for (u128 bucket = f[0].big; bucket < f[1].big; bucket += f[3].big)
+        {
+            key.len = 0;
+            key_add(&key, exact_number(bucket));
+            group_for(c, &key, NULL);
+        }
+    free(key.data);
+    c->order = malloc((c->group_count + 1) * sizeof(size_t));
+    for (size_t i = 0; i < c->group_count; i++)
+    {
+        group *g = &c->groups[i];
+        context gx = { (const char *)g->doc, g->doc_len, 1, g->id, NULL, kept, g };
+        if (c->having && !matches(c->having, &gx)) continue;
+        if (c->ordering_count)
+        {
+            g->sort = malloc((size_t)c->ordering_count * sizeof(value));
+            for (int k = 0; k < c->ordering_count; k++) g->sort[k] = eval(c->orderings[k], &gx);
+        }
+        c->order[c->order_count++] = i;
+    }
+    if (c->ordering_count) qsort_r(c->order, c->order_count, sizeof(size_t), compare_groups, c);
+    c->materialized = 1;
+    return OK;
+}
+
 /* Builds the next row into the cursor's own buffer: each column is its length (4 bytes) and its
    bytes, and for Flare.Ffi a type byte first (a column that is undefined is null). Entries the
    where clause does not match are passed over. */
 static flare_result next_row(cursor *c, flare_key *key, size_t *row_len)
 {
     if (canceled(c)) return fail(FR_OPERATION_CANCELED, "the query was canceled");
-    if ((c->limit && c->returned >= c->limit) || c->counted) return DONE;
+    if (c->limit && c->returned >= c->limit) return DONE;
     arena scratch = { 0 };
     context x = { 0 };
     x.scratch = &scratch;
     x.has_key = 1;
-    uint64_t count = 0;
     int bookmark = 0;
-    pthread_mutex_lock(&c->w.s->lock);
-    entry *e;
-    while ((e = cursor_peek(c)))
+    entry *e = NULL;
+    if (c->materialize)
     {
-        if (canceled(c))
+        if (!c->materialized)
+        {
+            flare_result result = materialize(c, &scratch);
+            arena_free(&scratch);
+            if (result.code != FR_OK) return result;
+        }
+        if (c->next_group >= c->order_count) return DONE;
+        group *g = &c->groups[c->order[c->next_group]];
+        x.doc = (const char *)g->doc;
+        x.doc_len = g->doc_len;
+        x.key = g->id;
+        x.group = g;
+        pthread_mutex_lock(&c->w.s->lock);
+    }
+    else
+    {
+        pthread_mutex_lock(&c->w.s->lock);
+        while ((e = cursor_peek(c)))
+        {
+            if (canceled(c))
+            {
+                pthread_mutex_unlock(&c->w.s->lock);
+                arena_free(&scratch);
+                return fail(FR_OPERATION_CANCELED, "the query was canceled");
+            }
+            x.doc = (const char *)e->value;
+            x.doc_len = e->value_len;
+            x.key = e->key;
+            int match = matches(c->where, &x);
+            arena_free(&scratch);
+            if (match) break;
+            if (c->bookmark_every && ++c->skipped >= c->bookmark_every)
+            {
+                bookmark = 1;
+                break;
+            }
+            cursor_pass(c, e->key);
+        }
+        if (!e)
         {
             pthread_mutex_unlock(&c->w.s->lock);
-            arena_free(&scratch);
-            return fail(FR_OPERATION_CANCELED, "the query was canceled");
+            return DONE;
         }
-        x.doc = (const char *)e->value;
-        x.doc_len = e->value_len;
-        x.key = e->key;
-        int match = matches(c->where, &x);
-        arena_free(&scratch);
-        if (match && !c->count_only) break;
-        if (match) count++;
-        else if (!c->count_only && c->bookmark_every && ++c->skipped >= c->bookmark_every)
-        {
-            bookmark = 1;
-            break;
-        }
-        cursor_pass(c, e->key);
-    }
-    if (!e && !c->count_only)
-    {
-        pthread_mutex_unlock(&c->w.s->lock);
-        return DONE;
+        x.doc = bookmark ? NULL : (const char *)e->value;
     }
     text row = { (char *)c->row, 0, c->row_capacity };
     text column = { 0 };
-    x.doc = e && !bookmark ? (const char *)e->value : NULL;
-    x.doc_len = e ? e->value_len : 0;
-    x.key = e ? e->key : (flare_key){ 0, 0 };
     for (int i = 0; i < c->column_count; i++)
     {
-        char digits[48];
         column.len = 0;
-        int defined = 1;
-        if (c->count_only)
-        {
-            u128_digits(count, digits);
-            text_str(&column, digits);
-        }
-        else
-            defined = serialize(&column, eval(c->columns[i], &x));
+        int defined = serialize(&column, eval(c->columns[i], &x));
         uint32_t n = (uint32_t)column.len;
         if (c->abi == ABI_FFI) text_add(&row, defined ? "\3" : "\1", 1);
         if (defined || c->abi == ABI_NATIVE)
@@ -2301,7 +3007,6 @@ static flare_result next_row(cursor *c, flare_key *key, size_t *row_len)
     c->row = (uint8_t *)row.data;
     c->row_capacity = row.capacity;
     c->bookmark_row = bookmark;
-    if (c->count_only) c->counted = 1;
     *key = x.key;
     *row_len = row.len;
     return OK;
@@ -2333,7 +3038,8 @@ EXPORT flare_result flare_query_next(cursor *c, uintptr_t a1, uintptr_t a2, uint
         *(size_t *)a2 = len;
         if (result.code != FR_OK) return result;
     }
-    if (!c->count_only) cursor_pass(c, key);
+    if (c->materialize) c->next_group++;
+    else cursor_pass(c, key);
     c->skipped = 0;
     if (!c->bookmark_row) c->returned++;
     return OK;
