@@ -28,12 +28,21 @@
  *     sys_index_chunks: index_id, size_bytes: no rows, as the stand-in keeps no index.
  *     sys_metrics: name, kind, value, description: the network counters (zero: no peer is
  *         contacted), and the gauges STREAM_EVENTS and STORE_LOG_BYTES.
+ *     sys_params: parameter 'tick_interval', value: the stand-in's storage tick, an hour (its
+ *         ticks in the big half of the number, as timestamp() reads it).
+ *     sys_ticks: one row for each hour that holds events, keyed by the hour's start: the bytes of
+ *         its events as indexed_bytes up to where the index passes have walked and unindexed_bytes
+ *         after, the other columns zero (nothing is buffered, outdated, columnar or indexed).
+ *     sys_tasks, sys_thread_pool_threads, sys_native_threads, sys_rowset_cache: no rows; the
+ *         stand-in runs no task or thread and caches no rowset.
+ *     sys_indexes: a stored collection: each index declared by sp_declare_index, keyed by its id.
  * A query naming another column of them, and any other system table, is refused.
  *
  * Query text: the original engine's query language is not rebuilt. Of it the stand-in answers the
  * forms the program sends to store, search and aggregate events:
- *     select <columns> from <collection> [where <expression>] [group by <expressions>]
- *         [having <expression>] [order by <expression> [asc|desc], ...] [limit <n>] [for <directives>]
+ *     select <columns> from <collection> [lateral unnest(<array>)] [where <expression>]
+ *         [group by <expressions>] [having <expression>] [order by <expression> [asc|desc], ...]
+ *         [limit <n>] [for <directives>]
  *         Columns are expressions (below), written back as JSON. Entries are read in key order,
  *         backward when ordered by id() desc alone, within the query's bounds narrowed by the
  *         `id() <op> <n>` terms the where clause requires. With grouping or aggregates, the
@@ -42,10 +51,13 @@
  *         or ordering written as a grouping is its value, and other properties are read from
  *         the group's first entry. The aggregates: count(*), count(x) (of the defined values),
  *         sum, min, max and mean (of the numbers; null without any), first and last (the first
- *         and last defined value in key order), and count_distinct and seq_count_distinct (of
- *         the values other than null). Ordering by other than id() sorts the groups, or the
- *         rows, by the values (undefined, null, booleans, numbers, texts, then the rest),
- *         keeping their order among equals. Directives: bookmark(n) gives a row without a
+ *         and last defined value in key order), count_distinct and seq_count_distinct (of the
+ *         values other than null), and percentile(bucket(x, error), p) (the nearest rank of the
+ *         numbers, exact, so within any error). With a lateral array, which only a grouped or
+ *         aggregated query takes, each matched entry is read once for each element of the array,
+ *         which unnest(<array>), written as in the from clause, gives (how distinct() comes).
+ *         Ordering by other than id() sorts the groups, or the rows, by the values (undefined,
+ *         null, booleans, numbers, texts, then the rest), keeping their order among equals. Directives: bookmark(n) gives a row without a
  *         document (this() is null) after every n entries passed over in an ungrouped,
  *         unordered query; fill(start, end, anchor, interval) adds the empty groups of the time
  *         buckets from start to end to a query grouped by its bucket alone; fixed_now, index,
@@ -53,10 +65,13 @@
  *         signal search holds the signal's filter).
  *     exec sp_create_document_collection('<name>'), sp_make_writable(), sp_lead(), sp_follow(null),
  *         sp_drain(): writes are kept at once, so a drain answers one row, true, and leaves the store
- *         read-only until it is made writable again; leading counts as a change of leader
+ *         read-only until it is made writable again; leading counts as a change of leader;
+ *         sp_declare_index(<id>, '<object>', '<kind>', '<encoding>', '<definition>') keeps the
+ *         declaration in sys_indexes; sp_update_next_index() answers one row, false: no index set
+ *         is written
  * Predicates (create, test with or without a key) take one expression.
  * Expressions, over the entry's JSON document: literals ('text' with '' for a quote, numbers,
- * true, false, null, arrays of literals); property names (`@` names included) looked up in the
+ * true, false, null, arrays); property names (`@` names included) looked up in the
  * document, `.name`, `[index]` and `['name']`; this(), id() (the key as one 128-bit number,
  * compared exactly), timestamp() and sequence() of it; `=`, `<>`, `<`, `<=`, `>`, `>=`, unary `-`,
  * and, or, not, parentheses, `let {name: x, ...} in y` and `if c then x else y`; coalesce,
@@ -69,7 +84,7 @@
  * over it (and null), and a row matches only where the clause is true. Texts compare by their
  * bytes, and the _ci forms and (?i) ignore case by the characters' upper case.
  *
- * Any other text (distinct, lateral, percentile and other aggregates, arithmetic, now() and the
+ * Any other text (delete, select distinct, other aggregates and percentile forms, arithmetic, now() and the
  * other functions, other patterns), any index expression passed beside the query, and other
  * system tables and procedures are answered with a failing result and a plain message in
  * flare_last_result, never with rows that an unevaluated clause would have excluded. Index passes
@@ -443,7 +458,7 @@ static void u128_digits(__uint128_t v, char *out)
     *out = 0;
 }
 
-static const char SELF[] = "sys_self";
+static const char SELF[] = "sys_self", INDEXES[] = "sys_indexes";
 
 /* The store's one sys_self row, written to the log when the store is first opened: a random
    instance id, and the state of a healthy node. */
@@ -1417,13 +1432,22 @@ static int serialize(text *t, value v)
     }
 }
 
+/* A member written into a JSON object, begun if the text is empty (null for undefined). */
+static void json_member(text *t, const char *name, value v)
+{
+    text_str(t, t->len ? ",\"" : "{\"");
+    text_str(t, name);
+    text_str(t, "\":");
+    if (!serialize(t, v)) text_str(t, "null");
+}
+
 /* Expressions. */
 enum
 {
     N_LITERAL, N_NAME, N_THIS, N_ID, N_MEMBER, N_INDEX, N_CALL, N_AND, N_OR, N_NOT, N_COMPARE, N_NEGATE, N_LAMBDA, N_LET, N_IF,
-    N_AGGREGATE, N_GROUP_KEY
+    N_AGGREGATE, N_GROUP_KEY, N_ARRAY, N_UNNEST
 };
-enum { A_COUNT_ALL, A_COUNT, A_SUM, A_MIN, A_MAX, A_MEAN, A_FIRST, A_LAST, A_COUNT_DISTINCT };
+enum { A_COUNT_ALL, A_COUNT, A_SUM, A_MIN, A_MAX, A_MEAN, A_FIRST, A_LAST, A_COUNT_DISTINCT, A_PERCENTILE };
 enum { OP_EQ, OP_NE, OP_LT, OP_LE, OP_GT, OP_GE };
 enum
 {
@@ -1445,6 +1469,7 @@ static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] =
 static const struct { const char *name; int aggregate; } AGGREGATES[] = {
     { "count", A_COUNT }, { "sum", A_SUM }, { "min", A_MIN }, { "max", A_MAX }, { "mean", A_MEAN }, { "first", A_FIRST },
     { "last", A_LAST }, { "count_distinct", A_COUNT_DISTINCT }, { "seq_count_distinct", A_COUNT_DISTINCT },
+    { "percentile", A_PERCENTILE },
 };
 
 typedef struct node
@@ -1594,6 +1619,19 @@ static node *parse_call(parser *ps, const char *fname, size_t len)
         node *n = make(ps, N_AGGREGATE);
         n->ci = AGGREGATES[a].aggregate;
         if (n->ci == A_COUNT && take(&ps->p, ps->end, "*")) n->ci = A_COUNT_ALL;
+        else if (n->ci == A_PERCENTILE)
+        {
+            /* percentile(bucket(x, error), p): answered exactly, which is within any error. */
+            g->allow_aggregates = 0;
+            node *error = NULL, *rank = NULL;
+            if (!take(&ps->p, ps->end, "bucket") || !take(&ps->p, ps->end, "(") || !(n->args[0] = parse_or(ps))
+                || !take(&ps->p, ps->end, ",") || !(error = parse_or(ps)) || !take(&ps->p, ps->end, ")")
+                || !take(&ps->p, ps->end, ",") || !(rank = parse_or(ps)) || error->type != N_LITERAL
+                || rank->type != N_LITERAL || rank->literal.kind != V_NUMBER || rank->literal.n < 0 || rank->literal.n > 100)
+                return NULL;
+            g->allow_aggregates = 1;
+            n->literal = rank->literal;
+        }
         else
         {
             g->allow_aggregates = 0;
@@ -1605,6 +1643,15 @@ static node *parse_call(parser *ps, const char *fname, size_t len)
         n->op = g->aggregate_count;
         g->aggregates[g->aggregate_count++] = n;
         return n;
+    }
+    if (len == 6 && !memcmp(fname, "unnest", 6))
+    {
+        /* An element of the query's lateral array; the text of the argument names which. */
+        node *n = make(ps, N_UNNEST);
+        n->name = json_space(ps->p, ps->end);
+        if (!(n->args[0] = parse_or(ps))) return NULL;
+        n->name_len = (size_t)(ps->p - n->name);
+        return take(&ps->p, ps->end, ")") ? n : NULL;
     }
     size_t f = 0;
     while (f < sizeof FUNCTIONS / sizeof *FUNCTIONS && (strlen(FUNCTIONS[f].name) != len || memcmp(FUNCTIONS[f].name, fname, len))) f++;
@@ -1686,27 +1733,28 @@ static node *parse_primary(parser *ps)
     }
     if (take(&ps->p, ps->end, "["))
     {
-        /* An array of literals is kept as its JSON text. */
-        text t = { 0 };
-        text_str(&t, "[");
+        /* An array of literals is kept as its JSON text; any other is a chain of its items. */
+        node *items = NULL, **link = &items;
+        int literals = 1;
         if (!take(&ps->p, ps->end, "]"))
         {
             do
             {
-                node *item = parse_or(ps);
-                if (!item || item->type != N_LITERAL)
-                {
-                    free(t.data);
-                    return NULL;
-                }
-                if (t.len > 1) text_str(&t, ",");
-                serialize(&t, item->literal);
+                node *cell = make(ps, N_ARRAY);
+                if (!(cell->args[0] = parse_or(ps))) return NULL;
+                literals &= cell->args[0]->type == N_LITERAL;
+                *link = cell;
+                link = &cell->args[1];
             } while (take(&ps->p, ps->end, ","));
-            if (!take(&ps->p, ps->end, "]"))
-            {
-                free(t.data);
-                return NULL;
-            }
+            if (!take(&ps->p, ps->end, "]")) return NULL;
+        }
+        if (!literals) return items;
+        text t = { 0 };
+        text_str(&t, "[");
+        for (node *cell = items; cell; cell = cell->args[1])
+        {
+            if (t.len > 1) text_str(&t, ",");
+            serialize(&t, cell->args[0]->literal);
         }
         text_str(&t, "]");
         node *n = make(ps, N_LITERAL);
@@ -1843,6 +1891,7 @@ typedef struct
     const binding *bindings;
     arena *scratch;
     const struct group *group; /* the group whose row is written, in a grouped or ordered query */
+    value element; /* the element of the lateral array that the entry is read with */
 } context;
 
 static value eval(const node *n, const context *x);
@@ -2043,6 +2092,24 @@ static value eval(const node *n, const context *x)
             return eval(n->args[l.kind == V_BOOL && l.b ? 1 : 2], x);
         case N_AGGREGATE: case N_GROUP_KEY:
             return x->group ? group_value(x->group, n, a) : UNDEFINED;
+        case N_ARRAY:
+        {
+            /* Undefined items are written as null. */
+            text t = { 0 };
+            text_str(&t, "[");
+            for (const node *cell = n; cell; cell = cell->args[1])
+            {
+                if (t.len > 1) text_str(&t, ",");
+                if (!serialize(&t, eval(cell->args[0], x))) text_str(&t, "null");
+            }
+            text_str(&t, "]");
+            char *json = arena_alloc(a, t.len);
+            memcpy(json, t.data, t.len);
+            free(t.data);
+            return json_read(json, json + t.len, a);
+        }
+        case N_UNNEST:
+            return x->element;
         case N_AND:
             l = eval(n->args[0], x);
             if (l.kind != V_BOOL) return UNDEFINED;
@@ -2182,6 +2249,8 @@ typedef struct
     int has;
     text json; /* first and last: the value's JSON */
     table distinct;
+    long double *samples; /* percentile */
+    size_t sample_count, sample_capacity;
 } accumulator;
 
 /* A group of a grouped query, or one entry of a query ordered by other than id(): its key (each
@@ -2204,7 +2273,7 @@ typedef struct
     program g;
     node *columns[16];
     int column_count;
-    node *where, *having;
+    node *where, *having, *lateral;
     node *groupings[8];
     int grouping_count;
     node *orderings[8];
@@ -2221,6 +2290,8 @@ typedef struct
     group *groups;
     size_t group_count, group_capacity, next_group, *order, order_count;
     table group_places;
+    text declared; /* an index declaration */
+    flare_key declared_key;
     token *cancel;
     uint8_t *row; /* the row handed out by pointer to Flare.Ffi */
     size_t row_capacity;
@@ -2245,7 +2316,11 @@ static int take_name(const char **p, const char *end, char *out, size_t out_size
     return 1;
 }
 
-enum { PROCEDURE_NONE, PROCEDURE_CREATE_COLLECTION, PROCEDURE_MAKE_WRITABLE, PROCEDURE_LEAD, PROCEDURE_DRAIN, PROCEDURE_STOP_FOLLOWING };
+enum
+{
+    PROCEDURE_NONE, PROCEDURE_CREATE_COLLECTION, PROCEDURE_MAKE_WRITABLE, PROCEDURE_LEAD, PROCEDURE_DRAIN, PROCEDURE_STOP_FOLLOWING,
+    PROCEDURE_DECLARE_INDEX, PROCEDURE_UPDATE_NEXT_INDEX
+};
 
 /* An expression of the query and where its text lies, so that a column, having or ordering
    written as one of the groupings is read from the group's key. */
@@ -2269,6 +2344,14 @@ static node *as_group_key(parser *ps, node *n, span at, const span *groupings, i
             return key;
         }
     return n;
+}
+
+/* Whether every unnest in the expression names the lateral array. */
+static int unnests_of(const node *n, const node *lateral)
+{
+    if (!n) return 1;
+    if (n->type == N_UNNEST && (!lateral || n->name_len != lateral->name_len || memcmp(n->name, lateral->name, n->name_len))) return 0;
+    return unnests_of(n->args[0], lateral) && unnests_of(n->args[1], lateral) && unnests_of(n->args[2], lateral);
 }
 
 /* Parses the forms described at the top; any other text is refused. */
@@ -2298,6 +2381,32 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
         }
         else if (take(p, end, "sp_follow") && take(p, end, "(") && take(p, end, "null") && take(p, end, ")"))
             *procedure = PROCEDURE_STOP_FOLLOWING;
+        else if (take(p, end, "sp_update_next_index") && take(p, end, "(") && take(p, end, ")"))
+        {
+            /* The stand-in writes no index set, so none is ever written. */
+            *procedure = PROCEDURE_UPDATE_NEXT_INDEX;
+            c->columns[c->column_count++] = make(&ps, N_LITERAL);
+            c->columns[0]->literal = boolean(0);
+        }
+        else if (take(p, end, "sp_declare_index") && take(p, end, "("))
+        {
+            /* sp_declare_index(id, object, kind, encoding, definition): kept in sys_indexes. */
+            static const char *const NAMES[] = { "object", "kind", "encoding", "definition" };
+            node *arguments[5];
+            int count = 0;
+            do
+                if (count == 5 || !(arguments[count++] = parse_or(&ps)) || arguments[count - 1]->type != N_LITERAL) goto refused;
+            while (take(p, end, ","));
+            if (count != 5 || !take(p, end, ")") || !arguments[0]->literal.exact) goto refused;
+            c->declared_key = (flare_key){ (uint64_t)arguments[0]->literal.big, (uint64_t)(arguments[0]->literal.big >> 64) };
+            for (int i = 1; i < 5; i++)
+            {
+                if (arguments[i]->literal.kind != V_STRING) goto refused;
+                json_member(&c->declared, NAMES[i - 1], arguments[i]->literal);
+            }
+            text_str(&c->declared, "}");
+            *procedure = PROCEDURE_DECLARE_INDEX;
+        }
         if (*procedure && at_end(*p, end)) return OK;
         goto refused;
     }
@@ -2311,6 +2420,7 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
     } while (take(p, end, ","));
     c->g.allow_aggregates = 0;
     if (!take(p, end, "from") || !take_name(p, end, collection, collection_size)) goto refused;
+    if (take(p, end, "lateral") && (!(c->lateral = parse_or(&ps)) || c->lateral->type != N_UNNEST)) goto refused;
     if (take(p, end, "where") && !(c->where = parse_or(&ps))) goto refused;
     if (take(p, end, "group"))
     {
@@ -2391,6 +2501,12 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
     for (int i = 0; i < c->ordering_count; i++)
         c->orderings[i] = as_group_key(&ps, c->orderings[i], ordering_spans[i], grouping_spans, c->grouping_count);
     if (c->having && !c->grouping_count && !c->g.aggregate_count) goto refused;
+    /* A lateral array is answered in a grouped or aggregated query, where each unnest is its own. */
+    int unnests = unnests_of(c->where, c->lateral);
+    for (int i = 0; i < c->column_count; i++) unnests &= unnests_of(c->columns[i], c->lateral);
+    for (int i = 0; i < c->grouping_count; i++) unnests &= unnests_of(c->groupings[i], c->lateral);
+    for (int i = 0; i < c->ordering_count; i++) unnests &= unnests_of(c->orderings[i], c->lateral);
+    if (!unnests || !unnests_of(c->having, c->lateral) || (c->lateral && !c->grouping_count && !c->g.aggregate_count)) goto refused;
     c->materialize = c->grouping_count || c->g.aggregate_count || c->ordering_count;
     return OK;
 refused:
@@ -2408,6 +2524,7 @@ static void cursor_free(cursor *c)
         for (int a = 0; a < c->g.aggregate_count; a++)
         {
             free(g->acc[a].json.data);
+            free(g->acc[a].samples);
             table_free(&g->acc[a].distinct);
         }
         free(g->acc);
@@ -2418,24 +2535,19 @@ static void cursor_free(cursor *c)
     free(c->groups);
     free(c->order);
     table_free(&c->group_places);
+    free(c->declared.data);
     free(c->row);
     free(c);
 }
 
-static void system_add(cursor *c, text *row)
+static void system_add_keyed(cursor *c, text *row, flare_key key)
 {
     c->system = realloc(c->system, (c->system_count + 1) * sizeof(entry));
-    c->system[c->system_count++] = (entry){ NULL, { 0, 0 }, (uint8_t *)row->data, (uint32_t)row->len };
+    c->system[c->system_count++] = (entry){ NULL, key, (uint8_t *)row->data, (uint32_t)row->len };
     memset(row, 0, sizeof *row);
 }
 
-static void json_member(text *t, const char *name, value v)
-{
-    text_str(t, t->len ? ",\"" : "{\"");
-    text_str(t, name);
-    text_str(t, "\":");
-    if (!serialize(t, v)) text_str(t, "null");
-}
+static void system_add(cursor *c, text *row) { system_add_keyed(c, row, (flare_key){ 0, 0 }); }
 
 static value string_value(const char *s, size_t len) { return (value){ .kind = V_STRING, .s = s, .len = len }; }
 
@@ -2505,8 +2617,15 @@ static const struct { const char *name, *columns; } SYSTEM_TABLES[] = {
                           "total_active_sync_ops,remaining_active_sync_ops," },
     { "sys_stream_size", ",total_bytes," }, { "sys_columns", ",name,encoding,count,size_bytes," },
     { "sys_index_chunks", ",index_id,size_bytes," }, { "sys_metrics", ",name,kind,value,description," },
-    { "sys_stream_bounds", ",start,end," },
+    { "sys_stream_bounds", ",start,end," }, { "sys_params", ",parameter,value," },
+    { "sys_ticks", ",buffered_bytes,unindexed_bytes,indexed_bytes,outdated_bytes,index_bytes,column_buffer_bytes,columnar_bytes," },
+    { "sys_tasks", ",task_id,description,vertex_working_set_limit_bytes,running_time_ms,is_canceled,owners," },
+    { "sys_thread_pool_threads", ",thread_id,group_id,state,items_completed," }, { "sys_native_threads", ",thread_id,name,error," },
+    { "sys_rowset_cache", ",rowset_size_bytes," },
 };
+
+/* The stand-in's storage tick: the hour. */
+static const uint64_t TICK = 36000000000ULL;
 
 static int names_known(const node *n, const char *columns)
 {
@@ -2527,7 +2646,8 @@ static int system_rows(store *s, cursor *c, const char *collection)
 {
     size_t t = 0;
     while (t < sizeof SYSTEM_TABLES / sizeof *SYSTEM_TABLES && strcmp(collection, SYSTEM_TABLES[t].name)) t++;
-    if (t == sizeof SYSTEM_TABLES / sizeof *SYSTEM_TABLES) return strncmp(collection, "sys_", 4) || !strcmp(collection, SELF);
+    if (t == sizeof SYSTEM_TABLES / sizeof *SYSTEM_TABLES)
+        return strncmp(collection, "sys_", 4) || !strcmp(collection, SELF) || !strcmp(collection, INDEXES);
     const char *columns = SYSTEM_TABLES[t].columns;
     for (int i = 0; i < c->column_count; i++)
         if (!names_known(c->columns[i], columns)) return 0;
@@ -2566,6 +2686,32 @@ static int system_rows(store *s, cursor *c, const char *collection)
         json_member(&row, "end", exact_number(((u128)s->entries[last - 1].key.big << 64) | s->entries[last - 1].key.little));
         text_str(&row, "}");
         system_add(c, &row);
+    }
+    else if (!strcmp(collection, "sys_params"))
+    {
+        json_member(&row, "parameter", string_value("tick_interval", 13));
+        json_member(&row, "value", exact_number((u128)TICK << 64));
+        text_str(&row, "}");
+        system_add(c, &row);
+    }
+    else if (!strcmp(collection, "sys_ticks"))
+    {
+        /* Each hour that holds events, keyed by its start: the bytes of its events, indexed up
+           to where the index passes have walked (the stand-in keeps no index itself). */
+        for (size_t i = first; i < last;)
+        {
+            uint64_t tick = s->entries[i].key.big / TICK * TICK, indexed = 0, unindexed = 0;
+            for (; i < last && s->entries[i].key.big / TICK * TICK == tick; i++)
+            {
+                if (s->indexed_any && key_cmp(s->entries[i].key, s->indexed_through) <= 0) indexed += s->entries[i].value_len;
+                else unindexed += s->entries[i].value_len;
+            }
+            sprintf(number, "{\"buffered_bytes\":0,\"unindexed_bytes\":%llu,\"indexed_bytes\":%llu,", (unsigned long long)unindexed,
+                    (unsigned long long)indexed);
+            text_str(&row, number);
+            text_str(&row, "\"outdated_bytes\":0,\"index_bytes\":0,\"column_buffer_bytes\":0,\"columnar_bytes\":0}");
+            system_add_keyed(c, &row, (flare_key){ 0, tick });
+        }
     }
     else if (!strcmp(collection, "sys_metrics"))
     {
@@ -2683,9 +2829,23 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
        made writable again. */
     if (procedure == PROCEDURE_MAKE_WRITABLE) s->read_only = 0;
     if (procedure == PROCEDURE_LEAD) __atomic_add_fetch(&s->fence, 1, __ATOMIC_SEQ_CST);
-    if (procedure == PROCEDURE_DRAIN)
+    if (procedure == PROCEDURE_DECLARE_INDEX)
     {
-        s->read_only = 1;
+        batch b = { 0 };
+        batch_add(&b, OP_PUT, INDEXES, strlen(INDEXES), c->declared_key, c->declared.data, c->declared.len);
+        result = s->read_only ? fail(FR_INVALID_OPERATION, "the store is read-only") : commit(s, &b);
+        batch_clear(&b);
+        free(b.ops);
+        if (result.code != FR_OK)
+        {
+            scan_free(&c->w);
+            cursor_free(c);
+            return result;
+        }
+    }
+    if (procedure == PROCEDURE_DRAIN || procedure == PROCEDURE_UPDATE_NEXT_INDEX)
+    {
+        if (procedure == PROCEDURE_DRAIN) s->read_only = 1;
         c->system = malloc(sizeof(entry));
         c->system[0] = (entry){ NULL, { 0, 0 }, (uint8_t *)strdup("{}"), 2 };
         c->system_count = 1;
@@ -2720,6 +2880,12 @@ static value number_value(long double n)
     return (value){ .kind = V_NUMBER, .n = n };
 }
 
+static int compare_samples(const void *a, const void *b)
+{
+    long double x = *(const long double *)a, y = *(const long double *)b;
+    return (x > y) - (x < y);
+}
+
 /* A grouping's value, or an aggregate's, for the group. */
 static value group_value(const group *g, const node *n, arena *a)
 {
@@ -2745,6 +2911,16 @@ static value group_value(const group *g, const node *n, arena *a)
         case A_MIN: case A_MAX: return x->has ? number_value(x->best) : NONE;
         case A_FIRST: case A_LAST: return x->has ? json_read(x->json.data, x->json.data + x->json.len, a) : NONE;
         case A_COUNT_DISTINCT: return exact_number(x->distinct.count);
+        case A_PERCENTILE:
+        {
+            /* The nearest rank: the smallest value that at least p percent of the values are at or below. */
+            if (!x->sample_count) return NONE;
+            qsort(x->samples, x->sample_count, sizeof(long double), compare_samples);
+            long double at = n->literal.n / 100 * (long double)x->sample_count;
+            size_t rank = (size_t)at;
+            if ((long double)rank < at) rank++;
+            return number_value(x->samples[rank ? rank - 1 : 0]);
+        }
     }
     return UNDEFINED;
 }
@@ -2782,6 +2958,15 @@ static void accumulate(cursor *c, group *g, const context *x)
                 a->json.len = 0;
                 serialize(&a->json, v);
                 a->has = 1;
+                break;
+            case A_PERCENTILE:
+                if (v.kind != V_NUMBER) break;
+                if (a->sample_count == a->sample_capacity)
+                {
+                    a->sample_capacity = a->sample_capacity ? a->sample_capacity * 2 : 16;
+                    a->samples = realloc(a->samples, a->sample_capacity * sizeof(long double));
+                }
+                a->samples[a->sample_count++] = v.n;
                 break;
             case A_COUNT_DISTINCT:
                 if (v.kind == V_UNDEFINED || v.kind == V_NULL) break;
@@ -2889,11 +3074,22 @@ static flare_result materialize(cursor *c, arena *kept)
         x.doc = (const char *)e->value;
         x.doc_len = e->value_len;
         x.key = e->key;
-        if (matches(c->where, &x))
+        /* With a lateral array, the entry is read once with each of its elements. */
+        value elements = c->lateral ? eval(c->lateral->args[0], &x) : UNDEFINED;
+        json_walk w = { 0 };
+        if (elements.kind == V_ARRAY) w = (json_walk){ elements.s + 1, elements.s + elements.len };
+        for (int more = 1; more;)
         {
-            key.len = 0;
-            for (int i = 0; i < c->grouping_count; i++) key_add(&key, eval(c->groupings[i], &x));
-            accumulate(c, group_for(c, aggregated ? &key : NULL, e), &x);
+            const char *item;
+            if (!c->lateral) more = 0;
+            else if (elements.kind != V_ARRAY || !json_next(&w, NULL, &item)) break;
+            else x.element = json_read(item, w.end, &scratch);
+            if (matches(c->where, &x))
+            {
+                key.len = 0;
+                for (int i = 0; i < c->grouping_count; i++) key_add(&key, eval(c->groupings[i], &x));
+                accumulate(c, group_for(c, aggregated ? &key : NULL, e), &x);
+            }
         }
         arena_free(&scratch);
     }
