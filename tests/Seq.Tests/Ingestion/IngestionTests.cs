@@ -1,6 +1,7 @@
 using Seq.Config;
 using Seq.Data.Inputs;
 using Seq.Data.Shared;
+using Seq.Engine;
 using Seq.Engine.Broadcast;
 using Seq.Engine.Cluster;
 using Seq.Engine.Flat;
@@ -23,27 +24,41 @@ public sealed class IngestionTests : IDisposable
     }
 
     [Fact]
-    public async Task ClefEventsSentWithAnApiKeyCarryItsAppliedPropertiesIntoTheStore()
+    public async Task ClefEventsSentWithAnApiKeyPassItsFilterAndCarryItsAppliedPropertiesIntoTheStore()
     {
         using var storage = new NativeStorage(_streamPath, new StorageNodeConfiguration(StorageNodeType.Standalone, "test"),
             new byte[32], new BroadcastChannel(), null!);
-        var apiKey = new ApiKey("Checkout") { InputSettings = { AppliedProperties = { new EventProperty("Environment") { Value = "Production" } } } };
-        var input = new InputApiKey(new DataStore(storage.EventStore, SystemClock.Instance), apiKey);
+        var dataStore = new DataStore(storage.EventStore, SystemClock.Instance);
+        var apiKey = new ApiKey("Checkout")
+        {
+            InputSettings = { Filter = new DescriptiveFilter("OrderId > 5"), AppliedProperties = { new EventProperty("Environment") { Value = "Production" } } }
+        };
+        var input = new InputApiKey(dataStore, apiKey);
         var timestampPolicy = input.CreateTimestampPolicy(SystemClock.Instance, new SeqStorageConfig(), Log.Logger);
 
-        var clef = IngestionSerializer.Deserialize(new StringReader("""{"@t":"2026-01-01T10:00:00Z","@mt":"Order {OrderId} placed","@l":"Warning","OrderId":7,"Environment":"Staging"}"""))!;
-        Assert.True(IngestEncoder.FromClefFormat(1, clef, input.InputSettings.AppliedProperties, timestampPolicy, 512_000, out var created, out var error), error);
-        await storage.EventStore.AddAsync([created.Value]);
+        var ingested = new List<(FlatEvent, StorageSchema)>();
+        foreach (var line in new[]
+                 {
+                     """{"@t":"2026-01-01T10:00:00Z","@mt":"Order {OrderId} placed","@l":"Warning","OrderId":7,"Environment":"Staging"}""",
+                     """{"@t":"2026-01-01T10:00:01Z","@mt":"Order {OrderId} placed","OrderId":3}"""
+                 })
+        {
+            var clef = IngestionSerializer.Deserialize(new StringReader(line))!;
+            Assert.True(IngestEncoder.FromClefFormat(1, clef, input.InputSettings.AppliedProperties, timestampPolicy, 512_000, out var created, out var error), error);
+            if (input.CanIngest(dataStore, created.Value.Item1))
+                ingested.Add(created.Value);
+        }
+        await storage.EventStore.AddAsync(ingested.ToArray());
 
         var row = Assert.Single(storage.EventStore.Query("select this() from stream"));
-        var evt = EventEncoder.Decode(created.Value.Item1.Key, (IReadOnlyDictionary<string, object?>)row.ColumnValues[0]!);
+        var evt = EventEncoder.Decode(ingested[0].Item1.Key, (IReadOnlyDictionary<string, object?>)row.ColumnValues[0]!);
         Assert.Equal(new DateTime(2026, 1, 1, 10, 0, 0, DateTimeKind.Utc), evt.Timestamp);
         Assert.Equal("Order 7 placed", evt.Message);
         Assert.Equal("Warning", evt.Level);
         Assert.Equal("Production", evt.Properties["Environment"]);
 
         var spanStartWithoutTrace = IngestionSerializer.Deserialize(new StringReader("""{"@t":"2026-01-01T10:00:00Z","@st":"2026-01-01T09:59:59Z","@mt":"Span"}"""))!;
-        Assert.False(IngestEncoder.FromClefFormat(2, spanStartWithoutTrace, [], timestampPolicy, 512_000, out _, out error));
-        Assert.Contains("line 2", error);
+        Assert.False(IngestEncoder.FromClefFormat(2, spanStartWithoutTrace, [], timestampPolicy, 512_000, out _, out var refusal));
+        Assert.Contains("line 2", refusal);
     }
 }
