@@ -33,6 +33,10 @@
  *     exec sp_create_document_collection('<name>'), sp_make_writable(), sp_lead(), sp_follow(null),
  *         sp_drain(): writes are kept at once, so a drain answers one row, true, and leaves the store
  *         read-only until it is made writable again; leading counts as a change of leader
+ *     exec sp_reclaim_storage('<collection>', <start>, <end>, '<expression>', <index>): removes the
+ *         collection's entries from start (inclusive) to end (exclusive), either of them null for no
+ *         bound, that the expression (or, when it is null, every entry) matches; the index is left
+ *         aside. One row: the end, as the text of its number (null without one)
  * Predicates (create, test with or without a key) take one expression.
  * Expressions, over the entry's JSON document: literals ('text' with '' for a quote, numbers,
  * true, false, null, arrays of literals); property names (`@` names included) looked up in the
@@ -2024,7 +2028,17 @@ static int take_name(const char **p, const char *end, char *out, size_t out_size
     return 1;
 }
 
-enum { PROCEDURE_NONE, PROCEDURE_CREATE_COLLECTION, PROCEDURE_MAKE_WRITABLE, PROCEDURE_LEAD, PROCEDURE_DRAIN, PROCEDURE_STOP_FOLLOWING };
+enum { PROCEDURE_NONE, PROCEDURE_CREATE_COLLECTION, PROCEDURE_MAKE_WRITABLE, PROCEDURE_LEAD, PROCEDURE_DRAIN, PROCEDURE_STOP_FOLLOWING,
+       PROCEDURE_RECLAIM };
+
+/* The text literal of sp_reclaim_storage's filter becomes the where clause it is evaluated as. */
+static int reclaim_filter(parser *ps, cursor *c)
+{
+    if (c->where->type != N_LITERAL || (c->where->literal.kind != V_NULL && c->where->literal.kind != V_STRING)) return 0;
+    if (c->where->literal.kind == V_NULL) return !(c->where = NULL);
+    parser filter = { c->where->literal.s, c->where->literal.s + c->where->literal.len, ps->g };
+    return (c->where = parse_or(&filter)) && at_end(filter.p, filter.end);
+}
 
 /* Parses the forms described at the top; any other text is refused. */
 static flare_result parse_query(const char *text, size_t text_len, cursor *c, char *collection, size_t collection_size,
@@ -2052,6 +2066,12 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
         }
         else if (take(p, end, "sp_follow") && take(p, end, "(") && take(p, end, "null") && take(p, end, ")"))
             *procedure = PROCEDURE_STOP_FOLLOWING;
+        else if (take(p, end, "sp_reclaim_storage") && take(p, end, "(") && take(p, end, "'")
+                 && take_name(p, end, collection, collection_size) && take(p, end, "'") && take(p, end, ",")
+                 && (c->columns[0] = parse_or(&ps)) && take(p, end, ",") && (c->columns[1] = parse_or(&ps))
+                 && take(p, end, ",") && (c->where = parse_or(&ps)) && take(p, end, ",") && parse_or(&ps)
+                 && take(p, end, ")") && reclaim_filter(&ps, c))
+            *procedure = PROCEDURE_RECLAIM;
         if (*procedure && at_end(*p, end)) return OK;
         goto refused;
     }
@@ -2166,6 +2186,48 @@ static void cursor_pass(cursor *c, flare_key key)
     c->w.last = key;
 }
 
+/* Removes what sp_reclaim_storage names in one write, and leaves the cursor its one row: the
+   end bound as text. */
+static flare_result reclaim(store *s, cursor *c, const char *collection)
+{
+    flare_bound bounds[2] = { { BOUND_UNBOUNDED }, { BOUND_UNBOUNDED } };
+    for (int i = 0; i < 2; i++)
+        if (c->columns[i]->type == N_LITERAL && c->columns[i]->literal.kind == V_NUMBER && c->columns[i]->literal.exact)
+            bounds[i] = (flare_bound){ i ? BOUND_EXCLUSIVE : BOUND_INCLUSIVE,
+                                       { (uint64_t)c->columns[i]->literal.big, (uint64_t)(c->columns[i]->literal.big >> 64) } };
+        else if (c->columns[i]->type != N_LITERAL || c->columns[i]->literal.kind != V_NULL)
+            return fail(FR_INVALID_OPERATION, "sp_reclaim_storage takes a number or null for each bound");
+    scan w;
+    batch b = { 0 };
+    arena scratch = { 0 };
+    context x = { .has_key = 1, .scratch = &scratch };
+    scan_init(&w, s, collection, &bounds[0], &bounds[1], 0);
+    pthread_mutex_lock(&s->lock);
+    for (entry *e; (e = scan_peek(&w)); w.started = 1, w.last = e->key)
+    {
+        x.doc = (const char *)e->value, x.doc_len = e->value_len, x.key = e->key;
+        if (matches(c->where, &x)) batch_add(&b, OP_REMOVE, collection, strlen(collection), e->key, NULL, 0);
+        arena_free(&scratch);
+    }
+    pthread_mutex_unlock(&s->lock);
+    flare_result result = commit(s, &b);
+    free(b.ops);
+    scan_free(&w);
+    if (result.code != FR_OK) return result;
+    value end = c->columns[1]->literal;
+    if (end.kind == V_NUMBER)
+    {
+        char *digits = arena_alloc(&c->g.nodes, 48), *d = digits + 47;
+        do *--d = (char)('0' + (int)(end.big % 10)); while ((end.big /= 10));
+        end = (value){ .kind = V_STRING, .s = d, .len = (size_t)(digits + 47 - d) };
+    }
+    c->columns[0]->literal = end;
+    c->column_count = 1;
+    c->where = NULL;
+    c->system = (entry){ NULL, { 0, 0 }, (uint8_t *)strdup("{}"), 2 };
+    return OK;
+}
+
 static flare_result begin_query(store *s, const char *text, size_t text_len, const flare_query *q, token *cancel, cursor **out)
 {
     REQUIRE(s);
@@ -2204,6 +2266,15 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
     {
         s->read_only = 1;
         c->system = (entry){ NULL, { 0, 0 }, (uint8_t *)strdup("{}"), 2 };
+    }
+    else if (procedure == PROCEDURE_RECLAIM)
+    {
+        result = reclaim(s, c, collection);
+        if (result.code != FR_OK)
+        {
+            cursor_free(c);
+            return result;
+        }
     }
     else if (procedure) c->limit = c->returned = 1;
     *out = c;
