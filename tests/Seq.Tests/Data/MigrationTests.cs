@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Autofac;
 using Seq.Cli.Features;
 using Seq.Config;
@@ -64,6 +67,40 @@ public class MigrationTests : IDisposable
         store.Migrate(migrations);
     }
 
+    /// <summary>
+    /// Runs the program's server on the storage folder until its health check answers, then stops
+    /// it as an interrupt would.
+    /// </summary>
+    void RunServer()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Seq.dll"));
+        foreach (var arg in new[] { "run", "--storage=" + _layout.StorageRootPath, $"--listen=http://localhost:{port}" })
+            start.ArgumentList.Add(arg);
+        start.Environment["SEQ_FIRSTRUN_ADMINPASSWORD"] = "correct horse battery staple";
+        using var server = Process.Start(start)!;
+        server.BeginOutputReadLine();
+        server.BeginErrorReadLine();
+
+        using var http = new HttpClient();
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (!http.GetAsync($"http://localhost:{port}/health").ContinueWith(t => t.IsCompletedSuccessfully && t.Result.IsSuccessStatusCode).Result)
+        {
+            Assert.False(server.HasExited, "The server stopped before it answered.");
+            Assert.True(DateTime.UtcNow < deadline, "The server did not answer in time.");
+            Thread.Sleep(200);
+        }
+
+        Process.Start("kill", ["-TERM", server.Id.ToString()])!.WaitForExit();
+        Assert.True(server.WaitForExit(30_000));
+        Assert.Equal(0, server.ExitCode);
+    }
+
     static SeqConfig WithAdminPassword() => new() { FirstRun = { AdminPassword = "correct horse battery staple" } };
 
     Dictionary<string, string> Snapshot()
@@ -76,7 +113,7 @@ public class MigrationTests : IDisposable
     [Fact]
     public void FirstStartCreatesTheDefaultsAndASecondStartLeavesThemAsTheyAre()
     {
-        Start(WithAdminPassword());
+        RunServer();
         var afterFirst = Snapshot();
 
         using (var store = new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare")))
@@ -107,7 +144,7 @@ public class MigrationTests : IDisposable
             Assert.Contains("Create the shared overview dashboard", applied.Keys);
         }
 
-        Start(WithAdminPassword());
+        RunServer();
 
         Assert.Equal(afterFirst, Snapshot());
     }
