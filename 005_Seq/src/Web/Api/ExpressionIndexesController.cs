@@ -17,6 +17,11 @@ namespace Seq.Web.Api;
 [Route("api/expressionindexes")]
 class ExpressionIndexesController : EntityResourceController<ExpressionIndexEntity, ExpressionIndex>
 {
+    public ExpressionIndexesController()
+        : base("expressionindexes")
+    {
+    }
+
     [HttpGet]
     [Route("")]
     [Demand(Permission.Project)]
