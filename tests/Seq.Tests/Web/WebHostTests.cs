@@ -1,7 +1,8 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text;
+using Encoding = System.Text.Encoding;
 using Newtonsoft.Json.Linq;
 using Seq.Cli.Features;
 using Seq.Config;
@@ -16,31 +17,15 @@ namespace Seq.Tests.Web;
 
 /// <summary>
 /// The server as AspNetCoreBootstrapper builds it, listening on a loopback port over a fresh
-/// storage folder.
+/// storage folder (one per process: a node's storage starts once), and the `run` command's server.
+/// They open native stores and start the program in child processes, so they run apart.
 /// </summary>
-public sealed class WebHostTests : IDisposable
+[Collection(nameof(Seq.Tests.Data.MigrationTests))]
+public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
 {
-    readonly string _storagePath = Directory.CreateTempSubdirectory("seq-web-").FullName;
-    readonly ServerService _server;
     readonly HttpClient _http;
 
-    public WebHostTests()
-    {
-        var listenUri = $"http://localhost:{FreeLoopbackPort()}";
-        var layout = new StorageLayout(_storagePath);
-        var config = new SeqConfig();
-        config.Api.ListenUris = [listenUri];
-        config.Storage.SecretKeyBytes = RandomNumberGenerator.GetBytes(32);
-
-        _server = AspNetCoreBootstrapper.BuildServer("seq-web-tests", layout, config,
-            new TelemetryClient(listenUri, SystemClock.Instance),
-            new FilesystemCertificateStore(config.Certificates, layout.DefaultCertificatesPath),
-            new NoFeatureFlags());
-        _server.Start();
-
-        _http = new HttpClient { BaseAddress = new Uri(listenUri + "/") };
-        WaitUntil(() => _http.GetAsync("health").Result.StatusCode == HttpStatusCode.OK);
-    }
+    public WebHostTests(Server server) => _http = server.Http;
 
     [Fact]
     public async Task ApiRootListsTheResourceGroups()
@@ -55,22 +40,11 @@ public sealed class WebHostTests : IDisposable
     [Fact]
     public async Task IngestedClefEventsAreFoundByASearch()
     {
-        var clef = """
-            {"@t":"2026-01-01T10:00:00Z","@mt":"Order {OrderId} placed","OrderId":"web-1"}
-            {"@t":"2026-01-01T10:00:01Z","@mt":"Order {OrderId} placed","OrderId":"web-2"}
-            """;
-        var ingest = await _http.PostAsync("ingest/clef", new StringContent(clef, Encoding.UTF8, "application/vnd.serilog.clef"));
-        Assert.Equal(HttpStatusCode.Created, ingest.StatusCode);
+        await Ingest(_http, "web-1", "web-2");
 
-        JArray found = [];
-        WaitUntil(() =>
-        {
-            found = JArray.Parse(_http.GetStringAsync("api/events?filter=" + Uri.EscapeDataString("OrderId = 'web-2'")).Result);
-            return found.Count > 0;
-        });
+        var found = await Search(_http, "OrderId = 'web-2'", 1);
 
-        var evt = Assert.Single(found);
-        Assert.Equal("web-2", (string?)evt["Properties"]!.Single(p => (string?)p["Name"] == "OrderId")["Value"]);
+        Assert.Equal(["web-2"], found);
     }
 
     [Fact]
@@ -87,12 +61,86 @@ public sealed class WebHostTests : IDisposable
         Assert.Equal(HttpStatusCode.Forbidden, (await _http.SendAsync(read)).StatusCode);
     }
 
-    public void Dispose()
+    [Fact]
+    public async Task TheRunCommandsServerFindsWhatItStoredAfterARestart()
     {
-        _http.Dispose();
-        _server.Stop();
-        _server.Dispose();
-        Directory.Delete(_storagePath, true);
+        var storage = Directory.CreateTempSubdirectory("seq-run-").FullName;
+        try
+        {
+            var listenUri = $"http://127.0.0.1:{FreeLoopbackPort()}";
+            using var http = new HttpClient { BaseAddress = new Uri(listenUri + "/") };
+
+            using (Run(storage, listenUri, http))
+            {
+                await Ingest(http, "run-1", "run-2", "run-1");
+                Assert.Equal(["run-1", "run-1"], await Search(http, "OrderId = 'run-1'", 2));
+            }
+
+            using (Run(storage, listenUri, http))
+                Assert.Equal(["run-1", "run-1"], await Search(http, "OrderId = 'run-1'", 2));
+        }
+        finally
+        {
+            Directory.Delete(storage, true);
+        }
+    }
+
+    static async Task Ingest(HttpClient http, params string[] orderIds)
+    {
+        var clef = string.Join("\n", orderIds.Select((id, i) =>
+            $$"""{"@t":"2026-01-01T10:00:0{{i}}Z","@mt":"Order {OrderId} placed","OrderId":"{{id}}"}"""));
+        var ingest = await http.PostAsync("ingest/clef", new StringContent(clef, Encoding.UTF8, "application/vnd.serilog.clef"));
+        Assert.Equal(HttpStatusCode.Created, ingest.StatusCode);
+    }
+
+    /// <summary>
+    /// The order ids of the events that the filter finds, once at least the expected number are.
+    /// </summary>
+    static async Task<string?[]> Search(HttpClient http, string filter, int expected)
+    {
+        JArray found = [];
+        await WaitUntil(async () =>
+        {
+            found = JArray.Parse(await http.GetStringAsync("api/events?filter=" + Uri.EscapeDataString(filter)));
+            return found.Count >= expected;
+        });
+        return found.Select(e => (string?)e["Properties"]!.Single(p => (string?)p["Name"] == "OrderId")["Value"]).ToArray();
+    }
+
+    /// <summary>
+    /// Starts `seq run` as a user would and stops it as a service manager does, with SIGTERM.
+    /// </summary>
+    static IDisposable Run(string storage, string listenUri, HttpClient http)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Seq.dll"));
+        start.ArgumentList.Add("run");
+        start.ArgumentList.Add($"--storage={storage}");
+        start.ArgumentList.Add($"--listen={listenUri}");
+        start.Environment["SEQ_FIRSTRUN_NOAUTHENTICATION"] = "true";
+        start.Environment["SEQ_DIAGNOSTICS_TELEMETRYSERVERURL"] = listenUri;
+        var process = Process.Start(start)!;
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        WaitUntil(async () => !process.HasExited && await IsHealthy(http)).Wait();
+        return new Stop(process);
+    }
+
+    sealed class Stop(Process process) : IDisposable
+    {
+        public void Dispose()
+        {
+            Process.Start("kill", ["-TERM", process.Id.ToString()])!.WaitForExit();
+            if (!process.WaitForExit(30_000))
+                process.Kill();
+            process.Dispose();
+        }
+    }
+
+    static async Task<bool> IsHealthy(HttpClient http)
+    {
+        try { return (await http.GetAsync("health")).StatusCode == HttpStatusCode.OK; }
+        catch (HttpRequestException) { return false; }
     }
 
     static int FreeLoopbackPort()
@@ -102,20 +150,49 @@ public sealed class WebHostTests : IDisposable
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
-    static void WaitUntil(Func<bool> condition)
+    static async Task WaitUntil(Func<Task<bool>> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition())
+        while (!await condition())
         {
             if (DateTime.UtcNow > deadline)
                 throw new TimeoutException("The server did not reach the expected state.");
-            Thread.Sleep(100);
+            await Task.Delay(100);
         }
     }
 
-    sealed class NoFeatureFlags : IFeatureFlags
+    public sealed class Server : IDisposable
     {
-        public IEnumerable<FeatureFlag> Enabled => [];
-        public bool IsEnabled(FeatureFlag flag) => false;
+        readonly string _storagePath = Directory.CreateTempSubdirectory("seq-web-").FullName;
+        readonly ServerService _server;
+
+        public HttpClient Http { get; }
+
+        public Server()
+        {
+            var listenUri = $"http://127.0.0.1:{FreeLoopbackPort()}";
+            var layout = new StorageLayout(_storagePath);
+            var config = new SeqConfig();
+            config.Api.ListenUris = [listenUri];
+            config.Storage.SecretKeyBytes = RandomNumberGenerator.GetBytes(32);
+            config.FirstRun.NoAuthentication = true;
+
+            _server = AspNetCoreBootstrapper.BuildServer("seq-web-tests", layout, config,
+                new TelemetryClient(listenUri, SystemClock.Instance),
+                new FilesystemCertificateStore(config.Certificates, layout.DefaultCertificatesPath),
+                new FeatureFlags(config.Features));
+            _server.Start();
+
+            Http = new HttpClient { BaseAddress = new Uri(listenUri + "/") };
+            WaitUntil(() => IsHealthy(Http)).Wait();
+        }
+
+        public void Dispose()
+        {
+            Http.Dispose();
+            _server.Stop();
+            _server.Dispose();
+            Directory.Delete(_storagePath, true);
+        }
     }
 }
