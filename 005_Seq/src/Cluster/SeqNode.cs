@@ -178,7 +178,9 @@ sealed class SeqNode : ISeqNode, IDisposable
                     scope.Resolve<Lazy<SeqOidcAuthenticationScheme>>())
                 : () => new StandaloneNodeType(
                     scope.Resolve<ClusterNodeActiveComponents>(),
-                    scope.Resolve<ServerStatus>());
+                    scope.Resolve<ServerStatus>(),
+                    scope.Resolve<AspNetCoreDataProtection>(),
+                    scope.Resolve<Lazy<SeqOidcAuthenticationScheme>>());
 
             return new SeqNode(instanceName, nativeStorage, documentStore, clusterStateStore, createNodeType);
         }
