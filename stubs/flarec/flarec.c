@@ -57,18 +57,22 @@
  *         aggregated query takes, each matched entry is read once for each element of the array,
  *         which unnest(<array>), written as in the from clause, gives (how distinct() comes).
  *         Ordering by other than id() sorts the groups, or the rows, by the values (undefined,
- *         null, booleans, numbers, texts, then the rest), keeping their order among equals. Directives: bookmark(n) gives a row without a
- *         document (this() is null) after every n entries passed over in an ungrouped,
- *         unordered query; fill(start, end, anchor, interval) adds the empty groups of the time
- *         buckets from start to end to a query grouped by its bucket alone; fixed_now, index,
- *         background, remote and no_cache leave the rows as they are (the where clause of a
- *         signal search holds the signal's filter).
+ *         null, booleans, numbers, texts, then the rest), keeping their order among equals.
+ *         Directives: bookmark(n) gives a row without a document (this() is null) after every n
+ *         entries passed over in an ungrouped, unordered query; fill(start, end, anchor,
+ *         interval) adds the empty groups of the time buckets from start to end to a query
+ *         grouped by its bucket alone; fixed_now, index, background, remote and no_cache leave
+ *         the rows as they are (the where clause of a signal search holds the signal's filter).
  *     exec sp_create_document_collection('<name>'), sp_make_writable(), sp_lead(), sp_follow(null),
  *         sp_drain(): writes are kept at once, so a drain answers one row, true, and leaves the store
  *         read-only until it is made writable again; leading counts as a change of leader;
  *         sp_declare_index(<id>, '<object>', '<kind>', '<encoding>', '<definition>') keeps the
  *         declaration in sys_indexes; sp_update_next_index() answers one row, false: no index set
  *         is written
+ *     exec sp_reclaim_storage('<collection>', <start>, <end>, '<expression>', <index>): removes the
+ *         collection's entries from start (inclusive) to end (exclusive), either of them null for no
+ *         bound, that the expression (or, when it is null, every entry) matches; the index is left
+ *         aside. One row: the end, as the text of its number (null without one)
  * Predicates (create, test with or without a key) take one expression.
  * Expressions, over the entry's JSON document: literals ('text' with '' for a quote, numbers,
  * true, false, null, arrays); property names (`@` names included) looked up in the
@@ -2319,7 +2323,7 @@ static int take_name(const char **p, const char *end, char *out, size_t out_size
 enum
 {
     PROCEDURE_NONE, PROCEDURE_CREATE_COLLECTION, PROCEDURE_MAKE_WRITABLE, PROCEDURE_LEAD, PROCEDURE_DRAIN, PROCEDURE_STOP_FOLLOWING,
-    PROCEDURE_DECLARE_INDEX, PROCEDURE_UPDATE_NEXT_INDEX
+    PROCEDURE_DECLARE_INDEX, PROCEDURE_UPDATE_NEXT_INDEX, PROCEDURE_RECLAIM
 };
 
 /* An expression of the query and where its text lies, so that a column, having or ordering
@@ -2352,6 +2356,15 @@ static int unnests_of(const node *n, const node *lateral)
     if (!n) return 1;
     if (n->type == N_UNNEST && (!lateral || n->name_len != lateral->name_len || memcmp(n->name, lateral->name, n->name_len))) return 0;
     return unnests_of(n->args[0], lateral) && unnests_of(n->args[1], lateral) && unnests_of(n->args[2], lateral);
+}
+
+/* The text literal of sp_reclaim_storage's filter becomes the where clause it is evaluated as. */
+static int reclaim_filter(parser *ps, cursor *c)
+{
+    if (c->where->type != N_LITERAL || (c->where->literal.kind != V_NULL && c->where->literal.kind != V_STRING)) return 0;
+    if (c->where->literal.kind == V_NULL) return !(c->where = NULL);
+    parser filter = { c->where->literal.s, c->where->literal.s + c->where->literal.len, ps->g };
+    return (c->where = parse_or(&filter)) && at_end(filter.p, filter.end);
 }
 
 /* Parses the forms described at the top; any other text is refused. */
@@ -2407,6 +2420,12 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
             text_str(&c->declared, "}");
             *procedure = PROCEDURE_DECLARE_INDEX;
         }
+        else if (take(p, end, "sp_reclaim_storage") && take(p, end, "(") && take(p, end, "'")
+                 && take_name(p, end, collection, collection_size) && take(p, end, "'") && take(p, end, ",")
+                 && (c->columns[0] = parse_or(&ps)) && take(p, end, ",") && (c->columns[1] = parse_or(&ps))
+                 && take(p, end, ",") && (c->where = parse_or(&ps)) && take(p, end, ",") && parse_or(&ps)
+                 && take(p, end, ")") && reclaim_filter(&ps, c))
+            *procedure = PROCEDURE_RECLAIM;
         if (*procedure && at_end(*p, end)) return OK;
         goto refused;
     }
@@ -2792,6 +2811,51 @@ static void cursor_pass(cursor *c, flare_key key)
     c->w.last = key;
 }
 
+/* Removes what sp_reclaim_storage names in one write, and leaves the cursor its one row: the
+   end bound as text. */
+static flare_result reclaim(store *s, cursor *c, const char *collection)
+{
+    flare_bound bounds[2] = { { BOUND_UNBOUNDED }, { BOUND_UNBOUNDED } };
+    for (int i = 0; i < 2; i++)
+        if (c->columns[i]->type == N_LITERAL && c->columns[i]->literal.kind == V_NUMBER && c->columns[i]->literal.exact)
+            bounds[i] = (flare_bound){ i ? BOUND_EXCLUSIVE : BOUND_INCLUSIVE,
+                                       { (uint64_t)c->columns[i]->literal.big, (uint64_t)(c->columns[i]->literal.big >> 64) } };
+        else if (c->columns[i]->type != N_LITERAL || c->columns[i]->literal.kind != V_NULL)
+            return fail(FR_INVALID_OPERATION, "sp_reclaim_storage takes a number or null for each bound");
+    scan w;
+    batch b = { 0 };
+    arena scratch = { 0 };
+    context x = { .has_key = 1, .scratch = &scratch };
+    scan_init(&w, s, collection, &bounds[0], &bounds[1], 0);
+    pthread_mutex_lock(&s->lock);
+    for (entry *e; (e = scan_peek(&w)); w.started = 1, w.last = e->key)
+    {
+        x.doc = (const char *)e->value, x.doc_len = e->value_len, x.key = e->key;
+        if (matches(c->where, &x)) batch_add(&b, OP_REMOVE, collection, strlen(collection), e->key, NULL, 0);
+        arena_free(&scratch);
+    }
+    pthread_mutex_unlock(&s->lock);
+    flare_result result = commit(s, &b);
+    free(b.ops);
+    scan_free(&w);
+    if (result.code != FR_OK) return result;
+    value end = c->columns[1]->literal;
+    if (end.kind == V_NUMBER)
+    {
+        char *digits = arena_alloc(&c->g.nodes, 48), *d = digits + 47;
+        do *--d = (char)('0' + (int)(end.big % 10)); while ((end.big /= 10));
+        end = (value){ .kind = V_STRING, .s = d, .len = (size_t)(digits + 47 - d) };
+    }
+    c->columns[0]->literal = end;
+    c->column_count = 1;
+    c->where = NULL;
+    c->system = malloc(sizeof(entry));
+    c->system[0] = (entry){ NULL, { 0, 0 }, (uint8_t *)strdup("{}"), 2 };
+    c->system_count = 1;
+    c->is_system = 1;
+    return OK;
+}
+
 static flare_result begin_query(store *s, const char *text, size_t text_len, const flare_query *q, token *cancel, cursor **out)
 {
     REQUIRE(s);
@@ -2850,6 +2914,16 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
         c->system[0] = (entry){ NULL, { 0, 0 }, (uint8_t *)strdup("{}"), 2 };
         c->system_count = 1;
         c->is_system = 1;
+    }
+    else if (procedure == PROCEDURE_RECLAIM)
+    {
+        result = reclaim(s, c, collection);
+        if (result.code != FR_OK)
+        {
+            scan_free(&c->w);
+            cursor_free(c);
+            return result;
+        }
     }
     else if (procedure) c->limit = c->returned = 1;
     *out = c;
