@@ -50,19 +50,22 @@
  *         no entries) and each group the having clause accepts gives one row; a column, having
  *         or ordering written as a grouping is its value, and other properties are read from
  *         the group's first entry. The aggregates: count(*), count(x) (of the defined values),
- *         sum, min, max and mean (of the numbers; null without any), first and last (the first
- *         and last defined value in key order), count_distinct and seq_count_distinct (of the
- *         values other than null), and percentile(bucket(x, error), p) (the nearest rank of the
- *         numbers, exact, so within any error). With a lateral array, which only a grouped or
- *         aggregated query takes, each matched entry is read once for each element of the array,
- *         which unnest(<array>), written as in the from clause, gives (how distinct() comes).
+ *         sum, min, max and mean (of the numbers; null without any), first and last (the first and
+ *         last defined value in key order), count_distinct and seq_count_distinct (of the values
+ *         other than null), and percentile(bucket(x, error), p) (the nearest rank of the numbers,
+ *         exact, so within any error), and any and all (whether the value is true for some, or for
+ *         every, entry; of no entries, false and true). With a lateral array, which only a grouped
+ *         or aggregated query takes, each matched entry is read once for each element of the
+ *         array, which unnest(<array>), written as in the from clause, gives (how distinct()
+ *         comes).
  *         Ordering by other than id() sorts the groups, or the rows, by the values (undefined,
  *         null, booleans, numbers, texts, then the rest), keeping their order among equals.
  *         Directives: bookmark(n) gives a row without a document (this() is null) after every n
  *         entries passed over in an ungrouped, unordered query; fill(start, end, anchor,
  *         interval) adds the empty groups of the time buckets from start to end to a query
- *         grouped by its bucket alone; fixed_now, index, background, remote and no_cache leave
- *         the rows as they are (the where clause of a signal search holds the signal's filter).
+ *         grouped by its bucket alone; fixed_now(ticks) is the time now() gives (without it, the
+ *         clock's); index, background, remote and no_cache leave the rows as they are (the where
+ *         clause of a signal search holds the signal's filter).
  *     exec sp_create_document_collection('<name>'), sp_make_writable(), sp_lead(), sp_follow(null),
  *         sp_drain(): writes are kept at once, so a drain answers one row, true, and leaves the store
  *         read-only until it is made writable again; leading counts as a change of leader;
@@ -75,12 +78,13 @@
  *         aside. One row: the end, as the text of its number (null without one)
  * Predicates (create, test with or without a key) take one expression.
  * Expressions, over the entry's JSON document: literals ('text' with '' for a quote, numbers,
- * true, false, null, arrays); property names (`@` names included) looked up in the
- * document, `.name`, `[index]` and `['name']`; this(), id() (the key as one 128-bit number,
- * compared exactly), timestamp() and sequence() of it; `=`, `<>`, `<`, `<=`, `>`, `>=`, unary `-`,
- * and, or, not, parentheses, `let {name: x, ...} in y` and `if c then x else y`; coalesce,
- * isdefined, contains, startswith and endswith and their _ci forms, eq_ci, ne_ci, member_ci,
- * tolower, toupper, length, typeof, seq_id, undefined(), interval(anchor, length, time) (the
+ * true, false, null, arrays); property names (`@` names included) looked up in the document,
+ * `.name`, `[index]` and `['name']`; this(), id() (the key as one 128-bit number, compared
+ * exactly), timestamp() and sequence() of it; `=`, `<>`, `<`, `<=`, `>`, `>=`, unary `-`, `+`,
+ * `-`, `*`, `/` and `%` over numbers (undefined for a zero divisor), and, or, not, parentheses,
+ * `let {name: x, ...} in y` and `if c then x else y`; coalesce, isdefined, contains, startswith
+ * and endswith and their _ci forms, eq_ci, ne_ci, member_ci, tolower, toupper, length, typeof,
+ * seq_id, undefined(), now() (in queries, not in predicates), interval(anchor, length, time) (the
  * start of the bucket that holds the time), seq_toisostring(ticks, 0) (UTC only), some and every
  * with a one-parameter lambda (how `in` and `[?]` come), and match with a pattern (how like with
  * `_` comes) of (?i), (?:...), |, ., classes, quantifiers and escaped characters. A missing
@@ -88,7 +92,7 @@
  * over it (and null), and a row matches only where the clause is true. Texts compare by their
  * bytes, and the _ci forms and (?i) ignore case by the characters' upper case.
  *
- * Any other text (delete, select distinct, other aggregates and percentile forms, arithmetic, now() and the
+ * Any other text (delete, select distinct, other aggregates and percentile forms, `^` and the
  * other functions, other patterns), any index expression passed beside the query, and other
  * system tables and procedures are answered with a failing result and a plain message in
  * flare_last_result, never with rows that an unevaluated clause would have excluded. Index passes
@@ -116,6 +120,7 @@
 #include <sys/file.h>
 #include <sys/random.h>
 #include <sys/stat.h>
+#include <time.h>
 #include <unistd.h>
 #include <wctype.h>
 
@@ -1309,6 +1314,12 @@ static value exact_number(u128 big)
     return (value){ .kind = V_NUMBER, .exact = 1, .n = (long double)big, .big = big };
 }
 
+static value number_value(long double n)
+{
+    if (n >= 0 && n < 18446744073709551616.0L && n == (long double)(uint64_t)n) return exact_number((u128)(uint64_t)n);
+    return (value){ .kind = V_NUMBER, .n = n };
+}
+
 static value json_read(const char *p, const char *end, arena *a)
 {
     value v = UNDEFINED;
@@ -1449,10 +1460,10 @@ static void json_member(text *t, const char *name, value v)
 enum
 {
     N_LITERAL, N_NAME, N_THIS, N_ID, N_MEMBER, N_INDEX, N_CALL, N_AND, N_OR, N_NOT, N_COMPARE, N_NEGATE, N_LAMBDA, N_LET, N_IF,
-    N_AGGREGATE, N_GROUP_KEY, N_ARRAY, N_UNNEST
+    N_AGGREGATE, N_GROUP_KEY, N_ARRAY, N_UNNEST, N_ARITHMETIC
 };
-enum { A_COUNT_ALL, A_COUNT, A_SUM, A_MIN, A_MAX, A_MEAN, A_FIRST, A_LAST, A_COUNT_DISTINCT, A_PERCENTILE };
-enum { OP_EQ, OP_NE, OP_LT, OP_LE, OP_GT, OP_GE };
+enum { A_COUNT_ALL, A_COUNT, A_SUM, A_MIN, A_MAX, A_MEAN, A_FIRST, A_LAST, A_COUNT_DISTINCT, A_PERCENTILE, A_ANY, A_ALL };
+enum { OP_EQ, OP_NE, OP_LT, OP_LE, OP_GT, OP_GE, OP_ADD, OP_SUBTRACT, OP_MULTIPLY, OP_DIVIDE, OP_MODULO };
 enum
 {
     F_COALESCE, F_ISDEFINED, F_CONTAINS, F_STARTSWITH, F_ENDSWITH, F_EQ_CI, F_NE_CI, F_MEMBER_CI, F_MATCH, F_SOME, F_EVERY,
@@ -1473,7 +1484,7 @@ static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] =
 static const struct { const char *name; int aggregate; } AGGREGATES[] = {
     { "count", A_COUNT }, { "sum", A_SUM }, { "min", A_MIN }, { "max", A_MAX }, { "mean", A_MEAN }, { "first", A_FIRST },
     { "last", A_LAST }, { "count_distinct", A_COUNT_DISTINCT }, { "seq_count_distinct", A_COUNT_DISTINCT },
-    { "percentile", A_PERCENTILE },
+    { "percentile", A_PERCENTILE }, { "any", A_ANY }, { "all", A_ALL },
 };
 
 typedef struct node
@@ -1495,6 +1506,8 @@ typedef struct
        node's op is its place here. Elsewhere (where, group by, predicates) none is allowed. */
     node *aggregates[32];
     int aggregate_count, allow_aggregates;
+    node *nows[8]; /* now(), the time the query is run for */
+    int now_count;
 } program;
 
 static void program_free(program *g)
@@ -1647,6 +1660,11 @@ static node *parse_call(parser *ps, const char *fname, size_t len)
         n->op = g->aggregate_count;
         g->aggregates[g->aggregate_count++] = n;
         return n;
+    }
+    if (len == 3 && !memcmp(fname, "now", 3))
+    {
+        if (ps->g->now_count == (int)(sizeof ps->g->nows / sizeof *ps->g->nows) || !take(&ps->p, ps->end, ")")) return NULL;
+        return ps->g->nows[ps->g->now_count++] = make(ps, N_LITERAL);
     }
     if (len == 6 && !memcmp(fname, "unnest", 6))
     {
@@ -1855,13 +1873,36 @@ static node *parse_unary(parser *ps)
     return take(&ps->p, ps->end, "-") ? prefix(ps, N_NEGATE, parse_unary(ps)) : parse_postfix(ps);
 }
 
+static node *parse_multiplicative(parser *ps)
+{
+    node *n = parse_unary(ps);
+    for (;;)
+    {
+        int op = take(&ps->p, ps->end, "*") ? OP_MULTIPLY : take(&ps->p, ps->end, "/") ? OP_DIVIDE
+            : take(&ps->p, ps->end, "%") ? OP_MODULO : -1;
+        if (op < 0 || !n) return n;
+        n = binary(ps, N_ARITHMETIC, op, n, parse_unary(ps));
+    }
+}
+
+static node *parse_additive(parser *ps)
+{
+    node *n = parse_multiplicative(ps);
+    for (;;)
+    {
+        int op = take(&ps->p, ps->end, "+") ? OP_ADD : take(&ps->p, ps->end, "-") ? OP_SUBTRACT : -1;
+        if (op < 0 || !n) return n;
+        n = binary(ps, N_ARITHMETIC, op, n, parse_multiplicative(ps));
+    }
+}
+
 static node *parse_compare(parser *ps)
 {
     static const char *const OPERATORS[] = { "<=", ">=", "<>", "<", ">", "=" };
     static const int OPS[] = { OP_LE, OP_GE, OP_NE, OP_LT, OP_GT, OP_EQ };
-    node *left = parse_unary(ps);
+    node *left = parse_additive(ps);
     for (int i = 0; left && i < 6; i++)
-        if (take(&ps->p, ps->end, OPERATORS[i])) return binary(ps, N_COMPARE, OPS[i], left, parse_unary(ps));
+        if (take(&ps->p, ps->end, OPERATORS[i])) return binary(ps, N_COMPARE, OPS[i], left, parse_additive(ps));
     return left;
 }
 
@@ -2129,6 +2170,24 @@ static value eval(const node *n, const context *x)
             l = eval(n->args[0], x);
             if (l.kind == V_UNDEFINED) return boolean(1);
             return l.kind == V_BOOL ? boolean(!l.b) : UNDEFINED;
+        case N_ARITHMETIC:
+        {
+            /* Over numbers; whole numbers from 0 up stay exact where the result is one. */
+            l = eval(n->args[0], x);
+            r = eval(n->args[1], x);
+            if (l.kind != V_NUMBER || r.kind != V_NUMBER) return UNDEFINED;
+            int exact = l.exact && r.exact;
+            switch (n->op)
+            {
+                case OP_ADD: return exact ? exact_number(l.big + r.big) : number_value(l.n + r.n);
+                case OP_SUBTRACT: return exact && l.big >= r.big ? exact_number(l.big - r.big) : number_value(l.n - r.n);
+                case OP_MULTIPLY: return exact ? exact_number(l.big * r.big) : number_value(l.n * r.n);
+                case OP_DIVIDE: return r.n == 0 ? UNDEFINED : number_value(l.n / r.n);
+                default:
+                    if (r.n == 0) return UNDEFINED;
+                    return exact ? exact_number(l.big % r.big) : number_value(l.n - r.n * (long double)(long long)(l.n / r.n));
+            }
+        }
         case N_NEGATE:
             l = eval(n->args[0], x);
             if (l.kind != V_NUMBER) return UNDEFINED;
@@ -2374,6 +2433,8 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
     parser ps = { text, text + text_len, &c->g };
     const char **p = &ps.p, *end = ps.end;
     span column_spans[16], grouping_spans[8], ordering_spans[8], having_span;
+    value now = UNDEFINED;
+    int fixed_now = 0;
     *procedure = PROCEDURE_NONE;
     *order = -1;
     collection[0] = 0;
@@ -2499,6 +2560,11 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
             }
             if (!strcmp(directive, "bookmark") && count == 1 && arguments[0]->type == N_LITERAL && arguments[0]->literal.exact)
                 c->bookmark_every = (uint64_t)arguments[0]->literal.big;
+            else if (!strcmp(directive, "fixed_now") && count == 1 && arguments[0]->type == N_LITERAL && arguments[0]->literal.exact)
+            {
+                now = arguments[0]->literal;
+                fixed_now = 1;
+            }
             else if (!strcmp(directive, "fill") && count == 4)
             {
                 for (int i = 0; i < 4; i++)
@@ -2508,12 +2574,20 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
                 }
                 c->has_fill = 1;
             }
-            else if (strcmp(directive, "fixed_now") && strcmp(directive, "index") && strcmp(directive, "background")
+            else if (strcmp(directive, "index") && strcmp(directive, "background")
                      && strcmp(directive, "remote") && strcmp(directive, "no_cache"))
                 goto refused;
         } while (take(p, end, ","));
     }
     if (!at_end(*p, end)) goto refused;
+    /* now() is the fixed_now directive's time, or the clock's, in ticks. */
+    if (!fixed_now)
+    {
+        struct timespec clock;
+        clock_gettime(CLOCK_REALTIME, &clock);
+        now = exact_number((u128)clock.tv_sec * 10000000 + (u128)(clock.tv_nsec / 100) + 621355968000000000ULL);
+    }
+    for (int i = 0; i < c->g.now_count; i++) c->g.nows[i]->literal = now;
     for (int i = 0; i < c->column_count; i++)
         c->columns[i] = as_group_key(&ps, c->columns[i], column_spans[i], grouping_spans, c->grouping_count);
     if (c->having) c->having = as_group_key(&ps, c->having, having_span, grouping_spans, c->grouping_count);
@@ -2948,12 +3022,6 @@ static int canceled(const cursor *c)
     return c->cancel && __atomic_load_n(&c->cancel->canceled, __ATOMIC_SEQ_CST);
 }
 
-static value number_value(long double n)
-{
-    if (n >= 0 && n < 18446744073709551616.0L && n == (long double)(uint64_t)n) return exact_number((u128)(uint64_t)n);
-    return (value){ .kind = V_NUMBER, .n = n };
-}
-
 static int compare_samples(const void *a, const void *b)
 {
     long double x = *(const long double *)a, y = *(const long double *)b;
@@ -2985,6 +3053,8 @@ static value group_value(const group *g, const node *n, arena *a)
         case A_MIN: case A_MAX: return x->has ? number_value(x->best) : NONE;
         case A_FIRST: case A_LAST: return x->has ? json_read(x->json.data, x->json.data + x->json.len, a) : NONE;
         case A_COUNT_DISTINCT: return exact_number(x->distinct.count);
+        case A_ANY: return boolean(x->has);
+        case A_ALL: return boolean(!x->count);
         case A_PERCENTILE:
         {
             /* The nearest rank: the smallest value that at least p percent of the values are at or below. */
@@ -3042,6 +3112,8 @@ static void accumulate(cursor *c, group *g, const context *x)
                 }
                 a->samples[a->sample_count++] = v.n;
                 break;
+            case A_ANY: if (v.kind == V_BOOL && v.b) a->has = 1; break;
+            case A_ALL: if (v.kind != V_BOOL || !v.b) a->count++; break;
             case A_COUNT_DISTINCT:
                 if (v.kind == V_UNDEFINED || v.kind == V_NULL) break;
                 json.len = 0;
@@ -3344,7 +3416,7 @@ EXPORT flare_result flare_predicate_create(store *s, const char *text, size_t te
     *out = NULL;
     predicate *d = calloc(1, sizeof(predicate));
     parser ps = { text, text + text_len, &d->g };
-    if (!(d->root = parse_or(&ps)) || !at_end(ps.p, ps.end))
+    if (!(d->root = parse_or(&ps)) || !at_end(ps.p, ps.end) || d->g.now_count)
     {
         program_free(&d->g);
         free(d);
