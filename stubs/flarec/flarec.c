@@ -40,10 +40,11 @@
  *
  * Query text: the original engine's query language is not rebuilt. Of it the stand-in answers the
  * forms the program sends to store, search and aggregate events:
- *     select <columns> from <collection> [lateral unnest(<array>)] [where <expression>]
- *         [group by <expressions>] [having <expression>] [order by <expression> [asc|desc], ...]
+ *     select <columns> [from <collection> [lateral unnest(<array>)] [where <expression>]
+ *         [group by <expressions>] [having <expression>] [order by <expression> [asc|desc], ...]]
  *         [limit <n>] [for <directives>]
- *         Columns are expressions (below), written back as JSON. Entries are read in key order,
+ *         Columns are expressions (below), written back as JSON; without a from clause they make
+ *         one row, over no document. Entries are read in key order,
  *         backward when ordered by id() desc alone, within the query's bounds narrowed by the
  *         `id() <op> <n>` terms the where clause requires. With grouping or aggregates, the
  *         matched entries are gathered into groups (one group in all without grouping, even of
@@ -66,6 +67,8 @@
  *         grouped by its bucket alone; fixed_now(ticks) is the time now() gives (without it, the
  *         clock's); index, background, remote and no_cache leave the rows as they are (the where
  *         clause of a signal search holds the signal's filter).
+ *     delete from <collection> [where <expression>] [for index(...)]: removes the entries the
+ *         where clause matches, in one write, and answers no row (not from the system tables)
  *     exec sp_create_document_collection('<name>'), sp_make_writable(), sp_lead(), sp_follow(null),
  *         sp_drain(): writes are kept at once, so a drain answers one row, true, and leaves the store
  *         read-only until it is made writable again; leading counts as a change of leader;
@@ -92,7 +95,7 @@
  * over it (and null), and a row matches only where the clause is true. Texts compare by their
  * bytes, and the _ci forms and (?i) ignore case by the characters' upper case.
  *
- * Any other text (delete, select distinct, other aggregates and percentile forms, `^` and the
+ * Any other text (select distinct, other aggregates and percentile forms, `^` and the
  * other functions, other patterns), any index expression passed beside the query, and other
  * system tables and procedures are answered with a failing result and a plain message in
  * flare_last_result, never with rows that an unevaluated clause would have excluded. Index passes
@@ -2284,6 +2287,7 @@ static size_t table_place(table *t, const char *key, size_t len, int *added)
         }
     slot *s = malloc(sizeof(slot) + len + 1);
     memcpy(s->key, key, len);
+    s->key[len] = 0;
     s->len = len;
     s->index = t->count++;
     s->next = *b;
@@ -2382,7 +2386,7 @@ static int take_name(const char **p, const char *end, char *out, size_t out_size
 enum
 {
     PROCEDURE_NONE, PROCEDURE_CREATE_COLLECTION, PROCEDURE_MAKE_WRITABLE, PROCEDURE_LEAD, PROCEDURE_DRAIN, PROCEDURE_STOP_FOLLOWING,
-    PROCEDURE_DECLARE_INDEX, PROCEDURE_UPDATE_NEXT_INDEX, PROCEDURE_RECLAIM
+    PROCEDURE_DECLARE_INDEX, PROCEDURE_UPDATE_NEXT_INDEX, PROCEDURE_RECLAIM, PROCEDURE_DELETE
 };
 
 /* An expression of the query and where its text lies, so that a column, having or ordering
@@ -2490,6 +2494,22 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
         if (*procedure && at_end(*p, end)) return OK;
         goto refused;
     }
+    if (take(p, end, "delete"))
+    {
+        /* delete from <collection> [where <expression>] [for index(...)]: removes what it matches. */
+        if (!take(p, end, "from") || !take_name(p, end, collection, collection_size)) goto refused;
+        if (take(p, end, "where") && !(c->where = parse_or(&ps))) goto refused;
+        if (take(p, end, "for"))
+        {
+            char directive[24];
+            if (!take_name(p, end, directive, sizeof directive) || strcmp(directive, "index") || !take(p, end, "(")
+                || !parse_or(&ps) || !take(p, end, ")"))
+                goto refused;
+        }
+        *procedure = PROCEDURE_DELETE;
+        if (at_end(*p, end)) return OK;
+        goto refused;
+    }
     if (!take(p, end, "select")) goto refused;
     c->g.allow_aggregates = 1;
     do
@@ -2499,7 +2519,9 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
         c->column_count++;
     } while (take(p, end, ","));
     c->g.allow_aggregates = 0;
-    if (!take(p, end, "from") || !take_name(p, end, collection, collection_size)) goto refused;
+    /* Without a from clause, the columns make one row of their own. */
+    if (!take(p, end, "from")) goto directives;
+    if (!take_name(p, end, collection, collection_size)) goto refused;
     if (take(p, end, "lateral") && (!(c->lateral = parse_or(&ps)) || c->lateral->type != N_UNNEST)) goto refused;
     if (take(p, end, "where") && !(c->where = parse_or(&ps))) goto refused;
     if (take(p, end, "group"))
@@ -2534,6 +2556,7 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
     }
     c->g.allow_aggregates = 0;
     char digits[24];
+directives:
     if (take(p, end, "limit"))
     {
         if (!take_name(p, end, digits, sizeof digits) || strspn(digits, "0123456789") != strlen(digits)) goto refused;
@@ -2885,6 +2908,29 @@ static void cursor_pass(cursor *c, flare_key key)
     c->w.last = key;
 }
 
+/* Removes the collection's entries between the bounds that the clause matches, in one write. */
+static flare_result remove_matching(store *s, const char *collection, const flare_bound *lower, const flare_bound *upper, const node *where)
+{
+    scan w;
+    batch b = { 0 };
+    arena scratch = { 0 };
+    context x = { .has_key = 1, .scratch = &scratch };
+    scan_init(&w, s, collection, lower, upper, 0);
+    pthread_mutex_lock(&s->lock);
+    for (entry *e; (e = scan_peek(&w)); w.started = 1, w.last = e->key)
+    {
+        x.doc = (const char *)e->value, x.doc_len = e->value_len, x.key = e->key;
+        if (matches(where, &x)) batch_add(&b, OP_REMOVE, collection, strlen(collection), e->key, NULL, 0);
+        arena_free(&scratch);
+    }
+    pthread_mutex_unlock(&s->lock);
+    flare_result result = s->read_only ? fail(FR_INVALID_OPERATION, "the store is read-only") : commit(s, &b);
+    batch_clear(&b);
+    free(b.ops);
+    scan_free(&w);
+    return result;
+}
+
 /* Removes what sp_reclaim_storage names in one write, and leaves the cursor its one row: the
    end bound as text. */
 static flare_result reclaim(store *s, cursor *c, const char *collection)
@@ -2896,22 +2942,7 @@ static flare_result reclaim(store *s, cursor *c, const char *collection)
                                        { (uint64_t)c->columns[i]->literal.big, (uint64_t)(c->columns[i]->literal.big >> 64) } };
         else if (c->columns[i]->type != N_LITERAL || c->columns[i]->literal.kind != V_NULL)
             return fail(FR_INVALID_OPERATION, "sp_reclaim_storage takes a number or null for each bound");
-    scan w;
-    batch b = { 0 };
-    arena scratch = { 0 };
-    context x = { .has_key = 1, .scratch = &scratch };
-    scan_init(&w, s, collection, &bounds[0], &bounds[1], 0);
-    pthread_mutex_lock(&s->lock);
-    for (entry *e; (e = scan_peek(&w)); w.started = 1, w.last = e->key)
-    {
-        x.doc = (const char *)e->value, x.doc_len = e->value_len, x.key = e->key;
-        if (matches(c->where, &x)) batch_add(&b, OP_REMOVE, collection, strlen(collection), e->key, NULL, 0);
-        arena_free(&scratch);
-    }
-    pthread_mutex_unlock(&s->lock);
-    flare_result result = commit(s, &b);
-    free(b.ops);
-    scan_free(&w);
+    flare_result result = remove_matching(s, collection, &bounds[0], &bounds[1], c->where);
     if (result.code != FR_OK) return result;
     value end = c->columns[1]->literal;
     if (end.kind == V_NUMBER)
@@ -2956,7 +2987,7 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
     pthread_mutex_lock(&s->lock);
     int known = system_rows(s, c, collection);
     pthread_mutex_unlock(&s->lock);
-    if (!known)
+    if (!known || (procedure == PROCEDURE_DELETE && c->is_system))
     {
         cursor_free(c);
         return fail(FR_INVALID_OPERATION, "the stand-in storage library does not evaluate this query: %.*s", (int)text_len, text);
@@ -2965,6 +2996,12 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
     /* The procedures act on the store as one node: writes are made (and kept) at once, so a
        drain has nothing to wait for and answers true; it leaves the store read-only until it is
        made writable again. */
+    if (!collection[0] && !procedure)
+    {
+        c->system = calloc(1, sizeof(entry));
+        c->system_count = 1;
+        c->is_system = 1;
+    }
     if (procedure == PROCEDURE_MAKE_WRITABLE) s->read_only = 0;
     if (procedure == PROCEDURE_LEAD) __atomic_add_fetch(&s->fence, 1, __ATOMIC_SEQ_CST);
     if (procedure == PROCEDURE_DECLARE_INDEX)
@@ -2988,6 +3025,17 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
         c->system[0] = (entry){ NULL, { 0, 0 }, (uint8_t *)strdup("{}"), 2 };
         c->system_count = 1;
         c->is_system = 1;
+    }
+    else if (procedure == PROCEDURE_DELETE)
+    {
+        result = remove_matching(s, collection, &lower, &upper, c->where);
+        if (result.code != FR_OK)
+        {
+            scan_free(&c->w);
+            cursor_free(c);
+            return result;
+        }
+        c->limit = c->returned = 1;
     }
     else if (procedure == PROCEDURE_RECLAIM)
     {

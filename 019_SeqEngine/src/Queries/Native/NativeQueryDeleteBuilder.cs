@@ -18,10 +18,8 @@ public class NativeQueryDeleteBuilder(string from) : NativeQueryBuilder
 
         result.Append("delete");
 
-        // From is a string, so Join over it puts a space between every character. The output is
-        // correct only while the name is one character or empty.
         if (From.Any())
-            result.Append($" from {string.Join(" ", From)}");
+            result.Append($" from {From}");
 
         AppendConditionClause(result, "where", WhereConditions);
         AppendCommaDelimitedClause(result, "for", Directives);
