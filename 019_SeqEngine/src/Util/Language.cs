@@ -19,7 +19,7 @@ public static class Language
         if (singular.EndsWith("ey", StringComparison.Ordinal))
             return $"{singular}s";
 
-        if (singular.EndsWith("ch", StringComparison.Ordinal) || singular.EndsWith('x'))
+        if (singular.EndsWith("ch", StringComparison.Ordinal))
             return $"{singular}es";
 
         if (singular.EndsWith('y'))
