@@ -40,29 +40,35 @@
  *
  * Query text: the original engine's query language is not rebuilt. Of it the stand-in answers the
  * forms the program sends to store, search and aggregate events:
- *     select <columns> from <collection> [lateral unnest(<array>)] [where <expression>]
- *         [group by <expressions>] [having <expression>] [order by <expression> [asc|desc], ...]
+ *     select <columns> [from <collection> [lateral unnest(<array>)] [where <expression>]
+ *         [group by <expressions>] [having <expression>] [order by <expression> [asc|desc], ...]]
  *         [limit <n>] [for <directives>]
- *         Columns are expressions (below), written back as JSON. Entries are read in key order,
+ *         Columns are expressions (below), written back as JSON; without a from clause they make
+ *         one row, over no document. Entries are read in key order,
  *         backward when ordered by id() desc alone, within the query's bounds narrowed by the
  *         `id() <op> <n>` terms the where clause requires. With grouping or aggregates, the
  *         matched entries are gathered into groups (one group in all without grouping, even of
  *         no entries) and each group the having clause accepts gives one row; a column, having
  *         or ordering written as a grouping is its value, and other properties are read from
  *         the group's first entry. The aggregates: count(*), count(x) (of the defined values),
- *         sum, min, max and mean (of the numbers; null without any), first and last (the first
- *         and last defined value in key order), count_distinct and seq_count_distinct (of the
- *         values other than null), and percentile(bucket(x, error), p) (the nearest rank of the
- *         numbers, exact, so within any error). With a lateral array, which only a grouped or
- *         aggregated query takes, each matched entry is read once for each element of the array,
- *         which unnest(<array>), written as in the from clause, gives (how distinct() comes).
+ *         sum, min, max and mean (of the numbers; null without any), first and last (the first and
+ *         last defined value in key order), count_distinct and seq_count_distinct (of the values
+ *         other than null), and percentile(bucket(x, error), p) (the nearest rank of the numbers,
+ *         exact, so within any error), and any and all (whether the value is true for some, or for
+ *         every, entry; of no entries, false and true). With a lateral array, which only a grouped
+ *         or aggregated query takes, each matched entry is read once for each element of the
+ *         array, which unnest(<array>), written as in the from clause, gives (how distinct()
+ *         comes).
  *         Ordering by other than id() sorts the groups, or the rows, by the values (undefined,
  *         null, booleans, numbers, texts, then the rest), keeping their order among equals.
  *         Directives: bookmark(n) gives a row without a document (this() is null) after every n
  *         entries passed over in an ungrouped, unordered query; fill(start, end, anchor,
  *         interval) adds the empty groups of the time buckets from start to end to a query
- *         grouped by its bucket alone; fixed_now, index, background, remote and no_cache leave
- *         the rows as they are (the where clause of a signal search holds the signal's filter).
+ *         grouped by its bucket alone; fixed_now(ticks) is the time now() gives (without it, the
+ *         clock's); index, background, remote and no_cache leave the rows as they are (the where
+ *         clause of a signal search holds the signal's filter).
+ *     delete from <collection> [where <expression>] [for index(...)]: removes the entries the
+ *         where clause matches, in one write, and answers no row (not from the system tables)
  *     exec sp_create_document_collection('<name>'), sp_make_writable(), sp_lead(), sp_follow(null),
  *         sp_drain(): writes are kept at once, so a drain answers one row, true, and leaves the store
  *         read-only until it is made writable again; leading counts as a change of leader;
@@ -75,12 +81,13 @@
  *         aside. One row: the end, as the text of its number (null without one)
  * Predicates (create, test with or without a key) take one expression.
  * Expressions, over the entry's JSON document: literals ('text' with '' for a quote, numbers,
- * true, false, null, arrays); property names (`@` names included) looked up in the
- * document, `.name`, `[index]` and `['name']`; this(), id() (the key as one 128-bit number,
- * compared exactly), timestamp() and sequence() of it; `=`, `<>`, `<`, `<=`, `>`, `>=`, unary `-`,
- * and, or, not, parentheses, `let {name: x, ...} in y` and `if c then x else y`; coalesce,
- * isdefined, contains, startswith and endswith and their _ci forms, eq_ci, ne_ci, member_ci,
- * tolower, toupper, length, typeof, seq_id, undefined(), interval(anchor, length, time) (the
+ * true, false, null, arrays); property names (`@` names included) looked up in the document,
+ * `.name`, `[index]` and `['name']`; this(), id() (the key as one 128-bit number, compared
+ * exactly), timestamp() and sequence() of it; `=`, `<>`, `<`, `<=`, `>`, `>=`, unary `-`, `+`,
+ * `-`, `*`, `/` and `%` over numbers (undefined for a zero divisor), and, or, not, parentheses,
+ * `let {name: x, ...} in y` and `if c then x else y`; coalesce, isdefined, contains, startswith
+ * and endswith and their _ci forms, eq_ci, ne_ci, member_ci, tolower, toupper, length, typeof,
+ * seq_id, undefined(), now() (in queries, not in predicates), interval(anchor, length, time) (the
  * start of the bucket that holds the time), seq_toisostring(ticks, 0) (UTC only), some and every
  * with a one-parameter lambda (how `in` and `[?]` come), and match with a pattern (how like with
  * `_` comes) of (?i), (?:...), |, ., classes, quantifiers and escaped characters. A missing
@@ -88,7 +95,7 @@
  * over it (and null), and a row matches only where the clause is true. Texts compare by their
  * bytes, and the _ci forms and (?i) ignore case by the characters' upper case.
  *
- * Any other text (delete, select distinct, other aggregates and percentile forms, arithmetic, now() and the
+ * Any other text (select distinct, other aggregates and percentile forms, `^` and the
  * other functions, other patterns), any index expression passed beside the query, and other
  * system tables and procedures are answered with a failing result and a plain message in
  * flare_last_result, never with rows that an unevaluated clause would have excluded. Index passes
@@ -116,6 +123,7 @@
 #include <sys/file.h>
 #include <sys/random.h>
 #include <sys/stat.h>
+#include <time.h>
 #include <unistd.h>
 #include <wctype.h>
 
@@ -1309,6 +1317,12 @@ static value exact_number(u128 big)
     return (value){ .kind = V_NUMBER, .exact = 1, .n = (long double)big, .big = big };
 }
 
+static value number_value(long double n)
+{
+    if (n >= 0 && n < 18446744073709551616.0L && n == (long double)(uint64_t)n) return exact_number((u128)(uint64_t)n);
+    return (value){ .kind = V_NUMBER, .n = n };
+}
+
 static value json_read(const char *p, const char *end, arena *a)
 {
     value v = UNDEFINED;
@@ -1449,10 +1463,10 @@ static void json_member(text *t, const char *name, value v)
 enum
 {
     N_LITERAL, N_NAME, N_THIS, N_ID, N_MEMBER, N_INDEX, N_CALL, N_AND, N_OR, N_NOT, N_COMPARE, N_NEGATE, N_LAMBDA, N_LET, N_IF,
-    N_AGGREGATE, N_GROUP_KEY, N_ARRAY, N_UNNEST
+    N_AGGREGATE, N_GROUP_KEY, N_ARRAY, N_UNNEST, N_ARITHMETIC
 };
-enum { A_COUNT_ALL, A_COUNT, A_SUM, A_MIN, A_MAX, A_MEAN, A_FIRST, A_LAST, A_COUNT_DISTINCT, A_PERCENTILE };
-enum { OP_EQ, OP_NE, OP_LT, OP_LE, OP_GT, OP_GE };
+enum { A_COUNT_ALL, A_COUNT, A_SUM, A_MIN, A_MAX, A_MEAN, A_FIRST, A_LAST, A_COUNT_DISTINCT, A_PERCENTILE, A_ANY, A_ALL };
+enum { OP_EQ, OP_NE, OP_LT, OP_LE, OP_GT, OP_GE, OP_ADD, OP_SUBTRACT, OP_MULTIPLY, OP_DIVIDE, OP_MODULO };
 enum
 {
     F_COALESCE, F_ISDEFINED, F_CONTAINS, F_STARTSWITH, F_ENDSWITH, F_EQ_CI, F_NE_CI, F_MEMBER_CI, F_MATCH, F_SOME, F_EVERY,
@@ -1473,7 +1487,7 @@ static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] =
 static const struct { const char *name; int aggregate; } AGGREGATES[] = {
     { "count", A_COUNT }, { "sum", A_SUM }, { "min", A_MIN }, { "max", A_MAX }, { "mean", A_MEAN }, { "first", A_FIRST },
     { "last", A_LAST }, { "count_distinct", A_COUNT_DISTINCT }, { "seq_count_distinct", A_COUNT_DISTINCT },
-    { "percentile", A_PERCENTILE },
+    { "percentile", A_PERCENTILE }, { "any", A_ANY }, { "all", A_ALL },
 };
 
 typedef struct node
@@ -1495,6 +1509,8 @@ typedef struct
        node's op is its place here. Elsewhere (where, group by, predicates) none is allowed. */
     node *aggregates[32];
     int aggregate_count, allow_aggregates;
+    node *nows[8]; /* now(), the time the query is run for */
+    int now_count;
 } program;
 
 static void program_free(program *g)
@@ -1647,6 +1663,11 @@ static node *parse_call(parser *ps, const char *fname, size_t len)
         n->op = g->aggregate_count;
         g->aggregates[g->aggregate_count++] = n;
         return n;
+    }
+    if (len == 3 && !memcmp(fname, "now", 3))
+    {
+        if (ps->g->now_count == (int)(sizeof ps->g->nows / sizeof *ps->g->nows) || !take(&ps->p, ps->end, ")")) return NULL;
+        return ps->g->nows[ps->g->now_count++] = make(ps, N_LITERAL);
     }
     if (len == 6 && !memcmp(fname, "unnest", 6))
     {
@@ -1855,13 +1876,36 @@ static node *parse_unary(parser *ps)
     return take(&ps->p, ps->end, "-") ? prefix(ps, N_NEGATE, parse_unary(ps)) : parse_postfix(ps);
 }
 
+static node *parse_multiplicative(parser *ps)
+{
+    node *n = parse_unary(ps);
+    for (;;)
+    {
+        int op = take(&ps->p, ps->end, "*") ? OP_MULTIPLY : take(&ps->p, ps->end, "/") ? OP_DIVIDE
+            : take(&ps->p, ps->end, "%") ? OP_MODULO : -1;
+        if (op < 0 || !n) return n;
+        n = binary(ps, N_ARITHMETIC, op, n, parse_unary(ps));
+    }
+}
+
+static node *parse_additive(parser *ps)
+{
+    node *n = parse_multiplicative(ps);
+    for (;;)
+    {
+        int op = take(&ps->p, ps->end, "+") ? OP_ADD : take(&ps->p, ps->end, "-") ? OP_SUBTRACT : -1;
+        if (op < 0 || !n) return n;
+        n = binary(ps, N_ARITHMETIC, op, n, parse_multiplicative(ps));
+    }
+}
+
 static node *parse_compare(parser *ps)
 {
     static const char *const OPERATORS[] = { "<=", ">=", "<>", "<", ">", "=" };
     static const int OPS[] = { OP_LE, OP_GE, OP_NE, OP_LT, OP_GT, OP_EQ };
-    node *left = parse_unary(ps);
+    node *left = parse_additive(ps);
     for (int i = 0; left && i < 6; i++)
-        if (take(&ps->p, ps->end, OPERATORS[i])) return binary(ps, N_COMPARE, OPS[i], left, parse_unary(ps));
+        if (take(&ps->p, ps->end, OPERATORS[i])) return binary(ps, N_COMPARE, OPS[i], left, parse_additive(ps));
     return left;
 }
 
@@ -2129,6 +2173,24 @@ static value eval(const node *n, const context *x)
             l = eval(n->args[0], x);
             if (l.kind == V_UNDEFINED) return boolean(1);
             return l.kind == V_BOOL ? boolean(!l.b) : UNDEFINED;
+        case N_ARITHMETIC:
+        {
+            /* Over numbers; whole numbers from 0 up stay exact where the result is one. */
+            l = eval(n->args[0], x);
+            r = eval(n->args[1], x);
+            if (l.kind != V_NUMBER || r.kind != V_NUMBER) return UNDEFINED;
+            int exact = l.exact && r.exact;
+            switch (n->op)
+            {
+                case OP_ADD: return exact ? exact_number(l.big + r.big) : number_value(l.n + r.n);
+                case OP_SUBTRACT: return exact && l.big >= r.big ? exact_number(l.big - r.big) : number_value(l.n - r.n);
+                case OP_MULTIPLY: return exact ? exact_number(l.big * r.big) : number_value(l.n * r.n);
+                case OP_DIVIDE: return r.n == 0 ? UNDEFINED : number_value(l.n / r.n);
+                default:
+                    if (r.n == 0) return UNDEFINED;
+                    return exact ? exact_number(l.big % r.big) : number_value(l.n - r.n * (long double)(long long)(l.n / r.n));
+            }
+        }
         case N_NEGATE:
             l = eval(n->args[0], x);
             if (l.kind != V_NUMBER) return UNDEFINED;
@@ -2225,6 +2287,7 @@ static size_t table_place(table *t, const char *key, size_t len, int *added)
         }
     slot *s = malloc(sizeof(slot) + len + 1);
     memcpy(s->key, key, len);
+    s->key[len] = 0;
     s->len = len;
     s->index = t->count++;
     s->next = *b;
@@ -2323,7 +2386,7 @@ static int take_name(const char **p, const char *end, char *out, size_t out_size
 enum
 {
     PROCEDURE_NONE, PROCEDURE_CREATE_COLLECTION, PROCEDURE_MAKE_WRITABLE, PROCEDURE_LEAD, PROCEDURE_DRAIN, PROCEDURE_STOP_FOLLOWING,
-    PROCEDURE_DECLARE_INDEX, PROCEDURE_UPDATE_NEXT_INDEX, PROCEDURE_RECLAIM
+    PROCEDURE_DECLARE_INDEX, PROCEDURE_UPDATE_NEXT_INDEX, PROCEDURE_RECLAIM, PROCEDURE_DELETE
 };
 
 /* An expression of the query and where its text lies, so that a column, having or ordering
@@ -2374,6 +2437,8 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
     parser ps = { text, text + text_len, &c->g };
     const char **p = &ps.p, *end = ps.end;
     span column_spans[16], grouping_spans[8], ordering_spans[8], having_span;
+    value now = UNDEFINED;
+    int fixed_now = 0;
     *procedure = PROCEDURE_NONE;
     *order = -1;
     collection[0] = 0;
@@ -2429,6 +2494,22 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
         if (*procedure && at_end(*p, end)) return OK;
         goto refused;
     }
+    if (take(p, end, "delete"))
+    {
+        /* delete from <collection> [where <expression>] [for index(...)]: removes what it matches. */
+        if (!take(p, end, "from") || !take_name(p, end, collection, collection_size)) goto refused;
+        if (take(p, end, "where") && !(c->where = parse_or(&ps))) goto refused;
+        if (take(p, end, "for"))
+        {
+            char directive[24];
+            if (!take_name(p, end, directive, sizeof directive) || strcmp(directive, "index") || !take(p, end, "(")
+                || !parse_or(&ps) || !take(p, end, ")"))
+                goto refused;
+        }
+        *procedure = PROCEDURE_DELETE;
+        if (at_end(*p, end)) return OK;
+        goto refused;
+    }
     if (!take(p, end, "select")) goto refused;
     c->g.allow_aggregates = 1;
     do
@@ -2438,7 +2519,9 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
         c->column_count++;
     } while (take(p, end, ","));
     c->g.allow_aggregates = 0;
-    if (!take(p, end, "from") || !take_name(p, end, collection, collection_size)) goto refused;
+    /* Without a from clause, the columns make one row of their own. */
+    if (!take(p, end, "from")) goto directives;
+    if (!take_name(p, end, collection, collection_size)) goto refused;
     if (take(p, end, "lateral") && (!(c->lateral = parse_or(&ps)) || c->lateral->type != N_UNNEST)) goto refused;
     if (take(p, end, "where") && !(c->where = parse_or(&ps))) goto refused;
     if (take(p, end, "group"))
@@ -2473,6 +2556,7 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
     }
     c->g.allow_aggregates = 0;
     char digits[24];
+directives:
     if (take(p, end, "limit"))
     {
         if (!take_name(p, end, digits, sizeof digits) || strspn(digits, "0123456789") != strlen(digits)) goto refused;
@@ -2499,6 +2583,11 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
             }
             if (!strcmp(directive, "bookmark") && count == 1 && arguments[0]->type == N_LITERAL && arguments[0]->literal.exact)
                 c->bookmark_every = (uint64_t)arguments[0]->literal.big;
+            else if (!strcmp(directive, "fixed_now") && count == 1 && arguments[0]->type == N_LITERAL && arguments[0]->literal.exact)
+            {
+                now = arguments[0]->literal;
+                fixed_now = 1;
+            }
             else if (!strcmp(directive, "fill") && count == 4)
             {
                 for (int i = 0; i < 4; i++)
@@ -2508,12 +2597,20 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
                 }
                 c->has_fill = 1;
             }
-            else if (strcmp(directive, "fixed_now") && strcmp(directive, "index") && strcmp(directive, "background")
+            else if (strcmp(directive, "index") && strcmp(directive, "background")
                      && strcmp(directive, "remote") && strcmp(directive, "no_cache"))
                 goto refused;
         } while (take(p, end, ","));
     }
     if (!at_end(*p, end)) goto refused;
+    /* now() is the fixed_now directive's time, or the clock's, in ticks. */
+    if (!fixed_now)
+    {
+        struct timespec clock;
+        clock_gettime(CLOCK_REALTIME, &clock);
+        now = exact_number((u128)clock.tv_sec * 10000000 + (u128)(clock.tv_nsec / 100) + 621355968000000000ULL);
+    }
+    for (int i = 0; i < c->g.now_count; i++) c->g.nows[i]->literal = now;
     for (int i = 0; i < c->column_count; i++)
         c->columns[i] = as_group_key(&ps, c->columns[i], column_spans[i], grouping_spans, c->grouping_count);
     if (c->having) c->having = as_group_key(&ps, c->having, having_span, grouping_spans, c->grouping_count);
@@ -2811,6 +2908,29 @@ static void cursor_pass(cursor *c, flare_key key)
     c->w.last = key;
 }
 
+/* Removes the collection's entries between the bounds that the clause matches, in one write. */
+static flare_result remove_matching(store *s, const char *collection, const flare_bound *lower, const flare_bound *upper, const node *where)
+{
+    scan w;
+    batch b = { 0 };
+    arena scratch = { 0 };
+    context x = { .has_key = 1, .scratch = &scratch };
+    scan_init(&w, s, collection, lower, upper, 0);
+    pthread_mutex_lock(&s->lock);
+    for (entry *e; (e = scan_peek(&w)); w.started = 1, w.last = e->key)
+    {
+        x.doc = (const char *)e->value, x.doc_len = e->value_len, x.key = e->key;
+        if (matches(where, &x)) batch_add(&b, OP_REMOVE, collection, strlen(collection), e->key, NULL, 0);
+        arena_free(&scratch);
+    }
+    pthread_mutex_unlock(&s->lock);
+    flare_result result = s->read_only ? fail(FR_INVALID_OPERATION, "the store is read-only") : commit(s, &b);
+    batch_clear(&b);
+    free(b.ops);
+    scan_free(&w);
+    return result;
+}
+
 /* Removes what sp_reclaim_storage names in one write, and leaves the cursor its one row: the
    end bound as text. */
 static flare_result reclaim(store *s, cursor *c, const char *collection)
@@ -2822,22 +2942,7 @@ static flare_result reclaim(store *s, cursor *c, const char *collection)
                                        { (uint64_t)c->columns[i]->literal.big, (uint64_t)(c->columns[i]->literal.big >> 64) } };
         else if (c->columns[i]->type != N_LITERAL || c->columns[i]->literal.kind != V_NULL)
             return fail(FR_INVALID_OPERATION, "sp_reclaim_storage takes a number or null for each bound");
-    scan w;
-    batch b = { 0 };
-    arena scratch = { 0 };
-    context x = { .has_key = 1, .scratch = &scratch };
-    scan_init(&w, s, collection, &bounds[0], &bounds[1], 0);
-    pthread_mutex_lock(&s->lock);
-    for (entry *e; (e = scan_peek(&w)); w.started = 1, w.last = e->key)
-    {
-        x.doc = (const char *)e->value, x.doc_len = e->value_len, x.key = e->key;
-        if (matches(c->where, &x)) batch_add(&b, OP_REMOVE, collection, strlen(collection), e->key, NULL, 0);
-        arena_free(&scratch);
-    }
-    pthread_mutex_unlock(&s->lock);
-    flare_result result = commit(s, &b);
-    free(b.ops);
-    scan_free(&w);
+    flare_result result = remove_matching(s, collection, &bounds[0], &bounds[1], c->where);
     if (result.code != FR_OK) return result;
     value end = c->columns[1]->literal;
     if (end.kind == V_NUMBER)
@@ -2882,7 +2987,7 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
     pthread_mutex_lock(&s->lock);
     int known = system_rows(s, c, collection);
     pthread_mutex_unlock(&s->lock);
-    if (!known)
+    if (!known || (procedure == PROCEDURE_DELETE && c->is_system))
     {
         cursor_free(c);
         return fail(FR_INVALID_OPERATION, "the stand-in storage library does not evaluate this query: %.*s", (int)text_len, text);
@@ -2891,6 +2996,12 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
     /* The procedures act on the store as one node: writes are made (and kept) at once, so a
        drain has nothing to wait for and answers true; it leaves the store read-only until it is
        made writable again. */
+    if (!collection[0] && !procedure)
+    {
+        c->system = calloc(1, sizeof(entry));
+        c->system_count = 1;
+        c->is_system = 1;
+    }
     if (procedure == PROCEDURE_MAKE_WRITABLE) s->read_only = 0;
     if (procedure == PROCEDURE_LEAD) __atomic_add_fetch(&s->fence, 1, __ATOMIC_SEQ_CST);
     if (procedure == PROCEDURE_DECLARE_INDEX)
@@ -2914,6 +3025,17 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
         c->system[0] = (entry){ NULL, { 0, 0 }, (uint8_t *)strdup("{}"), 2 };
         c->system_count = 1;
         c->is_system = 1;
+    }
+    else if (procedure == PROCEDURE_DELETE)
+    {
+        result = remove_matching(s, collection, &lower, &upper, c->where);
+        if (result.code != FR_OK)
+        {
+            scan_free(&c->w);
+            cursor_free(c);
+            return result;
+        }
+        c->limit = c->returned = 1;
     }
     else if (procedure == PROCEDURE_RECLAIM)
     {
@@ -2948,12 +3070,6 @@ static int canceled(const cursor *c)
     return c->cancel && __atomic_load_n(&c->cancel->canceled, __ATOMIC_SEQ_CST);
 }
 
-static value number_value(long double n)
-{
-    if (n >= 0 && n < 18446744073709551616.0L && n == (long double)(uint64_t)n) return exact_number((u128)(uint64_t)n);
-    return (value){ .kind = V_NUMBER, .n = n };
-}
-
 static int compare_samples(const void *a, const void *b)
 {
     long double x = *(const long double *)a, y = *(const long double *)b;
@@ -2985,6 +3101,8 @@ static value group_value(const group *g, const node *n, arena *a)
         case A_MIN: case A_MAX: return x->has ? number_value(x->best) : NONE;
         case A_FIRST: case A_LAST: return x->has ? json_read(x->json.data, x->json.data + x->json.len, a) : NONE;
         case A_COUNT_DISTINCT: return exact_number(x->distinct.count);
+        case A_ANY: return boolean(x->has);
+        case A_ALL: return boolean(!x->count);
         case A_PERCENTILE:
         {
             /* The nearest rank: the smallest value that at least p percent of the values are at or below. */
@@ -3042,6 +3160,8 @@ static void accumulate(cursor *c, group *g, const context *x)
                 }
                 a->samples[a->sample_count++] = v.n;
                 break;
+            case A_ANY: if (v.kind == V_BOOL && v.b) a->has = 1; break;
+            case A_ALL: if (v.kind != V_BOOL || !v.b) a->count++; break;
             case A_COUNT_DISTINCT:
                 if (v.kind == V_UNDEFINED || v.kind == V_NULL) break;
                 json.len = 0;
@@ -3344,7 +3464,7 @@ EXPORT flare_result flare_predicate_create(store *s, const char *text, size_t te
     *out = NULL;
     predicate *d = calloc(1, sizeof(predicate));
     parser ps = { text, text + text_len, &d->g };
-    if (!(d->root = parse_or(&ps)) || !at_end(ps.p, ps.end))
+    if (!(d->root = parse_or(&ps)) || !at_end(ps.p, ps.end) || d->g.now_count)
     {
         program_free(&d->g);
         free(d);
