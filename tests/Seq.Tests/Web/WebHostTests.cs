@@ -85,6 +85,25 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
         }
     }
 
+    [Fact]
+    public async Task TheDiagnosticReportHoldsASectionFromEachRegisteredReporter()
+    {
+        var report = (await _http.GetStringAsync("api/diagnostics/report")).ReplaceLineEndings("\n");
+
+        Assert.StartsWith("====================\nSeq Diagnostic Report", report);
+        foreach (var section in new[] { "System", "Server Configuration", "Usage Statistics", "Cluster", "Garbage Collector" })
+            Assert.Contains($". {section}\n", report);
+    }
+
+    [Fact]
+    public async Task TheClusterApiListsTheSingleNodeAsLeading()
+    {
+        var node = Assert.Single(JArray.Parse(await _http.GetStringAsync("api/cluster")));
+
+        Assert.True((bool?)node["IsLeading"]);
+        Assert.Equal("""{"status":"healthy","description":"The Seq cluster is healthy."}""", await _http.GetStringAsync("health/cluster"));
+    }
+
     static async Task Ingest(HttpClient http, params string[] orderIds)
     {
         var clef = string.Join("\n", orderIds.Select((id, i) =>
