@@ -1,0 +1,56 @@
+using Seq.Engine;
+using Seq.Engine.Broadcast;
+using Seq.Engine.Events;
+using Seq.Engine.Expressions;
+using Seq.Engine.Flat;
+using Seq.Engine.Queries;
+using Seq.Engine.Storage;
+using Seq.Engine.Structured;
+using Seq.Engine.Time;
+
+namespace Seq.Tests.Engine;
+
+public sealed class DataStoreTests : IDisposable
+{
+    static readonly DateTime At = new(2026, 1, 1, 10, 0, 0, DateTimeKind.Utc);
+
+    readonly string _path = Path.Combine(Path.GetTempPath(), "seq-engine-" + Guid.NewGuid().ToString("n"));
+    readonly StorageEngine _engine;
+    readonly DataStore _dataStore;
+
+    public DataStoreTests()
+    {
+        _engine = new StorageEngine(_path);
+        var events = new EventStore(_engine, new BroadcastChannel());
+        events.Add(new[] { Event(1, "Error", "web", 250), Event(2, "Error", "api", 400), Event(3, "Warning", "Web", 320), Event(4, "Error", "web", 90) }
+            .Select(e => (EventEncoder.Encode(e), StorageSchema.Stream)).ToArray());
+        _dataStore = new DataStore(events, SystemClock.Instance);
+    }
+
+    public void Dispose()
+    {
+        _engine.Dispose();
+        Directory.Delete(_path, true);
+    }
+
+    static StructuredEvent Event(int second, string level, string application, int elapsed) => new(At.AddSeconds(second), 0, null, level, null,
+        $"Request from {application}", null, new Dictionary<string, object?> { ["Application"] = application, ["Elapsed"] = elapsed },
+        [], null, null, null, null, null, null, null, null, null);
+
+    [Fact]
+    public void SearchFilterIsCheckedAndEvaluatedAgainstStoredEvents()
+    {
+        UserExpressionSyntax.ToStrictFilter("Application = 'web' ci and Elapsed > 100", out var strict, out var matchedAsText, out var reason);
+        Assert.False(matchedAsText, reason);
+
+        var (events, _) = _dataStore.Search(10, filter: UserExpressionSyntax.ParseStrictFilter(strict));
+
+        Assert.Equal([At.AddSeconds(3), At.AddSeconds(1)], events.Select(e => e.Timestamp));
+        Assert.Equal("Warning", events[0].Level);
+
+        UserExpressionSyntax.ToStrictFilter("@Message = /(web/", out strict, out matchedAsText, out reason);
+        Assert.True(matchedAsText);
+        Assert.StartsWith("Malformed regular expression", reason);
+        Assert.Equal("\"@Message = /(web/\"", strict);
+    }
+}
