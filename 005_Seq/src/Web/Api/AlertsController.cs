@@ -179,6 +179,7 @@ class AlertsController : EntityResourceController<AlertEntity, Alert>
         entity.OwnerId = (CurrentPrincipal as User)?.Id;
         entity.NotificationLevel = LogEventLevel.Warning;
         entity.Select = new List<ColumnPart>();
+        entity.Joins = new List<JoinPart>();
 
         if (initialQuery != null)
         {
