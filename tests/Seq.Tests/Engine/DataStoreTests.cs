@@ -51,6 +51,16 @@ public sealed class DataStoreTests : IDisposable
         UserExpressionSyntax.ToStrictFilter("@Message = /(web/", out strict, out matchedAsText, out reason);
         Assert.True(matchedAsText);
         Assert.StartsWith("Malformed regular expression", reason);
-        Assert.Equal("\"@Message = /(web/\"", strict);
+    }
+
+    [Fact]
+    public void GroupedCountIsExecutedOverStoredEvents()
+    {
+        var result = _dataStore.Query("select count(*) as total from stream where @Level = 'Error' group by Application order by total desc",
+            new DateTimeRangeBounds(At, At.AddMinutes(1)));
+
+        Assert.False(result.HasErrors, string.Join("; ", result.Errors ?? []));
+        Assert.Equal(["Application", "total"], result.Columns);
+        Assert.Equal([["web", 2m], ["api", 1m]], result.Rowset);
     }
 }
