@@ -63,4 +63,13 @@ public sealed class DataStoreTests : IDisposable
         Assert.Equal(["Application", "total"], result.Columns);
         Assert.Equal([["web", 2m], ["api", 1m]], result.Rowset);
     }
+
+    [Fact]
+    public void DescendingTimeGroupedCountHoldsEveryBucketOfTheRange()
+    {
+        var result = _dataStore.Query("select count(*) from stream group by time(30s) order by time desc", new DateTimeRangeBounds(At, At.AddMinutes(1)));
+
+        Assert.False(result.HasErrors, string.Join("; ", result.Errors ?? []));
+        Assert.Equal([(At.AddSeconds(30), (object)0m), (At, 4m)], result.Slices!.Select(s => (s.SliceStartUtc, Assert.Single(s.Rowset)[0])));
+    }
 }

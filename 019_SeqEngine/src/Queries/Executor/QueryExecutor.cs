@@ -259,10 +259,10 @@ internal class QueryExecutor
         var nql = NativeQueryFormatter.ToNql(plan, bounds, now);
         long initialSliceTicks = bounds.Start.Value.Ticks;
         long terminationSliceTicks = bounds.End.Value.Ticks;
-        // Descending traversal starts on the last interval boundary at or before the end, measured
-        // from the start. For example, with start at 0 ticks, end at 250 and an interval of 100,
-        // it starts at 200 (250 - 250 % 100), and never goes below the start.
-        decimal currentSliceStart = direction == TraversalDirection.Forward ? initialSliceTicks : Math.Max(initialSliceTicks, terminationSliceTicks - (decimal)(terminationSliceTicks - initialSliceTicks) % plan.Interval.Ticks);
+        // Descending traversal starts on the last interval boundary before the end, measured
+        // from the start. For example, with start at 0 ticks, end at 300 and an interval of 100,
+        // it starts at 200 (299 - 299 % 100), and never goes below the start.
+        decimal currentSliceStart = direction == TraversalDirection.Forward ? initialSliceTicks : Math.Max(initialSliceTicks, terminationSliceTicks - 1 - (decimal)(terminationSliceTicks - 1 - initialSliceTicks) % plan.Interval.Ticks);
         // The fill rowset is built only for ungrouped aggregations. Grouped slices get an empty
         // array, because there is no group key to fill in.
         var fillRowset = plan.Aggregation.Groupings.Length != 0 ? Array.Empty<Row>() : new[] { new Row(new object?[plan.Aggregation.Groupings.Length], CreateFillRowset(store, plan.Aggregation, state).Select(row => new Row(row)).ToArray()) };
@@ -327,7 +327,7 @@ internal class QueryExecutor
         }
         else
         {
-            while (currentSliceStart != initialSliceTicks)
+            while (currentSliceStart >= initialSliceTicks && currentSliceStart < terminationSliceTicks)
             {
                 if (TryComplete(out var completed)) yield return completed.Value;
             }
