@@ -2,8 +2,10 @@ using System.Collections.Concurrent;
 using Autofac;
 using Seq.Data.Alerting;
 using Seq.Data.Shared;
+using Seq.Engine;
 using Seq.Engine.Broadcast;
 using Seq.Engine.Events;
+using Seq.Engine.Flat;
 using Seq.Engine.Queries;
 using Seq.Engine.Storage;
 using Seq.Engine.Structured;
@@ -56,21 +58,22 @@ public sealed class AlertProcessorTests : IDisposable
         public AppInstanceMetrics GetMetrics(string appInstanceId) => throw new NotSupportedException();
     }
 
-    /// <summary>
-    /// The stand-in storage library evaluates no aggregate query, so no alert can fire over stored
-    /// events here: this follows an alert whose check the engine refuses through to its channels.
-    /// </summary>
     [Fact]
-    public void AnAlertWhoseCheckFailsNotifiesItsChannelsOfTheFailureAndIsSuppressed()
+    public void AnAlertFiresOverStoredEventsAndNotifiesItsChannel()
     {
         var clock = new SteppingClock();
         using var engine = new StorageEngine(Path.Combine(_root, "stream.flare"));
         var events = new EventStore(engine, new BroadcastChannel());
+        // The first check, once the processor's start-up wait has passed, covers the minute before now.
+        events.Add(new[] { (-20, "Error"), (-15, "Warning"), (-10, "Error") }
+            .Select(e => (EventEncoder.Encode(new StructuredEvent(clock.UtcNow.AddSeconds(e.Item1), 0, null, e.Item2, null, "Request failed", null,
+                new Dictionary<string, object?>(), [], null, null, null, null, null, null, null, null, null)), StorageSchema.Stream)).ToArray());
 
         using var store = new NativeDocumentStore(Path.Combine(_root, "metastore.flare"));
         using (var session = store.BeginSession())
         {
-            var alert = new Alert("Errors", TimeSpan.FromMinutes(1), [new Column("count(*)", "count")], "Bogus(count) > 0", DataSource.Stream, []) { Id = "alert-1" };
+            var alert = new Alert("Errors", TimeSpan.FromMinutes(1), [new Column("count(*)", "count")], "count > 1", DataSource.Stream, []) { Id = "alert-1" };
+            alert.UpdateWhereClause("@Level = 'Error'");
             alert.NotificationChannels.Add(new NotificationChannel("channel-1", "appinstance-1"));
             session.Store(alert);
         }
@@ -93,10 +96,10 @@ public sealed class AlertProcessorTests : IDisposable
         {
             Assert.True(appRunner.Invocations.TryTake(out var notification, TimeSpan.FromSeconds(30)));
             Assert.Equal("appinstance-1", notification.AppInstanceId);
-            Assert.Equal(AlertNotifier.TopLevelAlertEventType, notification.Event.EventType);
             Assert.Equal("Alert condition triggered by Errors", notification.Event.Message);
-            Assert.NotEmpty(Assert.IsType<string[]>(notification.Event.Properties["Failures"]));
-            Assert.Null(notification.Event.Properties["Source"]);
+            Assert.Null(notification.Event.Properties["Failures"]);
+            var source = Assert.IsType<Dictionary<string, object>>(notification.Event.Properties["Source"]);
+            Assert.Equal(2m, Assert.IsType<object[][]>(source["Results"])[^1][^1]);
         }
         finally
         {
@@ -104,11 +107,6 @@ public sealed class AlertProcessorTests : IDisposable
         }
 
         using (var session = store.BeginSession())
-        {
-            var activity = session.Load<AlertActivity>(AlertActivity.ActivityIdForAlert("alert-1"))!;
-            Assert.NotEmpty(activity.LastCheckFailures!);
-            Assert.False(activity.LastCheckTriggered);
-            Assert.NotNull(activity.SuppressedUntil);
-        }
+            Assert.True(session.Load<AlertActivity>(AlertActivity.ActivityIdForAlert("alert-1"))!.LastCheckTriggered);
     }
 }
