@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Seq.Cli.Diagnostics;
 using Seq.Cli.Features;
 using Seq.Cli.Platform;
 using Seq.Cli.Shared;
@@ -46,6 +47,16 @@ class RunCommand : Command
             var config = RuntimeConfigurationLoader.Load(layout);
             if (_listenUris.IsSpecified)
                 config.Api.ListenUris = _listenUris.ListenUris;
+
+            // The server's own log also goes to the rolling files that the diagnostic report reads.
+            var logFile = DefaultLoggerConfiguration.GetRollingLogFilePathFormat(config.Diagnostics.GetEffectiveInternalLogPath(), _instanceName.InstanceName);
+            Log.Logger = new LoggerConfiguration()
+                .WriteTo.SeqConsole()
+                .WriteTo.Sink(new ReopeningSink(SystemClock.Instance,
+                    () => new LoggerConfiguration().WriteTo.File(new SeqCompactJsonFormatter(), logFile, rollingInterval: RollingInterval.Day).CreateLogger(),
+                    TimeSpan.FromMinutes(1), new InternalLogFailureListener()))
+                .CreateLogger();
+            EnvironmentInformationWriter.WriteEnvironmentInformation();
 
             using var stopped = new ManualResetEventSlim();
             using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, s => { s.Cancel = true; stopped.Set(); });
