@@ -29,6 +29,9 @@ partial class SettingsController
             if (type == typeof(SaltedCiphertext))
                 return Task.FromResult<object?>(_encryption.Value.Encrypt(Convert.ToString(value, CultureInfo.InvariantCulture)!));
 
+            if (type == typeof(TimeSpan))
+                return Task.FromResult<object?>(TimeSpan.Parse(Convert.ToString(value, CultureInfo.InvariantCulture)!, CultureInfo.InvariantCulture));
+
             if (value is JToken token)
                 return Task.FromResult(token.ToObject(type));
 

@@ -32,7 +32,7 @@ namespace Seq.Api.Model.AppInstances {
 
         public TimeSpan SuppressionTime { get; set; }
 
-        public int EventsPerSuppressionWindow { get; set; }
+        public int EventsPerSuppressionWindow { get; set; } = 1;
 
         public InputSettingsPart InputSettings { get; set; } = new InputSettingsPart();
 
