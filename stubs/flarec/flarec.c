@@ -79,6 +79,17 @@
  *         collection's entries from start (inclusive) to end (exclusive), either of them null for no
  *         bound, that the expression (or, when it is null, every entry) matches; the index is left
  *         aside. One row: the end, as the text of its number (null without one)
+ *     exec sp_seq_definition_search('<collection>', '<condition>', ['<grouping>', ...], <count>),
+ *         sp_seq_dimension_search('<collection>', '<condition>', <count>) and
+ *         sp_seq_dimension_value_search('<collection>', '<condition>', '<accessor>', <count>): the
+ *         metric searches over the entries (newest first, within the bounds the condition's id()
+ *         terms require) that the condition, given as text or null for every entry, matches. They
+ *         answer each distinct row once, up to the count: a definition search, each metric
+ *         defined under `@d` by its name, kind and unit and the value of each grouping, with the
+ *         description of the newest entry that holds it (name, kind, unit, the groupings, then
+ *         description); a dimension search, the accessors (as sys_columns names them) of the
+ *         leaves other than `@d` and the metrics it defines; a value search, the accessor's
+ *         defined values
  * Predicates (create, test with or without a key) take one expression.
  * Expressions, over the entry's JSON document: literals ('text' with '' for a quote, numbers,
  * true, false, null, arrays); property names (`@` names included) looked up in the document,
@@ -87,7 +98,7 @@
  * `-`, `*`, `/` and `%` over numbers (undefined for a zero divisor), and, or, not, parentheses,
  * `let {name: x, ...} in y` and `if c then x else y`; coalesce, isdefined, contains, startswith
  * and endswith and their _ci forms, eq_ci, ne_ci, member_ci, tolower, toupper, length, typeof,
- * seq_id, undefined(), now() (in queries, not in predicates), interval(anchor, length, time) (the
+ * seq_id, names (an object's member names), undefined(), now() (in queries, not in predicates), interval(anchor, length, time) (the
  * start of the bucket that holds the time), seq_toisostring(ticks, 0) (UTC only), some and every
  * with a one-parameter lambda (how `in` and `[?]` come), and match with a pattern (how like with
  * `_` comes) of (?i), (?:...), |, ., classes, quantifiers and escaped characters. A missing
@@ -1470,7 +1481,7 @@ enum { OP_EQ, OP_NE, OP_LT, OP_LE, OP_GT, OP_GE, OP_ADD, OP_SUBTRACT, OP_MULTIPL
 enum
 {
     F_COALESCE, F_ISDEFINED, F_CONTAINS, F_STARTSWITH, F_ENDSWITH, F_EQ_CI, F_NE_CI, F_MEMBER_CI, F_MATCH, F_SOME, F_EVERY,
-    F_TOLOWER, F_TOUPPER, F_LENGTH, F_TIMESTAMP, F_SEQUENCE, F_SEQ_ID, F_UNDEFINED, F_TYPEOF, F_INTERVAL, F_TOISOSTRING
+    F_TOLOWER, F_TOUPPER, F_LENGTH, F_TIMESTAMP, F_SEQUENCE, F_SEQ_ID, F_UNDEFINED, F_TYPEOF, F_INTERVAL, F_TOISOSTRING, F_NAMES
 };
 
 static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] = {
@@ -1481,7 +1492,7 @@ static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] =
     { "tolower", F_TOLOWER, 1, 0 }, { "toupper", F_TOUPPER, 1, 0 }, { "length", F_LENGTH, 1, 0 },
     { "timestamp", F_TIMESTAMP, 1, 0 }, { "sequence", F_SEQUENCE, 1, 0 }, { "seq_id", F_SEQ_ID, 1, 0 },
     { "undefined", F_UNDEFINED, 0, 0 }, { "typeof", F_TYPEOF, 1, 0 }, { "interval", F_INTERVAL, 3, 0 },
-    { "seq_toisostring", F_TOISOSTRING, 2, 0 },
+    { "seq_toisostring", F_TOISOSTRING, 2, 0 }, { "names", F_NAMES, 1, 0 },
 };
 
 static const struct { const char *name; int aggregate; } AGGREGATES[] = {
@@ -2046,6 +2057,25 @@ static value call(const node *n, const context *x)
                 return exact_number(count);
             }
             return UNDEFINED;
+        case F_NAMES:
+        {
+            /* The member names of an object, as an array of texts. */
+            if (v.kind != V_OBJECT) return UNDEFINED;
+            text t = { 0 };
+            text_str(&t, "[");
+            json_walk walk = { v.s + 1, v.s + v.len };
+            const char *key, *item;
+            while (json_next(&walk, &key, &item))
+            {
+                if (t.len > 1) text_str(&t, ",");
+                text_add(&t, key, (size_t)(json_skip(key, walk.end) - key));
+            }
+            text_str(&t, "]");
+            char *json = arena_alloc(a, t.len);
+            memcpy(json, t.data, t.len);
+            free(t.data);
+            return json_read(json, json + t.len, a);
+        }
         case F_TIMESTAMP: case F_SEQUENCE:
             if (v.kind != V_NUMBER || !v.exact) return UNDEFINED;
             return exact_number(n->op == F_TIMESTAMP ? v.big >> 64 : (u128)(uint64_t)v.big);
@@ -2296,6 +2326,14 @@ static size_t table_place(table *t, const char *key, size_t len, int *added)
     return s->index;
 }
 
+static int table_has(const table *t, const char *key, size_t len)
+{
+    if (!t->bucket_count) return 0;
+    for (slot *s = t->buckets[hash_bytes(key, len) % t->bucket_count]; s; s = s->next)
+        if (s->len == len && !memcmp(s->key, key, len)) return 1;
+    return 0;
+}
+
 static void table_free(table *t)
 {
     for (size_t i = 0; i < t->bucket_count; i++)
@@ -2386,7 +2424,8 @@ static int take_name(const char **p, const char *end, char *out, size_t out_size
 enum
 {
     PROCEDURE_NONE, PROCEDURE_CREATE_COLLECTION, PROCEDURE_MAKE_WRITABLE, PROCEDURE_LEAD, PROCEDURE_DRAIN, PROCEDURE_STOP_FOLLOWING,
-    PROCEDURE_DECLARE_INDEX, PROCEDURE_UPDATE_NEXT_INDEX, PROCEDURE_RECLAIM, PROCEDURE_DELETE
+    PROCEDURE_DECLARE_INDEX, PROCEDURE_UPDATE_NEXT_INDEX, PROCEDURE_RECLAIM, PROCEDURE_DELETE, PROCEDURE_DEFINITION_SEARCH,
+    PROCEDURE_DIMENSION_SEARCH, PROCEDURE_DIMENSION_VALUE_SEARCH
 };
 
 /* An expression of the query and where its text lies, so that a column, having or ordering
@@ -2421,13 +2460,13 @@ static int unnests_of(const node *n, const node *lateral)
     return unnests_of(n->args[0], lateral) && unnests_of(n->args[1], lateral) && unnests_of(n->args[2], lateral);
 }
 
-/* The text literal of sp_reclaim_storage's filter becomes the where clause it is evaluated as. */
-static int reclaim_filter(parser *ps, cursor *c)
+/* A text literal that a procedure takes as an expression becomes the expression (null for none). */
+static int text_expression(parser *ps, node **n)
 {
-    if (c->where->type != N_LITERAL || (c->where->literal.kind != V_NULL && c->where->literal.kind != V_STRING)) return 0;
-    if (c->where->literal.kind == V_NULL) return !(c->where = NULL);
-    parser filter = { c->where->literal.s, c->where->literal.s + c->where->literal.len, ps->g };
-    return (c->where = parse_or(&filter)) && at_end(filter.p, filter.end);
+    if ((*n)->type != N_LITERAL || ((*n)->literal.kind != V_NULL && (*n)->literal.kind != V_STRING)) return 0;
+    if ((*n)->literal.kind == V_NULL) return !(*n = NULL);
+    parser filter = { (*n)->literal.s, (*n)->literal.s + (*n)->literal.len, ps->g };
+    return (*n = parse_or(&filter)) && at_end(filter.p, filter.end);
 }
 
 /* Parses the forms described at the top; any other text is refused. */
@@ -2438,7 +2477,7 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
     const char **p = &ps.p, *end = ps.end;
     span column_spans[16], grouping_spans[8], ordering_spans[8], having_span;
     value now = UNDEFINED;
-    int fixed_now = 0;
+    int fixed_now = 0, search;
     *procedure = PROCEDURE_NONE;
     *order = -1;
     collection[0] = 0;
@@ -2489,8 +2528,49 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
                  && take_name(p, end, collection, collection_size) && take(p, end, "'") && take(p, end, ",")
                  && (c->columns[0] = parse_or(&ps)) && take(p, end, ",") && (c->columns[1] = parse_or(&ps))
                  && take(p, end, ",") && (c->where = parse_or(&ps)) && take(p, end, ",") && parse_or(&ps)
-                 && take(p, end, ")") && reclaim_filter(&ps, c))
+                 && take(p, end, ")") && text_expression(&ps, &c->where))
             *procedure = PROCEDURE_RECLAIM;
+        else if ((search = take(p, end, "sp_seq_definition_search") ? PROCEDURE_DEFINITION_SEARCH
+                  : take(p, end, "sp_seq_dimension_search") ? PROCEDURE_DIMENSION_SEARCH
+                  : take(p, end, "sp_seq_dimension_value_search") ? PROCEDURE_DIMENSION_VALUE_SEARCH : 0))
+        {
+            /* sp_seq_definition_search('<collection>', '<condition>', ['<grouping>', ...], <count>),
+               sp_seq_dimension_search('<collection>', '<condition>', <count>) and
+               sp_seq_dimension_value_search('<collection>', '<condition>', '<accessor>', <count>);
+               a null condition matches every entry. */
+            node *arguments[3];
+            int count = 0;
+            if (!take(p, end, "(") || !take(p, end, "'") || !take_name(p, end, collection, collection_size) || !take(p, end, "'"))
+                goto refused;
+            while (take(p, end, ","))
+                if (count == 3 || !(arguments[count++] = parse_or(&ps)) || arguments[count - 1]->type != N_LITERAL) goto refused;
+            if (!take(p, end, ")") || count != (search == PROCEDURE_DIMENSION_SEARCH ? 2 : 3)) goto refused;
+            value limit = arguments[count - 1]->literal;
+            if (limit.kind != V_NUMBER || !limit.exact) goto refused;
+            c->limit = (uint64_t)limit.big;
+            c->where = arguments[0];
+            if (!text_expression(&ps, &c->where)) goto refused;
+            if (search == PROCEDURE_DEFINITION_SEARCH)
+            {
+                if (arguments[1]->literal.kind != V_ARRAY) goto refused;
+                json_walk w = { arguments[1]->literal.s + 1, arguments[1]->literal.s + arguments[1]->literal.len };
+                const char *item;
+                while (json_next(&w, NULL, &item))
+                {
+                    node *grouping = make(&ps, N_LITERAL);
+                    grouping->literal = json_read(item, w.end, &c->g.nodes);
+                    if (c->grouping_count == 8 || !text_expression(&ps, &grouping) || !grouping) goto refused;
+                    c->groupings[c->grouping_count++] = grouping;
+                }
+            }
+            else if (search == PROCEDURE_DIMENSION_VALUE_SEARCH)
+            {
+                c->groupings[0] = arguments[1];
+                if (!text_expression(&ps, &c->groupings[0]) || !c->groupings[0]) goto refused;
+                c->grouping_count = 1;
+            }
+            *procedure = search;
+        }
         if (*procedure && at_end(*p, end)) return OK;
         goto refused;
     }
@@ -2667,9 +2747,42 @@ static void system_add(cursor *c, text *row) { system_add_keyed(c, row, (flare_k
 
 static value string_value(const char *s, size_t len) { return (value){ .kind = V_STRING, .s = s, .len = len }; }
 
-/* The leaf columns of a stored document, named as accessors: `.name` or `['name']` below the
-   top, where a name that is no identifier is written this()['name']. */
-static void add_columns(value v, text *path, table *places, uint64_t **counts, size_t *capacity, arena *a)
+static void key_add(text *key, value v)
+{
+    size_t at = key->len;
+    text_add(key, "d\0\0\0\0", 5);
+    if (!serialize(key, v))
+    {
+        key->len = at;
+        text_add(key, "u", 1);
+        return;
+    }
+    uint32_t len = (uint32_t)(key->len - at - 5);
+    memcpy(key->data + at + 1, &len, 4);
+}
+
+/* Adds a member's name to an accessor: `.name` or `['name']` below the top, where a name that is
+   no identifier is written this()['name']. */
+static void accessor_step(text *path, const char *k, size_t key_len)
+{
+    size_t i = 0;
+    int identifier = key_len > 0 && is_name_char(k[0], 1);
+    while (identifier && ++i < key_len) identifier = is_name_char(k[i], 0);
+    if (identifier)
+    {
+        if (path->len) text_str(path, ".");
+        text_add(path, k, key_len);
+        return;
+    }
+    if (!path->len) text_str(path, "this()");
+    text_str(path, "['");
+    for (i = 0; i < key_len; i++) text_add(path, k[i] == '\'' ? "''" : &k[i], k[i] == '\'' ? 2 : 1);
+    text_str(path, "']");
+}
+
+/* Hands each leaf of a stored document, with its accessor, to leaf, passing over the members whose
+   accessor is excluded. */
+static void each_leaf(value v, text *path, const table *excluded, void (*leaf)(value, text *, void *), void *state, arena *a)
 {
     if (v.kind == V_OBJECT && v.len > 2)
     {
@@ -2677,30 +2790,29 @@ static void add_columns(value v, text *path, table *places, uint64_t **counts, s
         const char *key, *item;
         while (json_next(&w, &key, &item))
         {
-            size_t key_len, at = path->len, i = 0;
+            size_t key_len, at = path->len;
             const char *k = json_string(key, w.end, a, &key_len);
             if (!k) break;
-            int identifier = key_len > 0 && is_name_char(k[0], 1);
-            while (identifier && ++i < key_len) identifier = is_name_char(k[i], 0);
-            if (identifier)
-            {
-                if (at) text_str(path, ".");
-                text_add(path, k, key_len);
-            }
-            else
-            {
-                if (!at) text_str(path, "this()");
-                text_str(path, "['");
-                for (i = 0; i < key_len; i++) text_add(path, k[i] == '\'' ? "''" : &k[i], k[i] == '\'' ? 2 : 1);
-                text_str(path, "']");
-            }
-            add_columns(json_read(item, w.end, a), path, places, counts, capacity, a);
+            accessor_step(path, k, key_len);
+            if (!excluded || !table_has(excluded, path->data, path->len)) each_leaf(json_read(item, w.end, a), path, excluded, leaf, state, a);
             path->len = at;
         }
         return;
     }
+    if (path->len) leaf(v, path, state);
+}
+
+/* The leaf columns of the stored documents: for each accessor and JSON type, its count and bytes. */
+typedef struct { table places; uint64_t *counts; size_t capacity; } column_counts;
+
+static void add_column(value v, text *path, void *state)
+{
     static const char *const KINDS[] = { NULL, "null", "boolean", "number", "string", "array", "object", NULL };
-    if (!KINDS[v.kind] || !path->len) return;
+    column_counts *cs = state;
+    table *places = &cs->places;
+    uint64_t **counts = &cs->counts;
+    size_t *capacity = &cs->capacity;
+    if (!KINDS[v.kind]) return;
     size_t at = path->len;
     text_add(path, "", 1);
     text_str(path, KINDS[v.kind]);
@@ -2853,14 +2965,12 @@ static int system_rows(store *s, cursor *c, const char *collection)
     }
     else if (!strcmp(collection, "sys_columns"))
     {
-        table places = { 0 };
-        uint64_t *counts = NULL;
-        size_t capacity = 0;
+        column_counts cs = { 0 };
         text path = { 0 };
         for (size_t i = first; i < last; i++)
         {
             const entry *e = &s->entries[i];
-            add_columns(json_read((const char *)e->value, (const char *)e->value + e->value_len, &scratch), &path, &places, &counts, &capacity, &scratch);
+            each_leaf(json_read((const char *)e->value, (const char *)e->value + e->value_len, &scratch), &path, NULL, add_column, &cs, &scratch);
             arena_free(&scratch);
         }
         /* The key's two halves, as the columns timestamp(id()) and sequence(id()). */
@@ -2871,19 +2981,19 @@ static int system_rows(store *s, cursor *c, const char *collection)
             text_str(&row, number);
             system_add(c, &row);
         }
-        for (size_t b = 0; b < places.bucket_count; b++)
-            for (slot *p = places.buckets[b]; p; p = p->next)
+        for (size_t b = 0; b < cs.places.bucket_count; b++)
+            for (slot *p = cs.places.buckets[b]; p; p = p->next)
             {
                 size_t name_len = strlen(p->key);
                 json_member(&row, "name", string_value(p->key, name_len));
                 json_member(&row, "encoding", string_value(p->key + name_len + 1, p->len - name_len - 1));
-                sprintf(number, ",\"count\":%llu,\"size_bytes\":%llu}", (unsigned long long)counts[2 * p->index],
-                        (unsigned long long)counts[2 * p->index + 1]);
+                sprintf(number, ",\"count\":%llu,\"size_bytes\":%llu}", (unsigned long long)cs.counts[2 * p->index],
+                        (unsigned long long)cs.counts[2 * p->index + 1]);
                 text_str(&row, number);
                 system_add(c, &row);
             }
-        table_free(&places);
-        free(counts);
+        table_free(&cs.places);
+        free(cs.counts);
         free(path.data);
     }
     arena_free(&scratch);
@@ -2959,6 +3069,138 @@ static flare_result reclaim(store *s, cursor *c, const char *collection)
     c->system_count = 1;
     c->is_system = 1;
     return OK;
+}
+
+/* The dimensions found by a dimension search: each leaf's accessor is a row the first time it is seen. */
+typedef struct { table seen; cursor *c; } dimensions;
+
+static void add_dimension(value v, text *path, void *state)
+{
+    dimensions *ds = state;
+    cursor *c = ds->c;
+    int added;
+    if (v.kind == V_UNDEFINED || v.kind == V_OPAQUE || (c->limit && c->system_count >= c->limit)) return;
+    table_place(&ds->seen, path->data, path->len, &added);
+    if (!added) return;
+    text row = { 0 };
+    json_member(&row, "name", string_value(path->data, path->len));
+    text_str(&row, "}");
+    system_add(c, &row);
+}
+
+/* The metric searches, over the collection's entries between the bounds that the condition
+   matches, newest first, each distinct row once, up to the count: the definitions under @d (name,
+   kind, unit, the value of each grouping, and the description of the newest entry that holds
+   them), the dimensions (the accessors of the leaves other than @d and the metrics it defines,
+   whether a dotted name is kept whole or as a path), or the defined values of an accessor. */
+static void metric_search(store *s, cursor *c, const char *collection, const flare_bound *lower, const flare_bound *upper,
+                          int procedure)
+{
+    static const char *const GROUPINGS[] = { "g0", "g1", "g2", "g3", "g4", "g5", "g6", "g7" };
+    scan w;
+    arena scratch = { 0 };
+    context x = { .has_key = 1, .scratch = &scratch };
+    table seen = { 0 }, excluded = { 0 };
+    dimensions ds = { .c = c };
+    text row = { 0 }, key = { 0 }, path = { 0 };
+    int added;
+    scan_init(&w, s, collection, lower, upper, 1);
+    pthread_mutex_lock(&s->lock);
+    for (entry *e; (!c->limit || c->system_count < c->limit) && (e = scan_peek(&w)); w.started = 1, w.last = e->key, arena_free(&scratch))
+    {
+        x.doc = (const char *)e->value, x.doc_len = e->value_len, x.key = e->key;
+        if (!matches(c->where, &x)) continue;
+        value doc = json_read(x.doc, x.doc + x.doc_len, &scratch), definitions = member(doc, "@d", 2, 0, &scratch);
+        json_walk walk = { definitions.s + 1, definitions.s + definitions.len };
+        const char *name, *item;
+        if (procedure == PROCEDURE_DIMENSION_VALUE_SEARCH)
+        {
+            value v = eval(c->groupings[0], &x);
+            key.len = 0;
+            if (!serialize(&key, v)) continue;
+            table_place(&seen, key.data, key.len, &added);
+            if (!added) continue;
+            json_member(&row, "value", v);
+            text_str(&row, "}");
+            system_add(c, &row);
+        }
+        else if (procedure == PROCEDURE_DIMENSION_SEARCH)
+        {
+            table_free(&excluded);
+            table_place(&excluded, "@d", 2, &added);
+            while (definitions.kind == V_OBJECT && json_next(&walk, &name, &item))
+            {
+                size_t len;
+                const char *metric = json_string(name, walk.end, &scratch, &len);
+                if (!metric) break;
+                path.len = 0;
+                accessor_step(&path, metric, len);
+                table_place(&excluded, path.data, path.len, &added);
+                path.len = 0;
+                for (const char *part = metric, *dot; part <= metric + len; part = dot + 1)
+                {
+                    if (!(dot = memchr(part, '.', (size_t)(metric + len - part)))) dot = metric + len;
+                    accessor_step(&path, part, (size_t)(dot - part));
+                }
+                table_place(&excluded, path.data, path.len, &added);
+            }
+            path.len = 0;
+            each_leaf(doc, &path, &excluded, add_dimension, &ds, &scratch);
+        }
+        else
+            while (definitions.kind == V_OBJECT && json_next(&walk, &name, &item) && (!c->limit || c->system_count < c->limit))
+            {
+                value definition = json_read(item, walk.end, &scratch), metric = json_read(name, walk.end, &scratch);
+                if (definition.kind != V_OBJECT) continue;
+                value kind = member(definition, "kind", 4, 0, &scratch), unit = member(definition, "unit", 4, 0, &scratch);
+                key.len = 0;
+                key_add(&key, metric);
+                key_add(&key, kind);
+                key_add(&key, unit);
+                json_member(&row, "name", metric);
+                json_member(&row, "kind", kind);
+                json_member(&row, "unit", unit);
+                for (int i = 0; i < c->grouping_count; i++)
+                {
+                    value v = eval(c->groupings[i], &x);
+                    key_add(&key, v);
+                    json_member(&row, GROUPINGS[i], v);
+                }
+                json_member(&row, "description", member(definition, "description", 11, 0, &scratch));
+                text_str(&row, "}");
+                table_place(&seen, key.data, key.len, &added);
+                if (added) system_add(c, &row);
+                row.len = 0;
+            }
+    }
+    pthread_mutex_unlock(&s->lock);
+    arena_free(&scratch);
+    scan_free(&w);
+    table_free(&seen);
+    table_free(&ds.seen);
+    table_free(&excluded);
+    free(row.data);
+    free(key.data);
+    free(path.data);
+    /* The rows are read back by their names. */
+    int groupings = procedure == PROCEDURE_DEFINITION_SEARCH ? c->grouping_count : 0;
+    const char *columns[12] = { procedure == PROCEDURE_DIMENSION_VALUE_SEARCH ? "value" : "name", "kind", "unit" };
+    int count = procedure == PROCEDURE_DEFINITION_SEARCH ? 3 : 1;
+    for (int i = 0; i < groupings; i++) columns[count++] = GROUPINGS[i];
+    if (procedure == PROCEDURE_DEFINITION_SEARCH) columns[count++] = "description";
+    for (int i = 0; i < count; i++)
+    {
+        node *n = arena_alloc(&c->g.nodes, sizeof(node));
+        memset(n, 0, sizeof *n);
+        n->type = N_NAME;
+        n->name = columns[i];
+        n->name_len = strlen(columns[i]);
+        c->columns[i] = n;
+    }
+    c->column_count = count;
+    c->where = NULL;
+    c->grouping_count = 0;
+    c->is_system = 1;
 }
 
 static flare_result begin_query(store *s, const char *text, size_t text_len, const flare_query *q, token *cancel, cursor **out)
@@ -3047,6 +3289,9 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
             return result;
         }
     }
+    else if (procedure == PROCEDURE_DEFINITION_SEARCH || procedure == PROCEDURE_DIMENSION_SEARCH
+             || procedure == PROCEDURE_DIMENSION_VALUE_SEARCH)
+        metric_search(s, c, collection, &lower, &upper, procedure);
     else if (procedure) c->limit = c->returned = 1;
     *out = c;
     return OK;
@@ -3196,20 +3441,6 @@ static group *group_for(cursor *c, const text *key, const entry *e)
     }
     g->acc = calloc((size_t)c->g.aggregate_count + 1, sizeof(accumulator));
     return g;
-}
-
-static void key_add(text *key, value v)
-{
-    size_t at = key->len;
-    text_add(key, "d\0\0\0\0", 5);
-    if (!serialize(key, v))
-    {
-        key->len = at;
-        text_add(key, "u", 1);
-        return;
-    }
-    uint32_t len = (uint32_t)(key->len - at - 5);
-    memcpy(key->data + at + 1, &len, 4);
 }
 
 static int kind_rank(int kind) { return kind == V_OPAQUE ? V_OBJECT : kind; }
