@@ -24,6 +24,8 @@ public sealed class DataStoreTests : IDisposable
         var events = new EventStore(_engine, new BroadcastChannel());
         events.Add(new[] { Event(1, "Error", "web", 250), Event(2, "Error", "api", 400), Event(3, "Warning", "Web", 320), Event(4, "Error", "web", 90) }
             .Select(e => (EventEncoder.Encode(e), StorageSchema.Stream)).ToArray());
+        events.Add(new[] { Sample(1, "queue", "orders", "queue_length", "Gauge", "Items waiting"), Sample(2, "route", "/api", "requests", "Sum", "Requests handled") }
+            .Select(e => (EventEncoder.Encode(e), StorageSchema.Series)).ToArray());
         _dataStore = new DataStore(events, SystemClock.Instance);
     }
 
@@ -36,6 +38,10 @@ public sealed class DataStoreTests : IDisposable
     static StructuredEvent Event(int second, string level, string application, int elapsed) => new(At.AddSeconds(second), 0, null, level, null,
         $"Request from {application}", null, new Dictionary<string, object?> { ["Application"] = application, ["Elapsed"] = elapsed },
         [], null, null, null, null, null, null, null, null, null);
+
+    static StructuredEvent Sample(int second, string attribute, string value, string metric, string kind, string description) => new(At.AddSeconds(second), 0,
+        null, null, null, null, null, new Dictionary<string, object?> { [attribute] = value, [metric] = 7m }, [], null, null, null, null, null, null, null, null,
+        new Dictionary<string, object?> { [metric] = new Dictionary<string, object?> { ["kind"] = kind, ["unit"] = "{item}", ["description"] = description } });
 
     [Fact]
     public void SearchFilterIsCheckedAndEvaluatedAgainstStoredEvents()
@@ -71,5 +77,20 @@ public sealed class DataStoreTests : IDisposable
 
         Assert.False(result.HasErrors, string.Join("; ", result.Errors ?? []));
         Assert.Equal([(At.AddSeconds(30), (object)0m), (At, 4m)], result.Slices!.Select(s => (s.SliceStartUtc, Assert.Single(s.Rowset)[0])));
+    }
+
+    [Fact]
+    public void MetricDefinitionsDimensionsAndValuesAreFoundInStoredSeries()
+    {
+        var bounds = new DateTimeRangeBounds(At, At.AddMinutes(1));
+
+        var definition = Assert.Single(_dataStore.SearchMetricDefinitions(bounds, UserExpressionSyntax.ParseStrictFilter("\"waiting\""),
+            [UserExpressionSyntax.ParseQueryExpression("queue")], 10, default));
+        Assert.Equal(("queue_length", "Gauge", "{item}", "Items waiting"), (definition.Name, definition.Kind, definition.Unit, definition.Description));
+        Assert.Equal(["orders"], definition.GroupKey);
+
+        Assert.Equal(["route"], _dataStore.SearchMetricDimensions(bounds, null, "requests", 10, default).Select(d => d.Accessor));
+        Assert.Equal(["/api"], _dataStore.SearchMetricDimensionValues(bounds, null, UserExpressionSyntax.ParseQueryExpression("route"), 10, default));
+        Assert.Empty(_dataStore.SearchMetricDefinitions(new DateTimeRangeBounds(At.AddMinutes(1), null), null, [], 10, default));
     }
 }
