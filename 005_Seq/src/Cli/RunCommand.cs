@@ -50,12 +50,15 @@ class RunCommand : Command
 
             // The server's own log also goes to the rolling files that the diagnostic report reads.
             var logFile = DefaultLoggerConfiguration.GetRollingLogFilePathFormat(config.Diagnostics.GetEffectiveInternalLogPath(), _instanceName.InstanceName);
-            Log.Logger = new LoggerConfiguration()
+            var loggerConfiguration = new LoggerConfiguration()
+                .MinimumLevel.Is(config.Diagnostics.InternalLoggingLevel)
                 .WriteTo.SeqConsole()
                 .WriteTo.Sink(new ReopeningSink(SystemClock.Instance,
                     () => new LoggerConfiguration().WriteTo.File(new SeqCompactJsonFormatter(), logFile, rollingInterval: RollingInterval.Day).CreateLogger(),
-                    TimeSpan.FromMinutes(1), new InternalLogFailureListener()))
-                .CreateLogger();
+                    TimeSpan.FromMinutes(1), new InternalLogFailureListener()));
+            if (config.Diagnostics.InternalLogServerUrl != null)
+                loggerConfiguration.WriteTo.Seq(config.Diagnostics.InternalLogServerUrl);
+            Log.Logger = loggerConfiguration.CreateLogger();
             EnvironmentInformationWriter.WriteEnvironmentInformation();
 
             using var stopped = new ManualResetEventSlim();
