@@ -62,6 +62,26 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
     }
 
     [Fact]
+    public async Task EventsBelowAnApiKeysMinimumLevelAreNotStored()
+    {
+        var created = await _http.PostAsync("api/apikeys", new StringContent(
+            """{"Title":"Warnings up","AssignedPermissions":["Ingest"],"InputSettings":{"MinimumLevel":"Warning"}}""", Encoding.UTF8, "application/json"));
+        created.EnsureSuccessStatusCode();
+        var ingest = new HttpRequestMessage(HttpMethod.Post, "ingest/clef")
+        {
+            Content = new StringContent(string.Join("\n", new[] { "Debug", "Information", "Warning", "Error", "INFO", "WARN" }.Select(level =>
+                $$"""{"@t":"2026-01-01T10:00:00Z","@mt":"Order {OrderId}","@l":"{{level}}","OrderId":"level-{{level}}"}""")),
+                Encoding.UTF8, "application/vnd.serilog.clef")
+        };
+        ingest.Headers.Add("X-Seq-ApiKey", (string?)JObject.Parse(await created.Content.ReadAsStringAsync())["Token"]);
+        Assert.Equal(HttpStatusCode.Created, (await _http.SendAsync(ingest)).StatusCode);
+
+        var found = await Search(_http, "OrderId like 'level-%'", 3);
+
+        Assert.Equal(["level-Error", "level-WARN", "level-Warning"], found.Order());
+    }
+
+    [Fact]
     public async Task TheRunCommandsServerFindsWhatItStoredAfterARestart()
     {
         var storage = Directory.CreateTempSubdirectory("seq-run-").FullName;

@@ -8,6 +8,7 @@ using Seq.Engine.Time;
 using Seq.Features.Security;
 using Seq.InputOutput.Ingestion;
 using Serilog;
+using Serilog.Events;
 
 namespace Seq.Features.Inputs;
 
@@ -51,11 +52,29 @@ class Input
     public InputMetrics GetMetrics() => new(ArrivedEvents, IngestedEvents, IngestedBytes, InvalidPayloads);
 
     /// <summary>
-    /// An input without a filter accepts every event.
+    /// An input without a filter or minimum level accepts every event; events without a level
+    /// (metric samples) pass the minimum level.
     /// </summary>
     public bool CanIngest(IDataStore dataStore, FlatEvent evt)
     {
-        return _filter == null || dataStore.Test(_filter, evt);
+        return (InputSettings.MinimumLevel is not { } minimumLevel || LevelOf(evt) is not { } level || level >= minimumLevel) &&
+               (_filter == null || dataStore.Test(_filter, evt));
+    }
+
+    // Serilog's level names and the OpenTelemetry ones (TRACE, INFO, WARN, ...) differ, but not in
+    // their first letter; an unrecognised level counts as Information.
+    static LogEventLevel? LevelOf(FlatEvent evt)
+    {
+        return EventEncoder.Decode(evt.Key, evt.Value).Level?.ToLowerInvariant().FirstOrDefault() switch
+        {
+            null => null,
+            'v' or 't' => LogEventLevel.Verbose,
+            'd' => LogEventLevel.Debug,
+            'w' => LogEventLevel.Warning,
+            'e' => LogEventLevel.Error,
+            'f' or 'c' => LogEventLevel.Fatal,
+            _ => LogEventLevel.Information
+        };
     }
 
     public ITimestampPolicy CreateTimestampPolicy(IClock clock, SeqStorageConfig storageConfig, ILogger log, ISeqPrincipal? principal = null)
