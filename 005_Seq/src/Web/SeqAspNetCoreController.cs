@@ -54,12 +54,13 @@ abstract class SeqAspNetCoreController : Controller
     public required PrincipalSecurityStore PermissionsCache { protected get; set; }
 
     /// <summary>
-    /// Copies the whole request body into a pipe and returns its read side as a stream. When
-    /// maximumLength is given, the server's body size limit can only be lowered by it, never
+    /// Returns the read side of a pipe that the request body is copied into while the caller
+    /// reads it; an error in the copy, such as the body exceeding its size limit, is thrown to the
+    /// reader. When maximumLength is given, the server's body size limit can only be lowered by it, never
     /// raised. For example, a server limit of 30 MB and a cap of 10 MB gives 10 MB. The limit
     /// cannot be changed once the body has started being read, which is why IsReadOnly is checked.
     /// </summary>
-    protected async Task<Stream> ReadBufferedBodyAsync(long? maximumLength = null)
+    protected Task<Stream> ReadBufferedBodyAsync(long? maximumLength = null)
     {
         if (maximumLength != null)
         {
@@ -71,18 +72,29 @@ abstract class SeqAspNetCoreController : Controller
         }
 
         var body = CreateBufferedBody(out var writer);
+        _ = CopyBodyAsync(writer);
+        return Task.FromResult(body);
+    }
+
+    async Task CopyBodyAsync(PipeWriter writer)
+    {
+        Exception? error = null;
         try
         {
             await Request.BodyReader.CopyToAsync(writer, HttpContext.RequestAborted);
         }
+        catch (Exception ex)
+        {
+            // A body over its size limit reaches the reader as the same client error wherever it
+            // is read.
+            error = ex is BadHttpRequestException { StatusCode: 413 } ? new BadRequestException(ex.Message, HttpStatusCode.RequestEntityTooLarge) : ex;
+        }
         finally
         {
             // The writer is always completed, even if the copy fails, so the reader sees the end
-            // of the data instead of waiting forever.
-            await writer.CompleteAsync();
+            // of the data, or the copy's error, instead of waiting forever.
+            await writer.CompleteAsync(error);
         }
-
-        return body;
     }
 
     /// <summary>

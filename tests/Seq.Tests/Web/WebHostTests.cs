@@ -82,6 +82,20 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
     }
 
     [Fact]
+    public async Task AClefBatchOfSeveralHundredKilobytesIsStoredWhole()
+    {
+        var clef = string.Join("\n", Enumerable.Range(0, 1000).Select(i =>
+            $$"""{"@t":"2026-01-01T10:00:00Z","@mt":"Large batch {{new string('x', 300)}}","Batch":"large","OrderId":"large-{{i}}"}"""));
+        Assert.True(clef.Length > 300_000);
+
+        var ingest = await _http.PostAsync("ingest/clef", new StringContent(clef, Encoding.UTF8, "application/vnd.serilog.clef"));
+        Assert.Equal(HttpStatusCode.Created, ingest.StatusCode);
+
+        var counted = JObject.Parse(await _http.GetStringAsync("api/data?q=" + Uri.EscapeDataString("select count(*) from stream where Batch = 'large'")));
+        Assert.Equal(1000, (int)counted["Rows"]![0]![0]!);
+    }
+
+    [Fact]
     public async Task TheRunCommandsServerFindsWhatItStoredAfterARestart()
     {
         var storage = Directory.CreateTempSubdirectory("seq-run-").FullName;
