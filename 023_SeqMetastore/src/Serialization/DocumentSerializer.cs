@@ -1,4 +1,7 @@
+using System.ComponentModel;
+using System.Reflection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using Seq.Metastore.Documents;
 
 namespace Seq.Metastore.Serialization;
@@ -12,7 +15,8 @@ public static class DocumentSerializer
     static readonly JsonSerializerSettings Settings = new()
     {
         ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor,
-        DateParseHandling = DateParseHandling.None
+        DateParseHandling = DateParseHandling.None,
+        ContractResolver = new DefaultValueContractResolver()
     };
 
     public static string Serialize(IIdentifiable document)
@@ -41,5 +45,20 @@ public static class DocumentSerializer
     public static TDocument Clone<TDocument>(TDocument document) where TDocument : class
     {
         return Deserialize<TDocument>(UnsafeSerialize(document));
+    }
+
+    /// <summary>
+    /// A member with a [DefaultValue] that is left out when written reads back as that value, so a
+    /// document stored at version 1 loads at version 1.
+    /// </summary>
+    sealed class DefaultValueContractResolver : DefaultContractResolver
+    {
+        protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+        {
+            var property = base.CreateProperty(member, memberSerialization);
+            if (property.DefaultValueHandling == DefaultValueHandling.Ignore && member.IsDefined(typeof(DefaultValueAttribute)))
+                property.DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate;
+            return property;
+        }
     }
 }

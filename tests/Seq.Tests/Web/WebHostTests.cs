@@ -62,6 +62,22 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
     }
 
     [Fact]
+    public async Task AQueryIsUpdatedWithTheVersionItsCreationGave()
+    {
+        var created = await _http.PostAsync("api/sqlqueries", new StringContent(
+            """{"Title":"Orders","Sql":"select count(*) from stream"}""", Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var query = JObject.Parse(await created.Content.ReadAsStringAsync());
+        var self = (string)query["Links"]!["Self"]!;
+        Assert.Equal(self, (string?)JObject.Parse(await _http.GetStringAsync(self))["Links"]!["Self"]);
+
+        query["Title"] = "Orders placed";
+        var updated = await _http.PutAsync(self, new StringContent(query.ToString(), Encoding.UTF8, "application/json"));
+
+        Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
+    }
+
+    [Fact]
     public async Task TheRunCommandsServerFindsWhatItStoredAfterARestart()
     {
         var storage = Directory.CreateTempSubdirectory("seq-run-").FullName;
