@@ -1,4 +1,7 @@
 using Seq.Cli.Features;
+using Seq.Config;
+using Seq.Config.Secrets;
+using Seq.Features.Encryption;
 using Seq.Metastore.Documents;
 using Seq.Metastore.Native;
 
@@ -31,6 +34,20 @@ public class MetastoreCommandTests : IDisposable
         var file = Assert.Single(Directory.GetFiles(_output, "*.json", SearchOption.AllDirectories));
         Assert.Equal("note-1.json", Path.GetFileName(file));
         Assert.Contains("kept", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public void ToMSSqlSeesTheConnectionStringUnderTheSecretNameItSaves()
+    {
+        Assert.Equal(0, SeqCli.Run("config", "create", "--storage", _storage).ExitCode);
+        var layout = new StorageLayout(_storage);
+        new SecretStore(layout.SecretsPath, new SecretKeyEncryption(SeqConfig.Read(layout.ConfigFilePath).Storage.SecretKeyBytes))
+            .SetSecret("metastore.msSql.connectionString", "Server=seq-tests;Database=seq");
+
+        var (exitCode, output) = SeqCli.Run("metastore", "to-mssql", "--storage", _storage);
+
+        Assert.Equal(1, exitCode);
+        Assert.Contains("A connection string is already configured", output);
     }
 
     public void Dispose()

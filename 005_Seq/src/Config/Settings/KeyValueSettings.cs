@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Reflection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace Seq.Config.Settings;
 
@@ -13,6 +14,7 @@ namespace Seq.Config.Settings;
 static class KeyValueSettings
 {
     const string OverridePrefix = "override.";
+    static readonly CamelCaseNamingStrategy CamelCase = new();
 
     public static IEnumerable<(string Key, string? Value, PropertyInfo Property)> Inspect(SeqConfig config)
     {
@@ -175,8 +177,11 @@ static class KeyValueSettings
         }
     }
 
+    /// <summary>
+    /// The name as <see cref="SeqConfig.SerializerSettings"/> writes it, for example MSSql gives msSql.
+    /// </summary>
     static string ToCamelCase(string name)
     {
-        return name.Length == 0 ? name : char.ToLowerInvariant(name[0]) + name.Substring(1);
+        return CamelCase.GetPropertyName(name, false);
     }
 }
