@@ -10,7 +10,7 @@ namespace Seq.Api.Model.Dashboarding {
 
         public List<ColumnPart> Measurements { get; set; } = new List<ColumnPart>();
 
-        public List<JoinPart> Joins { get; set; }
+        public List<JoinPart> Joins { get; set; } = new List<JoinPart>();
 
         public string Where { get; set; }
 
