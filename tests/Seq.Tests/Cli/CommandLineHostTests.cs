@@ -35,6 +35,14 @@ public class CommandLineHostTests
     }
 
     [Fact]
+    public void AMalformedListenUriIsRefused()
+    {
+        var (exitCode, output) = SeqCli.Run("config", "create", "--listen=not a uri");
+        Assert.Equal(1, exitCode);
+        Assert.Contains("Listening address 'not a uri/' is not a well-formed URI", output);
+    }
+
+    [Fact]
     public void ServiceCommandsSayThePlatformHasNoServiceManager()
     {
         var (exitCode, output) = SeqCli.Run("service", "install", "--nologo");

@@ -30,7 +30,7 @@ abstract class Command
         {
             unrecognised = Options.Parse(args);
         }
-        catch (OptionException ex)
+        catch (Exception ex) when (ex is OptionException or ArgumentException)
         {
             cout.WriteLine(ex.Message);
             return 1;

@@ -39,9 +39,9 @@ namespace Seq.Forwarder.Cli.Commands
                     return 1;
                 }
 
-                // Process.Start with a URL hands it to the shell, so whatever browser is
-                // registered for the scheme opens it.
-                Process.Start(listenUri);
+                // With UseShellExecute the URL is handed to the shell (the system's opener), so
+                // whatever browser is registered for the scheme opens it.
+                Process.Start(new ProcessStartInfo(listenUri) { UseShellExecute = true });
                 return 0;
             }
             catch (Exception ex)
