@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.ServiceProcess;
 using System.Threading;
 using Seq.Cli.Diagnostics;
 using Seq.Cli.Features;
@@ -12,6 +13,7 @@ using Seq.Engine.Time;
 using Seq.Features.Certificates;
 using Seq.Features.Flags;
 using Seq.Features.Telemetry;
+using Seq.ServiceProcess;
 using Seq.Web.Host;
 using Serilog;
 
@@ -27,12 +29,14 @@ class RunCommand : Command
     readonly InstanceNameFeature _instanceName;
     readonly StoragePathFeature _storagePath;
     readonly ListenUrisFeature _listenUris;
+    bool _adminPasswordStdin;
 
     public RunCommand()
     {
         _instanceName = Enable<InstanceNameFeature>();
         _storagePath = Enable(new StoragePathFeature(_instanceName));
         _listenUris = Enable<ListenUrisFeature>();
+        Options.Add("default-admin-password-stdin", "Read the default administrator password from `STDIN`; ignored after the first time Seq is run", _ => _adminPasswordStdin = true);
     }
 
     protected override int Run(TextWriter cout)
@@ -47,6 +51,8 @@ class RunCommand : Command
             var config = RuntimeConfigurationLoader.Load(layout);
             if (_listenUris.IsSpecified)
                 config.Api.ListenUris = _listenUris.ListenUris;
+            if (_adminPasswordStdin)
+                config.FirstRun.AdminPassword = Console.In.ReadToEnd().TrimEnd('\r', '\n');
 
             // The server's own log also goes to the rolling files that the diagnostic report reads.
             var logFile = DefaultLoggerConfiguration.GetRollingLogFilePathFormat(config.Diagnostics.GetEffectiveInternalLogPath(), _instanceName.InstanceName);
@@ -72,6 +78,13 @@ class RunCommand : Command
                 new TelemetryClient(config.Diagnostics.GetTelemetryServerUrl(), SystemClock.Instance),
                 new FilesystemCertificateStore(config.Certificates, layout.DefaultCertificatesPath),
                 new FeatureFlags(config.Features));
+
+            // Started by the Windows service manager, which then starts and stops the server.
+            if (OperatingSystem.IsWindows() && !Environment.UserInteractive)
+            {
+                ServiceBase.Run(new WindowsService(_instanceName.HasValue ? $"Seq ({_instanceName.InstanceName})" : "Seq", server));
+                return 0;
+            }
 
             server.Start();
             stopped.Wait();

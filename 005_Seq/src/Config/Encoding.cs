@@ -22,5 +22,10 @@ static class Encoding
 
             return (bytes[SaltSize..], bytes[..SaltSize]);
         }
+
+        public static string ToBase64(byte[] hash, byte[] salt)
+        {
+            return Convert.ToBase64String([..salt, ..hash]);
+        }
     }
 }

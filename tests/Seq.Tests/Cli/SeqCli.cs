@@ -9,7 +9,14 @@ static class SeqCli
 {
     public static (int ExitCode, string Output) Run(params string[] args) => RunIn("", args);
 
-    public static (int ExitCode, string Output) RunIn(string workingDirectory, params string[] args)
+    public static (int ExitCode, string Output) RunIn(string workingDirectory, params string[] args) => RunIn(workingDirectory, "", args);
+
+    /// <summary>
+    /// As Run, with the given text on standard input.
+    /// </summary>
+    public static (int ExitCode, string Output) RunWithInput(string input, params string[] args) => RunIn("", input, args);
+
+    static (int ExitCode, string Output) RunIn(string workingDirectory, string input, string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = workingDirectory };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Seq.dll"));
@@ -17,6 +24,7 @@ static class SeqCli
             start.ArgumentList.Add(arg);
 
         using var process = Process.Start(start)!;
+        process.StandardInput.Write(input);
         process.StandardInput.Close();
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();

@@ -11,6 +11,7 @@ using Seq.Features.Certificates;
 using Seq.Features.Flags;
 using Seq.Features.Telemetry;
 using Seq.ServiceProcess;
+using Seq.Tests.Cli;
 using Seq.Web.Host;
 
 namespace Seq.Tests.Web;
@@ -84,6 +85,34 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
             Directory.Delete(storage, true);
         }
     }
+
+    [Fact]
+    public async Task TheAdministratorSignsInWithThePasswordWhoseConfigHashIsTheFirstRunPasswordHash()
+    {
+        var storage = Directory.CreateTempSubdirectory("seq-run-").FullName;
+        try
+        {
+            var (exitCode, hash) = SeqCli.RunWithInput("correct horse battery staple", "config", "hash");
+            Assert.Equal(0, exitCode);
+            SeqCli.Run("config", "create", "--storage", storage);
+            Assert.Equal(0, SeqCli.Run("config", "set", "-k", "firstRun.adminPasswordHash", "-v", hash.Trim(), "--storage", storage).ExitCode);
+
+            var listenUri = $"http://127.0.0.1:{FreeLoopbackPort()}";
+            using var http = new HttpClient { BaseAddress = new Uri(listenUri + "/") };
+            using (Run(storage, listenUri, http))
+            {
+                Assert.Equal(HttpStatusCode.OK, (await SignIn(http, "correct horse battery staple")).StatusCode);
+                Assert.Equal(HttpStatusCode.BadRequest, (await SignIn(http, "battery staple")).StatusCode);
+            }
+        }
+        finally
+        {
+            Directory.Delete(storage, true);
+        }
+    }
+
+    static Task<HttpResponseMessage> SignIn(HttpClient http, string password) =>
+        http.PostAsync("api/users/login", new StringContent($$"""{"Username":"admin","Password":"{{password}}"}""", Encoding.UTF8, "application/json"));
 
     [Fact]
     public async Task TheDiagnosticReportHoldsASectionFromEachRegisteredReporter()
