@@ -139,7 +139,7 @@ public sealed class MSSqlDocumentSession : DocumentSession
 
         using var command = CreateCommand(_documentStoreCommandText.Import);
         command.Parameters.Add(new SqlParameter("DocumentId", id));
-        command.Parameters.Add(new SqlParameter("DocumentJson", json));
+        command.Parameters.Add(new SqlParameter("DocumentJson", EmbedId(id, json)));
         command.ExecuteNonQuery();
     }
 

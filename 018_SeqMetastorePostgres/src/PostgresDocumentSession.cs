@@ -114,7 +114,7 @@ namespace Seq.Metastore.Postgres
             using (var command = CreateCommand(_documentStoreCommandText.Import))
             {
                 command.Parameters.Add(DocumentIdParameter(id));
-                command.Parameters.Add(DocumentJsonParameter(json));
+                command.Parameters.Add(DocumentJsonParameter(EmbedId(id, json)));
 
                 command.ExecuteNonQuery();
             }

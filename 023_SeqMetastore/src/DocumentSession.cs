@@ -67,6 +67,20 @@ public abstract class DocumentSession : IDisposable
         return MetastoreDocument.GetIdPrefix<TDocument>() + Guid.NewGuid().ToString("n");
     }
 
+    /// <summary>
+    /// The JSON with the id embedded, for an imported document that carries none.
+    /// </summary>
+    protected static string EmbedId(string id, string json)
+    {
+        var document = DocumentSerializer.Deserialize<JObject>(json);
+        if (document.Value<string>("Id") != null)
+            return json;
+
+        document.Remove("Id");
+        document.AddFirst(new JProperty("Id", id));
+        return DocumentSerializer.UnsafeSerialize(document);
+    }
+
     string? LoadJsonIfVersioned(IIdentifiable document)
     {
         if (document is not IVersionedDocument || !TryLoad<JObject>(document.Id!, out var stored))

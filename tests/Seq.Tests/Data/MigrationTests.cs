@@ -21,6 +21,8 @@ using Seq.Features.Encryption;
 using Seq.Metastore;
 using Seq.Metastore.Migration;
 using Seq.Metastore.Native;
+using Seq.Metastore.Postgres;
+using Seq.Tests.DocumentStore;
 
 namespace Seq.Tests.Data;
 
@@ -46,7 +48,7 @@ public class MigrationTests : IDisposable
     /// Opens the event store and the metastore where the program keeps them and applies the
     /// migrations that the server module registers, resolved with the node's event store.
     /// </summary>
-    void Start(SeqConfig config)
+    void Start(SeqConfig config, Func<Seq.Metastore.DocumentStore>? openMetastore = null)
     {
         var builder = new ContainerBuilder();
         builder.RegisterAssemblyTypes(typeof(Seq.Data.Document).Assembly)
@@ -63,7 +65,7 @@ public class MigrationTests : IDisposable
         var migrations = new MigrationList(container.Resolve<IEnumerable<Lazy<IMigration, MigrationMetadata>>>(
             new TypedParameter(typeof(IEventStore), storage.EventStore)));
 
-        using var store = new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare"));
+        using var store = openMetastore?.Invoke() ?? new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare"));
         store.Migrate(migrations);
     }
 
@@ -147,6 +149,18 @@ public class MigrationTests : IDisposable
         RunServer();
 
         Assert.Equal(afterFirst, Snapshot());
+    }
+
+    [PostgresFact]
+    public void AFreshPostgresMetastoreIsMigratedAndItsDefaultSignalsCarryTheirIds()
+    {
+        using var schema = new TemporarySchema();
+        Seq.Metastore.DocumentStore Open() => new PostgresDocumentStore(PostgresFactAttribute.ConnectionString!, schema.Name);
+        Start(WithAdminPassword(), Open);
+
+        using var store = Open();
+        using var session = store.BeginSession();
+        Assert.Equal(["signal-m20231011", "signal-m20231211", "signal-m33301", "signal-m33302", "signal-m33303"], session.LoadAll<Signal>().Select(s => s.Id!).Order());
     }
 
     [Fact]
