@@ -116,7 +116,7 @@ sealed class EventsController : SignalContentController
         return Json(ToEntity(structuredEvent, render));
     }
 
-    public bool TryGetClefDocument(string? eventId, bool ignoreCase, ISeqPrincipal principal, [NotNullWhen(true)] out string? clefDocument)
+    internal bool TryGetClefDocument(string? eventId, bool ignoreCase, ISeqPrincipal principal, [NotNullWhen(true)] out string? clefDocument)
     {
         if (!TryGetEvent(eventId, ignoreCase, principal, out var structuredEvent))
         {
@@ -130,7 +130,7 @@ sealed class EventsController : SignalContentController
         return true;
     }
 
-    public EventEntity? ClefDocumentToEntity(string? clefDocument, string? eventId, bool render)
+    internal EventEntity? ClefDocumentToEntity(string? clefDocument, string? eventId, bool render)
     {
         if (string.IsNullOrWhiteSpace(clefDocument))
             return null;
