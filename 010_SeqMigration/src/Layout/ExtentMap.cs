@@ -39,7 +39,9 @@ public class ExtentMap : IDisposable
             foreach (var e in _storageEngines)
             {
                 var candidateDataFilePath = Path.Combine(extent.Value, e.ExtentDataFileName);
-                if (!File.Exists(candidateDataFilePath))
+                // The native store (the flarec stand-in) keeps a FLARE extent's data in a folder of
+                // that name rather than in a file.
+                if (!File.Exists(candidateDataFilePath) && !Directory.Exists(candidateDataFilePath))
                     continue;
 
                 storageEngine = e;
