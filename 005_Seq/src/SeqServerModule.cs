@@ -64,6 +64,7 @@ using Seq.Features.Users;
 using Seq.Features.Users.OpenIdConnect;
 using Seq.Metastore;
 using Seq.Metastore.Migration;
+using Seq.Migration;
 using Seq.Tasks;
 using Seq.Util.Autofac;
 using Seq.Util.Platform;
@@ -342,6 +343,13 @@ class SeqServerModule : Module
             .AsSelf()
             .As<ISystemStatusMessageProvider>()
             .SingleInstance();
+
+        // SeqNode reports the background migration of an older store's extents here.
+        builder.RegisterType<StreamMigrationStatus>()
+            .SingleInstance();
+
+        builder.RegisterType<StreamMigrationStatusMessageProvider>()
+            .As<ISystemStatusMessageProvider>();
 
         builder.RegisterType<UnsupportedEnvironmentDetector>()
             .AsSelf()

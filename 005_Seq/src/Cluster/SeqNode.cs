@@ -16,6 +16,7 @@ using Seq.Engine.Certificates;
 using Seq.Engine.Cluster;
 using Seq.Engine.Events;
 using Seq.Engine.Time;
+using Seq.Engine.Workers;
 using Seq.Features.Settings;
 using Seq.Metastore;
 using Seq.Metastore.Cluster;
@@ -121,6 +122,11 @@ sealed class SeqNode : ISeqNode, IDisposable
             if (clustered && !config.Metastore.UseMSSql && !config.Metastore.UsePostgres)
                 throw new Exception("A clustered Seq node must use a clustered document store (such as SQL Server)");
 
+            // An older store's `Extents` are merged into the stream before it opens; older extents
+            // left behind the mark are migrated in the background once the node is built.
+            status.SetUnavailable("Migrating data from an earlier Seq version, please wait...");
+            var streamMigration = StreamMigrator.Migrate(layout.StorageRootPath, layout.StreamPath, Flare.Time.SystemClock.Instance);
+
             status.SetUnavailable("Opening storage, please wait...");
 
             var nodeName = config.Cluster.GetEffectiveNodeName();
@@ -158,6 +164,15 @@ sealed class SeqNode : ISeqNode, IDisposable
             documentStore.Migrate(migrations);
 
             Log.Information("Storage available");
+
+            if (streamMigration.LowWaterMark is { } lowWaterMark)
+            {
+                var migrationStatus = ctx.Resolve<StreamMigrationStatus>();
+                migrationStatus.BeginningBackgroundMigration(lowWaterMark);
+                ctx.Resolve<WorkerPool>().Run("Background storage migration",
+                    cancel => StreamMigrator.ContinueBackgroundMigration(layout.StorageRootPath, migrationStatus, cancel),
+                    longRunning: true);
+            }
 
             var scope = ctx.Resolve<ILifetimeScope>();
             var storage = nativeStorage;

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using Encoding = System.Text.Encoding;
+using Flare.Storage.Lmdb;
 using Newtonsoft.Json.Linq;
 using Seq.Cli.Features;
 using Seq.Config;
@@ -78,6 +79,35 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
 
             using (Run(storage, listenUri, http))
                 Assert.Equal(["run-1", "run-1"], await Search(http, "OrderId = 'run-1'", 2));
+        }
+        finally
+        {
+            Directory.Delete(storage, true);
+        }
+    }
+
+    [Fact]
+    public async Task TheRunCommandsServerMigratesAnOlderStoresLmdbExtentAndFindsItsEventsAfterARestart()
+    {
+        var storage = Directory.CreateTempSubdirectory("seq-run-").FullName;
+        try
+        {
+            var day = new DateTime(2024, 3, 5, 0, 0, 0, DateTimeKind.Utc);
+            var older = new LmdbStorageEngine(64 * 1024 * 1024);
+            using (var extent = older.CreateExtent(global::Flare.Storage.Extents.ExtentRange.InclusiveOf(day), Path.Combine(storage, "Extents", "2024-03-05_2024-03-06", older.ExtentDataFileName)))
+                extent.Add([new global::Flare.Events.StructuredEvent(1, day.AddHours(5), 1u, "Error", null, null, "Order {OrderId} placed",
+                    new Dictionary<string, object?> { ["OrderId"] = "legacy-1" }, null)], lazyFlush: false);
+
+            var listenUri = $"http://127.0.0.1:{FreeLoopbackPort()}";
+            using var http = new HttpClient { BaseAddress = new Uri(listenUri + "/") };
+
+            // An extent older than an hour is migrated in the background; its events are loaded at
+            // the next start.
+            using (Run(storage, listenUri, http))
+                await WaitUntil(async () => (await http.GetStringAsync("api/diagnostics/report")).Contains("Background storage migration is complete"));
+
+            using (Run(storage, listenUri, http))
+                Assert.Equal(["legacy-1"], await Search(http, "OrderId = 'legacy-1'", 1));
         }
         finally
         {
