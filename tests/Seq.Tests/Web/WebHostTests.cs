@@ -48,6 +48,35 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
     }
 
     [Fact]
+    public async Task DeletingInASignalRemovesOnlyTheMatchingEventsAndCountsThem()
+    {
+        await Ingest(_http, "del-1", "del-2", "del-1");
+        await Search(_http, "OrderId = 'del-1'", 2);
+
+        var deleted = await _http.DeleteAsync("api/events/signal?filter=" + Uri.EscapeDataString("OrderId = 'del-1'"));
+
+        Assert.Equal(2, (long?)JObject.Parse(await deleted.Content.ReadAsStringAsync())["DeletedEventCount"]);
+        Assert.Equal(["del-2"], await Search(_http, "OrderId like 'del-%'", 1));
+    }
+
+    [Fact]
+    public async Task APermalinkGivesBackTheSnapshotOfItsEvent()
+    {
+        await Ingest(_http, "link-1");
+        await Search(_http, "OrderId = 'link-1'", 1);
+        var eventId = (string?)JArray.Parse(await _http.GetStringAsync("api/events?filter=" + Uri.EscapeDataString("OrderId = 'link-1'")))[0]["Id"];
+        var ownerId = (string?)JObject.Parse(await _http.GetStringAsync("api/users/current"))["Id"];
+
+        var created = await _http.PostAsync("api/permalinks", new StringContent(
+            new JObject { ["OwnerId"] = ownerId, ["EventId"] = eventId }.ToString(), Encoding.UTF8, "application/json"));
+        var permalinkId = (string?)JObject.Parse(await created.Content.ReadAsStringAsync())["Id"];
+        var snapshot = JObject.Parse(await _http.GetStringAsync($"api/permalinks/{permalinkId}?includeEvent=true&renderEvent=true"))["Event"];
+
+        Assert.Equal(eventId, (string?)snapshot?["Id"]);
+        Assert.Equal("link-1", (string?)snapshot?["Properties"]?[0]?["Value"]);
+    }
+
+    [Fact]
     public async Task ARequestWithoutThePermissionIsRefused()
     {
         var created = await _http.PostAsync("api/apikeys", new StringContent(

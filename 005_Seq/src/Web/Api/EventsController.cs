@@ -6,12 +6,12 @@ using System.Linq;
 using Flare;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;
-using Newtonsoft.Json.Linq;
 using Seq.Api.Model;
 using Seq.Api.Model.Events;
 using Seq.Api.Model.Shared;
 using Seq.Data.Security;
 using Seq.Data.Shared;
+using Seq.Engine;
 using Seq.Engine.Events;
 using Seq.Engine.Flat;
 using Seq.Engine.Queries;
@@ -19,6 +19,7 @@ using Seq.Engine.Semantics;
 using Seq.Engine.Structured;
 using Seq.Engine.Time;
 using Seq.Features.Filtering;
+using Seq.Features.Inputs;
 using Seq.Features.Licensing;
 using Seq.Features.Security;
 using Seq.InputOutput.Emission;
@@ -65,6 +66,7 @@ sealed class EventsController : SignalContentController
         group.Links.Remove("Template");
         group.Links.Add("Item", Qualify("/{id}{?render,clef}"));
         group.Links.Add("Items", Qualify("{?signal,filter,count,startAtId,afterId,fromDateUtc,toDateUtc,shortCircuitAfter,render,clef}"));
+        group.Links.Add("DeleteInSignal", Qualify("/signal{?signal,filter,fromDateUtc,toDateUtc}"));
         group.Links.Add("Raw", Qualify("/raw{?clef}"));
 
         return group;
@@ -101,6 +103,20 @@ sealed class EventsController : SignalContentController
         return Json(events.Select(e => ToEntity(e, render)).ToList());
     }
 
+    [HttpDelete, Route("signal"), Demand(Permission.Project)]
+    public IActionResult DeleteInSignal()
+    {
+        var filter = GetCombinedFilter(null!);
+        var bounds = new DateTimeRangeBounds(OptionalDateTimeQuery("fromDateUtc"), OptionalDateTimeQuery("toDateUtc"));
+
+        // The store's delete reports no count, so the matching events are counted first.
+        long deletedEventCount = 0;
+        _dataStore.Value.EnumerateSearch((_, _) => { deletedEventCount++; return true; }, bounds, filter.Filter, filter.IndexExpression, cancel: HttpContext.RequestAborted);
+        _dataStore.Value.Delete(bounds, filter.Filter, filter.IndexExpression, StorageSchema.Stream, HttpContext.RequestAborted);
+
+        return Json(new DeleteResultPart { DeletedEventCount = deletedEventCount });
+    }
+
     [HttpGet, Route("{id}"), Demand(Permission.Read)]
     public IActionResult GetSingle(string id)
     {
@@ -116,7 +132,7 @@ sealed class EventsController : SignalContentController
         return Json(ToEntity(structuredEvent, render));
     }
 
-    public bool TryGetClefDocument(string? eventId, bool ignoreCase, ISeqPrincipal principal, [NotNullWhen(true)] out string? clefDocument)
+    internal bool TryGetClefDocument(string? eventId, bool ignoreCase, ISeqPrincipal principal, [NotNullWhen(true)] out string? clefDocument)
     {
         if (!TryGetEvent(eventId, ignoreCase, principal, out var structuredEvent))
         {
@@ -130,12 +146,12 @@ sealed class EventsController : SignalContentController
         return true;
     }
 
-    public EventEntity? ClefDocumentToEntity(string? clefDocument, string? eventId, bool render)
+    internal EventEntity? ClefDocumentToEntity(string? clefDocument, string? eventId, bool render)
     {
         if (string.IsNullOrWhiteSpace(clefDocument))
             return null;
 
-        if (!IngestEncoder.FromClefFormat(1, JToken.Parse(clefDocument), Array.Empty<EventProperty>(),
+        if (!IngestEncoder.FromClefFormat(1, IngestionSerializer.Deserialize(new StringReader(clefDocument))!, Array.Empty<EventProperty>(),
                 new AlwaysUseClientTimestamps(), long.MaxValue, out var creationData, out _))
             return null;
 
@@ -168,8 +184,10 @@ sealed class EventsController : SignalContentController
             var (events, _) = _dataStore.Value.Search(1, filter: restriction.Filter, startFrom: key);
             structuredEvent = events.SingleOrDefault(e => e.Key.Equals(key.Value));
         }
-        catch (Flare.Ffi.Result.FlareException)
+        catch (Exception ex) when (ex is Flare.Ffi.Result.FlareException or SeqUserException or InvalidOperationException or ArgumentOutOfRangeException)
         {
+            // A missing key is a user error to the engine, and a key that holds no valid timestamp
+            // fails while the search's bounds are built.
             return false;
         }
 
@@ -262,7 +280,7 @@ sealed class EventsController : SignalContentController
             // formatted tokens in order.
             if (pt.Format != null)
             {
-                var renderings = nextRendering < e.Renderings.Count ? new[] { e.Renderings[nextRendering] } : null;
+                var renderings = e.Renderings != null && nextRendering < e.Renderings.Count ? new[] { e.Renderings[nextRendering] } : null;
                 ++nextRendering;
                 var formatted = new StringWriter();
                 MessageTemplateSyntax.Render(new MessageTemplate(new MessageTemplateToken[] { pt }), e.Properties, renderings, formatted);
