@@ -7,6 +7,8 @@ using Serilog;
 using Seq.Engine.Expressions.Analysis;
 using Seq.Engine.Expressions.Ast;
 using Seq.Engine.Expressions.EagerEvaluation;
+using Seq.Engine.Expressions.Native;
+using Seq.Engine.Expressions.RegularExpressions;
 
 using Seq.Engine.Expressions.RangeConstraints;
 using Seq.Engine.Semantics;
@@ -28,6 +30,8 @@ namespace Seq.Engine.Expressions
 		public static FilterPlan Plan(SeqExpression ast, StorageSchema schema)
 		{
 			if (ast == null) throw new ArgumentNullException(nameof(ast));
+			var regexErrors = SeqExpressionRegexChecker.Check(ast);
+			if (regexErrors.Length > 0) throw new SeqSyntaxErrorException(string.Join(" ", regexErrors));
 			// The order of the rewrites matters; each stage works on the output of the previous
 			// one.
 			var executableExpression = ast;

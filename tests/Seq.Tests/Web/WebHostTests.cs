@@ -82,6 +82,31 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
     }
 
     [Fact]
+    public async Task AMalformedRegularExpressionIsRefusedWithTheCheckersMessage()
+    {
+        var search = await _http.GetAsync("api/events?filter=" + Uri.EscapeDataString("@Message = /[a/"));
+        var query = await _http.GetAsync("api/data?q=" + Uri.EscapeDataString("select count(*) from stream where @Message = /[a/"));
+
+        foreach (var response in new[] { search, query })
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Contains("Malformed regular expression, Invalid pattern '[a'", await response.Content.ReadAsStringAsync());
+        }
+    }
+
+    [Fact]
+    public async Task ATextSearchConvertedToSqlFindsTheEventsInAQuery()
+    {
+        await Ingest(_http, "SQL_9");
+        await Search(_http, "OrderId = 'SQL_9'", 1);
+
+        var sql = (string?)JObject.Parse(await _http.GetStringAsync("api/expressions/sql?fuzzy=sql_9"))["Expression"];
+        var result = JObject.Parse(await _http.GetStringAsync("api/data?q=" + Uri.EscapeDataString($"select count(*) from stream where {sql}")));
+
+        Assert.Equal(1, (int)result["Rows"]![0]![0]!);
+    }
+
+    [Fact]
     public async Task TheRunCommandsServerFindsWhatItStoredAfterARestart()
     {
         var storage = Directory.CreateTempSubdirectory("seq-run-").FullName;

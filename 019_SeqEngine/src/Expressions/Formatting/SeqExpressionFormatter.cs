@@ -50,14 +50,28 @@ class SeqExpressionFormatter : SeqExpressionTransformer<(string Text, int Preced
 
     /// <summary>
     /// With <paramref name="standalone"/> set, internal operators that have no syntax of their own
-    /// are written under their internal names; otherwise they are rejected. The text does not
-    /// depend on <paramref name="storageSchema"/>.
+    /// are written under their internal names; otherwise they are rejected. For
+    /// <see cref="StorageSchema.Stream"/>, text searches are written in the form that runs against the stream.
     /// </summary>
     public static string Format(SeqExpression expression, bool standalone = false, StorageSchema storageSchema = StorageSchema.None)
     {
         if (expression == null) throw new ArgumentNullException(nameof(expression));
+        if (storageSchema == StorageSchema.Stream) expression = ToStreamSearch(expression);
         return new SeqExpressionFormatter(standalone).Transform(expression).Text;
     }
+
+    /// <summary>
+    /// A text search, at the root or under and, or and not, becomes <c>@Message like '%text%'</c>.
+    /// </summary>
+    static SeqExpression ToStreamSearch(SeqExpression expression) => expression switch
+    {
+        SeqTextExpression { Matching: SeqTextMatching.Insensitive or SeqTextMatching.Exact } text => new SeqCallExpression(
+            text.Matching == SeqTextMatching.Insensitive, ExpressionLanguage.IntermediateOpSqlLike, new SeqPropertyExpression(ExpressionLanguage.PropMessage, true),
+            new SeqConstantExpression("%" + text.Text.Replace("%", "%%").Replace("_", "__") + "%")),
+        SeqCallExpression call when ExpressionLanguage.LogicalOperators.Contains(call.OperatorName) =>
+            new SeqCallExpression(call.IgnoreCase, call.OperatorName, call.Operands.Select(ToStreamSearch).ToArray()),
+        _ => expression
+    };
 
     string Operand(SeqExpression expression, int minimumPrecedence)
     {
