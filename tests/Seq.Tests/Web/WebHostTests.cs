@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using Encoding = System.Text.Encoding;
 using Newtonsoft.Json.Linq;
@@ -45,6 +46,23 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
         var found = await Search(_http, "OrderId = 'web-2'", 1);
 
         Assert.Equal(["web-2"], found);
+    }
+
+    [Fact]
+    public async Task TheEventStreamSendsEachArrivingEventThatMatchesTheFilter()
+    {
+        var stream = (string)JObject.Parse(await _http.GetStringAsync("api/events/resources"))["Links"]!["Stream"]!;
+        using var socket = new ClientWebSocket();
+        socket.Options.AddSubProtocol("seq.csrfToken.web");
+        await socket.ConnectAsync(new Uri(stream.Replace("{?filter,signal}", "?filter=" + Uri.EscapeDataString("OrderId = 'ws-2'"))), CancellationToken.None);
+
+        await Ingest(_http, "ws-1", "ws-2");
+
+        var buffer = new byte[64 * 1024];
+        var received = await socket.ReceiveAsync(buffer, new CancellationTokenSource(30_000).Token);
+        var properties = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, received.Count))["Properties"]!;
+        Assert.Equal("ws-2", (string?)properties.Single(p => (string?)p["Name"] == "OrderId")["Value"]);
+        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
     }
 
     [Fact]

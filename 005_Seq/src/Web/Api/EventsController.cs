@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading.Tasks;
 using Flare;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;
@@ -12,6 +15,9 @@ using Seq.Api.Model.Events;
 using Seq.Api.Model.Shared;
 using Seq.Data.Security;
 using Seq.Data.Shared;
+using Seq.Diagnostics.Metrics;
+using Seq.Engine;
+using Seq.Engine.Broadcast;
 using Seq.Engine.Events;
 using Seq.Engine.Flat;
 using Seq.Engine.Queries;
@@ -24,6 +30,7 @@ using Seq.Features.Security;
 using Seq.InputOutput.Emission;
 using Seq.InputOutput.Ingestion;
 using Seq.Util;
+using Seq.Web.Sockets;
 using Seq.Web.Security;
 using Serilog.Events;
 using Serilog.Parsing;
@@ -39,15 +46,18 @@ namespace Seq.Web.Api;
 sealed class EventsController : SignalContentController
 {
     const int DefaultCount = 30;
+    const int StreamCapacity = 10_000;
 
     readonly Lazy<IDataStore> _dataStore;
     readonly Lazy<LicenseStatusTracker> _licenseStatus;
+    readonly Lazy<BroadcastChannel> _broadcast;
 
-    public EventsController(Lazy<IDataStore> dataStore, Lazy<LicenseStatusTracker> licenseStatus)
+    public EventsController(Lazy<IDataStore> dataStore, Lazy<LicenseStatusTracker> licenseStatus, Lazy<BroadcastChannel> broadcast)
         : base("events")
     {
         _dataStore = dataStore;
         _licenseStatus = licenseStatus;
+        _broadcast = broadcast;
     }
 
     [HttpGet, Route("resources"), Demand(Permission.Public)]
@@ -66,6 +76,7 @@ sealed class EventsController : SignalContentController
         group.Links.Add("Item", Qualify("/{id}{?render,clef}"));
         group.Links.Add("Items", Qualify("{?signal,filter,count,startAtId,afterId,fromDateUtc,toDateUtc,shortCircuitAfter,render,clef}"));
         group.Links.Add("Raw", Qualify("/raw{?clef}"));
+        group.Links.Add("Stream", new Link(GetApplicationBaseUrl().ToString().Replace("http", "ws") + ControllerPath + "/stream{?filter,signal}"));
 
         return group;
     }
@@ -99,6 +110,47 @@ sealed class EventsController : SignalContentController
             return ToClef(events, render);
 
         return Json(events.Select(e => ToEntity(e, render)).ToList());
+    }
+
+    /// <summary>
+    /// Sends each arriving event that matches as one text message, until either side closes.
+    /// </summary>
+    [HttpGet, Route("stream"), Demand(Permission.Read)]
+    public async Task Stream()
+    {
+        CheckLicense();
+
+        var filter = GetCombinedFilter(null!).Filter;
+        var predicate = filter == null ? null : _dataStore.Value.PreparePredicate(filter);
+
+        // Subscribed before the upgrade is answered, so the client sees every event stored after it connects.
+        using var subscription = _broadcast.Value.Subscribe(StorageSchema.Stream, "WebSocket " + HttpContext.TraceIdentifier, StreamCapacity);
+        await WebSocketHandler.AcceptWebSocket(HttpContext, HttpContext.WebSockets.WebSocketRequestedProtocols.FirstOrDefault(), async (socket, cancel) =>
+        {
+            ServerMetrics.WebSocketsOpened.Increment();
+            try
+            {
+                WebSocketHandler.ReceiveUntilClose(socket, cancel);
+                while (socket.State == WebSocketState.Open && !cancel.IsCancellationRequested)
+                {
+                    if (!subscription.TryReceive(out var flat))
+                        await Task.Delay(100);
+                    else if (predicate == null || _dataStore.Value.Test(predicate, flat))
+                    {
+                        var json = new StringWriter();
+                        Serializer.Serialize(json, ToEntity(EventEncoder.Decode(flat), false));
+                        await socket.SendAsync(Encoding.UTF8.GetBytes(json.ToString()), WebSocketMessageType.Text, true, cancel);
+                    }
+                }
+
+                if (socket.State == WebSocketState.CloseReceived)
+                    await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, default);
+            }
+            finally
+            {
+                ServerMetrics.WebSocketsClosed.Increment();
+            }
+        });
     }
 
     [HttpGet, Route("{id}"), Demand(Permission.Read)]
