@@ -50,9 +50,11 @@ class RunCommand : Command
 
             // The server's own log also goes to the rolling files that the diagnostic report reads.
             var logFile = DefaultLoggerConfiguration.GetRollingLogFilePathFormat(config.Diagnostics.GetEffectiveInternalLogPath(), _instanceName.InstanceName);
+            var telemetryClient = new TelemetryClient(config.Diagnostics.GetTelemetryServerUrl(), SystemClock.Instance);
             var loggerConfiguration = new LoggerConfiguration()
                 .MinimumLevel.Is(config.Diagnostics.InternalLoggingLevel)
                 .WriteTo.SeqConsole()
+                .WriteTo.Sink(telemetryClient)
                 .WriteTo.Sink(new ReopeningSink(SystemClock.Instance,
                     () => new LoggerConfiguration().WriteTo.File(new SeqCompactJsonFormatter(), logFile, rollingInterval: RollingInterval.Day).CreateLogger(),
                     TimeSpan.FromMinutes(1), new InternalLogFailureListener()));
@@ -69,7 +71,7 @@ class RunCommand : Command
                 _instanceName.InstanceName,
                 layout,
                 config,
-                new TelemetryClient(config.Diagnostics.GetTelemetryServerUrl(), SystemClock.Instance),
+                telemetryClient,
                 new FilesystemCertificateStore(config.Certificates, layout.DefaultCertificatesPath),
                 new FeatureFlags(config.Features));
 

@@ -86,6 +86,41 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
     }
 
     [Fact]
+    public async Task AnErrorLoggedByTheRunCommandsServerReachesTheTelemetryServer()
+    {
+        var storage = Directory.CreateTempSubdirectory("seq-run-").FullName;
+        using var telemetry = new HttpListener { Prefixes = { $"http://127.0.0.1:{FreeLoopbackPort()}/" } };
+        telemetry.Start();
+        try
+        {
+            var listenUri = $"http://127.0.0.1:{FreeLoopbackPort()}";
+            using var http = new HttpClient { BaseAddress = new Uri(listenUri + "/") };
+
+            using (Run(storage, listenUri, http, telemetry.Prefixes.Single()))
+            {
+                (await http.PutAsync("api/settings/internalerrorreporting", new StringContent(
+                    """{"InternalErrorReportingEnabled":true}""", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                Assert.Equal(HttpStatusCode.InternalServerError, (await http.GetAsync("api/events?fromDateUtc=never")).StatusCode);
+
+                string body;
+                do
+                {
+                    var context = await telemetry.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(30));
+                    Assert.Equal("/ingest/clef", context.Request.Url!.AbsolutePath);
+                    body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+                    context.Response.StatusCode = (int)HttpStatusCode.Created;
+                    context.Response.Close();
+                } while (!body.Contains("System.FormatException"));
+                Assert.Contains("\"@l\":\"Error\"", body);
+            }
+        }
+        finally
+        {
+            Directory.Delete(storage, true);
+        }
+    }
+
+    [Fact]
     public async Task TheDiagnosticReportHoldsASectionFromEachRegisteredReporter()
     {
         var report = (await _http.GetStringAsync("api/diagnostics/report")).ReplaceLineEndings("\n");
@@ -129,7 +164,7 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
     /// <summary>
     /// Starts `seq run` as a user would and stops it as a service manager does, with SIGTERM.
     /// </summary>
-    static IDisposable Run(string storage, string listenUri, HttpClient http)
+    static IDisposable Run(string storage, string listenUri, HttpClient http, string? telemetryServerUrl = null)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Seq.dll"));
@@ -137,7 +172,7 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
         start.ArgumentList.Add($"--storage={storage}");
         start.ArgumentList.Add($"--listen={listenUri}");
         start.Environment["SEQ_FIRSTRUN_NOAUTHENTICATION"] = "true";
-        start.Environment["SEQ_DIAGNOSTICS_TELEMETRYSERVERURL"] = listenUri;
+        start.Environment["SEQ_DIAGNOSTICS_TELEMETRYSERVERURL"] = telemetryServerUrl ?? listenUri;
         var process = Process.Start(start)!;
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
