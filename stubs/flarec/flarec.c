@@ -28,8 +28,9 @@
  *     sys_index_chunks: index_id, size_bytes: no rows, as the stand-in keeps no index.
  *     sys_metrics: name, kind, value, description: the network counters (zero: no peer is
  *         contacted), and the gauges STREAM_EVENTS and STORE_LOG_BYTES.
- *     sys_params: parameter 'tick_interval', value: the stand-in's storage tick, an hour (its
- *         ticks in the big half of the number, as timestamp() reads it).
+ *     sys_params: name and parameter 'tick_interval' (the one parameter it has), value: the
+ *         stand-in's storage tick, an hour (its ticks in the big half of the number, as
+ *         timestamp() reads it).
  *     sys_ticks: one row for each hour that holds events, keyed by the hour's start: the bytes of
  *         its events as indexed_bytes up to where the index passes have walked and unindexed_bytes
  *         after, the other columns zero (nothing is buffered, outdated, columnar or indexed).
@@ -74,7 +75,8 @@
  *         read-only until it is made writable again; leading counts as a change of leader;
  *         sp_declare_index(<id>, '<object>', '<kind>', '<encoding>', '<definition>') keeps the
  *         declaration in sys_indexes; sp_update_next_index() answers one row, false: no index set
- *         is written
+ *         is written; sp_coalesce_next() answers one row, false: the store keeps one log, so there
+ *         are no spans to coalesce
  *     exec sp_reclaim_storage('<collection>', <start>, <end>, '<expression>', <index>): removes the
  *         collection's entries from start (inclusive) to end (exclusive), either of them null for no
  *         bound, that the expression (or, when it is null, every entry) matches; the index is left
@@ -98,7 +100,8 @@
  * `-`, `*`, `/` and `%` over numbers (undefined for a zero divisor), and, or, not, parentheses,
  * `let {name: x, ...} in y` and `if c then x else y`; coalesce, isdefined, contains, startswith
  * and endswith and their _ci forms, eq_ci, ne_ci, member_ci, tolower, toupper, length, typeof,
- * seq_id, names (an object's member names), undefined(), now() (in queries, not in predicates), interval(anchor, length, time) (the
+ * seq_id, names (an object's member names), filter_map (with a one-parameter lambda: the array of
+ * its defined values over the elements or member values), undefined(), now() (in queries, not in predicates), interval(anchor, length, time) (the
  * start of the bucket that holds the time), seq_toisostring(ticks, 0) (UTC only), some and every
  * with a one-parameter lambda (how `in` and `[?]` come), and match with a pattern (how like with
  * `_` comes) of (?i), (?:...), |, ., classes, quantifiers and escaped characters. A missing
@@ -1481,7 +1484,8 @@ enum { OP_EQ, OP_NE, OP_LT, OP_LE, OP_GT, OP_GE, OP_ADD, OP_SUBTRACT, OP_MULTIPL
 enum
 {
     F_COALESCE, F_ISDEFINED, F_CONTAINS, F_STARTSWITH, F_ENDSWITH, F_EQ_CI, F_NE_CI, F_MEMBER_CI, F_MATCH, F_SOME, F_EVERY,
-    F_TOLOWER, F_TOUPPER, F_LENGTH, F_TIMESTAMP, F_SEQUENCE, F_SEQ_ID, F_UNDEFINED, F_TYPEOF, F_INTERVAL, F_TOISOSTRING, F_NAMES
+    F_TOLOWER, F_TOUPPER, F_LENGTH, F_TIMESTAMP, F_SEQUENCE, F_SEQ_ID, F_UNDEFINED, F_TYPEOF, F_INTERVAL, F_TOISOSTRING, F_NAMES,
+    F_FILTER_MAP
 };
 
 static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] = {
@@ -1493,6 +1497,7 @@ static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] =
     { "timestamp", F_TIMESTAMP, 1, 0 }, { "sequence", F_SEQUENCE, 1, 0 }, { "seq_id", F_SEQ_ID, 1, 0 },
     { "undefined", F_UNDEFINED, 0, 0 }, { "typeof", F_TYPEOF, 1, 0 }, { "interval", F_INTERVAL, 3, 0 },
     { "seq_toisostring", F_TOISOSTRING, 2, 0 }, { "names", F_NAMES, 1, 0 },
+    { "filter_map", F_FILTER_MAP, 2, 0 },
 };
 
 static const struct { const char *name; int aggregate; } AGGREGATES[] = {
@@ -1719,7 +1724,7 @@ static node *parse_call(parser *ps, const char *fname, size_t len)
     }
     if (count != FUNCTIONS[f].arity) return NULL;
     for (int i = 0; i < count; i++)
-        if ((n->args[i]->type == N_LAMBDA) != ((n->op == F_SOME || n->op == F_EVERY) && i == 1)) return NULL;
+        if ((n->args[i]->type == N_LAMBDA) != ((n->op == F_SOME || n->op == F_EVERY || n->op == F_FILTER_MAP) && i == 1)) return NULL;
     if (n->op == F_MATCH)
     {
         /* The pattern is compiled once, so it must be a string literal. */
@@ -1958,7 +1963,17 @@ static value group_value(const struct group *g, const node *n, arena *a);
 
 static int is_string(value v) { return v.kind == V_STRING; }
 
-/* Some and every, over the elements of an array or the member values of an object. */
+/* A JSON text made in a text, moved into the arena and read as a value. */
+static value text_value(text *t, arena *a)
+{
+    char *json = arena_alloc(a, t->len);
+    memcpy(json, t->data, t->len);
+    free(t->data);
+    return json_read(json, json + t->len, a);
+}
+
+/* Some and every, over the elements of an array or the member values of an object; and
+   filter_map, the array of the lambda's defined values for them. */
 static value quantify(const node *n, const context *x)
 {
     value collection = eval(n->args[0], x);
@@ -1966,6 +1981,8 @@ static value quantify(const node *n, const context *x)
     const node *lambda = n->args[1];
     json_walk w = { collection.s + 1, collection.s + collection.len };
     const char *key, *item;
+    text mapped = { 0 };
+    if (n->op == F_FILTER_MAP) text_str(&mapped, "[");
     while (json_next(&w, collection.kind == V_OBJECT ? &key : NULL, &item))
     {
         binding b = { lambda->name, lambda->name_len, json_read(item, w.end, x->scratch), x->bindings };
@@ -1973,17 +1990,25 @@ static value quantify(const node *n, const context *x)
         inner.bindings = &b;
         value r = eval(lambda->args[0], &inner);
         int holds = r.kind == V_BOOL && r.b;
-        if (n->op == F_SOME && holds) return boolean(1);
-        if (n->op == F_EVERY && !holds) return boolean(0);
+        if (n->op == F_FILTER_MAP)
+        {
+            size_t before = mapped.len;
+            if (mapped.len > 1) text_str(&mapped, ",");
+            if (!serialize(&mapped, r)) mapped.len = before;
+        }
+        else if (holds == (n->op == F_SOME))
+            return boolean(holds);
     }
-    return boolean(n->op == F_EVERY);
+    if (n->op != F_FILTER_MAP) return boolean(n->op == F_EVERY);
+    text_str(&mapped, "]");
+    return text_value(&mapped, x->scratch);
 }
 
 static value call(const node *n, const context *x)
 {
     arena *a = x->scratch;
     if (n->op == F_UNDEFINED) return UNDEFINED;
-    if (n->op == F_SOME || n->op == F_EVERY) return quantify(n, x);
+    if (n->op == F_SOME || n->op == F_EVERY || n->op == F_FILTER_MAP) return quantify(n, x);
     value v = eval(n->args[0], x);
     if (n->op == F_COALESCE) return v.kind != V_UNDEFINED && v.kind != V_NULL ? v : eval(n->args[1], x);
     if (n->op == F_ISDEFINED) return boolean(v.kind != V_UNDEFINED);
@@ -2071,10 +2096,7 @@ static value call(const node *n, const context *x)
                 text_add(&t, key, (size_t)(json_skip(key, walk.end) - key));
             }
             text_str(&t, "]");
-            char *json = arena_alloc(a, t.len);
-            memcpy(json, t.data, t.len);
-            free(t.data);
-            return json_read(json, json + t.len, a);
+            return text_value(&t, a);
         }
         case F_TIMESTAMP: case F_SEQUENCE:
             if (v.kind != V_NUMBER || !v.exact) return UNDEFINED;
@@ -2181,10 +2203,7 @@ static value eval(const node *n, const context *x)
                 if (!serialize(&t, eval(cell->args[0], x))) text_str(&t, "null");
             }
             text_str(&t, "]");
-            char *json = arena_alloc(a, t.len);
-            memcpy(json, t.data, t.len);
-            free(t.data);
-            return json_read(json, json + t.len, a);
+            return text_value(&t, a);
         }
         case N_UNNEST:
             return x->element;
@@ -2425,7 +2444,7 @@ enum
 {
     PROCEDURE_NONE, PROCEDURE_CREATE_COLLECTION, PROCEDURE_MAKE_WRITABLE, PROCEDURE_LEAD, PROCEDURE_DRAIN, PROCEDURE_STOP_FOLLOWING,
     PROCEDURE_DECLARE_INDEX, PROCEDURE_UPDATE_NEXT_INDEX, PROCEDURE_RECLAIM, PROCEDURE_DELETE, PROCEDURE_DEFINITION_SEARCH,
-    PROCEDURE_DIMENSION_SEARCH, PROCEDURE_DIMENSION_VALUE_SEARCH
+    PROCEDURE_DIMENSION_SEARCH, PROCEDURE_DIMENSION_VALUE_SEARCH, PROCEDURE_COALESCE_NEXT
 };
 
 /* An expression of the query and where its text lies, so that a column, having or ordering
@@ -2502,6 +2521,13 @@ static flare_result parse_query(const char *text, size_t text_len, cursor *c, ch
         {
             /* The stand-in writes no index set, so none is ever written. */
             *procedure = PROCEDURE_UPDATE_NEXT_INDEX;
+            c->columns[c->column_count++] = make(&ps, N_LITERAL);
+            c->columns[0]->literal = boolean(0);
+        }
+        else if (take(p, end, "sp_coalesce_next") && take(p, end, "(") && take(p, end, ")"))
+        {
+            /* The store keeps its one log, so there are never two spans to coalesce. */
+            *procedure = PROCEDURE_COALESCE_NEXT;
             c->columns[c->column_count++] = make(&ps, N_LITERAL);
             c->columns[0]->literal = boolean(0);
         }
@@ -2845,7 +2871,7 @@ static const struct { const char *name, *columns; } SYSTEM_TABLES[] = {
                           "total_active_sync_ops,remaining_active_sync_ops," },
     { "sys_stream_size", ",total_bytes," }, { "sys_columns", ",name,encoding,count,size_bytes," },
     { "sys_index_chunks", ",index_id,size_bytes," }, { "sys_metrics", ",name,kind,value,description," },
-    { "sys_stream_bounds", ",start,end," }, { "sys_params", ",parameter,value," },
+    { "sys_stream_bounds", ",start,end," }, { "sys_params", ",name,parameter,value," },
     { "sys_ticks", ",buffered_bytes,unindexed_bytes,indexed_bytes,outdated_bytes,index_bytes,column_buffer_bytes,columnar_bytes," },
     { "sys_tasks", ",task_id,description,vertex_working_set_limit_bytes,running_time_ms,is_canceled,owners," },
     { "sys_thread_pool_threads", ",thread_id,group_id,state,items_completed," }, { "sys_native_threads", ",thread_id,name,error," },
@@ -2917,6 +2943,7 @@ static int system_rows(store *s, cursor *c, const char *collection)
     }
     else if (!strcmp(collection, "sys_params"))
     {
+        json_member(&row, "name", string_value("tick_interval", 13));
         json_member(&row, "parameter", string_value("tick_interval", 13));
         json_member(&row, "value", exact_number((u128)TICK << 64));
         text_str(&row, "}");
@@ -3260,7 +3287,7 @@ static flare_result begin_query(store *s, const char *text, size_t text_len, con
             return result;
         }
     }
-    if (procedure == PROCEDURE_DRAIN || procedure == PROCEDURE_UPDATE_NEXT_INDEX)
+    if (procedure == PROCEDURE_DRAIN || procedure == PROCEDURE_UPDATE_NEXT_INDEX || procedure == PROCEDURE_COALESCE_NEXT)
     {
         if (procedure == PROCEDURE_DRAIN) s->read_only = 1;
         c->system = malloc(sizeof(entry));
