@@ -56,8 +56,8 @@ abstract class SeqAspNetCoreController : Controller
     /// <summary>
     /// Returns the read side of a pipe that the request body is copied into while the caller
     /// reads it; an error in the copy, such as the body exceeding its size limit, is thrown to the
-    /// reader. When maximumLength is given, the server's body size limit can only be lowered by it, never
-    /// raised. For example, a server limit of 30 MB and a cap of 10 MB gives 10 MB. The limit
+    /// reader. When maximumLength is given, the server's body size limit can only be lowered by it,
+    /// never raised. For example, a server limit of 30 MB and a cap of 10 MB gives 10 MB. The limit
     /// cannot be changed once the body has started being read, which is why IsReadOnly is checked.
     /// </summary>
     protected Task<Stream> ReadBufferedBodyAsync(long? maximumLength = null)
@@ -72,7 +72,14 @@ abstract class SeqAspNetCoreController : Controller
         }
 
         var body = CreateBufferedBody(out var writer);
-        _ = CopyBodyAsync(writer);
+        // Once the response starts the read side is done with, and the copy stops at its next
+        // write, so that it never reads the request body while the server drains what is left.
+        var copy = CopyBodyAsync(writer);
+        HttpContext.Response.OnStarting(() =>
+        {
+            body.Dispose();
+            return copy;
+        });
         return Task.FromResult(body);
     }
 
