@@ -25,6 +25,7 @@ public class DiagnosticReportTests
         builder.RegisterType<LastNativeStoragePanicReporter>().As<IDiagnosticReporter>();
         builder.RegisterType<SystemStatusMessageReporter>().As<IDiagnosticReporter>();
         builder.RegisterType<GCSettingsReporter>().As<IDiagnosticReporter>();
+        builder.RegisterType<ProcessorReporter>().As<IDiagnosticReporter>();
         builder.RegisterType<DiagnosticReportCollector>();
         if (withFailingReporter)
             builder.RegisterType<FailingReporter>().As<IDiagnosticReporter>();
@@ -58,10 +59,11 @@ public class DiagnosticReportTests
         var report = Collect(container);
 
         Assert.Contains(" 1. System", report);
-        Assert.Contains(" 2. Last Native Storage Panic", report);
+        Assert.Contains(" 2. Processor #1", report);
+        Assert.Contains(" 3. Last Native Storage Panic", report);
         Assert.Contains("Azure Container Apps does not support features required for Seq to operate correctly", report);
-        Assert.Contains(" 3. Server Status Messages", report);
-        Assert.Contains(" 4. Garbage Collector", report);
+        Assert.Contains(" 4. Server Status Messages", report);
+        Assert.Contains(" 5. Garbage Collector", report);
         Assert.EndsWith("====================" + Environment.NewLine, report);
     }
 
@@ -74,7 +76,7 @@ public class DiagnosticReportTests
 
         Assert.Contains(" 2. Error", report);
         Assert.Contains("Reporter broke", report);
-        Assert.Contains(" 3. Last Native Storage Panic", report);
+        Assert.Contains(" 4. Last Native Storage Panic", report);
         Assert.Contains("Server Status Messages", report);
     }
 }

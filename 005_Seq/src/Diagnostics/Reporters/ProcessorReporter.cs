@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Runtime.Intrinsics.X86;
 using Seq.Diagnostics.Reports;
 using Seq.Diagnostics.Reporters.Wmi;
@@ -8,6 +9,19 @@ class ProcessorReporter : IDiagnosticReporter
 {
     public void Report(DiagnosticReport report)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // lscpu and sysctl describe the machine as a whole, in one section written as they name it.
+            if (TryGetProcessorStats(out var information))
+            {
+                using var section = report.BeginDataSection("Processor #1");
+                foreach (var (key, value) in information!)
+                    section.WriteData(key, value);
+            }
+
+            return;
+        }
+
         var index = 0;
 
         foreach (var processor in Processor.GetInstances())
@@ -34,6 +48,21 @@ class ProcessorReporter : IDiagnosticReporter
             // the same values.
             section.WriteData("Supports AVX2", Avx2.IsSupported);
             section.WriteData("Supports SSE4.2", Sse42.IsSupported);
+        }
+    }
+
+    static bool TryGetProcessorStats(out Dictionary<string, string>? information)
+    {
+        information = null;
+        try
+        {
+            return OperatingSystem.IsLinux() ? Linux.Processor.TryGetProcessorStats(out information) :
+                OperatingSystem.IsMacOS() && MacOS.Processor.TryGetProcessorStats(out information);
+        }
+        catch (Win32Exception)
+        {
+            // The reader's program is not installed.
+            return false;
         }
     }
 
