@@ -56,8 +56,10 @@
  *         last defined value in key order), count_distinct and seq_count_distinct (of the values
  *         other than null), and percentile(bucket(x, error), p) (the nearest rank of the numbers,
  *         exact, so within any error), and any and all (whether the value is true for some, or for
- *         every, entry; of no entries, false and true). With a lateral array, which only a grouped
- *         or aggregated query takes, each matched entry is read once for each element of the
+ *         every, entry; of no entries, false and true), and top(x, n) and bottom(x, n) (the first
+ *         and the last n values in key order, undefined as null, each value a row of the group;
+ *         the query's only aggregate, as a column of its own). With a lateral array, which only a
+ *         grouped or aggregated query takes, each matched entry is read once for each element of the
  *         array, which unnest(<array>), written as in the from clause, gives (how distinct()
  *         comes).
  *         Ordering by other than id() sorts the groups, or the rows, by the values (undefined,
@@ -108,6 +110,20 @@
  * property is undefined: any comparison with it is undefined, `not` of it is true, coalesce passes
  * over it (and null), and a row matches only where the clause is true. Texts compare by their
  * bytes, and the _ci forms and (?i) ignore case by the characters' upper case.
+ * The text, JSON and event functions, as the program's own operators answer them (undefined for
+ * an argument of another type): indexof, lastindexof and their _ci forms (in UTF-16 code units,
+ * -1 for none); indexofmatch, lastindexofmatch and replacematch with a pattern as match takes it
+ * (the matches left to right without overlapping, the longest where alternatives or a lazy
+ * quantifier could stop sooner; $$, $n, ${n} and $& in the replacement); replace and replace_ci
+ * (every occurrence); substring(text, start, length or null); concat; tojson (compact JSON,
+ * escaped as the program writes it); fromjson (strict JSON); values; entries (an object's
+ * [name, value] pairs); seq_properties (an event's own properties: the document's members but
+ * the envelope's @t, @m, @mt, @l, @x, @i, @r, @tr, @sp, @ra, @sa, @st, @ps, @sk, @sl and @d, a
+ * name's leading @ taken off); seq_structuredmessage (the message template's tokens as the events
+ * API gives them: Text, PropertyName, RawText, and FormattedValue, the stored rendering of a
+ * formatted token or else its property written plainly and aligned); seq_toeventtype (the
+ * template's 32-bit Murmur3 hash); seq_tohexstring; and bucket(x, error) outside percentile (the
+ * middle of the logarithmic bucket, (1 + error) / (1 - error) times the one below, that holds x).
  *
  * Any other text (select distinct, other aggregates and percentile forms, `^` and the
  * other functions, other patterns), any index expression passed beside the query, and other
@@ -124,6 +140,7 @@
 #include <errno.h>
 #include <fcntl.h>
 #include <locale.h>
+#include <math.h>
 #include <pthread.h>
 #include <regex.h>
 #include <stdarg.h>
@@ -1479,13 +1496,15 @@ enum
     N_LITERAL, N_NAME, N_THIS, N_ID, N_MEMBER, N_INDEX, N_CALL, N_AND, N_OR, N_NOT, N_COMPARE, N_NEGATE, N_LAMBDA, N_LET, N_IF,
     N_AGGREGATE, N_GROUP_KEY, N_ARRAY, N_UNNEST, N_ARITHMETIC
 };
-enum { A_COUNT_ALL, A_COUNT, A_SUM, A_MIN, A_MAX, A_MEAN, A_FIRST, A_LAST, A_COUNT_DISTINCT, A_PERCENTILE, A_ANY, A_ALL };
+enum { A_COUNT_ALL, A_COUNT, A_SUM, A_MIN, A_MAX, A_MEAN, A_FIRST, A_LAST, A_COUNT_DISTINCT, A_PERCENTILE, A_ANY, A_ALL, A_TOP, A_BOTTOM };
 enum { OP_EQ, OP_NE, OP_LT, OP_LE, OP_GT, OP_GE, OP_ADD, OP_SUBTRACT, OP_MULTIPLY, OP_DIVIDE, OP_MODULO };
 enum
 {
     F_COALESCE, F_ISDEFINED, F_CONTAINS, F_STARTSWITH, F_ENDSWITH, F_EQ_CI, F_NE_CI, F_MEMBER_CI, F_MATCH, F_SOME, F_EVERY,
     F_TOLOWER, F_TOUPPER, F_LENGTH, F_TIMESTAMP, F_SEQUENCE, F_SEQ_ID, F_UNDEFINED, F_TYPEOF, F_INTERVAL, F_TOISOSTRING, F_NAMES,
-    F_FILTER_MAP
+    F_FILTER_MAP,
+    F_INDEXOF, F_LASTINDEXOF, F_INDEXOFMATCH, F_LASTINDEXOFMATCH, F_REPLACE, F_REPLACEMATCH, F_SUBSTRING, F_CONCAT, F_TOJSON,
+    F_FROMJSON, F_VALUES, F_ENTRIES, F_PROPERTIES, F_STRUCTUREDMESSAGE, F_TOEVENTTYPE, F_TOHEXSTRING, F_BUCKET
 };
 
 static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] = {
@@ -1498,12 +1517,20 @@ static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] =
     { "undefined", F_UNDEFINED, 0, 0 }, { "typeof", F_TYPEOF, 1, 0 }, { "interval", F_INTERVAL, 3, 0 },
     { "seq_toisostring", F_TOISOSTRING, 2, 0 }, { "names", F_NAMES, 1, 0 },
     { "filter_map", F_FILTER_MAP, 2, 0 },
+    { "indexof", F_INDEXOF, 2, 0 }, { "indexof_ci", F_INDEXOF, 2, 1 }, { "lastindexof", F_LASTINDEXOF, 2, 0 },
+    { "lastindexof_ci", F_LASTINDEXOF, 2, 1 }, { "indexofmatch", F_INDEXOFMATCH, 2, 0 },
+    { "lastindexofmatch", F_LASTINDEXOFMATCH, 2, 0 }, { "replace", F_REPLACE, 3, 0 }, { "replace_ci", F_REPLACE, 3, 1 },
+    { "replacematch", F_REPLACEMATCH, 3, 0 }, { "substring", F_SUBSTRING, 3, 0 }, { "concat", F_CONCAT, 2, 0 },
+    { "tojson", F_TOJSON, 1, 0 }, { "fromjson", F_FROMJSON, 1, 0 }, { "values", F_VALUES, 1, 0 }, { "entries", F_ENTRIES, 1, 0 },
+    { "seq_properties", F_PROPERTIES, 1, 0 }, { "seq_structuredmessage", F_STRUCTUREDMESSAGE, 1, 0 },
+    { "seq_toeventtype", F_TOEVENTTYPE, 1, 0 }, { "seq_tohexstring", F_TOHEXSTRING, 1, 0 }, { "bucket", F_BUCKET, 2, 0 },
 };
 
 static const struct { const char *name; int aggregate; } AGGREGATES[] = {
     { "count", A_COUNT }, { "sum", A_SUM }, { "min", A_MIN }, { "max", A_MAX }, { "mean", A_MEAN }, { "first", A_FIRST },
     { "last", A_LAST }, { "count_distinct", A_COUNT_DISTINCT }, { "seq_count_distinct", A_COUNT_DISTINCT },
     { "percentile", A_PERCENTILE }, { "any", A_ANY }, { "all", A_ALL },
+    { "top", A_TOP }, { "bottom", A_BOTTOM },
 };
 
 typedef struct node
@@ -1578,7 +1605,7 @@ static int name(parser *ps, const char **out, size_t *len)
 static int compile_regex(const char *p, size_t len, regex_t *out)
 {
     const char *end = p + len;
-    int flags = REG_EXTENDED | REG_NOSUB;
+    int flags = REG_EXTENDED;
     text t = { 0 };
     if (len >= 4 && !memcmp(p, "(?i)", 4)) { flags |= REG_ICASE; p += 4; }
     int ok = 1;
@@ -1668,6 +1695,17 @@ static node *parse_call(parser *ps, const char *fname, size_t len)
             g->allow_aggregates = 1;
             n->literal = rank->literal;
         }
+        else if (n->ci == A_TOP || n->ci == A_BOTTOM)
+        {
+            /* top(x, n) and bottom(x, n): the count is a number. */
+            g->allow_aggregates = 0;
+            node *count = NULL;
+            if (!(n->args[0] = parse_or(ps)) || !take(&ps->p, ps->end, ",") || !(count = parse_or(ps)) || count->type != N_LITERAL
+                || count->literal.kind != V_NUMBER)
+                return NULL;
+            g->allow_aggregates = 1;
+            n->literal = count->literal;
+        }
         else
         {
             g->allow_aggregates = 0;
@@ -1725,7 +1763,7 @@ static node *parse_call(parser *ps, const char *fname, size_t len)
     if (count != FUNCTIONS[f].arity) return NULL;
     for (int i = 0; i < count; i++)
         if ((n->args[i]->type == N_LAMBDA) != ((n->op == F_SOME || n->op == F_EVERY || n->op == F_FILTER_MAP) && i == 1)) return NULL;
-    if (n->op == F_MATCH)
+    if (n->op == F_MATCH || n->op == F_INDEXOFMATCH || n->op == F_LASTINDEXOFMATCH || n->op == F_REPLACEMATCH)
     {
         /* The pattern is compiled once, so it must be a string literal. */
         if (n->args[1]->type != N_LITERAL || n->args[1]->literal.kind != V_STRING) return NULL;
@@ -2004,6 +2042,491 @@ static value quantify(const node *n, const context *x)
     return text_value(&mapped, x->scratch);
 }
 
+/* The text, JSON and event functions (indexof ... bucket in the list at the top). Positions count
+   UTF-16 code units, as the program counts them, and the _ci forms compare the characters' upper
+   case. */
+static value string_value(const char *s, size_t len);
+
+/* A text made in a text, moved into the arena as a string. */
+static value text_string(text *t, arena *a)
+{
+    char *s = arena_alloc(a, t->len);
+    if (t->len) memcpy(s, t->data, t->len);
+    free(t->data);
+    return string_value(s, t->len);
+}
+
+static value units(const char *s, size_t bytes)
+{
+    u128 count = 0;
+    const unsigned char *p = (const unsigned char *)s, *end = p + bytes;
+    while (p < end) count += utf8_next(&p, end) >= 0x10000 ? 2 : 1;
+    return exact_number(count);
+}
+
+/* Where the text's UTF-16 position lies, in bytes. */
+static size_t at_units(value v, long double position)
+{
+    const unsigned char *p = (const unsigned char *)v.s, *end = p + v.len;
+    for (long double count = 0; p < end && count < position;) count += utf8_next(&p, end) >= 0x10000 ? 2 : 1;
+    return (size_t)(p - (const unsigned char *)v.s);
+}
+
+/* A text's characters, upper-cased for a _ci form, and the byte each starts at. */
+typedef struct { uint32_t *c; size_t *at, n; } chars;
+
+static chars characters(value v, int ci, arena *a)
+{
+    pthread_once(&utf8_once, utf8_init);
+    chars r = { arena_alloc(a, (v.len + 1) * sizeof(uint32_t)), arena_alloc(a, (v.len + 1) * sizeof(size_t)), 0 };
+    const unsigned char *p = (const unsigned char *)v.s, *end = p + v.len;
+    while (p < end)
+    {
+        r.at[r.n] = (size_t)(p - (const unsigned char *)v.s);
+        uint32_t c = utf8_next(&p, end);
+        if (ci && utf8) c = (uint32_t)towupper_l((wint_t)c, utf8);
+        else if (ci && c < 0x80) c = (uint32_t)toupper((int)c);
+        r.c[r.n++] = c;
+    }
+    r.at[r.n] = v.len;
+    return r;
+}
+
+/* indexof and lastindexof: the position of the first or last occurrence, -1 for none (an empty
+   text is found at the start, and last at the end). */
+static value index_of(value v, value w, int ci, int last, arena *a)
+{
+    if (!is_string(v) || !is_string(w)) return UNDEFINED;
+    chars in = characters(v, ci, a), find = characters(w, ci, a);
+    long found = -1;
+    for (size_t i = 0; i + find.n <= in.n && (last || found < 0); i++)
+        if (!memcmp(in.c + i, find.c, find.n * sizeof(uint32_t))) found = (long)i;
+    return found < 0 ? number_value(-1) : units(v.s, in.at[found]);
+}
+
+/* replace and replace_ci: every occurrence, left to right; an empty text is found before each
+   character and at the end, as an empty pattern is. */
+static value replace_text(value v, value find, value by, int ci, arena *a)
+{
+    if (!is_string(v) || !is_string(find) || !is_string(by)) return UNDEFINED;
+    chars in = characters(v, ci, a), f = characters(find, ci, a);
+    text out = { 0 };
+    size_t copied = 0;
+    for (size_t i = 0; i <= in.n; i++)
+    {
+        if (i + f.n > in.n || memcmp(in.c + i, f.c, f.n * sizeof(uint32_t))) continue;
+        text_add(&out, v.s + copied, in.at[i] - copied);
+        text_add(&out, by.s, by.len);
+        copied = in.at[i + f.n];
+        if (f.n) i += f.n - 1;
+    }
+    text_add(&out, v.s + copied, v.len - copied);
+    return text_string(&out, a);
+}
+
+/* The POSIX group that the pattern's .NET group number is ((?:...) counts in POSIX only), or -1. */
+static long posix_group(value pattern, long wanted)
+{
+    const char *p = pattern.s, *end = p + pattern.len;
+    long posix = 0, numbered = 0;
+    if (!wanted) return 0;
+    if (pattern.len >= 4 && !memcmp(p, "(?i)", 4)) p += 4;
+    while (p < end)
+    {
+        char c = *p++;
+        if (c == '\\') p++;
+        else if (c == '[')
+        {
+            if (p < end && *p == '^') p++;
+            if (p < end && *p == ']') p++;
+            while (p < end && *p != ']') p++;
+            p++;
+        }
+        else if (c == '(' && (posix++, p >= end || *p != '?') && ++numbered == wanted) return posix;
+    }
+    return -1;
+}
+
+/* Writes the replacement of a match: $$, $n, ${n} and $& as .NET reads them, else as it stands. */
+static void substitute(text *t, value by, value pattern, const char *subject, const regmatch_t *m, size_t groups)
+{
+    const char *r = by.s, *end = r + by.len;
+    while (r < end)
+    {
+        const char *next = r + 1;
+        long group = -1, number = 0;
+        if (*r == '$' && next < end && *next == '$') r++;
+        else if (*r == '$' && next < end && *next == '&') group = 0, next++;
+        else if (*r == '$' && next < end && *next >= '0' && *next <= '9')
+        {
+            number = *next++ - '0';
+            while (next < end && *next >= '0' && *next <= '9' && posix_group(pattern, number * 10 + (*next - '0')) >= 0)
+                number = number * 10 + (*next++ - '0');
+            group = posix_group(pattern, number);
+        }
+        else if (*r == '$' && next < end && *next == '{')
+        {
+            const char *digits = ++next;
+            while (next < end && next - digits < 9 && *next >= '0' && *next <= '9') number = number * 10 + (*next++ - '0');
+            if (next > digits && next < end && *next == '}') group = posix_group(pattern, number), next++;
+        }
+        if (group < 0 || (size_t)group >= groups)
+        {
+            text_add(t, r++, 1);
+            continue;
+        }
+        if (m[group].rm_so >= 0) text_add(t, subject + m[group].rm_so, (size_t)(m[group].rm_eo - m[group].rm_so));
+        r = next;
+    }
+}
+
+/* The matches of a pattern (indexofmatch, lastindexofmatch, replacematch), left to right without
+   overlapping; after an empty match the next is looked for a character on. The position of the
+   first or the last (-1 for none), or the text with each replaced. */
+static value each_match(const node *n, value v, value by, int last, arena *a)
+{
+    if (!is_string(v) || (n->op == F_REPLACEMATCH && !is_string(by))) return UNDEFINED;
+    char *subject = arena_alloc(a, v.len);
+    memcpy(subject, v.s, v.len);
+    subject[v.len] = 0;
+    size_t groups = n->regex->re_nsub + 1, from = 0;
+    regmatch_t *m = arena_alloc(a, groups * sizeof(regmatch_t));
+    long found = -1;
+    text out = { 0 };
+    locale_t previous = utf8 ? uselocale(utf8) : (locale_t)0;
+    while (from <= v.len && regexec(n->regex, subject + from, groups, m, from ? REG_NOTBOL : 0) == 0)
+    {
+        for (size_t i = 0; i < groups; i++)
+            if (m[i].rm_so >= 0) m[i].rm_so += (regoff_t)from, m[i].rm_eo += (regoff_t)from;
+        size_t start = (size_t)m[0].rm_so, end = (size_t)m[0].rm_eo;
+        found = (long)start;
+        if (n->op != F_REPLACEMATCH && !last) break;
+        text_add(&out, subject + from, start - from);
+        if (n->op == F_REPLACEMATCH) substitute(&out, by, n->args[1]->literal, subject, m, groups);
+        from = end;
+        if (end > start) continue;
+        if (start == v.len) from = v.len + 1;
+        else
+        {
+            const unsigned char *p = (const unsigned char *)subject + start;
+            utf8_next(&p, (const unsigned char *)subject + v.len);
+            from = (size_t)((const char *)p - subject);
+            text_add(&out, subject + start, from - start);
+        }
+    }
+    if (utf8) uselocale(previous);
+    if (n->op != F_REPLACEMATCH)
+    {
+        free(out.data);
+        return found < 0 ? number_value(-1) : units(subject, (size_t)found);
+    }
+    if (from < v.len) text_add(&out, subject + from, v.len - from);
+    return text_string(&out, a);
+}
+
+/* A quoted JSON text, escaped as the program's JSON writer escapes it. */
+static void json_quoted(text *t, const char *s, size_t len)
+{
+    text_str(t, "\"");
+    const unsigned char *p = (const unsigned char *)s, *end = p + len;
+    while (p < end)
+    {
+        const unsigned char *start = p;
+        uint32_t c = utf8_next(&p, end);
+        const char *escape = c == '"' ? "\\\"" : c == '\\' ? "\\\\" : c == '\n' ? "\\n" : c == '\r' ? "\\r" : c == '\t' ? "\\t"
+            : c == '\b' ? "\\b" : c == '\f' ? "\\f" : NULL;
+        char buf[8];
+        if (escape) text_str(t, escape);
+        else if (c < 0x20 || c == 0x85 || c == 0x2028 || c == 0x2029) { sprintf(buf, "\\u%04x", c); text_str(t, buf); }
+        else text_add(t, start, (size_t)(p - start));
+    }
+    text_str(t, "\"");
+}
+
+/* tojson: the value as compact JSON, numbers as they are written. */
+static void to_json(text *t, value v, arena *a)
+{
+    if (v.kind == V_STRING)
+    {
+        json_quoted(t, v.s, v.len);
+        return;
+    }
+    if (v.kind != V_ARRAY && v.kind != V_OBJECT)
+    {
+        serialize(t, v);
+        return;
+    }
+    text_str(t, v.kind == V_ARRAY ? "[" : "{");
+    json_walk w = { v.s + 1, v.s + v.len };
+    const char *key, *item;
+    for (int first = 1; json_next(&w, v.kind == V_OBJECT ? &key : NULL, &item); first = 0)
+    {
+        if (!first) text_str(t, ",");
+        if (v.kind == V_OBJECT)
+        {
+            to_json(t, json_read(key, w.end, a), a);
+            text_str(t, ":");
+        }
+        to_json(t, json_read(item, w.end, a), a);
+    }
+    text_str(t, v.kind == V_ARRAY ? "]" : "}");
+}
+
+/* The end of the JSON value at p, or NULL where the text is not JSON (fromjson). */
+static const char *json_valid(const char *p, const char *end, int depth)
+{
+    p = json_space(p, end);
+    if (p >= end || depth > 512) return NULL;
+    if (*p == '{' || *p == '[')
+    {
+        char close = *p == '{' ? '}' : ']';
+        p = json_space(p + 1, end);
+        if (p < end && *p == close) return p + 1;
+        for (;;)
+        {
+            if (close == '}' && ((p = json_space(p, end)) >= end || *p != '"' || !(p = json_valid(p, end, depth + 1))
+                                 || (p = json_space(p, end)) >= end || *p++ != ':'))
+                return NULL;
+            if (!(p = json_valid(p, end, depth + 1)) || (p = json_space(p, end)) >= end) return NULL;
+            if (*p == close) return p + 1;
+            if (*p++ != ',') return NULL;
+        }
+    }
+    if (*p == '"')
+    {
+        for (p++; p < end && *p != '"'; p++)
+        {
+            if ((unsigned char)*p < 0x20) return NULL;
+            if (*p != '\\') continue;
+            if (++p >= end || !*p || !strchr("\"\\/bfnrtu", *p)) return NULL;
+            for (int i = 0; *p == 'u' && i < 4; i++)
+                if (p + 1 + i >= end || !isxdigit((unsigned char)p[1 + i])) return NULL;
+            if (*p == 'u') p += 4;
+        }
+        return p < end ? p + 1 : NULL;
+    }
+    for (const char *word = "true\0false\0null\0"; *word; word += strlen(word) + 1)
+        if ((size_t)(end - p) >= strlen(word) && !memcmp(p, word, strlen(word))) return p + strlen(word);
+    const char *q = p + (*p == '-');
+    if (q >= end || !isdigit((unsigned char)*q)) return NULL;
+    if (*q == '0') q++;
+    else while (q < end && isdigit((unsigned char)*q)) q++;
+    if (q < end && *q == '.')
+    {
+        if (++q >= end || !isdigit((unsigned char)*q)) return NULL;
+        while (q < end && isdigit((unsigned char)*q)) q++;
+    }
+    if (q < end && (*q == 'e' || *q == 'E'))
+    {
+        q += q + 1 < end && (q[1] == '+' || q[1] == '-') ? 2 : 1;
+        if (q >= end || !isdigit((unsigned char)*q)) return NULL;
+        while (q < end && isdigit((unsigned char)*q)) q++;
+    }
+    return q;
+}
+
+/* names, values and entries: an object's member names, its member values, or its [name, value]
+   pairs. */
+static value members_of(value v, int op, arena *a)
+{
+    if (v.kind != V_OBJECT) return UNDEFINED;
+    text t = { 0 };
+    text_str(&t, "[");
+    json_walk w = { v.s + 1, v.s + v.len };
+    const char *key, *item;
+    while (json_next(&w, &key, &item))
+    {
+        if (t.len > 1) text_str(&t, ",");
+        if (op == F_ENTRIES) text_str(&t, "[");
+        if (op != F_VALUES) text_add(&t, key, (size_t)(json_skip(key, w.end) - key));
+        if (op == F_ENTRIES) text_str(&t, ",");
+        if (op != F_NAMES) text_add(&t, item, (size_t)(w.p - item));
+        if (op == F_ENTRIES) text_str(&t, "]");
+    }
+    text_str(&t, "]");
+    return text_value(&t, a);
+}
+
+/* seq_properties: the event's own properties, as the events API reads them from the stored
+   document: the members other than the envelope's, with the `@` that a name beginning with `@`
+   gets in storage taken off. */
+static value event_properties(value doc, arena *a)
+{
+    static const char *const ENVELOPE[] = {
+        "@t", "@m", "@mt", "@l", "@x", "@i", "@r", "@tr", "@sp", "@ra", "@sa", "@st", "@ps", "@sk", "@sl", "@d"
+    };
+    if (doc.kind != V_OBJECT) return UNDEFINED;
+    text t = { 0 };
+    text_str(&t, "{");
+    json_walk w = { doc.s + 1, doc.s + doc.len };
+    const char *key, *item;
+    while (json_next(&w, &key, &item))
+    {
+        size_t len;
+        const char *name = json_string(key, w.end, a, &len);
+        if (!name) break;
+        int envelope = 0;
+        for (size_t i = 0; i < sizeof ENVELOPE / sizeof *ENVELOPE; i++)
+            envelope |= strlen(ENVELOPE[i]) == len && !memcmp(ENVELOPE[i], name, len);
+        if (envelope) continue;
+        if (t.len > 1) text_str(&t, ",");
+        serialize(&t, string_value(name + (len && *name == '@'), len - (len && *name == '@')));
+        text_str(&t, ":");
+        text_add(&t, item, (size_t)(w.p - item));
+    }
+    text_str(&t, "}");
+    return text_value(&t, a);
+}
+
+/* A token of the structured message, with the four members the events API gives each. */
+static void message_token(text *t, value text_, value name, value raw, value formatted)
+{
+    text token = { 0 };
+    json_member(&token, "Text", text_);
+    json_member(&token, "PropertyName", name);
+    json_member(&token, "RawText", raw);
+    json_member(&token, "FormattedValue", formatted);
+    if (t->len > 1) text_str(t, ",");
+    text_add(t, token.data, token.len);
+    text_str(t, "}");
+    free(token.data);
+}
+
+/* A property token's value as the message shows it: the stored rendering, else the property
+   (found by its dotted path) written plainly, padded to the alignment; the token's own text when
+   the property is missing. */
+static value formatted_value(value properties, const char *name, size_t name_len, value rendering, const char *align, value raw,
+                             arena *a)
+{
+    value current = properties;
+    for (const char *step = name, *end = name + name_len, *dot; step < end; step = dot + 1)
+    {
+        if (!(dot = memchr(step, '.', (size_t)(end - step)))) dot = end;
+        current = member(current, step, (size_t)(dot - step), 0, a);
+        if (current.kind == V_UNDEFINED) return raw;
+    }
+    text t = { 0 };
+    if (is_string(rendering)) current = rendering;
+    if (is_string(current)) text_add(&t, current.s, current.len);
+    else to_json(&t, current, a);
+    long width = align ? strtol(align + (*align == '-'), NULL, 10) : 0;
+    long pad = width - (long)units(t.data, t.len).big;
+    text padded = { 0 };
+    for (long i = 0; i < pad && *align != '-'; i++) text_str(&padded, " ");
+    text_add(&padded, t.data, t.len);
+    for (long i = 0; i < pad && *align == '-'; i++) text_str(&padded, " ");
+    free(t.data);
+    return text_string(&padded, a);
+}
+
+/* Whether a property token's name is one: letters, digits and _, in parts joined by dots. */
+static int property_name(const char *s, size_t len)
+{
+    pthread_once(&utf8_once, utf8_init);
+    const unsigned char *p = (const unsigned char *)s, *end = p + len;
+    for (int part = 0; p < end; part++)
+    {
+        uint32_t c = utf8_next(&p, end);
+        if (c == '.' && part && p < end) part = -1;
+        else if (c != '_' && !(utf8 ? iswalnum_l((wint_t)c, utf8) : c < 0x80 && isalnum((int)c))) return 0;
+    }
+    return len > 0;
+}
+
+/* seq_structuredmessage: the message template's tokens, as the events API gives them
+   (MessageTemplateTokens): text, with {{ and }} read as braces, and property tokens
+   {[@|$]name[,alignment][:format]}, any other {...} being text; a token with a format has the
+   value it shows. Without a template, the message as one text, if there is one. */
+static value structured_message(value doc, arena *a)
+{
+    if (doc.kind != V_OBJECT) return UNDEFINED;
+    value template = member(doc, "@mt", 3, 0, a), renderings = member(doc, "@r", 2, 0, a), none = { V_NULL };
+    value properties = event_properties(doc, a), message = member(doc, "@m", 2, 0, a);
+    text t = { 0 };
+    text_str(&t, "[");
+    if (!is_string(template) && is_string(message)) message_token(&t, message, none, none, none);
+    size_t rendered = 0;
+    for (const char *p = template.s, *end = p + template.len; is_string(template) && (p < end || !template.len);)
+    {
+        if (p == end || *p != '{' || (p + 1 < end && p[1] == '{'))
+        {
+            char *s = arena_alloc(a, (size_t)(end - p)), *o = s;
+            while (p < end && (*p != '{' || (p + 1 < end && p[1] == '{')))
+            {
+                *o++ = *p;
+                p += (*p == '{' || *p == '}') && p + 1 < end && p[1] == *p ? 2 : 1;
+            }
+            message_token(&t, string_value(s, (size_t)(o - s)), none, none, none);
+            if (!template.len) break;
+            continue;
+        }
+        const char *close = memchr(p, '}', (size_t)(end - p)), *content = p + 1;
+        value raw = string_value(p, close ? (size_t)(close + 1 - p) : (size_t)(end - p));
+        p += raw.len;
+        if (!close)
+        {
+            message_token(&t, raw, none, none, none);
+            continue;
+        }
+        /* name[,alignment][:format] or name:format: the first of , and : decides. */
+        const char *colon = memchr(content, ':', (size_t)(close - content));
+        const char *comma = memchr(content, ',', (size_t)(close - content));
+        const char *name_end = comma && (!colon || comma < colon) ? comma : colon ? colon : close, *align = NULL, *format = NULL;
+        int valid = content < close && (name_end != comma || (comma + 1 < close && comma + 1 != colon));
+        if (name_end == comma) align = comma + 1;
+        if (colon && colon + 1 < close) format = colon + 1;
+        const char *name = content + (content < name_end && (*content == '@' || *content == '$'));
+        valid = valid && property_name(name, (size_t)(name_end - name));
+        for (const char *c = align; valid && c && c < (colon ? colon : close); c++)
+            valid = (*c >= '0' && *c <= '9') || (*c == '-' && c == align && c + 1 < (colon ? colon : close));
+        if (valid && align && strtol(align + (*align == '-'), NULL, 10) > 2147483647L) valid = 0;
+        if (!valid)
+        {
+            message_token(&t, raw, none, none, none);
+            continue;
+        }
+        value rendering = UNDEFINED, formatted = none;
+        json_walk w = { renderings.s + 1, renderings.s + renderings.len };
+        const char *item;
+        size_t seen = 0;
+        while (format && renderings.kind == V_ARRAY && json_next(&w, NULL, &item))
+        {
+            value r = json_read(item, w.end, a);
+            if (is_string(r) && seen++ == rendered) rendering = r;
+        }
+        if (format)
+        {
+            rendered++;
+            formatted = formatted_value(properties, name, (size_t)(name_end - name), rendering, align, raw, a);
+        }
+        value property = string_value(name, (size_t)(name_end - name));
+        message_token(&t, none, property, raw.len == property.len + 2 ? none : raw, formatted);
+    }
+    text_str(&t, "]");
+    return text_value(&t, a);
+}
+
+/* seq_toeventtype: the 32-bit Murmur3 hash (seed 0) of the template's UTF-8 bytes. */
+static uint32_t murmur3(const unsigned char *p, size_t len)
+{
+    uint32_t h = 0;
+    for (size_t i = 0; i < len; i += 4)
+    {
+        uint32_t k = 0;
+        for (size_t b = 0; b < 4 && i + b < len; b++) k |= (uint32_t)p[i + b] << (8 * b);
+        k *= 0xcc9e2d51;
+        h ^= (k << 15 | k >> 17) * 0x1b873593;
+        /* A short last block is not mixed further. */
+        if (i + 4 <= len) h = (h << 13 | h >> 19) * 5 + 0xe6546b64;
+    }
+    h ^= (uint32_t)len;
+    h ^= h >> 16;
+    h *= 0x85ebca6b;
+    h ^= h >> 13;
+    h *= 0xc2b2ae35;
+    return h ^ h >> 16;
+}
+
 static value call(const node *n, const context *x)
 {
     arena *a = x->scratch;
@@ -2082,22 +2605,6 @@ static value call(const node *n, const context *x)
                 return exact_number(count);
             }
             return UNDEFINED;
-        case F_NAMES:
-        {
-            /* The member names of an object, as an array of texts. */
-            if (v.kind != V_OBJECT) return UNDEFINED;
-            text t = { 0 };
-            text_str(&t, "[");
-            json_walk walk = { v.s + 1, v.s + v.len };
-            const char *key, *item;
-            while (json_next(&walk, &key, &item))
-            {
-                if (t.len > 1) text_str(&t, ",");
-                text_add(&t, key, (size_t)(json_skip(key, walk.end) - key));
-            }
-            text_str(&t, "]");
-            return text_value(&t, a);
-        }
         case F_TIMESTAMP: case F_SEQUENCE:
             if (v.kind != V_NUMBER || !v.exact) return UNDEFINED;
             return exact_number(n->op == F_TIMESTAMP ? v.big >> 64 : (u128)(uint64_t)v.big);
@@ -2144,6 +2651,79 @@ static value call(const node *n, const context *x)
             char *out = arena_alloc(a, (size_t)o);
             memcpy(out, id, (size_t)o);
             return (value){ .kind = V_STRING, .s = out, .len = (size_t)o };
+        }
+        case F_INDEXOF: case F_LASTINDEXOF:
+            return index_of(v, w, n->ci, n->op == F_LASTINDEXOF, a);
+        case F_INDEXOFMATCH: case F_LASTINDEXOFMATCH: case F_REPLACEMATCH:
+            return each_match(n, v, n->args[2] ? eval(n->args[2], x) : UNDEFINED, n->op == F_LASTINDEXOFMATCH, a);
+        case F_REPLACE:
+            return replace_text(v, w, eval(n->args[2], x), n->ci, a);
+        case F_SUBSTRING:
+        {
+            /* From a whole start within the text, of a whole length or (null) to its end. */
+            value length = eval(n->args[2], x);
+            if (!is_string(v) || w.kind != V_NUMBER || (length.kind != V_NULL && length.kind != V_NUMBER)) return UNDEFINED;
+            long double total = (long double)units(v.s, v.len).big;
+            if (w.n < 0 || w.n > total || w.n != floorl(w.n)) return UNDEFINED;
+            if (length.kind == V_NUMBER && (length.n < 0 || length.n != floorl(length.n))) return UNDEFINED;
+            size_t from = at_units(v, w.n);
+            size_t to = length.kind == V_NULL || w.n + length.n > total ? v.len : at_units(v, w.n + length.n);
+            return string_value(v.s + from, to - from);
+        }
+        case F_CONCAT:
+        {
+            if (!is_string(v) || !is_string(w)) return UNDEFINED;
+            text t = { 0 };
+            text_add(&t, v.s, v.len);
+            text_add(&t, w.s, w.len);
+            return text_string(&t, a);
+        }
+        case F_TOJSON:
+        {
+            if (v.kind == V_UNDEFINED) return UNDEFINED;
+            text t = { 0 };
+            to_json(&t, v, a);
+            return text_string(&t, a);
+        }
+        case F_FROMJSON:
+        {
+            const char *end = is_string(v) ? json_valid(v.s, v.s + v.len, 0) : NULL;
+            return end && json_space(end, v.s + v.len) == v.s + v.len ? json_read(v.s, v.s + v.len, a) : UNDEFINED;
+        }
+        case F_NAMES: case F_VALUES: case F_ENTRIES:
+            return members_of(v, n->op, a);
+        case F_PROPERTIES:
+            return event_properties(v, a);
+        case F_STRUCTUREDMESSAGE:
+            return structured_message(v, a);
+        case F_TOEVENTTYPE:
+            return is_string(v) ? exact_number(murmur3((const unsigned char *)v.s, v.len)) : UNDEFINED;
+        case F_TOHEXSTRING:
+        {
+            /* "0x" and the whole part, lowercase, in at least eight digits; above 64 bits with no
+               padding, and a 0 before a leading digit from 8 (as BigInteger writes it). */
+            if (v.kind != V_NUMBER || v.n < 0) return UNDEFINED;
+            u128 whole = v.exact ? v.big : (u128)v.n;
+            char *out = arena_alloc(a, 48);
+            int o = whole >> 64 ? sprintf(out, "0x%llx%016llx", (unsigned long long)(whole >> 64), (unsigned long long)whole)
+                : sprintf(out, "0x%08llx", (unsigned long long)whole);
+            if (whole >> 64 && out[2] >= '8')
+            {
+                memmove(out + 3, out + 2, (size_t)o - 1);
+                out[2] = '0';
+                o++;
+            }
+            return string_value(out, (size_t)o);
+        }
+        case F_BUCKET:
+        {
+            /* The middle of the logarithmic bucket that holds the value, each bucket
+               (1 + error) / (1 - error) times the one below: within the error of every value in it. */
+            if (v.kind != V_NUMBER || w.kind != V_NUMBER || w.n <= 0 || w.n >= 1) return UNDEFINED;
+            if (v.n == 0) return v;
+            long double gamma = (1 + w.n) / (1 - w.n);
+            long double middle = 2 * powl(gamma, ceill(logl(fabsl(v.n)) / logl(gamma))) / (gamma + 1);
+            return number_value(v.n < 0 ? -middle : middle);
         }
     }
     return UNDEFINED;
@@ -2388,6 +2968,7 @@ typedef struct group
     flare_key id;
     accumulator *acc;
     value *sort;
+    uint64_t row; /* the next of a top or bottom aggregate's rows */
 } group;
 
 typedef struct
@@ -2411,6 +2992,7 @@ typedef struct
     size_t system_count, system_next;
     int is_system;
     int materialize, materialized;
+    node *multirow; /* a top or bottom aggregate, which gives a row for each value it keeps */
     group *groups;
     size_t group_count, group_capacity, next_group, *order, order_count;
     table group_places;
@@ -2729,6 +3311,15 @@ directives:
     for (int i = 0; i < c->grouping_count; i++) unnests &= unnests_of(c->groupings[i], c->lateral);
     for (int i = 0; i < c->ordering_count; i++) unnests &= unnests_of(c->orderings[i], c->lateral);
     if (!unnests || !unnests_of(c->having, c->lateral) || (c->lateral && !c->grouping_count && !c->g.aggregate_count)) goto refused;
+    /* A top or bottom aggregate is the query's only one, and a column of its own. */
+    for (int i = 0; i < c->g.aggregate_count; i++)
+    {
+        node *n = c->g.aggregates[i];
+        if (n->ci != A_TOP && n->ci != A_BOTTOM) continue;
+        for (int k = 0; k < c->column_count; k++)
+            if (c->columns[k] == n) c->multirow = n;
+        if (c->g.aggregate_count > 1 || !c->multirow) goto refused;
+    }
     c->materialize = c->grouping_count || c->g.aggregate_count || c->ordering_count;
     return OK;
 refused:
@@ -3375,6 +3966,15 @@ static value group_value(const group *g, const node *n, arena *a)
         case A_COUNT_DISTINCT: return exact_number(x->distinct.count);
         case A_ANY: return boolean(x->has);
         case A_ALL: return boolean(!x->count);
+        case A_TOP: case A_BOTTOM:
+        {
+            /* The values kept, in the order read; the group's row takes the next. */
+            char *list = arena_alloc(a, x->json.len + 2);
+            list[0] = '[';
+            if (x->json.len) memcpy(list + 1, x->json.data, x->json.len);
+            list[x->json.len + 1] = ']';
+            return element(json_read(list, list + x->json.len + 2, a), g->row, a);
+        }
         case A_PERCENTILE:
         {
             /* The nearest rank: the smallest value that at least p percent of the values are at or below. */
@@ -3439,6 +4039,20 @@ static void accumulate(cursor *c, group *g, const context *x)
                 json.len = 0;
                 serialize(&json, v);
                 table_place(&a->distinct, json.data, json.len, &added);
+                break;
+            case A_TOP: case A_BOTTOM:
+                /* top keeps the first n values read, bottom the last n (undefined as null). */
+                if (n->ci == A_TOP && (long double)a->count >= n->literal.n) break;
+                if (a->json.len) text_str(&a->json, ",");
+                if (!serialize(&a->json, v)) text_str(&a->json, "null");
+                if ((long double)++a->count > n->literal.n)
+                {
+                    const char *after = json_skip(a->json.data, a->json.data + a->json.len);
+                    size_t dropped = after < a->json.data + a->json.len ? (size_t)(after + 1 - a->json.data) : a->json.len;
+                    memmove(a->json.data, a->json.data + dropped, a->json.len - dropped);
+                    a->json.len -= dropped;
+                    a->count--;
+                }
                 break;
         }
     }
@@ -3596,6 +4210,9 @@ static flare_result next_row(cursor *c, flare_key *key, size_t *row_len)
             arena_free(&scratch);
             if (result.code != FR_OK) return result;
         }
+        while (c->multirow && c->next_group < c->order_count
+               && c->groups[c->order[c->next_group]].row >= c->groups[c->order[c->next_group]].acc[c->multirow->op].count)
+            c->next_group++;
         if (c->next_group >= c->order_count) return DONE;
         group *g = &c->groups[c->order[c->next_group]];
         x.doc = (const char *)g->doc;
@@ -3686,7 +4303,8 @@ EXPORT flare_result flare_query_next(cursor *c, uintptr_t a1, uintptr_t a2, uint
         *(size_t *)a2 = len;
         if (result.code != FR_OK) return result;
     }
-    if (c->materialize) c->next_group++;
+    if (c->multirow) c->groups[c->order[c->next_group]].row++;
+    else if (c->materialize) c->next_group++;
     else cursor_pass(c, key);
     c->skipped = 0;
     if (!c->bookmark_row) c->returned++;

@@ -186,6 +186,35 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
     }
 
     [Fact]
+    public async Task TheBuiltInSavedQueriesAnswerFromTheIngestedEvents()
+    {
+        var clef = string.Join("\n",
+            """{"@t":"2001-02-03T10:15:00Z","@mt":"User {User} signed in","User":"ann","Device":{"Kind":"phone"}}""",
+            """{"@t":"2001-02-03T10:45:00Z","@mt":"User {User} signed in","User":"bob","Attempts":2}""",
+            """{"@t":"2001-02-03T12:30:00Z","@mt":"Sign-in failed","@l":"Error","@x":"System.Exception: locked"}""");
+        var ingest = await _http.PostAsync("ingest/clef", new StringContent(clef, Encoding.UTF8, "application/vnd.serilog.clef"));
+        Assert.Equal(HttpStatusCode.Created, ingest.StatusCode);
+        JArray events = [];
+        await WaitUntil(async () => (events = JArray.Parse(await _http.GetStringAsync(
+            "api/events?render=true&fromDateUtc=2001-02-03T10:00:00Z&toDateUtc=2001-02-03T13:00:00Z"))).Count == 3);
+        async Task<JObject> Query(string sql) => JObject.Parse(await _http.GetStringAsync(
+            "api/data?rangeStartUtc=2001-02-03T10:00:00Z&rangeEndUtc=2001-02-03T13:00:00Z&q=" + Uri.EscapeDataString(sql)));
+        var saved = JArray.Parse(await _http.GetStringAsync("api/sqlqueries?shared=true")).ToDictionary(q => (string)q["Title"]!, q => (string)q["Sql"]!);
+        var documents = (await Query("select @Data from stream"))["Rows"]!.Select(r => (JObject)r[0]!).ToArray();
+
+        var latest = events.Select(e => new JArray(e["Timestamp"], e["Level"], "0x" + ((string)e["EventType"]!)[1..].ToLowerInvariant(),
+            e["RenderedMessage"], e["Exception"], new JObject(e["Properties"]!.Select(p => new JProperty((string)p["Name"]!, p["Value"])))));
+        Assert.Equal(new JArray(latest).ToString(), (await Query(saved["Latest as Table"]))["Rows"]!.ToString());
+        Assert.Equal(events.SelectMany(e => e["Properties"]!.Select(p => (string?)p["Name"])).Distinct().Order(),
+            (await Query(saved["Available Properties"]))["Rows"]!.Select(r => (string?)r[0]).Order());
+        var space = documents.GroupBy(d => (long)d["@i"]!).Select(g => new JArray(g.Key, g.Count(),
+            g.Sum(d => d.ToString(Newtonsoft.Json.Formatting.None).Length), $"0x{g.Key:x8}", g.First()["@mt"]));
+        Assert.Equal(new JArray(space.OrderByDescending(r => (int)r[2])).ToString(), (await Query(saved["Space by Event Type"]))["Rows"]!.ToString());
+        Assert.Equal(Enumerable.Range(10, 3).Select(h => events.Count(e => ((DateTime)e["Timestamp"]!).Hour == h)),
+            (await Query(saved["Count by Hour"]))["Slices"]!.Select(s => (int)s["Rows"]![0]![0]!));
+    }
+
+    [Fact]
     public async Task TheRunCommandsServerFindsWhatItStoredAfterARestart()
     {
         var storage = Directory.CreateTempSubdirectory("seq-run-").FullName;
