@@ -102,14 +102,28 @@
  * and endswith and their _ci forms, eq_ci, ne_ci, member_ci, tolower, toupper, length, typeof,
  * seq_id, names (an object's member names), filter_map (with a one-parameter lambda: the array of
  * its defined values over the elements or member values), undefined(), now() (in queries, not in predicates), interval(anchor, length, time) (the
- * start of the bucket that holds the time), seq_toisostring(ticks, 0) (UTC only), some and every
+ * start of the bucket that holds the time), some and every
  * with a one-parameter lambda (how `in` and `[?]` come), and match with a pattern (how like with
  * `_` comes) of (?i), (?:...), |, ., classes, quantifiers and escaped characters. A missing
  * property is undefined: any comparison with it is undefined, `not` of it is true, coalesce passes
  * over it (and null), and a row matches only where the clause is true. Texts compare by their
  * bytes, and the _ci forms and (?i) ignore case by the characters' upper case.
+ * Numbers, times and durations as the program's own operators take them (times are ticks from
+ * 0001-01-01 UTC to the end of 9999, durations signed ticks, offsets ticks of whole minutes up to 14
+ * hours either way; null, wrongly typed or out-of-range arguments give undefined): `^` (in double
+ * precision, to 15 significant digits), round(x, places) (0 to 28 places, midpoints away from zero),
+ * seq_tonumber (a number as it is, or a text in any number style of the invariant culture),
+ * seq_timespan (texts as [-][d.]hh:mm[:ss[.fffffff]], [-]d:hh:mm:ss[.fffffff] or [-]d), seq_datetime
+ * (texts as year-month[-day] or month-day-year, with -, / or . between, then optionally a time
+ * h:m[:s[.f]] after T or a space, AM or PM, and Z or +hh[:mm] or -hh[:mm]; UTC without an offset; month
+ * names, two-digit years and times alone give undefined), seq_totalmilliseconds (of ticks or of such
+ * a text), seq_totimestring ([-][d.]hh:mm:ss[.fffffff]), seq_arrived (the arrival sequence in an event
+ * id), seq_timeofday(ticks, hours), seq_datepart(ticks, part, offset) (date, time, year, month, day,
+ * hour, minute, second or weekday), seq_toisostring(ticks, offset) (Z for the offset 0, else +hh:mm or
+ * -hh:mm) and seq_offsetin(zone, ticks) (the offset of an IANA time zone at the instant, read from its
+ * TZif file under /usr/share/zoneinfo, after the file's last transition by the rule that ends it).
  *
- * Any other text (select distinct, other aggregates and percentile forms, `^` and the
+ * Any other text (select distinct, other aggregates and percentile forms, the
  * other functions, other patterns), any index expression passed beside the query, and other
  * system tables and procedures are answered with a failing result and a plain message in
  * flare_last_result, never with rows that an unevaluated clause would have excluded. Index passes
@@ -123,7 +137,9 @@
 #include <ctype.h>
 #include <errno.h>
 #include <fcntl.h>
+#include <limits.h>
 #include <locale.h>
+#include <math.h>
 #include <pthread.h>
 #include <regex.h>
 #include <stdarg.h>
@@ -1480,12 +1496,13 @@ enum
     N_AGGREGATE, N_GROUP_KEY, N_ARRAY, N_UNNEST, N_ARITHMETIC
 };
 enum { A_COUNT_ALL, A_COUNT, A_SUM, A_MIN, A_MAX, A_MEAN, A_FIRST, A_LAST, A_COUNT_DISTINCT, A_PERCENTILE, A_ANY, A_ALL };
-enum { OP_EQ, OP_NE, OP_LT, OP_LE, OP_GT, OP_GE, OP_ADD, OP_SUBTRACT, OP_MULTIPLY, OP_DIVIDE, OP_MODULO };
+enum { OP_EQ, OP_NE, OP_LT, OP_LE, OP_GT, OP_GE, OP_ADD, OP_SUBTRACT, OP_MULTIPLY, OP_DIVIDE, OP_MODULO, OP_POWER };
 enum
 {
     F_COALESCE, F_ISDEFINED, F_CONTAINS, F_STARTSWITH, F_ENDSWITH, F_EQ_CI, F_NE_CI, F_MEMBER_CI, F_MATCH, F_SOME, F_EVERY,
     F_TOLOWER, F_TOUPPER, F_LENGTH, F_TIMESTAMP, F_SEQUENCE, F_SEQ_ID, F_UNDEFINED, F_TYPEOF, F_INTERVAL, F_TOISOSTRING, F_NAMES,
-    F_FILTER_MAP
+    F_FILTER_MAP,
+    F_ROUND, F_ARRIVED, F_TIMEOFDAY, F_TONUMBER, F_TIMESPAN, F_TOTIMESTRING, F_DATETIME, F_TOTALMILLISECONDS, F_DATEPART, F_OFFSETIN
 };
 
 static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] = {
@@ -1498,6 +1515,10 @@ static const struct { const char *name; int function, arity, ci; } FUNCTIONS[] =
     { "undefined", F_UNDEFINED, 0, 0 }, { "typeof", F_TYPEOF, 1, 0 }, { "interval", F_INTERVAL, 3, 0 },
     { "seq_toisostring", F_TOISOSTRING, 2, 0 }, { "names", F_NAMES, 1, 0 },
     { "filter_map", F_FILTER_MAP, 2, 0 },
+    { "round", F_ROUND, 2, 0 }, { "seq_arrived", F_ARRIVED, 1, 0 }, { "seq_timeofday", F_TIMEOFDAY, 2, 0 },
+    { "seq_tonumber", F_TONUMBER, 1, 0 }, { "seq_timespan", F_TIMESPAN, 1, 0 }, { "seq_totimestring", F_TOTIMESTRING, 1, 0 },
+    { "seq_datetime", F_DATETIME, 1, 0 }, { "seq_totalmilliseconds", F_TOTALMILLISECONDS, 1, 0 },
+    { "seq_datepart", F_DATEPART, 3, 0 }, { "seq_offsetin", F_OFFSETIN, 2, 0 },
 };
 
 static const struct { const char *name; int aggregate; } AGGREGATES[] = {
@@ -1898,7 +1919,7 @@ static node *parse_multiplicative(parser *ps)
     for (;;)
     {
         int op = take(&ps->p, ps->end, "*") ? OP_MULTIPLY : take(&ps->p, ps->end, "/") ? OP_DIVIDE
-            : take(&ps->p, ps->end, "%") ? OP_MODULO : -1;
+            : take(&ps->p, ps->end, "%") ? OP_MODULO : take(&ps->p, ps->end, "^") ? OP_POWER : -1;
         if (op < 0 || !n) return n;
         n = binary(ps, N_ARITHMETIC, op, n, parse_unary(ps));
     }
@@ -2002,6 +2023,466 @@ static value quantify(const node *n, const context *x)
     if (n->op != F_FILTER_MAP) return boolean(n->op == F_EVERY);
     text_str(&mapped, "]");
     return text_value(&mapped, x->scratch);
+}
+
+/* Times, durations and numbers as the program's own operators take them: times are ticks (100 ns
+   since 0001-01-01 UTC) up to the end of 9999, durations are signed ticks, offsets are ticks in whole
+   minutes up to 14 hours either way, and a result that a decimal would not hold is undefined. */
+#define TICKS_PER_DAY 864000000000LL
+#define TICKS_PER_HOUR 36000000000LL
+#define MAX_TICKS 3155378975999999999LL
+#define UNIX_EPOCH_TICKS 621355968000000000LL
+#define MAX_DECIMAL 79228162514264337593543950335.0L
+
+static value signed_number(long long n) { return n < 0 ? number_value((long double)n) : exact_number((u128)n); }
+
+/* A number as whole ticks (truncated toward zero, as a cast does) if it lies within min and max. */
+static int ticks_of(value v, long double min, long double max, long long *ticks)
+{
+    if (v.kind != V_NUMBER || v.n < min || v.n > max) return 0;
+    *ticks = v.exact ? (long long)v.big : (long long)v.n;
+    return 1;
+}
+
+/* The local time of an instant at an offset, as a date and time offset holds it. */
+static int at_offset(long long utc, long long offset, long long *local)
+{
+    if (offset % 600000000 || offset < -14 * TICKS_PER_HOUR || offset > 14 * TICKS_PER_HOUR) return 0;
+    *local = utc + offset;
+    return *local >= 0 && *local <= MAX_TICKS;
+}
+
+/* Days since 1970-01-01 of a date of the Gregorian calendar, and the date of such a day. */
+static long long days_from_civil(long long y, unsigned m, unsigned d)
+{
+    y -= m <= 2;
+    long long era = (y >= 0 ? y : y - 399) / 400;
+    unsigned yoe = (unsigned)(y - era * 400), doy = (153 * (m > 2 ? m - 3 : m + 9) + 2) / 5 + d - 1;
+    return era * 146097 + yoe * 365 + yoe / 4 - yoe / 100 + doy - 719468;
+}
+
+static void civil_from_days(long long z, long long *y, unsigned *m, unsigned *d)
+{
+    z += 719468;
+    long long era = (z >= 0 ? z : z - 146096) / 146097;
+    unsigned doe = (unsigned)(z - era * 146097), yoe = (doe - doe / 1460 + doe / 36524 - doe / 146096) / 365;
+    unsigned doy = doe - (365 * yoe + yoe / 4 - yoe / 100), mp = (5 * doy + 2) / 153;
+    *d = doy - (153 * mp + 2) / 5 + 1;
+    *m = mp < 10 ? mp + 3 : mp - 9;
+    *y = (long long)yoe + era * 400 + (*m <= 2);
+}
+
+static unsigned days_in_month(long long y, unsigned m)
+{
+    return (unsigned)(days_from_civil(m == 12 ? y + 1 : y, m == 12 ? 1 : m + 1, 1) - days_from_civil(y, m, 1));
+}
+
+/* A double made a decimal, as a cast makes it: to 15 significant digits. */
+static value as_decimal(double d)
+{
+    char buf[32];
+    if (d != d || fabs(d) > (double)MAX_DECIMAL) return UNDEFINED;
+    snprintf(buf, sizeof buf, "%.14e", d);
+    return number_value(strtold(buf, NULL));
+}
+
+/* round(): to 0 to 28 decimal places (a fraction of places truncated), midpoints away from zero, by
+   the number's decimal digits. */
+static value round_places(value v, value places)
+{
+    if (v.kind != V_NUMBER || places.kind != V_NUMBER || places.n <= -1 || places.n >= 29) return UNDEFINED;
+    if (v.exact) return v;
+    int p = (int)places.n;
+    char digits[48], out[64];
+    snprintf(digits, sizeof digits, "%.17Le", v.n < 0 ? -v.n : v.n);
+    int keep = atoi(strchr(digits, 'e') + 1) + 1 + p;
+    if (keep >= 18) return v;
+    memmove(digits + 1, digits + 2, 17);
+    unsigned long long m = 0;
+    for (int i = 0; i < keep; i++) m = m * 10 + (unsigned)(digits[i] - '0');
+    if (keep >= 0 && digits[keep] >= '5') m++;
+    snprintf(out, sizeof out, "%s%llue-%d", v.n < 0 ? "-" : "", m, p);
+    return number_value(strtold(out, NULL));
+}
+
+/* seq_arrived(): the arrival sequence in an event id as seq_id writes it, the little half of the key,
+   whose bytes are its last 16 hex digits in memory order. */
+static value arrival_of(value id)
+{
+    if (!is_string(id) || id.len != 38 || memcmp(id.s, "event-", 6)) return UNDEFINED;
+    uint64_t little = 0;
+    for (int i = 6; i < 38; i++)
+        if (!isxdigit((unsigned char)id.s[i])) return UNDEFINED;
+    for (int i = 0; i < 8; i++) little |= (uint64_t)strtoul((char[3]){ id.s[22 + 2 * i], id.s[23 + 2 * i], 0 }, NULL, 16) << (8 * i);
+    return signed_number((long long)little);
+}
+
+static const char *trim(const char *p, const char **end)
+{
+    while (p < *end && isspace((unsigned char)*p)) p++;
+    while (*end > p && isspace((unsigned char)(*end)[-1])) (*end)--;
+    return p;
+}
+
+/* seq_timespan(): the forms that TimeSpan() reads: [-]d, [-]h:m, [-]h:m:s, [-]d.h:m, [-]h:m:s.f,
+   [-]d.h:m:s, [-]d:h:m:s, [-]d.h:m:s.f and [-]d:h:m:s.f, hours to 23, minutes and seconds to 59,
+   numbers under 2^28, a fraction of up to seven places (further places are rounded off after leading
+   zeros). */
+static int parse_timespan(const char *s, size_t len, long long *ticks)
+{
+    static const char FIELDS[] = "dhmsf", *const FORMS[][2] = {
+        { "", "d" }, { ":", "hm" }, { "::", "hms" }, { ".:", "dhm" }, { "::.", "hmsf" }, { ".::", "dhms" }, { ":::", "dhms" },
+        { ".::.", "dhmsf" }, { ":::.", "dhmsf" },
+    };
+    const char *end = s + len, *p = trim(s, &end);
+    int negative = p < end && *p == '-', count = 0, zeroes = 0, places = 0;
+    char separators[5] = { 0 };
+    long long number[5];
+    for (p += negative; count < 5; p++)
+    {
+        if (p >= end || !isdigit((unsigned char)*p)) return 0;
+        for (zeroes = 0; p < end && *p == '0'; p++) zeroes++;
+        for (number[count] = 0, places = 0; p < end && isdigit((unsigned char)*p); p++, places++)
+            if ((number[count] = number[count] * 10 + (*p - '0')) >= 0x10000000) return 0;
+        if (++count == 5 || p == end) break;
+        if (*p != ':' && *p != '.') return 0;
+        separators[count - 1] = *p;
+    }
+    if (p != end) return 0;
+    size_t form = 0;
+    while (form < sizeof FORMS / sizeof *FORMS && (strlen(FORMS[form][0]) != (size_t)count - 1 || strcmp(FORMS[form][0], separators))) form++;
+    if (form == sizeof FORMS / sizeof *FORMS) return 0;
+    static const long long UNITS[] = { TICKS_PER_DAY, TICKS_PER_HOUR, 600000000, 10000000 };
+    __int128 total = 0;
+    for (int i = 0; i < count; i++)
+    {
+        int field = (int)(strchr(FIELDS, FORMS[form][1][i]) - FIELDS);
+        long long n = number[i];
+        if (field == 4)
+        {
+            /* The fraction's digits: the last number read. */
+            if (n && !zeroes && n > 9999999) return 0;
+            int digits = n ? places + zeroes : 7;
+            for (; digits < 7; digits++) n *= 10;
+            long long scale = 1;
+            for (; digits > 7; digits--) scale *= 10;
+            n = zeroes > 7 ? 0 : (n + scale / 2) / scale;
+            total += n;
+        }
+        else if ((field == 1 && n > 23) || (field > 1 && n > 59))
+            return 0;
+        else
+            total += (__int128)n * UNITS[field];
+    }
+    if (total > (__int128)LLONG_MAX) return 0;
+    *ticks = negative ? -(long long)total : (long long)total;
+    return 1;
+}
+
+/* seq_datetime(): the forms of DateTime() that are answered: a date (year-month-day, year-month, or
+   month-day-year with a four-digit year, with -, / or . between), then optionally a time after T or
+   white space (h:m[:s[.fraction]], then AM or PM), then optionally Z or an offset (+hh[:mm] or -hh[:mm]);
+   without an offset the time is UTC. */
+static int parse_datetime(const char *s, size_t len, long long *ticks)
+{
+    const char *end = s + len, *p = trim(s, &end);
+    long long f[3] = { 0 };
+    int digits[3] = { 0 }, count = 0;
+    char separator = 0;
+    for (;;)
+    {
+        for (; p < end && isdigit((unsigned char)*p) && digits[count] < 9; p++, digits[count]++) f[count] = f[count] * 10 + (*p - '0');
+        if (!digits[count++] || count == 3 || p >= end || !memchr("-/.", *p, 3) || (separator && *p != separator)) break;
+        separator = *p++;
+    }
+    long long y = f[0], m = f[1], d = count == 3 ? f[2] : 1;
+    if (count == 3 && digits[2] == 4 && digits[0] <= 2) { y = f[2]; m = f[0]; d = f[1]; }
+    else if (count < 2 || digits[0] != 4 || !digits[count - 1]) return 0;
+    if (y < 1 || m < 1 || m > 12 || d < 1 || d > days_in_month(y, (unsigned)m)) return 0;
+    long long local = (days_from_civil(y, (unsigned)m, (unsigned)d) + 719162) * TICKS_PER_DAY, offset = 0;
+    if (p < end && (*p == 'T' || isspace((unsigned char)*p)))
+    {
+        long long t[4] = { 0 };
+        int at = 0, fraction = 0;
+        for (p += *p == 'T'; p < end && isspace((unsigned char)*p); p++) {}
+        for (;; p++)
+        {
+            int n = 0;
+            for (; p < end && isdigit((unsigned char)*p) && (at < 3 ? n < 2 : n < 8); p++, n++) t[at] = t[at] * 10 + (*p - '0');
+            if (!n) return 0;
+            if (at == 3) fraction = n;
+            if (at == 3 || p >= end || *p != (at == 2 ? '.' : ':')) break;
+            at++;
+        }
+        if (at < 1 || t[0] > 23 || t[1] > 59 || t[2] > 59) return 0;
+        for (; fraction && fraction < 8; fraction++) t[3] *= 10;
+        while (p < end && isdigit((unsigned char)*p)) p++;
+        const char *q = p;
+        while (q < end && isspace((unsigned char)*q)) q++;
+        if (end - q >= 2 && (toupper((unsigned char)q[0]) == 'A' || toupper((unsigned char)q[0]) == 'P') && toupper((unsigned char)q[1]) == 'M')
+        {
+            if (toupper((unsigned char)q[0]) == 'P' && t[0] < 12) t[0] += 12;
+            else if (toupper((unsigned char)q[0]) == 'A' && t[0] == 12) t[0] = 0;
+            p = q + 2;
+        }
+        local += t[0] * TICKS_PER_HOUR + t[1] * 600000000 + t[2] * 10000000 + (t[3] + 5) / 10;
+    }
+    while (p < end && isspace((unsigned char)*p)) p++;
+    if (p < end && (*p == 'Z' || *p == 'z')) p++;
+    else if (p < end && (*p == '+' || *p == '-'))
+    {
+        int sign = *p++ == '-' ? -1 : 1, n = 0;
+        long long hm[2] = { 0 };
+        for (; p < end && isdigit((unsigned char)*p) && n < 2; p++, n++) hm[0] = hm[0] * 10 + (*p - '0');
+        if (!n) return 0;
+        p += p < end && *p == ':';
+        for (n = 0; p < end && isdigit((unsigned char)*p) && n < 2; p++, n++) hm[1] = hm[1] * 10 + (*p - '0');
+        if (n == 1 || hm[0] > 14 || hm[1] > 59) return 0;
+        offset = sign * (hm[0] * TICKS_PER_HOUR + hm[1] * 600000000);
+    }
+    if (p != end || local > MAX_TICKS || local - offset < 0 || local - offset > MAX_TICKS) return 0;
+    *ticks = local - offset;
+    return 1;
+}
+
+/* seq_tonumber(): a text in any number style of the invariant culture: white space, a sign before or
+   after the number or parentheses around it for a negative one, the currency sign, thousands separators
+   after the first digit, a decimal point and an exponent; within the range of a decimal. */
+static int parse_number(const char *s, size_t len, arena *a, value *out)
+{
+    static const char CURRENCY[] = "\xC2\xA4";
+    const char *p = s, *end = s + len;
+    char *clean = arena_alloc(a, len + 2);
+    size_t c = 0;
+    int sign = 0, parens = 0, currency = 0, digits = 0, point = 0;
+    for (;; p++)
+    {
+        if (p < end && isspace((unsigned char)*p) && (!sign || currency)) continue;
+        if (p < end && !sign && (*p == '+' || *p == '-' || *p == '(')) { sign = *p == '+' ? 1 : -1; parens = *p == '('; }
+        else if (end - p >= 2 && !currency && !memcmp(p, CURRENCY, 2)) { currency = 1; p++; }
+        else break;
+    }
+    for (; p < end; p++)
+    {
+        if (isdigit((unsigned char)*p)) { clean[c++] = *p; digits = 1; }
+        else if (*p == '.' && !point) clean[c++] = *p, point = 1;
+        else if (*p != ',' || !digits || point) break;
+    }
+    if (!digits) return 0;
+    if (p < end && (*p == 'e' || *p == 'E'))
+    {
+        const char *q = p + 1;
+        q += q < end && (*q == '+' || *q == '-');
+        if (q < end && isdigit((unsigned char)*q))
+            for (clean[c++] = 'e', p++; p < end && (p < q || isdigit((unsigned char)*p)); p++) clean[c++] = *p;
+    }
+    for (;; p++)
+    {
+        if (p < end && isspace((unsigned char)*p)) continue;
+        if (p < end && !sign && (*p == '+' || *p == '-')) sign = *p == '+' ? 1 : -1;
+        else if (p < end && parens && *p == ')') parens = 0;
+        else if (end - p >= 2 && !currency && !memcmp(p, CURRENCY, 2)) { currency = 1; p++; }
+        else break;
+    }
+    if (p != end || parens) return 0;
+    clean[c] = 0;
+    long double n = strtold(clean, NULL);
+    if (n > MAX_DECIMAL) return 0;
+    *out = sign >= 0 && strspn(clean, "0123456789") == c && c < 40 ? number_text(clean, c) : number_value(sign < 0 ? -n : n);
+    return 1;
+}
+
+/* seq_offsetin(): time zones by their IANA names, read from the system's zone database (TZif files):
+   the offset at an instant by the file's transitions, and after the last one by the rule that ends the
+   file. Offsets are whole minutes, as the program's time zones keep them: the part of an offset that
+   differs from the zone's standard one is cut to whole minutes. The zones read are kept, up to 1000. */
+typedef struct zone
+{
+    struct zone *next;
+    char *name;
+    int found;
+    size_t count;
+    int64_t *at; /* the transitions, in seconds since 1970 */
+    int32_t *offset; /* the offset from each transition on, in seconds */
+    int32_t first, standard; /* the offset before the first transition; the zone's standard offset */
+    char *rule; /* the TZ rule for instants after the last transition, or NULL */
+} zone;
+
+static pthread_mutex_t zones_lock = PTHREAD_MUTEX_INITIALIZER;
+static zone *zones;
+static size_t zone_count;
+
+static int64_t be_number(const unsigned char *p, int size)
+{
+    uint64_t n = 0;
+    for (int i = 0; i < size; i++) n = n << 8 | p[i];
+    return size == 4 ? (int32_t)(uint32_t)n : (int64_t)n;
+}
+
+static zone *zone_load(const char *name, size_t len)
+{
+    zone *z = calloc(1, sizeof *z);
+    z->name = copy_text(name, len);
+    char path[300];
+    snprintf(path, sizeof path, "/usr/share/zoneinfo/%s", z->name);
+    int fd = open(path, O_RDONLY | O_CLOEXEC);
+    struct stat st;
+    if (fd < 0) return z;
+    unsigned char *data = NULL;
+    ssize_t size = 0;
+    if (!fstat(fd, &st) && S_ISREG(st.st_mode) && st.st_size < (1 << 20))
+    {
+        data = malloc((size_t)st.st_size + 1);
+        size = read(fd, data, (size_t)st.st_size);
+    }
+    close(fd);
+    const unsigned char *p = data, *end = data + (size > 0 ? size : 0);
+    for (int width = 4; end - p >= 44 && !memcmp(p, "TZif", 4); width = 8)
+    {
+        uint32_t counts[6];
+        for (int i = 0; i < 6; i++) counts[i] = (uint32_t)be_number(p + 20 + 4 * i, 4);
+        uint64_t times = counts[3], types = counts[4];
+        uint64_t block = times * (width + 1) + types * 6 + counts[5] + counts[2] * (width + 4) + counts[1] + counts[0];
+        if (!types || (uint64_t)(end - p - 44) < block) break;
+        if (width == 4 && p[4] >= '2')
+        {
+            p += 44 + block;
+            continue;
+        }
+        const unsigned char *at = p + 44, *index = at + times * width, *info = index + times;
+        z->at = malloc((times + 1) * sizeof *z->at);
+        z->offset = malloc((times + 1) * sizeof *z->offset);
+        z->first = z->standard = (int32_t)be_number(info, 4);
+        for (; z->count < times && index[z->count] < types; z->count++)
+        {
+            const unsigned char *type = info + 6 * index[z->count];
+            z->at[z->count] = be_number(at + width * z->count, width);
+            z->offset[z->count] = (int32_t)be_number(type, 4);
+            if (!type[4]) z->standard = z->offset[z->count];
+        }
+        const unsigned char *footer = p + 44 + block, *line_end = footer + 1;
+        while (width == 8 && line_end < end && *line_end != '\n') line_end++;
+        if (width == 8 && line_end < end && *footer == '\n' && line_end > footer + 1)
+            z->rule = copy_text((const char *)footer + 1, (size_t)(line_end - footer - 1));
+        z->found = z->count == times;
+        break;
+    }
+    free(data);
+    return z;
+}
+
+static void zone_free(zone *z)
+{
+    free(z->name);
+    free(z->at);
+    free(z->offset);
+    free(z->rule);
+    free(z);
+}
+
+/* A TZ rule's name (letters, or anything within <>), and an offset or time ([+|-]h[:m[:s]]) in seconds. */
+static const char *rule_name(const char *p)
+{
+    if (*p == '<') return (p = strchr(p, '>')) ? p + 1 : NULL;
+    const char *start = p;
+    while (isalpha((unsigned char)*p)) p++;
+    return p - start >= 3 ? p : NULL;
+}
+
+static const char *rule_seconds(const char *p, long *seconds)
+{
+    int sign = *p == '-' ? -1 : 1;
+    p += *p == '-' || *p == '+';
+    long part[3] = { 0 };
+    for (int i = 0; i < 3 && isdigit((unsigned char)*p); i++)
+    {
+        while (isdigit((unsigned char)*p)) part[i] = part[i] * 10 + (*p++ - '0');
+        if (i < 2 && *p == ':' && isdigit((unsigned char)p[1])) p++;
+        else break;
+    }
+    *seconds = sign * (part[0] * 3600 + part[1] * 60 + part[2]);
+    return p;
+}
+
+/* The day (since 1970) in a year of a TZ rule's date: Jn (1 to 365, without 29 February), n (0 to
+   365) or Mm.w.d (the d-th day of the week, 0 for Sunday, of week w of month m; week 5 is the last). */
+static int rule_day(const char *p, long long year, long long *day)
+{
+    long long start = days_from_civil(year, 1, 1);
+    int m, w, d;
+    if (*p == 'J') *day = start + atol(p + 1) - 1 + (atol(p + 1) >= 60 && days_in_month(year, 2) == 29);
+    else if (isdigit((unsigned char)*p)) *day = start + atol(p);
+    else if (sscanf(p, "M%d.%d.%d", &m, &w, &d) == 3 && m >= 1 && m <= 12 && w >= 1 && w <= 5 && d >= 0 && d <= 6)
+    {
+        start = days_from_civil(year, (unsigned)m, 1);
+        *day = start + ((d - (start % 7 + 11) % 7) + 7) % 7 + 7 * (w - 1);
+        if (*day - start >= days_in_month(year, (unsigned)m)) *day -= 7;
+    }
+    else
+        return 0;
+    return 1;
+}
+
+/* The offset at an instant by a TZ rule: std offset [dst [offset] [,start[/time],end[/time]]]. */
+static int rule_offset(const char *p, int64_t t, int32_t *offset)
+{
+    long standard, daylight, times[2] = { 7200, 7200 };
+    const char *dates[2];
+    if (!(p = rule_name(p))) return 0;
+    p = rule_seconds(p, &standard);
+    *offset = (int32_t)-standard;
+    if (!*p) return 1;
+    if (!(p = rule_name(p))) return 0;
+    daylight = standard - 3600;
+    if (*p && *p != ',') p = rule_seconds(p, &daylight);
+    if (*p != ',') return 1;
+    for (int i = 0; i < 2; i++)
+    {
+        if (*p++ != ',') return 0;
+        dates[i] = p;
+        while (*p && *p != ',' && *p != '/') p++;
+        if (*p == '/') p = rule_seconds(p + 1, &times[i]);
+    }
+    long long year, start, end;
+    unsigned month, day;
+    civil_from_days((t - standard) / 86400 - ((t - standard) % 86400 < 0), &year, &month, &day);
+    if (!rule_day(dates[0], year, &start) || !rule_day(dates[1], year, &end)) return 0;
+    start = start * 86400 + times[0] + standard;
+    end = end * 86400 + times[1] + daylight;
+    if (start < end ? t >= start && t < end : t >= start || t < end) *offset = (int32_t)-daylight;
+    return 1;
+}
+
+static int offset_in(const char *name, size_t len, int64_t t, int32_t *offset)
+{
+    if (!len || len > 255 || memchr(name, 0, len) || *name == '/' || memmem(name, len, "..", 2)) return 0;
+    pthread_mutex_lock(&zones_lock);
+    zone *z = zones;
+    while (z && (strlen(z->name) != len || memcmp(z->name, name, len))) z = z->next;
+    int kept = z != NULL;
+    if (!z && (z = zone_load(name, len)) && zone_count < 1000)
+    {
+        z->next = zones;
+        zones = z;
+        zone_count++;
+        kept = 1;
+    }
+    pthread_mutex_unlock(&zones_lock);
+    int found = z->found;
+    if (found)
+    {
+        size_t lo = 0, hi = z->count;
+        while (lo < hi)
+        {
+            size_t mid = (lo + hi) / 2;
+            if (z->at[mid] <= t) lo = mid + 1; else hi = mid;
+        }
+        *offset = lo ? z->offset[lo - 1] : z->first;
+        if (lo == z->count && z->rule) found = rule_offset(z->rule, t, offset);
+        *offset = z->standard + (*offset - z->standard) / 60 * 60;
+    }
+    if (!kept) zone_free(z);
+    return found;
 }
 
 static value call(const node *n, const context *x)
@@ -2119,18 +2600,19 @@ static value call(const node *n, const context *x)
         }
         case F_TOISOSTRING:
         {
-            /* Ticks (100 ns since 0001-01-01) as an ISO 8601 UTC time; only the offset 0 is answered. */
-            if (v.kind != V_NUMBER || !v.exact || w.kind != V_NUMBER || !w.exact || w.big) return UNDEFINED;
-            uint64_t ticks = (uint64_t)v.big, seconds = ticks / 10000000;
-            long long z = (long long)(seconds / 86400) - 719162 + 719468; /* days since 0000-03-01 */
-            long long era = z / 146097, doe = z - era * 146097;
-            long long yoe = (doe - doe / 1460 + doe / 36524 - doe / 146096) / 365, doy = doe - (365 * yoe + yoe / 4 - yoe / 100);
-            long long mp = (5 * doy + 2) / 153, day = doy - (153 * mp + 2) / 5 + 1, month = mp < 10 ? mp + 3 : mp - 9;
-            long long year = yoe + era * 400 + (month <= 2);
+            /* Ticks (100 ns since 0001-01-01) as an ISO 8601 time at the offset (ticks): Z for UTC, else +hh:mm or -hh:mm. */
+            long long utc, by, local, year;
+            unsigned month, day;
+            if (!ticks_of(v, 0, MAX_TICKS, &utc) || !ticks_of(w, -14 * TICKS_PER_HOUR, 14 * TICKS_PER_HOUR, &by) || !at_offset(utc, by, &local))
+                return UNDEFINED;
+            uint64_t ticks = (uint64_t)local, seconds = ticks / 10000000;
+            civil_from_days((long long)(seconds / 86400) - 719162, &year, &month, &day);
             uint64_t in_day = seconds % 86400;
             char *out = arena_alloc(a, 48);
-            int o = sprintf(out, "%04lld-%02lld-%02lldT%02u:%02u:%02u.%07uZ", year, month, day, (unsigned)(in_day / 3600),
+            int o = sprintf(out, "%04lld-%02u-%02uT%02u:%02u:%02u.%07u", year, month, day, (unsigned)(in_day / 3600),
                             (unsigned)(in_day / 60 % 60), (unsigned)(in_day % 60), (unsigned)(ticks % 10000000));
+            unsigned minutes = (unsigned)((by < 0 ? -by : by) / 600000000);
+            o += by ? sprintf(out + o, "%c%02u:%02u", by < 0 ? '-' : '+', minutes / 60, minutes % 60) : sprintf(out + o, "Z");
             return (value){ .kind = V_STRING, .s = out, .len = (size_t)o };
         }
         case F_SEQ_ID:
@@ -2144,6 +2626,77 @@ static value call(const node *n, const context *x)
             char *out = arena_alloc(a, (size_t)o);
             memcpy(out, id, (size_t)o);
             return (value){ .kind = V_STRING, .s = out, .len = (size_t)o };
+        }
+        case F_ROUND: return round_places(v, w);
+        case F_ARRIVED: return arrival_of(v);
+        case F_TONUMBER:
+        {
+            value number;
+            if (v.kind == V_NUMBER) return v;
+            return is_string(v) && parse_number(v.s, v.len, a, &number) ? number : UNDEFINED;
+        }
+        case F_TIMESPAN: case F_DATETIME:
+        {
+            long long ticks;
+            if (!is_string(v) || !(n->op == F_TIMESPAN ? parse_timespan(v.s, v.len, &ticks) : parse_datetime(v.s, v.len, &ticks)))
+                return UNDEFINED;
+            return signed_number(ticks);
+        }
+        case F_TOTALMILLISECONDS:
+        {
+            long long ticks;
+            if (is_string(v) ? !parse_timespan(v.s, v.len, &ticks) : !ticks_of(v, LLONG_MIN, LLONG_MAX, &ticks)) return UNDEFINED;
+            return as_decimal((double)ticks / 10000);
+        }
+        case F_TOTIMESTRING:
+        {
+            /* As a duration's constant format writes it: [-][d.]hh:mm:ss[.fffffff]. */
+            long long ticks;
+            if (!ticks_of(v, LLONG_MIN, LLONG_MAX, &ticks)) return UNDEFINED;
+            uint64_t u = ticks < 0 ? -(uint64_t)ticks : (uint64_t)ticks, seconds = u / 10000000;
+            char *out = arena_alloc(a, 48);
+            int o = sprintf(out, "%s", ticks < 0 ? "-" : "");
+            if (seconds >= 86400) o += sprintf(out + o, "%llu.", (unsigned long long)(seconds / 86400));
+            o += sprintf(out + o, "%02u:%02u:%02u", (unsigned)(seconds / 3600 % 24), (unsigned)(seconds / 60 % 60), (unsigned)(seconds % 60));
+            if (u % 10000000) o += sprintf(out + o, ".%07u", (unsigned)(u % 10000000));
+            return (value){ .kind = V_STRING, .s = out, .len = (size_t)o };
+        }
+        case F_TIMEOFDAY:
+        {
+            /* The offset is in hours, made ticks as a double. */
+            long long ticks, local;
+            double by = w.kind == V_NUMBER ? (double)w.n * TICKS_PER_HOUR : 0;
+            if (w.kind != V_NUMBER || !ticks_of(v, 0, MAX_TICKS, &ticks) || !(by > -1e18 && by < 1e18) || !at_offset(ticks, (long long)by, &local))
+                return UNDEFINED;
+            return exact_number((u128)(local % TICKS_PER_DAY));
+        }
+        case F_DATEPART:
+        {
+            /* The part, of any case, of the time at the offset; date is the instant the day begins there. */
+            static const char *const PARTS[] = { "date", "time", "year", "month", "day", "hour", "minute", "second", "weekday" };
+            value offset = eval(n->args[2], x);
+            long long ticks, by, local, year;
+            unsigned month, day;
+            size_t part = 0;
+            if (!is_string(w) || !ticks_of(v, 0, MAX_TICKS, &ticks) || !ticks_of(offset, -14 * TICKS_PER_HOUR, 14 * TICKS_PER_HOUR, &by)
+                || !at_offset(ticks, by, &local))
+                return UNDEFINED;
+            while (part < 9 && (strlen(PARTS[part]) != w.len || strncasecmp(PARTS[part], w.s, w.len))) part++;
+            long long days = local / TICKS_PER_DAY, in_day = local % TICKS_PER_DAY;
+            civil_from_days(days - 719162, &year, &month, &day);
+            long long parts[] = { days * TICKS_PER_DAY - by, in_day, year, month, day, in_day / TICKS_PER_HOUR, in_day / 600000000 % 60,
+                                  in_day / 10000000 % 60, (days + 1) % 7 };
+            if (part == 9 || parts[0] < 0 || parts[0] > MAX_TICKS) return UNDEFINED;
+            return exact_number((u128)parts[part]);
+        }
+        case F_OFFSETIN:
+        {
+            long long ticks;
+            int32_t offset;
+            if (!is_string(v) || !ticks_of(w, 0, MAX_TICKS, &ticks)) return UNDEFINED;
+            long long since = ticks - UNIX_EPOCH_TICKS;
+            if (!offset_in(v.s, v.len, since / 10000000 - (since % 10000000 < 0), &offset)) return UNDEFINED;
+            return signed_number(offset * 10000000LL);
         }
     }
     return UNDEFINED;
@@ -2235,6 +2788,7 @@ static value eval(const node *n, const context *x)
                 case OP_SUBTRACT: return exact && l.big >= r.big ? exact_number(l.big - r.big) : number_value(l.n - r.n);
                 case OP_MULTIPLY: return exact ? exact_number(l.big * r.big) : number_value(l.n * r.n);
                 case OP_DIVIDE: return r.n == 0 ? UNDEFINED : number_value(l.n / r.n);
+                case OP_POWER: return as_decimal(pow((double)l.n, (double)r.n));
                 default:
                     if (r.n == 0) return UNDEFINED;
                     return exact ? exact_number(l.big % r.big) : number_value(l.n - r.n * (long double)(long long)(l.n / r.n));
