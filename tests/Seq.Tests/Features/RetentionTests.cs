@@ -1,4 +1,6 @@
+using Flare;
 using Seq.Cli.Features;
+using Seq.Config;
 using Seq.Data.Retention;
 using Seq.Data.Shared;
 using Seq.Data.Signals;
@@ -6,10 +8,13 @@ using Seq.Data.Signals.Expressions;
 using Seq.Engine;
 using Seq.Engine.Broadcast;
 using Seq.Engine.Cluster;
+using Seq.Engine.Diagnostics.Metrics;
 using Seq.Engine.Flat;
 using Seq.Engine.Queries;
 using Seq.Engine.Structured;
 using Seq.Engine.Time;
+using Seq.Features.DiskStorage;
+using Seq.Features.Indexing;
 using Seq.Features.Retention;
 using Seq.Metastore.Native;
 
@@ -56,5 +61,32 @@ public sealed class RetentionTests : IDisposable
 
         var remaining = storage.EventStore.Query("select @l from stream").Select(r => (string?)r.ColumnValues[0]).ToList();
         Assert.Equal(["Warning", "Error"], remaining);
+    }
+
+    [Fact]
+    public void AStorageMaintenanceRunDeclaresTheIndexOfAnIndexedSignal()
+    {
+        using var storage = new NativeStorage(_layout.StreamPath, new StorageNodeConfiguration(StorageNodeType.Standalone, "test"),
+            new byte[32], new BroadcastChannel(), null!);
+        using var documents = new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare"));
+        var errors = new Signal("Errors", [new DescriptiveFilter("@Level = 'Error'")]);
+        using (var session = documents.BeginSession())
+        {
+            errors.Id = session.NewId<Signal>();
+            session.Store(errors);
+        }
+
+        var dataStore = new DataStore(storage.EventStore, SystemClock.Instance);
+        var ingested = new StoredInt64MetricValue(0);
+        var schedule = new StorageMaintenanceSchedule(SystemClock.Instance, ingested);
+        ingested.Add(512 * 1024 * 1024);
+        new StorageMaintenanceTask(
+                new RetentionProcessor(dataStore, documents, SystemClock.Instance, new RetentionProcessingStatus()),
+                new StorageOptimizer(dataStore, new StorageOptimizationStatus(), new EventStoreIndexer(dataStore, documents, new IndexingStatus())),
+                new FreeStorageSpaceTracker(new SeqStorageConfig()), schedule)
+            .Execute(CancellationToken.None);
+
+        var declared = storage.EventStore.Query("select id() from sys_indexes").Select(r => Serializer.AsKey(r.ColumnValues[0]));
+        Assert.Equal([new Key(errors.IndexId!.Value)], declared);
     }
 }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Threading;
 using Seq.Diagnostics.Status;
 using Seq.Engine.Queries;
+using Seq.Features.Indexing;
 using Serilog;
 using Serilog.Events;
 using SerilogTracing;
@@ -14,17 +15,19 @@ class StorageOptimizer
     readonly ILogger _log = Log.Logger.ForContext<StorageOptimizer>();
     readonly IDataStore _dataStore;
     readonly StorageOptimizationStatus _statusProvider;
+    readonly EventStoreIndexer _indexer;
 
-    public StorageOptimizer(IDataStore dataStore, StorageOptimizationStatus statusProvider)
+    public StorageOptimizer(IDataStore dataStore, StorageOptimizationStatus statusProvider, EventStoreIndexer indexer)
     {
         _dataStore = dataStore ?? throw new ArgumentNullException(nameof(dataStore));
         _statusProvider = statusProvider ?? throw new ArgumentNullException(nameof(statusProvider));
+        _indexer = indexer ?? throw new ArgumentNullException(nameof(indexer));
     }
 
     /// <summary>
-    /// Coalesces spans one at a time until the budget is spent, cancellation is requested, or
-    /// CoalesceNext reports nothing left. The budget is checked before each call, so the last span
-    /// may run past it.
+    /// Declares the wanted indexes, then writes index sets and coalesces spans one at a time until
+    /// the budget is spent, cancellation is requested, or WriteNextIndexSet and CoalesceNext report
+    /// nothing left. The budget is checked before each call, so the last one may run past it.
     /// </summary>
     public void Optimize(TimeSpan allocatedIndexingTime, CancellationToken cancel)
     {
@@ -32,6 +35,12 @@ class StorageOptimizer
         try
         {
             var sw = Stopwatch.StartNew();
+            _indexer.SynchronizeIndexes(cancel);
+
+            var indexSets = 0;
+            while (sw.Elapsed < allocatedIndexingTime && !cancel.IsCancellationRequested && _dataStore.WriteNextIndexSet(cancel))
+                ++indexSets;
+
             var spans = 0;
             while (sw.Elapsed < allocatedIndexingTime && !cancel.IsCancellationRequested)
             {
@@ -41,8 +50,9 @@ class StorageOptimizer
                 ++spans;
             }
 
+            act.AddProperty("IndexSetCount", indexSets);
             act.AddProperty("SpanCount", spans);
-            _log.Information("Coalesced {SpanCount} stable spans in {Elapsed:0.000} ms", spans, sw.ElapsedMilliseconds);
+            _log.Information("Wrote {IndexSetCount} index sets and coalesced {SpanCount} stable spans in {Elapsed:0.000} ms", indexSets, spans, sw.ElapsedMilliseconds);
             // Reset even when the loop ended early through cancellation or the budget.
             _statusProvider.Reset();
         }
