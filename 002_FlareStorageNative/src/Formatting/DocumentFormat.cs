@@ -122,14 +122,16 @@ namespace Flare.Storage.Native.Formatting
                             }
                         }
 
-                        // A token with no matching rendering is dropped, so any later renderings
-                        // shift left and pair with the wrong tokens on read.
+                        // A token with no matching rendering leaves a gap; since reading pairs renderings
+                        // with tokens by position, a list with a gap is not stored.
                         return null;
                     })
-                    .Where(rd => rd != null)
                     .ToArray();
 
-                forAssets["@r"] = targetArray;
+                if (targetArray.All(rd => rd != null))
+                {
+                    forAssets["@r"] = targetArray;
+                }
             }
 
             return Serializer.Serialize(forAssets);

@@ -129,9 +129,13 @@ namespace Flare.Storage.Lmdb.Formatting
                         }
 
                         return null;
-                    }).Where(rd => rd != null).ToArray();
+                    }).ToArray();
 
-                clef["@r"] = renderings;
+                // A list with a gap would pair later strings with earlier tokens, so it is not stored.
+                if (renderings.All(rd => rd != null))
+                {
+                    clef["@r"] = renderings;
+                }
             }
 
             return Serializer.Serialize(clef);

@@ -65,6 +65,19 @@ public sealed class LegacyStorageMigrationTests : IDisposable
     }
 
     [Fact]
+    public void AMigratedEventKeepsNoRenderingUnderATokenThatHadNone()
+    {
+        var flare = new FlareStorageEngine();
+        using var extent = flare.CreateExtent(Seq.Storage.Events.Extents.ExtentRange.InclusiveOf(Day), Path.Combine(_root, "Extents", "2024-03-05_2024-03-06", flare.ExtentDataFileName));
+        var renderings = new Dictionary<string, object> { ["Total"] = new object[] { new Dictionary<string, object> { ["Format"] = "0.00", ["Rendering"] = "7.00" } } };
+        extent.Add([new StructuredEvent(1, Day, 1u, "Information", null, "Processed 002 of 7.00", "Processed {Count:000} of {Total:0.00}",
+            new Dictionary<string, object?> { ["Count"] = 2m, ["Total"] = 7m }, renderings)]);
+
+        var stored = Assert.Single(extent.Get(CancellationToken.None));
+        Assert.False(stored.Renderings?.ContainsKey("Count") ?? false);
+    }
+
+    [Fact]
     public void AnOlderLmdbDocumentStoreIsMigratedIntoTheMetastoreWithItsDocuments()
     {
         var legacyPath = Path.Combine(DocumentsPath, "documents.lmdb");

@@ -85,8 +85,10 @@ public static class DocumentFormat
                 }
 
                 return null;
-            }).Where(rd => rd != null).ToArray();
-            surface["@r"] = orderedFormats;
+            }).ToArray();
+            // Reading pairs renderings with tokens by position, so a list with a gap is not stored.
+            if (orderedFormats.All(rd => rd != null))
+                surface["@r"] = orderedFormats;
         }
 
         return Serializer.Serialize(surface);

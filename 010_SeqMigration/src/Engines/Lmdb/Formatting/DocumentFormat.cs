@@ -72,15 +72,16 @@ namespace Seq.Migration.Engines.Lmdb.Formatting
                                 return rendering;
                         }
 
-                        // Formatted tokens without a matching rendering are dropped, which
-                        // shortens the array.
+                        // A formatted token without a matching rendering leaves a gap, and a list
+                        // with a gap is not written, since reading pairs by position.
                         return null;
                     })
-                    .Where(rd => rd != null)
                     .ToArray();
 
-                // Written even when empty, whenever both renderings and a template exist.
-                doc["@r"] = renderings;
+                // Written even when empty, whenever both renderings and a template exist and no
+                // formatted token lacks its rendering.
+                if (renderings.All(rd => rd != null))
+                    doc["@r"] = renderings;
             }
 
             return Serializer.Serialize(doc);
