@@ -102,7 +102,7 @@ namespace Seq.Diagnostics.Host
                     metricName: "process_memory_physical",
                     kind: MetricKind.SnapshotInt64,
                     description: "The total physical memory allocated by the current process.",
-                    value: new ComputedInt64MetricValue(() => process.WorkingSet64),
+                    value: new ComputedInt64MetricValue(() => { process.Refresh(); return process.WorkingSet64; }),
                     unit: "bytes"),
 
                 new(
@@ -110,7 +110,7 @@ namespace Seq.Diagnostics.Host
                     metricName: "process_memory_paged",
                     kind: MetricKind.SnapshotInt64,
                     description: "The total amount of paged memory by the current process.",
-                    value: new ComputedInt64MetricValue(() => process.PagedMemorySize64),
+                    value: new ComputedInt64MetricValue(() => { process.Refresh(); return process.PagedMemorySize64; }),
                     unit: "bytes"),
 
                 new(
@@ -118,7 +118,7 @@ namespace Seq.Diagnostics.Host
                     metricName: "process_memory_non_paged",
                     kind: MetricKind.SnapshotInt64,
                     description: "The total amount of non-paged memory by the current process.",
-                    value: new ComputedInt64MetricValue(() => process.NonpagedSystemMemorySize64),
+                    value: new ComputedInt64MetricValue(() => { process.Refresh(); return process.NonpagedSystemMemorySize64; }),
                     unit: "bytes"),
 
                 new(
@@ -126,7 +126,7 @@ namespace Seq.Diagnostics.Host
                     metricName: "process_memory_system_paged",
                     kind: MetricKind.SnapshotInt64,
                     description: "The total amount of paged system memory by the current process.",
-                    value: new ComputedInt64MetricValue(() => process.PagedSystemMemorySize64),
+                    value: new ComputedInt64MetricValue(() => { process.Refresh(); return process.PagedSystemMemorySize64; }),
                     unit: "bytes"),
 
                 new(
@@ -134,7 +134,7 @@ namespace Seq.Diagnostics.Host
                     metricName: "process_memory_system_non_paged",
                     kind: MetricKind.SnapshotInt64,
                     description: "The total amount of non-paged system memory by the current process.",
-                    value: new ComputedInt64MetricValue(() => process.NonpagedSystemMemorySize64),
+                    value: new ComputedInt64MetricValue(() => { process.Refresh(); return process.NonpagedSystemMemorySize64; }),
                     unit: "bytes"),
 
                 new(
@@ -142,7 +142,7 @@ namespace Seq.Diagnostics.Host
                     metricName: "process_memory_private",
                     kind: MetricKind.SnapshotInt64,
                     description: "The total amount of private memory by the current process.",
-                    value: new ComputedInt64MetricValue(() => process.PrivateMemorySize64),
+                    value: new ComputedInt64MetricValue(() => { process.Refresh(); return process.PrivateMemorySize64; }),
                     unit: "bytes"),
 
                 new(
@@ -150,7 +150,7 @@ namespace Seq.Diagnostics.Host
                     metricName: "process_memory_virtual",
                     kind: MetricKind.SnapshotInt64,
                     description: "The total amount of virtual memory by the current process.",
-                    value: new ComputedInt64MetricValue(() => process.VirtualMemorySize64),
+                    value: new ComputedInt64MetricValue(() => { process.Refresh(); return process.VirtualMemorySize64; }),
                     unit: "bytes"),
 
                 new(
@@ -158,14 +158,14 @@ namespace Seq.Diagnostics.Host
                     metricName: "process_handles",
                     kind: MetricKind.SnapshotInt64,
                     description: "The number of handles in use by the current process.",
-                    value: new ComputedInt64MetricValue(() => process.HandleCount)),
+                    value: new ComputedInt64MetricValue(() => { process.Refresh(); return process.HandleCount; })),
 
                 new(
                     scopeName: ScopeName,
                     metricName: "process_threads",
                     kind: MetricKind.SnapshotInt64,
                     description: "The number of threads running in the current process.",
-                    value: new ComputedInt64MetricValue(() => process.Threads.Count)),
+                    value: new ComputedInt64MetricValue(() => { process.Refresh(); return process.Threads.Count; })),
 
                 new(
                     scopeName: ScopeName,
@@ -184,7 +184,8 @@ namespace Seq.Diagnostics.Host
                     unit: "%"),
             ]);
 
-            // Free space is read once at construction; if no tracker is given, the default
+            // Whether checking is enabled is decided at construction and free space is read on each
+            // reading; if no tracker is given, the default
             // FreeStorageSpace decides whether checking is enabled.
             var storage = storageTracker?.Read() ?? new FreeStorageSpace();
             metrics.Add(new(
@@ -193,7 +194,7 @@ namespace Seq.Diagnostics.Host
                 kind: MetricKind.SnapshotInt64,
                 description: "The amount of unused disk space on Seq's storage volume.",
                 value: storage.IsCheckingEnabled
-                    ? new ComputedInt64MetricValue(() => storage.FreeSpaceRemainingBytes.GetValueOrDefault())
+                    ? new ComputedInt64MetricValue(() => (storageTracker?.Read() ?? storage).FreeSpaceRemainingBytes.GetValueOrDefault())
                     : new UnavailableMetricValue(),
                 unit: "bytes"));
 
