@@ -47,12 +47,19 @@ class MetricsOtlpExportTask : IServerTask
                 _ => throw new ArgumentOutOfRangeException($"Unsupported protocol `{protocol}`.")
             };
             
-            var request = new OpenTelemetry.Proto.Collector.Metrics.V1.ExportMetricsServiceRequest();
-            request.ResourceMetrics.Add(_resourceMetricsSnapshotBuilder.SnapshotResourceMetrics());
+            try
+            {
+                var request = new OpenTelemetry.Proto.Collector.Metrics.V1.ExportMetricsServiceRequest();
+                request.ResourceMetrics.Add(_resourceMetricsSnapshotBuilder.SnapshotResourceMetrics());
 
-            // Blocks until the send completes; cancellation stops the wait, and the resulting
-            // exception goes through the filter like any other failure.
-            exportTask.SendAsync(request).Wait(cancel);
+                // Blocks until the send completes; cancellation stops the wait, and the resulting
+                // exception goes through the filter like any other failure.
+                exportTask.SendAsync(request).Wait(cancel);
+            }
+            finally
+            {
+                (exportTask as IDisposable)?.Dispose();
+            }
         }
         catch (Exception ex) when (_filter.ShouldIgnore(ex))
         {

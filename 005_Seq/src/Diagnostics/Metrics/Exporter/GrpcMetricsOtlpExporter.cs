@@ -7,12 +7,12 @@ using ExportMetricsServiceRequest = OpenTelemetry.Proto.Collector.Metrics.V1.Exp
 namespace Seq.Diagnostics.Metrics.Exporter;
 
 public class GrpcMetricsOtlpExporter(string otlpServerUrl, IEnumerable<(string header, string value)> headers)
-    : IMetricsOtlpExporter
+    : IMetricsOtlpExporter, IDisposable
 {
     /// <summary>
-    /// The client owns its HttpClient and disposes it along with the channel.
+    /// The channel owns its HttpClient and disposes it along with itself.
     /// </summary>
-    readonly MetricsService.MetricsServiceClient _client = new(GrpcChannel.ForAddress(otlpServerUrl,
+    readonly GrpcChannel _channel = GrpcChannel.ForAddress(otlpServerUrl,
         new GrpcChannelOptions
         {
             HttpClient = new HttpClient(new SocketsHttpHandler
@@ -21,7 +21,7 @@ public class GrpcMetricsOtlpExporter(string otlpServerUrl, IEnumerable<(string h
                 ActivityHeadersPropagator = null
             }),
             DisposeHttpClient = true
-        }));
+        });
 
     /// <summary>
     /// Headers are copied once at construction and the same metadata is sent on every export.
@@ -31,6 +31,8 @@ public class GrpcMetricsOtlpExporter(string otlpServerUrl, IEnumerable<(string h
     public async Task SendAsync(ExportMetricsServiceRequest request)
     {
         // Errors are not caught here; they reach the caller.
-        await _client.ExportAsync(request, _metadata);
+        await new MetricsService.MetricsServiceClient(_channel).ExportAsync(request, _metadata);
     }
+
+    public void Dispose() => _channel.Dispose();
 }

@@ -7,7 +7,7 @@ using OpenTelemetry.Proto.Collector.Metrics.V1;
 namespace Seq.Diagnostics.Metrics.Exporter;
 
 [SuppressMessage("Reliability", "CA2000:Calls System.IDisposable.Dispose on object created by 'new SocketsHttpHandler()'", Justification = "It's disposed when _client is disposed")]
-public class HttpProtoMetricsOtlpExporter(string otlpServerUrl, IEnumerable<(string Name, string Value)> headers) : IMetricsOtlpExporter
+public class HttpProtoMetricsOtlpExporter(string otlpServerUrl, IEnumerable<(string Name, string Value)> headers) : IMetricsOtlpExporter, IDisposable
 {
    private readonly HttpClient _client = CreateClient(otlpServerUrl, headers);
 
@@ -18,6 +18,8 @@ public class HttpProtoMetricsOtlpExporter(string otlpServerUrl, IEnumerable<(str
       using var response = await _client.PostAsync("v1/metrics", content);
       response.EnsureSuccessStatusCode();
    }
+
+   public void Dispose() => _client.Dispose();
 
    static HttpClient CreateClient(string otlpServerUrl, IEnumerable<(string Name, string Value)> headers) {
       if (!otlpServerUrl.EndsWith('/'))
