@@ -133,8 +133,8 @@ class BackupWriter(BackupFileSet fileSet, IPortableEncryption encryption, Docume
             using (var zip = File.OpenRead(temporaryPath))
                 _encryption.Encrypt(zip, encrypted);
 
-            // Only reached after encryption succeeds, so the plaintext copy is left on disk if
-            // encryption throws.
+            // Only reached after encryption succeeds; if anything throws, the plaintext copy is
+            // removed below.
             File.Delete(temporaryPath);
         }
         catch
@@ -145,6 +145,15 @@ class BackupWriter(BackupFileSet fileSet, IPortableEncryption encryption, Docume
                 // it as a finished backup.
                 if (File.Exists(backupPath))
                     File.Delete(backupPath);
+            }
+            catch
+            {
+                // No.
+            }
+            try
+            {
+                if (File.Exists(temporaryPath))
+                    File.Delete(temporaryPath);
             }
             catch
             {

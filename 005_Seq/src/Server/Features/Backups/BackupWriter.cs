@@ -179,6 +179,15 @@ namespace Seq.Server.Features.Backups
                 {
                     // Ignore
                 }
+                try
+                {
+                    if (File.Exists(unencryptedPath))
+                        File.Delete(unencryptedPath);
+                }
+                catch
+                {
+                    // Ignore
+                }
                 throw;
             }
 
