@@ -57,8 +57,8 @@ static class AppDefinitionReader
             AllowReprocessing = definition.AllowReprocessing,
             Arguments = arguments,
             Capabilities = definition.Capabilities ?? new List<string>(),
-            // ReSharper disable once PossibleNullReferenceException -- Setup requires Settings to be non-null.
-            AvailableSettings = definition.Settings!.Select(s =>
+            // Settings may be absent from the definition document.
+            AvailableSettings = definition.Settings?.Select(s =>
                     new SeqApps.AppSetting(s.Key, s.Value.IsOptional)
                     {
                         DisplayName = s.Value.DisplayName,
@@ -68,7 +68,7 @@ static class AppDefinitionReader
                         AllowedValues = s.Value.AllowedValues,
                         Syntax = s.Value.Syntax
                     })
-                .ToList()
+                .ToList() ?? new List<SeqApps.AppSetting>()
         };
     }
 }
