@@ -103,6 +103,7 @@ public sealed class PackageRepositoryV2 : IPackageRepository
         // returned stream stays readable afterwards.
         var response = await RequestAsync(HttpMethod.Get, package.ContentUrl.ToString(), async response =>
         {
+            response.EnsureSuccessStatusCode();
             var data = await response.Content.ReadAsByteArrayAsync();
             return new MemoryStream(data);
         });

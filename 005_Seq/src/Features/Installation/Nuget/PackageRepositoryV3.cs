@@ -176,8 +176,9 @@ public sealed class PackageRepositoryV3 : IDisposable, IPackageRepository
         return await RequestAsync(HttpMethod.Get, package.ContentUrl, async response =>
         {
             // The body is buffered fully because the response is disposed when RequestAsync
-            // returns, and a stream over it would no longer be readable. The status code is not
-            // checked here.
+            // returns, and a stream over it would no longer be readable. An error status code
+            // throws rather than being returned as content.
+            response.EnsureSuccessStatusCode();
             var content = await response.Content.ReadAsByteArrayAsync();
             return new MemoryStream(content);
         });
