@@ -88,4 +88,26 @@ public class OpenTelemetryMappingTests
         Assert.Equal("Sum", definitions["processed"]["kind"]);
         Assert.Equal("Gauge", definitions["processed_total"]["kind"]);
     }
+
+    [Fact]
+    public void AMetricReportedTwiceAtOneInstantGivesEventsWithOnlyTheirOwnValues()
+    {
+        var time = UnixNano(End);
+        var request = new ExportMetricsServiceRequest
+        {
+            ResourceMetrics = { new ResourceMetrics { ScopeMetrics = { new ScopeMetrics { Metrics =
+            {
+                new Metric { Name = "queue_length", Gauge = new Gauge { DataPoints = { new NumberDataPoint { TimeUnixNano = time, AsInt = 12 }, new NumberDataPoint { TimeUnixNano = time, AsInt = 15 } } } },
+                new Metric { Name = "queue_capacity", Gauge = new Gauge { DataPoints = { new NumberDataPoint { TimeUnixNano = time, AsInt = 100 } } } }
+            } } } } }
+        };
+
+        Assert.True(new OpenTelemetryMetricMapping(SystemClock.Instance).ReadFromServiceRequest(request, 256_000, new AlwaysUseClientTimestamps(), Applied, out var events, out var error), error);
+
+        Assert.Equal(2, events.Length);
+        var (first, second) = (EventEncoder.Decode(events[0].Item1), EventEncoder.Decode(events[1].Item1));
+        Assert.Equal((12m, 100m), (first.Properties["queue_length"], first.Properties["queue_capacity"]));
+        Assert.Equal(15m, second.Properties["queue_length"]);
+        Assert.False(second.Properties.ContainsKey("queue_capacity"));
+    }
 }

@@ -89,14 +89,14 @@ class OpenTelemetryMetricMapping : IOpenTelemetryServiceRequestMapping<ExportMet
 
                 foreach (var (eventKey, samples) in payload.Samples())
                 {
-                    var properties = eventKey.Properties;
+                    var properties = new Dictionary<string, object?>(eventKey.Properties);
 
                     var metricContentProperties = new Dictionary<string, object?>();
 
                     foreach (var (metricKey, metricValue) in samples)
                     {
-                        // A later column for the same event key writes into this same dictionary
-                        // instance. Metric values from earlier columns can therefore remain on it.
+                        // Each column for the same event key writes into its own copy of the
+                        // attribute dictionary, so values from other columns do not carry over.
                         properties[metricKey.Name] = metricValue.Value is float or double
                             ? Serializer.TranscodeDouble((double) metricValue.Value)
                             : metricValue.Value;
