@@ -61,6 +61,27 @@ public class OpenTelemetryMappingTests
     }
 
     [Fact]
+    public void AnOrdinaryEventOfAFailedSpanTakesTheSpanLevel()
+    {
+        var span = new Span
+        {
+            TraceId = ByteString.CopyFrom(Enumerable.Range(1, 16).Select(b => (byte)b).ToArray()),
+            SpanId = ByteString.CopyFrom([1, 2, 3, 4, 5, 6, 7, 8]),
+            Name = "GET /orders",
+            StartTimeUnixNano = UnixNano(End.AddSeconds(-1)),
+            EndTimeUnixNano = UnixNano(End),
+            Status = new Status { Code = Status.Types.StatusCode.Error },
+            Events = { new Span.Types.Event { Name = "Cache missed", TimeUnixNano = UnixNano(End.AddSeconds(-0.5)) } }
+        };
+        var request = new ExportTraceServiceRequest { ResourceSpans = { new ResourceSpans { ScopeSpans = { new ScopeSpans { Spans = { span } } } } } };
+
+        Assert.True(new OpenTelemetryTraceMapping(SystemClock.Instance).ReadFromServiceRequest(request, 256_000, new AlwaysUseClientTimestamps(), Applied, out var events, out var error), error);
+
+        var embedded = EventEncoder.Decode(events[0].Item1);
+        Assert.Equal(("Cache missed", "ERROR"), (embedded.Message, embedded.Level));
+    }
+
+    [Fact]
     public void MetricPointsOfOneInstantAndAttributeSetBecomeOneSeriesEventWithTheirDefinitions()
     {
         var time = UnixNano(End);

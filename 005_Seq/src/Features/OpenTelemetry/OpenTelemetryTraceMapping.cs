@@ -268,7 +268,7 @@ class OpenTelemetryTraceMapping : IOpenTelemetryServiceRequestMapping<ExportTrac
                                 // therefore be configured to only emit error-level events when something pathological occurs.
                                 // If an event in the span were, for instance, logged at Warning level, we would want to know
                                 // about that.
-                                null,
+                                level,
                                 embeddedException,
                                 embeddedMessage,
                                 embeddedMessageTemplate,
