@@ -131,4 +131,21 @@ public class OpenTelemetryMappingTests
         Assert.Equal(15m, second.Properties["queue_length"]);
         Assert.False(second.Properties.ContainsKey("queue_capacity"));
     }
+
+    [Fact]
+    public void AnIdleExponentialHistogramPointIsStored()
+    {
+        var request = new ExportMetricsServiceRequest
+        {
+            ResourceMetrics = { new ResourceMetrics { ScopeMetrics = { new ScopeMetrics { Metrics =
+            {
+                new Metric { Name = "request_duration", ExponentialHistogram = new ExponentialHistogram { AggregationTemporality = AggregationTemporality.Delta, DataPoints = { new ExponentialHistogramDataPoint { TimeUnixNano = UnixNano(End) } } } }
+            } } } } }
+        };
+
+        Assert.True(new OpenTelemetryMetricMapping(SystemClock.Instance).ReadFromServiceRequest(request, 256_000, new AlwaysUseClientTimestamps(), Applied, out var events, out var error), error);
+
+        var histogram = (IReadOnlyDictionary<string, object?>)EventEncoder.Decode(Assert.Single(events).Item1).Properties["request_duration"]!;
+        Assert.Equal((0m, 0m, 0m), (histogram["min"], histogram["max"], histogram["count"]));
+    }
 }

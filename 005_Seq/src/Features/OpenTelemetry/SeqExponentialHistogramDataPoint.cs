@@ -46,8 +46,8 @@ class SeqExponentialHistogramDataPoint
         // counts.
         return new SeqExponentialHistogramDataPoint
         {
-            min = point.HasMin ? SeqHistogram.ToDecimalSaturated(point.Min) : buckets.Min(b => b.midpoint),
-            max = point.HasMax ? SeqHistogram.ToDecimalSaturated(point.Max) : buckets.Max(b => b.midpoint),
+            min = point.HasMin ? SeqHistogram.ToDecimalSaturated(point.Min) : buckets.Select(b => b.midpoint).DefaultIfEmpty().Min(),
+            max = point.HasMax ? SeqHistogram.ToDecimalSaturated(point.Max) : buckets.Select(b => b.midpoint).DefaultIfEmpty().Max(),
             // OpenTelemetry's data model says 'If sum is an invalid floating-point value, HasSum will return false.'
             // If 'Sum' is NaN then it isn't valid and so we go hell-for-leather and compute a sum from the midpoints.
             sum = point.HasSum && point.Sum != 0 && !!!double.IsNaN(point.Sum)
