@@ -61,4 +61,13 @@ public sealed class IngestionTests : IDisposable
         Assert.False(IngestEncoder.FromClefFormat(2, spanStartWithoutTrace, [], timestampPolicy, 512_000, out _, out var refusal));
         Assert.Contains("line 2", refusal);
     }
+
+    [Fact]
+    public void ARawEventWithARenderingForOnlyItsLaterTokenRendersEachTokenFromItsOwnValue()
+    {
+        var raw = IngestionSerializer.Deserialize(new StringReader(
+            """{"Timestamp":"2026-01-01T10:00:00Z","MessageTemplate":"Paid {Amount:0.00} for {Count:000} items","Properties":{"Amount":12.5,"Count":7},"Renderings":{"Count":[{"Format":"000","Rendering":"007"}]}}"""))!;
+        Assert.True(IngestEncoder.FromRawFormat(raw, [], new AlwaysUseClientTimestamps(), 512_000, out var created, out var error), error);
+        Assert.Equal("Paid 12.5 for 7 items", EventEncoder.Decode(created.Value.Item1).Message);
+    }
 }

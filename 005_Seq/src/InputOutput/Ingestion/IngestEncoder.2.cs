@@ -153,15 +153,16 @@ partial class IngestEncoder
                 rp => rp.Name,
                 rp => rp.Value.Cast<object>().ToDictionaryDistinct(r => (string) ((dynamic)r).Format, r => (string) ((dynamic)r).Rendering));
 
-        // Produces renderings in token order for formatted tokens only. Tokens without a match are
-        // dropped rather than left as null, so later entries can shift onto earlier tokens.
+        // Produces renderings in token order for formatted tokens only. As with `@r`, a token
+        // without a match drops the whole list, because a partial list would pair renderings with
+        // the wrong tokens.
         var renderings = template.Tokens.OfType<PropertyToken>()
             .Select(pt => (pt.Format != null && renderingsByProperty.TryGetValue(pt.PropertyName, out var byFormat) && byFormat.TryGetValue(pt.Format, out var rendering)) ? rendering : null)
             .OfType<string>()
             .ToArray();
 
-        // An empty list becomes null so rendering falls back to formatting the property values
-        // directly.
-        return renderings.Length == 0 ? null : renderings;
+        // An empty or partial list becomes null so rendering falls back to formatting the property
+        // values directly.
+        return renderings.Length == 0 || renderings.Length != template.Tokens.OfType<PropertyToken>().Count(pt => pt.Format != null) ? null : renderings;
     }
 }
