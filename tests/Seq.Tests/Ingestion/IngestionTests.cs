@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using Seq.Config;
 using Seq.Data.Inputs;
 using Seq.Data.Shared;
@@ -60,6 +61,10 @@ public sealed class IngestionTests : IDisposable
         var spanStartWithoutTrace = IngestionSerializer.Deserialize(new StringReader("""{"@t":"2026-01-01T10:00:00Z","@st":"2026-01-01T09:59:59Z","@mt":"Span"}"""))!;
         Assert.False(IngestEncoder.FromClefFormat(2, spanStartWithoutTrace, [], timestampPolicy, 512_000, out _, out var refusal));
         Assert.Contains("line 2", refusal);
+
+        var eventTypeOutOfRange = IngestionSerializer.Deserialize(new StringReader("""{"@t":"2026-01-01T10:00:00Z","@mt":"Started","@i":4294967296}"""))!;
+        Assert.False(IngestEncoder.FromClefFormat(3, eventTypeOutOfRange, [], timestampPolicy, 512_000, out _, out refusal));
+        Assert.Contains("line 3", refusal);
     }
 
     [Fact]
@@ -69,5 +74,9 @@ public sealed class IngestionTests : IDisposable
             """{"Timestamp":"2026-01-01T10:00:00Z","MessageTemplate":"Paid {Amount:0.00} for {Count:000} items","Properties":{"Amount":12.5,"Count":7},"Renderings":{"Count":[{"Format":"000","Rendering":"007"}]}}"""))!;
         Assert.True(IngestEncoder.FromRawFormat(raw, [], new AlwaysUseClientTimestamps(), 512_000, out var created, out var error), error);
         Assert.Equal("Paid 12.5 for 7 items", EventEncoder.Decode(created.Value.Item1).Message);
+
+        ((JObject)raw)["EventType"] = -1;
+        Assert.False(IngestEncoder.FromRawFormat(raw, [], new AlwaysUseClientTimestamps(), 512_000, out _, out error));
+        Assert.NotNull(error);
     }
 }

@@ -118,6 +118,12 @@ partial class IngestEncoder
         }
 
         var rawEventType = ((dynamic)evt).EventType as JValue;
+        if (rawEventType != null && rawEventType.Type == JTokenType.Integer && !uint.TryParse(rawEventType.Value<string>(), out _))
+        {
+            error = "The `EventType` value is outside the supported numeric range.";
+            creationData = null;
+            return false;
+        }
         // Only an integer EventType is used; a string EventType or one that is absent falls back
         // to hashing the template.
         var eventType = rawEventType != null && rawEventType.Type == JTokenType.Integer ? rawEventType.Value<uint>() : EventTypeHash.CalculateFrom(msgTemplate);

@@ -152,7 +152,15 @@ partial class IngestEncoder
         if (eventType is not null)
         {
             if (eventType.Type == JTokenType.Integer)
-                eventTypeCode = uint.Parse(eventType.Value<string>()!);
+            {
+                if (!uint.TryParse(eventType.Value<string>(), out var code))
+                {
+                    error = $"The `{"@i"}` event type value on line {lineNumber} is outside the supported numeric range.";
+                    creationData = null;
+                    return false;
+                }
+                eventTypeCode = code;
+            }
             else if (eventType.Type == JTokenType.String)
             {
                 // A string `@i` is first read as hex, so "1a2b" becomes 0x1A2B. Any other string
