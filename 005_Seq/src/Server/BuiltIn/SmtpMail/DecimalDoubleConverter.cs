@@ -23,9 +23,9 @@ namespace Seq.Server.BuiltIn.SmtpMail
             // The value passes through double, so digits beyond double precision can be lost.
             // Whole values are written as integers, e.g. 5.0m as 5, while 2.5m stays 2.5.
             var d = (double)((decimal)value);
-            if (d == Math.Floor(d))
+            if (d == Math.Floor(d) && d >= long.MinValue && d < long.MaxValue)
             {
-                serializer.Serialize(writer, (int)d);
+                serializer.Serialize(writer, (long)d);
             }
             else
             {
