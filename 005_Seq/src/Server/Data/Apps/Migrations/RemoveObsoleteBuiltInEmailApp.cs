@@ -35,7 +35,7 @@ namespace Seq.Server.Data.Apps.Migrations
                 
                 // Only in-process apps are removed here; the cast fails if IsInProcess is missing
                 // or null.
-                session.Remove(app.Value);
+                session.Remove(app.Key);
             }
         }
     }
