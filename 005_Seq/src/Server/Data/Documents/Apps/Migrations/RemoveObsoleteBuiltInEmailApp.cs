@@ -33,7 +33,7 @@ namespace Seq.Server.Data.Documents.Apps.Migrations
                     }
 
                     // The instances are removed first, then the app itself.
-                    session.Remove(hosted.Value);
+                    session.Remove(hosted.Key);
                 }
             }
         }
