@@ -70,11 +70,11 @@ namespace Seq.Server.Data.Documents.Monitoring.Deletions
 
                     foreach (var chart in dashboard.Charts)
                     {
-                        chart.SignalExpression?.WithoutReference(document.Id);
+                        chart.SignalExpression = chart.SignalExpression?.WithoutReference(document.Id);
 
                         foreach (var chartQuery in chart.Queries)
                         {
-                            chartQuery.SignalExpression?.WithoutReference(document.Id);
+                            chartQuery.SignalExpression = chartQuery.SignalExpression?.WithoutReference(document.Id);
                         }
                     }
 
