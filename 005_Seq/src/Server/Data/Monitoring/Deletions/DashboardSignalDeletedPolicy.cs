@@ -87,12 +87,12 @@ namespace Seq.Server.Data.Monitoring.Deletions
                         foreach (var chart in d.Charts)
                         {
                             updated = updated || (chart.SignalExpression?.References(document.Id) == true);
-                            chart.SignalExpression?.WithoutReference(document.Id);
+                            chart.SignalExpression = chart.SignalExpression?.WithoutReference(document.Id);
 
                             foreach (var query in chart.Queries)
                             {
                                 updated = updated || (query.SignalExpression?.References(document.Id) == true);
-                                query.SignalExpression?.WithoutReference(document.Id);
+                                query.SignalExpression = query.SignalExpression?.WithoutReference(document.Id);
 
                                 if (updated && query.Alerts.Any())
                                 {
