@@ -25,7 +25,7 @@ class AllUsersSeeAllInitialSignals : IMigration
             // already loaded.
             foreach (var signal in signals.Where(s => s.Description == "Automatically created"))
             {
-                person.Add(signal.Id!);
+                person.Add(signal.Id!, false);
             }
                 
             session.Store(person);
