@@ -35,8 +35,8 @@ class ContributingEventQueryTemplate
         for (var i = 0; i < _groupings.Count; ++i)
         {
             var g = _groupings[i];
-            // Unlabelled groupings are named group1, group2, and so on, so row filters can refer
-            // to them by column.
+            // Unlabelled groupings are named group1, group2, and so on, so each selected
+            // grouping has a column name.
             var columnName = g.Label ?? $"group{i+1}";
             columnNames.Add(columnName);
             builder.Select(g.Value, columnName);
@@ -80,14 +80,14 @@ class ContributingEventQueryTemplate
                         throw new ArgumentException("Result rowset does not include all grouping columns.");
 
                     var columnValue = resultRow[i];
-                    var columnName = columnNames[i];
+                    var columnExpression = "(" + _groupings[i].Value + ")";
 
                     // Adds the case-insensitive modifier so matching follows the original
                     // grouping.
                     var ci = _groupings[i].IsCaseInsensitive ? " ci" : "";
 
                     resultColumnFilter
-                        .Intersect(columnName + " = " + QueryLanguage.FormatLiteral(columnValue) + ci);
+                        .Intersect(columnExpression + " = " + QueryLanguage.FormatLiteral(columnValue) + ci);
                 }
 
                 var resultColumnExpression = resultColumnFilter.Build();
