@@ -74,7 +74,7 @@ class AppDiagnosticEventPublisher : IAppDiagnosticEventPublisher
         }
 
         diagnosticInput.ArrivedEvents.Increment();
-        ServerMetrics.InvalidPayloads.Increment();
+        ServerMetrics.ArrivedEvents.Increment();
 
         // The input's own checks may drop the event; in that case nothing is counted as ingested.
         if (!diagnosticInput.CanIngest(_dataStore, flatEvent.Value))
