@@ -37,6 +37,8 @@ namespace Seq.Server.Features.Diagnostics
             }
         };
         readonly object _sync = new();
+        readonly List<EventSource> _pendingSources = new();
+        bool _initialized;
         
         /// <summary>
         /// The interval is passed to the event sources as EventCounterIntervalSec, and rate metrics
@@ -45,6 +47,15 @@ namespace Seq.Server.Features.Diagnostics
         public HttpServerData(int sampleIntervalSeconds)
         {
             _sampleIntervalSeconds = sampleIntervalSeconds;
+            List<EventSource> pending;
+            lock (_sync)
+            {
+                _initialized = true;
+                pending = new List<EventSource>(_pendingSources);
+                _pendingSources.Clear();
+            }
+            foreach (var source in pending)
+                OnEventSourceCreated(source);
         }
 
         /// <summary>
@@ -81,6 +92,11 @@ namespace Seq.Server.Features.Diagnostics
             {
                 if (!_metrics.ContainsKey(eventSource.Name))
                     return;
+                if (!_initialized)
+                {
+                    _pendingSources.Add(eventSource);
+                    return;
+                }
             }
             // Only the known sources are enabled; the interval argument is what makes them publish
             // "EventCounters" payloads.
