@@ -207,11 +207,13 @@ namespace Seq.Server.Features.Installation.NuGet
         public async Task<Stream> GetContentAsync(Package package)
         {
             if (package == null) throw new ArgumentNullException(nameof(package));
-            // The content response's status is not checked here, unlike in JsonAsync.
+            // The content response's status is checked here, as in JsonAsync.
             return await RequestAsync(HttpMethod.Get, package.ContentUrl, async response =>
+            {
+                response.EnsureSuccessStatusCode();
                 // Not lazy; this buffers the whole package in memory
-                new MemoryStream(await response.Content.ReadAsByteArrayAsync())
-            );
+                return new MemoryStream(await response.Content.ReadAsByteArrayAsync());
+            });
         }
 
         /// <summary>
