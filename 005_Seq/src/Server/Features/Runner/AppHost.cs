@@ -28,6 +28,7 @@ namespace Seq.Server.Features.Runner
         readonly HostedApp _hostedApp;
         readonly AppInstance _appInstance;
         readonly AppHostSettings _settings;
+        ResolveEventHandler _packageResolver;
 
         AppHost(
             ILogger logger,
@@ -150,7 +151,7 @@ namespace Seq.Server.Features.Runner
             // Prefers a DLL in the package folder over the host's copy. Otherwise it falls back to
             // the host's Seq.Apps and Serilog assemblies, matched by simple name, ignoring
             // version.
-            AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
+            _packageResolver = (s, e) =>
             {
                 var parsed = new AssemblyName(e.Name);
 
@@ -166,6 +167,7 @@ namespace Seq.Server.Features.Runner
 
                 return null;
             };
+            AppDomain.CurrentDomain.AssemblyResolve += _packageResolver;
 
             var assemblyFiles = Directory.GetFiles(_settings.PackageBinaryPath, "*.dll");
 
@@ -348,6 +350,8 @@ namespace Seq.Server.Features.Runner
         {
             var disp = _mainReactor as IDisposable;
             disp?.Dispose();
+            AppDomain.CurrentDomain.AssemblyResolve -= _packageResolver;
+            _packageResolver = null;
         }
     }
 }
