@@ -160,6 +160,8 @@ class ActiveDirectoryLocalUserAuthenticator : ILocalUserAuthenticator
             throw new BadRequestException(UserVisibleAuthenticationFailureMessage, HttpStatusCode.BadRequest);
         }
         
+        using var tokenHandle = new Microsoft.Win32.SafeHandles.SafeAccessTokenHandle(token);
+
         // First call only obtains the required buffer size; its failure is expected.
         GetTokenInformation(token, AdvApi32.TokenInformationClass.TokenUser, IntPtr.Zero, 0, out var tokenInformationLength);
         var tokenInformation = Marshal.AllocHGlobal((int)tokenInformationLength);
