@@ -61,7 +61,7 @@ namespace Seq.Server.Features.Watches
                 {
                     var bookmark = session.Load<Bookmark>(appInstance.BookmarkId);
                     if (bookmark.LastReadEventKey == null) throw new InvalidOperationException("Only watches with a bookmark can be indexed");
-                    range.StartAfterKey = StorageEvent.IncrementKey(bookmark.LastReadEventKey.Value);
+                    range.StartAfterKey = bookmark.LastReadEventKey.Value;
                 }
             }
 
