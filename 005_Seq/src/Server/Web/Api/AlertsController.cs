@@ -147,6 +147,12 @@ class AlertsController : EntityResourceController<AlertEntity, Alert>
         // The owner id must refer to an existing user.
         if (includeOwner)
             RequireId<User>(ownerId!);
+
+        if (includeOwner &&
+            !ownerId!.Equals(CurrentPrincipal.OnBehalfOfUserId, StringComparison.OrdinalIgnoreCase))
+        {
+            throw new BadRequestException("Only shared or personal alerts can be requested.", HttpStatusCode.Forbidden);
+        }
             
         // The owner filter is case-insensitive, matching the ownership checks elsewhere in this
         // controller.
