@@ -161,6 +161,8 @@ sealed class DashboardsController : EntityResourceController<DashboardEntity, Da
         var includeOwner = !string.IsNullOrEmpty(ownerId);
         // An ownerId that is not a valid user id is rejected before filtering.
         if (includeOwner) RequireId<User>(ownerId);
+        if (includeOwner && !((string)ownerId)!.Equals(CurrentPrincipal.OnBehalfOfUserId, StringComparison.OrdinalIgnoreCase))
+            throw new BadRequestException("Only shared or personal dashboards can be requested.", HttpStatusCode.Forbidden);
 
         // && binds tighter than ||, so a dashboard matches if it is owned by ownerId or, when
         // shared is set, has no owner. With ownerId=u1 and shared=true, both u1's personal
