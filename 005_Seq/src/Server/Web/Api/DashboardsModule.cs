@@ -107,6 +107,8 @@ namespace Seq.Server.Web.Api
             // The owner id is checked against stored users before filtering, so an unknown owner
             // fails instead of returning an empty list.
             var includeOwner = !string.IsNullOrEmpty(ownerId);
+            if (includeOwner && !ownerId.Equals(CurrentPrincipal.Id, StringComparison.OrdinalIgnoreCase))
+                throw new BadRequestException("Only shared or personal dashboards can be requested.", HttpStatusCode.Forbidden);
             if (includeOwner)
                 RequireId<Documents.Users.User>(ownerId);
 
@@ -235,7 +237,7 @@ namespace Seq.Server.Web.Api
 
             // The owner check runs again on edits, so moving a dashboard to shared or to another
             // user is refused unless the caller is allowed.
-            if (entity.OwnerId == null && !CurrentPrincipal.IsAdministrator)
+            if ((entity.OwnerId == null || document.OwnerId == null) && !CurrentPrincipal.IsAdministrator)
                 throw new BadRequestException("Only administrators can create or edit shared dashboards.", HttpStatusCode.Forbidden);
 
             if (entity.OwnerId != null && !entity.OwnerId.Equals(CurrentPrincipal.Id, StringComparison.OrdinalIgnoreCase))
