@@ -366,8 +366,9 @@ namespace Seq.Server.Web.Api
 
         protected override bool IsAuthorized()
         {
-            // Access is not limited here beyond what the filter built in Query applies.
-            return true;
+            // Reading event data requires the read permission; the filter built in Query then
+            // restricts the results further.
+            return CurrentPrincipal.Has(Permission.Read);
         }
     }
 }
