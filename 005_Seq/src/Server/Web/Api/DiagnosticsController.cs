@@ -360,6 +360,7 @@ namespace Seq.Server.Web.Api
                         new ColumnDescriptionPart("unindexed_bytes", ColumnType.Integer),
                         new ColumnDescriptionPart("indexed_bytes", ColumnType.Integer),
                         new ColumnDescriptionPart("outdated_bytes", ColumnType.Integer),
+                        new ColumnDescriptionPart("index_bytes", ColumnType.Integer),
                     },
                     Rows = rows.ToArray()
                 }
