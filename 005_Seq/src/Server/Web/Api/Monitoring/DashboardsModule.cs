@@ -104,6 +104,10 @@ namespace Seq.Server.Web.Api.Monitoring
 
             var includeOwner = !string.IsNullOrEmpty(ownerId);
             if (includeOwner) RequireId("user", ownerId);
+            if (includeOwner && !ownerId.Equals(CurrentPrincipal.Id, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new BadRequestException("Only shared or personal dashboards can be requested.", HttpStatusCode.Forbidden);
+            }
 
             return base.Items().Where(d =>
                 (includeOwner && ownerId.Equals(d.OwnerId, StringComparison.OrdinalIgnoreCase)) ||
@@ -229,7 +233,7 @@ namespace Seq.Server.Web.Api.Monitoring
                 throw new BadRequestException("A dashboard title is required.");
             }
 
-            if (entity.OwnerId == null && !CurrentPrincipal.IsAdministrator)
+            if ((entity.OwnerId == null || document.OwnerId == null) && !CurrentPrincipal.IsAdministrator)
             {
                 throw new BadRequestException("Only administrators can create or edit shared dashboards.", HttpStatusCode.Forbidden);
             }
