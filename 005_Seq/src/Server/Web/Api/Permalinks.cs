@@ -27,7 +27,7 @@ namespace Seq.Server.Web.Api
             // own id to list pins.
             resourceGroup.Links.Add("Items", Qualify("/{?ownerId,includeEvent,renderEvent}", true));
             resourceGroup.Links.Remove("Item");
-            resourceGroup.Links.Add("Item", Qualify("/{?includeEvent,renderEvent}", true));
+            resourceGroup.Links.Add("Item", Qualify("/{id}{?includeEvent,renderEvent}", true));
             return resourceGroup;
         }
 

@@ -27,7 +27,7 @@ namespace Seq.Server.Web.Api.Pins
             group.Links.Remove("Items");
             group.Links.Add("Items", Qualify("/{?ownerId,type,includeEvent,renderEvent,includeUser}"));
             group.Links.Remove("Item");
-            group.Links.Add("Item", Qualify("/{?includeEvent,renderEvent,includeUser}"));
+            group.Links.Add("Item", Qualify("/{id}{?includeEvent,renderEvent,includeUser}"));
             return group;
         }
 
