@@ -51,6 +51,9 @@ namespace Seq.Server.Web.Api
 
         Response UpdateInternalErrorReporting()
         {
+            if (!TryGetCurrentPrincipal(out var principal) || !principal.IsAdministrator)
+                return Forbidden();
+
             var entity = this.ReadBody<InternalErrorReportingSettingsPart>();
             
             if (entity.InternalErrorReportingEnabled)
