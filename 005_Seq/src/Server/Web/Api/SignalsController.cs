@@ -281,6 +281,9 @@ class SignalsController : EntityResourceController<SignalEntity, Signal>
         if (includeOwner)
             RequireId<User>(ownerId!);
 
+        if (includeOwner && !ownerId!.Equals(CurrentPrincipal.OnBehalfOfUserId, StringComparison.OrdinalIgnoreCase))
+            throw new BadRequestException("Only shared or personal signals can be requested.", HttpStatusCode.Forbidden);
+
         // With both an owner and shared requested, the result is the union of that user's signals
         // and the shared ones.
         return base.Items().Where(d => (includeOwner && ownerId!.Equals(d.OwnerId, StringComparison.OrdinalIgnoreCase)) || (shared && d.OwnerId == null));
