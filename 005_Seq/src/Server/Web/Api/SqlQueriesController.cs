@@ -205,7 +205,11 @@ namespace Seq.Server.Web.Api
 
             var includeOwner = !string.IsNullOrEmpty(requestedOwnerId);
             if (includeOwner)
+            {
+                if (!((string)requestedOwnerId).Equals(CurrentPrincipal.OnBehalfOfUserId, StringComparison.OrdinalIgnoreCase))
+                    throw new BadRequestException("Only shared or personal SQL queries can be requested.", HttpStatusCode.Forbidden);
                 RequireId<User>(requestedOwnerId);
+            }
 
             // With both an owner and shared requested, the result is the union of that user's
             // personal queries and all shared ones.
