@@ -266,8 +266,10 @@ namespace Seq.Server.Web.Api
             base.OnCreated(document);
 
             var signalIdsFromQuery = Request.Query["watchSignalIds"];
-            // A missing watchSignalIds query makes this cast null, and Split then throws.
-            UserSignalList.SetForUser(DocumentSession, document, ((string)signalIdsFromQuery).Split(','));
+            // A missing watchSignalIds query makes this cast null, and the signal list is then left as it is.
+            var signalIds = (string)signalIdsFromQuery;
+            if (signalIds != null)
+                UserSignalList.SetForUser(DocumentSession, document, signalIds.Split(','));
         }
 
         protected override void ToExistingDocument(UserEntity entity, User document)
