@@ -97,6 +97,9 @@ sealed class WorkspacesController : EntityResourceController<WorkspaceEntity, Wo
         if (includeOwner)
             RequireId<User>(ownerId!);
 
+        if (includeOwner && !((string)ownerId)!.Equals(CurrentPrincipal.OnBehalfOfUserId, StringComparison.OrdinalIgnoreCase))
+            throw new BadRequestException("Only shared or personal workspaces can be requested.", HttpStatusCode.Forbidden);
+
         // A workspace matches when it belongs to the requested owner (case-insensitive) or, if
         // shared=true, when it has no owner; both flags together return the union.
         return base.Items().Where(w => includeOwner && ((string)ownerId)!.Equals(w.OwnerId, StringComparison.OrdinalIgnoreCase) ||
