@@ -140,8 +140,8 @@ namespace Seq.Server.Web
         protected override Response Update(string id)
         {
             TDocument document;
-            // Unlike GetSingle, update and delete load by id directly, without the prefix check.
-            if (!DocumentSession.TryLoad(id, out document))
+            // Like GetSingle, update and delete load through LoadSingle, with its prefix check.
+            if (!LoadSingle(id, out document))
                 return new NotFoundResponse();
 
             var entity = ReadBody<TEntity>();
@@ -166,7 +166,7 @@ namespace Seq.Server.Web
         {
             TDocument document;
 
-            if (!DocumentSession.TryLoad(id, out document))
+            if (!LoadSingle(id, out document))
                 return NotFound();
 
             OnRemoving(document);
