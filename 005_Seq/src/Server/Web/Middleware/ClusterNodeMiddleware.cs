@@ -113,9 +113,12 @@ class ClusterNodeMiddleware
 
                 var delay = TimeSpan.FromMilliseconds(200 * Math.Pow(2, bounces));
                 await Task.Delay(delay, cancellationToken);
+                bounces++;
             }
 
-            // Forwards the count as received (not incremented), formatted in invariant culture.
+            // Replaces the copied header with the count, incremented when received, formatted in
+            // invariant culture.
+            proxyRequest.Headers.Remove("X-Seq-Forwarded");
             proxyRequest.Headers.Add("X-Seq-Forwarded", bounces.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             // Strip the host header, so that Data Protection doesn't reject the action links in our response
