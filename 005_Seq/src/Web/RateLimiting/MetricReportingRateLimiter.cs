@@ -32,6 +32,20 @@ namespace Seq.Web.RateLimiting
 
         public override TimeSpan? IdleDuration => _rateLimiter.IdleDuration;
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _rateLimiter.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        protected override ValueTask DisposeAsyncCore()
+        {
+            return _rateLimiter.DisposeAsync();
+        }
+
         class MetricReportingRateLimitLease : RateLimitLease
         {
             readonly string _policyName;
