@@ -44,8 +44,8 @@ class PrivilegeEscalationCheck : IDisposable
 
     void Begin(ISeqPrincipal? targetPrincipalBefore)
     {
-        // Add has no prior state, so only the final permissions are checked in Complete.
-        if (_operation == EscalationPoint.Add)
+        // Create has no prior state, so only the final permissions are checked in Complete.
+        if (_operation == EscalationPoint.Create)
         {
             return;
         }
