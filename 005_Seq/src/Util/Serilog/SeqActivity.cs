@@ -54,6 +54,7 @@ public class SeqActivity : IDisposable
                 propertyValues, out MessageTemplate? template,
                 out IEnumerable<LogEventProperty>? boundProps))
         {
+            activity.Dispose();
             return new SeqActivity();
         }
 
