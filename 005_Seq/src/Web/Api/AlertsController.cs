@@ -141,8 +141,7 @@ class AlertsController : EntityResourceController<AlertEntity, Alert>
         var shared = DefaultedBoolQuery("shared");
 
         // At least one of ownerId or shared must be given; the list is never the full unfiltered
-        // set. A supplied ownerId must name an existing user, but it is not compared with the
-        // caller here.
+        // set. A supplied ownerId must name an existing user and must match the caller.
         if (ownerId == null && !shared)
             throw new BadRequestException("Only shared or personal alerts can be requested.");
 
@@ -150,6 +149,9 @@ class AlertsController : EntityResourceController<AlertEntity, Alert>
         
         if (includeOwner)
             RequireId<User>(ownerId);
+
+        if (includeOwner && !ownerId.Equals(CurrentPrincipal.OnBehalfOfUserId, StringComparison.OrdinalIgnoreCase))
+            throw new BadRequestException("Only shared or personal alerts can be requested.", System.Net.HttpStatusCode.Forbidden);
             
         // The two filters are combined with OR: ownerId=a&shared=true returns a's alerts together
         // with all shared ones.
