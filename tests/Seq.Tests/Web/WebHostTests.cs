@@ -111,6 +111,19 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
     }
 
     [Fact]
+    public async Task ASharedKeyWithoutTheProjectPermissionCannotListTheApiKeys()
+    {
+        var created = await _http.PostAsync("api/apikeys", new StringContent(
+            """{"Title":"Read only","AssignedPermissions":["Read"]}""", Encoding.UTF8, "application/json"));
+        created.EnsureSuccessStatusCode();
+
+        var list = new HttpRequestMessage(HttpMethod.Get, "api/apikeys");
+        list.Headers.Add("X-Seq-ApiKey", (string?)JObject.Parse(await created.Content.ReadAsStringAsync())["Token"]);
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await _http.SendAsync(list)).StatusCode);
+    }
+
+    [Fact]
     public async Task EventsBelowAnApiKeysMinimumLevelAreNotStored()
     {
         var created = await _http.PostAsync("api/apikeys", new StringContent(

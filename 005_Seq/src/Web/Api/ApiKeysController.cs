@@ -62,9 +62,8 @@ class ApiKeysController : EntityResourceController<ApiKeyEntity, ApiKey>
             return BadRequest("When listing API keys, `shared` cannot be specified in conjunction with an `ownerId`.");
 
         // Non-Project principals may only list their own keys: ownerId must equal their user id,
-        // and shared is refused. A null ownerId with no user id behind the principal still passes,
-        // because null equals null.
-        if (!CurrentPrincipalHasPermission(Permission.Project) && (CurrentPrincipal.OnBehalfOfUserId != ownerId || shared))
+        // and shared is refused. A principal with no user id behind it is refused as well.
+        if (!CurrentPrincipalHasPermission(Permission.Project) && (CurrentPrincipal.OnBehalfOfUserId == null || CurrentPrincipal.OnBehalfOfUserId != ownerId || shared))
         {
             throw new BadRequestException("Only the current user's items may be retrieved.", HttpStatusCode.Forbidden);
         }
