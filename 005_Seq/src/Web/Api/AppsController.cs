@@ -331,8 +331,8 @@ sealed class AppsController : EntityResourceController<AppEntity, HostedApp>
             },
             "Uninstalling app package {Name}/{PackageId} {PackageVersion} with id {AppId}, and stopping dependent instances",
             document.Name,
-            document.Package.PackageId,
-            document.Package.Version,
+            document.Package?.PackageId,
+            document.Package?.Version,
             document.Id);
 
         IActionResult actionResult;
