@@ -132,7 +132,11 @@ namespace Seq.Web.Api
 
             // An invalid owner id is rejected before any filtering happens.
             if (includeOwner)
+            {
                 RequireId<Data.Users.User>(ownerId);
+                if (!((string) ownerId).Equals(CurrentPrincipal.OnBehalfOfUserId, StringComparison.OrdinalIgnoreCase))
+                    throw new BadRequestException("Only shared or personal dashboards can be requested.", HttpStatusCode.Forbidden);
+            }
 
             // With both `ownerId` and `shared=true`, the result is the union: that user's
             // dashboards plus all shared ones. The owner comparison ignores case, matching the
