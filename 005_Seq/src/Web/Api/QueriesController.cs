@@ -222,6 +222,8 @@ namespace Seq.Web.Api
             var includeOwner = !string.IsNullOrEmpty(ownerId);
             if (includeOwner)
                 RequireId<User>(ownerId!);
+            if (includeOwner && !((string)ownerId)!.Equals(CurrentPrincipal.OnBehalfOfUserId, StringComparison.OrdinalIgnoreCase))
+                throw new BadRequestException("Only shared or personal queries can be requested.", HttpStatusCode.Forbidden);
 
             // The result is the union of the named user's personal queries and, when requested,
             // the shared ones.
