@@ -404,15 +404,14 @@ partial class SettingsController : ResourceController
 
         // The following will throw an exception on invalid values
 
-        await ApplyInternalAsync(new SettingsValuesPart
+        var changed = await ApplyInternalAsync(new SettingsValuesPart
         {
             Settings = { [setting.Name] = setting.Value }
         });
 
-        // Only the provider itself unlinks the current user here, unlike Apply, which unlinks only
-        // when identity settings change.
-        if (prop.Name == nameof(Configuration.AuthenticationProvider))
-            await ReloadAuthenticationSettingsCoreAsync(true);
+        // As in Apply, the current user is unlinked only when identity settings change.
+        if (changed.Overlaps(Configuration.AuthenticationProviderSettingNames))
+            await ReloadAuthenticationSettingsCoreAsync(changed.Overlaps(Configuration.AuthenticationIdentitySettingNames));
 
         if (Configuration.LicenseStatusSettingNames.Contains(prop.Name))
             _licenseStatusTracker.Value.Refresh();
