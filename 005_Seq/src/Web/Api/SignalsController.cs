@@ -235,6 +235,8 @@ class SignalsController : EntityResourceController<SignalEntity, Signal>
         var ownerFilter = !string.IsNullOrEmpty(ownerId);
         if (ownerFilter)
             RequireId<User>(ownerId!);
+        if (ownerFilter && !ownerId!.Equals(CurrentPrincipal.OnBehalfOfUserId, StringComparison.OrdinalIgnoreCase))
+            throw new BadRequestException("Only shared or personal signals can be requested.", HttpStatusCode.Forbidden);
         
         var found = base.Items();
         // With both an owner and shared, the result is the union: that user's signals plus all
