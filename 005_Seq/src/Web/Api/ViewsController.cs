@@ -211,9 +211,10 @@ namespace Seq.Web.Api
                 throw new BadRequestException("Only shared or personal views can be requested.", HttpStatusCode.BadRequest);
 
             var includeOwner = !string.IsNullOrEmpty(ownerId);
-            // The owner id must exist as a User, but it is not compared with the current principal
-            // here.
+            // The owner id must exist as a User, and it must be the current principal.
             if (includeOwner) RequireId<User>(ownerId!);
+            if (includeOwner && !((string)ownerId!).Equals(CurrentPrincipal.OnBehalfOfUserId, StringComparison.OrdinalIgnoreCase))
+                throw new BadRequestException("Only shared or personal views can be requested.", HttpStatusCode.Forbidden);
 
             return base.Items()
                 .Where(d => includeOwner && ((string)ownerId!).Equals(d.OwnerId, StringComparison.OrdinalIgnoreCase) || shared && d.OwnerId == null);
