@@ -124,6 +124,18 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
     }
 
     [Fact]
+    public async Task ListingAnotherUsersPersonalItemsIsRefused()
+    {
+        var ownerId = (string?)JObject.Parse(await _http.GetStringAsync("api/users/current"))["Id"];
+
+        foreach (var resource in new[] { "signals", "dashboards", "workspaces", "alerts", "views", "sqlqueries" })
+        {
+            Assert.Equal(HttpStatusCode.OK, (await _http.GetAsync($"api/{resource}?ownerId={ownerId}")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await _http.GetAsync($"api/{resource}?ownerId=user-other")).StatusCode);
+        }
+    }
+
+    [Fact]
     public async Task EventsBelowAnApiKeysMinimumLevelAreNotStored()
     {
         var created = await _http.PostAsync("api/apikeys", new StringContent(

@@ -115,7 +115,11 @@ sealed class WorkspacesController : EntityResourceController<WorkspaceEntity, Wo
         // This fails when the owner id names no known user, so asking for an unknown owner is an
         // error rather than an empty result.
         if (includeOwner)
+        {
             RequireId<User>(ownerId!);
+            if (!((string)ownerId!).Equals(CurrentPrincipal.OnBehalfOfUserId, StringComparison.OrdinalIgnoreCase))
+                throw new BadRequestException("Only shared or personal workspaces can be requested.", HttpStatusCode.Forbidden);
+        }
 
         // With both parameters set, the result is the union, e.g. `?ownerId=u1&shared=true`
         // returns u1's workspaces plus every unowned one.
