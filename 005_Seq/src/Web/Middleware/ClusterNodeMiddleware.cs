@@ -144,6 +144,7 @@ class ClusterNodeMiddleware
 
             // The counter goes on every forwarded request, so the next node can tell that the
             // request has already hopped.
+            proxyRequest.Headers.Remove("X-Seq-Forwarded");
             proxyRequest.Headers.Add("X-Seq-Forwarded", forwards.ToString(CultureInfo.InvariantCulture));
             
             // Same as `nginx proxy_set_header Host $proxy_host;`.
