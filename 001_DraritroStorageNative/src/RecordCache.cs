@@ -16,7 +16,7 @@ internal class RecordCache : IReadOnlyRecordCache
     public RecordCache()
     {
         _documentToRecord = ImmutableDictionary<string, Key>.Empty;
-        _documents = ImmutableSortedDictionary<string, string>.Empty;
+        _documents = ImmutableSortedDictionary<string, string>.Empty.WithComparers(StringComparer.Ordinal);
     }
 
     public RecordCache(

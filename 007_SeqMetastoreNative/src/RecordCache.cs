@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
@@ -20,7 +21,7 @@ class RecordCache : IReadOnlyRecordCache
     public RecordCache()
     {
         _documentToRecord = ImmutableDictionary<string, Key>.Empty;
-        _documents = ImmutableSortedDictionary<string, string>.Empty;
+        _documents = ImmutableSortedDictionary<string, string>.Empty.WithComparers(StringComparer.Ordinal);
     }
 
     public RecordCache(ImmutableDictionary<string, Key> documentToRecord, ImmutableSortedDictionary<string, string> documents)
