@@ -125,6 +125,7 @@ internal class Segment
                 case SegmentState.Cold: return;
                 case SegmentState.Warming:
                     _warmupDeleteQueue!.Add(evt);
+                    _warmupAddQueue!.RemoveAll(queued => Comparer<StructuredEvent>.Default.Compare(queued, evt) == 0);
                     break;
                 case SegmentState.Hot:
                     _cache = _cache!.Remove(evt);

@@ -1,4 +1,5 @@
 extern alias flare;
+using System.Collections.Immutable;
 using Flare.Broadcast;
 using Flare.Cache;
 using flare::Flare.Diagnostics.Memory;
@@ -60,5 +61,20 @@ public sealed class EventStoreTests : IDisposable
         Assert.Equal(new[] { Day.AddHours(5), Day.AddHours(9) }, forward.Select(e => e.UtcTimestamp));
         Assert.Equal(new[] { Day.AddHours(9), Day.AddHours(5) }, backward.Select(e => e.UtcTimestamp));
         Assert.Equal(7m, forward[0].Properties["Count"]);
+    }
+
+    [Fact]
+    public void AnEventAddedAndDeletedWhileItsDayWarmsUpStaysDeleted()
+    {
+        var segment = new Segment(SegmentRange.InclusiveOf(Day), isHot: false);
+        var added = new StructuredEvent(1, Day.AddHours(1), 1u, "Information", null, null, "Processed {Count} items", null, null);
+
+        segment.BeginWarmingUp();
+        segment.OnAdded(added);
+        segment.OnDeleted(StructuredEvent.EquivalentOf(added.Key!.Value));
+        segment.WarmupComplete(ImmutableSortedSet<StructuredEvent>.Empty);
+
+        Assert.True(segment.TryGetReadCache(out var cache));
+        Assert.Empty(cache!);
     }
 }

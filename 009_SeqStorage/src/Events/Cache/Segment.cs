@@ -107,6 +107,7 @@ namespace Seq.Storage.Events.Cache
                         break;
                     case SegmentState.Warming:
                         _warmupDeleteQueue.Add(evt);
+                        _warmupAddQueue.RemoveAll(queued => queued.CompareTo(evt) == 0);
                         break;
                     case SegmentState.Hot:
                         _cache = _cache.Remove(evt);
@@ -162,8 +163,8 @@ namespace Seq.Storage.Events.Cache
                     throw new InvalidOperationException("Segment is not warming, cannot complete warm up");
                 }
 
-                // Deletions are applied before additions, so an event found in both queues ends up
-                // present whatever order its calls came in.
+                // Deletions are applied before additions; OnDeleted has already dropped a queued
+                // addition of a deleted event.
                 foreach (var d in _warmupDeleteQueue)
                 {
                     cache = cache.Remove(d);
