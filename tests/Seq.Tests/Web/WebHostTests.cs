@@ -366,6 +366,18 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
     }
 
     [Fact]
+    public async Task TheLastBucketOfAMetricsDayHistogramHoldsTheCurrentFiveMinutes()
+    {
+        var before = DateTime.UtcNow;
+        var histogram = JObject.Parse(await _http.GetStringAsync("api/diagnostics/metrics/input.arrivedevents"));
+        var after = DateTime.UtcNow;
+
+        var interval = TimeSpan.FromMilliseconds((double)histogram["MeasurementIntervalMilliseconds"]!);
+        var lastBucketStart = ((DateTime)histogram["MeasuredFrom"]!).ToUniversalTime() + interval * (((JArray)histogram["Measurements"]!).Count - 1);
+        Assert.True(lastBucketStart <= after && before < lastBucketStart + interval, $"The last bucket starts at {lastBucketStart:o}, now is {before:o}");
+    }
+
+    [Fact]
     public async Task TheClusterApiListsTheSingleNodeAsLeading()
     {
         var node = Assert.Single(JArray.Parse(await _http.GetStringAsync("api/cluster")));

@@ -12,9 +12,9 @@ namespace Flare.Diagnostics.Counters
         public LastDayHistogram(DateTime utcNow)
         {
             _buckets = new long[WindowBuckets];
-            // The window start is the bucket boundary one day before now, so the last bucket
-            // contains now.
-            _currentWindowStartUtc = Bucket(utcNow.AddDays(-1));
+            // The window start is one bucket after the bucket boundary one day before now, so the
+            // last bucket contains now.
+            _currentWindowStartUtc = Bucket(utcNow.AddDays(-1).AddTicks(TicksPerBucket));
         }
 
         public void Measure(DateTime utcNow, long count)
@@ -33,7 +33,7 @@ namespace Flare.Diagnostics.Counters
 
         private void SlideWindow(DateTime utcNow)
         {
-            var bucket = Bucket(utcNow.AddDays(-1));
+            var bucket = Bucket(utcNow.AddDays(-1).AddTicks(TicksPerBucket));
 
             // Times that are earlier or in the same bucket leave the window alone, so late
             // measurements land in the newest bucket.

@@ -20,9 +20,9 @@ internal class LastDayHistogram
 	public LastDayHistogram(DateTime utcNow)
 	{
 		_buckets = new long[WindowBuckets];
-		// The window starts one day back, floored to a five-minute boundary, so the last bucket
-		// always holds the current five minutes.
-		_currentWindowStartUtc = Bucket(utcNow.AddDays(-1));
+		// The window starts one bucket after the five-minute boundary one day back, so the last
+		// bucket always holds the current five minutes.
+		_currentWindowStartUtc = Bucket(utcNow.AddDays(-1).AddTicks(TicksPerBucket));
 	}
 
 	public void Measure(DateTime utcNow, long count)
@@ -41,7 +41,7 @@ internal class LastDayHistogram
 	void SlideWindow(DateTime utcNow)
 	{
 		// Floor to nearest bucket to ensure even alignment
-		DateTime newWindowStartUtc = Bucket(utcNow.AddDays(-1));
+		DateTime newWindowStartUtc = Bucket(utcNow.AddDays(-1).AddTicks(TicksPerBucket));
 		// A clock that moved backwards or stays within the same bucket leaves the window
 		// untouched, so late measurements land in the newest bucket.
 		if( newWindowStartUtc == _currentWindowStartUtc || newWindowStartUtc < _currentWindowStartUtc)
