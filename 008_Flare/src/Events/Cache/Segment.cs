@@ -112,7 +112,12 @@ namespace Flare.Events.Cache
                 switch (_state)
                 {
                     case SegmentState.Cold: return;
-                    case SegmentState.Warming: _warmupDeleteQueue.Add(evt); return;
+                    case SegmentState.Warming:
+                        _warmupDeleteQueue.Add(evt);
+                        // Adds are replayed after deletes in WarmupComplete, so a queued add of
+                        // this event is dropped now, or it would reappear.
+                        _warmupAddQueue.RemoveAll(queued => queued.CompareTo(evt) == 0);
+                        return;
                     case SegmentState.Hot: _cache = _cache.Remove(evt); return;
                     default: throw new InvalidOperationException("Unknown segment state.");
                 }
