@@ -128,14 +128,14 @@ internal class FilterPlan : FilterPlanPredicate
         }
         if (RangeStartAbsolute != null)
         {
-            if (rangeStartUtc == null || RangeStartAbsolute!.Value > rangeStartUtc)
+            if (constrainedRangeStartUtc == null || RangeStartAbsolute!.Value > constrainedRangeStartUtc)
             {
                 constrainedRangeStartUtc = RangeStartAbsolute;
             }
         }
         if (RangeEndAbsolute != null)
         {
-            if (rangeEndUtc == null || RangeEndAbsolute!.Value < rangeEndUtc)
+            if (constrainedRangeEndUtc == null || RangeEndAbsolute!.Value < constrainedRangeEndUtc)
             {
                 constrainedRangeEndUtc = RangeEndAbsolute;
             }

@@ -237,12 +237,12 @@ namespace Seq.Storage.Filters
                 }
             }
 
-            // Absolute bounds are compared with the caller's original bounds, not with any bound
-            // set from an offset above.
+            // Absolute bounds are compared with the bounds so far, including any set from an offset
+            // above.
             if (RangeStartAbsolute != null)
             {
-                if (rangeStartUtc == null ||
-                    RangeStartAbsolute.Value > rangeStartUtc.Value)
+                if (constrainedRangeStartUtc == null ||
+                    RangeStartAbsolute.Value > constrainedRangeStartUtc.Value)
                 {
                     constrainedRangeStartUtc = RangeStartAbsolute;
                 }
@@ -250,8 +250,8 @@ namespace Seq.Storage.Filters
 
             if (RangeEndAbsolute != null)
             {
-                if (rangeEndUtc == null ||
-                    RangeEndAbsolute.Value < rangeEndUtc.Value)
+                if (constrainedRangeEndUtc == null ||
+                    RangeEndAbsolute.Value < constrainedRangeEndUtc.Value)
                 {
                     constrainedRangeEndUtc = RangeEndAbsolute;
                 }

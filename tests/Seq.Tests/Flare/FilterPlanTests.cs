@@ -18,4 +18,15 @@ public class FilterPlanTests
         Assert.Equal(now.AddHours(-1), bounds.Start);
         Assert.Null(bounds.End);
     }
+
+    [Fact]
+    public void ARelativeStartLaterThanAnAbsoluteStartIsKept()
+    {
+        var now = new DateTime(2024, 3, 5, 12, 0, 0, DateTimeKind.Utc);
+        var plan = FilterPlanner.Plan(FlareExpressionParser.ParseExactFilter("@Timestamp >= Now() - 1h and @Timestamp >= DateTime('2024-03-01T00:00:00Z')"));
+
+        var bounds = plan.ConstrainBounds(now, DateTimeRangeBounds.Unbounded);
+
+        Assert.Equal(now.AddHours(-1), bounds.Start);
+    }
 }

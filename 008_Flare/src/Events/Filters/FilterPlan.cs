@@ -101,14 +101,14 @@ namespace Flare.Events.Filters
             if (this.RangeStartAbsolute.HasValue)
             {
                 var evaluated = this.RangeStartAbsolute.Value;
-                if (!rangeStartUtc.HasValue || evaluated > rangeStartUtc.Value)
+                if (!constrainedRangeStartUtc.HasValue || evaluated > constrainedRangeStartUtc.Value)
                     constrainedRangeStartUtc = evaluated;
             }
 
             if (this.RangeEndAbsolute.HasValue)
             {
                 var evaluated = this.RangeEndAbsolute.Value;
-                if (!rangeEndUtc.HasValue || evaluated < rangeEndUtc.Value)
+                if (!constrainedRangeEndUtc.HasValue || evaluated < constrainedRangeEndUtc.Value)
                     constrainedRangeEndUtc = evaluated;
             }
 
