@@ -31,6 +31,7 @@ namespace Flare.Expressions.Analysis
                 FlareObjectExpression o => o.Members.SelectMany(m => Search(m.Value)),
                 FlareParameterExpression => Enumerable.Empty<TItem>(),
                 FlarePropertyExpression => Enumerable.Empty<TItem>(),
+                FlareSubpropertyExpression sp => Search(sp.Receiver),
                 FlareTextExpression => Enumerable.Empty<TItem>(),
                 FlareWildcardExpression => Enumerable.Empty<TItem>(),
                 FlareVariableExpression => Enumerable.Empty<TItem>(),
