@@ -67,7 +67,7 @@ public struct RequiredPattern
 
     public override string ToString()
     {
-        // Throws InvalidOperationException for None, since it defers to ToCompleteExpression.
-        return ToCompleteExpression();
+        // Returns an empty string for None; otherwise defers to ToCompleteExpression.
+        return PatternFragment == null ? string.Empty : ToCompleteExpression();
     }
 }

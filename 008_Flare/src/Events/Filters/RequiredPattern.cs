@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace Flare.Events.Filters
 {
     /// <summary>
-    /// Equality and hashing use only the fragment. `None` has a null fragment, and both
-    /// `ToCompleteExpression` and `ToString` throw for it.
+    /// Equality and hashing use only the fragment. `None` has a null fragment;
+    /// `ToCompleteExpression` throws for it and `ToString` gives an empty string.
     /// </summary>
     public struct RequiredPattern
     {
@@ -46,6 +46,6 @@ namespace Flare.Events.Filters
             => EqualityComparer<string>.Default.GetHashCode(PatternFragment);
 
         public override string ToString()
-            => this.ToCompleteExpression();
+            => this.PatternFragment == null ? string.Empty : this.ToCompleteExpression();
     }
 }
