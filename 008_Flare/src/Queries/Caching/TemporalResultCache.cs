@@ -99,7 +99,7 @@ namespace Flare.Queries.Caching
                         sliceStart = sliceStart.Add(_interval);
                         // Adjacent missing slices merge into one partition, so a run of three
                         // uncached slices becomes a single uncached range.
-                        partition = partition.ExtendEnd(new DateTime(Math.Min(sliceStart.Add(_interval).Ticks, rangeEndUtc.Ticks), DateTimeKind.Utc));
+                        partition = partition.ExtendEnd(new DateTime(Math.Min(sliceStart.Ticks, rangeEndUtc.Ticks), DateTimeKind.Utc));
 
                         // Stops the merge at the range end; the loop checks its bound only after
                         // extending, which the Min clamp above allows for.
