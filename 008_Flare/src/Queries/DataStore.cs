@@ -193,8 +193,8 @@ namespace Flare.Queries
         }
 
         /// <summary>
-        /// Streams every matching event in stored order to action; its boolean result is ignored
-        /// and does not stop iteration.
+        /// Streams every matching event in stored order to action; iteration stops when action
+        /// returns false.
         /// </summary>
         public void Apply(
           in CancellationToken cancel,
@@ -218,7 +218,8 @@ namespace Flare.Queries
                 var events = Get(range, cancel, stats);
                 foreach (var e in events)
                 {
-                    action.Invoke(e);
+                    if (!action.Invoke(e))
+                        break;
                 }
             }
         }
