@@ -305,7 +305,7 @@ namespace Flare.Queries.Planner
             {
                 if (query.OrderBy.Orderings.Count(IsTimeOrdering) > 1)
                     errorList.Add("The `time` ordering can only be specified once.");
-                var timeOrdering = query.OrderBy.Orderings.SingleOrDefault(IsTimeOrdering);
+                var timeOrdering = query.OrderBy.Orderings.FirstOrDefault(IsTimeOrdering);
                 if (timeOrdering is not null)
                 {
                     if (timeOrdering != query.OrderBy.Orderings[0])
