@@ -221,7 +221,7 @@ internal class FlareTokenizer : Tokenizer<FlareExpressionToken>
 
 
 				// Handles a bare `@` with no name characters after it.
-				if (next.Remainder == @continue)
+				if (next.Location == @continue && !(next.HasValue && next.Value == '"'))
 				{
 					yield return Result.Empty<FlareExpressionToken>(@continue, ["built-in identifier name"]);
 				}

@@ -148,7 +148,7 @@ namespace Flare.Queries.Tokenization
                     while (next.HasValue && char.IsLetterOrDigit(next.Value));
 
                     // A bare '@' with no letters or digits after it is an error.
-                    if (next.Remainder == identifierNameStart)
+                    if (next.Location == identifierNameStart)
                     {
                         yield return Superpower.Model.Result.Empty<SqlToken>(identifierNameStart, new[] { "built-in identifier name" });
                     }

@@ -235,7 +235,7 @@ internal class SeqTokenizer : Tokenizer<SeqExpressionToken>
 
 
 				// Handles a bare `@` with no name characters after it.
-				if (next.Remainder == @continue)
+				if (next.Location == @continue && !(next.HasValue && next.Value == '"'))
 				{
 					yield return Result.Empty<SeqExpressionToken>(@continue, ["built-in identifier name"]);
 				}
