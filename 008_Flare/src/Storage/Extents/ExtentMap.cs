@@ -160,6 +160,8 @@ namespace Flare.Storage.Extents
                 }
             }
             
+            if (evts.Length == 0)
+                return Enumerable.Empty<ExtentGrouping<StructuredEvent>>();
             return new[] { new ExtentGrouping<StructuredEvent>(GetExtent(lastDay), evts) };
         }
 

@@ -116,6 +116,8 @@ namespace Seq.Storage.Events.Extents
                     lastRange = range;
                 }
             }
+            if (evts.Length == 0)
+                return Enumerable.Empty<ExtentGrouping<StructuredEvent>>();
             return new[] { new ExtentGrouping<StructuredEvent>(GetExtent(lastRange), evts) };
         }
 
@@ -136,6 +138,8 @@ namespace Seq.Storage.Events.Extents
                     lastRange = range;
                 }
             }
+            if (evts.Length == 0)
+                return Enumerable.Empty<ExtentGrouping<StorageEvent>>();
             return new [] { new ExtentGrouping<StorageEvent>(GetExtent(lastRange), evts) };
         }
 
