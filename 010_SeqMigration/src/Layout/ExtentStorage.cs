@@ -50,7 +50,7 @@ static class ExtentStorage
         
         // Must produce the same layout that TryParseExtentRange accepts, or created extents would
         // not be found again on reload.
-        return extentRange.StartUtc.ToString("yyyy-MM-dd") + RangePartSeparator + extentRange.EndUtc.ToString("yyyy-MM-dd");
+        return extentRange.StartUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + RangePartSeparator + extentRange.EndUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     }
 
     public static string ExtentDirectoryPath(string extentsPath, ExtentRange range) =>

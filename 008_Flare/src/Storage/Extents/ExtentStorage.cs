@@ -89,8 +89,8 @@ namespace Flare.Storage.Extents
         public static string Format(ExtentRange extentRange)
         {
             if (extentRange == ExtentRange.Empty) throw new ArgumentException("Cannot format an empty extent range");
-            return extentRange.StartUtc.ToString("yyyy-MM-dd") + RangePartSeparator +
-                    extentRange.EndUtc.ToString("yyyy-MM-dd");
+            return extentRange.StartUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + RangePartSeparator +
+                    extentRange.EndUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
         public static string ExtentDirectoryPath(string extentsPath, ExtentRange range)
