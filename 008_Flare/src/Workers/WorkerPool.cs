@@ -111,10 +111,10 @@ namespace Flare.Workers
 
             try
             {
-                // Pass the root CTS to the task so it can always observe cancellation.
+                // The task takes no token so Work always runs; the job observes cancellation through the worker token.
                 task = longRunning ?
-                    Task.Factory.StartNew(Work, _rootCancellationTokenSource.Token, TaskCreationOptions.LongRunning | TaskCreationOptions.HideScheduler, TaskScheduler.Default) :
-                    Task.Run(Work, _rootCancellationTokenSource.Token);
+                    Task.Factory.StartNew(Work, CancellationToken.None, TaskCreationOptions.LongRunning | TaskCreationOptions.HideScheduler, TaskScheduler.Default) :
+                    Task.Run(Work, CancellationToken.None);
             }
             catch
             {
