@@ -337,27 +337,35 @@ internal sealed class SegmentCache
             }
         }
 
-        // Enumeration errors are not retried, and the segment stays in the Warming state when they
-        // occur.
-        foreach (var evt in events!)
+        // Enumeration errors are not retried; the segment goes back to Cold before they are
+        // rethrown.
+        try
         {
-            if (cancelRM.IsCancellationRequested)
+            foreach (var evt in events!)
             {
-                _log.Debug("Shutting down during segment warmup");
-                seg.CancelWarmup();
-                return false;
-            }
+                if (cancelRM.IsCancellationRequested)
+                {
+                    _log.Debug("Shutting down during segment warmup");
+                    seg.CancelWarmup();
+                    return false;
+                }
 
-            // Checked for each event so a large day cannot push memory past capacity.
-            if (_memory!.IsAtCapacity)
-            {
-                _log.Information("Cancelling segment warm-up to avoid swapping");
-                seg.CancelWarmup();
-                GC.Collect();
-                return false;
-            }
+                // Checked for each event so a large day cannot push memory past capacity.
+                if (_memory!.IsAtCapacity)
+                {
+                    _log.Information("Cancelling segment warm-up to avoid swapping");
+                    seg.CancelWarmup();
+                    GC.Collect();
+                    return false;
+                }
 
-            cache.Add(evt);
+                cache.Add(evt);
+            }
+        }
+        catch
+        {
+            seg.CancelWarmup();
+            throw;
         }
 
         _log.Debug("Segment {Segment} warmed up with {SegmentSize} events", seg, cache.Count);

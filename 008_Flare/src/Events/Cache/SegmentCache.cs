@@ -356,25 +356,33 @@ namespace Flare.Events.Cache
             
             // Memory and cancellation are checked for every event, so a large segment can be
             // abandoned part way through reading.
-            foreach (StructuredEvent evt in stream!)
+            try
             {
-                if (cancelRM.IsCancellationRequested)
+                foreach (StructuredEvent evt in stream!)
                 {
-                    _log.Debug("Shutting down during segment warmup");
-                    seg.CancelWarmup();
-                    return false;
-                }
+                    if (cancelRM.IsCancellationRequested)
+                    {
+                        _log.Debug("Shutting down during segment warmup");
+                        seg.CancelWarmup();
+                        return false;
+                    }
 
-                if (_memory.IsAtCapacity)
-                {
-                    _log.Information("Cancelling segment warm-up to avoid swapping");
-                    seg.CancelWarmup();
-                    // Collect so the partly filled builder is released at once.
-                    GC.Collect();
-                    return false;
-                }
+                    if (_memory.IsAtCapacity)
+                    {
+                        _log.Information("Cancelling segment warm-up to avoid swapping");
+                        seg.CancelWarmup();
+                        // Collect so the partly filled builder is released at once.
+                        GC.Collect();
+                        return false;
+                    }
 
-                cacheContents.Add(evt);
+                    cacheContents.Add(evt);
+                }
+            }
+            catch
+            {
+                seg.CancelWarmup();
+                throw;
             }
 
             _log.Debug("Segment {Segment} warmed up with {SegmentSize} events", seg, cacheContents.Count);

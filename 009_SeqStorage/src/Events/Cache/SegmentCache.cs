@@ -162,6 +162,9 @@ namespace Seq.Storage.Events.Cache
                     // compete for memory.
                     if (_memory.IsAtCapacity)
                         break;
+                    // Segments created hot by GetSegment since startup need no warm-up.
+                    if (segment.IsHot)
+                        continue;
                     if (shared.IsAtCapacity)
                     {
                         _log.Information("Deduplication buffer renewed on reaching {@Shared}", shared);
@@ -189,39 +192,47 @@ namespace Seq.Storage.Events.Cache
             // A sorted set keeps the events ordered and drops any that compare as equal.
             var buffer = ImmutableSortedSet<Structured.StructuredEvent>.Empty.ToBuilder();
 
-            var extent = _extentMap.GetExtent(seg.Range);
-            // A segment without storage still completes, with an empty set.
-            if (extent.HasStorage)
+            try
             {
-                using (var session = BeginSessionWithRetry(extent, 3, cancelRM))
-                using (var store = new EventStoreExtent(session))
+                var extent = _extentMap.GetExtent(seg.Range);
+                // A segment without storage still completes, with an empty set.
+                if (extent.HasStorage)
                 {
-                    var storageRange = new StorageRange
+                    using (var session = BeginSessionWithRetry(extent, 3, cancelRM))
+                    using (var store = new EventStoreExtent(session))
                     {
-                        RangeStartUtc = seg.Range.StartUtc,
-                        RangeEndUtc = seg.Range.EndUtc
-                    };
-                    foreach (var evt in store.Get(storageRange))
-                    {
-                        if (cancelRM.IsCancellationRequested)
+                        var storageRange = new StorageRange
                         {
-                            _log.Debug("Shutting down during warmup");
-                            seg.CancelWarmup();
-                            return;
-                        }
-                        // Checked per event, because a single segment can push memory over the
-                        // limit partway through.
-                        if (_memory.IsAtCapacity)
+                            RangeStartUtc = seg.Range.StartUtc,
+                            RangeEndUtc = seg.Range.EndUtc
+                        };
+                        foreach (var evt in store.Get(storageRange))
                         {
-                            _log.Information("Cancelling warm-up to avoid swapping");
-                            seg.CancelWarmup();
-                            return;
-                        }
+                            if (cancelRM.IsCancellationRequested)
+                            {
+                                _log.Debug("Shutting down during warmup");
+                                seg.CancelWarmup();
+                                return;
+                            }
+                            // Checked per event, because a single segment can push memory over the
+                            // limit partway through.
+                            if (_memory.IsAtCapacity)
+                            {
+                                _log.Information("Cancelling warm-up to avoid swapping");
+                                seg.CancelWarmup();
+                                return;
+                            }
 
-                        var props = Serializer.Deserialize(evt.Document, shared);
-                        buffer.Add(new Structured.StructuredEvent(evt.MakeKey(), evt.Hash, props));
+                            var props = Serializer.Deserialize(evt.Document, shared);
+                            buffer.Add(new Structured.StructuredEvent(evt.MakeKey(), evt.Hash, props));
+                        }
                     }
                 }
+            }
+            catch
+            {
+                seg.CancelWarmup();
+                throw;
             }
 
             _log.Debug("Segment {Segment} warmed up with {SegmentSize} events", seg, buffer.Count);
@@ -267,7 +278,7 @@ namespace Seq.Storage.Events.Cache
                 from = from ?? _fromFirst;
                 to = to ?? _toLast;
 
-                if (from == null)
+                if (_fromFirst == null)
                     yield break;
 
                 if (from < _fromFirst)
