@@ -87,7 +87,7 @@ namespace Seq.Storage.Events.Extents
 
             // Must produce exactly the token that TryParseExtentRange accepts, or the extent is
             // not found on restart.
-            return extentRange.StartUtc.ToString("yyyy-MM-dd") + RangePartSeparator + extentRange.EndUtc.ToString("yyyy-MM-dd");
+            return extentRange.StartUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + RangePartSeparator + extentRange.EndUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
         
         public static string DataFilePath(string extentsPath, ExtentRange range)
