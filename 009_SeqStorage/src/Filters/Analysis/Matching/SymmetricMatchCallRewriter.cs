@@ -41,7 +41,7 @@ namespace Seq.Storage.Filters.Analysis.Matching
                 // The ^ and $ anchors make the pattern match the whole value. ExplicitCapture
                 // stops unnamed groups from capturing. The one-second timeout bounds each match
                 // call.
-                var regex = new Regex("^" + optTx1.Text + "$", regexOptions | RegexOptions.ExplicitCapture, TimeSpan.FromSeconds(1));
+                var regex = new Regex("^(?:" + optTx1.Text + ")$", regexOptions | RegexOptions.ExplicitCapture, TimeSpan.FromSeconds(1));
                 return new FilterCallExpression(
                     FilterLanguage.ToRuntimePattern(lx.OperatorName),
                     new[]
