@@ -30,7 +30,7 @@ namespace Seq.Storage.Filters.Compilation
                 // _refind finds a match anywhere. _rewhole is anchored with ^ and $ for
                 // whole-value equality. Compiled applies only to _refind.
                 _refind = new Regex(text, options | RegexOptions.ExplicitCapture | RegexOptions.Compiled | RegexOptions.Multiline);
-                _rewhole = new Regex("^" + text + "$", options | RegexOptions.ExplicitCapture);
+                _rewhole = new Regex("^(?:" + text + ")$", options | RegexOptions.ExplicitCapture);
             }
             else
             {
@@ -84,9 +84,9 @@ namespace Seq.Storage.Filters.Compilation
         FilterTextMatching RankMatching(TextLiteral textLiteral)
         {
             if (textLiteral._matching != FilterTextMatching.Exact)
-                return _matching;
+                return textLiteral._matching;
 
-            return FilterTextMatching.Exact;
+            return _matching;
         }
 
         /// <summary>
