@@ -31,16 +31,16 @@ namespace Flare.Expressions.RangeConstraints
                 return false;
             }
 
-            // Of several lower bounds the earliest is kept, and of several upper bounds the
-            // latest, so the range is the widest any single clause allows.
+            // Of several lower bounds the latest is kept, and of several upper bounds the
+            // earliest, so the range is the narrowest that every clause allows.
             var lowerRelative = rangeClauses.Where(c => c.IsLowerBound && c.Offset.HasValue).ToArray();
             if (lowerRelative.Length != 0)
-                rangeStartOffsetFromNow = lowerRelative.Min(c => c.Offset!.Value);
+                rangeStartOffsetFromNow = lowerRelative.Max(c => c.Offset!.Value);
 
             var upperRelative = rangeClauses.Where(c => !c.IsLowerBound && c.Offset.HasValue).ToArray();
             if (upperRelative.Length != 0)
             {
-                var max = upperRelative.Max(c => c.Offset!.Value);
+                var max = upperRelative.Min(c => c.Offset!.Value);
                 // Inclusive ends become exclusive ends one tick later.
                 var maxIsInclusive = upperRelative.Where(c => c.Offset!.Value == max).All(c => c.IsBoundInclusive);
                 rangeEndOffsetFromNow = maxIsInclusive ? max.Add(TimeSpan.FromTicks(1)) : max;
@@ -48,12 +48,12 @@ namespace Flare.Expressions.RangeConstraints
 
             var lowerAbsolute = rangeClauses.Where(c => c.IsLowerBound && c.Absolute.HasValue).ToArray();
             if (lowerAbsolute.Length != 0)
-                rangeStartAbsolute = lowerAbsolute.Min(c => c.Absolute!.Value);
+                rangeStartAbsolute = lowerAbsolute.Max(c => c.Absolute!.Value);
 
             var upperAbsolute = rangeClauses.Where(c => !c.IsLowerBound && c.Absolute.HasValue).ToArray();
             if (upperAbsolute.Length != 0)
             {
-                var max = upperAbsolute.Max(c => c.Absolute!.Value);
+                var max = upperAbsolute.Min(c => c.Absolute!.Value);
                 var maxIsInclusive = upperAbsolute.Where(c => c.Absolute!.Value == max).All(c => c.IsBoundInclusive);
                 rangeEndAbsolute = maxIsInclusive ? max.Add(TimeSpan.FromTicks(1)) : max;
             }

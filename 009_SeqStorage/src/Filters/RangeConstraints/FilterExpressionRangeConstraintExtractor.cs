@@ -40,7 +40,7 @@ namespace Seq.Storage.Filters.RangeConstraints
                 // Looking for the greatest start time to use
                 // because it presents the fewest events to filter
 
-                rangeStartOffsetFromNow = bounds.Min(c => c.Offset.Value);
+                rangeStartOffsetFromNow = bounds.Max(c => c.Offset.Value);
             }
 
             // Right bounds - end and 'less than' operations
@@ -53,8 +53,8 @@ namespace Seq.Storage.Filters.RangeConstraints
                 // 1) For inclusive upper bounds, using the next tick after the offset
                 // 2) For exclusive upper bounds, using the offset directly
 
-                var maxOffset = bounds.Max(c => c.Offset.Value);
-                // When several clauses share the maximum offset, the extra tick is added only if
+                var maxOffset = bounds.Min(c => c.Offset.Value);
+                // When several clauses share the minimum offset, the extra tick is added only if
                 // all of them are inclusive. One exclusive clause at that value keeps the end
                 // exclusive.
                 var maxIsInclusive = bounds
@@ -71,7 +71,7 @@ namespace Seq.Storage.Filters.RangeConstraints
             // once.
             if (bounds.Any())
             {
-                rangeStartAbsolute = bounds.Min(c => c.Absolute.Value);
+                rangeStartAbsolute = bounds.Max(c => c.Absolute.Value);
             }
 
             // Right bounds - end and 'less than' operations
@@ -83,7 +83,7 @@ namespace Seq.Storage.Filters.RangeConstraints
                 // 1) For inclusive upper bounds, using the next tick after the bound
                 // 2) For exclusive upper bounds, using the bound directly
 
-                var maxBound = bounds.Max(c => c.Absolute.Value);
+                var maxBound = bounds.Min(c => c.Absolute.Value);
                 var maxIsInclusive = bounds
                     .Where(c => c.Absolute.Value == maxBound)
                     .All(c => c.IsBoundInclusive);

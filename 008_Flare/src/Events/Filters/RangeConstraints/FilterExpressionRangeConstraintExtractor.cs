@@ -32,14 +32,14 @@ namespace Flare.Events.Filters.RangeConstraints
                 return false;
             }
 
-            // Of several relative lower bounds the earliest is kept, so the range is the widest
-            // any single clause allows.
+            // Of several relative lower bounds the latest is kept, so the range is the narrowest
+            // that every clause allows.
             var lowerRelativeBounds = rangeClauses
                 .Where(c => c.IsLowerBound && c.Offset.HasValue);
             if ( lowerRelativeBounds.Any() )
             {
                 rangeStartOffsetFromNow = lowerRelativeBounds
-                    .Min(c => c.Offset.Value);
+                    .Max(c => c.Offset.Value);
             }
 
             var upperRelativeBounds = rangeClauses
@@ -47,9 +47,9 @@ namespace Flare.Events.Filters.RangeConstraints
             if ( upperRelativeBounds.Any() )
             {
                 var maxOffset = upperRelativeBounds
-                    .Max(c => c.Offset.Value);
+                    .Min(c => c.Offset.Value);
                     
-                // The end bound is treated as inclusive only if every clause at that maximum is
+                // The end bound is treated as inclusive only if every clause at that minimum is
                 // inclusive; one exclusive clause at the same value makes the end exclusive.
                 var maxIsInclusive = upperRelativeBounds
                     .Where(c => c.Offset.Value == maxOffset)
@@ -66,7 +66,7 @@ namespace Flare.Events.Filters.RangeConstraints
             if ( lowerAbsoluteBounds.Any() )
             {
                 rangeStartAbsolute = lowerAbsoluteBounds
-                    .Min(c => c.Absolute.Value);
+                    .Max(c => c.Absolute.Value);
             }
 
             var upperAbsoluteBounds = rangeClauses
@@ -74,7 +74,7 @@ namespace Flare.Events.Filters.RangeConstraints
             if ( upperAbsoluteBounds.Any() )
             {
                 var max = upperAbsoluteBounds
-                    .Max(c => c.Absolute.Value);
+                    .Min(c => c.Absolute.Value);
                     
                 var maxIsInclusive = upperAbsoluteBounds
                     .Where(c => c.Absolute.Value == max)
