@@ -87,9 +87,9 @@ namespace Seq.Storage.Filters
             }
 
             var tx = filterExpression as FilterTextExpression;
-            // A simple text expression counts as intended only if the input contains @", the
+            // A simple text expression counts as intended only if the input contains ", the
             // marker for text syntax.
-            if (tx != null && tx.Matching == FilterTextMatching.Simple && !input.Contains("@\""))
+            if (tx != null && tx.Matching == FilterTextMatching.Simple && !input.Contains("\""))
             {
                 reasonMatchedAsText = "To search for free text, enclose the text in \"double quotes\".";
                 return false;
