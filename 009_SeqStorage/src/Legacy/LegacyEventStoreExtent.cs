@@ -209,6 +209,7 @@ namespace Seq.Storage.Legacy
             // all.
             if (range.Filter != null && range.Filter.IsExactIdMatch(out id) &&
                 range.StartFromKey == null &&
+                range.StartAfterKey == null &&
                 range.MaximumToScan > 0)
             {
                 range.MaximumToScan = 1;
