@@ -89,16 +89,15 @@ namespace Seq.Storage.Queries.Caching
                 // keep extending the run until we hit the ending range, or hit another cache entry
                 do
                 {
-                    // This check reuses nextCachedBucketStart, which is never advanced inside the
-                    // loop.
-                    if (_entries.TryGetValue(nextCachedBucketStart, out _))
+                    // This check looks up the slice at sliceStart, which advances with the run.
+                    if (_entries.TryGetValue(sliceStart, out _))
                         break;
 
-                    sliceStart = sliceStart.Add(_interval);
                     // Each extension adds one interval, clipped at rangeEndUtc; e.g. with a 1h
                     // interval and end 12:30, a run from 10:00 ends at 11:00, then 12:00, then
                     // 12:30.
                     partition = partition.ExtendEnd(new DateTime(Math.Min(sliceStart.Add(_interval).Ticks, rangeEndUtc.Ticks), DateTimeKind.Utc));
+                    sliceStart = sliceStart.Add(_interval);
                 }
                 while (sliceStart < rangeEndUtc);
                 
