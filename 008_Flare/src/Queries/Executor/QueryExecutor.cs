@@ -703,6 +703,8 @@ namespace Flare.Queries.Executor
                 // minutes. That gives [02:00, 02:30), then [01:00, 02:00) and [00:00, 01:00). The
                 // loop ends when the next start falls below start.
                 var sliceLowerEpochTicksMod = (end - start).Ticks % plan.Interval.Ticks;
+                if (sliceLowerEpochTicksMod == 0)
+                    sliceLowerEpochTicksMod = plan.Interval.Ticks;
                 var sliceStart = new DateTime(Math.Max(start.Ticks, end.Ticks - sliceLowerEpochTicksMod),
                     DateTimeKind.Utc);
                 var sliceEnd = end;

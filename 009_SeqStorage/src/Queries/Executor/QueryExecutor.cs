@@ -566,6 +566,8 @@ namespace Seq.Storage.Queries.Executor
                     // 1h to end. Full slices then step back from there. The slice with the
                     // earliest start may begin before rangeStartUtc.
                     var diff = (rangeEndUtc - rangeStartUtc).Ticks % plan.Interval.Ticks;
+                    if (diff == 0)
+                        diff = plan.Interval.Ticks;
                     var sliceStart = new DateTime(Math.Max(rangeStartUtc.Ticks, rangeEndUtc.Ticks - diff), DateTimeKind.Utc);
                     var sliceEnd = rangeEndUtc;
 
