@@ -246,7 +246,7 @@ namespace Seq.Storage.Queries.Planner
 				if (timeOrderingCount > 1)
 					errorList.Add("The `time` ordering can only be specified once.");
 
-				var timeOrdering = query.OrderBy.Orderings.SingleOrDefault(IsTimeOrdering);
+				var timeOrdering = query.OrderBy.Orderings.FirstOrDefault(IsTimeOrdering);
 				if (timeOrdering != null)
 				{
 					if (timeOrdering != query.OrderBy.Orderings[0])
