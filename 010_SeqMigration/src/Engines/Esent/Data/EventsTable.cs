@@ -132,7 +132,9 @@ namespace Seq.Migration.Engines.Esent.Data {
                     SnappyCodec.Uncompress(compressedByte, 0, compressedByte.Length, decompressed, 0);
                     // The document must be fully consumed here, because the buffer goes back to
                     // the pool in finally and may be reused at once.
-                    eventRecordFromDb = DocumentFormat.DocumentToEvent(arrivalOrder, ticks, eventsType, decompressed);
+                    var document = new byte[byteDecompressedLength];
+                    Array.Copy(decompressed, document, byteDecompressedLength);
+                    eventRecordFromDb = DocumentFormat.DocumentToEvent(arrivalOrder, ticks, eventsType, document);
                 }
                 finally {
                     Buffers.Return(decompressed);
