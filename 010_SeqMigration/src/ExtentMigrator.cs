@@ -13,10 +13,10 @@ static class ExtentMigrator
     public static string Migrate(FlareStorageEngine flareStorageEngine, StorageExtent extent, bool coalesce, CancellationToken cancel)
     {
         var extentPath = Path.GetDirectoryName(extent.DataFilePath) ?? throw new ArgumentException("The extent must carry full path information.");
-        // Two levels up from the extent directory gives the Extents root; Migration is created
+        // One level up from the extent directory gives the Extents root; Migration is created
         // beside the extent folders.
-        var extentsPath = Path.GetDirectoryName(Path.GetDirectoryName(extentPath)
-            ?? throw new ArgumentException("The extent must be under Extents.")) ?? throw new ArgumentException("The extent must carry full path information.");
+        var extentsPath = Path.GetDirectoryName(extentPath)
+            ?? throw new ArgumentException("The extent must be under Extents.");
         // A fresh id per call keeps the New_ and Old_ folders of separate migrations from
         // colliding.
         var uniqueId = Guid.NewGuid().ToString("n");
