@@ -132,7 +132,7 @@ namespace Flare.Storage.Native
 
             // An exact id lookup becomes a one-event scan that starts at that id's key. It is
             // skipped when the caller gave a resume key or a scan limit of zero.
-            if (range.Filter != null && range.Filter.IsExactIdMatch(out var id) && range.StartFromKey == null && (range.MaximumToScan == null || range.MaximumToScan > 0))
+            if (range.Filter != null && range.Filter.IsExactIdMatch(out var id) && range.StartFromKey == null && range.StartAfterKey == null && (range.MaximumToScan == null || range.MaximumToScan > 0))
             {
                 range.MaximumToScan = 1;
                 range.StartFromKey = id;

@@ -163,7 +163,7 @@ namespace Flare.Storage.Lmdb
             // the caller already positioned the cursor or asked for zero events.
             if (range.Filter != null && range.Filter.IsExactIdMatch(out exactId))
             {
-                if (!range.StartFromKey.HasValue && (!range.MaximumToScan.HasValue || range.MaximumToScan > 0))
+                if (!range.StartFromKey.HasValue && !range.StartAfterKey.HasValue && (!range.MaximumToScan.HasValue || range.MaximumToScan > 0))
                 {
                     range.MaximumToScan = 1;
                     range.StartFromKey = exactId;

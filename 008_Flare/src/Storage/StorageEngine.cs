@@ -246,6 +246,7 @@ namespace Flare.Storage
             if (range.Filter != null
                 && range.Filter.IsExactIdMatch(out var requestedId)
                 && !range.StartFromKey.HasValue
+                && !range.StartAfterKey.HasValue
                 && (!range.MaximumToScan.HasValue || range.MaximumToScan.Value > 0))
             {
                 range.MaximumToScan = 1;

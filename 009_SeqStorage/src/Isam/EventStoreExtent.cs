@@ -277,7 +277,7 @@ namespace Seq.Storage.Isam
             // A null MaximumToScan fails the > 0 comparison, so this shortcut applies only when a
             // positive scan limit is given. range is a struct parameter, so these edits change
             // only the local copy and the caller's range is untouched.
-            if (range.Filter != null && range.Filter.IsExactIdMatch(out targetId) && range.StartFromKey == null && range.MaximumToScan > 0L)
+            if (range.Filter != null && range.Filter.IsExactIdMatch(out targetId) && range.StartFromKey == null && range.StartAfterKey == null && range.MaximumToScan > 0L)
             {
                 range.MaximumToScan = 1L;
                 // The id is used directly as a key, so an exact seek lands on that one record.

@@ -1,6 +1,8 @@
 using Flare.Events;
 using Flare.Expressions;
 using Flare.Expressions.Parser;
+using Flare.Semantics;
+using Flare.Storage;
 using Flare.Storage.Extents;
 using Flare.Storage.Lmdb;
 using Flare.Time;
@@ -67,6 +69,19 @@ public sealed class LmdbExtentTests : IDisposable
             new RetrievalStatistics(), CancellationToken.None, null!).ToList();
 
         Assert.Equal(new long[] { 2, 5 }, matching.Select(e => e.ArrivalOrder));
+    }
+
+    [Fact]
+    public void AnExactIdFilterReadsOnAfterAPagingKey()
+    {
+        using var extent = CreateExtentWithEvents();
+        var id = EventAsDocument.ToEventDocumentId(StorageEvent.MakeKey(4, Day.AddHours(13)));
+        var filter = FilterPlanner.Plan(FlareExpressionParser.ParseExactFilter($"@Id = '{id}'"));
+
+        var matching = extent.Get(new EventStoreRange { Filter = filter, StartAfterKey = StorageEvent.MakeKey(2, Day.AddHours(5)), Direction = TraversalDirection.Forward },
+            new RetrievalStatistics(), CancellationToken.None, null!).ToList();
+
+        Assert.Equal(new long[] { 4 }, matching.Select(e => e.ArrivalOrder));
     }
 
     [Fact]
