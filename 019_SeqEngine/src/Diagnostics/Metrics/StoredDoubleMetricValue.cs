@@ -22,8 +22,9 @@ public sealed class StoredDoubleMetricValue: MetricValue, IDoubleMetricValue
         while (true)
         {
             var current = _value;
-            // Compared by value, so a NaN current value never matches and this loop would not end.
-            if (current == Interlocked.CompareExchange(ref _value, current + count, current))
+            // Compared by bits, so a NaN current value still matches once the exchange succeeds.
+            var observed = Interlocked.CompareExchange(ref _value, current + count, current);
+            if (BitConverter.DoubleToInt64Bits(current) == BitConverter.DoubleToInt64Bits(observed))
                 return;
         }
     }
