@@ -31,11 +31,14 @@ internal static class Value
             {
                 var hash = new System.HashCode();
                 hash.Add(1177216);
+                // Entry hashes are combined by addition, so the hash does not depend on the
+                // dictionary's enumeration order.
+                var entries = 0;
                 foreach (var (k, v) in obj0)
                 {
-                    hash.Add(GetRuntimeHashCode(k));
-                    hash.Add(GetRuntimeHashCode(v));
+                    entries = unchecked(entries + System.HashCode.Combine(GetRuntimeHashCode(k), GetRuntimeHashCode(v)));
                 }
+                hash.Add(entries);
                 return hash.ToHashCode();
             }
             default:

@@ -34,13 +34,14 @@ internal static class Value
 			{
 				var hash = new System.HashCode();
 				hash.Add(1177216); // Arbitrary base purely to ensure objects cannot collide with other types.
-				// The hash follows the dictionary's enumeration order. Equal objects whose keys
-				// enumerate in a different order may hash differently.
+				// Entry hashes are combined by addition, so the hash does not depend on the
+				// dictionary's enumeration order.
+				var entries = 0;
 				foreach (var (k, v) in obj0)
 				{
-					hash.Add(GetRuntimeHashCode(k)); // Keys are never undefined.
-					hash.Add(GetRuntimeHashCode(v));
+					entries = unchecked(entries + System.HashCode.Combine(GetRuntimeHashCode(k), GetRuntimeHashCode(v))); // Keys are never undefined.
 				}
+				hash.Add(entries);
 				return hash.ToHashCode();
 			}
 			default:
