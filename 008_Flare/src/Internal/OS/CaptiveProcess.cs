@@ -39,8 +39,8 @@ namespace Flare.Internal.OS {
         writeStderr = a => { };
       }
 
-      // Redirection requires UseShellExecute false, which also means the runas verb set below is
-      // not applied through the shell.
+      // Redirection requires UseShellExecute false; an elevated run below goes through the shell
+      // instead, without redirection.
       var processStartInfo = new ProcessStartInfo {
         UseShellExecute = false,
         RedirectStandardError = true,
@@ -58,7 +58,11 @@ namespace Flare.Internal.OS {
       }
 
       if (elevated) {
+        // The verb is only honoured through the shell, which cannot be combined with redirection.
         processStartInfo.Verb = "runas";
+        processStartInfo.UseShellExecute = true;
+        processStartInfo.RedirectStandardError = false;
+        processStartInfo.RedirectStandardOutput = false;
       }
 
       using (var proc = Process.Start(processStartInfo)) {
@@ -66,6 +70,12 @@ namespace Flare.Internal.OS {
         using (var errorComplete = new ManualResetEvent(false)) {
           if (proc is null) {
             throw new InvalidOperationException("The process did not start.");
+          }
+
+          // Output of an elevated process cannot be captured.
+          if (elevated) {
+            proc.WaitForExit();
+            return proc.ExitCode;
           }
 
           proc.OutputDataReceived += (o, e) => {

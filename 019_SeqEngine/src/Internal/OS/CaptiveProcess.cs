@@ -71,7 +71,14 @@ public class CaptiveProcess
             psi.WorkingDirectory = workingDirectory;
 
         if (elevated)
+        {
+            // The verb is only honoured through the shell, which cannot be combined with redirection.
             psi.Verb = "runas";
+            psi.UseShellExecute = true;
+            psi.RedirectStandardInput = false;
+            psi.RedirectStandardError = false;
+            psi.RedirectStandardOutput = false;
+        }
 
         using var process = Process.Start(psi);
 
@@ -82,6 +89,13 @@ public class CaptiveProcess
 
         if (process == null)
             throw new InvalidOperationException("The process did not start.");
+
+        // Output of an elevated process cannot be captured.
+        if (elevated)
+        {
+            process.WaitForExit();
+            return process.ExitCode;
+        }
 
         // We want to read the output until the exe terminates, so close the input.
         process.StandardInput.Close();
