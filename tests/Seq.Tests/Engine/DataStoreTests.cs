@@ -80,6 +80,16 @@ public sealed class DataStoreTests : IDisposable
     }
 
     [Fact]
+    public void VariablesInTheOrderingAreBound()
+    {
+        var result = _dataStore.Query("select count(*) as total from stream where @Level = 'Error' group by Application order by total * $sign",
+            new DateTimeRangeBounds(At, At.AddMinutes(1)), queryVariables: new Dictionary<string, object> { ["$sign"] = -1 });
+
+        Assert.False(result.HasErrors, string.Join("; ", result.Errors ?? []));
+        Assert.Equal([["web", 2m], ["api", 1m]], result.Rowset);
+    }
+
+    [Fact]
     public void MetricDefinitionsDimensionsAndValuesAreFoundInStoredSeries()
     {
         var bounds = new DateTimeRangeBounds(At, At.AddMinutes(1));

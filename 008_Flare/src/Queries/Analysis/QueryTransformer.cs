@@ -76,9 +76,8 @@ internal abstract class QueryTransformer
         if (orderBy == null)
             return null;
 
-        // Ordering values are copied without calling Transform, so rewrites never reach order by
-        // expressions.
-        return new OrderByClause(orderBy.Orderings.Select(o => new Ast.Ordering(o.Value, o.Direction, o.IgnoreCase)).ToArray());
+        // Only ordering values are rewritten; direction and case sensitivity are kept.
+        return new OrderByClause(orderBy.Orderings.Select(o => new Ast.Ordering(Transform(o.Value), o.Direction, o.IgnoreCase)).ToArray());
     }
 
     protected virtual LimitClause? Transform(LimitClause? limit)
