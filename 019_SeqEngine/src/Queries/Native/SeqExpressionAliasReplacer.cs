@@ -11,8 +11,8 @@ class SeqExpressionAliasReplacer : SeqExpressionIdentityTransformer
     readonly Dictionary<string, SeqExpression> _builtIn;
 
     /// <summary>
-    /// If all keys are plain or all start with '@', the dictionary is used as given; built-in keys
-    /// then keep their '@'. A mix is split, and the '@' is stripped from built-in keys.
+    /// If all keys are plain, the dictionary is used as given; if all start with '@', they are copied
+    /// with the '@' stripped. A mix is split, and the '@' is stripped from built-in keys.
     /// </summary>
     public SeqExpressionAliasReplacer(Dictionary<string, SeqExpression> aliases)
     {
@@ -31,7 +31,11 @@ class SeqExpressionAliasReplacer : SeqExpressionIdentityTransformer
         if (plainCount != 0 && builtInCount == 0)
             _plain = aliases;
         else if (plainCount == 0 && builtInCount != 0)
-            _builtIn = aliases;
+        {
+            _builtIn = new();
+            foreach (var (alias, anonymous) in aliases)
+                _builtIn.Add(alias[1..], anonymous);
+        }
         else
         {
             _plain = new();
