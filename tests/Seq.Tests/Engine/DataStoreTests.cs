@@ -80,6 +80,15 @@ public sealed class DataStoreTests : IDisposable
     }
 
     [Fact]
+    public void PropertyNamedTimeCanBeGroupedOn()
+    {
+        var result = _dataStore.Query("select count(*) from stream group by time", new DateTimeRangeBounds(At, At.AddMinutes(1)));
+
+        Assert.False(result.HasErrors, string.Join("; ", result.Errors ?? []));
+        Assert.Equal([[null!, 4m]], result.Rowset);
+    }
+
+    [Fact]
     public void VariablesInTheOrderingAreBound()
     {
         var result = _dataStore.Query("select count(*) as total from stream where @Level = 'Error' group by Application order by total * $sign",

@@ -160,7 +160,7 @@ public static class QueryParser
 
 	private static readonly TokenListParser<FlareExpressionToken, Grouping> Grouping =
 		Or(
-			TimeGrouping.Select(t => (Grouping) t),
+			TimeGrouping.Try().Select(t => (Grouping) t),
 				ExpressionValue
 					.SelectMany(
 						v => OptionalOrDefault(EqualTo(FlareExpressionToken.CI)),

@@ -66,7 +66,7 @@ namespace Seq.Storage.Queries.Parser
         /// The time bucket form is tried before a general expression.
         /// </summary>
         static readonly TokenListParser<SqlToken, Grouping> Grouping =
-            TimeGrouping.Select(t => (Grouping)t)
+            TimeGrouping.Try().Select(t => (Grouping)t)
             .Or(ExpressionValue.Select(v => (Grouping)new ExpressionGrouping(v)))
             .Named("grouping");
 

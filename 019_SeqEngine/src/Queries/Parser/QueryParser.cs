@@ -155,7 +155,7 @@ public static class QueryParser
     /// </summary>
     static readonly TokenListParser<SeqExpressionToken, Grouping> Grouping =
         Superpower.Combinators.Named(
-            TimeGrouping.Select(t => (Grouping)t)
+            TimeGrouping.Try().Select(t => (Grouping)t)
             .Or(
                 from v in ExpressionValue
                 from ci in TokenExt.EqualTo(SeqExpressionToken.CI).OptionalOrNull()
