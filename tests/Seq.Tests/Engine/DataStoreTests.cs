@@ -80,6 +80,14 @@ public sealed class DataStoreTests : IDisposable
     }
 
     [Fact]
+    public void TimeOrderingGivenTwiceIsReportedAsAnError()
+    {
+        var result = _dataStore.Query("select count(*) from stream group by time(30s) order by time, time desc", new DateTimeRangeBounds(At, At.AddMinutes(1)));
+
+        Assert.Contains("The `time` ordering can only be specified once.", result.Errors ?? []);
+    }
+
+    [Fact]
     public void PropertyNamedTimeCanBeGroupedOn()
     {
         var result = _dataStore.Query("select count(*) from stream group by time", new DateTimeRangeBounds(At, At.AddMinutes(1)));

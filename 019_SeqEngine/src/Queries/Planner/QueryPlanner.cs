@@ -376,9 +376,9 @@ static class QueryPlanner
                 errorResult.Add($"The `time` ordering can only be specified once.");
             }
 
-            // If `time` appears twice, SingleOrDefault throws InvalidOperationException. That
-            // exception is not caught by TryPlan.
-            var timeOrdering = query.OrderBy?.Orderings.SingleOrDefault(IsTimeOrdering);
+            // If `time` appears twice, the first occurrence is used and the error above is
+            // reported.
+            var timeOrdering = query.OrderBy?.Orderings.FirstOrDefault(IsTimeOrdering);
             if (timeOrdering != null)
             {
                 if (timeOrdering != query.OrderBy?.Orderings[0])
