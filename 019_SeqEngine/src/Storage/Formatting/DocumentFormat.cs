@@ -73,12 +73,13 @@ public static class DocumentFormat
 
                     return rs;
                 })
-                .Where(rd => rd != null).ToArray();
+                .ToArray();
 
             // The order of this array is the only link back to property names, and
             // EventFromClefMinus depends on it by matching entries to the formatted tokens in
-            // turn.
-            document["@r"] = renderings;
+            // turn, so a list with a gap is not stored.
+            if (renderings.All(rd => rd != null))
+                document["@r"] = renderings;
         }
 
         return Serializer.Serialize(document);
