@@ -57,6 +57,7 @@ public sealed class WorkerPool : IDisposable
         {
             using var __ = _sync.EnterScope();
             _running.Remove(worker);
+            worker.Dispose();
         }
     }
     
@@ -116,12 +117,12 @@ public sealed class WorkerPool : IDisposable
         // LongRunning asks for a dedicated thread instead of a pool thread. HideScheduler makes
         // tasks started inside the work see the default scheduler as current.
         Task<T?> LongRunning() => Task.Factory.StartNew(Go, 
-            _rootCancellationTokenSource.Token, 
+            CancellationToken.None, 
             TaskCreationOptions.LongRunning | TaskCreationOptions.HideScheduler,
             TaskScheduler.Default); 
 
         
-        Task<T?> Normal() => Task.Run(Go, _rootCancellationTokenSource.Token);
+        Task<T?> Normal() => Task.Run(Go, CancellationToken.None);
 
         T? Go()
         {
