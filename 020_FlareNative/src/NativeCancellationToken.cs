@@ -9,6 +9,7 @@ namespace Flare.Native;
 public sealed class NativeCancellationToken : IDisposable
 {
     private readonly CancellationTokenHandle _handle;
+    private CancellationTokenRegistration _registration;
 
     /// <summary>
     /// Private, so every token gets its handle from CancellationTokenCreate.
@@ -36,7 +37,7 @@ public sealed class NativeCancellationToken : IDisposable
     {
         var token = Create();
 
-        cancel.Register(() => token.Cancel());
+        token._registration = cancel.Register(() => token.Cancel());
 
         return token;
     }
@@ -56,6 +57,7 @@ public sealed class NativeCancellationToken : IDisposable
 
     public void Dispose()
     {
+        _registration.Dispose();
         _handle.Close();
         _handle.Dispose();
     }
