@@ -46,10 +46,10 @@ namespace Draritro.Storage.Files.Store
                                          return new { filepath, filePrefix, counter };
                                      })
                                     .Where(logFile => logFile?.filePrefix == prefix)
-                                    .OrderBy(logFile => logFile.counter)
+                                    .OrderByDescending(logFile => logFile.counter)
                                     .ToList();
 
-            // The lowest counter is taken as the kept file and the rest are deleted; failures to
+            // The highest counter is taken as the kept file and the rest are deleted; failures to
             // delete are ignored.
             var latest = logFiles.FirstOrDefault();
             foreach (var file in logFiles.Skip(1))

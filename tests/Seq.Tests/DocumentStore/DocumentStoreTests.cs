@@ -126,6 +126,28 @@ public class DocumentStoreTests : IDisposable
     public void FilesSessionStoresLoadsQueriesAndDeletes() => StoresLoadsQueriesAndDeletes(OpenFiles);
 
     [Fact]
+    public void FilesStoreLoadsTheNewestOfSeveralLogs()
+    {
+        var log = Path.Combine(_path, "documents.1.log");
+        using (var store = OpenFiles())
+        using (var session = store.BeginSession())
+            session.Store(new Widget { Id = "widget-1", Name = "older" });
+        var older = File.ReadAllBytes(log);
+        using (var store = OpenFiles())
+        using (var session = store.BeginSession())
+            session.Store(new Widget { Id = "widget-1", Name = "newer" });
+        File.Move(log, Path.Combine(_path, "documents.2.log"));
+        File.WriteAllBytes(log, older);
+
+        using (var store = OpenFiles())
+        using (var session = store.BeginSession())
+        {
+            Assert.True(session.TryLoad<Widget>("widget-1", out var loaded));
+            Assert.Equal("newer", loaded.Name);
+        }
+    }
+
+    [Fact]
     public void FilesMigrationsRunOnceEach() => MigrationsRunOnceEach(OpenFiles);
 
     [Fact]
