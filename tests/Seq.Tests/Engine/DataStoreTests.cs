@@ -80,6 +80,33 @@ public sealed class DataStoreTests : IDisposable
     }
 
     [Fact]
+    public void TimeOrderingGivenTwiceIsReportedAsAnError()
+    {
+        var result = _dataStore.Query("select count(*) from stream group by time(30s) order by time, time desc", new DateTimeRangeBounds(At, At.AddMinutes(1)));
+
+        Assert.Contains("The `time` ordering can only be specified once.", result.Errors ?? []);
+    }
+
+    [Fact]
+    public void PropertyNamedTimeCanBeGroupedOn()
+    {
+        var result = _dataStore.Query("select count(*) from stream group by time", new DateTimeRangeBounds(At, At.AddMinutes(1)));
+
+        Assert.False(result.HasErrors, string.Join("; ", result.Errors ?? []));
+        Assert.Equal([[null!, 4m]], result.Rowset);
+    }
+
+    [Fact]
+    public void VariablesInTheOrderingAreBound()
+    {
+        var result = _dataStore.Query("select count(*) as total from stream where @Level = 'Error' group by Application order by total * $sign",
+            new DateTimeRangeBounds(At, At.AddMinutes(1)), queryVariables: new Dictionary<string, object> { ["$sign"] = -1 });
+
+        Assert.False(result.HasErrors, string.Join("; ", result.Errors ?? []));
+        Assert.Equal([["web", 2m], ["api", 1m]], result.Rowset);
+    }
+
+    [Fact]
     public void MetricDefinitionsDimensionsAndValuesAreFoundInStoredSeries()
     {
         var bounds = new DateTimeRangeBounds(At, At.AddMinutes(1));

@@ -61,6 +61,27 @@ public class OpenTelemetryMappingTests
     }
 
     [Fact]
+    public void AnOrdinaryEventOfAFailedSpanTakesTheSpanLevel()
+    {
+        var span = new Span
+        {
+            TraceId = ByteString.CopyFrom(Enumerable.Range(1, 16).Select(b => (byte)b).ToArray()),
+            SpanId = ByteString.CopyFrom([1, 2, 3, 4, 5, 6, 7, 8]),
+            Name = "GET /orders",
+            StartTimeUnixNano = UnixNano(End.AddSeconds(-1)),
+            EndTimeUnixNano = UnixNano(End),
+            Status = new Status { Code = Status.Types.StatusCode.Error },
+            Events = { new Span.Types.Event { Name = "Cache missed", TimeUnixNano = UnixNano(End.AddSeconds(-0.5)) } }
+        };
+        var request = new ExportTraceServiceRequest { ResourceSpans = { new ResourceSpans { ScopeSpans = { new ScopeSpans { Spans = { span } } } } } };
+
+        Assert.True(new OpenTelemetryTraceMapping(SystemClock.Instance).ReadFromServiceRequest(request, 256_000, new AlwaysUseClientTimestamps(), Applied, out var events, out var error), error);
+
+        var embedded = EventEncoder.Decode(events[0].Item1);
+        Assert.Equal(("Cache missed", "ERROR"), (embedded.Message, embedded.Level));
+    }
+
+    [Fact]
     public void MetricPointsOfOneInstantAndAttributeSetBecomeOneSeriesEventWithTheirDefinitions()
     {
         var time = UnixNano(End);
@@ -87,5 +108,44 @@ public class OpenTelemetryMappingTests
         Assert.Equal(("Gauge", "{item}"), (definitions["queue_length"]["kind"], definitions["queue_length"]["unit"]));
         Assert.Equal("Sum", definitions["processed"]["kind"]);
         Assert.Equal("Gauge", definitions["processed_total"]["kind"]);
+    }
+
+    [Fact]
+    public void AMetricReportedTwiceAtOneInstantGivesEventsWithOnlyTheirOwnValues()
+    {
+        var time = UnixNano(End);
+        var request = new ExportMetricsServiceRequest
+        {
+            ResourceMetrics = { new ResourceMetrics { ScopeMetrics = { new ScopeMetrics { Metrics =
+            {
+                new Metric { Name = "queue_length", Gauge = new Gauge { DataPoints = { new NumberDataPoint { TimeUnixNano = time, AsInt = 12 }, new NumberDataPoint { TimeUnixNano = time, AsInt = 15 } } } },
+                new Metric { Name = "queue_capacity", Gauge = new Gauge { DataPoints = { new NumberDataPoint { TimeUnixNano = time, AsInt = 100 } } } }
+            } } } } }
+        };
+
+        Assert.True(new OpenTelemetryMetricMapping(SystemClock.Instance).ReadFromServiceRequest(request, 256_000, new AlwaysUseClientTimestamps(), Applied, out var events, out var error), error);
+
+        Assert.Equal(2, events.Length);
+        var (first, second) = (EventEncoder.Decode(events[0].Item1), EventEncoder.Decode(events[1].Item1));
+        Assert.Equal((12m, 100m), (first.Properties["queue_length"], first.Properties["queue_capacity"]));
+        Assert.Equal(15m, second.Properties["queue_length"]);
+        Assert.False(second.Properties.ContainsKey("queue_capacity"));
+    }
+
+    [Fact]
+    public void AnIdleExponentialHistogramPointIsStored()
+    {
+        var request = new ExportMetricsServiceRequest
+        {
+            ResourceMetrics = { new ResourceMetrics { ScopeMetrics = { new ScopeMetrics { Metrics =
+            {
+                new Metric { Name = "request_duration", ExponentialHistogram = new ExponentialHistogram { AggregationTemporality = AggregationTemporality.Delta, DataPoints = { new ExponentialHistogramDataPoint { TimeUnixNano = UnixNano(End) } } } }
+            } } } } }
+        };
+
+        Assert.True(new OpenTelemetryMetricMapping(SystemClock.Instance).ReadFromServiceRequest(request, 256_000, new AlwaysUseClientTimestamps(), Applied, out var events, out var error), error);
+
+        var histogram = (IReadOnlyDictionary<string, object?>)EventEncoder.Decode(Assert.Single(events).Item1).Properties["request_duration"]!;
+        Assert.Equal((0m, 0m, 0m), (histogram["min"], histogram["max"], histogram["count"]));
     }
 }

@@ -111,6 +111,31 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
     }
 
     [Fact]
+    public async Task ASharedKeyWithoutTheProjectPermissionCannotListTheApiKeys()
+    {
+        var created = await _http.PostAsync("api/apikeys", new StringContent(
+            """{"Title":"Read only","AssignedPermissions":["Read"]}""", Encoding.UTF8, "application/json"));
+        created.EnsureSuccessStatusCode();
+
+        var list = new HttpRequestMessage(HttpMethod.Get, "api/apikeys");
+        list.Headers.Add("X-Seq-ApiKey", (string?)JObject.Parse(await created.Content.ReadAsStringAsync())["Token"]);
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await _http.SendAsync(list)).StatusCode);
+    }
+
+    [Fact]
+    public async Task ListingAnotherUsersPersonalItemsIsRefused()
+    {
+        var ownerId = (string?)JObject.Parse(await _http.GetStringAsync("api/users/current"))["Id"];
+
+        foreach (var resource in new[] { "signals", "dashboards", "workspaces", "alerts", "views", "sqlqueries" })
+        {
+            Assert.Equal(HttpStatusCode.OK, (await _http.GetAsync($"api/{resource}?ownerId={ownerId}")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await _http.GetAsync($"api/{resource}?ownerId=user-other")).StatusCode);
+        }
+    }
+
+    [Fact]
     public async Task EventsBelowAnApiKeysMinimumLevelAreNotStored()
     {
         var created = await _http.PostAsync("api/apikeys", new StringContent(
@@ -338,6 +363,18 @@ public sealed class WebHostTests : IClassFixture<WebHostTests.Server>
         Assert.StartsWith("====================\nSeq Diagnostic Report", report);
         foreach (var section in new[] { "System", "Server Configuration", "Usage Statistics", "Cluster", "Garbage Collector" })
             Assert.Contains($". {section}\n", report);
+    }
+
+    [Fact]
+    public async Task TheLastBucketOfAMetricsDayHistogramHoldsTheCurrentFiveMinutes()
+    {
+        var before = DateTime.UtcNow;
+        var histogram = JObject.Parse(await _http.GetStringAsync("api/diagnostics/metrics/input.arrivedevents"));
+        var after = DateTime.UtcNow;
+
+        var interval = TimeSpan.FromMilliseconds((double)histogram["MeasurementIntervalMilliseconds"]!);
+        var lastBucketStart = ((DateTime)histogram["MeasuredFrom"]!).ToUniversalTime() + interval * (((JArray)histogram["Measurements"]!).Count - 1);
+        Assert.True(lastBucketStart <= after && before < lastBucketStart + interval, $"The last bucket starts at {lastBucketStart:o}, now is {before:o}");
     }
 
     [Fact]
