@@ -68,3 +68,9 @@ public sealed class MetricSeries<TAttributes, TValue>
         }
     }
 }
+
+
+public static class MetricSeries
+{
+    public const int DefaultLimit = 1000;
+}

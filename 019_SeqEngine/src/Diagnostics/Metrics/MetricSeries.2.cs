@@ -1,6 +1,0 @@
-namespace Seq.Engine.Diagnostics.Metrics;
-
-public static class MetricSeries
-{
-    public const int DefaultLimit = 1000;
-}
