@@ -18,7 +18,7 @@ public sealed class MetricSeries<TAttributes, TValue>
     /// The limit counts distinct attribute sets; the overflow series is created lazily only when
     /// the limit is first hit.
     /// </summary>
-    public MetricSeries(Func<TValue> create, int limit = 1000)
+    public MetricSeries(Func<TValue> create, int limit = MetricSeries.DefaultLimit)
     {
         _create = create;
         _limit  = limit;

@@ -5,7 +5,7 @@ namespace Seq.Engine.Diagnostics.Metrics.Internal;
 /// </summary>
 public sealed class Histogram<TAttributes> : InternalMetricInstrument where TAttributes : IDeclaredMetricAttributes, IEquatable<TAttributes>
 {
-    private readonly MetricSeries<TAttributes, StoredHistogramMetricValue> _series = new(() => new StoredHistogramMetricValue(), 1000);
+    private readonly MetricSeries<TAttributes, StoredHistogramMetricValue> _series = new(() => new StoredHistogramMetricValue(), MetricSeries.DefaultLimit);
 
     public Histogram(MetricDescriptor descriptor) : base(descriptor) { }
 

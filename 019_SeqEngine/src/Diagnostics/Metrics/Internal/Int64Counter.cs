@@ -23,7 +23,7 @@ public sealed class Int64Counter : InternalMetricInstrument
 /// </summary>
 public sealed class Int64Counter<TAttributes> : InternalMetricInstrument where TAttributes : IDeclaredMetricAttributes, IEquatable<TAttributes>
 {
-    private readonly MetricSeries<TAttributes, StoredInt64MetricValue> _series = new(() => new StoredInt64MetricValue(0), 1000);
+    private readonly MetricSeries<TAttributes, StoredInt64MetricValue> _series = new(() => new StoredInt64MetricValue(0), MetricSeries.DefaultLimit);
 
     public Int64Counter(MetricDescriptor descriptor) : base(descriptor) { }
 

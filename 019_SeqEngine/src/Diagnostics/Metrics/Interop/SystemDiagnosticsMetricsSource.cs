@@ -184,7 +184,7 @@ public sealed class SystemDiagnosticsMetricsSource : IMetricsSource, IDisposable
                 { Aggregation: MeasurementAggregation.Distribution } => new StoredHistogramMetricValue(),
                 { IsFloatingPoint: true } => new StoredDoubleMetricValue(0d),
                 _ => new StoredInt64MetricValue(0),
-            }, 1000);
+            }, MetricSeries.DefaultLimit);
 
             _instrument = instrument;
             _mapping = mapping;
