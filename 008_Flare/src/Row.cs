@@ -60,7 +60,7 @@ public ref struct Row {
                 }
         
                 // The length is read unaligned because columns are packed with no padding.
-                uint length1 = (uint) Unsafe.ReadUnaligned<uint>(ref _row[retreivalOffset]);
+                uint length1 = Unsafe.ReadUnaligned<uint>(ref _row[retreivalOffset]);
                 retreivalOffset += ColumnLengthSize;
 
                 _offset = (int) (retreivalOffset + length1);

@@ -216,7 +216,7 @@ namespace Seq.Storage.Events
                     {
                         stats.UncachedSegmentsScanned = true;
                         if (range.MaximumToScan.HasValue)
-                            range.MaximumToScan = Math.Max(1, range.MaximumToScan.Value / ((long) UncachedReadTimePenalty));
+                            range.MaximumToScan = Math.Max(1, range.MaximumToScan.Value / UncachedReadTimePenalty);
                     }
 
                     events = GetFromExtent(range, stats, segment.Range, cancel);

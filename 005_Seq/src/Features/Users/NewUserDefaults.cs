@@ -38,6 +38,6 @@ static class NewUserDefaults
 
         user.Preferences = new Dictionary<string, object?>();
         foreach (var (key, value) in Preferences(configuration))
-            ((Dictionary<string, object?>)user.Preferences).Add(key, value);
+            user.Preferences.Add(key, value);
     }
 }

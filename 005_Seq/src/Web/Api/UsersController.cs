@@ -639,9 +639,8 @@ namespace Seq.Web.Api
 
             // Every caller, even one without Organization permission, replaces the whole
             // preference dictionary. A null from the client becomes an empty dictionary, so no
-            // document ever stores null preferences. The cast assumes the entity holds a
-            // Dictionary and throws InvalidCastException for any other IDictionary.
-            document.Preferences = (Dictionary<string, object>)entity.Preferences ?? [];
+            // document ever stores null preferences.
+            document.Preferences = entity.Preferences ?? [];
 
             // Only Organization principals can change identity, roles, the view filter or the
             // forced-change flag. For anyone else these fields are left as stored and whatever the

@@ -55,7 +55,7 @@ namespace Flare.Diagnostics.Counters
             // 15 minute move shifts by 3.
             var ticks = ((bucket - _currentWindowStartUtc).Ticks / TicksPerBucket);
 
-            for (int i = 0; i < (int)_buckets.Length; ++i)
+            for (int i = 0; i < _buckets.Length; ++i)
             {
                 var shifted = i + ticks;
 
