@@ -264,13 +264,13 @@ public static class Serializer {
             return new SchematicProperties(new(properties.ToArray()), values.ToArray());
         }
 
-        Dictionary<string, object?> properties_ = new(properties.Count);
+        Dictionary<string, object?> propertiesByName = new(properties.Count);
 
         for (int i = 0; i < properties.Count; i++) {
-            properties_[properties[i]] = values[i];
+            propertiesByName[properties[i]] = values[i];
         }
 
-        return properties_;
+        return propertiesByName;
     }
 
     static object?[] ReadArray(JsonTextReader json) {

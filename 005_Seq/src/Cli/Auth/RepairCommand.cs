@@ -73,8 +73,8 @@ class RepairCommand : Command
 			session.Store(user);
 		}
 
-		foreach (var session_ in session.LoadAll<AuthSession>())
-			session.Remove<AuthSession>(session_.Id);
+		foreach (var authSession in session.LoadAll<AuthSession>())
+			session.Remove<AuthSession>(authSession.Id);
 
 		cout.WriteLine("Done");
 	}
