@@ -195,8 +195,7 @@ abstract class SeqAspNetCoreController : Controller
     /// </summary>
     protected internal static Response Error(HttpStatusCode statusCode, string message)
     {
-        var response = Json(new ErrorPart { Error = message }).SetStatusCode((int)statusCode);
-        return response;
+        return Json(new ErrorPart { Error = message }).SetStatusCode((int)statusCode);
     }
 
     protected static Response BadRequest(string message)

@@ -985,8 +985,7 @@ namespace Flare.Queries.Executor
             var fillRow = ExecuteAggregation(ref filler!, aggregationPlan,
                     TraversalDirection.Forward, DateTime.MinValue, DateTime.MinValue, state)
                 .Single();
-            var fillRowset = fillRow.Children.Select(p => p.Values).ToArray();
-            return fillRowset;
+            return fillRow.Children.Select(p => p.Values).ToArray();
         }
 
         private static string[] GetColumns(AggregationPlan aggregation)
@@ -994,8 +993,7 @@ namespace Flare.Queries.Executor
             var columnNames = aggregation.Groupings
                 .Select((g, _) => g.LabelOrDefault())
                 .Concat(aggregation.Columns!.Select((c, i) => c.LabelOrDefault(i)));
-            var columns = columnNames.ToArray();
-            return columns;
+            return columnNames.ToArray();
         }
 
         /// <summary>

@@ -101,8 +101,7 @@ namespace Seq.Migration.Engines.Lmdb
             try
             {
                 SnappyCodec.Uncompress(compressed, 0, compressed.Length, bytes, 0);
-                var eventDoc = DocumentFormat.EventFromClefMinus(bytes, lastReadArrivalOrder, lastReadTimestamp);
-                return eventDoc;
+                return DocumentFormat.EventFromClefMinus(bytes, lastReadArrivalOrder, lastReadTimestamp);
             }
             finally
             {
