@@ -454,14 +454,14 @@ class AlertProcessor : IActiveComponent
                     {
                         // Contributing events are only queried for event data sources on channels
                         // that request them; otherwise null is passed.
-                        QueryResult? result2 = c.IncludeContributingEvents && entry.RawConfiguration.DataSource == DataSource.Stream
+                        QueryResult? contributingEvents = c.IncludeContributingEvents && entry.RawConfiguration.DataSource == DataSource.Stream
                             ? _dataStore.Query(entry.ContributingEventQueryTemplate.GetContributingEventsQuery(result.Slices!, (uint?)c.IncludedContributingEventLimit),
                                 new DateTimeRangeBounds(rangeStart.Value, rangeEnd.Value),
                                 entry.CombinedFilters,
                                 entry.IndexExpression,
                                 cancel: cancel)
                             : null;
-                        _alertNotifier.DispatchAlertNotification(c, now, entry, rangeStart.Value, rangeEnd.Value, result, result2, rawSuppressedUntil,
+                        _alertNotifier.DispatchAlertNotification(c, now, entry, rangeStart.Value, rangeEnd.Value, result, contributingEvents, rawSuppressedUntil,
                             contributingEventsFilter: entry.ContributingEventQueryTemplate.GetContributingEventsFilter(result.Slices!));
                     }
                 }

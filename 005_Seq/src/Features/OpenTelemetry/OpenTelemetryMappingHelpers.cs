@@ -34,9 +34,9 @@ static class OpenTelemetryMappingHelpers
             return null;
 
         var result = new List<string>();
-        foreach (var value2 in values)
+        foreach (var element in values)
         {
-            if (value2 is not string s)
+            if (element is not string s)
                 return null;
             
             result.Add(s);

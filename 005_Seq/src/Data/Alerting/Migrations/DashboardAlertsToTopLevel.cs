@@ -94,22 +94,22 @@ namespace Seq.Data.Alerting.Migrations
                                 // set.
                                 foreach (var groupBy in query.GroupBy)
                                 {
-                                    var value2 = groupBy.Trim();
+                                    var groupingExpression = groupBy.Trim();
                                     var caseInsensitive = false;
-                                    if (value2.EndsWith(" ci", StringComparison.OrdinalIgnoreCase))
+                                    if (groupingExpression.EndsWith(" ci", StringComparison.OrdinalIgnoreCase))
                                     {
                                         // Removes the three characters " ci".
-                                        value2 = value2[..^3];
+                                        groupingExpression = groupingExpression[..^3];
                                         caseInsensitive = true;
                                     }
 
                                     // "A as B" splits into the value "A" and the label "B". If
                                     // there is no " as " separator, the whole expression is kept
                                     // as the value.
-                                    var parts = value2.Split(" as ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                                    var parts = groupingExpression.Split(" as ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                                     if (parts.Length < 2)
                                     {
-                                        migrated.GroupBy.Add(new GroupingColumn(value2, caseInsensitive: caseInsensitive));
+                                        migrated.GroupBy.Add(new GroupingColumn(groupingExpression, caseInsensitive: caseInsensitive));
                                     }
                                     else
                                     {
