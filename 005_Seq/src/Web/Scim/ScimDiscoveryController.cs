@@ -32,7 +32,7 @@ sealed class ScimDiscoveryController : ScimController
             schemas = new[] { "urn:ietf:params:scim:schemas:core:2.0:ServiceProviderConfig" },
             patch = new { supported = true },
             bulk = new { supported = false, maxOperations = 0, maxPayloadSize = 0 },
-            filter = new { supported = true, maxResults = 200 },
+            filter = new { supported = true, maxResults = ScimConstants.MaxPageSize },
             changePassword = new { supported = false },
             sort = new { supported = false },
             etag = new { supported = false },

@@ -63,11 +63,11 @@ sealed class ScimUsersController : ScimController
         // never receives a negative count.
         var startIndex = Math.Max(1, IntQuery("startIndex") ?? 1);
         var count = IntQuery("count");
-        if (count > 200)
-            Log.Debug("Reducing the requested SCIM page size {RequestedCount} to {MaxPageSize}", count, 200);
+        if (count > ScimConstants.MaxPageSize)
+            Log.Debug("Reducing the requested SCIM page size {RequestedCount} to {MaxPageSize}", count, ScimConstants.MaxPageSize);
         // The page size is clamped to 0..200: count=500 gives 200, count=-3 gives 0, and a missing
         // count gives 200. A count of 0 returns only the total.
-        var pageSize = Math.Clamp(count ?? 200, 0, 200);
+        var pageSize = Math.Clamp(count ?? ScimConstants.MaxPageSize, 0, ScimConstants.MaxPageSize);
 
         var applicationBaseUrl = GetApplicationBaseUrl();
         var page = resolved
