@@ -74,13 +74,13 @@ public static class LegacyInternalOperatorNames
 /// </summary>
 class QueryLegacyOperatorNameMigrator : QueryTransformer
 {
-    readonly SeqExpressionLegacyCIOperatorMigrator _mod1 = new SeqExpressionLegacyCIOperatorMigrator();
-    readonly SeqExpressionLegacyIsOperatorMigrator _mod2 = new SeqExpressionLegacyIsOperatorMigrator();
+    readonly SeqExpressionLegacyCIOperatorMigrator _ciOperatorMigrator = new SeqExpressionLegacyCIOperatorMigrator();
+    readonly SeqExpressionLegacyIsOperatorMigrator _isOperatorMigrator = new SeqExpressionLegacyIsOperatorMigrator();
 
     protected override SeqExpression Transform(SeqExpression expression)
     {
-        var result = _mod1.Transform(expression);
-        return _mod2.Transform(result);
+        var result = _ciOperatorMigrator.Transform(expression);
+        return _isOperatorMigrator.Transform(result);
     }
 }
 
