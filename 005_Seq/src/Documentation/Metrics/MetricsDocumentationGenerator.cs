@@ -335,16 +335,16 @@ class MetricsDocumentationGenerator : IDocumentationGenerator
         var sw = new StringWriter();
         serializer.Serialize(sw, entity);
 
-        var jss = sw.ToString();
-        var jo = serializer.Deserialize<JObject>(new JsonTextReader(new StringReader(jss)))!;
+        var entityJson = sw.ToString();
+        var jo = serializer.Deserialize<JObject>(new JsonTextReader(new StringReader(entityJson)))!;
         jo.Remove("Id");
         jo.Remove("Links");
         jo["$entity"] = "dashboard";
 
         var swo = new StringWriter();
         serializer.Serialize(swo, jo);
-        var tjss = swo.ToString();
+        var templateJson = swo.ToString();
         // Written as UTF-8 without a byte order mark.
-        System.IO.File.WriteAllText(filename, tjss, new UTF8Encoding(false));
+        System.IO.File.WriteAllText(filename, templateJson, new UTF8Encoding(false));
     }
 }

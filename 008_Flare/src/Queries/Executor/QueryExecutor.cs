@@ -123,7 +123,7 @@ namespace Flare.Queries.Executor
                     TimeSlicingPlan ts => CreateTimeSlicingResult(scp, _store, bounds, state, ts, _cache),
                     AggregationPlan ag => CreateAggregationResult(scp, _store, bounds, state, ag),
                     SimpleProjectionPlan sp => CreateSimpleProjectionResult(_store, bounds, state, sp),
-                    ScalarPlan scp2 => CreateScalarResult(state, scp2),
+                    ScalarPlan scalar => CreateScalarResult(state, scalar),
                     _ => throw new NotImplementedException($"Query plan {plan} cannot be executed."),
                 };
             }

@@ -47,10 +47,10 @@ static class PasswordPolicy
         return true;
     }
 
-    static void CheckRequiredClass(string candidate, IEnumerable<CharacterClass> required, CharacterClass chcls, string description, Func<char, bool> predicate, List<string> errors)
+    static void CheckRequiredClass(string candidate, IEnumerable<CharacterClass> required, CharacterClass characterClass, string description, Func<char, bool> predicate, List<string> errors)
     {
         // Only classes named in the settings are enforced.
-        if (!required.Contains(chcls)) return;
+        if (!required.Contains(characterClass)) return;
         if (candidate.Any(predicate)) return;
         errors.Add("The password must contain at least one " + description + ".");
     }

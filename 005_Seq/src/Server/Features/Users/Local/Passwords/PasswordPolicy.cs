@@ -46,9 +46,9 @@ static class PasswordPolicy
     /// Adds an error only when the class is required and no character of the candidate satisfies
     /// the predicate.
     /// </summary>
-    static void CheckRequiredClass(string candidate, IEnumerable<CharacterClass> required, CharacterClass chcls, string description, Func<char, bool> predicate, List<string> errors)
+    static void CheckRequiredClass(string candidate, IEnumerable<CharacterClass> required, CharacterClass characterClass, string description, Func<char, bool> predicate, List<string> errors)
     {
-        if (!required.Contains(chcls))
+        if (!required.Contains(characterClass))
             return;
 
         if (candidate.Any(predicate))
