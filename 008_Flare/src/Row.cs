@@ -60,12 +60,12 @@ public ref struct Row {
                 }
         
                 // The length is read unaligned because columns are packed with no padding.
-                uint length1 = Unsafe.ReadUnaligned<uint>(ref _row[retreivalOffset]);
+                uint columnLength = Unsafe.ReadUnaligned<uint>(ref _row[retreivalOffset]);
                 retreivalOffset += ColumnLengthSize;
 
-                _offset = (int) (retreivalOffset + length1);
+                _offset = (int) (retreivalOffset + columnLength);
                 offsetInRow = retreivalOffset;
-                length = (int) length1;
+                length = (int) columnLength;
                 return true;
             }
 

@@ -428,8 +428,8 @@ internal sealed class SegmentCache
 
             // A day first seen after enabling starts Hot and empty, because it had no stored
             // events when warm-up ran. In read-through mode it starts Cold.
-            var seg2 = new Segment(segmentRange, !_readThrough);
-            _segments.Add(segmentRange, seg2);
+            var created = new Segment(segmentRange, !_readThrough);
+            _segments.Add(segmentRange, created);
 
             // Widens the known span so Enumerate covers the new day.
             if (_fromFirst == null)
@@ -439,7 +439,7 @@ internal sealed class SegmentCache
             else if (_toLast!.Value < segmentRange)
                 _toLast = segmentRange;
 
-            return seg2;
+            return created;
         }
     }
 

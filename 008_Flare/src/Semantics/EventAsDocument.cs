@@ -8,10 +8,10 @@ namespace Flare.Semantics
 
         public static bool TryToEventKey(string entityId, bool ignoreCase, out Guid key)
         {
-            var key2 = ToEventKey(entityId, ignoreCase);
-            if (key2 != null)
+            var parsedKey = ToEventKey(entityId, ignoreCase);
+            if (parsedKey != null)
             {
-                key = key2.Value;
+                key = parsedKey.Value;
                 return true;
             }
 
