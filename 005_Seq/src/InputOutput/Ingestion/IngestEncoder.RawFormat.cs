@@ -49,7 +49,7 @@ partial class IngestEncoder
         // Start by extracting any arbitrary user-supplied properties
         var props = ((dynamic)evt).Properties == null
             ? new Dictionary<string, object?>()
-            : ((IReadOnlyDictionary<string, object?>) Serializer.TranscodeObject((JObject)((dynamic)evt).Properties)).ToDictionary();
+            : Serializer.TranscodeObject((JObject)((dynamic)evt).Properties).ToDictionary();
         // Applied properties are added before rendering, so their values can appear in the
         // rendered message and they replace user properties with the same name.
         foreach (var applied in appliedProperties)
@@ -134,8 +134,8 @@ partial class IngestEncoder
         var traceId = GetStringProperty(jObject, "TraceId");
         var spanId = GetStringProperty(jObject, "SpanId");
         
-        var resourceProperties = ((dynamic)evt).Resource is JObject r ? (IReadOnlyDictionary<string, object?>) Serializer.TranscodeObject(r) : null;
-        var scopeProperties = ((dynamic)evt).Scope is JObject s ? (IReadOnlyDictionary<string, object?>) Serializer.TranscodeObject(s) : null;
+        var resourceProperties = ((dynamic)evt).Resource is JObject r ? Serializer.TranscodeObject(r) : null;
+        var scopeProperties = ((dynamic)evt).Scope is JObject s ? Serializer.TranscodeObject(s) : null;
         
         // The Log Event object, to be passed to the Seq Event Store:
         var structuredEvent = new StructuredEvent(realTimestamp, eventNumber, eventType, level, exception, message, msgTemplate, props, renderingsList, traceId, spanId, resourceProperties, scopeProperties, null, null, null, null, null);

@@ -142,7 +142,7 @@ partial class IngestEncoder
 
         // Keeps any `@d` definitions; their presence selects the series storage schema and allows an
         // event with no event type.
-        var definitions = definitionsToken is not null ? (IReadOnlyDictionary<string, object?>) Serializer.TranscodeObject((JObject)definitionsToken) : null;
+        var definitions = definitionsToken is not null ? Serializer.TranscodeObject((JObject)definitionsToken) : null;
         var hasDefinitions = definitions != null;
         
         // Event type precedence: explicit `@i`, then a hash of the template, then none when
@@ -207,7 +207,7 @@ partial class IngestEncoder
         
         // An empty `@ra` object is treated the same as an absent one and stored as null. `@sa` and
         // `@sl` below follow the same rule.
-        var resource = resourceProperties is not null && resourceProperties.Any() ? (IReadOnlyDictionary<string, object?>) Serializer.TranscodeObject((JObject)resourceProperties) : null;
+        var resource = resourceProperties is not null && resourceProperties.Any() ? Serializer.TranscodeObject((JObject)resourceProperties) : null;
         
         // "@sa" for "scope attributes"
         var scopeProperties = item["@sa"];
@@ -218,7 +218,7 @@ partial class IngestEncoder
             return false;
         }
 
-        var scope = scopeProperties is not null && scopeProperties.Any() ? (IReadOnlyDictionary<string, object?>) Serializer.TranscodeObject((JObject) scopeProperties) : null;
+        var scope = scopeProperties is not null && scopeProperties.Any() ? Serializer.TranscodeObject((JObject) scopeProperties) : null;
         
         // "@sl" for "span links"
         var spanLinks = item["@sl"];
