@@ -40,10 +40,10 @@ namespace Flare.Expressions.RangeConstraints
             var upperRelative = rangeClauses.Where(c => !c.IsLowerBound && c.Offset.HasValue).ToArray();
             if (upperRelative.Length != 0)
             {
-                var max = upperRelative.Min(c => c.Offset!.Value);
+                var min = upperRelative.Min(c => c.Offset!.Value);
                 // Inclusive ends become exclusive ends one tick later.
-                var maxIsInclusive = upperRelative.Where(c => c.Offset!.Value == max).All(c => c.IsBoundInclusive);
-                rangeEndOffsetFromNow = maxIsInclusive ? max.Add(TimeSpan.FromTicks(1)) : max;
+                var minIsInclusive = upperRelative.Where(c => c.Offset!.Value == min).All(c => c.IsBoundInclusive);
+                rangeEndOffsetFromNow = minIsInclusive ? min.Add(TimeSpan.FromTicks(1)) : min;
             }
 
             var lowerAbsolute = rangeClauses.Where(c => c.IsLowerBound && c.Absolute.HasValue).ToArray();
@@ -53,9 +53,9 @@ namespace Flare.Expressions.RangeConstraints
             var upperAbsolute = rangeClauses.Where(c => !c.IsLowerBound && c.Absolute.HasValue).ToArray();
             if (upperAbsolute.Length != 0)
             {
-                var max = upperAbsolute.Min(c => c.Absolute!.Value);
-                var maxIsInclusive = upperAbsolute.Where(c => c.Absolute!.Value == max).All(c => c.IsBoundInclusive);
-                rangeEndAbsolute = maxIsInclusive ? max.Add(TimeSpan.FromTicks(1)) : max;
+                var min = upperAbsolute.Min(c => c.Absolute!.Value);
+                var minIsInclusive = upperAbsolute.Where(c => c.Absolute!.Value == min).All(c => c.IsBoundInclusive);
+                rangeEndAbsolute = minIsInclusive ? min.Add(TimeSpan.FromTicks(1)) : min;
             }
 
             // Only inclusive lower bounds and exclusive upper bounds match a half-open

@@ -53,15 +53,15 @@ namespace Seq.Storage.Filters.RangeConstraints
                 // 1) For inclusive upper bounds, using the next tick after the offset
                 // 2) For exclusive upper bounds, using the offset directly
 
-                var maxOffset = bounds.Min(c => c.Offset.Value);
+                var minOffset = bounds.Min(c => c.Offset.Value);
                 // When several clauses share the minimum offset, the extra tick is added only if
                 // all of them are inclusive. One exclusive clause at that value keeps the end
                 // exclusive.
-                var maxIsInclusive = bounds
-                    .Where(c => c.Offset.Value == maxOffset)
+                var minIsInclusive = bounds
+                    .Where(c => c.Offset.Value == minOffset)
                     .All(c => c.IsBoundInclusive);
 
-                rangeEndOffsetFromNow = maxIsInclusive ? maxOffset.Add(TimeSpan.FromTicks(1)) : maxOffset;
+                rangeEndOffsetFromNow = minIsInclusive ? minOffset.Add(TimeSpan.FromTicks(1)) : minOffset;
             }
 
             // Left bounds - start and 'greater than' operations
@@ -83,14 +83,14 @@ namespace Seq.Storage.Filters.RangeConstraints
                 // 1) For inclusive upper bounds, using the next tick after the bound
                 // 2) For exclusive upper bounds, using the bound directly
 
-                var maxBound = bounds.Min(c => c.Absolute.Value);
-                var maxIsInclusive = bounds
-                    .Where(c => c.Absolute.Value == maxBound)
+                var minBound = bounds.Min(c => c.Absolute.Value);
+                var minIsInclusive = bounds
+                    .Where(c => c.Absolute.Value == minBound)
                     .All(c => c.IsBoundInclusive);
 
                 // For example, an inclusive bound at 10:00:00 becomes an exclusive end at 10:00:00
                 // plus one tick (100 ns). At DateTime.MaxValue, Add throws.
-                rangeEndAbsolute = maxIsInclusive ? maxBound.Add(TimeSpan.FromTicks(1)) : maxBound;
+                rangeEndAbsolute = minIsInclusive ? minBound.Add(TimeSpan.FromTicks(1)) : minBound;
             }
 
             //  Given time bound limits, we can remove them

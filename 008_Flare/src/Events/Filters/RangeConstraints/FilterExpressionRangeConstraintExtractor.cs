@@ -46,19 +46,19 @@ namespace Flare.Events.Filters.RangeConstraints
                 .Where(c => !c.IsLowerBound && c.Offset.HasValue);
             if ( upperRelativeBounds.Any() )
             {
-                var maxOffset = upperRelativeBounds
+                var minOffset = upperRelativeBounds
                     .Min(c => c.Offset.Value);
                     
                 // The end bound is treated as inclusive only if every clause at that minimum is
                 // inclusive; one exclusive clause at the same value makes the end exclusive.
-                var maxIsInclusive = upperRelativeBounds
-                    .Where(c => c.Offset.Value == maxOffset)
+                var minIsInclusive = upperRelativeBounds
+                    .Where(c => c.Offset.Value == minOffset)
                     .All(c => c.IsBoundInclusive);
                     
                 // Inclusive ends are turned into exclusive ends one tick later, so consumers can
                 // treat every end as exclusive. For example, Timestamp <= Now() - 1h gives an end
                 // of -1h plus one tick.
-                rangeEndOffsetFromNow = maxIsInclusive ? maxOffset.Add(TimeSpan.FromTicks(1)) : maxOffset;
+                rangeEndOffsetFromNow = minIsInclusive ? minOffset.Add(TimeSpan.FromTicks(1)) : minOffset;
             }
             
             var lowerAbsoluteBounds = rangeClauses
@@ -73,14 +73,14 @@ namespace Flare.Events.Filters.RangeConstraints
                 .Where(c => !c.IsLowerBound && c.Absolute.HasValue);
             if ( upperAbsoluteBounds.Any() )
             {
-                var max = upperAbsoluteBounds
+                var min = upperAbsoluteBounds
                     .Min(c => c.Absolute.Value);
                     
-                var maxIsInclusive = upperAbsoluteBounds
-                    .Where(c => c.Absolute.Value == max)
+                var minIsInclusive = upperAbsoluteBounds
+                    .Where(c => c.Absolute.Value == min)
                     .All(c => c.IsBoundInclusive);
                     
-                rangeEndAbsolute = maxIsInclusive ? max.Add(TimeSpan.FromTicks(1)) : max;
+                rangeEndAbsolute = minIsInclusive ? min.Add(TimeSpan.FromTicks(1)) : min;
             }
 
             withoutRangeConstraint = expression;
