@@ -112,8 +112,8 @@ sealed class WorkspacesController : EntityResourceController<WorkspaceEntity, Wo
             throw new BadRequestException("Only shared or personal workspaces can be requested.", HttpStatusCode.BadRequest);
             
         var includeOwner = !string.IsNullOrEmpty(ownerId);
-        // This fails when the owner id names no known user, so asking for an unknown owner is an
-        // error rather than an empty result.
+        // This fails when the owner id is not shaped as a user id, so asking for one is an error
+        // rather than an empty result.
         if (includeOwner)
         {
             RequireId<User>(ownerId!);

@@ -36,8 +36,8 @@ namespace Seq.Server.Web.Api
             if (string.IsNullOrWhiteSpace(styles))
                 styles = "body { }";
 
-            // Both arguments are strings, so the order matters: the first is the body and the
-            // second the content type.
+            // Both arguments are strings, so the order matters: the first is the content type
+            // and the second the body.
             return Content("text/css", styles);
         }
     }
