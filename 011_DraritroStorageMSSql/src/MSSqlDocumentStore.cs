@@ -37,7 +37,7 @@ namespace Draritro.Storage.MSSql
             Log.Debug("Opening SQL Server metastore");
             // Runs the schema script during construction, so creating the store needs a reachable
             // server.
-            SchemaUp.Apply(_connectionString, schema);
+            SchemaUp.Apply(_connectionString, schema, _azureServiceTokenProvider?.GetToken(_azureTokenContext!.Value).Token);
         }
 
         public override void Migrate(MigrationList migrations)

@@ -55,7 +55,7 @@ namespace Draritro.Storage.MSSql
             Log.Debug("Opening SQL Server metastore");
             // Creates or updates the backing schema on construction, so constructing a store needs
             // database access and may change the database.
-            SchemaUp.Apply(_connectionString, schema);
+            SchemaUp.Apply(_connectionString, schema, _azureServiceTokenProvider?.GetAccessTokenAsync(_msiResource, _msiTenantId).GetAwaiter().GetResult());
         }
 
         /// <summary>

@@ -21,9 +21,9 @@ public class MSSqlClusterStateStore : ClusterStateStore
         _connection = ConnectionBuilder.Build(connectionString, msiResource, msiTenantId);
         _connection.Open();
 
-        // Uses the connection string, not the opened connection, so the token set in
-        // ConnectionBuilder does not take part.
-        SchemaUp.ApplyClusterDataSchema(connectionString, schema);
+        // Uses the connection string, not the opened connection, with a token of its own from
+        // ConnectionBuilder.
+        SchemaUp.ApplyClusterDataSchema(connectionString, schema, msiResource, msiTenantId);
     }
 
 

@@ -33,7 +33,7 @@ public sealed class MSSqlDocumentStore : DocumentStore
 
         // Runs in the constructor, so creating the store opens a connection and may block through
         // the schema retry loop.
-        SchemaUp.ApplyDocumentStoreSchema(_connectionString, schema);
+        SchemaUp.ApplyDocumentStoreSchema(_connectionString, schema, _msiResource, _msiTenantId);
     }
 
     public override void Migrate(MigrationList migrations)

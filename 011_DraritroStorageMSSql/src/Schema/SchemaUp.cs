@@ -8,7 +8,7 @@ namespace Draritro.Storage.MSSql.Schema
 {
     public class SchemaUp
     {
-        public static void Apply(string connectionString, string? schema = null)
+        public static void Apply(string connectionString, string? schema = null, string? accessToken = null)
         {
             if (connectionString == null)
                 throw new ArgumentNullException(nameof(connectionString));
@@ -24,6 +24,8 @@ namespace Draritro.Storage.MSSql.Schema
                 try
                 {
                     connection = new SqlConnection(connectionString);
+                    if (accessToken != null)
+                        connection.AccessToken = accessToken;
                     connection.Open();
                     break;
                 }

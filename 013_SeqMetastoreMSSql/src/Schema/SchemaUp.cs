@@ -23,17 +23,17 @@ static class SchemaTemplate
 
 public static class SchemaUp
 {
-    public static void ApplyClusterDataSchema(string connectionString, string? schema = null)
+    public static void ApplyClusterDataSchema(string connectionString, string? schema = null, string? msiResource = null, string? msiTenantId = null)
     {
-        Apply(connectionString, "Resources.ClusterDataSchema.sql", schema);
+        Apply(connectionString, "Resources.ClusterDataSchema.sql", schema, msiResource, msiTenantId);
     }
 
-    public static void ApplyDocumentStoreSchema(string connectionString, string? schema = null)
+    public static void ApplyDocumentStoreSchema(string connectionString, string? schema = null, string? msiResource = null, string? msiTenantId = null)
     {
-        Apply(connectionString, "Resources.InitialSchema.sql", schema);
+        Apply(connectionString, "Resources.InitialSchema.sql", schema, msiResource, msiTenantId);
     }
 
-    static void Apply(string connectionString, string embedName, string? schema = null)
+    static void Apply(string connectionString, string embedName, string? schema = null, string? msiResource = null, string? msiTenantId = null)
     {
         ArgumentNullException.ThrowIfNull(connectionString);
         var logger = Log.ForContext(typeof(SchemaUp));
@@ -44,7 +44,7 @@ public static class SchemaUp
         {
             try
             {
-                using var connection = new SqlConnection(connectionString);
+                using var connection = ConnectionBuilder.Build(connectionString, msiResource, msiTenantId);
                 connection.Open();
                 using var command = connection.CreateCommand();
                 // Every $schema$ token in the script is replaced; the whole script runs as a
