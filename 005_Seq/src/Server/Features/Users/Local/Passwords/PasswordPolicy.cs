@@ -27,10 +27,10 @@ static class PasswordPolicy
         // classes are required.
         var required = (requiredCharacterClasses ?? "").Select(ch => (CharacterClass)ch).ToArray();
 
-        CheckRequiredClass(candidate, required, CharacterClass.Uppercase, "uppercase letter", char.IsUpper, errors);
-        CheckRequiredClass(candidate, required, CharacterClass.Lowercase, "lowercase letter", char.IsLower, errors);
-        CheckRequiredClass(candidate, required, CharacterClass.Digits, "digit", char.IsDigit, errors);
-        CheckRequiredClass(candidate, required, CharacterClass.SymbolOrPunctuation, "symbol or punctuation character", c => char.IsPunctuation(c) || char.IsSymbol(c), errors);
+        CheckRequiredClass(candidate, required, CharacterClass.UppercaseLetter, "uppercase letter", char.IsUpper, errors);
+        CheckRequiredClass(candidate, required, CharacterClass.LowercaseLetter, "lowercase letter", char.IsLower, errors);
+        CheckRequiredClass(candidate, required, CharacterClass.Digit, "digit", char.IsDigit, errors);
+        CheckRequiredClass(candidate, required, CharacterClass.Punctuation, "symbol or punctuation character", c => char.IsPunctuation(c) || char.IsSymbol(c), errors);
             
         if (errors.Any())
         {
