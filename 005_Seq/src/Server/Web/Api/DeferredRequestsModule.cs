@@ -6,6 +6,7 @@ namespace Seq.Server.Web.Api
     using Autofac;
     using Flare.Workers;
     using Nancy;
+    using Seq.Api.Model.Security;
     using Seq.Server.Util;
 
     class DeferredRequestsModule : SeqNancyModule
@@ -51,12 +52,12 @@ namespace Seq.Server.Web.Api
 
         protected override bool IsAuthorized()
         {
-            // Reading a deferred result is open to any caller; only DELETE requests require an
-            // administrator.
+            // Reading a deferred result requires the read permission; only DELETE requests require
+            // an administrator.
             if (Request.Method == "DELETE")
                 return CurrentPrincipal.IsAdministrator;
 
-            return true;
+            return CurrentPrincipal.Has(Permission.Read);
         }
     }
 }
