@@ -14,26 +14,29 @@ namespace Seq.Server.Data.Documents.Retention.Migrations
     {
         public void Apply(DraritroSession session)
         {
-            foreach (var retentionPolicy in session.Enumerate<RetentionPolicy>().Select(rp => rp.Value))
+            // Read as dynamic because ViewId and SignalId are no longer properties of
+            // RetentionPolicy.
+            foreach (var retentionPolicy in session.Enumerate<dynamic>(DraritroDB.GetKeyPrefix<RetentionPolicy>()))
             {
+                string viewId = retentionPolicy.Value.ViewId;
                 // Policies without a view are left unchanged.
-                if (!string.IsNullOrEmpty(retentionPolicy.ViewId))
+                if (!string.IsNullOrEmpty(viewId))
                 {
-                    var signalId = SignalMigration.MakeSignalIdFromViewId(retentionPolicy.ViewId);
+                    var signalId = SignalMigration.MakeSignalIdFromViewId(viewId);
                     Signals.Signal signal;
                     // When no signal exists for the view, the policy is removed rather than left
                     // pointing at nothing.
                     if (session.TryLoad(signalId, out signal))
                     {
-                        retentionPolicy.SignalId = signalId;
-                        retentionPolicy.ViewId = null;
-                        session.Update(retentionPolicy);
-                        Log.Debug("Upgraded retention policy {RetentionPolicyId} to run over signal {SignalId}", retentionPolicy.Id, retentionPolicy.SignalId);
+                        retentionPolicy.Value.SignalId = signalId;
+                        retentionPolicy.Value.ViewId = null;
+                        session.Store(retentionPolicy.Key, retentionPolicy.Value);
+                        Log.Debug("Upgraded retention policy {RetentionPolicyId} to run over signal {SignalId}", retentionPolicy.Key, signalId);
                     }
                     else
                     {
-                        session.Remove(retentionPolicy.Id);
-                        Log.Warning("Removed retention policy {RetentionPolicyId} because the view it specified no longer exists", retentionPolicy.Id);
+                        session.Remove(retentionPolicy.Key);
+                        Log.Warning("Removed retention policy {RetentionPolicyId} because the view it specified no longer exists", retentionPolicy.Key);
                     }
                 }
             }
