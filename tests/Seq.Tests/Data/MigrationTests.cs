@@ -46,9 +46,10 @@ public class MigrationTests : IDisposable
 
     /// <summary>
     /// Opens the event store and the metastore where the program keeps them and applies the
-    /// migrations that the server module registers, resolved with the node's event store.
+    /// migrations that the server module registers, resolved with the node's event store, up to
+    /// the given order.
     /// </summary>
-    void Start(SeqConfig config, Func<Seq.Metastore.DocumentStore>? openMetastore = null)
+    void Start(SeqConfig config, Func<Seq.Metastore.DocumentStore>? openMetastore = null, int beforeOrder = int.MaxValue)
     {
         var builder = new ContainerBuilder();
         builder.RegisterAssemblyTypes(typeof(Seq.Data.Document).Assembly)
@@ -63,7 +64,7 @@ public class MigrationTests : IDisposable
         using var container = builder.Build();
         using var storage = new NativeStorage(_layout.StreamPath, new StorageNodeConfiguration(StorageNodeType.Standalone, "test"), new byte[32], new BroadcastChannel(), null!);
         var migrations = new MigrationList(container.Resolve<IEnumerable<Lazy<IMigration, MigrationMetadata>>>(
-            new TypedParameter(typeof(IEventStore), storage.EventStore)));
+            new TypedParameter(typeof(IEventStore), storage.EventStore)).Where(m => m.Metadata.Order < beforeOrder));
 
         using var store = openMetastore?.Invoke() ?? new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare"));
         store.Migrate(migrations);
@@ -181,6 +182,30 @@ public class MigrationTests : IDisposable
         var afterSecond = Snapshot();
         Assert.Contains(User.InitialAdminUserId, afterSecond.Keys);
         Assert.Contains("signal-m33301", afterSecond.Keys);
+    }
+
+    [Fact]
+    public void AnApiKeyHoldingSetupKeepsItsAdministrativeAccessAfterTheUpgrade()
+    {
+        Start(WithAdminPassword(), beforeOrder: 800);
+
+        using (var store = new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare")))
+        using (var session = store.BeginSession())
+        {
+            var apiKey = new ApiKey("Setup") { Id = "apikey-setup" };
+#pragma warning disable CS0612, CS0618
+            apiKey.AssignedPermissions.Add(Permission.Setup);
+#pragma warning restore CS0612, CS0618
+            session.Store(apiKey);
+        }
+
+        Start(WithAdminPassword());
+
+        using (var store = new NativeDocumentStore(Path.Combine(_layout.DocumentsPath, "metastore.flare")))
+        using (var session = store.BeginSession())
+        {
+            Assert.Equal([Permission.Project, Permission.System, Permission.Organization], session.Load<ApiKey>("apikey-setup")!.AssignedPermissions.Order());
+        }
     }
 
     [Fact]

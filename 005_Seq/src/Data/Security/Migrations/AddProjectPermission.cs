@@ -15,7 +15,7 @@ class AddProjectPermission : IMigration
         };
         session.Store(projectOwner);
 
-        // Setup keys get Project and System before Setup is removed by the later step 804.
+        // Setup keys get Project and System before Setup is removed by the later step 851.
         foreach (var apiKey in session.LoadAll<Data.Inputs.ApiKey>().Where(kvp => kvp.AssignedPermissions.Contains(Permission.Setup)))
         {
             apiKey.AssignedPermissions.Add(Permission.Project);

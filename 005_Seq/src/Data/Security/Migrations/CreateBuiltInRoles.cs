@@ -8,7 +8,7 @@ class CreateBuiltInRoles : IMigration
 {
     public void Apply(DocumentSession session)
     {
-        // The initial administrator gets Setup; step 804 later strips it.
+        // The initial administrator gets Setup; step 851 later strips it.
         var administrator = new Role("Administrator")
         {
             Id = Role.BuiltIn.AdministratorRoleId,

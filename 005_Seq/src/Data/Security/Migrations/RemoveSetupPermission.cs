@@ -3,7 +3,7 @@ using Seq.Metastore.Migration;
 
 namespace Seq.Data.Security.Migrations;
 
-[Migration(804, "Remove the obsolete `Setup` permission")]
+[Migration(851, "Remove the obsolete `Setup` permission")]
 class RemoveSetupPermission : IMigration
 {
     public void Apply(DocumentSession session)
