@@ -79,4 +79,25 @@ public class DiagnosticReportTests
         Assert.Contains(" 4. Last Native Storage Panic", report);
         Assert.Contains("Server Status Messages", report);
     }
+
+    [Fact]
+    public void TheLinuxProcessorStatsAreReadFromTheLscpuListing()
+    {
+        var listing = """
+            Architecture:                            x86_64
+            CPU(s):                                  8
+            Model name:                              AMD EPYC
+            Core(s) per socket:                      8
+            Flags:                                   fpu sse4_2 avx f16c avx2 smep
+            """;
+
+        var stats = Seq.Diagnostics.Reporters.Linux.ProcessorStats.FromDictionary(
+            Seq.Diagnostics.Reporters.Linux.ProcessorStatParser.Parse(new StringReader(listing)));
+
+        Assert.Equal("AMD EPYC", stats.Description);
+        Assert.Equal("8", stats.Cores);
+        Assert.Equal("8", stats.LogicalProcessors);
+        Assert.Equal("Yes", stats.SupportsAVX2);
+        Assert.Equal("Yes", stats.SupportsSSE42);
+    }
 }

@@ -20,20 +20,20 @@ public struct ProcessorStats
     public string? SupportsSSE42;
 
     /// <summary>
-    /// Each key must match a dictionary key exactly under that dictionary's comparer. Any absent
-    /// key leaves its field null.
+    /// Keys are the labels that lscpu writes; both core entries come from its cores per socket, and
+    /// the two flags are Yes or No as its Flags line lists them. Any absent key leaves its field null.
     /// </summary>
     public static ProcessorStats FromDictionary(IDictionary<string, string> values)
     {
         return new ProcessorStats
         {
-            Description = values.GetOrDefault("Description"),
-            Cores = values.GetOrDefault("Cores"),
-            EnabledCores = values.GetOrDefault("Enabled Cores"),
-            LogicalProcessors = values.GetOrDefault("Logical Processors"),
-            MaximumClockSpeed = values.GetOrDefault("Maximum Clock Speed"),
-            SupportsAVX2 = values.GetOrDefault("Supports AVX2"),
-            SupportsSSE42 = values.GetOrDefault("Supports SSE4.2"),
+            Description = values.GetOrDefault("Model name"),
+            Cores = values.GetOrDefault("Core(s) per socket"),
+            EnabledCores = values.GetOrDefault("Core(s) per socket"),
+            LogicalProcessors = values.GetOrDefault("CPU(s)"),
+            MaximumClockSpeed = values.GetOrDefault("CPU max MHz"),
+            SupportsAVX2 = values.GetOrDefault("Flags") is { } avx2Flags ? (avx2Flags.Split(' ').Contains("avx2") ? "Yes" : "No") : null,
+            SupportsSSE42 = values.GetOrDefault("Flags") is { } sse42Flags ? (sse42Flags.Split(' ').Contains("sse4_2") ? "Yes" : "No") : null,
         };
     }
 }
