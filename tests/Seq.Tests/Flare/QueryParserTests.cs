@@ -1,3 +1,4 @@
+using Flare.Queries.Formatting;
 using Flare.Queries.Parser;
 using Xunit;
 
@@ -14,5 +15,14 @@ public class QueryParserTests
         Assert.Null(query);
         Assert.Contains(errors!, e => e.Contains("`=`, `<>`, `and`, `or`, and `not`"));
         Assert.Equal("select count(*) from stream where @Level = 'Error'", suggestion);
+    }
+
+    [Fact]
+    public void AQueryWithoutFromStreamKeepsItsWhereAndLimitWhenPrinted()
+    {
+        var query = QueryParser.ParseExact("select count(*) where @Level = 'Error' limit 5");
+
+        Assert.Equal("select count(*) where (@Level = 'Error') limit 5", query.DumpFormat);
+        Assert.Equal("select count(*)\nwhere (@Level = 'Error')\nlimit 5\n", QueryFormatter.Format(query).ReplaceLineEndings("\n"));
     }
 }

@@ -58,8 +58,8 @@ namespace Flare.Queries.Ast
         {
             get
             {
-                // Builds the query text in clause order: select, into, then from stream and the
-                // clauses that follow it.
+                // Builds the query text in clause order: select, into, from stream, then the
+                // clauses that follow it, each written when set.
                 var query = Select.DumpFormat;
 
                 if (Into != null)
@@ -70,14 +70,14 @@ namespace Flare.Queries.Ast
                 if (FromStream)
                 {
                     query += " from stream";
-
-                    if (Where != null) query += " " + Where.DumpFormat;
-                    if (GroupBy != null) query += " " + GroupBy.DumpFormat;
-                    if (Having != null) query += " " + Having.DumpFormat;
-                    if (OrderBy != null) query += " " + OrderBy.DumpFormat;
-                    if (Limit != null) query += " " + Limit.DumpFormat;
-                    if (For != null) query += " " + For.DumpFormat;
                 }
+
+                if (Where != null) query += " " + Where.DumpFormat;
+                if (GroupBy != null) query += " " + GroupBy.DumpFormat;
+                if (Having != null) query += " " + Having.DumpFormat;
+                if (OrderBy != null) query += " " + OrderBy.DumpFormat;
+                if (Limit != null) query += " " + Limit.DumpFormat;
+                if (For != null) query += " " + For.DumpFormat;
 
                 return query;
             }

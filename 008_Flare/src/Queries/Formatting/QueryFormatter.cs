@@ -50,25 +50,25 @@ class QueryFormatter {
         if (query.Into != null)
             sb.AppendLine($"into {query.Into.VariableName}");
 
-        // Without from stream, every later clause is dropped even when set. The clauses are
+        // Each later clause is written when set, with or without from stream. The clauses are
         // written as where, group by, having, order by, limit, for. Each line ends in a newline,
         // so the result always has a trailing one.
         if (query.FromStream) {
             sb.AppendLine("from stream");
-
-            if (query.Where != null)
-                sb.AppendLine(FormatWhere(query.Where));
-            if (query.GroupBy != null)
-                sb.AppendLine(FormatGroupBy(query.GroupBy));
-            if (query.Having != null)
-                sb.AppendLine(FormatHaving(query.Having));
-            if (query.OrderBy != null)
-                sb.AppendLine(FormatOrderBy(query.OrderBy));
-            if (query.Limit != null)
-                sb.AppendLine(FormatLimit(query.Limit));
-            if (query.For != null)
-                sb.AppendLine(FormatFor(query.For));
         }
+
+        if (query.Where != null)
+            sb.AppendLine(FormatWhere(query.Where));
+        if (query.GroupBy != null)
+            sb.AppendLine(FormatGroupBy(query.GroupBy));
+        if (query.Having != null)
+            sb.AppendLine(FormatHaving(query.Having));
+        if (query.OrderBy != null)
+            sb.AppendLine(FormatOrderBy(query.OrderBy));
+        if (query.Limit != null)
+            sb.AppendLine(FormatLimit(query.Limit));
+        if (query.For != null)
+            sb.AppendLine(FormatFor(query.For));
 
         return sb.ToString();
     }

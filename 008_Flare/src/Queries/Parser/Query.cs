@@ -49,18 +49,17 @@ namespace Flare.Queries.Parser
         public override string ToString()
         {
             string result = Select.ToString();
-            // Other clauses print only when the source is the stream, so a query without it prints
-            // as its select clause alone.
+            // Each other clause prints when set, so a query without the stream keeps them all.
             if (FromStream)
             {
                 result += " from stream";
-                if (Where != null) result += " " + Where;
-                if (GroupBy != null) result += " " + GroupBy;
-                if (Having != null) result += " " + Having;
-                if (OrderBy != null) result += " " + OrderBy;
-                if (Limit != null) result += " " + Limit;
-                if (For != null) result += " " + For;
             }
+            if (Where != null) result += " " + Where;
+            if (GroupBy != null) result += " " + GroupBy;
+            if (Having != null) result += " " + Having;
+            if (OrderBy != null) result += " " + OrderBy;
+            if (Limit != null) result += " " + Limit;
+            if (For != null) result += " " + For;
             return result;
         }
     }
