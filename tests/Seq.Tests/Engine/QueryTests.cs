@@ -1,3 +1,4 @@
+using Seq.Engine.Migration.LikeCauseCase;
 using Seq.Engine.Queries.Formatting;
 using Seq.Engine.Queries.Native;
 using Seq.Engine.Queries.Parser;
@@ -45,5 +46,13 @@ public class QueryTests
         Assert.Equal("select count(*)\nfrom stream\nwhere Application like 'web%' ci\ngroup by @Level\nlimit 5\n", text.ReplaceLineEndings("\n"));
         Assert.True(QueryParser.TryParse(text, out var reparsed, out _, out _));
         Assert.Equal(text, QueryFormatter.Format(reparsed));
+    }
+
+    [Fact]
+    public void MigratedQueryWithoutFromKeepsItsWhereClause()
+    {
+        Assert.True(LikeCauseCaseSensitivity.FixQuery("select count(*) where Application like 'web%'", out var fixedQuery));
+
+        Assert.Equal("select count(*)\nwhere Application like 'web%' ci\n", fixedQuery.ReplaceLineEndings("\n"));
     }
 }

@@ -59,30 +59,30 @@ class QueryFormatter
             queryBuilder.AppendLine($"into {query.Into.VariableName}");
         }
 
-        // Every clause after into is written only when a from clause exists; a query without from
-        // yields just select and into, even if where or limit are set.
+        // Every clause after into is written when set, so a query without from keeps its where
+        // or limit.
         if (query.From != null)
         {
             queryBuilder.AppendLine(FormatFrom(query.From));
-
-            if (query.Where != null)
-                queryBuilder.AppendLine(FormatWhere(query.Where));
-
-            if (query.GroupBy != null)
-                queryBuilder.AppendLine(FormatGroupBy(query.GroupBy));
-
-            if (query.Having != null)
-                queryBuilder.AppendLine(FormatHaving(query.Having));
-
-            if (query.OrderBy != null)
-                queryBuilder.AppendLine(FormatOrderBy(query.OrderBy));
-
-            if (query.Limit != null)
-                queryBuilder.AppendLine(FormatLimit(query.Limit));
-
-            if (query.For != null)
-                queryBuilder.AppendLine(FormatFor(query.For));
         }
+
+        if (query.Where != null)
+            queryBuilder.AppendLine(FormatWhere(query.Where));
+
+        if (query.GroupBy != null)
+            queryBuilder.AppendLine(FormatGroupBy(query.GroupBy));
+
+        if (query.Having != null)
+            queryBuilder.AppendLine(FormatHaving(query.Having));
+
+        if (query.OrderBy != null)
+            queryBuilder.AppendLine(FormatOrderBy(query.OrderBy));
+
+        if (query.Limit != null)
+            queryBuilder.AppendLine(FormatLimit(query.Limit));
+
+        if (query.For != null)
+            queryBuilder.AppendLine(FormatFor(query.For));
 
         return queryBuilder.ToString();
     }
