@@ -46,8 +46,8 @@ namespace Seq.Storage.Queries.Parser
         public bool ForRefresh { get; }
 
         /// <summary>
-        /// Clauses after "from stream" are written only when FromStream is true, in the fixed order
-        /// where, group by, having, order by, limit.
+        /// Clauses after "from stream" are written when set, also when FromStream is false, in the
+        /// fixed order where, group by, having, order by, limit.
         /// </summary>
         public override string ToString()
         {
@@ -55,17 +55,17 @@ namespace Seq.Storage.Queries.Parser
             if (FromStream)
             {
                 result += " from stream";
-                if (Where != null)
-                    result += " " + Where;
-                if (GroupBy != null)
-                    result += " " + GroupBy;
-                if (Having != null)
-                    result += " " + Having;
-                if (OrderBy != null)
-                    result += " " + OrderBy;
-                if (Limit != null)
-                    result += " " + Limit;
             }
+            if (Where != null)
+                result += " " + Where;
+            if (GroupBy != null)
+                result += " " + GroupBy;
+            if (Having != null)
+                result += " " + Having;
+            if (OrderBy != null)
+                result += " " + OrderBy;
+            if (Limit != null)
+                result += " " + Limit;
 
             return result;
         }
