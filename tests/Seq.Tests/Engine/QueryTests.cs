@@ -49,6 +49,14 @@ public class QueryTests
     }
 
     [Fact]
+    public void ExplainLowerQueryIsDumpedWithItsPrefix()
+    {
+        Assert.True(QueryParser.TryParse("explain lower select count(*) from stream", out var query, out _, out _));
+
+        Assert.Equal("explain lower select count(Every) from stream", query.DumpFormat);
+    }
+
+    [Fact]
     public void MigratedQueryWithoutFromKeepsItsWhereClause()
     {
         Assert.True(LikeCauseCaseSensitivity.FixQuery("select count(*) where Application like 'web%'", out var fixedQuery));

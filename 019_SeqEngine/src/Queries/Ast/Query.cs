@@ -50,6 +50,7 @@ public class Query
                 null => "",
                 ExplainClause.Explain => "explain ",
                 ExplainClause.Analyze => "explain analyze ",
+                ExplainClause.Lower => "explain lower ",
                 _ => throw new ArgumentOutOfRangeException(nameof(Explain), $"Unknown ExplainClause value {Explain}")
             }) + s;
             if (Into != null)  s += " " + Into.DumpFormat;
