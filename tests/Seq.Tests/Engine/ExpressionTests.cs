@@ -1,5 +1,6 @@
 using Seq.Engine.Expressions;
 using Seq.Engine.Expressions.Ast;
+using Seq.Engine.Migration.InternalOperators;
 
 namespace Seq.Tests.Engine;
 
@@ -27,6 +28,14 @@ public class ExpressionTests
         var add = Assert.IsType<SeqCallExpression>(notEqual.Operands[1]);
         Assert.Equal("Add", add.OperatorName);
         Assert.Equal("Multiply", Assert.IsType<SeqCallExpression>(add.Operands[1]).OperatorName);
+    }
+
+    [Fact]
+    public void LegacyCaseInsensitiveElementAtIsMigratedWithCi()
+    {
+        Assert.True(LegacyInternalOperatorNames.FixExpression("_Seq_ElementAtIgnoreCase(User, 'name') = 'x'", out var fixedExpression));
+
+        Assert.Equal("ElementAt(User, 'name') ci = 'x'", fixedExpression);
     }
 
     [Fact]

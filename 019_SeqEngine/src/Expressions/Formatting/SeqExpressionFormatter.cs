@@ -102,7 +102,7 @@ class SeqExpressionFormatter : SeqExpressionTransformer<(string Text, int Preced
         if (operands.Length == 3 && call.OperatorName.IsSameOperator(ExpressionLanguage.IntermediateOpIfThenElse))
             return ($"if {Transform(operands[0]).Text} then {Transform(operands[1]).Text} else {Transform(operands[2]).Text}", Disjunction);
 
-        if (operands.Length == 2 && call.OperatorName.IsSameOperator(ExpressionLanguage.OpElementAt))
+        if (operands.Length == 2 && !call.IgnoreCase && call.OperatorName.IsSameOperator(ExpressionLanguage.OpElementAt))
         {
             var receiver = Operand(operands[0], Primary);
             return operands[1] switch
