@@ -39,6 +39,14 @@ public class ExpressionTests
     }
 
     [Fact]
+    public void LegacyCaseInsensitiveInIsMigratedToTheInOperator()
+    {
+        Assert.True(LegacyInternalOperatorNames.FixExpression("_Seq_InIgnoreCase(Application, ['web'])", out var fixedExpression));
+
+        Assert.Equal("Application in ['web'] ci", fixedExpression);
+    }
+
+    [Fact]
     public void MalformedExpressionYieldsItsErrorAndFallsBackToText()
     {
         Assert.False(UserExpressionSyntax.TryParseStrictFilter("Application = ", out _, out var error));

@@ -108,8 +108,10 @@ class SeqExpressionLegacyCIOperatorMigrator : SeqExpressionIdentityTransformer
 
     static string ToBaseOperatorName(string op)
     {
-        // Removes every occurrence of both substrings, not just a prefix or suffix.
-        return op.Replace("_Seq_", "").Replace("IgnoreCase", "");
+        // Removes every occurrence of both substrings, not just a prefix or suffix; in keeps its
+        // internal name, as it has no call syntax.
+        var name = op.Replace("_Seq_", "").Replace("IgnoreCase", "");
+        return name.IsSameOperator("In") ? ExpressionLanguage.IntermediateOpSqlIn : name;
     }
 }
 
