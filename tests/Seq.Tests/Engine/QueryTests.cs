@@ -1,3 +1,4 @@
+using Seq.Engine.Migration.LikeCauseCase;
 using Seq.Engine.Queries.Formatting;
 using Seq.Engine.Queries.Native;
 using Seq.Engine.Queries.Parser;
@@ -45,5 +46,21 @@ public class QueryTests
         Assert.Equal("select count(*)\nfrom stream\nwhere Application like 'web%' ci\ngroup by @Level\nlimit 5\n", text.ReplaceLineEndings("\n"));
         Assert.True(QueryParser.TryParse(text, out var reparsed, out _, out _));
         Assert.Equal(text, QueryFormatter.Format(reparsed));
+    }
+
+    [Fact]
+    public void ExplainLowerQueryIsDumpedWithItsPrefix()
+    {
+        Assert.True(QueryParser.TryParse("explain lower select count(*) from stream", out var query, out _, out _));
+
+        Assert.Equal("explain lower select count(Every) from stream", query.DumpFormat);
+    }
+
+    [Fact]
+    public void MigratedQueryWithoutFromKeepsItsWhereClause()
+    {
+        Assert.True(LikeCauseCaseSensitivity.FixQuery("select count(*) where Application like 'web%'", out var fixedQuery));
+
+        Assert.Equal("select count(*)\nwhere Application like 'web%' ci\n", fixedQuery.ReplaceLineEndings("\n"));
     }
 }
