@@ -3627,7 +3627,9 @@ static int text_expression(parser *ps, node **n)
 static flare_result parse_query(const char *text, size_t text_len, cursor *c, char *collection, size_t collection_size,
                                 int *procedure, int *order)
 {
-    parser ps = { text, text + text_len, &c->g };
+    /* The nodes point into the text, which outlives this call only as the cursor's own copy. */
+    const char *own = memcpy(arena_alloc(&c->g.nodes, text_len), text, text_len);
+    parser ps = { own, own + text_len, &c->g };
     const char **p = &ps.p, *end = ps.end;
     span column_spans[16], grouping_spans[8], ordering_spans[8], having_span;
     value now = UNDEFINED;
@@ -4892,7 +4894,9 @@ EXPORT flare_result flare_predicate_create(store *s, const char *text, size_t te
     REQUIRE(text || !text_len);
     *out = NULL;
     predicate *d = calloc(1, sizeof(predicate));
-    parser ps = { text, text + text_len, &d->g };
+    /* The nodes point into the text, which outlives this call only as the predicate's own copy. */
+    const char *own = memcpy(arena_alloc(&d->g.nodes, text_len), text, text_len);
+    parser ps = { own, own + text_len, &d->g };
     if (!(d->root = parse_or(&ps)) || !at_end(ps.p, ps.end) || d->g.now_count)
     {
         program_free(&d->g);
